@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Valdarex.Ui.Core.Infrastructure.Data.Migrations
+{
+    public partial class InitialCreate : Migration
+    {
+        public InitialCreate() { }
+    }
+}

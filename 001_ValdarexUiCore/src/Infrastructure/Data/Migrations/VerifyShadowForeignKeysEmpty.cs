@@ -1,0 +1,52 @@
+using Valdarex.Ui.Core.Infrastructure.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Valdarex.Ui.Core.Infrastructure.Data.Migrations
+{
+    [DbContext(typeof(ValdarexDbContext))]
+    [Migration("20261104130354_VerifyShadowForeignKeysEmpty")]
+    public class VerifyShadowForeignKeysEmpty : Migration
+    {
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // Regression guard: these five columns must contain only NULLs.
+            // If a future model change makes EF Core generate a shadow navigation
+            // again, the INSERT below will fail with a CHECK-constraint violation
+            // and the whole migration rolls back.
+            migrationBuilder.Sql(
+                @"CREATE TEMP TABLE _shadow_fk_guard (n INTEGER CHECK (n = 0));",
+                suppressTransaction: false);
+
+            migrationBuilder.Sql(
+                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM shift_cash_counts WHERE ShiftId1 IS NOT NULL;",
+                suppressTransaction: false);
+
+            migrationBuilder.Sql(
+                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM role_permissions WHERE RoleId1 IS NOT NULL;",
+                suppressTransaction: false);
+
+            migrationBuilder.Sql(
+                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM package_totals WHERE PackageId1 IS NOT NULL;",
+                suppressTransaction: false);
+
+            migrationBuilder.Sql(
+                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM package_items WHERE PackageId1 IS NOT NULL;",
+                suppressTransaction: false);
+
+            migrationBuilder.Sql(
+                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM package_item_prices WHERE PackageItemId1 IS NOT NULL;",
+                suppressTransaction: false);
+
+            migrationBuilder.Sql("DROP TABLE _shadow_fk_guard;", suppressTransaction: false);
+        }
+
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            // No schema change to revert — this migration only asserts an invariant.
+        }
+    }
+}

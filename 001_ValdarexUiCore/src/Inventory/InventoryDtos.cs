@@ -1,0 +1,1 @@
+namespace Valdarex.Ui.Core.Inventory;

@@ -1,0 +1,5 @@
+using Valdarex.Recipes.Enums;
+
+namespace Valdarex.Ui.Core.Views.CostSheets;
+
+public record CostSheetLineTypeOption(CostSheetLineType Value, string Label);

@@ -1,0 +1,6 @@
+namespace Valdarex.Ui.Core.Views.CostSheets;
+
+public sealed class CostSheetListMemory
+{
+    public HashSet<System.Guid> TagIds { get; } = new();
+}

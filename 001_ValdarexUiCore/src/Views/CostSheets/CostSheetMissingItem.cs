@@ -1,0 +1,26 @@
+using System.Windows.Input;
+using Valdarex.Recipes.Enums;
+using Valdarex.Recipes.Services;
+
+namespace Valdarex.Ui.Core.Views.CostSheets;
+
+public sealed record CostSheetMissingItem(
+    string Text,
+    string FocusKey,
+    CostSheetMissingLevel Level = CostSheetMissingLevel.Missing,
+    CostSheetMissingSection Section = CostSheetMissingSection.Sheet,
+    CostSheetSections? Silences = null)
+{
+    public string ActionText { get; init; }
+
+    // Un ActionText sin comando no muestra botón: el comando es la fuente de verdad.
+    public bool HasAction => ActionCommand != null && ActionText != null;
+    public ICommand GoCommand { get; init; }
+    public ICommand ActionCommand { get; init; }
+    public ICommand SilenceCommand { get; init; }
+    public ICommand UnsilenceCommand { get; init; }
+    public string SilenceText { get; init; } = string.Empty;
+    public bool CanAct { get; init; } = true;
+    public bool IsReview => Level == CostSheetMissingLevel.Review;
+    public bool IsMissing => Level == CostSheetMissingLevel.Missing;
+}

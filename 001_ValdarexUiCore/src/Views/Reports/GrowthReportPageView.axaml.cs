@@ -1,0 +1,14 @@
+/*
+ * Immutable value records pair a currency or growth measure with its display label.
+ */
+using System;
+using Valdarex.POS.Application.Pos.Reporting.Growth;
+
+namespace Valdarex.Ui.Core.Views.Reports;
+
+/// <summary>
+/// CurrencyId may be null.
+/// </summary>
+public sealed record GrowthFxChoice(Guid? CurrencyId, string Code, string Label);
+
+public sealed record GrowthMeasureChoice(GrowthMeasure Value, string Label);

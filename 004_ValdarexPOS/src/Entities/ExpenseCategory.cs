@@ -1,0 +1,12 @@
+/*
+ * Names an expense category that can be switched off; new categories start active.
+ */
+using Valdarex.Sync;
+
+namespace Valdarex.POS.Entities;
+
+public class ExpenseCategory : SyncableEntity
+{
+    public string Name { get; set; } = string.Empty;
+    public bool Active { get; set; } = true;
+}

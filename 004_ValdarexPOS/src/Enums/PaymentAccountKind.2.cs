@@ -1,0 +1,7 @@
+namespace Valdarex.POS.Enums;
+
+public enum PaymentAccountKind
+{
+    Transfer,
+    Online,
+}

@@ -1,0 +1,9 @@
+namespace Valdarex.POS.Enums;
+
+public enum PaymentMethod
+{
+    Cash,
+    Transfer,
+    Other,
+    Online
+}

@@ -1,0 +1,9 @@
+namespace Valdarex.POS.Enums;
+
+public enum PaymentState
+{
+    Unpaid,
+    Partial,
+    Settled,
+    SettledUnconfirmed
+}

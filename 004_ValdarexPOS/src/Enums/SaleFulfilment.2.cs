@@ -1,0 +1,10 @@
+namespace Valdarex.POS.Enums;
+
+public enum SaleFulfilment
+{
+    Pending,
+    InProgress,
+    Ready,
+    Delivered,
+    Cancelled
+}

@@ -1,0 +1,9 @@
+/*
+ * Exposes the current device's id, which may be null.
+ */
+namespace Valdarex.POS;
+
+public interface IDeviceContext
+{
+    Guid? DeviceId { get; }
+}

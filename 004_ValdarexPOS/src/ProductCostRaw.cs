@@ -1,0 +1,7 @@
+namespace Valdarex.POS;
+
+public sealed record ProductCostRaw(
+	Guid ProductId,
+	decimal UnitCost,
+	decimal Rate,
+	decimal Quantity );

@@ -1,0 +1,5 @@
+using Valdarex.POS.Entities;
+
+namespace Valdarex.POS;
+
+public sealed record ProductTicket( Sale Sale, decimal Quantity, decimal Amount );

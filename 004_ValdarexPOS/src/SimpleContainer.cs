@@ -1,0 +1,3 @@
+using System.Collections.Concurrent;
+
+namespace Valdarex.POS;

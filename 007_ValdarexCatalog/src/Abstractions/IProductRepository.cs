@@ -1,0 +1,44 @@
+using Valdarex.Catalog.Entities;
+using Valdarex.Sync;
+
+namespace Valdarex.Catalog.Abstractions;
+
+public interface IProductRepository
+{
+    Task<Product?> GetByIdAsync(Guid id, CancellationToken ct = default);
+    Task<Product?> GetByBarcodeAsync(Guid organizationId, string barcode, CancellationToken ct = default);
+    Task<IReadOnlyList<Product>> GetAllAsync(Guid organizationId, bool includeInactive = false, CancellationToken ct = default);
+    Task<IReadOnlyList<Product>> SearchAsync(Guid organizationId, string query, Guid? categoryId = null, bool sellableOnly = false, CancellationToken ct = default);
+    Task<PagedResult<Product>> GetPageAsync(Guid organizationId, int skip, int take,
+        bool includeInactive = false, string? search = null, Guid? categoryId = null,
+        string? sortBy = null, bool sortDescending = false, bool? isSupply = null,
+        CancellationToken ct = default);
+
+    // Single-entity: SaveChanges commits atomically.
+    Task SaveAsync(Product product, CancellationToken ct = default);
+    Task DeleteAsync(Guid id, CancellationToken ct = default);
+
+    /// <summary>Pinned products in the org — the pin menu's limit check (Fase 6).</summary>
+    Task<int> CountPinnedAsync(Guid organizationId, CancellationToken ct = default);
+
+    /// <summary>
+    /// Assigns any missing DisplayOrder, preserving the products' relative order;
+    /// writes nothing when every product already has one, so dragging always has an
+    /// order to rewrite. Returns how many rows it wrote.
+    /// </summary>
+    Task<int> EnsureDisplayOrderAsync(Guid organizationId, CancellationToken ct = default);
+
+    Task<IReadOnlyList<ProductPrice>> GetPricesAsync(Guid productId, CancellationToken ct = default);
+    // Replaces the product's whole price set in one commit (no explicit transaction needed — spec Fase 4).
+    Task SavePricesAsync(Guid productId, IReadOnlyList<ProductPrice> prices, CancellationToken ct = default);
+
+    /// <summary>
+    /// Replaces the full price set of many products in one commit (Fase 12, import):
+    /// one SaveChanges for all products keeps the import flow free of SQLite
+    /// "database is locked" races. Empty outer dictionary is a no-op; a product with an
+    /// empty list ends up without prices.
+    /// </summary>
+    Task SavePricesBatchAsync(
+        IReadOnlyDictionary<Guid, IReadOnlyList<ProductPrice>> pricesByProduct,
+        CancellationToken ct = default);
+}

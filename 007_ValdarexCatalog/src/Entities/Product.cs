@@ -1,0 +1,54 @@
+using Valdarex.Sync;
+
+namespace Valdarex.Catalog.Entities;
+
+public class Product : SyncableEntity
+{
+    public string Name { get; set; } = string.Empty;
+
+    // A brand lets the catalog tell apart variants of one product
+    // ("CocaCola Natural 1.5lts" from "350ml").
+    public Guid? BrandId { get; set; }
+
+    public Guid? CategoryId { get; set; }
+
+    /// <summary>Sales unit: a "Pack", or the unit the Content describes.</summary>
+    public Guid? UnitOfMeasureId { get; set; }
+
+    /// <summary>How many of UnitOfMeasure go on one pack.</summary>
+    public decimal? Content { get; set; }
+
+    public string? Description { get; set; }
+
+    public string? Barcode { get; set; }
+
+    public decimal MinStock { get; set; } = 5;
+
+    public bool Active { get; set; } = true;
+
+    /// <summary>
+    /// Whether the POS grid tracks this product's stock at all. Off means the
+    /// product never counts as out of stock or gets capped by VALIDAR STOCK
+    /// (Fase 13). Default on, so existing products keep the behavior that
+    /// existed before the toggle.
+    /// </summary>
+    public bool TracksStock { get; set; } = true;
+
+    /// <summary>Marks the product as a supply (Fase 11); product pages can filter on it.</summary>
+    public bool IsSupply { get; set; }
+
+    /// <summary>Pinned products lead the POS grid (Fase 6) — ordered with the other pinned.</summary>
+    public bool IsPinned { get; set; }
+
+    /// <summary>Manual position in the POS grid. Empty orders by name; dragging sets these.</summary>
+    public int? DisplayOrder { get; set; }
+
+    // Prices live here, one per currency.
+    public ICollection<ProductPrice> Prices { get; init; } = [];
+
+    public Brand? Brand { get; set; }
+
+    public Category? Category { get; set; }
+
+    public UnitOfMeasure? UnitOfMeasure { get; set; }
+}

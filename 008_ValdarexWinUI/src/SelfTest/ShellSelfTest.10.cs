@@ -1,0 +1,391 @@
+using System.Diagnostics;
+using System.Linq;
+using Valdarex.Ui.Core.Displays;
+using Valdarex.WinUI.Factories;
+using Valdarex.WinUI.Views;
+using Valdarex.WinUI.Controls;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Valdarex.Ui.Core.Mvvm;
+using Valdarex.Ui.Core.Configuration;
+using Valdarex.Ui.Core.Factories;
+using Valdarex.Ui.Core.Services;
+using Valdarex.Ui.Core.Services.Ocr;
+using Valdarex.Ui.Core.Views;
+using Valdarex.Ui.Core.Views.CostSheets;
+using Valdarex.Ui.Core.Views.Menu;
+using Valdarex.Ui.Core.Views.Productos;
+using Microsoft.EntityFrameworkCore;
+using Valdarex.Auth.Mappers;
+using Valdarex.Catalog.Abstractions;
+using Valdarex.Catalog.Search;
+using Valdarex.Catalog.Mappers;
+using Valdarex.Finance.Abstractions;
+using Valdarex.Finance.Mappers;
+using Valdarex.Inventory.Abstractions;
+using Valdarex.Inventory.Mappers;
+using Valdarex.POS.Abstractions;
+using Valdarex.POS.Exceptions;
+using Valdarex.POS.Mappers;
+using Valdarex.POS.Requests;
+using Valdarex.POS.Search;
+using Valdarex.Purchasing.Abstractions;
+using Valdarex.Purchasing.Mappers;
+using Valdarex.Recipes.Abstractions;
+using Valdarex.Recipes.Exceptions;
+using Valdarex.Recipes.Enums;
+using Valdarex.Recipes.Mappers;
+using Valdarex.Ui.Core.Reports;
+using Valdarex.WinUI.Navigation;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Valdarex.Ui.Core.Mvvm;
+using Valdarex.WinUI.Hosting;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Windowing;
+using Windows.Graphics;
+
+namespace Valdarex.WinUI.SelfTest;
+
+public static partial class ShellSelfTest
+{
+    private static async Task<string?> CostSheetsArchiveAndRestoreAsync(IServiceProvider services)
+    {
+        var (window, _, navigation, repoScope, sheetRepo, inserted, error) = await MountRealCostSheetsPageWithTempSheetAsync(services);
+        try
+        {
+            if (error is not null)
+            {
+                return error;
+            }
+
+            var sp = repoScope!.ServiceProvider;
+            var vm = ActivatorUtilities.CreateInstance<CostSheetsViewModel>(sp, AlwaysConfirm());
+            await vm.InitializeAsync();
+
+            // Narrow the normal list to just this check's own row, so archiving it is unambiguous.
+            vm.SearchText = inserted.Name;
+            if (!await WaitUntilAsync(() => vm.Rows.Any(r => r.Sheet.Id == inserted.Id), 2))
+            {
+                return "the temp sheet is not in the normal list of a fresh view model";
+            }
+
+            // --- Archive it: it must leave Fichas de costo's own normal list ... ---
+            var liveRow = vm.Rows.First(r => r.Sheet.Id == inserted.Id);
+            await vm.ArchiveSheetCommand.ExecuteAsync(liveRow);
+            if (vm.Rows.Any(r => r.Sheet.Id == inserted.Id))
+            {
+                return "archiving did not take the row out of the list";
+            }
+
+            // --- ... and show up again under the new Archivadas filter, flagged and dated ---
+            vm.SelectedFilter = vm.FilterOptions.First(o => o.Value == "archived");
+            if (!await WaitUntilAsync(() => vm.Rows.Any(r => r.Sheet.Id == inserted.Id), 2))
+            {
+                return "the archived sheet is not under the Archivadas filter";
+            }
+
+            var archivedRow = vm.Rows.First(r => r.Sheet.Id == inserted.Id);
+            if (!archivedRow.IsArchived || archivedRow.UpdatedColumnText.Length == 0)
+            {
+                return "the archived row is not flagged or has no archive date";
+            }
+
+            // --- Restore: back to the normal filters ---
+            await vm.RestoreSheetCommand.ExecuteAsync(archivedRow);
+            if (vm.Rows.Any(r => r.Sheet.Id == inserted.Id))
+            {
+                return "restoring did not take the row out of Archivadas";
+            }
+
+            var byId = await sheetRepo.GetByIdAsync(inserted.Id);
+            if (byId is null)
+            {
+                return "the restored sheet is not back for the normal queries";
+            }
+
+            return null;
+        }
+        finally
+        {
+            // Leave the data clean, whatever happened above — restore first, in case the sheet
+            // was left archived, then soft-delete it.
+            if (inserted is not null)
+            {
+                await sheetRepo.RestoreAsync(inserted.Id);
+            }
+            await CleanUpTempSheetAsync(sheetRepo, inserted);
+            repoScope?.Dispose();
+            navigation?.ClearFrame();
+            window?.Close();
+        }
+    }
+
+    private static async Task CleanUpTempSheetAsync(ICostSheetRepository sheetRepo, Valdarex.Recipes.Entities.CostSheet? sheet)
+    {
+        if (sheet is null)
+        {
+            return;
+        }
+
+        var found = await sheetRepo.GetByIdAsync(sheet.Id);
+        if (found is not null)
+        {
+            found.DeletedAt = DateTime.UtcNow;
+            await sheetRepo.SaveAsync(found);
+        }
+    }
+
+    /// <summary>
+    /// Mounts the real Fichas de costo page against a real, temporary ficha written to the real
+    /// database and reports whether it rendered; the temporary ficha is soft-deleted afterwards.
+    /// </summary>
+    private static async Task<string?> CostSheetsPageShowsRealRowsAsync(IServiceProvider services)
+    {
+        var (window, _, navigation, repoScope, sheetRepo, inserted, error) = await MountRealCostSheetsPageWithTempSheetAsync(services);
+        try
+        {
+            return error;
+        }
+        finally
+        {
+            await CleanUpTempSheetAsync(sheetRepo, inserted);
+            repoScope?.Dispose();
+            navigation?.ClearFrame();
+            window?.Close();
+        }
+    }
+
+    /// <summary>
+    /// Checks that the per-row <see cref="RowActionButtons"/> on the mounted Fichas de costo page
+    /// are wired to the page's own view model and to its edit command.
+    /// </summary>
+    private static async Task<string?> CostSheetsRowActionsReachTheMountedRowAsync(IServiceProvider services)
+    {
+        var (window, page, navigation, repoScope, sheetRepo, inserted, error) = await MountRealCostSheetsPageWithTempSheetAsync(services);
+        try
+        {
+            if (error is not null)
+            {
+                return error;
+            }
+
+            // Skip the page's ArchivedActions panel — this check's own sheet is a normal, unarchived one.
+            var rail = FindDescendants<RowActionButtons>(page!).FirstOrDefault(r => r.Name != "ArchivedActions");
+            if (rail is null)
+            {
+                return "no descendant RowActionButtons was found once Fichas de costo had a row to render";
+            }
+
+            if (rail.Page is null)
+            {
+                return "RowActionButtons.Page is null on the mounted control — Table_RowElementPrepared never wired it, so every item in \"⋯\" (Imprimir/Duplicar/Desvincular) would be dead";
+            }
+
+            if (!ReferenceEquals(rail.Page, page!.ViewModel))
+            {
+                return "RowActionButtons.Page is set, but it is not the same instance as the mounted CostSheetsViewModel";
+            }
+
+            if (rail.EditCommand is null)
+            {
+                return "RowActionButtons.EditCommand is null on the mounted control — the pencil button would have nothing to run, the same shape of gap Productos' own pencil button had before its fix";
+            }
+
+            if (!ReferenceEquals(rail.EditCommand, page.ViewModel!.EditSheetCommand))
+            {
+                return "RowActionButtons.EditCommand is set, but it is not the same instance as CostSheetsViewModel.EditSheetCommand";
+            }
+
+            return null;
+        }
+        finally
+        {
+            await CleanUpTempSheetAsync(sheetRepo, inserted);
+            repoScope?.Dispose();
+            navigation?.ClearFrame();
+            window?.Close();
+        }
+    }
+
+    /// <summary>
+    /// Writes a real, temporary ficha with one line, mounts the real <see cref="CostSheetsPage"/> in an
+    /// off-screen window, opens the ficha in its embedded editor and waits until the editor has loaded
+    /// and laid out. Returns the line's description and an error message when any step fails.
+    /// </summary>
+    private static async Task<(Window? Window, CostSheetsPage? Page, WinUiNavigationService? Navigation, IServiceScope? RepoScope, ICostSheetRepository? SheetRepo, Valdarex.Recipes.Entities.CostSheet? Inserted, CostSheetEditorViewModel? Editor, string LineDescription, string? Error)> MountRealCostSheetsEditorWithTempSheetAndLineAsync(IServiceProvider services)
+    {
+        RestoreSessionIfNeeded(services);
+        var repoScope = services.CreateScope();
+        var sp = repoScope.ServiceProvider;
+        var session = sp.GetRequiredService<ISessionService>();
+        var orgId = session.OrganizationId;
+        var currency = await sp.GetRequiredService<ICurrencyRepository>().GetBaseAsync(orgId);
+        if (currency is null)
+        {
+            repoScope.Dispose();
+            return (null, null, null, null, null, null, null, string.Empty, "the real database has no base currency configured — cannot record a real ficha de costo to measure this against");
+        }
+
+        var sheetRepo = sp.GetRequiredService<ICostSheetRepository>();
+        var uniqueName = $"E38 self-test — Paso 6b {Guid.NewGuid():N}";
+        var lineDescription = $"E38 self-test line {Guid.NewGuid():N}";
+
+        var inserted = new Valdarex.Recipes.Entities.CostSheet
+        {
+            OrganizationId = orgId,
+            Name = uniqueName,
+            BaseCurrencyId = currency.Id,
+            TotalCost = 5m
+        };
+        inserted.Lines.Add(new Valdarex.Recipes.Entities.CostSheetLine
+        {
+            CostSheetId = inserted.Id,
+            Type = CostSheetLineType.Expense,
+            Description = lineDescription,
+            TotalCost = 5m,
+            CurrencyId = currency.Id,
+            Yield = 1m,
+            SortOrder = 0
+        });
+        await sheetRepo.SaveAsync(inserted);
+
+        var navigation = services.GetRequiredService<WinUiNavigationService>();
+        var host = new Frame();
+        var window = new Window { Content = host };
+        window.AppWindow.Move(new PointInt32(-8000, -8000));
+        window.Activate();
+        navigation.SetFrame(new FrameNavigationTarget(host));
+        navigation.NavigateTo<CostSheetsViewModel>();
+        if (host.Content is not CostSheetsPage page)
+        {
+            return (window, null, navigation, repoScope, sheetRepo, inserted, null, lineDescription, "navigating to CostSheetsViewModel did not produce a CostSheetsPage");
+        }
+
+        if (!await WaitUntilAsync(() => page.ViewModel is not null && page.ViewModel.SortOptions.Count > 0 && !page.ViewModel.IsLoading, 2))
+        {
+            return (window, page, navigation, repoScope, sheetRepo, inserted, null, lineDescription, "CostSheetsViewModel's own initial InitializeAsync() never settled (SortOptions never populated, or IsLoading never went back to false)");
+        }
+
+        // Narrow the page's own real list to just this check's own row, so finding it is unambiguous.
+        page.ViewModel.SearchText = uniqueName;
+        if (!await WaitUntilAsync(() => page.ViewModel.Rows.Any(r => r.Sheet.Id == inserted.Id), 2))
+        {
+            return (window, page, navigation, repoScope, sheetRepo, inserted, null, lineDescription, "the ficha this check just wrote through ICostSheetRepository never showed up on the mounted Fichas de costo list — either CostSheetsPage never called InitializeAsync, or the SearchText filter never reached the real query");
+        }
+
+        var row = page.ViewModel.Rows.Single(r => r.Sheet.Id == inserted.Id);
+        if (!page.ViewModel.EditSheetCommand.CanExecute(row))
+        {
+            return (window, page, navigation, repoScope, sheetRepo, inserted, null, lineDescription, "EditSheetCommand.CanExecute is false for a real ficha");
+        }
+
+        await page.ViewModel.EditSheetCommand.ExecuteAsync(row);
+        if (!await WaitUntilAsync(() => page.ViewModel.IsEditingSheet, 2))
+        {
+            return (window, page, navigation, repoScope, sheetRepo, inserted, null, lineDescription, "CostSheetsViewModel.IsEditingSheet never turned true after EditSheetCommand ran");
+        }
+
+        var editor = page.ViewModel.Editor;
+        if (editor is null)
+        {
+            return (window, page, navigation, repoScope, sheetRepo, inserted, null, lineDescription, "IsEditingSheet is true but CostSheetsViewModel.Editor is null");
+        }
+
+        if (!await WaitUntilAsync(() => !editor.IsLoading, 2))
+        {
+            return (window, page, navigation, repoScope, sheetRepo, inserted, editor, lineDescription, "the editor's own InitializeForSheetAsync never settled (IsLoading never went back to false)");
+        }
+
+        if (!await WaitUntilAsync(() => page.Editor.XamlRoot is not null && VisualTreeHelper.GetChildrenCount(page.Editor) > 0, 2))
+        {
+            return (window, page, navigation, repoScope, sheetRepo, inserted, editor, lineDescription, "the embedded CostSheetEditorView never laid out — no template was ever applied, so this check would otherwise pass for the wrong reason");
+        }
+
+        return (window, page, navigation, repoScope, sheetRepo, inserted, editor, lineDescription, null);
+    }
+
+    /// <summary>
+    /// Checks that the mounted cost sheet editor paints the real ficha's name, total and line.
+    /// </summary>
+    private static async Task<string?> CostSheetsEditorShowsRealSheetDataAsync(IServiceProvider services)
+    {
+        var (window, page, navigation, repoScope, sheetRepo, inserted, editor, lineDescription, error) = await MountRealCostSheetsEditorWithTempSheetAndLineAsync(services);
+        try
+        {
+            if (error is not null)
+            {
+                return error;
+            }
+
+            // The rendered editor must be bound to the very editor view model the page holds.
+            if (!ReferenceEquals(page!.Editor!.DataContext, editor))
+            {
+                return "the mounted CostSheetEditorView's own DataContext is not the same instance as CostSheetsViewModel.Editor — the x:Bind wiring in CostSheetsPage.xaml never reached the real, rendered control";
+            }
+
+            if (page.Editor.NameBlock.Text != inserted!.Name)
+            {
+                return $"the mounted editor's own NameBlock reads \"{page.Editor.NameBlock.Text}\", not the real " +
+                       $"ficha's own Name (\"{inserted.Name}\") — the editor is not painting the real, mounted data";
+            }
+
+            if (editor!.TotalCostText == "—")
+            {
+                return "the editor's own TotalCostText never recalculated off the real line this check inserted (stayed at the \"no lines yet\" placeholder)";
+            }
+
+            // Switch to the lines tab, then wait for a visible TextBlock inside the editor showing
+            // the real line's description.
+            editor.CurrentTab = CostSheetTab.Lines;
+            if (!await WaitUntilAsync(() => FindDescendants<TextBlock>(page.Editor)
+                .Any(t => t.Text == lineDescription && EffectivelyVisible(t, page.Editor)), 2))
+            {
+                return "no rendered TextBlock inside the mounted editor shows the real line's own Description — the lines table never painted the real data";
+            }
+
+            return null;
+        }
+        finally
+        {
+            await CleanUpTempSheetAsync(sheetRepo, inserted);
+            repoScope?.Dispose();
+            navigation?.ClearFrame();
+            window?.Close();
+        }
+    }
+
+    /// <summary>
+    /// Runs the cost sheet draft checks through <paramref name="checkAsync"/>.
+    /// </summary>
+    private static async Task AddCostSheetDraftChecksAsync(Func<string, Func<Task<string?>>, Task> checkAsync, IServiceProvider services)
+    {
+        await checkAsync("costsheets.save-keeps-a-draft-and-publish-makes-the-version", () => SaveKeepsADraftAndPublishMakesTheVersionAsync(services));
+        await checkAsync("costsheets.empty-labor-and-expenses-are-flagged", () => EmptyLaborAndExpensesAreFlaggedAsync(services));
+    }
+
+
+    private static void CollectAutomationIds(DependencyObject node, List<string> ids)
+    {
+        var childCount = VisualTreeHelper.GetChildrenCount(node);
+        for (var i = 0; i < childCount; i++)
+        {
+            var child = VisualTreeHelper.GetChild(node, i);
+
+            if (child is FrameworkElement element)
+            {
+                var id = AutomationProperties.GetAutomationId(element);
+                if (!string.IsNullOrEmpty(id))
+                {
+                    ids.Add(id);
+                }
+            }
+
+            CollectAutomationIds(child, ids);
+        }
+    }
+}

@@ -1,0 +1,107 @@
+using System.IO;
+using System.Text;
+using Valdarex.Ui.Core.Shell;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Valdarex.WinUI.SelfTest;
+
+public static partial class ShellSelfTest
+{
+    public static async Task RunAsync(string argument, ShellViewModel shell, IServiceProvider services, CancellationToken cancellationToken = default)
+    {
+        var report = new StringBuilder();
+        var failures = 0;
+        // The progress file holds the name of the check that is in flight. It is written before each check,
+        // never during one, so a run that is cut off still names the check it was in.
+        var progressPath = ProgressPath(argument);
+        var bindings = services.GetRequiredService<BindingFailureCollector>();
+        // An async check runs only when its name starts with the second part of the argument, if one is given.
+        var only = Argument(argument, 1);
+        var checkTimeout = SelfTestCheckTimeout();
+
+        void Report(string name, string? failure)
+        {
+            if (failure is null)
+            {
+                report!.AppendLine("PASS " + name);
+                return;
+            }
+            report!.AppendLine("FAIL " + name + " — " + failure);
+            failures++;
+        }
+
+        void Mark(string name)
+        {
+            try { File.WriteAllText(progressPath, name); }
+            catch (IOException)
+            {
+                // Another process holds the file for a moment. Progress is advisory; the run goes on.
+            }
+        }
+
+        void Check(string name, Func<string?> check)
+        {
+            Mark(name);
+            // The guard names the check that is running, so a binding failure raised meanwhile is reported
+            // against that check.
+            bindings.CurrentGuard = name;
+            string? failure;
+            try
+            {
+                failure = check();
+            }
+            catch (Exception exception)
+            {
+                // The type and the top lines of the stack say what was asked; the message alone does not.
+                var frames = string.Join(" | ", (exception.StackTrace ?? string.Empty).Split('\n').Take(3).Select(line => line.Trim()));
+                failure = $"threw {exception.GetType().Name}: {exception.Message} @ {frames}";
+            }
+            Report(name, failure);
+        }
+
+        async Task CheckAsync(string name, Func<Task<string?>> check)
+        {
+            if (!string.IsNullOrEmpty(only) && !name.StartsWith(only, StringComparison.Ordinal))
+            {
+                return;
+            }
+            Mark(name);
+            bindings.CurrentGuard = name;
+            string? failure;
+            try
+            {
+                var running = check();
+                string? outcome;
+                if (await Task.WhenAny(running, Task.Delay(checkTimeout)) == running)
+                {
+                    outcome = await running;
+                }
+                else
+                {
+                    outcome = $"timed out after {checkTimeout.TotalSeconds:0} s";
+                }
+                failure = outcome;
+            }
+            catch (Exception exception)
+            {
+                var frames = string.Join(" | ", (exception.StackTrace ?? string.Empty).Split('\n').Take(3).Select(line => line.Trim()));
+                failure = $"threw {exception.GetType().Name}: {exception.Message} @ {frames}";
+            }
+            Report(name, failure);
+        }
+
+        await CheckAsync("00-binding-event-arrives", () => BindingEventArrivesAsync(bindings));
+        Check("01-shell-starts-on-login-screen", () => LoginScreenResolves(services));
+        Check("02-real-database-answers", () => RealDatabaseAnswers(services));
+        Check("03-database-is-an-isolated-copy", () => DatabaseIsAnIsolatedCopy(services));
+
+        Check("70-theme-swaps-a-live-control", () => ThemeSwapsALiveControl(services!));
+        Check("71-theme-swaps-a-parsed-page", () => ThemeSwapsAParsedPage(services!));
+        Check("72-text-is-readable-on-the-app-background", () => TextIsReadableOnTheAppBackground(services!));
+        Check("73-refresh-leaves-every-root-light", () => RefreshLeavesEveryRootLight(services!));
+        Check("74-language-service-never-skips-a-revisit", () => ServiceNeverSkipsARevisit(services!));
+        Check("75-both-languages-load", () => BothLanguagesLoad(services!));
+
+        Log.Line("ShellSelfTest\r\n" + report.ToString());
+    }
+}

@@ -1,0 +1,12 @@
+using Valdarex.WinUI.Dialogs;
+using Microsoft.UI.Xaml.Controls;
+
+namespace Valdarex.WinUI.Views;
+
+public sealed partial class LotDatesDialogView : UserControl
+{
+    public LotDatesDialogView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,13 @@
+using Valdarex.Ui.Core.ViewModels;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
+namespace Valdarex.WinUI.Views;
+
+public sealed partial class PackageExpenseDialogView : UserControl
+{
+    public PackageExpenseDialogView()
+    {
+        this.InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using Valdarex.Ui.Core.ViewModels;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+
+namespace Valdarex.WinUI.Views;
+
+public sealed partial class PackageItemsEditorView : UserControl
+{
+    public PackageItemsEditorView()
+    {
+        this.InitializeComponent();
+    }
+}

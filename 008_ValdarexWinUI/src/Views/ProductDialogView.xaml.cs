@@ -1,0 +1,11 @@
+/*
+ * Code-behind for the product dialog; it only loads its XAML markup.
+ */
+using Microsoft.UI.Xaml.Controls;
+
+namespace Valdarex.WinUI.Views;
+
+public sealed partial class ProductDialogView : UserControl
+{
+    public ProductDialogView() => InitializeComponent();
+}

@@ -1,0 +1,9 @@
+namespace Valdarex.Recipes;
+
+public enum ComponentCheck
+{
+	Ok,
+	Cycle,
+	TooDeep,
+	NotPublished
+}

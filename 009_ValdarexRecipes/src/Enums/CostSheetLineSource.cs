@@ -1,0 +1,9 @@
+namespace Valdarex.Recipes.Enums;
+
+public enum CostSheetLineSource
+{
+	Manual,
+	Purchase,
+	Expense,
+	Position
+}

@@ -1,0 +1,7 @@
+namespace Valdarex.Recipes.Enums;
+
+public enum CostSheetStatus
+{
+	Published,
+	Draft
+}
