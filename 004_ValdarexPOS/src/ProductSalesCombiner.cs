@@ -45,15 +45,15 @@ public static class ProductSalesCombiner
                 cost = batches.Sum(b => b.Quantity * b.UnitCost * b.Rate);
             }
 
-            // CostedRevenue sums only the rows whose AtCost is true, so it can be less than
-            // Revenue for the same product.
+            // AtCostNet sums only the rows whose AtCost is true, so it can be less than
+            // Net for the same product.
             return new ProductSalesLine(
                 ProductId: g.Key,
                 Quantity: g.Sum(s => s.Quantity),
                 Tickets: g.Sum(s => s.Tickets),
-                Revenue: g.Sum(s => s.Subtotal * s.Rate),
+                Net: g.Sum(s => s.Subtotal * s.Rate),
                 Cost: cost,
-                CostedRevenue: g.Where(s => s.AtCost).Sum(s => s.Subtotal * s.Rate));
+                AtCostNet: g.Where(s => s.AtCost).Sum(s => s.Subtotal * s.Rate));
         }));
 
         return lines;
