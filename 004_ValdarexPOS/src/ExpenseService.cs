@@ -1,5 +1,6 @@
 /*
- * Passes straight through to the expense and category repositories. No validation or organization
+ * Stores, edits and deletes expenses through the expense and category repositories. What is
+ * created or edited passes ExpenseRules first, against the day the clock gives; no organization
  * check happens here.
  */
 using Valdarex.POS.Abstractions;
@@ -15,17 +16,38 @@ public class ExpenseService : IExpenseService
 {
     private readonly IExpenseRepository expenses;
     private readonly IExpenseCategoryRepository categories;
+    private readonly Func<DateOnly> today;
 
-    public ExpenseService(IExpenseRepository expenses, IExpenseCategoryRepository categories)
+    public ExpenseService(IExpenseRepository expenses, IExpenseCategoryRepository categories, Func<DateOnly> today)
     {
         this.expenses = expenses;
         this.categories = categories;
+        this.today = today;
     }
 
     public async Task<Expense> CreateAsync(Expense expense, CancellationToken ct = default)
     {
+        ExpenseRules.ValidateExpense(expense.Description, expense.Amount, expense.CategoryId, expense.Period, expense.Date, today());
         // The caller gets back the same instance it passed in, not a fresh read from the
         // repository.
+        await expenses.SaveAsync(expense, ct);
+        return expense;
+    }
+
+    /// <summary>
+    /// Edits description, category and amount in place; the date, currency, rate and recurrence
+    /// stay as they were.
+    /// </summary>
+    public async Task<Expense> UpdateAsync(Guid expenseId, string description, Guid categoryId, decimal amount, CancellationToken ct = default)
+    {
+        var expense = await expenses.GetByIdAsync(expenseId, ct)
+            ?? throw new InvalidOperationException($"Expense {expenseId} not found.");
+        ExpenseRules.ValidateExpense(description, amount, categoryId, expense.Period, expense.Date, today());
+
+        expense.Description = description;
+        expense.CategoryId = categoryId;
+        expense.Amount = amount;
+        expense.UpdatedAt = DateTime.UtcNow;
         await expenses.SaveAsync(expense, ct);
         return expense;
     }

@@ -14,6 +14,8 @@ namespace Valdarex.POS;
 /// <summary>thrown when rule text names no frequency this build can repeat.</summary>
 public sealed class RecurrenceRuleException : InvalidOperationException
 {
+    public RecurrenceRuleException(string text) : base($"Unsupported recurrence rule: {text}") => Text = text;
+
     /// <summary>
     /// Parse hands the whole rule text to the constructor, while ToString and OccurrencesAfter hand
     /// it the frequency's name.

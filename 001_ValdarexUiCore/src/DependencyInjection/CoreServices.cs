@@ -21,6 +21,7 @@ using Valdarex.Licensing;
 using Valdarex.Licensing.Abstractions;
 using Valdarex.POS;
 using Valdarex.POS.Abstractions;
+using Valdarex.POS.Services;
 using Valdarex.Purchasing;
 using Valdarex.Purchasing.Abstractions;
 using Valdarex.Recipes;

@@ -9,7 +9,7 @@ namespace Valdarex.POS.Abstractions;
 
 public interface ICashWithdrawalRepository
 {
-    Task<CashWithdrawal> GetByIdAsync(Guid id, CancellationToken ct = default);
+    Task<CashWithdrawal?> GetByIdAsync(Guid id, CancellationToken ct = default);
     Task<IReadOnlyList<CashWithdrawal>> GetByShiftAsync(Guid shiftId, CancellationToken ct = default);
     Task SaveAsync(CashWithdrawal withdrawal, CancellationToken ct = default);
 }

@@ -8,6 +8,7 @@ using Valdarex.Audit.Abstractions;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.POS;
 using Valdarex.POS.Abstractions;
+using Valdarex.POS.Services;
 using Valdarex.POS.Entities;
 
 namespace Valdarex.Ui.Core.Infrastructure.Services;
