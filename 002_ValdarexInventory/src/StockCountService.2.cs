@@ -131,7 +131,7 @@ public class StockCountService
                 ? [(productLots.OrderBy(l => l.CreatedAt).ThenBy(l => l.Id).Last().Id, difference)]
                 // Lo que falta: del lote que lo tuvo, no de cualquiera — carne de otro lote no tapa el hueco.
                 : LotAllocation.Allocate(
-                    productLots.Select(l => new LotStock(l.Id, l.CreatedAt, here.GetValueOrDefault(l.Id))),
+                    productLots.Select(l => new LotStock(l.Id, l.CreatedAt, here.GetValueOrDefault(l.Id))).ToList(),
                     -difference)
                   .Select(p => (p.LotId, -p.Quantity))
                   .ToList();
