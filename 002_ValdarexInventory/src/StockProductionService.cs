@@ -118,7 +118,7 @@ public class StockProductionService
             // Several lines for one product become a single lot, and the unit check applies to
             // their sum, not to each line.
             var quantity = group.Sum(l => l.Quantity);
-            if (QuantityRules.Check(quantity, product.UnitOfMeasure) != QuantityCheck.None)
+            if (QuantityRules.Check(quantity, product.UnitOfMeasure) != QuantityCheck.Valid)
                 throw new StockProductionException($"The quantity of {product.Name} is not valid for its unit.");
 
             // Example: costs of 2 and none resolve to 2, costs of 2 and 2 collapse to one, and

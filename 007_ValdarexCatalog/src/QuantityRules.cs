@@ -70,5 +70,9 @@ public enum QuantityCheck
     Valid,
     NotPositive,
     MustBeWhole,
-    TooPrecise
+    TooPrecise,
+
+    // The names most screens use for the same results.
+    Ok = Valid,
+    NotWhole = MustBeWhole
 }

@@ -107,7 +107,7 @@ public class ProductPriceService : IProductPriceService
     private async Task<decimal> StepAsync(Guid organizationId, CancellationToken ct)
     {
         var setting = await _settings.GetAsync(
-            organizationId, "app", "price_rounding_step", SettingScope.Tenant, null, ct);
+            organizationId, "app", "price_rounding_step", SettingScope.Organization, null, ct);
         return PriceRounding.ParseStep(setting?.Payload);
     }
 }

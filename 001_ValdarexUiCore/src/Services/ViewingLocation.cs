@@ -43,7 +43,7 @@ public sealed class ScopedViewingLocationSource(
         // share it. "Everywhere" is an empty payload, remembered like a place; the lookup
         // below tells a remembered answer from one that was never given.
         Setting? setting = await sp.GetRequiredService<ISettingsRepository>().GetAsync(
-            orgId, Group, Name, SettingScope.Terminal, session.DeviceId, ct);
+            orgId, Group, Name, SettingScope.Device, session.DeviceId, ct);
         Guid? saved = Guid.TryParse(setting?.Payload, out Guid value) ? value : null;
         return new ViewingPlaces(places, ownLocation, saved, setting is not null);
     }
@@ -57,7 +57,7 @@ public sealed class ScopedViewingLocationSource(
             OrganizationId = session.OrganizationId,
             Group = Group,
             Name = Name,
-            Scope = SettingScope.Terminal,
+            Scope = SettingScope.Device,
             ScopeId = session.DeviceId,
             Payload = locationId?.ToString() ?? string.Empty,
         }, ct);

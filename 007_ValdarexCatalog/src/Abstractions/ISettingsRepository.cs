@@ -5,7 +5,7 @@ using Valdarex.Catalog.Enums;
 
 public interface ISettingsRepository
 {
-    Task<Setting?> GetAsync(Guid organizationId, string group, string name, SettingScope scope = SettingScope.Global, Guid? scopeId = null, CancellationToken ct = default);
+    Task<Setting?> GetAsync(Guid organizationId, string group, string name, SettingScope scope = SettingScope.Organization, Guid? scopeId = null, CancellationToken ct = default);
     Task<IReadOnlyList<Setting>> GetByGroupAsync(Guid organizationId, string group, CancellationToken ct = default);
     Task SaveAsync(Setting setting, CancellationToken ct = default);
 }

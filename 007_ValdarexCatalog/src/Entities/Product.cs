@@ -43,6 +43,21 @@ public class Product : SyncableEntity
     /// <summary>Manual position in the POS grid. Empty orders by name; dragging sets these.</summary>
     public int? DisplayOrder { get; set; }
 
+    /// <summary>
+    /// The contents product when this product is a pack of it; a pack sells as itself and
+    /// holds no stock of its own.
+    /// </summary>
+    public Guid? PackOfProductId { get; set; }
+
+    /// <summary>How many units of the contents product one pack holds; 1 for a product.</summary>
+    public decimal UnitsPerPack { get; set; } = 1m;
+
+    /// <summary>True when the product is a pack of another product.</summary>
+    public bool IsPack => PackOfProductId is not null;
+
+    /// <summary>True when the product keeps stock of its own: it tracks stock and is no pack.</summary>
+    public bool HoldsStock => TracksStock && !IsPack;
+
     // Prices live here, one per currency.
     public ICollection<ProductPrice> Prices { get; init; } = [];
 

@@ -4,8 +4,8 @@ namespace Valdarex.Catalog.Enums;
 public enum SettingScope
 {
     /// <summary>Org-wide setting (applies everywhere).</summary>
-    Global = 0,
-    /// <summary>Bound to a specific device.</summary>
+    Organization = 0,
+    /// <summary>Bound to a specific device; never leaves it.</summary>
     Device = 1,
     /// <summary>Bound to a specific user.</summary>
     User = 2,

@@ -1164,8 +1164,8 @@ public class ValdarexDbContext : DbContext
 
             switch (entry.Entity)
             {
-                // Settings with Local scope are never logged, so they stay on this installation.
-                case Setting { Scope: SettingScope.Local }:
+                // Settings with Device scope are never logged, so they stay on this installation.
+                case Setting { Scope: SettingScope.Device }:
                     continue;
                 case UserRole userRole:
                     // UserRole has no Id column, so its log id is derived from the user id and

@@ -223,7 +223,7 @@ public sealed class SyncSnapshotLoader
 
     private Task<Setting?> FindAsync(string name, CancellationToken ct) =>
         db.Set<Setting>().FirstOrDefaultAsync(s => s.OrganizationId == session.OrganizationId && s.Group == "sync"
-                                                   && s.Name == name && s.Scope == SettingScope.Machine && s.ScopeId == session.DeviceId, ct);
+                                                   && s.Name == name && s.Scope == SettingScope.Device && s.ScopeId == session.DeviceId, ct);
 
     private async Task WriteAsync(string name, string value, CancellationToken ct)
     {
@@ -231,7 +231,7 @@ public sealed class SyncSnapshotLoader
         if (setting is null)
         {
             db.Set<Setting>().Add(new Setting { OrganizationId = session.OrganizationId, Group = "sync", Name = name,
-                Scope = SettingScope.Machine, ScopeId = session.DeviceId, Payload = value });
+                Scope = SettingScope.Device, ScopeId = session.DeviceId, Payload = value });
         }
         else
         {

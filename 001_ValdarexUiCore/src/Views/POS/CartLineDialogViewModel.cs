@@ -85,7 +85,7 @@ public partial class CartLineDialogViewModel : ObservableObject, IDialogViewMode
         {
             ErrorMessage = check switch
             {
-                QuantityCheck.MustBeWholeNumber => _loc.Get("Str_Common_QuantityMustBeWhole"),
+                QuantityCheck.MustBeWhole => _loc.Get("Str_Common_QuantityMustBeWhole"),
                 QuantityCheck.TooPrecise => _loc.Get("Str_Common_QuantityTooPrecise"),
                 _ => _loc.Get("Str_POS_LineQuantityRequired"),
             };

@@ -439,7 +439,7 @@ public partial class PackageItemFormDialogViewModel : ObservableObject, IDialogV
         var quantityCheck = QuantityRules.Check(Quantity, allowsDecimals);
         if (quantityCheck is QuantityCheck.NonIntegral or QuantityCheck.TooPrecise)
         {
-            ErrorMessage = loc.Get(quantityCheck == QuantityCheck.NonIntegral
+            ErrorMessage = loc.Get(quantityCheck == QuantityCheck.MustBeWhole
                 ? "Str_Purchases_QuantityMustBeWhole"
                 : "Str_Common_QuantityTooPrecise");
             HasError = true;

@@ -808,7 +808,7 @@ public partial class TransfersViewModel : ObservableObject
 
         if (check != QuantityCheck.Ok)
         {
-            Say(check == QuantityCheck.RequiresWhole ? "Str_Common_QuantityMustBeWhole" : "Str_Common_QuantityTooPrecise");
+            Say(check == QuantityCheck.MustBeWhole ? "Str_Common_QuantityMustBeWhole" : "Str_Common_QuantityTooPrecise");
             // The stored quantity is left untouched on a rejected entry before the line is
             // refreshed.
             line.Refresh();

@@ -399,7 +399,7 @@ public abstract partial class StockVoucherViewModel : ObservableObject
         var check = QuantityRules.Check(value, line.Product.UnitOfMeasure);
         if (check != QuantityCheck.Ok)
         {
-            Say(check == QuantityCheck.Fractional ? "Str_Common_QuantityMustBeWhole" : "Str_Common_QuantityTooPrecise");
+            Say(check == QuantityCheck.MustBeWhole ? "Str_Common_QuantityMustBeWhole" : "Str_Common_QuantityTooPrecise");
             // The quantity keeps its previous value and the line is refreshed, so a refused 2.5 on
             // a whole-unit product leaves the old number in place.
             line.Refresh();
