@@ -1,6 +1,6 @@
 /*
  * Checks that a register is credited to a place stock can be sold from. It looks the location up,
- * and only a location whose kind is Supplier is refused with LocationDoesNotSellException. Any
+ * and only a location whose kind is Warehouse is refused with LocationDoesNotSellException. Any
  * other kind, or a location that is not found, returns without effect.
  */
 using Valdarex.Inventory;
@@ -13,11 +13,14 @@ namespace Valdarex.POS;
 /// A register is credited to a stock location, and the place it credits must be a place
 /// a product can be sold from.
 ///
-/// Inventory allows a supplier to be recorded as somewhere stock lived, so the location
-/// book admits it. This layer does not: a sale drawn from a supplier pays out of a supplier.
+/// Inventory keeps stock in warehouses too, so the location book admits them. This layer
+/// does not: a sale is drawn from a store, never from a warehouse.
 /// </summary>
 public sealed class LocationDoesNotSellException : InvalidOperationException
 {
+    public LocationDoesNotSellException(Guid locationId)
+        : base($"Location {locationId} is not a place stock is sold from.") => LocationId = locationId;
+
     /// <summary>
     /// EnsureSellsAsync passes the id of the refused location to the constructor.
     /// </summary>
@@ -36,9 +39,9 @@ public static class RegisterBinding
     {
         var location = await places.GetByIdAsync(locationId, ct);
 
-        // Only Supplier is refused, so every other LocationKind passes, including any kind added
+        // Only Warehouse is refused, so every other LocationKind passes, including any kind added
         // later.
-        if (location is not null && location.Kind == LocationKind.Supplier)
+        if (location is not null && location.Kind == LocationKind.Warehouse)
         {
             throw new LocationDoesNotSellException(locationId);
         }

@@ -69,60 +69,32 @@ public class SaleService : ISaleService
 
     public async Task<Sale> CreateAsync(Sale sale, CancellationToken ct = default)
     {
-        if (sale.Status == SaleStatus.Draft)
-        {
-            if (sale.Fulfilment != SaleFulfilment.Pending)
-                throw new InvalidOperationException("A quote is not an order. It cannot be pending or anything else.");
-            if (sale.Payments.Count > 0)
-                throw new InvalidOperationException("A quote takes no payment. Someone who will pay is someone who buys.");
-            if (sale.Items.Count == 0)
-                throw new InvalidOperationException("A quote with nothing on it is not a quote.");
-
-            sale.OrganizationId = _device.OrganizationId;
-            sale.DeviceId = _device.DeviceId;
-            await SaveNumberedAsync(sale, true, ct);
-            return sale;
-        }
-
         if (sale.Payments.Any(p => p.ShiftId == Guid.Empty))
             throw new InvalidOperationException("A payment has to say which shift received it.");
 
-        if (sale.Outcome == SaleOutcome.Completed && sale.QuoteId is Guid quoteId)
+        sale.DeviceId = _device.DeviceId ?? sale.DeviceId;
+
+        // A sale handed over at the counter is delivered where and when it is registered, as
+        // DeliverAsync records it for an order.
+        if (sale.Fulfilment == SaleFulfilment.Delivered)
         {
-            var quote = await _sales.GetByIdAsync(quoteId, ct)
-                ?? throw new InvalidOperationException($"Quote {quoteId} not found.");
+            sale.DeliveredAt ??= sale.CreatedAt;
+            sale.DeliveredInShiftId ??= sale.RegisteredInShiftId;
+        }
 
-            if (quote.Status != SaleStatus.Draft)
-                throw new InvalidOperationException("Only a quote can be turned into an order.");
-
-            sale.OrganizationId = quote.OrganizationId;
-            sale.DeviceId = _device.DeviceId;
+        var numberedHere = sale.Sequence == 0;
+        if (numberedHere)
             sale.Sequence = await _sales.GetNextSequenceAsync(sale.OrganizationId, sale.DeviceId, ct);
 
-            await SaveNumberedAsync(sale, true, ct);
+        await SaveNumberedAsync(sale, numberedHere, ct);
 
-            quote.Fulfilment = SaleFulfilment.Cancelled;
-            quote.CancellationReason ??= $"Quote became order #{sale.Sequence}";
-            quote.UpdatedAt = DateTime.UtcNow;
-            await _sales.SaveAsync(quote, ct);
-        }
-        else
-        {
-            sale.OrganizationId = _device.OrganizationId;
-            sale.DeviceId = _device.DeviceId;
-
-            var numberedHere = sale.Sequence is null;
-            sale.Sequence ??= await _sales.GetNextSequenceAsync(sale.OrganizationId, sale.DeviceId, ct);
-
-            await SaveNumberedAsync(sale, numberedHere, ct);
-        }
-
-        if (sale.Outcome == SaleOutcome.Completed)
+        // A sale delivered at once takes its stock now; an order takes it on delivery.
+        if (sale.Fulfilment == SaleFulfilment.Delivered)
         {
             var locationId = await ResolveSellingLocationAsync(sale, ct);
             foreach (var item in sale.Items.Where(i => i.ProductId.HasValue))
             {
-                await TakeStockOutAsync(sale.OrganizationId, item.ProductId!.Value, item.Quantity, LotMovementType.Sale, sale.Id, nameof(Sale), sale.CreatedByUserId, locationId, ct);
+                await TakeStockOutAsync(sale.OrganizationId, item.ProductId!.Value, item.StockQuantity, LotMovementType.Sale, sale.Id, nameof(Sale), sale.CreatedByUserId, locationId, ct);
             }
         }
 
@@ -171,7 +143,7 @@ public class SaleService : ISaleService
 
         foreach (var item in sale.Items.Where(i => i.ProductId.HasValue))
         {
-            await TakeStockOutAsync(sale.OrganizationId, item.ProductId!.Value, item.Quantity, LotMovementType.Sale, sale.Id, nameof(Sale), actorId, locationId, ct);
+            await TakeStockOutAsync(sale.OrganizationId, item.ProductId!.Value, item.StockQuantity, LotMovementType.Sale, sale.Id, nameof(Sale), actorId, locationId, ct);
         }
 
         return sale;
@@ -224,7 +196,7 @@ public class SaleService : ISaleService
         {
             foreach (var group in sale.Items.Where(i => i.ProductId.HasValue).GroupBy(i => i.ProductId!.Value))
             {
-                await PutStockBackAsync(sale, group.Key, group.Sum(i => i.Quantity), cancellation.Id, userId, ct);
+                await PutStockBackAsync(sale, group.Key, group.Sum(i => i.StockQuantity), cancellation.Id, userId, ct);
             }
         }
 
@@ -339,7 +311,7 @@ public class SaleService : ISaleService
             {
                 LotId = lotId,
                 LocationId = locationId,
-                Type = LotMovementType.Return,
+                Type = LotMovementType.Cancellation,
                 Quantity = quantity,
                 ReferenceId = cancellationId,
                 ReferenceType = nameof(Cancellation),
