@@ -27,12 +27,12 @@ public sealed record SaleSearchQuery(
     Guid? OnlyCreatedBy = null);
 public interface ISaleRepository
 {
-    Task<Sale> GetByIdAsync(Guid id, CancellationToken ct = default);
+    Task<Sale?> GetByIdAsync(Guid id, CancellationToken ct = default);
     /// <summary>
     /// Finds a sale by its idempotency key within one organization, which matches
     /// Sale.IdempotencyKey.
     /// </summary>
-    Task<Sale> GetByIdempotencyKeyAsync(Guid organizationId, string key, CancellationToken ct = default);
+    Task<Sale?> GetByIdempotencyKeyAsync(Guid organizationId, string key, CancellationToken ct = default);
     Task<IReadOnlyList<Sale>> GetByShiftAsync(Guid shiftId, CancellationToken ct = default);
     Task<IReadOnlyList<Sale>> GetTouchingShiftAsync(Guid organizationId, Guid shiftId, CancellationToken ct = default);
     Task<IReadOnlyList<Sale>> GetByDateRangeAsync(Guid organizationId, DateTime fromDate, DateTime toDate, CancellationToken ct = default);

@@ -17,4 +17,7 @@ public enum PaymentState
 
     /// <summary>Balance zero, but at least one line is still awaiting confirmation.</summary>
     SettledUnconfirmed,
+
+    /// <summary>The name the pending-payments views use for <see cref="SettledUnconfirmed"/>.</summary>
+    PendingConfirmation = SettledUnconfirmed,
 }
