@@ -477,7 +477,7 @@ public class PackageService(
             {
                 LotId = lot.Id,
                 LocationId = item.LocationId ?? package.LocationId ?? Guid.Empty,
-                Type = LotMovementType.PurchaseEntry,
+                Type = LotMovementType.Entry,
                 Quantity = item.BaseQuantity,
                 ResultingStock = item.BaseQuantity,
                 UserId = userId,
@@ -547,7 +547,7 @@ public class PackageService(
             {
                 LotId = lotId,
                 LocationId = locationId,
-                Type = LotMovementType.Reversal,
+                Type = LotMovementType.Correction,
                 Quantity = -quantity,
                 ResultingStock = 0,
                 UserId = userId,
@@ -685,7 +685,7 @@ public class PackageService(
     {
         LotId = lotId,
         LocationId = locationId,
-        Type = LotMovementType.DestinationChange,
+        Type = LotMovementType.Transfer,
         Quantity = quantity,
         ResultingStock = resulting,
         ReferenceId = package.Id,

@@ -33,7 +33,7 @@ public static class PurchaseLotRules
            && movement.ReferenceId == packageId;
 
     /// <summary>
-    /// Decide la frontera sobre los movimientos <b>de una sola lote</b>: el único <c>In</c> y ningún
+    /// Decide la frontera sobre los movimientos <b>de una sola lote</b>: el único <c>Entry</c> y ningún
     /// otro movimiento adelante, salvo el traslado con el que la propia confirmación fijó la bodega
     /// (revisión 020 punto 3). Si alguno más existe la lote se tocó y revertir queda prohibido.
     /// </summary>
@@ -42,7 +42,7 @@ public static class PurchaseLotRules
         int ins = 0;
         foreach (var m in lotMovements)
         {
-            if (m.Type == LotMovementType.In) { ins++; continue; }
+            if (m.Type == LotMovementType.Entry) { ins++; continue; }
             if (IsDestinationMove(m, packageId)) continue;
             return false;
         }
@@ -104,5 +104,8 @@ public sealed record DestinationChangeCheck(bool Allowed, DestinationChangeBlock
 /// </summary>
 public sealed class DestinationChangeBlockedException : System.InvalidOperationException
 {
+    public DestinationChangeBlockedException(DestinationChangeBlock reason)
+        : base($"The purchase's destination can no longer change: {reason}.") => Reason = reason;
+
     public DestinationChangeBlock Reason { get; }
 }

@@ -29,7 +29,7 @@ public interface IPackageService
 
     /// <summary>
     /// Revierte una compra confirmada (revisión 020 parte 4 punto 1; revisión 023): devuelve su mercancía si sigue sin tocar.
-    /// Cada lote confirmada debe conservar intacta su movimiento <c>In</c> y estar a cero; el traslado
+    /// Cada lote confirmada debe conservar intacta su movimiento <c>Entry</c> y estar a cero; el traslado
     /// a la bodega de destino no lo descalifica, es el único otro movimiento que la confirmación crea.
     /// Las líneas sin lote (<see cref="System.Guid.Empty"/>, contrato §12.39: receta o producto sin lote) devuelven su
     /// stock a la proyección directamente, sin tocar <c>LotMovement</c>. El paquete pasa a <c>Reverted</c> y su identidad sigue siendo el alimento del

@@ -54,4 +54,8 @@ public class PackageItem
     public decimal UnitPurchaseCost => UnitsPerFormat > 0 ? PurchaseCost / UnitsPerFormat : PurchaseCost;
 
     public Package Package { get; init; } = null!;
+
+    /// <summary>Whether the line names a location of its own other than its package's.</summary>
+    public static bool LocationDiffers(PackageItem item)
+        => item.LocationId is not null && item.LocationId != item.Package?.LocationId;
 }
