@@ -77,7 +77,7 @@ public class StockProductionService
             throw new StockProductionException("A cost cannot be negative.");
         // The same day is passed as both reference dates. Any issue other than None rejects the
         // request before the location is loaded.
-        if (LotDateRules.Check(manufacturedOn, expiresOn, today, today) != LotDateIssue.None)
+        if (LotDateRules.Check(manufacturedOn, expiresOn, today, today) != LotDateCheck.Ok)
             throw new StockProductionException(
                 "The manufacture day cannot be in the future nor after the expiry day.");
 
