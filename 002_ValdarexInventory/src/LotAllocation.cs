@@ -23,7 +23,7 @@ public static class LotAllocation
 
         // Lot id breaks ties between lots created at the same instant, so the split is the same on
         // every run.
-        var ordered = lots.OrderBy(l => l.CreatedAt).ThenBy(l => l.LotId).ToList();
+        var ordered = FifoOrder(lots).ToList();
         var allocations = new List<(Guid LotId, decimal Quantity)>();
         var remaining = quantity;
 
@@ -48,4 +48,8 @@ public static class LotAllocation
         }
         return allocations;
     }
+
+    /// <summary>The order lots are drawn in: oldest first, the lot id breaking ties.</summary>
+    public static IEnumerable<LotStock> FifoOrder(IEnumerable<LotStock> lots)
+        => lots.OrderBy(l => l.CreatedAt).ThenBy(l => l.LotId);
 }
