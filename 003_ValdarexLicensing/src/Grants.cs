@@ -4,6 +4,9 @@ using System.Text.Json.Serialization;
 
 namespace Valdarex.Licensing;
 
+// GrantKind and GrantDefinition below repeat GrantKind.cs and GrantDefinition.cs, which the
+// build takes (GrantCatalogue and the screens use their shape); this file brings GrantSet.
+#if GRANTS_OWN_DEFINITIONS
 /// <summary>What kind of grant a catalogue entry is.</summary>
 public enum GrantKind
 {
@@ -31,6 +34,7 @@ public sealed record GrantDefinition(
     int? Default = null,
     string? LiftedBy = null,
     string? Group = null);
+#endif
 
 /// <summary>
 /// What a licence switches on: a map from grant key to value. A feature is stored as 1; a limit

@@ -45,6 +45,13 @@ public static class PosStockPolicy
         mode != OutOfStockMode.Sell && stock is { } s
             ? Math.Max(0, s - alreadyInCart)
             : null;
+
+    /// <summary>
+    /// Whether one more item of <paramref name="unitsPerItem"/> units fits beside the units
+    /// the pending sale already takes. Unknown stock and a Sell policy never block.
+    /// </summary>
+    public static bool CanAddOne(decimal? unitsOnHand, OutOfStockMode mode, decimal takenByCart, decimal unitsPerItem) =>
+        RemainingSellable(unitsOnHand, mode, takenByCart) is not { } left || left >= unitsPerItem;
 }
 
 public enum OutOfStockMode

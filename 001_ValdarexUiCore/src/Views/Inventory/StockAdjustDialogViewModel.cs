@@ -106,7 +106,7 @@ public partial class StockAdjustDialogViewModel : ObservableObject, IDialogViewM
             return;
         }
 
-        var check = QuantityRules.Check(Quantity, _unit, allowZero: true);
+        var check = QuantityRules.Check(Quantity, _unit, allowNegative: true);
         if (check != QuantityCheck.Ok)
         {
             ErrorMessage = _loc.Get(check switch

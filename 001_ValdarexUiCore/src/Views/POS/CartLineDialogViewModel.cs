@@ -80,7 +80,7 @@ public partial class CartLineDialogViewModel : ObservableObject, IDialogViewMode
         }
         // The shared decimal rules: positive, limited precision — and for a
         // countable unit, whole-numbered.
-        var check = QuantityRules.Check(Quantity, _unit, allowZero: false);
+        var check = QuantityRules.Check(Quantity, _unit, allowNegative: false);
         if (check != QuantityCheck.Ok)
         {
             ErrorMessage = check switch

@@ -218,10 +218,10 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware, IDisp
     private string _cupCode = "CUP";
     private List<Currency> _currencies = [];
     /// <summary>
-    /// Starts at Block until the counter's out-of-stock setting is read. It decides which tiles are
+    /// Starts at Show (out-of-stock tiles shown but not sold) until the counter's out-of-stock setting is read. It decides which tiles are
     /// hidden, which are sellable, and how far the cart may exceed stock.
     /// </summary>
-    private OutOfStockMode _outOfStockMode = OutOfStockMode.Block;
+    private OutOfStockMode _outOfStockMode = OutOfStockMode.Show;
     /// <summary>
     /// Both line options start off, so the free-line and edit-line commands stay unavailable until
     /// their settings say otherwise.
@@ -1018,7 +1018,7 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware, IDisp
 
         // A pack is whole: there is no half of one.
         var check = item.Pack != null
-            ? QuantityRules.Check(change.Quantity, allowsDecimals: false)
+            ? QuantityRules.Check(change.Quantity, allowsFraction: false)
             : QuantityRules.Check(change.Quantity, item.Product?.UnitOfMeasure);
         // Units such as 0.25 of a pack, or more decimals than the unit of measure allows, are
         // refused with the matching message. The quantity is left as it was.

@@ -437,7 +437,7 @@ public partial class PackageItemFormDialogViewModel : ObservableObject, IDialogV
 
         var allowsDecimals = SelectedFormat?.AllowsDecimals ?? QuantityRules.AllowsFraction(SelectedProduct.UnitOfMeasure);
         var quantityCheck = QuantityRules.Check(Quantity, allowsDecimals);
-        if (quantityCheck is QuantityCheck.NonIntegral or QuantityCheck.TooPrecise)
+        if (quantityCheck is QuantityCheck.MustBeWhole or QuantityCheck.TooPrecise)
         {
             ErrorMessage = loc.Get(quantityCheck == QuantityCheck.MustBeWhole
                 ? "Str_Purchases_QuantityMustBeWhole"
