@@ -54,14 +54,14 @@ public partial class PaymentLine : CommunityToolkit.Mvvm.ComponentModel.Observab
     /// getters read Method and bindings would otherwise keep the old values.
     /// </summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(IsCash), nameof(IsTransfer), nameof(CanChooseCurrency), nameof(ShowQrCard), nameof(ShowAccountPicker))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(IsCash), nameof(IsTransfer), nameof(CanChooseCurrency), nameof(ShowQrCard), nameof(ShowAccountPicker), nameof(IsPending), nameof(ShowPendingBox), nameof(ShowConfirmedBanner))]
     private PaymentLineMethod _method;
     /// <summary>
     /// BaseAmount is not listed because it reads only Amount and AppliedRate, so a currency change
     /// reprices the line only when AppliedRate is written too.
     /// </summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(CurrencyCode), nameof(CurrencyLabel), nameof(IsBaseCurrency), nameof(ShowEquivalent), nameof(EquivalentText), nameof(SelectedCurrency))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(CurrencyCode), nameof(CurrencyLabel), nameof(IsBaseCurrency), nameof(ShowEquivalent), nameof(EquivalentText), nameof(SelectedCurrency), nameof(QrAccountLine))]
     private Guid _currencyId;
     /// <summary>
     /// The rate fixed when the line is created, and it is multiplied by Amount. For example, 50 at
@@ -75,20 +75,26 @@ public partial class PaymentLine : CommunityToolkit.Mvvm.ComponentModel.Observab
     /// negative amount also counts as empty.
     /// </summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(BaseAmount), nameof(HasAmount), nameof(EquivalentText), nameof(ShowQrCard))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(BaseAmount), nameof(HasAmount), nameof(EquivalentText), nameof(ShowQrCard), nameof(QrAccountLine), nameof(IsPending), nameof(ShowPendingBox), nameof(ShowConfirmedBanner))]
     private decimal _amount;
     /// <summary>
     /// Null means no account is set on the line. TransferLabel then falls back to the account the
     /// owner reports it would pick.
     /// </summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(SelectedAccountOption), nameof(TransferLabel))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(SelectedAccountOption), nameof(TransferLabel), nameof(SectionLabel), nameof(QrAccountLine))]
     private PaymentAccount? _account;
     /// <summary>
     /// Typed as object, so the line does not depend on how the QR is rendered.
     /// </summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private object? _qr;
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _error = string.Empty;
+    /// <summary>The operation reference entered for this line ('No. operación / ID').</summary>
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _reference = string.Empty;
+    /// <summary>Whether the payment on this line has been confirmed.</summary>
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(IsPending), nameof(ShowPendingBox), nameof(ShowConfirmedBanner), nameof(StatusText))]
+    private bool _isConfirmed;
     /// <summary>
     /// Whenever this flag changes, the generated RemoveCommand re-queries CanExecute, so a bound
     /// remove button enables or disables itself.
@@ -209,6 +215,22 @@ public partial class PaymentLine : CommunityToolkit.Mvvm.ComponentModel.Observab
 
     /// <summary>The QR exists once there is something for it to charge (<c>r4.pos.transferStates</c> row 2): a transfer line with a number to put in the charge — without it, the card has no honest content to show, so it does not exist.</summary>
     public bool ShowQrCard => IsTransfer && HasAmount;
+
+    /// <summary>True when this is a transfer line with a non-empty amount that is not yet confirmed.</summary>
+    public bool IsPending => IsTransfer && HasAmount && !IsConfirmed;
+
+    /// <summary>True when this transfer line shows the pending area; follows <see cref="IsPending"/>.</summary>
+    public bool ShowPendingBox => IsPending;
+
+    /// <summary>True on a transfer line with a non-empty amount that is confirmed.</summary>
+    public bool ShowConfirmedBanner => IsTransfer && HasAmount && IsConfirmed;
+
+    public string StatusText => _owner.StatusTextOf(this);
+    public string SectionLabel => _owner.SectionLabelOf(this);
+    public string QrAccountLine => _owner.QrAccountLineOf(this);
+
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
+    private void Confirm() => IsConfirmed = true;
 
     /// <summary>
     /// Generates RemoveCommand, which is gated on CanRemove. The line removes nothing itself; it

@@ -82,6 +82,10 @@ public sealed class HttpOperatorApi : IOperatorApi
             $"audit?organizationId={organizationId}&action={Uri.EscapeDataString(action ?? string.Empty)}&page={page}",
             null, authenticated: true, ct);
 
+    public Task<OperatorResult<CreatedBusinessDto>> CreateBusinessAsync(
+        CreateBusinessInput input, CancellationToken ct = default)
+        => SendAsync<CreatedBusinessDto>(HttpMethod.Post, "organizations", input, authenticated: true, ct);
+
     public Task<OperatorResult<IssuingStatusDto>> IssuingStatusAsync(CancellationToken ct = default)
         => SendAsync<IssuingStatusDto>(HttpMethod.Get, "licenses/status", null, authenticated: true, ct);
 

@@ -44,6 +44,9 @@ namespace Valdarex.Ui.Core.Operator
         public Task<OperatorResult<AuditPageDto>> AuditAsync(Guid? organizationId, string? action, int page, CancellationToken ct = default)
             => Down<AuditPageDto>();
 
+        public Task<OperatorResult<CreatedBusinessDto>> CreateBusinessAsync(CreateBusinessInput input, CancellationToken ct = default)
+            => Down<CreatedBusinessDto>();
+
         public Task<OperatorResult<IssuingStatusDto>> IssuingStatusAsync(CancellationToken ct = default)
             => Down<IssuingStatusDto>();
 

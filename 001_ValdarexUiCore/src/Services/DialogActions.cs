@@ -22,7 +22,7 @@ public record ExpenseDraft(
     decimal Amount,
     Guid CurrencyId,
     Guid CategoryId,
-    ExpensePeriod Period = ExpensePeriod.None,
+    ExpensePeriod Period = ExpensePeriod.Day,
     DateOnly? Date = null,
     bool Repeats = false,
     DateOnly? RepeatUntil = null,

@@ -11,5 +11,5 @@ public interface ICostSheetLauncher
 
     void RequestForProduct(Guid productId, string productName);
 
-    (Guid, string)? TakePending();
+    (Guid ProductId, string ProductName)? TakePending();
 }

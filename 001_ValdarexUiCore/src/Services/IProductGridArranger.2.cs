@@ -18,5 +18,5 @@ public interface IProductGridArranger
 
     Task<bool> EnsureOrderAsync(CancellationToken ct = default);
 
-    Task<IReadOnlyDictionary<Guid, int>> ApplyMoveAsync(IReadOnlyList<IGridTile> visibleInCurrentOrder, Guid movedId, Guid targetId, CancellationToken ct = default);
+    Task<IReadOnlyDictionary<Guid, int>> ApplyMoveAsync(IReadOnlyList<Product> visibleInCurrentOrder, Guid movedId, Guid targetId, CancellationToken ct = default);
 }

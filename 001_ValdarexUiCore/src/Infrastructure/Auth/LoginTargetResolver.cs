@@ -1,4 +1,3 @@
-using Valdarex.Ui.Core.Infrastructure.Http;
 
 namespace Valdarex.Ui.Core.Infrastructure.Auth;
 

@@ -4,7 +4,6 @@ using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
 using Valdarex.Catalog.Enums;
 using Valdarex.Ui.Core.Infrastructure.Instances;
-using Valdarex.Ui.Core.Infrastructure.Utility;
 using Microsoft.Extensions.Logging;
 
 namespace Valdarex.Ui.Core.Services.Branding;

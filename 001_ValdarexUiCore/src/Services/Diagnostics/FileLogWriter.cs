@@ -1,4 +1,3 @@
-using Valdarex.Ui.Core.Infrastructure.Utility;
 
 
 using Microsoft.Extensions.Logging;

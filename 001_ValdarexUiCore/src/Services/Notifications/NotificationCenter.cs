@@ -1,4 +1,3 @@
-using Valdarex.Ui.Core.Services.Auth;
 using Microsoft.Extensions.Logging;
 
 namespace Valdarex.Ui.Core.Services.Notifications;

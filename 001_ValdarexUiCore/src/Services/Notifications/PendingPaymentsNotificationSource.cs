@@ -1,5 +1,4 @@
 using Valdarex.Ui.Core.Localization;
-using Valdarex.Ui.Core.Services.Planning;
 
 namespace Valdarex.Ui.Core.Services.Notifications;
 

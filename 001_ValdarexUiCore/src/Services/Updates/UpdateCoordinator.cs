@@ -6,39 +6,6 @@ using Microsoft.Extensions.Logging;
 
 namespace Valdarex.Ui.Core.Services.Updates;
 
-/// <summary>The outcome of an update attempt, surfaced to the admin's About tab.</summary>
-public enum UpdateOutcome
-{
-    /// <summary>Nothing to report: the app is not installed as a tool, or no update is
-    /// pending. There is simply nothing to say about updating.</summary>
-    NotApplicable,
-
-    /// <summary>The source feed could not be reached or read (offline, DNS, timeout).
-    /// An offline laptop must land here, not on an error dialog.</summary>
-    CheckFailed,
-
-    /// <summary>Checked successfully; the installed version is the latest.</summary>
-    UpToDate,
-
-    /// <summary>A newer version exists; <see cref="UpdateStatus.Version"/> names it.</summary>
-    Available,
-
-    /// <summary>The snapshot backup failed, so nothing was updated. The update keeps
-    /// pending, and the message carries the reason.</summary>
-    BackupFailed,
-
-    /// <summary>Another instance is open. Applying from there would close its database
-    /// mid-write, so the update is declined until it is closed.</summary>
-    OtherInstanceOpen,
-
-    /// <summary>Downloading the update failed after the backup was taken. Nothing is
-    /// applied, and the update keeps pending to retry.</summary>
-    DownloadFailed,
-
-    /// <summary>Applied. The application is restarting to load it.</summary>
-    Applying,
-}
-
 /// <param name="Outcome">What the attempt did.</param>
 /// <param name="Version">The version involved, where there is one.</param>
 /// <param name="Error">The failure message: the offline reason, or the backup failure.</param>
