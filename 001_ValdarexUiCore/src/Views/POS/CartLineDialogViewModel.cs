@@ -80,12 +80,12 @@ public partial class CartLineDialogViewModel : ObservableObject, IDialogViewMode
         }
         // The shared decimal rules: positive, limited precision — and for a
         // countable unit, whole-numbered.
-        var check = QuantityRules.Check(Quantity, _unit, allowZero: false);
+        var check = QuantityRules.Check(Quantity, _unit, allowNegative: false);
         if (check != QuantityCheck.Ok)
         {
             ErrorMessage = check switch
             {
-                QuantityCheck.MustBeWholeNumber => _loc.Get("Str_Common_QuantityMustBeWhole"),
+                QuantityCheck.MustBeWhole => _loc.Get("Str_Common_QuantityMustBeWhole"),
                 QuantityCheck.TooPrecise => _loc.Get("Str_Common_QuantityTooPrecise"),
                 _ => _loc.Get("Str_POS_LineQuantityRequired"),
             };

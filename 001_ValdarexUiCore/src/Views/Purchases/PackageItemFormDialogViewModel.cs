@@ -437,9 +437,9 @@ public partial class PackageItemFormDialogViewModel : ObservableObject, IDialogV
 
         var allowsDecimals = SelectedFormat?.AllowsDecimals ?? QuantityRules.AllowsFraction(SelectedProduct.UnitOfMeasure);
         var quantityCheck = QuantityRules.Check(Quantity, allowsDecimals);
-        if (quantityCheck is QuantityCheck.NonIntegral or QuantityCheck.TooPrecise)
+        if (quantityCheck is QuantityCheck.MustBeWhole or QuantityCheck.TooPrecise)
         {
-            ErrorMessage = loc.Get(quantityCheck == QuantityCheck.NonIntegral
+            ErrorMessage = loc.Get(quantityCheck == QuantityCheck.MustBeWhole
                 ? "Str_Purchases_QuantityMustBeWhole"
                 : "Str_Common_QuantityTooPrecise");
             HasError = true;
