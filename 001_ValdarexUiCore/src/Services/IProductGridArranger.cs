@@ -56,7 +56,7 @@ public class ProductGridArranger : IProductGridArranger
         // state.
         product.IsPinned = !product.IsPinned;
         await productRepo.SaveAsync(product, ct);
-        await auditLogger.LogAsync(product.IsPinned ? "product.pinned" : "product.unpinned", AuditCategory.Admin, string.Format(System.Globalization.CultureInfo.CurrentCulture, loc.Get(product.IsPinned ? "Str_Audit_ProductPinned" : "Str_Audit_ProductUnpinned"), product.Name), nameof(Product), product.Id, ct: ct);
+        await auditLogger.LogAsync(product.IsPinned ? "product.pinned" : "product.unpinned", AuditCategory.Data, string.Format(System.Globalization.CultureInfo.CurrentCulture, loc.Get(product.IsPinned ? "Str_Audit_ProductPinned" : "Str_Audit_ProductUnpinned"), product.Name), nameof(Product), product.Id, ct: ct);
         return new PinOutcome(product.IsPinned, string.Empty);
     }
 
@@ -96,7 +96,7 @@ public class ProductGridArranger : IProductGridArranger
         IGridTile? moved = visibleInCurrentOrder.FirstOrDefault(p => p.Id == movedId);
         if (moved is not null)
         {
-            await auditLogger.LogAsync("product.reordered", AuditCategory.Admin, string.Format(System.Globalization.CultureInfo.CurrentCulture, loc.Get("Str_Audit_ProductReordered"), moved.Name), nameof(Product), movedId, ct: ct);
+            await auditLogger.LogAsync("product.reordered", AuditCategory.Data, string.Format(System.Globalization.CultureInfo.CurrentCulture, loc.Get("Str_Audit_ProductReordered"), moved.Name), nameof(Product), movedId, ct: ct);
         }
 
         return changes;

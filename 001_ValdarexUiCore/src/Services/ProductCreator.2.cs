@@ -55,7 +55,7 @@ public sealed class ProductCreator
 
         await _auditLogger.LogAsync(
             "product.created",
-            AuditCategory.Catalog,
+            AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture,
                           _loc.Get("Str_Audit_ProductCreated"), product.Name),
             entityType: nameof(Product),

@@ -56,7 +56,7 @@ public sealed class ProductCreator
         await productRepo.SaveAsync(product);
         await auditLogger.LogAsync(
             "product.created",
-            AuditCategory.Catalog,
+            AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Audit_ProductCreated"), product.Name),
             "Product",
             product.Id);
@@ -69,7 +69,7 @@ public sealed class ProductCreator
         // Same order as SaveNewAsync, with the product.edited action and its own template.
         await auditLogger.LogAsync(
             "product.edited",
-            AuditCategory.Catalog,
+            AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Audit_ProductEdited"), product.Name),
             "Product",
             product.Id);

@@ -55,7 +55,7 @@ public class ProductGridArranger : IProductGridArranger
 
         await _auditLogger.LogAsync(
             product.IsPinned ? "product.pinned" : "product.unpinned",
-            AuditCategory.Business,
+            AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get(product.IsPinned ? "Str_Audit_ProductPinned" : "Str_Audit_ProductUnpinned"),
                 product.Name),
@@ -96,7 +96,7 @@ public class ProductGridArranger : IProductGridArranger
         {
             await _auditLogger.LogAsync(
                 "product.reordered",
-                AuditCategory.Business,
+                AuditCategory.Data,
                 string.Format(System.Globalization.CultureInfo.CurrentCulture,
                     _loc.Get("Str_Audit_ProductReordered"), moved.Name),
                 "Product", movedId, ct: ct);

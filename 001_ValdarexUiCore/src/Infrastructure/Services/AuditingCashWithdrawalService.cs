@@ -17,7 +17,7 @@ using Valdarex.Ui.Core.Localization;
 namespace Valdarex.Ui.Core.Infrastructure.Services;
 
 /// <summary>Wraps <see cref="CashWithdrawalService"/> (cash withdrawals and cash deposits from the till): on
-/// NEW entries — withdrawals AND deposits — it writes an <see cref="AuditCategory.Operational"/> audit record
+/// NEW entries — withdrawals AND deposits — it writes an <see cref="AuditCategory.Data"/> audit record
 /// with the amount, reason and currency. The reads delegate to the inner
 /// service.</summary>
 public class AuditingCashWithdrawalService : ICashWithdrawalService
@@ -47,7 +47,7 @@ public class AuditingCashWithdrawalService : ICashWithdrawalService
         // only as CurrencyId in newValues, not in the text.
         await _auditLogger.LogAsync(
             w.IsDeposit ? "shift.cash_deposited" : "shift.cash_withdrawn",
-            AuditCategory.Operational,
+            AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture,
                 _loc.Get(w.IsDeposit ? "Str_Audit_CashDeposited" : "Str_Audit_CashWithdrawn"), w.Amount, w.Reason),
             nameof(CashWithdrawal), w.Id, newValues: new { CurrencyId = w.CurrencyId }, ct: ct);
@@ -65,7 +65,7 @@ public class AuditingCashWithdrawalService : ICashWithdrawalService
 
         await _auditLogger.LogAsync(
             w.IsDeposit ? "shift.cash_deposit_cancelled" : "shift.cash_withdrawal_cancelled",
-            AuditCategory.Operational,
+            AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture,
                 _loc.Get(w.IsDeposit ? "Str_Audit_CashDepositCancelled" : "Str_Audit_CashWithdrawalCancelled"),
                 w.Amount),

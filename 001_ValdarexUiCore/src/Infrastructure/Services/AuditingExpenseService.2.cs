@@ -39,7 +39,7 @@ public class AuditingExpenseService : IExpenseService
         {
             await _auditLogger.LogAsync(
                 "expense.deleted",
-                AuditCategory.Operational,
+                AuditCategory.Data,
                 string.Format(System.Globalization.CultureInfo.CurrentCulture,
                               _loc.Get("Str_Audit_ExpenseDeleted"),
                               expense.Description),

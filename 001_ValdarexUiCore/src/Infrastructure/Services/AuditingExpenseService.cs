@@ -49,7 +49,7 @@ public class AuditingExpenseService : IExpenseService
         // Audit: before/after amount
         await _auditLogger.LogAsync(
             "expense.updated",
-            AuditCategory.Operational,
+            AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_ExpenseUpdated"),
                 saved.Description, previousAmount ?? saved.Amount, saved.Amount),
             nameof(Expense), expenseId, ct: ct);
@@ -69,7 +69,7 @@ public class AuditingExpenseService : IExpenseService
         {
             await _auditLogger.LogAsync(
                 "expense.deleted",
-                AuditCategory.Operational,
+                AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_ExpenseDeleted"), expense.Description),
                 nameof(Expense), expenseId, ct: ct);
         }

@@ -78,7 +78,7 @@ public class AuditingFixedExpenseService : IFixedExpenseService
             // Expense.
             await _auditLogger.LogAsync(
                 "expense.fixed_stopped",
-                AuditCategory.Operational,
+                AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture,
                     _loc.Get("Str_Audit_ExpenseFixedStopped"), description),
                 nameof(Expense), seriesId, ct: ct);
@@ -105,7 +105,7 @@ public class AuditingFixedExpenseService : IFixedExpenseService
 
         await _auditLogger.LogAsync(
             "expense.deleted",
-            AuditCategory.Operational,
+            AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_ExpenseDeleted"), expense.Description),
             nameof(Expense), expenseId, ct: ct);
 
@@ -117,7 +117,7 @@ public class AuditingFixedExpenseService : IFixedExpenseService
             // argument is not checked directly.
             await _auditLogger.LogAsync(
                 "expense.fixed_stopped",
-                AuditCategory.Operational,
+                AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture,
                     _loc.Get("Str_Audit_ExpenseFixedStopped"), expense.Description),
                 nameof(Expense), seriesId, ct: ct);
@@ -137,7 +137,7 @@ public class AuditingFixedExpenseService : IFixedExpenseService
         {
             await _auditLogger.LogAsync(
                 "expense.fixed_stopped",
-                AuditCategory.Operational,
+                AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture,
                     _loc.Get("Str_Audit_ExpenseFixedStopped"), expense.Description),
                 nameof(Expense), seriesId, ct: ct);

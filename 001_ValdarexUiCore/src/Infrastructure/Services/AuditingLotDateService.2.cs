@@ -31,7 +31,7 @@ public class AuditingLotDateService : ILotDateService
         var changed = await _inner.SetDatesAsync(lotId, manufacturedOn, expiresOn, today, ct);
         if (changed)
         {
-            await _audit.LogAsync("lot.dates_changed", AuditCategory.Operational,
+            await _audit.LogAsync("lot.dates_changed", AuditCategory.Data,
                 string.Format(System.Globalization.CultureInfo.CurrentCulture,
                               _loc.Get("Str_Audit_LotDatesChanged"),
                               before?.Code ?? lotId.ToString(),

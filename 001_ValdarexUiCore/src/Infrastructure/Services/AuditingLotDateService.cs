@@ -51,7 +51,7 @@ public class AuditingLotDateService : ILotDateService
             // null argument shows as "-". The entered-on after value is enteredOn only when
             // setEnteredOn is true; otherwise it repeats the old value.
             await _audit.LogAsync(
-                "lot.dates_changed", AuditCategory.Operational,
+                "lot.dates_changed", AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_LotDatesChanged"),
                     before?.Code ?? lotId.ToString(), Show(oldM), Show(manufacturedOn), Show(oldE), Show(expiresOn),
                     Show(oldN), Show(setEnteredOn ? enteredOn : oldN)),
@@ -71,7 +71,7 @@ public class AuditingLotDateService : ILotDateService
             // One record covers the whole batch, whatever the count. The entity id is productId
             // while the entity type is Lot, and exceptLotId does not appear in the text.
             await _audit.LogAsync(
-                "lot.dates_filled", AuditCategory.Operational,
+                "lot.dates_filled", AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_LotDatesFilled"),
                     count, Show(manufacturedOn), Show(expiresOn)),
                 nameof(Lot), productId, ct: ct);

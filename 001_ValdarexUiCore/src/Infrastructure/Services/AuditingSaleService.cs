@@ -42,7 +42,7 @@ public class AuditingSaleService(
         var sale = await saleRepo.GetByIdAsync(saleId, ct);
         var confirmed = sale?.Payments.FirstOrDefault(p => p.Id == paymentId);
         if (confirmed?.ConfirmedAt is not null)
-            await auditLogger.LogAsync("sale.payment_confirmed", AuditCategory.System,
+            await auditLogger.LogAsync("sale.payment_confirmed", AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Audit_TransferConfirmed"), confirmed.Amount, confirmed.Reference ?? loc.Get("Str_Common_NA")),
                 "Sale", saleId, ct: ct);
     }
@@ -56,7 +56,7 @@ public class AuditingSaleService(
     {
         var cancellation = await inner.CancelAsync(saleId, userId, reason, ct);
 
-        await auditLogger.LogAsync("sale.cancelled", AuditCategory.System,
+        await auditLogger.LogAsync("sale.cancelled", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Audit_SaleCancelled"), reason),
             "Sale", saleId, ct: ct);
 

@@ -25,7 +25,7 @@ public class AuditingShiftService(ShiftService inner, IAuditLogger auditLogger, 
     {
         var shift = await inner.OpenAsync(organizationId, cashRegisterId, userId, initialCounts, ct);
 
-        await auditLogger.LogAsync("shift.opened", AuditCategory.System,
+        await auditLogger.LogAsync("shift.opened", AuditCategory.Data,
             loc.Get("Str_Audit_ShiftOpened"),
             "Shift", shift.Id, ct: ct);
 
@@ -41,7 +41,7 @@ public class AuditingShiftService(ShiftService inner, IAuditLogger auditLogger, 
             currencyId = c.CurrencyId,
             difference = c.Difference
         });
-        await auditLogger.LogAsync("shift.closed", AuditCategory.System,
+        await auditLogger.LogAsync("shift.closed", AuditCategory.Data,
             loc.Get("Str_Audit_ShiftClosed"),
             "Shift", shift.Id, differences, ct);
 

@@ -134,7 +134,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 
         // The audit entry carries the editor's Name and the draft's id, whichever branch produced
         // the draft.
-        await _audit.LogAsync("cost_sheet.saved", AuditCategory.Catalog,
+        await _audit.LogAsync("cost_sheet.saved", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_CostSheetDraftSaved"), Name),
             "CostSheet", draft.Id);
 
@@ -270,7 +270,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
             }
 
             await _costSheets.SaveAsync(draft);
-            await _audit.LogAsync("cost_sheet.published", AuditCategory.Catalog,
+            await _audit.LogAsync("cost_sheet.published", AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_CostSheetPublished"), Name, number),
                 "CostSheet", draft.Id);
 
@@ -320,7 +320,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         try
         {
             await _costSheets.RestoreAsync(sheet.Id);
-            await _audit.LogAsync("cost_sheet.restored", AuditCategory.Catalog,
+            await _audit.LogAsync("cost_sheet.restored", AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_CostSheetRestored"), sheet.Name),
                 "CostSheet", sheet.Id);
             var restored = await _costSheets.GetByIdAsync(sheet.Id);
@@ -450,7 +450,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         prices.Add(new ProductPrice { ProductId = productId, CurrencyId = _baseCurrencyId, Price = price });
         await _products.SavePricesAsync(productId, prices);
 
-        await _audit.LogAsync("product.price_from_cost_sheet", AuditCategory.Catalog,
+        await _audit.LogAsync("product.price_from_cost_sheet", AuditCategory.Data,
             string.Format(culture, _loc.Get("Str_Audit_PriceFromCostSheet"), ProductName, price),
             "Product", productId);
         return _loc.Get("Str_CostSheet_PublishedAndPriced");

@@ -400,7 +400,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
             }
 
             await _costSheets.SaveAsync(complement);
-            await _audit.LogAsync("cost_sheet.published", AuditCategory.DataModification,
+            await _audit.LogAsync("cost_sheet.published", AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_CostSheetPublished"), complement.Name, number),
                 "CostSheet", complement.Id);
         }

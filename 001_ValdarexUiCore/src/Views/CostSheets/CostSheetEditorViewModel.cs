@@ -547,7 +547,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         // Saved and audited before any row is removed here, so a failing save or audit leaves this
         // sheet's lines untouched.
         await _costSheets.SaveAsync(sheet);
-        await _audit.LogAsync("cost_sheet.expenses_extracted", AuditCategory.Inventory,
+        await _audit.LogAsync("cost_sheet.expenses_extracted", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture,
                 _loc.Get("Str_Audit_CostSheetExpensesExtracted"), Name, name),
             "CostSheet", sheet.Id);

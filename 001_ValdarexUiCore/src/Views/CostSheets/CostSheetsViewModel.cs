@@ -648,7 +648,7 @@ public partial class CostSheetsViewModel : PagedListViewModelBase
         if (tagRepo is not null)
             await tagRepo.CopyLinksAsync(session.OrganizationId, source.Id, duplicate.Id);
 
-        await auditLogger.LogAsync("cost_sheet.duplicated", AuditCategory.Operation,
+        await auditLogger.LogAsync("cost_sheet.duplicated", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture, Loc.Get("Str_Audit_CostSheetDuplicated"), source.Name),
             "CostSheet", duplicate.Id);
 
@@ -684,7 +684,7 @@ public partial class CostSheetsViewModel : PagedListViewModelBase
         }
         await costSheetRepo.SaveAsync(row.Sheet);
 
-        await auditLogger.LogAsync("cost_sheet.unlinked", AuditCategory.Operation,
+        await auditLogger.LogAsync("cost_sheet.unlinked", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture, Loc.Get("Str_Audit_CostSheetUnlinked"), row.Sheet.Name),
             "CostSheet", row.Sheet.Id);
 
@@ -828,7 +828,7 @@ public partial class CostSheetsViewModel : PagedListViewModelBase
         }
 
         await costSheetRepo.DiscardDraftAsync(draft);
-        await auditLogger.LogAsync("cost_sheet.draft_discarded", AuditCategory.Operation,
+        await auditLogger.LogAsync("cost_sheet.draft_discarded", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture, Loc.Get("Str_Audit_CostSheetDraftDiscarded"), draft.Name),
             "CostSheet", draft.Id);
         await ResetAndLoadAsync();
@@ -892,7 +892,7 @@ public partial class CostSheetsViewModel : PagedListViewModelBase
         sheet.UpdatedAt = DateTime.UtcNow;
         await costSheetRepo.SaveAsync(sheet);
 
-        await auditLogger.LogAsync("cost_sheet.kind_changed", AuditCategory.Operation,
+        await auditLogger.LogAsync("cost_sheet.kind_changed", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture, Loc.Get("Str_Audit_CostSheetKindChanged"), sheet.Name, targetName),
             "CostSheet", sheet.Id);
 
@@ -933,7 +933,7 @@ public partial class CostSheetsViewModel : PagedListViewModelBase
         }
         await costSheetRepo.SaveAsync(sheet);
 
-        await auditLogger.LogAsync("cost_sheet.archived", AuditCategory.Operation,
+        await auditLogger.LogAsync("cost_sheet.archived", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture, Loc.Get("Str_Audit_CostSheetArchived"), row.Sheet.Name),
             "CostSheet", row.Sheet.Id);
 
@@ -952,7 +952,7 @@ public partial class CostSheetsViewModel : PagedListViewModelBase
         if (!HasCostSheetsManage || !row!.IsArchived) return;
         await costSheetRepo.RestoreAsync(row.Sheet.Id);
 
-        await auditLogger.LogAsync("cost_sheet.restored", AuditCategory.Operation,
+        await auditLogger.LogAsync("cost_sheet.restored", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture, Loc.Get("Str_Audit_CostSheetRestored"), row.Sheet.Name),
             "CostSheet", row.Sheet.Id);
 

@@ -86,7 +86,7 @@ public partial class CustomersViewModel : PagedListViewModelBase
             Active = draft.Active,
         };
         await _customers.SaveAsync(created);
-        await _auditLogger.LogAsync("customer.created", AuditCategory.Administration,
+        await _auditLogger.LogAsync("customer.created", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture, Loc.Get("Str_Audit_CustomerCreated"), created.Name), nameof(Customer), created.Id);
         await ResetAndLoadAsync();
     }
@@ -107,7 +107,7 @@ public partial class CustomersViewModel : PagedListViewModelBase
         customer.Active = draft.Active;
         customer.UpdatedAt = DateTime.UtcNow;
         await _customers.SaveAsync(customer);
-        await _auditLogger.LogAsync("customer.updated", AuditCategory.Administration,
+        await _auditLogger.LogAsync("customer.updated", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture, Loc.Get("Str_Audit_CustomerUpdated"), customer.Name), nameof(Customer), customer.Id);
         await ResetAndLoadAsync();
     }
@@ -127,7 +127,7 @@ public partial class CustomersViewModel : PagedListViewModelBase
                 string.Format(System.Globalization.CultureInfo.CurrentCulture, Loc.Get("Str_Customers_ConfirmDeleteMessage"), row!.Name),
                 Loc.Get("Str_Common_Delete"), destructive: true)) return;
         await _customers.DeleteAsync(row.Id);
-        await _auditLogger.LogAsync("customer.deleted", AuditCategory.Administration,
+        await _auditLogger.LogAsync("customer.deleted", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture, Loc.Get("Str_Audit_CustomerDeleted"), row.Name), nameof(Customer), row.Id);
         await ResetAndLoadAsync();
     }

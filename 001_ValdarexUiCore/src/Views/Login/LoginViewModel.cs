@@ -521,7 +521,7 @@ public partial class LoginViewModel : ObservableObject
                 target.DeviceId,
                 null,
                 "auth.login_failed",
-                AuditCategory.Business,
+                AuditCategory.Security,
                 string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_LoginFailed"), Username));
             return;
         }
@@ -854,7 +854,7 @@ public partial class LoginViewModel : ObservableObject
                 _target.DeviceId,
                 null,
                 "auth.login_failed",
-                AuditCategory.Business,
+                AuditCategory.Security,
                 string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_LoginFailed"), account.Email));
         }
         finally

@@ -75,7 +75,7 @@ public partial class BrandsViewModel(
         await brandRepo.SaveAsync(brand);
         _all.Add(brand);
         Filter();
-        await auditLogger.LogAsync("brand.created", AuditCategory.System, string.Format(System.Globalization.CultureInfo.CurrentCulture, loc.Get("Str_Audit_NomenclatorCreated"), loc.Get("Str_Products_Brand"), brand.Name),
+        await auditLogger.LogAsync("brand.created", AuditCategory.Data, string.Format(System.Globalization.CultureInfo.CurrentCulture, loc.Get("Str_Audit_NomenclatorCreated"), loc.Get("Str_Products_Brand"), brand.Name),
             nameof(Brand), brand.Id);
     }
 
@@ -89,7 +89,7 @@ public partial class BrandsViewModel(
         brand.Name = result.Name;
         await brandRepo.SaveAsync(brand);
         Refresh(brand);
-        await auditLogger.LogAsync("brand.edited", AuditCategory.System, string.Format(System.Globalization.CultureInfo.CurrentCulture, loc.Get("Str_Audit_NomenclatorEdited"), loc.Get("Str_Products_Brand"), brand.Name),
+        await auditLogger.LogAsync("brand.edited", AuditCategory.Data, string.Format(System.Globalization.CultureInfo.CurrentCulture, loc.Get("Str_Audit_NomenclatorEdited"), loc.Get("Str_Products_Brand"), brand.Name),
             nameof(Brand), brand.Id);
     }
 
@@ -104,7 +104,7 @@ public partial class BrandsViewModel(
         brand.Active = !brand.Active;
         await brandRepo.SaveAsync(brand);
         Refresh(brand);
-        await auditLogger.LogAsync(brand.Active ? "brand.activated" : "brand.deactivated", AuditCategory.System, string.Format(System.Globalization.CultureInfo.CurrentCulture, loc.Get(brand.Active ? "Str_Audit_NomenclatorActivated" : "Str_Audit_NomenclatorDeactivated"), loc.Get("Str_Products_Brand"), brand.Name),
+        await auditLogger.LogAsync(brand.Active ? "brand.activated" : "brand.deactivated", AuditCategory.Data, string.Format(System.Globalization.CultureInfo.CurrentCulture, loc.Get(brand.Active ? "Str_Audit_NomenclatorActivated" : "Str_Audit_NomenclatorDeactivated"), loc.Get("Str_Products_Brand"), brand.Name),
             nameof(Brand), brand.Id);
     }
 
@@ -134,7 +134,7 @@ public partial class BrandsViewModel(
         await brandRepo.DeleteAsync(brand.Id);
         _all.Remove(brand);
         Filter();
-        await auditLogger.LogAsync("brand.deleted", AuditCategory.System, string.Format(System.Globalization.CultureInfo.CurrentCulture, loc.Get("Str_Audit_NomenclatorDeleted"), loc.Get("Str_Products_Brand"), brand.Name),
+        await auditLogger.LogAsync("brand.deleted", AuditCategory.Data, string.Format(System.Globalization.CultureInfo.CurrentCulture, loc.Get("Str_Audit_NomenclatorDeleted"), loc.Get("Str_Products_Brand"), brand.Name),
             nameof(Brand), brand.Id);
     }
 }

@@ -233,7 +233,7 @@ public partial class CashRegistersViewModel : ObservableObject
     private Task LogAsync(string action, string summaryKey, CashRegister register)
         => _auditLogger.LogAsync(
             action,
-            AuditCategory.Setting,
+            AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, _loc.Get(summaryKey), _loc.Get("Str_CashRegisters_Singular"), register.Name),
             "CashRegister",
             register.Id);

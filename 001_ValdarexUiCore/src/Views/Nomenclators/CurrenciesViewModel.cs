@@ -77,7 +77,7 @@ public partial class CurrenciesViewModel : ObservableObject
         Filter();
         await _auditLogger.LogAsync(
             "currency.created",
-            AuditCategory.GeneralAdmin,
+            AuditCategory.Data,
             string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get("Str_Audit_CurrencyCreated"),
@@ -102,7 +102,7 @@ public partial class CurrenciesViewModel : ObservableObject
         Refresh(edited);
         await _auditLogger.LogAsync(
             "currency.edited",
-            AuditCategory.GeneralAdmin,
+            AuditCategory.Data,
             string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get("Str_Audit_CurrencyEdited"),
@@ -140,7 +140,7 @@ public partial class CurrenciesViewModel : ObservableObject
         Refresh(currency);
         await _auditLogger.LogAsync(
             currency.Active ? "currency.activated" : "currency.deactivated",
-            AuditCategory.GeneralAdmin,
+            AuditCategory.Data,
             string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get(currency.Active ? "Str_Audit_NomenclatorActivated" : "Str_Audit_NomenclatorDeactivated"),

@@ -227,7 +227,7 @@ public partial class EmailDomainsViewModel : ObservableObject
 
     private Task LogAsync(string action, string format, EmailDomain entity) => _auditLogger.LogAsync(
         action,
-        AuditCategory.GeneralAdmin,
+        AuditCategory.Data,
         string.Format(System.Globalization.CultureInfo.CurrentCulture, _loc.Get(format), _loc.Get("Str_Nav_EmailDomains"), entity.Domain),
         "EmailDomain",
         entity.Id);

@@ -192,7 +192,7 @@ namespace Valdarex.Ui.Core.Views.Nomenclators
         }
 
         private Task LogAsync(string action, string summaryKey, Location location) =>
-            _auditLogger.LogAsync(action, AuditCategory.Customer,
+            _auditLogger.LogAsync(action, AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture,
                     _loc.Get(summaryKey), _loc.Get("Str_Locations_Singular"), location.Name),
                 "Location", location.Id);

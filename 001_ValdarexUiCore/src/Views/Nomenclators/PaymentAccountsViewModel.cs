@@ -113,7 +113,7 @@ public partial class PaymentAccountsViewModel : ObservableObject
 
         await _accountRepo.SaveAsync(saved);
         await ReloadAsync();
-        await _auditLogger.LogAsync("payment_account.created", AuditCategory.General,
+        await _auditLogger.LogAsync("payment_account.created", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorCreated"), _loc.Get("Str_PaymentAccounts"), saved.Alias),
             entityType: "PaymentAccount", entityId: saved.Id);
     }
@@ -128,7 +128,7 @@ public partial class PaymentAccountsViewModel : ObservableObject
 
         await _accountRepo.SaveAsync(saved);
         await ReloadAsync();
-        await _auditLogger.LogAsync("payment_account.edited", AuditCategory.General,
+        await _auditLogger.LogAsync("payment_account.edited", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorEdited"), _loc.Get("Str_PaymentAccounts"), saved.Alias),
             entityType: "PaymentAccount", entityId: saved.Id);
     }
@@ -143,7 +143,7 @@ public partial class PaymentAccountsViewModel : ObservableObject
         row.Account.IsDefault = true;
         await _accountRepo.SaveAsync(row.Account);
         await ReloadAsync();
-        await _auditLogger.LogAsync("payment_account.set_default", AuditCategory.General,
+        await _auditLogger.LogAsync("payment_account.set_default", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture, _loc.Get("Str_Audit_PaymentAccountDefault"), row.Account.Alias),
             entityType: "PaymentAccount", entityId: row.Account.Id);
     }
@@ -168,7 +168,7 @@ public partial class PaymentAccountsViewModel : ObservableObject
         }
         await _accountRepo.SaveAsync(account);
         await ReloadAsync();
-        await _auditLogger.LogAsync(account.Active ? "payment_account.activated" : "payment_account.deactivated", AuditCategory.General,
+        await _auditLogger.LogAsync(account.Active ? "payment_account.activated" : "payment_account.deactivated", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get(account.Active ? "Str_Audit_NomenclatorActivated" : "Str_Audit_NomenclatorDeactivated"),
                 _loc.Get("Str_PaymentAccounts"), account.Alias),
@@ -187,7 +187,7 @@ public partial class PaymentAccountsViewModel : ObservableObject
 
         await _accountRepo.DeleteAsync(row.Account.Id);
         await ReloadAsync();
-        await _auditLogger.LogAsync("payment_account.deleted", AuditCategory.General,
+        await _auditLogger.LogAsync("payment_account.deleted", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorDeleted"), _loc.Get("Str_PaymentAccounts"), row.Account.Alias),
             entityType: "PaymentAccount", entityId: row.Account.Id);
     }

@@ -109,7 +109,7 @@ public partial class ProductCategoriesViewModel : ObservableObject
 
         await _auditLogger.LogAsync(
             eventCode: "category.created",
-            category: AuditCategory.Configuration,
+            category: AuditCategory.Data,
             description: string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorCreated"), _loc.Get("Str_Products_Category"), category.Name),
             entityType: "Category",
             entityId: category.Id);
@@ -136,7 +136,7 @@ public partial class ProductCategoriesViewModel : ObservableObject
 
         await _auditLogger.LogAsync(
             eventCode: "category.edited",
-            category: AuditCategory.Configuration,
+            category: AuditCategory.Data,
             description: string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorEdited"), _loc.Get("Str_Products_Category"), category.Name),
             entityType: "Category",
             entityId: category.Id);
@@ -172,7 +172,7 @@ public partial class ProductCategoriesViewModel : ObservableObject
             _loc.Get(category.Active ? "Str_Audit_NomenclatorActivated" : "Str_Audit_NomenclatorDeactivated"),
             _loc.Get("Str_Products_Category"),
             category.Name);
-        await _auditLogger.LogAsync(eventCode, AuditCategory.Configuration, description, entityType: "Category", entityId: category.Id);
+        await _auditLogger.LogAsync(eventCode, AuditCategory.Data, description, entityType: "Category", entityId: category.Id);
     }
 
     private void Refresh(Category category)
@@ -213,7 +213,7 @@ public partial class ProductCategoriesViewModel : ObservableObject
 
         await _auditLogger.LogAsync(
             eventCode: "category.deleted",
-            category: AuditCategory.Configuration,
+            category: AuditCategory.Data,
             description: string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorDeleted"), _loc.Get("Str_Products_Category"), category.Name),
             entityType: "Category",
             entityId: category.Id);

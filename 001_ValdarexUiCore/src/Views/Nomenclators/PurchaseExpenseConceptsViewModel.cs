@@ -105,7 +105,7 @@ public partial class PurchaseExpenseConceptsViewModel : ObservableObject
         await _conceptRepo.SaveAsync(concept);
         _all.Add(concept);
         Filter();
-        await _auditLogger.LogAsync("purchase_expense_concept.created", AuditCategory.BusinessAction,
+        await _auditLogger.LogAsync("purchase_expense_concept.created", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorCreated"), _loc.Get("Str_Nav_PurchaseExpenseConcepts"), concept.Name),
             entityType: "PurchaseExpenseConcept", entityId: concept.Id);
     }
@@ -121,7 +121,7 @@ public partial class PurchaseExpenseConceptsViewModel : ObservableObject
         concept.Name = input.Name;
         await _conceptRepo.SaveAsync(concept);
         Refresh(concept);
-        await _auditLogger.LogAsync("purchase_expense_concept.edited", AuditCategory.BusinessAction,
+        await _auditLogger.LogAsync("purchase_expense_concept.edited", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorEdited"), _loc.Get("Str_Nav_PurchaseExpenseConcepts"), concept.Name),
             entityType: "PurchaseExpenseConcept", entityId: concept.Id);
     }
@@ -140,7 +140,7 @@ public partial class PurchaseExpenseConceptsViewModel : ObservableObject
         Refresh(concept);
         await _auditLogger.LogAsync(
             concept.Active ? "purchase_expense_concept.activated" : "purchase_expense_concept.deactivated",
-            AuditCategory.BusinessAction,
+            AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, _loc.Get(concept.Active ? "Str_Audit_NomenclatorActivated" : "Str_Audit_NomenclatorDeactivated"), _loc.Get("Str_Nav_PurchaseExpenseConcepts"), concept.Name),
             entityType: "PurchaseExpenseConcept", entityId: concept.Id);
     }
@@ -174,7 +174,7 @@ public partial class PurchaseExpenseConceptsViewModel : ObservableObject
         await _conceptRepo.DeleteAsync(concept.Id);
         _all.Remove(concept);
         Filter();
-        await _auditLogger.LogAsync("purchase_expense_concept.deleted", AuditCategory.BusinessAction,
+        await _auditLogger.LogAsync("purchase_expense_concept.deleted", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorDeleted"), _loc.Get("Str_Nav_PurchaseExpenseConcepts"), concept.Name),
             entityType: "PurchaseExpenseConcept", entityId: concept.Id);
     }

@@ -110,7 +110,7 @@ public partial class SuppliersViewModel : ObservableObject
         await _supplierRepo.SaveAsync(sup).ConfigureAwait(true);
         _all.Add(sup);
         Filter();
-        await _auditLogger.LogAsync("supplier.created", AuditCategory.DataChange,
+        await _auditLogger.LogAsync("supplier.created", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get("Str_Audit_NomenclatorCreated"), _loc.Get("Str_Nav_Suppliers"), sup.Name),
             entityKind: "Supplier", entityId: sup.Id).ConfigureAwait(true);
@@ -134,7 +134,7 @@ public partial class SuppliersViewModel : ObservableObject
         supplier.UpdatedAt = DateTime.UtcNow;
         await _supplierRepo.SaveAsync(supplier).ConfigureAwait(true);
         Refresh(supplier);
-        await _auditLogger.LogAsync("supplier.edited", AuditCategory.DataChange,
+        await _auditLogger.LogAsync("supplier.edited", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get("Str_Audit_NomenclatorEdited"), _loc.Get("Str_Nav_Suppliers"), supplier.Name),
             entityKind: "Supplier", entityId: supplier.Id).ConfigureAwait(true);
@@ -158,7 +158,7 @@ public partial class SuppliersViewModel : ObservableObject
         await _supplierRepo.SaveAsync(supplier).ConfigureAwait(true);
         Refresh(supplier);
         await _auditLogger.LogAsync(supplier.Active ? "supplier.activated" : "supplier.deactivated",
-            AuditCategory.DataChange,
+            AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get(supplier.Active ? "Str_Audit_NomenclatorActivated" : "Str_Audit_NomenclatorDeactivated"),
                 _loc.Get("Str_Nav_Suppliers"), supplier.Name),
@@ -202,7 +202,7 @@ public partial class SuppliersViewModel : ObservableObject
         await _supplierRepo.DeleteAsync(supplier.Id).ConfigureAwait(true);
         _all.Remove(supplier);
         Filter();
-        await _auditLogger.LogAsync("supplier.deleted", AuditCategory.DataChange,
+        await _auditLogger.LogAsync("supplier.deleted", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get("Str_Audit_NomenclatorDeleted"), _loc.Get("Str_Nav_Suppliers"), supplier.Name),
             entityKind: "Supplier", entityId: supplier.Id).ConfigureAwait(true);

@@ -140,7 +140,7 @@ public partial class UnitsOfMeasureViewModel : ObservableObject
         Filter();
         await _auditLogger.LogAsync(
             "unit_of_measure.created",
-            AuditCategory.Catalog,
+            AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorCreated"), _loc.Get("Str_Products_UnitOfMeasure"), uom.Name),
             "UnitOfMeasure",
             uom.Id);
@@ -170,7 +170,7 @@ public partial class UnitsOfMeasureViewModel : ObservableObject
         Refresh(uom);
         await _auditLogger.LogAsync(
             "unit_of_measure.edited",
-            AuditCategory.Catalog,
+            AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorEdited"), _loc.Get("Str_Products_UnitOfMeasure"), uom.Name),
             "UnitOfMeasure",
             uom.Id);
@@ -198,7 +198,7 @@ public partial class UnitsOfMeasureViewModel : ObservableObject
         Refresh(uom);
         await _auditLogger.LogAsync(
             uom.Active ? "unit_of_measure.activated" : "unit_of_measure.deactivated",
-            AuditCategory.Catalog,
+            AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, _loc.Get(uom.Active ? "Str_Audit_NomenclatorActivated" : "Str_Audit_NomenclatorDeactivated"), _loc.Get("Str_Products_UnitOfMeasure"), uom.Name),
             "UnitOfMeasure",
             uom.Id);
@@ -258,7 +258,7 @@ public partial class UnitsOfMeasureViewModel : ObservableObject
         Filter();
         await _auditLogger.LogAsync(
             "unit_of_measure.deleted",
-            AuditCategory.Catalog,
+            AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorDeleted"), _loc.Get("Str_Products_UnitOfMeasure"), uom.Name),
             "UnitOfMeasure",
             uom.Id);

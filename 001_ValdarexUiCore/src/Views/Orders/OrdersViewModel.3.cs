@@ -198,7 +198,7 @@ public partial class OrdersViewModel : PagedListViewModelBase
         if (!HasOrdersManage) return;
         if (SaleRow.Forward(row.Status) is not { } to || !SaleService.CanTransition(row.Status, to)) return;
         await _saleService.ChangeStatusAsync(row.Id, to);
-        await _auditLogger.LogAsync("order.status", AuditCategory.System,
+        await _auditLogger.LogAsync("order.status", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_OrderStatus"), row.Sale.Sequence, StatusLabel(to)),
             nameof(Sale), row.Id);
         await ReloadAndNotifyAsync();
@@ -210,7 +210,7 @@ public partial class OrdersViewModel : PagedListViewModelBase
         if (!HasOrdersManage) return;
         if (SaleRow.Backward(row.Status) is not { } to || !SaleService.CanTransition(row.Status, to)) return;
         await _saleService.ChangeStatusAsync(row.Id, to);
-        await _auditLogger.LogAsync("order.status", AuditCategory.System,
+        await _auditLogger.LogAsync("order.status", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_OrderStatus"), row.Sale.Sequence, StatusLabel(to)),
             nameof(Sale), row.Id);
         await ReloadAndNotifyAsync();
@@ -235,7 +235,7 @@ public partial class OrdersViewModel : PagedListViewModelBase
         foreach (var payment in payments)
         {
             await _saleService.AddPaymentAsync(row.Id, payment);
-            await _auditLogger.LogAsync("order.payment", AuditCategory.System,
+            await _auditLogger.LogAsync("order.payment", AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_OrderPayment"), payment.Amount, row.Sale.Sequence),
                 nameof(Sale), row.Id);
         }
@@ -257,7 +257,7 @@ public partial class OrdersViewModel : PagedListViewModelBase
                 string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Orders_ConfirmDeliverMessage"), row.Number, row.CustomerName),
                 Loc.Get("Str_Orders_Deliver"), isDanger: false)) return;
         var deliverySale = await _saleService.DeliverAsync(row.Id, shift.Id, default, _session.UserId); // attributes the sale to the signed-in user
-        await _auditLogger.LogAsync("order.delivered", AuditCategory.System,
+        await _auditLogger.LogAsync("order.delivered", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_OrderDelivered"), row.Sale.Sequence, deliverySale.Sequence),
             nameof(Sale), row.Id);
         await ReloadAndNotifyAsync();
@@ -273,7 +273,7 @@ public partial class OrdersViewModel : PagedListViewModelBase
         if (!await _dialogs.ConfirmAsync(Loc.Get("Str_Orders_ConfirmCancelTitle"), message, Loc.Get("Str_Orders_Cancel"), isDanger: true))
             return;
         await _saleService.CancelAsync(row.Id, _session.UserId, Loc.Get("Str_Orders_CancelledByUser"));
-        await _auditLogger.LogAsync("order.cancelled", AuditCategory.System,
+        await _auditLogger.LogAsync("order.cancelled", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_OrderCancelled"), row.Sale.Sequence),
             nameof(Sale), row.Id);
         await ReloadAndNotifyAsync();

@@ -658,7 +658,7 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware
             foreach (var line in Cart)
                 order.Items.Add(ToSaleItem(order.Id, line));
             await _saleService.CreateAsync(order);
-            await _audit.LogAsync("order.created", AuditCategory.Sales,
+            await _audit.LogAsync("order.created", AuditCategory.Data,
                 string.Format(System.Globalization.CultureInfo.CurrentCulture,
                     _loc.Get("Str_Audit_OrderCreated"), order.Sequence),
                 entityType: "Sale", entityId: order.Id);
@@ -835,7 +835,7 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware
 
             order.UpdatedAt = DateTime.UtcNow;
             await _saleRepository.SaveAsync(order);
-            await _audit.LogAsync("order.updated", AuditCategory.Sales,
+            await _audit.LogAsync("order.updated", AuditCategory.Data,
                 string.Format(System.Globalization.CultureInfo.CurrentCulture,
                     _loc.Get("Str_Audit_OrderUpdated"), order.Sequence),
                 entityType: "Sale", entityId: order.Id);

@@ -363,7 +363,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
         };
         ReplaceRow(row, newRow);
 
-        await _auditLogger.LogAsync("product.edited", AuditCategory.Operation, string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_ProductEdited"), product.Name), nameof(Product), product.Id);
+        await _auditLogger.LogAsync("product.edited", AuditCategory.Data, string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_ProductEdited"), product.Name), nameof(Product), product.Id);
     }
 
     /// <summary>Re-reads the cost sheet of a loaded product's row; a product outside the grid is skipped.</summary>
@@ -428,7 +428,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
 
         // Keep the DTO in sync so a later Edit Save doesn't overwrite the toggle.
         ReplaceRow(row, row with { Product = product });
-        await _auditLogger.LogAsync(product.Active ? "product.activated" : "product.deactivated", AuditCategory.Operation, string.Format(CultureInfo.CurrentCulture, Loc.Get(product.Active ? "Str_Audit_ProductActivated" : "Str_Audit_ProductDeactivated"), product.Name), nameof(Product), product.Id);
+        await _auditLogger.LogAsync(product.Active ? "product.activated" : "product.deactivated", AuditCategory.Data, string.Format(CultureInfo.CurrentCulture, Loc.Get(product.Active ? "Str_Audit_ProductActivated" : "Str_Audit_ProductDeactivated"), product.Name), nameof(Product), product.Id);
     }
 
     [RelayCommand]
@@ -438,7 +438,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
         Products.Remove(row);
         TotalCount--;
         Skip--;
-        await _auditLogger.LogAsync("product.deleted", AuditCategory.Operation, string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_ProductDeleted"), row.Product.Name), nameof(Product), row.Product.Id);
+        await _auditLogger.LogAsync("product.deleted", AuditCategory.Data, string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_ProductDeleted"), row.Product.Name), nameof(Product), row.Product.Id);
     }
 
     [RelayCommand]
@@ -506,7 +506,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
             UserId = _session.UserId,
             Note = adjustment.Note,
         });
-        await _auditLogger.LogAsync("inventory.adjusted", AuditCategory.Operation, string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_StockAdjusted"), row.Product.Name, adjustment.Quantity), nameof(Lot), adjustment.LotId);
+        await _auditLogger.LogAsync("inventory.adjusted", AuditCategory.Data, string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_StockAdjusted"), row.Product.Name, adjustment.Quantity), nameof(Lot), adjustment.LotId);
 
         decimal stock = (await StocksAsync([row.Product.Id])).GetValueOrDefault(row.Product.Id);
         ReplaceRow(row, row with { Stock = stock, IsLow = stock < row.Product.MinStock });
@@ -559,7 +559,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
 
         vm.Result.ProductId = row.Product.Id;
         await _costSheetRepo.SaveAsync(vm.Result);
-        await _auditLogger.LogAsync("cost_sheet.assigned", AuditCategory.Operation, string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_CostSheetAssigned"), vm.Result.Name, row.Product.Name), nameof(CostSheet), vm.Result.Id);
+        await _auditLogger.LogAsync("cost_sheet.assigned", AuditCategory.Data, string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_CostSheetAssigned"), vm.Result.Name, row.Product.Name), nameof(CostSheet), vm.Result.Id);
 
         await RefreshRowSheetAsync(row);
     }

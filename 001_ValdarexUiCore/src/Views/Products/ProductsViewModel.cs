@@ -715,7 +715,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
         // The audit action and message follow the new state, so they record what was done rather
         // than what the product was.
         await _audit.LogAsync(product.Active ? "product.activated" : "product.deactivated",
-            AuditCategory.Operations, string.Format(CultureInfo.CurrentCulture,
+            AuditCategory.Data, string.Format(CultureInfo.CurrentCulture,
                 Loc.Get(product.Active ? "Str_Audit_ProductActivated" : "Str_Audit_ProductDeactivated"), product.Name),
             "Product", product.Id);
     }
@@ -743,7 +743,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
         // TotalCount and Skip are lowered together with the removed row, so the paging counters
         // match the one fewer row on screen.
         Skip--;
-        await _audit.LogAsync("product.deleted", AuditCategory.Operations,
+        await _audit.LogAsync("product.deleted", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_ProductDeleted"), row.Product.Name),
             "Product", row.Product.Id);
     }
@@ -842,7 +842,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
             UserId = _session.UserId,
             Note = adjustment.Note
         });
-        await _audit.LogAsync("inventory.adjusted", AuditCategory.Operations,
+        await _audit.LogAsync("inventory.adjusted", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_StockAdjusted"), row.Product.Name, adjustment.Quantity),
             "Lot", adjustment.LotId);
         // Stock is read again through the id overload, which uses the viewing location, so the row
@@ -947,7 +947,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
         // The chosen sheet is tied to the product by setting its ProductId and then saved.
         picker.Result.ProductId = row.Product.Id;
         await _costSheets.SaveAsync(picker.Result);
-        await _audit.LogAsync("cost_sheet.assigned", AuditCategory.Operations,
+        await _audit.LogAsync("cost_sheet.assigned", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_CostSheetAssigned"),
                 picker.Result.Name, row.Product.Name),
             "CostSheet", picker.Result.Id);

@@ -436,7 +436,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
         Packages.Remove(package);
         TotalCount--;
         Skip--;
-        await _auditLogger.LogAsync("package.deleted", AuditCategory.Catalog,
+        await _auditLogger.LogAsync("package.deleted", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_PackageDeleted"), package.Name), "Package", package.Id);
     }
 
@@ -614,7 +614,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
         // it.
         await _packageService.SetDestinationAsync(package.Id, locationId,
             _session.UserId, Loc.Get("Str_Purchases_DestinationMoveNote"));
-        await _auditLogger.LogAsync("package.destination_changed", AuditCategory.Catalog,
+        await _auditLogger.LogAsync("package.destination_changed", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_PackageDestinationChanged"),
                 package.Name, places.FirstOrDefault(p => p.Id == locationId)?.Name ?? string.Empty),
             "Package", package.Id);
@@ -647,7 +647,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
         };
         // The new supplier is saved and audited before it is returned to the editor for selection.
         await _supplierRepo.SaveAsync(supplier);
-        await _auditLogger.LogAsync("supplier.created", AuditCategory.Catalog,
+        await _auditLogger.LogAsync("supplier.created", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_NomenclatorCreated"),
                 Loc.Get("Str_Nav_Suppliers"), supplier.Name), "Supplier", supplier.Id);
         return supplier;
@@ -706,7 +706,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
         // written once the service call returns.
         var reversals = await _packageService.RevertAsync(package.Id, _session.UserId,
             Loc.Get("Str_Purchases_RevertMovementNote"));
-        await _auditLogger.LogAsync("package.reverted", AuditCategory.Catalog,
+        await _auditLogger.LogAsync("package.reverted", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_PackageReverted"), package.Name),
             "Package", package.Id);
         var parts = new List<string>();
@@ -863,7 +863,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
             }
         }
         // The audit entry and the unpriced warning run whether or not the row was visible.
-        await _auditLogger.LogAsync("package.confirmed", AuditCategory.Catalog,
+        await _auditLogger.LogAsync("package.confirmed", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Audit_PackageConfirmed"), result.Name, result.Items.Count),
             "Package", result.Id);
         await WarnAboutUnpricedProductsAsync(result);

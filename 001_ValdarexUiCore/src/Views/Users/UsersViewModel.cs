@@ -156,7 +156,7 @@ public partial class UsersViewModel : ObservableObject
             {
                 var role = new Role { OrganizationId = orgId, Name = name, IsSystem = false };
                 await csq.SaveAsync(role);
-                await csu.LogAsync("role.created", AuditCategory.Management,
+                await csu.LogAsync("role.created", AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture, csv.Get("Str_Audit_RoleCreated"), role.Name),
                 "Role", role.Id);
                 return role;
@@ -182,7 +182,7 @@ public partial class UsersViewModel : ObservableObject
         user.PasswordHash = csr.Hash(password!);
         user.MustChangePassword = user.Id != cst.UserId; // The creator keeps their own password; new users must change theirs
         await csp.SaveAsync(user);
-        await csu.LogAsync("user.created", AuditCategory.Management,
+        await csu.LogAsync("user.created", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, csv.Get("Str_Audit_UserCreated"), user.Name), "User", user.Id);
         await LoadAsync();
     }
@@ -216,7 +216,7 @@ public partial class UsersViewModel : ObservableObject
             return;
         }
 
-        await csu.LogAsync("user.edited", AuditCategory.Management,
+        await csu.LogAsync("user.edited", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, csv.Get("Str_Audit_UserEdited"), result.Name), "User", result.Id);
         RevokeSessionsOf([result]);
         await LoadAsync();
@@ -251,7 +251,7 @@ public partial class UsersViewModel : ObservableObject
             await ShowLastAdministratorAsync();
             return;
         }
-        await csu.LogAsync("user.deactivated", AuditCategory.Management,
+        await csu.LogAsync("user.deactivated", AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture, csv.Get("Str_Audit_UserDeactivated"), user.Name), "User", user.Id);
         RevokeSessionsOf([user]);
         await LoadAsync();
