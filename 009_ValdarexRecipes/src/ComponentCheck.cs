@@ -5,5 +5,6 @@ public enum ComponentCheck
 	Ok,
 	Cycle,
 	TooDeep,
-	NotPublished
+	NotPublished,
+	NotAllowed
 }

@@ -42,7 +42,8 @@ public static class CostSheetKindConversion
     {
         // Any refusal returns false before anything is written, leaving the sheet untouched;
         // asking for the kind it already has also counts as a refusal.
-        if (!CanConvert(sheet) || sheet.Kind == kind || sheet.IsExpenses || kind == CostSheetKind.Expenses)
+        if (!CanConvert(sheet) || sheet.Kind == kind || sheet.IsExpenses
+            || kind is not (CostSheetKind.Product or CostSheetKind.Complement))
             return false;
 
         sheet.Kind = kind;

@@ -5,6 +5,7 @@
  * lineages it links to; BaseOfCount and HasOutdatedBase read only these tables.
  */
 using Valdarex.Recipes.Entities;
+using Valdarex.Recipes.Enums;
 
 namespace Valdarex.Recipes;
 

@@ -37,7 +37,7 @@ public interface IProductCostResolver
 
 	// Cadena completa del costo efectivo (insumo del costeo): última compra desde
 	// el lote + costo a mano de la ficha publicada.
-	Task<ProductCostBreakdown> ResolveBreakdownAsync(
+	Task<ProductCostBreakdown?> ResolveBreakdownAsync(
 		Guid organizationId,
 		Guid productId,
 		CostMarginFormula formula,

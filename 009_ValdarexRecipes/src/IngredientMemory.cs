@@ -31,7 +31,7 @@ public static class IngredientMemory
             return null;
 
         return knownLines
-            .Where(l => l.Type is CostSheetLineType.Material or CostSheetLineType.Purchase)
+            .Where(l => l.Type is CostSheetLineType.Ingredient or CostSheetLineType.Purchase)
             .Where(l => l.UnitPrice is > 0 && Normalize(l.Description) == wanted)
             .OrderByDescending(l => l.UpdatedAt)
             .FirstOrDefault();

@@ -145,7 +145,7 @@ public class ProductCostResolver(
         return baseCurrency is null ? null : await FromNewestLotAsync(organizationId, productId, baseCurrency.Id, ct);
     }
 
-    public async Task<(decimal UnitCost, Guid CurrencyId)?> ResolveFromLotInLotCurrencyAsync(
+    public async Task<(decimal Amount, Guid CurrencyId)?> ResolveFromLotInLotCurrencyAsync(
         Guid organizationId, Guid productId, CancellationToken ct = default)
     {
         // El último lote (por CreatedAt), tal cual: costo y moneda originales del lote, sin convertir.

@@ -11,7 +11,11 @@ public record CostSheetCalculationResult(
     decimal? SuggestedPrice,
     decimal DirectUnitCost,
     decimal AddedValueUnitCost,
-    OfficialCostRows Rows);
+    OfficialCostRows Rows)
+{
+    /// <summary>An expenses sheet's lines per month, each at its allocated share, in the base currency.</summary>
+    public decimal MonthlyTotal { get; init; }
+}
 
 /// <summary>Resultado de calcular una linea de la ficha.</summary>
 public record CostSheetLineResult(
@@ -24,6 +28,7 @@ public record CostSheetLineResult(
     public string ComponentName { get; init; } = string.Empty;
     public decimal ComponentMaterial { get; init; }
     public decimal ComponentSalary { get; init; }
+    public decimal ComponentExpenses { get; init; }
     public IReadOnlyList<ComponentPartResult> Parts { get; init; } = Array.Empty<ComponentPartResult>();
 }
 
@@ -33,4 +38,5 @@ public record ComponentPartResult(
     decimal CostInBaseCurrency)
 {
     public bool IsSalary => Expanded.Line.Type == CostSheetLineType.Labor;
+    public bool IsExpense => CostSheetComposition.IsExpenseType(Expanded.Line.Type);
 }
