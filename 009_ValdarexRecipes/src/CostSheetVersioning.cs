@@ -207,6 +207,32 @@ public static class CostSheetVersioning
         Math.Round(rows.AdjustedPrice ?? rows.Price, 2);
 
     /// <summary>
+    /// The previous version's rows to show beside the open version's, or null when there are none
+    /// or they report the same figures (a base column equal to the new one says nothing).
+    /// </summary>
+    public static Recipes.ValueObjects.OfficialCostRows? BaseRowsToShow(
+        Recipes.ValueObjects.OfficialCostRows rows, Recipes.ValueObjects.OfficialCostRows? baseRows) =>
+        baseRows is not null && RowSignature(baseRows) != RowSignature(rows) ? baseRows : null;
+
+    /// <summary>
+    /// Clears <see cref="CostSheet.IsCurrent"/> from the sheets of <paramref name="lineages"/> that
+    /// another current sheet of the list was drafted from: only the newest of a chain stays
+    /// current. Returns the sheets it changed.
+    /// </summary>
+    public static IReadOnlyList<CostSheet> RepairSupersededCurrents(IReadOnlyList<CostSheet> lineages)
+    {
+        var superseded = lineages
+            .Where(s => s.IsCurrent && s.PreviousVersionId is not null)
+            .Select(s => s.PreviousVersionId!.Value)
+            .ToHashSet();
+
+        var changed = lineages.Where(s => s.IsCurrent && superseded.Contains(s.Id)).ToList();
+        foreach (var sheet in changed)
+            sheet.IsCurrent = false;
+        return changed;
+    }
+
+    /// <summary>
     /// Every figure the rows report, in order — two reports of the same inputs produce the same string.
     /// </summary>
     private static string RowSignature(Recipes.ValueObjects.OfficialCostRows r) =>

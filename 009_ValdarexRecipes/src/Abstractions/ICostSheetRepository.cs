@@ -8,6 +8,9 @@ public interface ICostSheetRepository
 {
 	Task<CostSheet?> GetByIdAsync(Guid id, CancellationToken ct = default);
 
+	// Como GetByIdAsync, también si la ficha está archivada (borrado lógico).
+	Task<CostSheet?> GetByIdIncludingArchivedAsync(Guid id, CancellationToken ct = default);
+
 	// Fichas-versión por id exacto (los sub-fichas; Nothing se omite).
 	Task<IReadOnlyList<CostSheet>> GetComponentsAsync(
 		IEnumerable<Guid> versionIds, CancellationToken ct = default);
@@ -18,6 +21,10 @@ public interface ICostSheetRepository
 
 	// Todas las fichas publicadas de la organización (grilla de fichas-sheet).
 	Task<IReadOnlyList<CostSheet>> GetAllPublishedAsync(
+		Guid organizationId, CancellationToken ct = default);
+
+	// Borradores de fichas de producto con artículo asignado (no borrados).
+	Task<IReadOnlyList<CostSheet>> GetAllProductDraftsAsync(
 		Guid organizationId, CancellationToken ct = default);
 
 	Task<IReadOnlyList<CostSheet>> GetUnpublishedComplementsAsync(
