@@ -6,6 +6,7 @@ namespace Valdarex.Catalog.Abstractions;
 public interface IProductRepository
 {
     Task<Product?> GetByIdAsync(Guid id, CancellationToken ct = default);
+    Task<IReadOnlyList<Product>> GetByIdsAsync(IReadOnlyList<Guid> ids, CancellationToken ct = default);
     Task<Product?> GetByBarcodeAsync(Guid organizationId, string barcode, CancellationToken ct = default);
     Task<IReadOnlyList<Product>> GetAllAsync(Guid organizationId, bool includeInactive = false, CancellationToken ct = default);
     Task<IReadOnlyList<Product>> SearchAsync(Guid organizationId, string query, Guid? categoryId = null, bool sellableOnly = false, CancellationToken ct = default);
