@@ -8,6 +8,7 @@
  */
 using Valdarex.Recipes;
 using Valdarex.Recipes.Entities;
+using Valdarex.Recipes.Enums;
 using Valdarex.Ui.Core.Infrastructure.Sync;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;

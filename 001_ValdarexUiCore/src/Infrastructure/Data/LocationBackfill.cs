@@ -9,7 +9,6 @@
 using Valdarex.Inventory;
 using Valdarex.Inventory.Entities;
 using Valdarex.Inventory.Enums;
-using Valdarex.Ui.Core.Features.Inventory;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -43,7 +42,7 @@ public static class LocationBackfill
         UpdatedAt = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc),
         OrganizationId = organizationId,
         Name = string.IsNullOrWhiteSpace(name) ? DefaultName : name.Trim(),
-        Kind = LocationKind.PointOfSale,
+        Kind = LocationKind.Store,
         Active = true,
     };
 

@@ -189,7 +189,7 @@ public static class PermissionCatalogSync
         var idByKey = permissions.ToDictionary(p => p.Key, p => p.Id);
         var keyById = permissions.ToDictionary(p => p.Id, p => p.Key);
 
-        if (!await db.Roles.IgnoreQueryFilters("SoftDelete")
+        if (!await db.Roles.IgnoreQueryFilters(["SoftDelete"])
                 .AnyAsync(r => r.IsSystem && r.Name == "WarehouseKeeper", ct))
         {
             // A tenant created before this role existed gets it now, with an
@@ -210,7 +210,7 @@ public static class PermissionCatalogSync
             }
         }
 
-        var roles = await db.Roles.IgnoreQueryFilters("SoftDelete")
+        var roles = await db.Roles.IgnoreQueryFilters(["SoftDelete"])
             .Include(r => r.RolePermissions)
             .ToListAsync(ct);
 

@@ -1,4 +1,5 @@
 using Valdarex.Inventory.Entities;
+using Valdarex.Inventory.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 

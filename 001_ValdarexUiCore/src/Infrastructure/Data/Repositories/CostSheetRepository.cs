@@ -192,8 +192,27 @@ public class CostSheetRepository : ICostSheetRepository
     }
 
     /// <summary>
+    /// The newest sheet whose lines carry expenses: a current, published one before a draft.
+    /// </summary>
+    public async Task<CostSheet?> GetNewestWithExpensesAsync(
+        Guid organizationId, CancellationToken ct = default)
+    {
+        var sheets = (await _db.Set<CostSheet>()
+                .Include(c => c.Lines)
+                .Include(c => c.Rates)
+                .AsNoTracking()
+                .Where(c => c.OrganizationId == organizationId)
+                .ToListAsync(ct))
+            .Where(Valdarex.Recipes.CostSheetAutoFill.HasExpenseLines)
+            .ToList();
+
+        return sheets.Where(c => c.IsCurrent && !c.IsDraft).OrderByDescending(c => c.UpdatedAt).FirstOrDefault()
+            ?? sheets.Where(c => c.IsDraft).OrderByDescending(c => c.UpdatedAt).FirstOrDefault();
+    }
+
+    /// <summary>
     /// Loads every sheet of the organization with lines only (no rates), then filters in memory to
-    /// Input and Container lines.
+    /// Ingredient and Purchase lines (the inputs row).
     /// </summary>
     public async Task<KnownIngredientLines> GetIngredientLinesAsync(
         Guid organizationId, CancellationToken ct = default)
@@ -206,7 +225,7 @@ public class CostSheetRepository : ICostSheetRepository
 
         IReadOnlyList<CostSheetLine> ingredients = sheets
             .SelectMany(s => s.Lines)
-            .Where(l => l.Type is CostSheetLineType.Input or CostSheetLineType.Container)
+            .Where(l => l.Type is CostSheetLineType.Ingredient or CostSheetLineType.Purchase)
             .ToList();
         // The name map covers all loaded sheets, including those with no ingredient lines, keyed
         // by sheet id.

@@ -7,6 +7,7 @@
  */
 using Valdarex.POS.Abstractions;
 using Valdarex.POS.Entities;
+using Valdarex.POS.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace Valdarex.Ui.Core.Infrastructure.Data.Repositories;

@@ -98,7 +98,7 @@ public class LotMovementRepository : ILotMovementRepository
         Guid organizationId, IReadOnlyList<Guid> productIds, Guid locationId,
         DateTime sinceUtc, CancellationToken ct = default)
     {
-        // Both Sale and ConsignedOut count as sold, and the start date is inclusive; e.g. P with
+        // Sale movements count as sold, and the start date is inclusive; e.g. P with
         // -3 and -2 since the date sums to -5 and comes back as 5, while a product whose matched
         // rows net to zero or above is dropped from the map.
         var rows = await _db.Set<LotMovement>()
@@ -107,7 +107,7 @@ public class LotMovementRepository : ILotMovementRepository
                      && productIds.Contains(x.l.ProductId)
                      && x.m.LocationId == locationId
                      && x.m.CreatedAt >= sinceUtc
-                     && (x.m.Type == LotMovementType.Sale || x.m.Type == LotMovementType.ConsignedOut))
+                     && x.m.Type == LotMovementType.Sale)
             .GroupBy(x => x.l.ProductId)
             .Select(g => new { ProductId = g.Key, Sum = g.Sum(x => x.m.Quantity) })
             .ToListAsync(ct);
@@ -139,8 +139,7 @@ public class LotMovementRepository : ILotMovementRepository
             .ToListAsync(ct);
 
     /// <summary>
-    /// Only Sale movements whose ReferenceId is in saleIds, with their Lot loaded (ConsignedOut is
-    /// not included here); the null check comes before ReferenceId.Value is read. AsNoTracking
+    /// Only Sale movements whose ReferenceId is in saleIds, with their Lot loaded; the null check comes before ReferenceId.Value is read. AsNoTracking
     /// means edits to the returned rows are not saved by this context's SaveChangesAsync.
     /// </summary>
     public async Task<IReadOnlyList<LotMovement>> GetSaleMovementsAsync(Guid organizationId,

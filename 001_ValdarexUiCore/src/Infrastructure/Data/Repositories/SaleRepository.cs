@@ -129,7 +129,7 @@ public partial class SaleRepository : ISaleRepository
         return await _db.Set<Sale>().AsNoTracking()
             .Where(s => s.OrganizationId == organizationId
                         && s.Fulfilment != SaleFulfilment.Delivered
-                        && s.Fulfilment != SaleFulfilment.Void)
+                        && s.Fulfilment != SaleFulfilment.Cancelled)
             .Include(s => s.Items).Include(s => s.Payments)
             .OrderBy(s => s.DueDate.HasValue ? 0 : 1).ThenBy(s => s.DueDate)
             .ToListAsync(ct);
@@ -241,14 +241,14 @@ public partial class SaleRepository : ISaleRepository
         var all = await _db.Set<Sale>().AsNoTracking()
             .Where(s => s.OrganizationId == organizationId
                         && s.Payments.Any(p => p.ConfirmedAt == null
-                                               && (p.Method == PaymentMethod.Qr || p.Method == PaymentMethod.Transfer)))
+                                               && (p.Method == PaymentMethod.Online || p.Method == PaymentMethod.Transfer)))
             .Include(s => s.Items).Include(s => s.Payments)
             .OrderByDescending(s => s.CreatedAt)
             .ToListAsync(ct);
 
         // PaymentState is evaluated on the loaded objects rather than in the query; only sales in
-        // ConfirmedPending are kept.
-        return all.Where(s => s.PaymentState == PaymentState.ConfirmedPending).ToList();
+        // PendingConfirmation are kept.
+        return all.Where(s => s.PaymentState == PaymentState.PendingConfirmation).ToList();
     }
 
     // Siguiente número de venta del dispositivo, incluyendo las ventas con borrado lógico.
@@ -346,5 +346,21 @@ public partial class SaleRepository : ISaleRepository
         // The match is by table name and column name, so renaming either one must be mirrored
         // here.
         return UniqueViolation.On(ex, "sales", "Sequence");
+    }
+
+    // Ventas entregadas bajo el filtro: rango de entrega inclusivo, y caja, cajero y lugar
+    // (el de la caja de la caja entregadora) cuando se dan. La categoría es de las líneas,
+    // no de la venta: la filtra quien une las líneas.
+    private IQueryable<Sale> DeliveredUnder(ProductSalesFilter filter)
+    {
+        var q = _db.Set<Sale>().AsNoTracking()
+            .Where(s => s.OrganizationId == filter.OrganizationId && s.Fulfilment == SaleFulfilment.Delivered
+                        && s.DeliveredAt >= filter.FromUtc && s.DeliveredAt <= filter.ToUtc);
+        if (filter.ShiftId is { } shiftId) q = q.Where(s => s.DeliveredInShiftId == shiftId);
+        if (filter.CashierId is { } cashierId) q = q.Where(s => s.CreatedByUserId == cashierId);
+        if (filter.LocationId is { } locationId)
+            q = q.Where(s => _db.Set<Shift>().Any(sh => sh.Id == s.DeliveredInShiftId
+                && _db.Set<CashRegister>().Any(r => r.Id == sh.CashRegisterId && r.LocationId == locationId)));
+        return q;
     }
 }
