@@ -622,6 +622,9 @@ public partial class PaymentComposerViewModel(
         return Math.Ceiling(baseAmount / rate * 100m) / 100m;
     }
 
+    /// <summary>The account a transfer on <paramref name="line"/> would take.</summary>
+    internal PaymentAccount? AccountTransferWouldPick(PaymentLine line) => PickAccount(line);
+
     /// <summary>An account for a new transfer line, preferring one not yet used by another.</summary>
     private PaymentAccount? PickAccount(PaymentLine? except = null)
     {

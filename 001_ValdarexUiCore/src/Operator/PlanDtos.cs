@@ -13,7 +13,12 @@ public sealed record PlanDto(
     Guid Id,
     string Name,
     IReadOnlyDictionary<string, int?> Grants,
-    int? DurationDays);
+    int? DurationDays)
+{
+    /// <summary>Whether a business on this plan may join more than one computer (the multi_device feature).</summary>
+    [JsonIgnore]
+    public bool CanJoinComputers => Licensing.GrantSet.From(Grants).IsEnabled("multi_device");
+}
 
 /// <summary>
 /// What the operator fills in to create a plan — either a new one or, when <see cref="Id"/> is

@@ -171,7 +171,7 @@ public sealed partial class OperatorNewBusinessViewModel : OperatorViewModelBase
         IsBusy = true;
         try
         {
-            var license = OperatorLicenseInput.Terms(PlanId, computers: null, features: null,
+            var license = OperatorLicenseInput.Terms(PlanId, customer: null, grants: null!,
                 days: Perpetual ? null : Days, perpetual: Perpetual);
             var result = await Api.CreateBusinessAsync(new CreateBusinessInput(
                 Name.Trim(), Currencies, AdministratorName.Trim(), AdministratorEmail.Trim(), license), ct);

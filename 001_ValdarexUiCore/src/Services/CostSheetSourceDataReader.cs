@@ -65,7 +65,7 @@ public sealed class CostSheetSourceDataReader : ICostSheetSourceData
         // is caught here anyway. 90d dwarfs any plate-to-delivery gap.
         var monthlySales = (await _sales
                 .GetByDateRangeAsync(organizationId, from - DeliveryLookAround, to + DeliveryLookAround, ct))
-            .Where(s => s.Fulfilment == SaleFulfilment.Delivery)
+            .Where(s => s.Fulfilment == SaleFulfilment.Delivered)
             // A delivery counts on its local delivery day, or on its creation day
             // while it has not been delivered yet.
             .Select(s => (Sale: s, Month: DateOnly.FromDateTime(LocalDay.ToLocal(s.DeliveredAt ?? s.CreatedAt))))

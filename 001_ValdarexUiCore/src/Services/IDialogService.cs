@@ -309,23 +309,3 @@ public interface IDialogService
         IReadOnlyList<Currency> currencies)
         => Task.FromResult<IReadOnlyList<Valdarex.POS.FixedMonthLine>?>(null);
 }
-
-/// <summary>
-/// A view model hosted in a dialog or drawer.
-///
-/// <para><c>RequestClose</c> asks the host to close it; the flag tells the host whether anything
-/// was committed.</para>
-/// </summary>
-public interface IDialogViewModel
-{
-    /// <summary>
-    /// Raise it with false for a plain dismissal; the flag means the same as the committed result
-    /// of ShowCustomDrawerAsync.
-    /// </summary>
-    event Action<bool> RequestClose;
-
-    /// <summary>
-    /// Whether the user has unsaved inputs the drawer would silently destroy on close.
-    /// </summary>
-    bool HasUnsavedChanges => false;
-}

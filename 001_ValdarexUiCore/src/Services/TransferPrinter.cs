@@ -50,7 +50,7 @@ public class TransferPrinter
         if (transfer is null) return;
 
         var lots = (await _lotRepo.GetAllAsync(_session.OrganizationId)).ToDictionary(l => l.Id);
-        var products = (await _productRepo.GetAllAsync(_session.OrganizationId, includeDeleted: false))
+        var products = (await _productRepo.GetAllAsync(_session.OrganizationId, includeInactive: true))
             .ToDictionary(p => p.Id, p => p.Name);
         var locations = (await _locationRepo.GetAllAsync(_session.OrganizationId))
             .ToDictionary(l => l.Id, l => l.Name);

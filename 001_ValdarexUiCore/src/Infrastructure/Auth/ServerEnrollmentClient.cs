@@ -106,7 +106,7 @@ public class ServerEnrollmentClient
         {
             // The server address is normalized on every call because it varies per request; the
             // fixed path, which begins with a slash, is concatenated directly after it.
-            var url = $"{ServerConnection.NormalizeUrl(serverUrl)}{path}";
+            var url = $"{ServerAddress.Normalize(serverUrl)}{path}";
             using var request = new HttpRequestMessage(method, url);
             if (body is not null) request.Content = JsonContent.Create(body);
             using var response = await _httpFactory.CreateClient(ClientName)

@@ -50,7 +50,7 @@ public class AuditingCashWithdrawalService : ICashWithdrawalService
             AuditCategory.Data,
             string.Format(CultureInfo.CurrentCulture,
                 _loc.Get(w.IsDeposit ? "Str_Audit_CashDeposited" : "Str_Audit_CashWithdrawn"), w.Amount, w.Reason),
-            nameof(CashWithdrawal), w.Id, newValues: new { CurrencyId = w.CurrencyId }, ct: ct);
+            nameof(CashWithdrawal), w.Id, metadata: new { CurrencyId = w.CurrencyId }, ct: ct);
 
         return w;
     }

@@ -95,11 +95,11 @@ public sealed class SyncVerifier
         // the reported time is when the check began.
         var now = DateTime.UtcNow;
 
-        // A null cycle is treated as no sync being possible at all and is reported as Unavailable
+        // A null cycle is treated as no sync being possible at all and is reported as NotConnected
         // before the server is asked for anything.
         var cycle = await _sync.SyncNowAsync(ct);
         if (cycle is null)
-            return Failed(SyncVerifyOutcome.Unavailable, now);
+            return Failed(SyncVerifyOutcome.NotConnected, now);
 
         // Blocked is checked before the cycle's own outcome is believed. A blocked till's
         // `SyncCycle` reports `Transport`, because the request never left the building — but the

@@ -14,7 +14,7 @@ namespace Valdarex.Ui.Core.Services.Notifications;
 /// License made notification, over the already-validated result of
 /// <see cref="ILicenseStateService"/> (no I/O here):
 /// <list type="bullet">
-/// <item>invalid license (other than the plain invalid status): danger.</item>
+/// <item>invalid license (other than one not activated yet): danger.</item>
 /// <item>valid but expiring within 15 days: warning, danger at 3 days or less.</item>
 /// </list>
 /// When the token was issued by the server and the device is connected, the
@@ -52,9 +52,9 @@ public sealed class LicenseNotificationSource : INotificationSource
 
         if (!result.IsValid)
         {
-            // The plain Invalid status gives no row, and every other non-valid status gives one
+            // A licence not activated yet gives no row, and every other non-valid status gives one
             // danger row with a fixed text.
-            IReadOnlyList<NotificationItem> items = result.Status == LicenseStatus.Invalid
+            IReadOnlyList<NotificationItem> items = result.Status == LicenseStatus.NotActivated
                 ? []
                 :
                 [

@@ -118,7 +118,7 @@ public static class CostSheetPrintDocumentBuilder
 
         // The salary annex rides along only when the work carries any,
         // either on the sheet's own lines or inside its components.
-        var hasSalary = LinesOf(input, OfficialRow.Salary).Any()
+        var hasSalary = LinesOf(input, OfficialRow.DirectSalary).Any()
             || ComponentsOf(input)
                 .Any(c => c.Result!.Parts.Any(p => p.IsSalary));
         if (hasSalary)
@@ -330,8 +330,8 @@ public static class CostSheetPrintDocumentBuilder
         };
 
         // The widths are relative weights, with the concept column taking most of the row.
-        yield return new PrintTable(header, rows, Widths: [0.7, 6.0, 1.6, 1.6],
-            Alignments:
+        yield return new PrintTable(header, rows, ColumnWeights: [0.7, 6.0, 1.6, 1.6],
+            ColumnAlignments:
             [
                 PrintAlign.Center, PrintAlign.Left, PrintAlign.Right, PrintAlign.Right,
             ],
@@ -456,8 +456,8 @@ public static class CostSheetPrintDocumentBuilder
         yield return new PrintTable(
             header,
             table,
-            Widths: [0.8, 3.4, 0.9, 1.3, 1.3, 1.5, 1.6],
-            Alignments:
+            ColumnWeights: [0.8, 3.4, 0.9, 1.3, 1.3, 1.5, 1.6],
+            ColumnAlignments:
             [
                 PrintAlign.Center, PrintAlign.Left, PrintAlign.Center, PrintAlign.Right,
                 PrintAlign.Right, PrintAlign.Right, PrintAlign.Right,
@@ -471,7 +471,7 @@ public static class CostSheetPrintDocumentBuilder
         var rows = input.Result.Rows;
         var sheet = input.Sheet;
 
-        var lines = LinesOf(input, OfficialRow.Salary).ToList();
+        var lines = LinesOf(input, OfficialRow.DirectSalary).ToList();
         var jobs = ComponentsOf(input)
             .Where(c => c.Result!.Parts.Any(p => p.IsSalary))
             .ToList();
@@ -568,8 +568,8 @@ public static class CostSheetPrintDocumentBuilder
         yield return new PrintTable(
             header,
             body,
-            Widths: [3.0, 1.3, 1.2, 1.2, 1.3, 1.3, 1.6],
-            Alignments:
+            ColumnWeights: [3.0, 1.3, 1.2, 1.2, 1.3, 1.3, 1.6],
+            ColumnAlignments:
             [
                 PrintAlign.Left, PrintAlign.Right, PrintAlign.Right, PrintAlign.Right,
                 PrintAlign.Right, PrintAlign.Right, PrintAlign.Right,
@@ -670,8 +670,8 @@ public static class CostSheetPrintDocumentBuilder
             header,
             table,
             Title: title,
-            Widths: [0.8, 3.4, 1.1, 1.6, 1.2, 1.4, 1.6],
-            Alignments:
+            ColumnWeights: [0.8, 3.4, 1.1, 1.6, 1.2, 1.4, 1.6],
+            ColumnAlignments:
             [
                 PrintAlign.Center, PrintAlign.Left, PrintAlign.Center, PrintAlign.Right,
                 PrintAlign.Right, PrintAlign.Right, PrintAlign.Right,

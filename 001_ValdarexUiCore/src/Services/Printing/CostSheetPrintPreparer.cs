@@ -98,9 +98,9 @@ public sealed class CostSheetPrintPreparer
         }
 
         var product = sheet.ProductId is { } productId ? await products.GetByIdAsync(productId, ct) : null;
-        var allUnits = await units.GetAllAsync(organizationId, noTracking: true, ct);
+        var allUnits = await units.GetAllAsync(organizationId, ct: ct);
         var unitAbbreviations = allUnits.ToDictionary(u => u.Id, u => u.Abbreviation);
-        var allCurrencies = await currencies.GetAllAsync(organizationId, noTracking: true, ct);
+        var allCurrencies = await currencies.GetAllAsync(organizationId, ct: ct);
         var businessName = (await settings.GetAsync(organizationId, "app", "business_name", SettingScope.Organization, ct: ct))?.Payload ?? string.Empty;
         var positionNames = positions is null
             ? new Dictionary<Guid, string>()

@@ -55,7 +55,7 @@ public static class SalesTallyPrintDocumentBuilder
             blocks.Add(new PrintParagraph(subtitle));
         // Weights 4 + 1.6 + 7 × 2 sum to 19.6, so the product column gets about 20% of the width,
         // stock about 8% and each day about 10%.
-        blocks.Add(new PrintTable(headers, rows, ColumnWeights: weights, ColumnAligns: aligns, RowHeightMm: RowHeightMm));
+        blocks.Add(new PrintTable(headers, rows, ColumnWeights: weights, ColumnAlignments: aligns, RowHeightMm: RowHeightMm));
 
         return new PrintDocumentModel(blocks, Landscape: true);
     }

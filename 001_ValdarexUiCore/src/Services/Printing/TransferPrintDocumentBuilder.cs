@@ -38,7 +38,7 @@ public static class TransferPrintDocumentBuilder
         }
 
         blocks.Add(new PrintTable(
-            Header: [loc.Get("Str_Inventory_ColProduct"), loc.Get("Str_Inventory_ColLot"), loc.Get("Str_Purchases_Quantity")],
+            Headers: [loc.Get("Str_Inventory_ColProduct"), loc.Get("Str_Inventory_ColLot"), loc.Get("Str_Purchases_Quantity")],
             Rows: [.. lines.Select(l => (IReadOnlyList<string>)[l.Product, l.LotCode, l.QuantityFormatted])]));
 
         blocks.Add(new PrintParagraph(loc.Get("Str_Transfer_ReceivedBy")));
