@@ -82,7 +82,7 @@ public class CostSheetLine
         if (Type == CostSheetLineType.Labor)
         {
             if (MonthlySalary is { } salary && MonthlyHours is > 0 && TimeNormHours is not null)
-                HourlyWage = salary / MonthlyHours.Value;
+                HourlyWage ??= salary / MonthlyHours.Value;
 
             if (IsNorm)
                 TotalCost = (Workers ?? 1m) * TimeNormHours!.Value * ((HourlyWage ?? 0m) + (ExtraPayPerHour ?? 0m));
