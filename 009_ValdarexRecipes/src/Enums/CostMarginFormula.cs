@@ -8,5 +8,9 @@ public enum CostMarginFormula
 
 	// Verdad de costeo: GNA = (P − Costo) / P. La M es margen sobre el precio;
 	// siempre respetada, a costa del precio efectivo.
-	MarginOnPrice
+	MarginOnPrice,
+
+	// Other names callers use for the same stored value (the fallback when nothing is set).
+	CostPlusMargin = MarkupOnCost,
+	Default = MarkupOnCost
 }

@@ -7,5 +7,8 @@ using Valdarex.Recipes.ValueObjects;
 public enum CostSheetKind
 {
 	Product,
-	Complement
+	Complement,
+
+	// Another name callers use for the same stored value.
+	Normal = Product
 }

@@ -21,5 +21,14 @@ public enum CostSheetLineType
 	Administration,
 	ProductionIndirect,
 	DistributionSale,
-	Component
+	Component,
+
+	// Other names callers use for the same stored values.
+	Material = Ingredient,
+	Input = Ingredient,
+	Container = Purchase,
+	PurchaseCost = Purchase,
+	HrLabor = Labor,
+	Sundry = Other,
+	Electricity = Energy
 }

@@ -28,5 +28,8 @@ public enum CostSheetSections
 	ShareOverBusinessVolume = 1 << 17,
 	RowPercentAndLines = 1 << 18,
 	BaseOutdated = 1 << 19,
-	BaseLaborReviewed = 1 << 20
+	BaseLaborReviewed = 1 << 20,
+
+	// Another name callers use for the same stored value.
+	Expenses = BusinessExpenses
 }
