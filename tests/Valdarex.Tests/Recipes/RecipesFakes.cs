@@ -146,7 +146,9 @@ internal sealed class InMemoryPrices : IProductRepository, IExchangeRateReposito
     public Task<IReadOnlyList<Product>> GetByIdsAsync(IReadOnlyList<Guid> ids, CancellationToken ct = default) => throw new NotSupportedException();
     public Task<Product?> GetByBarcodeAsync(Guid organizationId, string barcode, CancellationToken ct = default) => throw new NotSupportedException();
     public Task<IReadOnlyList<Product>> GetAllAsync(Guid organizationId, bool includeInactive = false, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<IReadOnlyList<Product>> SearchAsync(Guid organizationId, string query, Guid? categoryId = null, bool sellableOnly = false, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<IReadOnlyList<Product>> GetPacksOfAsync(Guid productId, bool includeInactive = true, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<IReadOnlyList<Product>> SearchAsync(Guid organizationId, string query, Guid? categoryId = null, bool sellableOnly = false, CancellationToken ct = default, int take = 100) => throw new NotSupportedException();
+    public Task SaveDisplayOrderAsync(IReadOnlyCollection<Product> products, CancellationToken ct = default) => throw new NotSupportedException();
     public Task<PagedResult<Product>> GetPageAsync(Guid organizationId, int skip, int take, bool includeInactive = false, string? search = null, Guid? categoryId = null, string? sortBy = null, bool sortDescending = false, bool? isSupply = null, CancellationToken ct = default) => throw new NotSupportedException();
     public Task SaveAsync(Product product, CancellationToken ct = default) => throw new NotSupportedException();
     public Task DeleteAsync(Guid id, CancellationToken ct = default) => throw new NotSupportedException();
