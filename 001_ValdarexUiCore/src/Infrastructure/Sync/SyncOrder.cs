@@ -1,56 +1,68 @@
 /*
- * Ranks every synchronized entity type, parents before the rows that point at them, in the
- * order SyncInitialUpload walks the tables. The change-log writer orders a save's rows by this
- * rank, and the push reads pending rows in the same order.
+ * The order in which entity types travel: every type after the types it refers to, so a device
+ * that applies events in this order never meets a row whose parent has not arrived yet. The change
+ * log is written in this order (ValdarexDbContext), pushed in this order (SyncCycle.NextPageAsync,
+ * through RankExpression, which EF turns into a CASE) and a completed snapshot reports all of it.
+ * A type not listed ranks after every listed one.
  */
 using System.Linq.Expressions;
-using Valdarex.Audit.Entities;
-using Valdarex.Auth.Entities;
-using Valdarex.Catalog.Entities;
-using Valdarex.Inventory.Entities;
-using Valdarex.POS.Entities;
-using Valdarex.Purchasing.Entities;
-using Valdarex.Recipes.Entities;
 using Valdarex.Sync;
 
 namespace Valdarex.Ui.Core.Infrastructure.Sync;
 
+/// <summary>Dependency order of the synchronized entity types, by entity type name.</summary>
 public static class SyncOrder
 {
-    /// <summary>Entity type names, parents first.</summary>
-    public static readonly IReadOnlyList<string> All =
+    private static readonly string[] Order =
     [
-        nameof(Currency), nameof(Brand), nameof(EmailDomain), nameof(Category), nameof(UnitOfMeasure),
-        nameof(Customer), nameof(PaymentAccount), nameof(ExpenseCategory), nameof(PurchaseExpenseConcept),
-        nameof(Supplier), nameof(Location), nameof(CashRegister), nameof(ExchangeRate),
-        nameof(Setting), nameof(NotificationMute), nameof(WriteOffReason),
-        nameof(Role), nameof(User), nameof(UserRole), nameof(RolePermission),
-        nameof(Product), nameof(ProductPrice), nameof(ProductImage), nameof(ProductPack), nameof(ProductPackImage),
-        nameof(JobPosition), nameof(CostSheetExpenseRow), nameof(CostSheetTag), nameof(CostSheet), nameof(CostSheetTagLink),
-        nameof(Package), nameof(PackageItem), nameof(PackageTotal), nameof(PackageExpense), nameof(Lot), nameof(LotOrigin),
-        nameof(Shift), nameof(ShiftCashCount), nameof(Sale), nameof(Cancellation), nameof(LotMovement),
-        nameof(StockTransfer), nameof(StockTransferLine), nameof(StockCount), nameof(StockCountLine),
-        nameof(StockWriteOff), nameof(StockWriteOffLine), nameof(StockProduction), nameof(StockProductionLine),
-        nameof(Expense), nameof(CashWithdrawal),
-        nameof(AuditLogEntry),
+        // Identity and access.
+        "Role", "User", "EmailDomain", "UserRole", "RolePermission",
+        // Reference data.
+        "Currency", "ExchangeRate", "UnitOfMeasure", "Brand", "Category", "Customer", "Supplier",
+        "Location", "CashRegister", "Setting", "NotificationMute",
+        "ExpenseCategory", "PaymentAccount", "PurchaseExpenseConcept", "WriteOffReason",
+        "JobPosition", "CostSheetTag",
+        // Catalog.
+        "Product", "ProductPrice", "ProductImage", "ProductPack", "ProductPackImage",
+        // Purchasing and lots.
+        "Package", "PackageItem", "PackageTotal", "PackageExpense", "Lot", "LotOrigin",
+        // Sales and cash.
+        "Shift", "ShiftCashCount", "Sale", "Cancellation", "Expense", "CashWithdrawal",
+        // Cost sheets.
+        "CostSheet", "CostSheetExpenseRow", "CostSheetTagLink",
+        // Inventory documents.
+        "StockTransfer", "StockTransferLine", "StockCount", "StockCountLine",
+        "StockWriteOff", "StockWriteOffLine", "StockProduction", "StockProductionLine",
+        // Facts that point at any of the above.
+        "LotMovement", "AuditLogEntry",
     ];
 
-    /// <summary>Position of a type name in <see cref="All"/>; an unknown name ranks last.</summary>
-    public static int RankOf(string entityType)
-    {
-        for (var i = 0; i < All.Count; i++)
-            if (All[i] == entityType) return i;
-        return All.Count;
-    }
+    private static readonly Dictionary<string, int> Ranks =
+        Order.Select((name, rank) => (name, rank)).ToDictionary(p => p.name, p => p.rank, StringComparer.Ordinal);
 
-    /// <summary>The same rank as a CASE expression a query can order by.</summary>
+    /// <summary>Every synchronized entity type name, in push and apply order.</summary>
+    public static IEnumerable<string> All => Order;
+
+    /// <summary>The position of a type in the order; an unlisted type comes after all of them.</summary>
+    public static int RankOf(string entityType) =>
+        Ranks.TryGetValue(entityType, out var rank) ? rank : Order.Length;
+
+    /// <summary>
+    /// <see cref="RankOf"/> as an expression over <see cref="ChangeLog.EntityType"/> that a query
+    /// provider can translate (a chain of conditionals).
+    /// </summary>
     public static Expression<Func<ChangeLog, int>> RankExpression()
     {
-        var log = Expression.Parameter(typeof(ChangeLog), "c");
-        var type = Expression.Property(log, nameof(ChangeLog.EntityType));
-        Expression rank = Expression.Constant(All.Count);
-        for (var i = All.Count - 1; i >= 0; i--)
-            rank = Expression.Condition(Expression.Equal(type, Expression.Constant(All[i])), Expression.Constant(i), rank);
-        return Expression.Lambda<Func<ChangeLog, int>>(rank, log);
+        var evt = Expression.Parameter(typeof(ChangeLog), "c");
+        var type = Expression.Property(evt, nameof(ChangeLog.EntityType));
+        Expression body = Expression.Constant(Order.Length);
+        for (var rank = Order.Length - 1; rank >= 0; rank--)
+        {
+            body = Expression.Condition(
+                Expression.Equal(type, Expression.Constant(Order[rank])),
+                Expression.Constant(rank),
+                body);
+        }
+        return Expression.Lambda<Func<ChangeLog, int>>(body, evt);
     }
 }
