@@ -17,7 +17,8 @@ public class AuditLogTests
         using var connection = new SqliteConnection("Data Source=:memory:");
         connection.Open();
         var options = new DbContextOptionsBuilder<ValdarexDbContext>().UseSqlite(connection).Options;
-        var session = new SignedInSession(Guid.NewGuid());
+        var session = new SessionService();
+        session.SetSession(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), "Ana", "ana@example.com", [], "", "");
         await using var db = new ValdarexDbContext(options, session);
         await db.Database.EnsureCreatedAsync();
         var logger = new AuditLogger(db, session, NullLogger<AuditLogger>.Instance);
@@ -41,20 +42,5 @@ public class AuditLogTests
 
         var security = await repo.QueryAsync(session.OrganizationId, new AuditLogFilter { Category = AuditCategory.Security });
         Assert.Equal(Guid.Empty, Assert.Single(security).UserId);
-    }
-
-    /// <summary>A signed-in session for the test; Ui.Core's SessionService is not in the build yet.</summary>
-    private sealed class SignedInSession(Guid organizationId) : ISessionService
-    {
-        public bool IsAuthenticated => true;
-        public Guid UserId { get; } = Guid.NewGuid();
-        public Guid OrganizationId => organizationId;
-        public Guid DeviceId { get; } = Guid.NewGuid();
-        public string UserName => "Ana";
-        public string UserEmail => "ana@example.com";
-        public IReadOnlyList<string> PermissionKeys => [];
-        public void SetSession(Guid userId, Guid organizationId, Guid deviceId, string name, string email, IReadOnlyList<string> permissions, string accessToken, string refreshToken) { }
-        public void ClearSession() { }
-        public bool Can(string permissionKey) => false;
     }
 }
