@@ -29,6 +29,5 @@ public enum CostSheetLineType
 	Container = Purchase,
 	PurchaseCost = Purchase,
 	HrLabor = Labor,
-	Sundry = Other,
-	Electricity = Energy
+	Sundry = Other
 }

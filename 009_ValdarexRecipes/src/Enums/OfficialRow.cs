@@ -16,5 +16,10 @@ public enum OfficialRow
 	Taxes,
 	ProductionOverhead,
 	AdminOverhead,
-	Distribution
+	Distribution,
+
+	// Other names callers use for the same stored values.
+	Salary = DirectSalary,
+	Other = OtherDirect,
+	Electricity = Energy
 }
