@@ -19,8 +19,10 @@ public class ProductCostTests
         public InMemoryCostSheets Sheets { get; } = new();
         public InMemoryLotsAndCurrencies Stock { get; } = new() { Base = Cup };
 
+        public InMemoryPrices Catalog { get; } = new();
+
         public ProductCostResolver Resolver() =>
-            new(Sheets, new CostSheetCalculator(new FixedRatesConverter(), Sheets), Stock, Stock);
+            new(Sheets, new CostSheetCalculator(new FixedRatesConverter(), Sheets), Stock, Stock, Catalog);
 
         public void CurrentSheet(Guid productId, params CostSheetLine[] lines)
         {
@@ -58,6 +60,22 @@ public class ProductCostTests
         Assert.Equal(new ProductCostBreakdown(15m), await resolver.ResolveBreakdownAsync(Org, bread, CostMarginFormula.MarkupOnCost));
         Assert.Equal(new Dictionary<Guid, decimal> { [bread] = 15m },
             await resolver.ResolveManyAsync(Org, [bread], CostMarginFormula.MarkupOnCost));
+    }
+
+    [Fact]
+    public async Task A_pack_costs_its_unit_product_times_the_units_it_holds()
+    {
+        var w = new World();
+        var bread = new Product { OrganizationId = Org, Name = "Pan" };
+        var dozen = new Product { OrganizationId = Org, Name = "Docena", PackOfProductId = bread.Id, UnitsPerPack = 12m };
+        w.Catalog.Products.AddRange([bread, dozen]);
+        w.CurrentSheet(bread.Id, Ingredient(2.5m));
+
+        var resolver = w.Resolver();
+
+        Assert.Equal(30m, await resolver.ResolveAsync(Org, dozen.Id, CostMarginFormula.MarkupOnCost));
+        Assert.Equal(new Dictionary<Guid, decimal> { [dozen.Id] = 30m },
+            await resolver.ResolveManyAsync(Org, [dozen.Id], CostMarginFormula.MarkupOnCost));
     }
 
     [Fact]

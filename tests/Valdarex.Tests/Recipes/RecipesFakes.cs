@@ -111,9 +111,10 @@ internal sealed class InMemoryLotsAndCurrencies : ILotRepository, ICurrencyRepos
     public Task SaveAsync(Currency currency, CancellationToken ct = default) => throw new NotSupportedException();
 }
 
-/// <summary>Products' stored prices, exchange rates and settings, for the price service.</summary>
+/// <summary>Products, their stored prices, exchange rates and settings, for the price service and the resolver.</summary>
 internal sealed class InMemoryPrices : IProductRepository, IExchangeRateRepository, ISettingsRepository, ICatalogPriceResolver
 {
+    public List<Product> Products { get; } = [];
     public Dictionary<Guid, List<ProductPrice>> Prices { get; } = [];
     public List<ExchangeRate> Rates { get; } = [];
     public List<Setting> Settings { get; } = [];
@@ -142,8 +143,12 @@ internal sealed class InMemoryPrices : IProductRepository, IExchangeRateReposito
             .ToDictionary(id => id, id => Prices[id].First(p => p.CurrencyId == baseCurrency.Id).Price));
 
     public Task<decimal> ResolveAsync(Guid organizationId, Guid productId, Currency baseCurrency, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<Product?> GetByIdAsync(Guid id, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<IReadOnlyList<Product>> GetByIdsAsync(IReadOnlyList<Guid> ids, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<Product?> GetByIdAsync(Guid id, CancellationToken ct = default) =>
+        Task.FromResult(Products.FirstOrDefault(p => p.Id == id));
+
+    public Task<IReadOnlyList<Product>> GetByIdsAsync(IReadOnlyList<Guid> ids, CancellationToken ct = default) =>
+        Task.FromResult<IReadOnlyList<Product>>([.. Products.Where(p => ids.Contains(p.Id))]);
+
     public Task<Product?> GetByBarcodeAsync(Guid organizationId, string barcode, CancellationToken ct = default) => throw new NotSupportedException();
     public Task<IReadOnlyList<Product>> GetAllAsync(Guid organizationId, bool includeInactive = false, CancellationToken ct = default) => throw new NotSupportedException();
     public Task<IReadOnlyList<Product>> SearchAsync(Guid organizationId, string query, Guid? categoryId = null, bool sellableOnly = false, CancellationToken ct = default) => throw new NotSupportedException();
