@@ -13,7 +13,7 @@ namespace Valdarex.Ui.Core.Infrastructure.Data.Migrations
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // Regression guard: these five columns must contain only NULLs.
+            // Regression guard: these five shadow columns must not exist.
             // If a future model change makes EF Core generate a shadow navigation
             // again, the INSERT below will fail with a CHECK-constraint violation
             // and the whole migration rolls back.
@@ -22,23 +22,23 @@ namespace Valdarex.Ui.Core.Infrastructure.Data.Migrations
                 suppressTransaction: false);
 
             migrationBuilder.Sql(
-                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM shift_cash_counts WHERE ShiftId1 IS NOT NULL;",
+                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM pragma_table_info('shift_cash_counts') WHERE name = 'ShiftId1';",
                 suppressTransaction: false);
 
             migrationBuilder.Sql(
-                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM role_permissions WHERE RoleId1 IS NOT NULL;",
+                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM pragma_table_info('role_permissions') WHERE name = 'RoleId1';",
                 suppressTransaction: false);
 
             migrationBuilder.Sql(
-                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM package_totals WHERE PackageId1 IS NOT NULL;",
+                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM pragma_table_info('package_totals') WHERE name = 'PackageId1';",
                 suppressTransaction: false);
 
             migrationBuilder.Sql(
-                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM package_items WHERE PackageId1 IS NOT NULL;",
+                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM pragma_table_info('package_items') WHERE name = 'PackageId1';",
                 suppressTransaction: false);
 
             migrationBuilder.Sql(
-                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM package_item_prices WHERE PackageItemId1 IS NOT NULL;",
+                @"INSERT INTO _shadow_fk_guard SELECT COUNT(*) FROM pragma_table_info('package_item_prices') WHERE name = 'PackageItemId1';",
                 suppressTransaction: false);
 
             migrationBuilder.Sql("DROP TABLE _shadow_fk_guard;", suppressTransaction: false);
