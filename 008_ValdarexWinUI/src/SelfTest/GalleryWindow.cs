@@ -11,7 +11,7 @@ using WinRT.Interop;
 namespace Valdarex.WinUI.SelfTest;
 
 /// <summary>The widget-gallery self-test window.</summary>
-public sealed class GalleryWindow : Window
+public sealed partial class GalleryWindow : Window
 {
     /// <summary>The drawer ViewModel for the gallery.</summary>
     private sealed class GalleryDrawerViewModel : Valdarex.Ui.Core.Services.IDialogViewModel

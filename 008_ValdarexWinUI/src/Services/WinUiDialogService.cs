@@ -1198,7 +1198,7 @@ public sealed class WinUiDialogService : IDialogService
     ///     is opened and awaited here; the CRUD and the reload happen in the view-model. Returns the
     ///     created/edited user plus the password to show the admin once (null when none applies).
     /// </summary>
-    public async Task<(User? User, string? TemporaryPassword)> ShowUserDialogAsync(
+    public async Task<(User? User, string? GeneratedPassword)> ShowUserDialogAsync(
         Guid organizationId, User? existing, IReadOnlyList<Role> allRoles, Func<string, Task<bool>> isEmailUniqueAsync)
     {
         var vm = new UserDialogViewModel(_localizationService);
