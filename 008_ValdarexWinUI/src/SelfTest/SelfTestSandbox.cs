@@ -1,6 +1,7 @@
 using Valdarex.Auth.Abstractions;
 using Valdarex.Catalog.Entities;
 using Valdarex.POS.Entities;
+using Valdarex.Ui.Core.Infrastructure;
 using Valdarex.Ui.Core.Infrastructure.Auth;
 using Valdarex.Ui.Core.Infrastructure.Data;
 using Valdarex.Ui.Core.Infrastructure.Instances;

@@ -452,7 +452,7 @@ public sealed class WinUiDialogService : IDialogService
             // unit-cost loader is registered.
             vm.ShowProfit(await ProfitPresentation.ForSaleAsync(
                 provider.GetRequiredService<ILotMovementRepository>(), _session, sale,
-                sheetUnitCosts: provider.GetService<ISheetUnitCostsLoader>()));
+                sheetLoader: provider.GetService<ISheetUnitCostsLoader>()));
             return true;
         }
 
@@ -937,7 +937,7 @@ public sealed class WinUiDialogService : IDialogService
             vm.ShowSales(await ProfitPresentation.ForShiftAsync(
                 scope.ServiceProvider.GetRequiredService<ISaleRepository>(),
                 scope.ServiceProvider.GetRequiredService<ILotMovementRepository>(), _session, shift, payments,
-                sheetUnitCosts: scope.ServiceProvider.GetService<ISheetUnitCostsLoader>()));
+                sheetLoader: scope.ServiceProvider.GetService<ISheetUnitCostsLoader>()));
         }
 
         var view = new ShiftDetailsDialogView { DataContext = vm };

@@ -4,7 +4,7 @@
  */
 using Valdarex.Ui.Core.Views.Reports;
 using Microsoft.UI.Xaml.Navigation;
-using ViewModelPage = Valdarex.WinUI.Controls.ViewModelPage;
+using ViewModelPage = Valdarex.WinUI.Views.ViewModelPage;
 
 namespace Valdarex.WinUI.Views;
 

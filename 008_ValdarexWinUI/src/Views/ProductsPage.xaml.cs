@@ -32,7 +32,7 @@ namespace Valdarex.WinUI.Views;
 ///   <para>The movement log: date, type, product, quantity and the
 ///   move's details.</para>
 ///   <para>Which of the two is shown follows the catalog's current tab.</para></summary>
-public sealed partial class ProductsPage : Valdarex.WinUI.Navigation.ViewModelPage
+public sealed partial class ProductsPage : ViewModelPage
 {
     // Shared headline currency, set by the page once the rows are loaded so
     // the column's number-formatting helper (a static method, which

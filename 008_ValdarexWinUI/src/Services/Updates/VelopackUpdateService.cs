@@ -35,7 +35,7 @@ public sealed class VelopackUpdateService : IUpdateService
 
         return info is null
             ? UpdateCheckResult.None
-            : new UpdateCheckResult(true, info.TargetFullRelease.Version.ToString(), new Handle(manager, info));
+            : new UpdateCheckResult(true, info.TargetFullRelease.Version.ToString(), new Handle(manager, info), null);
     }
 
     public Task DownloadAsync(UpdateCheckResult update, IProgress<int> progress, CancellationToken ct)
