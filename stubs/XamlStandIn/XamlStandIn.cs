@@ -25,11 +25,11 @@ public class XamlStandIn : Task
     // Elements of the presentation namespace that are not in Microsoft.UI.Xaml.Controls.
     static readonly Dictionary<string, string> OtherNamespaces = new()
     {
-        ["Microsoft.UI.Xaml"] = "VisualState VisualStateGroup VisualTransition VisualStateManager ResourceDictionary DataTemplate Style Setter StateTrigger AdaptiveTrigger",
+        ["Microsoft.UI.Xaml"] = "Window Application VisualState VisualStateGroup VisualTransition VisualStateManager ResourceDictionary DataTemplate Style Setter StateTrigger AdaptiveTrigger",
         ["Microsoft.UI.Xaml.Controls.Primitives"] = "Popup Thumb ToggleButton RepeatButton ScrollBar FlyoutBase FlyoutShowOptions",
         ["Microsoft.UI.Xaml.Shapes"] = "Rectangle Ellipse Line Path Polygon Polyline",
         ["Microsoft.UI.Xaml.Media"] = "SolidColorBrush LinearGradientBrush GradientStop ImageBrush AcrylicBrush ScaleTransform TranslateTransform RotateTransform CompositeTransform TransformGroup MatrixTransform RectangleGeometry EllipseGeometry PathGeometry GeometryGroup LineGeometry",
-        ["Microsoft.UI.Xaml.Media.Animation"] = "Storyboard DoubleAnimation ColorAnimation PointAnimation ObjectAnimationUsingKeyFrames DoubleAnimationUsingKeyFrames DiscreteObjectKeyFrame EasingDoubleKeyFrame",
+        ["Microsoft.UI.Xaml.Media.Animation"] = "TransitionCollection EntranceThemeTransition ContentThemeTransition RepositionThemeTransition Storyboard DoubleAnimation ColorAnimation PointAnimation ObjectAnimationUsingKeyFrames DoubleAnimationUsingKeyFrames DiscreteObjectKeyFrame EasingDoubleKeyFrame",
         ["Microsoft.UI.Xaml.Media.Imaging"] = "BitmapImage SvgImageSource WriteableBitmap",
         ["Microsoft.UI.Xaml.Documents"] = "Run Span Bold Italic Underline Hyperlink Paragraph LineBreak InlineUIContainer",
         ["Microsoft.UI.Xaml.Input"] = "KeyboardAccelerator XamlUICommand StandardUICommand",
