@@ -29,6 +29,7 @@ using Valdarex.Recipes.Abstractions;
 using Valdarex.Sync;
 using Valdarex.Sync.Abstractions;
 using Valdarex.Ui.Core.Formatting;
+using Valdarex.Ui.Core.Infrastructure;
 using Valdarex.Ui.Core.Infrastructure.Auth;
 using Valdarex.Ui.Core.Infrastructure.Data;
 using Valdarex.Ui.Core.Infrastructure.Data.Repositories;

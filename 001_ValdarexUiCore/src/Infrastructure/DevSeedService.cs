@@ -176,7 +176,7 @@ public class DevSeedService
             _db.LotMovements.Add(new LotMovement
             {
                 LotId          = lot.Id,
-                Type           = LotMovementType.Initial,
+                Type           = LotMovementType.Entry,
                 Quantity       = qty,
                 ResultingStock = qty,
                 UserId         = AdminId,

@@ -183,9 +183,9 @@ public partial class ShellViewModel : ObservableObject
 		var inProgress = _cart.Items.Count > 0 || _cart.Target != null;
 		if (inProgress && !await _dialogService.ConfirmAsync(
 			_loc.Get("Str_Business_SwitchWarnTitle"), _loc.Get("Str_Business_SwitchWarnMessage"),
-			_loc.Get("Str_Business_SwitchConfirm"), confirmDanger: false)) return;
+			_loc.Get("Str_Business_SwitchConfirm"), destructive: false)) return;
 
-		_businesses.OpenBusiness(option, reload: true);
+		_businesses.OpenBusiness(option, closeThisWindow: true);
 	}
 
 	[RelayCommand(CanExecute = nameof(CanNavigate))]
@@ -759,7 +759,7 @@ public partial class ShellViewModel : ObservableObject
 					_loc.Get("Str_Common_DiscardChangesTitle"),
 					_loc.Get("Str_Common_DiscardChangesMessage"),
 					_loc.Get("Str_Common_Discard"),
-					confirmDanger: true))
+					destructive: true))
 				return;
 
 			// The screen type is captured before the drawers close, so the rebuilt shell reopens
@@ -1465,7 +1465,7 @@ public partial class ShellViewModel : ObservableObject
 				_loc.Get("Str_Common_DiscardChangesTitle"),
 				_loc.Get("Str_Common_DiscardChangesMessage"),
 				_loc.Get("Str_Common_Discard"),
-				confirmDanger: true))
+				destructive: true))
 			return;
 
 		// An open cart or order is confirmed before the session ends, so the next user
@@ -1475,7 +1475,7 @@ public partial class ShellViewModel : ObservableObject
 			_loc.Get("Str_Account_LogoutCartTitle"),
 			_loc.Get(_cart.Target != null ? "Str_Account_LogoutOrderMessage" : "Str_Account_LogoutCartMessage"),
 			_loc.Get("Str_Nav_Logout"),
-			confirmDanger: true)) return;
+			destructive: true)) return;
 
 		// Drawers are closed top-down before the cart and session are cleared, and the login
 		// screen comes last.

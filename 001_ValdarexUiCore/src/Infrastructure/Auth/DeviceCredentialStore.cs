@@ -1,4 +1,5 @@
 using System.IO;
+using Valdarex.Ui.Core.Infrastructure.Instances;
 
 namespace Valdarex.Ui.Core.Infrastructure.Auth;
 
@@ -10,6 +11,12 @@ public sealed class DeviceCredentialStore
 {
     private readonly string _path;
     private readonly ISecretProtector _protector;
+
+    /// <summary>The store at this instance's server-credential file.</summary>
+    public DeviceCredentialStore(ISecretProtector protector)
+        : this(InstanceLocation.ServerCredentialPath, protector)
+    {
+    }
 
     public DeviceCredentialStore(string path, ISecretProtector protector)
     {

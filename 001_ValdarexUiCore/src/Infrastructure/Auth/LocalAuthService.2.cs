@@ -53,13 +53,15 @@ public class LocalAuthService
             .OrderBy(u => u.Name)
             .ToListAsync(ct);
 
-        return users.Select(u => new LocalUserSummary(
-            u.Id,
-            u.Name,
-            u.Email,
-            u.UserRoles.Select(ur => ur.Role?.Name).Where(n => !string.IsNullOrEmpty(n)).Cast<string>().ToArray(),
-            u.UserRoles.Any(ur => ur.Role is { IsSystem: true }),
-            u.MustChangePassword)).ToList();
+        return users.Select(u => (User: u, Role: u.UserRoles.Select(ur => ur.Role).FirstOrDefault(r => r is not null)))
+            .Select(x => new LocalUserSummary(
+                x.User.Id,
+                x.User.Name,
+                x.User.Email,
+                x.Role?.Name ?? string.Empty,
+                x.Role is { IsSystem: true },
+                !string.IsNullOrEmpty(x.User.PinHash),
+                x.User.PinLength ?? 0)).ToList();
     }
 
     /// <summary>

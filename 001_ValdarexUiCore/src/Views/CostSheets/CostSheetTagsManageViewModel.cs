@@ -120,7 +120,7 @@ public sealed partial class CostSheetTagsManageViewModel : ObservableObject, IDi
             _loc.Get("Str_CostSheet_TagDeleteConfirm"), row.SheetCount);
         if (!await _dialogs.ConfirmAsync(
                 _loc.Get("Str_CostSheet_TagDeleteTitle") + ": " + row.Tag.Name,
-                body, _loc.Get("Str_Common_Delete"), danger: true))
+                body, _loc.Get("Str_Common_Delete"), destructive: true))
             return;
         await _tags.DeleteAsync(row.Tag);
         Rows.Remove(row);

@@ -543,7 +543,9 @@ public partial class LoginViewModel : ObservableObject
             result.DeviceId,
             result.UserName,
             result.UserEmail,
-            result.PermissionKeys);
+            result.PermissionKeys,
+            string.Empty,
+            string.Empty);
         _targetResolver.Remember(new Valdarex.Ui.Core.Infrastructure.Auth.LoginTarget(result.OrganizationId, result.DeviceId));
 
         if (result.MustChangePassword && _passwordChanger is not null)

@@ -703,7 +703,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
         var messageKey = product.Active ? "Str_Products_ConfirmDeactivateMessage" : "Str_Products_ConfirmActivateMessage";
         // Only deactivation is shown as destructive; activation asks with a plain confirmation.
         var confirmed = await _dialogs.ConfirmAsync(Loc.Get(titleKey), Loc.Get(messageKey), Loc.Get("Str_Common_Confirm"),
-            isDestructive: product.Active);
+            destructive: product.Active);
         if (!confirmed) return;
 
         // The entity on the row is changed before saving; the row is then rebuilt around that same
