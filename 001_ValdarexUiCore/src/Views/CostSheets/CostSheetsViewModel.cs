@@ -222,7 +222,7 @@ public partial class CostSheetsViewModel : PagedListViewModelBase
     /// Called with the row offset and whether to append. It returns how many rows this call added
     /// and the total number of matching sheets.
     /// </summary>
-    protected override async Task<(int Loaded, int TotalCount)> LoadPageAsync(int skip, bool append)
+    protected override async Task<(int Loaded, int Total)> LoadPageAsync(int skip, bool append)
     {
         var filter = SelectedFilter?.Value ?? FilterAll;
         var chosenTags = memory.TagIds;

@@ -174,7 +174,7 @@ namespace Valdarex.Ui.Core.Views.Orders
             await ResetAndLoadAsync();
         }
 
-        protected override async Task<(int added, int totalCount)> LoadPageAsync(int skip, bool append)
+        protected override async Task<(int Loaded, int Total)> LoadPageAsync(int skip, bool append)
         {
             // The set of open states. Pending and the null option both query all three; for
             // example, choosing Pending also lists Confirmed and Ready sales.

@@ -286,7 +286,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
     /// The base class calls this with the offset to load from. When append is false the page
     /// replaces the visible rows; when true it extends them.
     /// </summary>
-    protected override async Task<(int itemCount, int totalCount)> LoadPageAsync(int skip, bool append)
+    protected override async Task<(int Loaded, int Total)> LoadPageAsync(int skip, bool append)
     {
         // The end date is inclusive: it runs to the last tick of that day.
         var page = await _packageRepo.GetPageAsync(
