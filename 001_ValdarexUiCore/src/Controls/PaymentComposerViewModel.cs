@@ -866,7 +866,7 @@ public partial class PaymentComposerViewModel(
     }
 
     /// <summary>The entered payments, as the checkout records them.</summary>
-    public IReadOnlyList<CheckoutPaymentLine> BuildLines(bool transferConfirmed)
+    public IReadOnlyList<CheckoutPaymentLine> BuildLines(bool transferConfirmed = false)
     {
         return Lines
             .Where(l => l.HasAmount)

@@ -4,4 +4,4 @@ namespace Valdarex.Ui.Core.Controls;
 /// One selectable entry of a sort combo.
 /// </summary>
 /// <param name="Descending">False sorts the field's values upward, true downward.</param>
-public record SortOption(string Value, string Label, bool Descending);
+public record SortOption(string Value, string Label, bool Descending = false);

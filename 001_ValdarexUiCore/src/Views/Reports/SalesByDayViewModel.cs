@@ -264,8 +264,8 @@ public partial class SalesByDayViewModel : ObservableObject, IDisposable
         var options = new List<SortOption>();
         if (byWeekday)
         {
-            options.Add(new SortOption("day", _loc.Get("Str_SalesByDay_SortWeekdayAsc"), descending: false));
-            options.Add(new SortOption("day", _loc.Get("Str_SalesByDay_SortWeekdayDesc"), descending: true));
+            options.Add(new SortOption("day", _loc.Get("Str_SalesByDay_SortWeekdayAsc"), Descending: false));
+            options.Add(new SortOption("day", _loc.Get("Str_SalesByDay_SortWeekdayDesc"), Descending: true));
             SortChoices.AddBoth(options, _loc, "average", "Str_SalesByDay_ColAveragePerDay", SortKind.Number);
         }
         else
