@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Valdarex.Auth.Constants;
 using Valdarex.Auth.Entities;
 using Valdarex.Ui.Core.Infrastructure.Data;
-using Valdarex.Ui.Core.Services;
 using Xunit;
 
 namespace Valdarex.Tests.Data;
@@ -16,34 +15,16 @@ namespace Valdarex.Tests.Data;
 /// </summary>
 public sealed class DatabaseBootstrapperTests : IDisposable
 {
-    private readonly string _path = Path.Combine(Path.GetTempPath(), $"valdarex-test-{Guid.NewGuid():N}.db");
-    private readonly ServiceProvider _services;
+    private readonly NewDatabaseFile _file = new();
 
-    public DatabaseBootstrapperTests()
-    {
-        var svc = new ServiceCollection();
-        svc.AddSingleton<ISessionService, SessionService>();
-        svc.AddDbContext<ValdarexDbContext>(
-            opts => SqliteOptions.UseValdarexSqlite(opts, $"Data Source={_path}"),
-            ServiceLifetime.Scoped,
-            ServiceLifetime.Scoped);
-        _services = svc.BuildServiceProvider();
-    }
-
-    public void Dispose()
-    {
-        _services.Dispose();
-        SqliteConnection.ClearAllPools();
-        foreach (var file in new[] { _path, _path + "-wal", _path + "-shm" })
-            File.Delete(file);
-    }
+    public void Dispose() => _file.Dispose();
 
     [Fact]
     public async Task A_new_file_gets_every_table_of_the_model_and_all_migrations()
     {
-        await DatabaseBootstrapper.MigrateAsync(_services);
+        await DatabaseBootstrapper.MigrateAsync(_file.Services);
 
-        using var scope = _services.CreateScope();
+        using var scope = _file.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<ValdarexDbContext>();
         var modelTables = db.Model.GetEntityTypes().Select(e => e.GetTableName()!).ToHashSet();
         var fileTables = Query("SELECT name FROM sqlite_master WHERE type = 'table'").Select(r => r[0]).ToHashSet();
@@ -56,10 +37,10 @@ public sealed class DatabaseBootstrapperTests : IDisposable
     [Fact]
     public async Task Roles_are_reconciled_with_the_catalog_and_a_second_run_changes_nothing()
     {
-        await DatabaseBootstrapper.MigrateAsync(_services);
+        await DatabaseBootstrapper.MigrateAsync(_file.Services);
         var org = Guid.NewGuid();
         var custom = Guid.NewGuid();
-        using (var scope = _services.CreateScope())
+        using (var scope = _file.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ValdarexDbContext>();
             var retired = new Permission { Id = Guid.NewGuid(), Key = "products.view", Description = "products.view" };
@@ -70,9 +51,9 @@ public sealed class DatabaseBootstrapperTests : IDisposable
             await db.SaveChangesAsync();
         }
 
-        await DatabaseBootstrapper.MigrateAsync(_services);
+        await DatabaseBootstrapper.MigrateAsync(_file.Services);
 
-        using (var scope = _services.CreateScope())
+        using (var scope = _file.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ValdarexDbContext>();
             var held = await db.RolePermissions
@@ -87,7 +68,7 @@ public sealed class DatabaseBootstrapperTests : IDisposable
         }
 
         var before = Dump();
-        await DatabaseBootstrapper.MigrateAsync(_services);
+        await DatabaseBootstrapper.MigrateAsync(_file.Services);
         Assert.Equal(before, Dump());
     }
 
@@ -107,7 +88,7 @@ public sealed class DatabaseBootstrapperTests : IDisposable
 
     private List<string[]> Query(string sql)
     {
-        using var connection = new SqliteConnection($"Data Source={_path}");
+        using var connection = new SqliteConnection($"Data Source={_file.Path}");
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = sql;

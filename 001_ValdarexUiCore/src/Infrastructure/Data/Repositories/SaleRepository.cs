@@ -7,6 +7,9 @@
  * detaches the failed aggregate and its pending change-log rows, then throws
  * SaleNumberCollisionException so the caller can renumber and retry.
  */
+using Valdarex.Catalog.Entities;
+using Valdarex.Inventory.Entities;
+using Valdarex.Inventory.Enums;
 using Valdarex.POS;
 using Valdarex.POS.Abstractions;
 using Valdarex.POS.Entities;
@@ -262,6 +265,44 @@ public partial class SaleRepository : ISaleRepository
         // Casting to int? makes an empty set give null, so the first sale of a device gets 1; a
         // maximum of 17 gives 18.
         return max.GetValueOrDefault() + 1;
+    }
+
+    // Ventas entregadas bajo el filtro por producto, tasa y venta al costo; con costo, los lotes
+    // que cada venta consumió (o el costo de ficha a la fecha de entrega). Un grupo sin costo
+    // conocido va como lote a costo 0, que deja el producto sin costo.
+    public async Task<ProductSalesData> GetProductSalesAsync(ProductSalesFilter filter, bool withCost,
+        CancellationToken ct = default, ISheetUnitCosts? sheetCosts = null)
+    {
+        IQueryable<SaleItem> items = _db.Set<SaleItem>().AsNoTracking().Where(i => i.ProductId != null);
+        if (filter.CategoryId is { } categoryId)
+            items = items.Where(i => _db.Set<Product>().Any(p => p.Id == i.ProductId && p.CategoryId == categoryId));
+        var lines = await items
+            .Join(DeliveredUnder(filter), i => i.SaleId, s => s.Id,
+                (i, s) => new { i.ProductId, i.SaleId, Quantity = i.Quantity * i.UnitsPerItem, i.Subtotal, Rate = s.AppliedExchangeRate, s.AtCost, s.DeliveredAt })
+            .ToListAsync(ct);
+        var sales = lines.GroupBy(x => (x.ProductId, x.Rate, x.AtCost))
+            .Select(g => new ProductSalesRaw(g.Key.ProductId, g.Key.Rate, g.Sum(x => x.Quantity), g.Sum(x => x.Subtotal),
+                g.Select(x => x.SaleId).Distinct().Count(), g.Key.AtCost))
+            .ToList();
+        if (!withCost) return new ProductSalesData(sales, []);
+
+        var saleIds = lines.Select(x => x.SaleId).Distinct().ToList();
+        var movements = (await _db.Set<LotMovement>().AsNoTracking().Include(m => m.Lot)
+                .Where(m => m.Type == LotMovementType.Sale && m.ReferenceId != null && saleIds.Contains(m.ReferenceId.Value))
+                .ToListAsync(ct))
+            .ToLookup(m => (m.ReferenceId!.Value, m.Lot.ProductId));
+        var costs = new List<ProductCostRaw>();
+        foreach (var g in lines.GroupBy(x => (x.SaleId, ProductId: x.ProductId!.Value, x.DeliveredAt)))
+        {
+            var units = g.Sum(x => x.Quantity);
+            if (g.Key.DeliveredAt is { } at && sheetCosts?.UnitCostAt(g.Key.ProductId, at) is { } sheetCost && sheetCost > 0m)
+                costs.Add(new ProductCostRaw(g.Key.ProductId, sheetCost, 1m, units));
+            else if (movements[(g.Key.SaleId, g.Key.ProductId)].ToList() is { Count: > 0 } used)
+                costs.AddRange(used.Select(m => new ProductCostRaw(g.Key.ProductId, m.Lot.FinalUnitCost, m.Lot.AppliedRate, -m.Quantity)));
+            else
+                costs.Add(new ProductCostRaw(g.Key.ProductId, 0m, 1m, units));
+        }
+        return new ProductSalesData(sales, costs);
     }
 
     // Tickets entregados de un producto bajo el filtro: una fila por venta, con la
