@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Valdarex.Auth.Constants;
 using Valdarex.Auth.Entities;
+using Valdarex.Ui.Core.Infrastructure.Auth;
 using Valdarex.Ui.Core.Infrastructure.Data;
 using Xunit;
 
@@ -65,6 +66,25 @@ public sealed class DatabaseBootstrapperTests : IDisposable
             Assert.Equal(["catalog.view"], held.Where(h => h.Name == "Counter").Select(h => h.Key));
             Assert.True(await db.Roles.AnyAsync(r => r.IsSystem && r.Name == "WarehouseKeeper"));
             Assert.Equal(PermissionKeys.All.Order(), (await db.Permissions.Select(p => p.Key).ToListAsync()).Order());
+        }
+
+        var before = Dump();
+        await DatabaseBootstrapper.MigrateAsync(_file.Services);
+        Assert.Equal(before, Dump());
+    }
+
+    [Fact]
+    public async Task The_start_after_a_local_install_leaves_the_new_business_as_provisioned()
+    {
+        await DatabaseBootstrapper.MigrateAsync(_file.Services);
+        using (var scope = _file.Services.CreateScope())
+        {
+            var install = new LocalInstallService(
+                scope.ServiceProvider.GetRequiredService<ValdarexDbContext>(),
+                new BcryptPasswordHasher(),
+                new DeviceConfigService(_file.Path + ".device.json"),
+                new LocalTokenStore(_file.Path + ".session.json"));
+            await install.ProvisionLocalAsync("Mi negocio", "Admin", "admin@example.com", "Secret-123");
         }
 
         var before = Dump();

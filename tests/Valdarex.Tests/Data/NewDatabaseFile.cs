@@ -28,7 +28,7 @@ public sealed class NewDatabaseFile : IDisposable
     {
         Services.Dispose();
         SqliteConnection.ClearAllPools();
-        foreach (var file in new[] { Path, Path + "-wal", Path + "-shm" })
+        foreach (var file in new[] { Path, Path + "-wal", Path + "-shm", Path + ".device.json", Path + ".session.json" })
             File.Delete(file);
     }
 }
