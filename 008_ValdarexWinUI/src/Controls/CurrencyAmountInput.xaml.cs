@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Windows.System;
 using Valdarex.WinUI.Services;
+using Valdarex.Ui.Core.Formatting;
 
 namespace Valdarex.WinUI.Controls;
 
@@ -59,7 +60,7 @@ public sealed partial class CurrencyAmountInput : UserControl
         amount.ToString("N2", CultureInfo.CurrentCulture);
 
     private static bool TryParse(string? text, out decimal value) =>
-        NumberText.TryParse(text, out value);
+        DecimalInput.TryParse(text, out value);
 
     private void OnAmountChanged()
     {

@@ -1,6 +1,9 @@
 using System.Windows.Input;
 
+using System.Globalization;
+
 using Valdarex.Ui.Core.Controls;
+using Valdarex.Ui.Core.Formatting;
 using Valdarex.WinUI.Services;
 
 using Microsoft.UI.Xaml;
@@ -104,7 +107,7 @@ public sealed partial class QuantityStepper : UserControl
     public string QuantityText(object quantity)
     {
         if (quantity is decimal value)
-            return NumberText.Quantity(value);
+            return CatalogTextFormat.Quantity(value, CultureInfo.CurrentCulture);
 
         return quantity?.ToString() ?? string.Empty;
     }
@@ -173,7 +176,7 @@ public sealed partial class QuantityStepper : UserControl
 
         this._editing = false;
         var value = 0m;
-        if ((this.EmptyMeansZero && string.IsNullOrWhiteSpace(this.QuantityBox.Text)) || NumberText.TryParse(this.QuantityBox.Text, out value))
+        if ((this.EmptyMeansZero && string.IsNullOrWhiteSpace(this.QuantityBox.Text)) || DecimalInput.TryParse(this.QuantityBox.Text, out value))
         {
             if (!(this.Quantity is decimal current && current == value))
             {
