@@ -10,6 +10,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Console;
 using Valdarex.Licensing.Abstractions;
 using Valdarex.Ui.Core.DependencyInjection;
 using Valdarex.Ui.Core.Infrastructure.Auth;
@@ -81,6 +82,8 @@ public static class HeadlessHost
             {
                 log.AddProvider(new FileLoggerProvider(FileLogWriter.Default));
                 log.AddFilter<FileLoggerProvider>(null, LogLevel.Warning);
+                // The WinUI program has no console to log to; here the console is the screen.
+                log.AddFilter<ConsoleLoggerProvider>(null, LogLevel.None);
             })
             .ConfigureServices((ctx, svc) =>
             {
