@@ -362,6 +362,16 @@ public partial class PaymentComposerViewModel(
         AfterLineChanged(null);
     }
 
+    /// <summary>A new total for the open composition: the absorbing line takes up the difference.</summary>
+    public void ApplyTotal(decimal total)
+    {
+        Total = total;
+        AfterLineChanged(null);
+    }
+
+    /// <summary>Whether any line carries an amount.</summary>
+    public bool HasPayment => Lines.Any(l => l.HasAmount);
+
     /// <summary>Re-keys every line to fresh rates, leaving the amounts as they were entered.</summary>
     public void ApplyRates(IReadOnlyDictionary<Guid, decimal> ratesToBase)
     {
@@ -765,6 +775,7 @@ public partial class PaymentComposerViewModel(
 
     private void NotifyTotalsChanged()
     {
+        OnPropertyChanged(nameof(HasPayment));
         OnPropertyChanged(nameof(PaidBase));
         OnPropertyChanged(nameof(Remaining));
         OnPropertyChanged(nameof(Change));
