@@ -14,12 +14,6 @@ public enum DrawerStackMode
     Replace
 }
 
-public enum DrawerWidth
-{
-    Standard,
-    Wide
-}
-
 /// <summary>Shows views in the side drawer of the shell.</summary>
 public interface IDrawerHost
 {
