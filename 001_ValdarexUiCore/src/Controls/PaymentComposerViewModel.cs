@@ -285,13 +285,15 @@ public partial class PaymentComposerViewModel(
     /// Which currency the order is charged in, when that is not simply the first one tagged
     /// <see cref="Currency.IsBase"/>.
     /// </param>
+    /// <param name="cashOnly">Whether only cash is taken: no account is offered for transfers.</param>
     public void Initialize(
         decimal total,
         IReadOnlyList<Currency> currencies,
         IReadOnlyDictionary<Guid, decimal> ratesToBase,
         IReadOnlyList<PaymentAccount> paymentAccounts,
         bool allowUnderpayment = false,
-        Currency? targetCurrency = null)
+        Currency? targetCurrency = null,
+        bool cashOnly = false)
     {
         _allowUnderpayment = allowUnderpayment;
         Total = total;
@@ -328,7 +330,7 @@ public partial class PaymentComposerViewModel(
         Guid[] allowing = [.. currencies.Where(c => c.AllowsTransfer).Select(c => c.Id)];
         _accounts.Clear();
         _accounts.AddRange(paymentAccounts
-            .Where(a => a.Active && allowing.Contains(a.CurrencyId) && _rates.ContainsKey(a.CurrencyId))
+            .Where(a => !cashOnly && a.Active && allowing.Contains(a.CurrencyId) && _rates.ContainsKey(a.CurrencyId))
             .OrderByDescending(a => a.IsDefault));
 
         foreach (var existing in Lines)
