@@ -269,6 +269,9 @@ public partial class PaymentComposerViewModel(
     public string PaymentError => Lines.Select(l => l.Error).FirstOrDefault(e => e.Length > 0) ?? string.Empty;
 
     /// <summary>True when the order can be finished: nothing amiss and nothing still owed (unless underpayment is allowed).</summary>
+    /// <summary>Whether any line holds an amount yet.</summary>
+    public bool HasPayment => PaidBase > 0;
+
     public bool IsBalanced => PaymentError.Length == 0 && (_allowUnderpayment ? PaidBase > 0 : PaidBase >= Total);
 
     /// <summary>
@@ -359,6 +362,13 @@ public partial class PaymentComposerViewModel(
         RefreshAccountOptions();
         OnPropertyChanged(nameof(HasCurrencyChoices));
         OnPropertyChanged(nameof(CanTransfer));
+        AfterLineChanged(null);
+    }
+
+    /// <summary>Takes a new total on an open step; the absorber line takes up the difference.</summary>
+    public void ApplyTotal(decimal total)
+    {
+        Total = total;
         AfterLineChanged(null);
     }
 
@@ -766,6 +776,7 @@ public partial class PaymentComposerViewModel(
         OnPropertyChanged(nameof(Remaining));
         OnPropertyChanged(nameof(Change));
         OnPropertyChanged(nameof(IsBalanced));
+        OnPropertyChanged(nameof(HasPayment));
         OnPropertyChanged(nameof(PaymentError));
         OnPropertyChanged(nameof(ReferenceLine));
         OnPropertyChanged(nameof(ReferenceCurrencyCode));
@@ -863,7 +874,7 @@ public partial class PaymentComposerViewModel(
     }
 
     /// <summary>The entered payments, as the checkout records them.</summary>
-    public IReadOnlyList<CheckoutPaymentLine> BuildLines(bool transferConfirmed)
+    public IReadOnlyList<CheckoutPaymentLine> BuildLines(bool transferConfirmed = false)
     {
         return Lines
             .Where(l => l.HasAmount)

@@ -70,6 +70,7 @@ using Valdarex.Ui.Core.Views.Stock;
 using Valdarex.Ui.Core.Views.Transfers;
 using Valdarex.Ui.Core.Views.Users;
 using Valdarex.Ui.Core.Views.WriteOffs;
+using Valdarex.Ui.Core.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

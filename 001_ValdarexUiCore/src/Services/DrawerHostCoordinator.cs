@@ -111,7 +111,7 @@ public sealed class DrawerHostCoordinator : IDrawerHost
 
         var confirmed = await _serviceProvider.GetRequiredService<IDialogService>()
             .ConfirmAsync(_loc.Get("Str_Common_DiscardChangesTitle"), _loc.Get("Str_Common_DiscardChangesMessage"),
-                _loc.Get("Str_Common_Discard"), isDanger: true);
+                _loc.Get("Str_Common_Discard"), destructive: true);
         if (!confirmed) return false;
 
         top.RequestClose?.Invoke(false);

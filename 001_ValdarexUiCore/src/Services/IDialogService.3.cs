@@ -18,7 +18,8 @@ public record CheckoutResult(
     IReadOnlyList<CheckoutPaymentLine> Payments,
     decimal Change,
     Guid? CustomerId,
-    Guid? SaleId = null);
+    Guid? SaleId = null,
+    bool KeepOpen = false);
 
 /// <summary>Línea del ticket: nombre del producto, cantidad, precio unitario y subtotal.</summary>
 public record ReceiptLineItem(string ProductName, decimal Quantity, decimal UnitPrice, decimal Subtotal);

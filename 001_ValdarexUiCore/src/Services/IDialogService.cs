@@ -154,12 +154,12 @@ public interface IDialogService
     ///
     /// <para>
     /// <paramref name="confirmLabel"/> is the verb; the button otherwise answers "OK" to a question
-    /// that was never asked. <paramref name="isDanger"/> paints it red, and only for the deletes and
+    /// that was never asked. <paramref name="destructive"/> paints it red, and only for the deletes and
     /// cancels that genuinely cannot be taken back: a button that is red for everything is red for
     /// nothing.
     /// </para>
     /// </summary>
-    Task<bool> ConfirmAsync(string title, string message, string confirmLabel, bool isDanger = false);
+    Task<bool> ConfirmAsync(string title, string message, string confirmLabel, bool destructive = false);
 
     /// <summary>A message with a single button labelled <paramref name="okLabel"/>.</summary>
     Task AlertAsync(string title, string message, string okLabel);

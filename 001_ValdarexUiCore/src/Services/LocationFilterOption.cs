@@ -13,7 +13,7 @@ public sealed record LocationFilterOption(Guid? LocationId, string Label);
 /// <param name="HasSaved">Whether the remembered place was found, including `null` for
 /// "everywhere".</param>
 public sealed record ViewingPlaces(
-    IReadOnlyList<Inventory.Entities.Location> Places,
+    IReadOnlyList<Valdarex.Inventory.Entities.Location> Places,
     Guid? OwnLocation,
     Guid? Saved,
     bool HasSaved);

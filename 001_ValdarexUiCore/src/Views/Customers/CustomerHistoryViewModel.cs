@@ -60,7 +60,7 @@ public partial class CustomerHistoryViewModel : PagedListViewModelBase, IDialogV
         await ResetAndLoadAsync();
     }
 
-    protected override async Task<(int PageCount, int TotalCount)> LoadPageAsync(int skip, bool append)
+    protected override async Task<(int Loaded, int Total)> LoadPageAsync(int skip, bool append)
     {
         var page = await _sales.GetByCustomerAsync(_session.OrganizationId, _customerId, skip, PageSize);
 

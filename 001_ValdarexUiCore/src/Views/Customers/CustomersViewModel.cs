@@ -100,9 +100,9 @@ public partial class CustomersViewModel : PagedListViewModelBase
     {
         if (_sales is null || _currencies is null) return;
         var open = await _sales.GetOpenAsync(_session.OrganizationId);
-        // Unusable currencies are included so that sales in them still resolve a code. An unknown
+        // Inactive currencies are included so that sales in them still resolve a code. An unknown
         // currency id gets an empty code.
-        var all = await _currencies.GetAllAsync(_session.OrganizationId, includeUnusable: true);
+        var all = await _currencies.GetAllAsync(_session.OrganizationId, includeInactive: true);
         var codes = all.ToDictionary(c => c.Id, c => c.Code);
         var summary = new Dictionary<Guid, string>();
         // Sales without a customer are skipped.
@@ -136,7 +136,7 @@ public partial class CustomersViewModel : PagedListViewModelBase
     public async Task InitializeAsync()
     {
         // A pending handoff aimed at customers pre-fills the search text before the first load.
-        var fromSearch = _searchHandoff?.TakePending(SearchTarget.Customers);
+        var fromSearch = _searchHandoff?.TakePending(SearchTarget.Customer);
         if (fromSearch is not null) SearchText = fromSearch.Text;
         // Clearing first keeps the options from doubling if InitializeAsync runs again.
         SortOptions.Clear();
@@ -240,7 +240,7 @@ public partial class CustomersViewModel : PagedListViewModelBase
         var ok = await _dialogs.ConfirmAsync(
             Loc.Get("Str_Customers_ConfirmDeleteTitle"),
             string.Format(CultureInfo.CurrentCulture, Loc.Get("Str_Customers_ConfirmDeleteMessage"), row.Name),
-            confirmText: Loc.Get("Str_Common_Delete"), destructive: true);
+            Loc.Get("Str_Common_Delete"), destructive: true);
         if (!ok) return;
         await _customers.DeleteAsync(row.Id);
         // The audit text uses the row's name, because the entity was deleted on the line above.

@@ -14,7 +14,6 @@ using Valdarex.POS;
 using Valdarex.POS.Abstractions;
 using Valdarex.POS.Entities;
 using Valdarex.POS.Enums;
-using Valdarex.Ui.Core.Authorization;
 using Valdarex.Ui.Core.Controls;
 using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Localization;
@@ -139,6 +138,26 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
 
     private string Amount(decimal amount, Guid currencyId) =>
         ($"{amount.ToString("N2", System.Globalization.CultureInfo.CurrentCulture)} " + Code(currencyId)).TrimEnd();
+
+    /// <summary>
+    /// One listed expense: its amount as typed, and what it takes out of the range in the base
+    /// currency. Only a row of a series that still repeats may be stopped.
+    /// </summary>
+    private ExpenseRow RowOf(Expense e, DateOnly from, DateOnly to, HashSet<Guid> repeating)
+    {
+        var inPeriod = ExpenseAllocation.AmountIn(e, from, to);
+        var isFixed = e.FixedSeriesId is { } series && repeating.Contains(series);
+        return new ExpenseRow(e,
+            e.Date.ToString("d", System.Globalization.CultureInfo.CurrentCulture),
+            e.Description,
+            e.Category?.Name ?? string.Empty,
+            e.FixedSeriesId is null ? string.Empty : RecurrenceLabels.OfText(e.Recurrence, loc),
+            Amount(e.Amount, e.CurrencyId),
+            ($"{inPeriod.ToString("N2", System.Globalization.CultureInfo.CurrentCulture)} " + BaseCode).TrimEnd(),
+            inPeriod,
+            isFixed,
+            isFixed && HasExpensesManage);
+    }
 
     partial void OnSelectedSortChanged(SortOption? value)
     {
@@ -413,7 +432,7 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
                 loc.Get("Str_Expenses_DeleteAndStop"));
             // Closing the choice dialog cancels. The second option also stops the series, and the
             // first deletes only this entry.
-            if (choice == ConfirmChoice.None) return;
+            if (choice == ConfirmChoice.Cancel) return;
             stopSeries = choice == ConfirmChoice.Second;
         }
         else

@@ -118,7 +118,7 @@ public partial class RegisterFixedExpensesDialogViewModel : ObservableObject, ID
     {
         // Both conditions must hold: a monthly expense whose rule is weekly, daily or unreadable
         // still shows its day.
-        return head.Period == ExpensePeriod.Monthly
+        return head.Period == ExpensePeriod.Month
             && RecurrenceRule.TryParse(head.Recurrence, out var rule)
             && rule.Frequency == RecurrenceFrequency.Monthly;
     }
@@ -161,11 +161,11 @@ public partial class RegisterFixedExpensesDialogViewModel : ObservableObject, ID
     {
         // A monthly series is dated by its month name and any other by its full day; the wording
         // key follows the same split plus whether the series is deleted, giving four keys.
-        var period = head.Period == ExpensePeriod.Monthly
+        var period = head.Period == ExpensePeriod.Month
             ? FixedExpensesNotice.MonthName(head.Date, _loc)
             : DayText(head.Date);
 
-        var key = head.Period == ExpensePeriod.Monthly
+        var key = head.Period == ExpensePeriod.Month
             ? head.IsDeleted ? "Str_Expenses_LastMonthDeleted" : "Str_Expenses_LastMonth"
             : head.IsDeleted ? "Str_Expenses_LastDayDeleted" : "Str_Expenses_LastDay";
 

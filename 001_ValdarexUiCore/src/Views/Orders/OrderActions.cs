@@ -137,7 +137,7 @@ public sealed class OrderActions
             {
                 // Stock for the line is looked up for the product, or its pack when there is one,
                 // in the map read above.
-                var (_, stock, _) = PosCartStock.For(product, pack, stocks);
+                var (_, stock) = PosCartStock.For(product, pack, stocks);
                 // The recorded unit price is passed rather than the catalog price, and description
                 // and quantity are then overwritten from the order line.
                 lines.Add(new CartItem(product, pack, item.UnitPrice, stock, currencyCode)
@@ -180,9 +180,9 @@ public sealed class OrderActions
             return false;
         }
 
-        // prefillFull is the inverse of closeAfter; a null result means the dialog was dismissed
+        // canDeliver is the inverse of closeAfter; a null result means the dialog was dismissed
         // and nothing is recorded.
-        var result = await _dialogs.ShowOrderPaymentDialogAsync(row, shift.Id, prefillFull: !closeAfter);
+        var result = await _dialogs.ShowOrderPaymentDialogAsync(row, shift.Id, canDeliver: !closeAfter);
         if (result == null) return false;
 
         foreach (var payment in result.Payments)

@@ -98,7 +98,7 @@ public partial class OrderPaymentDialogViewModel : ObservableObject, IDialogView
         var orderCurrency = currencies.FirstOrDefault(c => c.Id == row.Sale.CurrencyId);
         Composer.Initialize(
             row.Balance, currencies, ratesToOrderCurrency, accounts,
-            cashOnly: true, orderCurrency: orderCurrency);
+            allowUnderpayment: true, targetCurrency: orderCurrency);
     }
 
     private bool CanConfirm() => Composer.IsBalanced;

@@ -174,11 +174,11 @@ namespace Valdarex.Ui.Core.Views.Orders
             await ResetAndLoadAsync();
         }
 
-        protected override async Task<(int added, int totalCount)> LoadPageAsync(int skip, bool append)
+        protected override async Task<(int Loaded, int Total)> LoadPageAsync(int skip, bool append)
         {
             // The set of open states. Pending and the null option both query all three; for
-            // example, choosing Pending also lists Confirmed and Ready sales.
-            var statuses = new[] { SaleFulfilment.Pending, SaleFulfilment.Confirmed, SaleFulfilment.Ready };
+            // example, choosing Pending also lists InProgress and Ready sales.
+            var statuses = new[] { SaleFulfilment.Pending, SaleFulfilment.InProgress, SaleFulfilment.Ready };
             // Any other chosen status is queried alone; for example, Delivered gives the filter
             // [Delivered].
             IReadOnlyList<SaleFulfilment> filter = SelectedStatus?.Value is { } st && st != SaleFulfilment.Pending

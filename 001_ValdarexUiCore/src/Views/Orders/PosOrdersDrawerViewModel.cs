@@ -51,7 +51,7 @@ public class SaleRow(Valdarex.POS.Entities.Sale sale, string customerName, strin
     /// <summary>
     /// Gets the path that opens the sale's customer, or null where there is no customer to open.
     /// </summary>
-    public Func<Task>? OpenCustomer { get; init; }
+    public Func<Task>? OpenCustomer { get; set; }
 
     /// <summary>
     /// Gets a value indicating whether there is a customer to open — the action is offered
@@ -367,7 +367,7 @@ public partial class PosOrdersDrawerViewModel : ObservableObject, IDialogViewMod
 
         // Edit does not go through RunAsync, so the list is not reloaded; on true the drawer
         // closes instead, and on false nothing happens and the drawer stays open.
-        if (await _actions.LoadIntoCartAsync(row))
+        if (await _actions.LoadIntoCartAsync(row, navigate: false))
         {
             // Set as well as passed, so Changed agrees with the value RequestClose carries.
             Changed = true;

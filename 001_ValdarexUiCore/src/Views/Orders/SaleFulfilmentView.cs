@@ -17,7 +17,7 @@ public static class SaleFulfilmentView
     /// decides what to show, warn or offer reads the status through here, never the raw
     /// value, so the row and the filter can't disagree about what's shown.
     /// </remarks>
-    public static SaleFulfilment Presented(SaleFulfilment status) => status is SaleFulfilment.Confirmed or SaleFulfilment.Prepared
+    public static SaleFulfilment Presented(SaleFulfilment status) => status is SaleFulfilment.InProgress or SaleFulfilment.Ready
         ? SaleFulfilment.Pending
         : status;
 

@@ -26,6 +26,16 @@ public partial class CartItem : ObservableObject
     }
 
     /// <summary>The standalone-line constructor — no product behind the description.</summary>
+    /// <summary>A product line sold as <paramref name="pack"/> when one is given: Product stays the
+    /// unit product and each item takes the pack's units.</summary>
+    public CartItem(Product product, Product? pack, decimal unitPrice, decimal? availableStock,
+        string currencyCode)
+        : this(product, unitPrice, availableStock, currencyCode)
+    {
+        Pack = pack;
+        if (pack is not null) Description = pack.Name;
+    }
+
     public CartItem(string description, decimal quantity, decimal unitPrice,
         string currencyCode)
     {
@@ -37,6 +47,14 @@ public partial class CartItem : ObservableObject
 
     /// <summary>The catalogued product, or <c>null</c> for a standalone line.</summary>
     public Product? Product { get; }
+
+    public Product? Pack { get; }
+
+    /// <summary>Units of the product that one item of this line takes.</summary>
+    public decimal UnitsPerPack => Pack?.UnitsPerPack ?? 1m;
+
+    /// <summary>The product's stock in units, as the grid last read it.</summary>
+    public decimal? UnitsOnHand { get; set; }
 
     /// <summary>The on-hand stock that was checked when the product was added, or
     /// <c>null</c> for a standalone line.</summary>

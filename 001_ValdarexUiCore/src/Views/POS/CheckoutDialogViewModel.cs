@@ -157,7 +157,7 @@ public partial class CheckoutDialogViewModel : ObservableObject, IDialogViewMode
             Customers.Add(created);
             SelectedCustomer = created;
         });
-        Composer.Initialize(total, currencies, ratesToBase, paymentAccounts, skipZeroLines: false);
+        Composer.Initialize(total, currencies, ratesToBase, paymentAccounts);
         OnPropertyChanged(nameof(Total));
         OnPropertyChanged(nameof(BaseCurrencyCode));
     }

@@ -12,6 +12,7 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Valdarex.Audit;
 using Valdarex.Audit.Abstractions;
 using Valdarex.Catalog;
 using Valdarex.Catalog.Abstractions;
@@ -550,17 +551,17 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware, IDisp
 
         // Each setting is read on every initialise, so a change made elsewhere takes effect the
         // next time the counter is entered.
-        var policy = await settingsRepo.GetAsync(orgId, section: "app", key: "pos_out_of_stock");
+        var policy = await settingsRepo.GetAsync(orgId, "app", "pos_out_of_stock");
         _outOfStockMode = PosStockPolicy.Parse(policy?.Payload);
 
-        var freeLinesSetting = await settingsRepo.GetAsync(orgId, section: "app", key: "pos_free_lines");
-        var editLinesSetting = await settingsRepo.GetAsync(orgId, section: "app", key: "pos_edit_lines");
+        var freeLinesSetting = await settingsRepo.GetAsync(orgId, "app", "pos_free_lines");
+        var editLinesSetting = await settingsRepo.GetAsync(orgId, "app", "pos_edit_lines");
         _freeLinesEnabled = PosLineOptions.Parse(freeLinesSetting?.Payload);
         _editLinesEnabled = PosLineOptions.Parse(editLinesSetting?.Payload);
 
-        var useOrdersSetting = await settingsRepo.GetAsync(orgId, section: "app", key: "use_orders");
+        var useOrdersSetting = await settingsRepo.GetAsync(orgId, "app", "use_orders");
         _useOrders = PosLineOptions.ParseUseOrders(useOrdersSetting?.Payload);
-        var useCustomersSetting = await settingsRepo.GetAsync(orgId, section: "app", key: "use_customers");
+        var useCustomersSetting = await settingsRepo.GetAsync(orgId, "app", "use_customers");
         _useCustomers = PosLineOptions.ParseUseCustomers(useCustomersSetting?.Payload);
 
         // The settings just read change which actions are offered, so their properties and
@@ -1099,7 +1100,7 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware, IDisp
                 Total = CartTotal,
                 DueDate = answer.DueDate,
                 Notes = answer.Notes,
-                Fulfilment = SaleFulfilment.Undelivered,
+                Fulfilment = SaleFulfilment.Pending,
                 AtCost = IsAtCost,
             };
             // Each cart line becomes a sale line carrying the new order's id. A free line has no
@@ -1111,7 +1112,7 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware, IDisp
             // The audit entry is written only after the order is stored. If CreateAsync throws,
             // the catch below reports the error and no entry is written.
             await auditLogger.LogAsync("order.created",
-                message: string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Audit_OrderCreated"), order.Sequence),
+                AuditCategory.Data, string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Audit_OrderCreated"), order.Sequence),
                 entityType: nameof(Sale), entityId: order.Id);
 
             // Worked out before the cart is cleared. It needs both the cashier's request and an
@@ -1307,7 +1308,7 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware, IDisp
                 await saleService.CancelAsync(order.Id, session.UserId,
                     loc.Get("Str_POS_OrderCancelledByWriteOff"));
                 await auditLogger.LogAsync("order.cancelled",
-                    message: string.Format(CultureInfo.CurrentCulture,
+                    AuditCategory.Data, string.Format(CultureInfo.CurrentCulture,
                         loc.Get("Str_Audit_OrderCancelled"), order.Sequence),
                     entityType: nameof(Sale), entityId: order.Id);
             }
@@ -1490,7 +1491,7 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware, IDisp
 
         if (audit)
             await auditLogger.LogAsync("order.updated",
-                message: string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Audit_OrderUpdated"), order.Sequence),
+                AuditCategory.Data, string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Audit_OrderUpdated"), order.Sequence),
                 entityType: nameof(Sale), entityId: order.Id);
 
         return order;
@@ -1614,7 +1615,7 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware, IDisp
             NotifyCartChanged();
             // A sale still waiting for a payment says so. Otherwise the message shows the sale
             // number, plus the change when the dialog worked some out.
-            StatusMessage = sale.PaymentState == PaymentState.Awaiting
+            StatusMessage = sale.PaymentState == PaymentState.PendingConfirmation
                 ? loc.Get("Str_POS_Transfer_Waiting")
                 : checkout.Change > 0m
                     ? string.Format(loc.Get("Str_POS_SaleOkChange"), SalePresentation.Number(sale), $"{checkout.Change:N2} {_cupCode}")
@@ -1624,7 +1625,7 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware, IDisp
 
             // A sale still awaiting payment is announced to the pending-payments monitor straight
             // away.
-            if (sale.PaymentState == PaymentState.Awaiting)
+            if (sale.PaymentState == PaymentState.PendingConfirmation)
                 await pendingPayments.RefreshAsync();
 
             // Printing is not awaited. It works from the snapshot, because the cart has already

@@ -115,7 +115,7 @@ public sealed partial class AdjustPriceDialogViewModel : ObservableObject, IDial
 
         // Rounding step for the editor's price suggestions.
         var stepSetting = await _settings.GetAsync(orgId, "app", "price_rounding_step");
-        var step = PriceRounding.ParseStep(stepSetting?.Payload);
+        var step = Valdarex.Finance.PriceRounding.ParseStep(stepSetting?.Payload);
 
         // The cost/margin formula and the product's cost breakdown under it.
         var formulaSetting = await _settings.GetAsync(orgId, "app", "cost_margin_formula");

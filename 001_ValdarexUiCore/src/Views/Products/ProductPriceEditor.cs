@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Valdarex.Catalog.Entities;
 using Valdarex.Finance;
+using Valdarex.Recipes;
 using Valdarex.Recipes.Abstractions;
 using Valdarex.Recipes.Entities;
 using Valdarex.Recipes.Enums;
@@ -43,6 +44,44 @@ public sealed class ProductPriceEditor
     public bool RealignsOnSave { get; set; }
 
     public string StateKey => Section.StateKey;
+
+    /// <summary>
+    /// Seeds the grid for one product: a row per active currency holding the stored base price and
+    /// its conversions, with the row the price was entered in as the reference. Suggestions follow
+    /// the unit cost under <paramref name="formula"/>, in the base currency.
+    /// </summary>
+    public void Initialize(Guid organizationId, IReadOnlyList<Currency> currencies, ProductPrice? own,
+        decimal? unitCost, CostMarginFormula formula, IReadOnlyDictionary<Guid, decimal> ratesToBase,
+        decimal step, ProductCostBreakdown? breakdown)
+    {
+        _organizationId = organizationId;
+        _baseCurrency = currencies.FirstOrDefault(c => c.IsBase);
+        _own = own;
+        _ratesToBase = ratesToBase;
+        _step = step;
+        var cost = breakdown?.TodayAt(breakdown.LotCurrencyId is { } lot ? RateOf(lot) : null) ?? unitCost ?? 0m;
+        Section.Configure(new SalePriceSectionHost
+        {
+            LandedUnitCostAsync = () => Task.FromResult(cost),
+            CostCurrencyId = () => cost > 0 ? _baseCurrency?.Id : null,
+            ConvertPriceAsync = (amount, from, to) => Task.FromResult(Convert(amount, from, to)),
+            PriceFromMarginAsync = (c, margin) => PriceFromMarginAsync(c, margin, formula),
+            MarginFromPrice = (_, _) => null,
+            RoundingStep = step,
+        });
+        Section.Programmatic(() =>
+        {
+            Section.Rebuild(currencies.Where(c => c.Active));
+            if (own is null || _baseCurrency is null) return;
+            var baseRow = Section.SalePrices.FirstOrDefault(r => r.CurrencyId == _baseCurrency.Id);
+            var anchor = Section.SalePrices.FirstOrDefault(r => r.CurrencyId == own.EnteredCurrencyId);
+            baseRow?.ApplySuggested(own.Price);
+            if (anchor is not null && own.EnteredAmount is { } entered) anchor.ApplySuggested(entered);
+            FillFollowers(own.Price, _baseCurrency.Id, [.. new[] { baseRow, anchor }.OfType<SalePriceRow>()]);
+            Section.RestoreFixed(anchor?.CurrencyId ?? _baseCurrency.Id);
+        });
+        Section.ResetEdited();
+    }
 
     /// <summary>The own-price row to store, or <see langword="null"/> when the tab keeps none.</summary>
     public ProductPriceBuild TryBuild(Guid productId)

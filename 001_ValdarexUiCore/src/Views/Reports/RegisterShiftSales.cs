@@ -49,14 +49,14 @@ public static class RegisterShiftSales
         IEnumerable<Sale> shiftSales,
         IEnumerable<SalePayment> shiftPayments)
     {
-        // The boolean key puts first the sales whose payment was voided but whose fulfilment is
-        // not Anulado, because true sorts above false when descending. Within each group the
+        // The boolean key puts first the sales that stand unpaid but whose fulfilment is not
+        // Cancelled, because true sorts above false when descending. Within each group the
         // newest CreatedAt comes first. Sales matching neither shift id are dropped, whatever list
         // the caller passed.
         var touching = shiftSales
             .Where(s => Touches(s, shiftId))
-            .OrderByDescending(s => s.PaymentState == PaymentState.Voided
-                                 && s.Fulfilment != SaleFulfilment.Anulado)
+            .OrderByDescending(s => s.PaymentState == PaymentState.Unpaid
+                                 && s.Fulfilment != SaleFulfilment.Cancelled)
             .ThenByDescending(s => s.CreatedAt)
             .ToList();
 
@@ -76,7 +76,7 @@ public static class RegisterShiftSales
         // A payment still awaiting confirmation is shift money too, but it is reported
         // apart from the sale figures.
         var toConfirm = inShift.Where(p => p.IsPendingConfirmation
-                                        && p.Sale.Fulfilment != SaleFulfilment.Anulado).ToList();
+                                        && p.Sale.Fulfilment != SaleFulfilment.Cancelled).ToList();
 
         // Sums over empty lists are zero, so a shift with no sales or payments yields all zeros.
         // Example: pending payments of 50 and 20, where the 20 belongs to an annulled sale, give

@@ -24,6 +24,7 @@ using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Printing;
+using Valdarex.Ui.Core.ViewModels;
 using Valdarex.Ui.Core.Views.Common;
 using Valdarex.Ui.Core.Views.Dashboard;
 using Valdarex.Ui.Core.Views.Locations;
@@ -338,6 +339,8 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
     /// What the sales in the table are limited to, said in words — empty when nothing is narrowed.
     /// With a product picked that is the product's name; with only a category, the category's.
     /// </summary>
+    public bool IsFilteringProducts => ActiveFilter is not null;
+
     public string FilterLabel =>
         IsFilteringProducts
             ? string.Format(CultureInfo.CurrentCulture,
@@ -1209,7 +1212,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
     /// </summary>
     private bool CanConfirmPayment(Sale? sale)
         => sale is not null
-           && sale.Fulfilment != SaleFulfilment.Drawer
+           && sale.Fulfilment != SaleFulfilment.Cancelled
            && _session.Can("payments.confirm")
            && sale.Payments.Any(p => p.IsPendingConfirmation);
 
@@ -1244,7 +1247,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
     {
         // Reloads only when the cancellation flow reports that the sale was cancelled.
         if (await SaleCancellation.RunAsync(_session, _loc,
-                (title, label) => _dialogService.ShowSimpleNameDialogAsync(title, label), _saleService, sale!))
+                (title, label) => _dialogService.ShowSimpleNameDialogAsync(title, label, string.Empty), _saleService, sale!))
             await Generate();
     }
 

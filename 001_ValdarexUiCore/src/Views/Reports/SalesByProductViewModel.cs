@@ -13,6 +13,7 @@ using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Printing;
+using Valdarex.Ui.Core.ViewModels;
 using Valdarex.Ui.Core.Views.Locations;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -84,7 +84,7 @@ public partial class TransferPaymentsViewModel : ObservableObject
     /// Holds the payments of the last successful load after state and account filtering, unsorted;
     /// PresentRows and the totals both read it.
     /// </summary>
-    private IReadOnlyList<POS.Entities.SalePayment> _listed = [];
+    private IReadOnlyList<Valdarex.POS.Entities.SalePayment> _listed = [];
     /// <summary>
     /// Maps account id to alias and is rebuilt on each load, so a renamed alias shows on the next
     /// load; AccountOf falls back to the not-available text when an id is missing.
@@ -305,7 +305,7 @@ public partial class TransferPaymentsViewModel : ObservableObject
             // The totals are one segment per currency joined by a middle dot, each formatted N2
             // with its code, so payments in two currencies give two segments.
             TotalText = string.Join(" · ", TransferPayments.TotalsByCurrency(_listed)
-                .Select(t => t.Amount.ToString("N2", culture) + " " + _codes.GetValueOrDefault(t.Currency, "?")));
+                .Select(t => t.Amount.ToString("N2", culture) + " " + _codes.GetValueOrDefault(t.CurrencyId, "?")));
         }
         catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException)
         {
@@ -321,7 +321,7 @@ public partial class TransferPaymentsViewModel : ObservableObject
     }
 
     /// <summary>El alias actual de la cuenta de un cobro.</summary>
-    private string AccountOf(POS.Entities.SalePayment p)
+    private string AccountOf(Valdarex.POS.Entities.SalePayment p)
         => p.PaymentAccountId is { } aid && _accounts.TryGetValue(aid, out var a)
             ? a
             : loc.Get("Str_Common_NA");

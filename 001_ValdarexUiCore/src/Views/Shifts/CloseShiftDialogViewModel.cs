@@ -11,6 +11,7 @@ using System.Globalization;
 using Valdarex.Catalog.Entities;
 using Valdarex.POS;
 using Valdarex.POS.Entities;
+using Valdarex.POS.Enums;
 using Valdarex.Sync;
 using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Services;
@@ -119,8 +120,8 @@ public partial class CloseShiftDialogViewModel : ObservableObject, IDialogViewMo
         _cashierName = cashierName;
         _openedAtText = LocalDay.ToLocal(shift.OpenedAt).ToString("dd/MM/yyyy HH:mm", CultureInfo.CurrentCulture);
 
-        // Las ventas que son solo pedido no cuentan para el cierre (ver Sale.IsOrderOnly).
-        var countedPayments = payments.Where(p => p.Sale is null || !p.Sale.IsOrderOnly).ToList();
+        // Las ventas anuladas no cuentan para el cierre, como en ShiftService.CloseAsync.
+        var countedPayments = payments.Where(p => p.Sale is null || p.Sale.Fulfilment != SaleFulfilment.Cancelled).ToList();
 
         // Counts distinct sales, not payments: a sale paid in two currencies adds one.
         _transactionCount = countedPayments.Select(p => p.SaleId).Distinct().Count();

@@ -140,7 +140,7 @@ public partial class ShiftDetailsDialogViewModel : ObservableObject, IDialogView
         var canCancel = _cancelWithdrawal is not null && _shift is not null && _shift.Status == ShiftStatus.Open;
         Withdrawals.Clear();
         foreach (var withdrawal in _withdrawalRecords)
-            Withdrawals.Add(new ShiftWithdrawalRow(withdrawal, RowText(withdrawal, codes), canCancel, CancelAsync));
+            Withdrawals.Add(new ShiftWithdrawalRow(withdrawal.Id, RowText(withdrawal, codes), withdrawal, withdrawal.CancelledAt is not null, canCancel, CancelAsync));
         WithdrawalsText = CashWithdrawalSummary.Text(_withdrawalRecords, _currencies, _loc);
         OnPropertyChanged(nameof(HasWithdrawals));
     }
