@@ -452,7 +452,7 @@ public sealed class WinUiDialogService : IDialogService
             // unit-cost loader is registered.
             vm.ShowProfit(await ProfitPresentation.ForSaleAsync(
                 provider.GetRequiredService<ILotMovementRepository>(), _session, sale,
-                sheetUnitCosts: provider.GetService<ISheetUnitCostsLoader>()));
+                sheetLoader: provider.GetService<ISheetUnitCostsLoader>()));
             return true;
         }
 
@@ -937,7 +937,7 @@ public sealed class WinUiDialogService : IDialogService
             vm.ShowSales(await ProfitPresentation.ForShiftAsync(
                 scope.ServiceProvider.GetRequiredService<ISaleRepository>(),
                 scope.ServiceProvider.GetRequiredService<ILotMovementRepository>(), _session, shift, payments,
-                sheetUnitCosts: scope.ServiceProvider.GetService<ISheetUnitCostsLoader>()));
+                sheetLoader: scope.ServiceProvider.GetService<ISheetUnitCostsLoader>()));
         }
 
         var view = new ShiftDetailsDialogView { DataContext = vm };
@@ -1198,7 +1198,7 @@ public sealed class WinUiDialogService : IDialogService
     ///     is opened and awaited here; the CRUD and the reload happen in the view-model. Returns the
     ///     created/edited user plus the password to show the admin once (null when none applies).
     /// </summary>
-    public async Task<(User? User, string? TemporaryPassword)> ShowUserDialogAsync(
+    public async Task<(User? User, string? GeneratedPassword)> ShowUserDialogAsync(
         Guid organizationId, User? existing, IReadOnlyList<Role> allRoles, Func<string, Task<bool>> isEmailUniqueAsync)
     {
         var vm = new UserDialogViewModel(_localizationService);
