@@ -14,6 +14,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Valdarex.Ui.Core.Infrastructure.Sync;
 
 namespace Valdarex.Ui.Core.Infrastructure.Auth;
 

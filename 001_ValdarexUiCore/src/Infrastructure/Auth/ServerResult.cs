@@ -22,7 +22,8 @@ public sealed record ServerErrorDetail(
     Guid? OrganizationId,
     string? OrganizationName,
     IReadOnlyList<OrganizationChoice>? Organizations = null,
-    int? RetryAfterSeconds = null);
+    int? RetryAfterSeconds = null,
+    string? RequiredProtocol = null);
 
 /// <summary>An organization like the one that was typed, for the teller to pick from.</summary>
 public sealed record OrganizationChoice(string Code, string Name);

@@ -30,7 +30,7 @@ namespace Valdarex.Ui.Core.Infrastructure.Sync;
 /// instead of talking to the auth services directly; the connection it can reason about
 /// is the device's, never a person's, and logging into Valdarex puts no server in the way.
 /// </summary>
-public sealed class ServerConnection
+public sealed partial class ServerConnection
 {
     private readonly ServerEnrollmentClient _client;
     private readonly DeviceCredentialStore _credentials;
