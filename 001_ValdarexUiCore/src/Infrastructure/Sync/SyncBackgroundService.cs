@@ -316,11 +316,8 @@ public class SyncBackgroundService : BackgroundService
     /// incompatible until its client is replaced.</summary>
     public static SyncStatus StatusFor(bool completed, ServerError? blocked, bool protocolMismatch = false) =>
         blocked is ServerError.OrganizationSuspended
-            or ServerError.OrganizationExpired or ServerError.LicenseRevoked
-            or ServerError.FingerprintMismatch or ServerError.DeviceLimitReached
             ? SyncStatus.LicenseBlocked
             : blocked is ServerError.DeviceRevoked
-            or ServerError.DeviceMoved
                 ? SyncStatus.DeviceBlocked
                 : protocolMismatch && !completed
                     ? SyncStatus.ProtocolMismatch

@@ -12,6 +12,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using Valdarex.Auth.Entities;
 using Valdarex.Catalog.Entities;
+using Valdarex.Catalog.Enums;
 using Valdarex.Inventory.Entities;
 using Valdarex.Recipes.Entities;
 using Valdarex.Purchasing.Entities;

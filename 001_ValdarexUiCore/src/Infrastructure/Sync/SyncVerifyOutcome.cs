@@ -10,5 +10,6 @@ public enum SyncVerifyOutcome
     Inconclusive,
     NotConnected,
     Unreachable,
-    Blocked
+    Blocked,
+    Unavailable = NotConnected
 }
