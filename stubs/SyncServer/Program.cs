@@ -39,7 +39,8 @@ public static class Program
         configure?.Invoke(builder);
 
         var app = builder.Build();
-        var protocol = app.Configuration["ProtocolVersion"] ?? SyncConstants.ProtocolVersion;
+        // Read per request, so a server "upgraded" while devices hold tokens is seen at once.
+        string protocol() => app.Configuration["ProtocolVersion"] ?? SyncConstants.ProtocolVersion;
 
         // A device speaking another protocol is told which one this server needs.
         app.Use(async (http, next) =>
@@ -47,10 +48,10 @@ public static class Program
             var path = http.Request.Path;
             if (path.StartsWithSegments("/api/v1") && !path.StartsWithSegments("/api/v1/health")
                 && http.Request.Headers.TryGetValue("X-Protocol-Version", out var sent)
-                && !SameProtocol(sent.ToString(), protocol))
+                && !SameProtocol(sent.ToString(), protocol()))
             {
-                http.Response.Headers["X-Required-Protocol-Version"] = protocol;
-                await Error(StatusCodes.Status426UpgradeRequired, "protocol_version_mismatch", new { required = protocol })
+                http.Response.Headers["X-Required-Protocol-Version"] = protocol();
+                await Error(StatusCodes.Status426UpgradeRequired, "protocol_version_mismatch", new { required = protocol() })
                     .ExecuteAsync(http);
                 return;
             }
@@ -65,9 +66,9 @@ public static class Program
 
     // A. Enrollment and device token (sign-in stand-in) ---------------------------------------
 
-    private static void MapEnrollment(WebApplication app, string protocol)
+    private static void MapEnrollment(WebApplication app, Func<string> protocol)
     {
-        app.MapGet("/api/v1/health", () => Results.Json(new { status = "ok", protocolVersion = protocol, version = "stand-in" }));
+        app.MapGet("/api/v1/health", () => Results.Json(new { status = "ok", protocolVersion = protocol(), version = "stand-in" }));
 
         app.MapPost("/api/v1/organizations/register", (RegisterBody body, SyncStore store) =>
         {

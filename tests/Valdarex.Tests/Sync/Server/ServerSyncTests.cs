@@ -1,0 +1,170 @@
+// Two devices of one business against the sync server replacement (stubs/SyncServer), hosted in
+// process. The business is made through the program's own provisioning, then each device goes
+// through the program's connection and sync classes: behind the licence check, as the background
+// service calls them once the licence grants multi_device.
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Valdarex.Auth.Entities;
+using Valdarex.Catalog.Entities;
+using Valdarex.Ui.Core.Infrastructure.Auth;
+using Valdarex.Ui.Core.Infrastructure.Data;
+using Valdarex.Ui.Core.Infrastructure.Sync;
+using Valdarex.Ui.Core.Views.Devices;
+using Xunit;
+using SyncServerProgram = Valdarex.Stubs.SyncServer.Program;
+
+namespace Valdarex.Tests.Sync.Server;
+
+public sealed class ServerSyncTests : IAsyncLifetime
+{
+    private const string OwnerEmail = "ana@tiendasur.test";
+    private const string OwnerPassword = "Clave-Segura-1";
+
+    private WebApplication _server = null!;
+    private readonly List<SyncDevice> _devices = [];
+
+    private TestServer Host => (TestServer)_server.Services.GetRequiredService<IServer>();
+
+    public async Task InitializeAsync()
+    {
+        _server = SyncServerProgram.Build([], b => b.WebHost.UseTestServer());
+        await _server.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        foreach (var device in _devices) await device.DisposeAsync();
+        await _server.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task A_joining_device_downloads_the_business_from_the_snapshot()
+    {
+        var (_, owner, code) = await FirstDeviceAsync();
+
+        var b = await NewDeviceAsync();
+        var joined = await b.Connection.JoinAsync(SyncDevice.ServerUrl, code, OwnerEmail, OwnerPassword, Guid.NewGuid());
+        Assert.Equal(ServerError.None, joined.Error);
+        Assert.Equal(owner.OrganizationId, joined.OrganizationId);
+
+        var download = await b.Connection.DownloadAsync();
+
+        Assert.True(download.Completed);
+        Assert.Equal(1, download.Users);
+        var (user, currencies, registers) = await b.InScopeAsync(async db => (
+            await db.Set<User>().IgnoreQueryFilters().SingleAsync(),
+            await db.Set<Currency>().IgnoreQueryFilters().Select(c => c.Code).OrderBy(c => c).ToListAsync(),
+            await db.Set<CashRegister>().IgnoreQueryFilters().CountAsync()));
+        Assert.Equal(owner.UserId, user.Id);
+        Assert.Equal(OwnerEmail, user.Email);
+        Assert.Equal(["CUP", "USD"], currencies);
+        Assert.Equal(1, registers);
+    }
+
+    [Fact]
+    public async Task A_product_created_on_one_device_appears_on_the_other_after_a_sync()
+    {
+        var (a, owner, code) = await FirstDeviceAsync();
+        var b = await JoinedDeviceAsync(owner, code);
+
+        var product = new Product { OrganizationId = owner.OrganizationId, Name = "Café molido 250 g" };
+        await a.InScopeAsync(db =>
+        {
+            db.Set<Product>().Add(product);
+            return db.SaveChangesAsync();
+        });
+
+        Assert.True((await a.SyncAsync()).Completed);
+        var pulled = await b.SyncAsync();
+
+        Assert.True(pulled.Completed);
+        Assert.Contains(nameof(Product), pulled.AppliedTypes!);
+        var arrived = await b.InScopeAsync(db => db.Set<Product>().IgnoreQueryFilters().SingleAsync(p => p.Id == product.Id));
+        Assert.Equal("Café molido 250 g", arrived.Name);
+    }
+
+    [Fact]
+    public async Task A_revoked_device_is_refused_and_what_it_records_stays_with_it()
+    {
+        var (a, owner, code) = await FirstDeviceAsync();
+        var b = await JoinedDeviceAsync(owner, code);
+
+        var revoked = await a.Services.GetRequiredService<IDeviceRosterApi>().RevokeAsync(b.Session.DeviceId);
+        Assert.Equal(ServerError.None, revoked);
+
+        var product = new Product { OrganizationId = owner.OrganizationId, Name = "Azúcar 1 kg" };
+        await b.InScopeAsync(db =>
+        {
+            db.Set<Product>().Add(product);
+            return db.SaveChangesAsync();
+        });
+        var refused = await b.SyncAsync();
+
+        Assert.False(refused.Completed);
+        Assert.Equal(ServerError.DeviceRevoked, b.Auth.BlockedReason);
+        Assert.Equal(SyncStatus.DeviceBlocked, SyncBackgroundService.StatusFor(refused.Completed, b.Auth.BlockedReason));
+        Assert.True((await a.SyncAsync()).Completed);
+        Assert.False(await a.InScopeAsync(db => db.Set<Product>().IgnoreQueryFilters().AnyAsync(p => p.Id == product.Id)));
+    }
+
+    [Fact]
+    public async Task A_server_that_asks_for_a_newer_protocol_stops_the_push_and_says_the_app_is_behind()
+    {
+        var (a, owner, _) = await FirstDeviceAsync();
+        _server.Configuration["ProtocolVersion"] = "5.0";
+
+        await a.InScopeAsync(db =>
+        {
+            db.Set<Product>().Add(new Product { OrganizationId = owner.OrganizationId, Name = "Arroz 1 kg" });
+            return db.SaveChangesAsync();
+        });
+        var result = await a.SyncAsync();
+
+        Assert.False(result.Completed);
+        Assert.Equal("5.0", a.Auth.ProtocolMismatch?.Required);
+        Assert.Null(a.Auth.BlockedReason);
+        Assert.Equal(ProtocolGap.AppTooOld, ProtocolCompatibility.Compare("4.8", a.Auth.ProtocolMismatch!.Required));
+        Assert.Equal(SyncStatus.ProtocolMismatch, SyncBackgroundService.StatusFor(result.Completed, null, protocolMismatch: true));
+        Assert.True(await a.InScopeAsync(db => db.ChangeLogs.AnyAsync(c => c.EntityType == nameof(Product) && c.SyncedAt == null)));
+    }
+
+    /// <summary>A business made on a first device, connected to the server and synced once.</summary>
+    private async Task<(SyncDevice Device, StoredSession Owner, string Code)> FirstDeviceAsync()
+    {
+        var a = await NewDeviceAsync();
+        StoredSession owner;
+        using (var scope = a.Services.CreateScope())
+            owner = await scope.ServiceProvider.GetRequiredService<LocalInstallService>()
+                .ProvisionLocalAsync("Tienda Sur", "Ana", OwnerEmail, OwnerPassword);
+        a.Session.SetSession(owner.UserId, owner.OrganizationId, owner.DeviceId, owner.UserName, owner.UserEmail,
+            owner.PermissionKeys, string.Empty, string.Empty);
+
+        var registered = await a.Connection.RegisterAsync(SyncDevice.ServerUrl, owner.OrganizationId, "Tienda Sur", owner.DeviceId);
+        Assert.Equal(ServerError.None, registered.Error);
+        Assert.True((await a.SyncAsync()).Completed);
+        return (a, owner, registered.OrganizationCode!);
+    }
+
+    /// <summary>A second device joined and downloaded, with the owner signed in on it.</summary>
+    private async Task<SyncDevice> JoinedDeviceAsync(StoredSession owner, string code)
+    {
+        var b = await NewDeviceAsync();
+        var deviceId = Guid.NewGuid();
+        Assert.Equal(ServerError.None,
+            (await b.Connection.JoinAsync(SyncDevice.ServerUrl, code, OwnerEmail, OwnerPassword, deviceId)).Error);
+        Assert.True((await b.Connection.DownloadAsync()).Completed);
+        b.Session.SetSession(owner.UserId, owner.OrganizationId, deviceId, owner.UserName, owner.UserEmail,
+            owner.PermissionKeys, string.Empty, string.Empty);
+        return b;
+    }
+
+    private async Task<SyncDevice> NewDeviceAsync()
+    {
+        var device = await SyncDevice.CreateAsync(Host);
+        _devices.Add(device);
+        return device;
+    }
+}
