@@ -25,11 +25,11 @@ public static class PackageTotalsRepair
     public static async Task<int> RunAsync(ValdarexDbContext db, Guid organizationId,
         Guid markerScopeId, CancellationToken ct = default)
     {
-        // The marker is matched on organisation, group, name, user scope and scope id, so a
+        // The marker is matched on organisation, group, name, device scope and scope id, so a
         // different markerScopeId runs the repair again.
         if (await db.Set<Setting>().AnyAsync(s => s.OrganizationId == organizationId
             && s.Group == "sync" && s.Name == DoneName
-            && s.Scope == SettingScope.User && s.ScopeId == markerScopeId, ct))
+            && s.Scope == SettingScope.Device && s.ScopeId == markerScopeId, ct))
             return 0;
 
         // Lifts only the filter named "SoftDelete", so deleted packages are repaired too while any
@@ -50,7 +50,7 @@ public static class PackageTotalsRepair
         db.Set<Setting>().Add(new Setting
         {
             OrganizationId = organizationId, Group = "sync", Name = DoneName,
-            Scope = SettingScope.User, ScopeId = markerScopeId,
+            Scope = SettingScope.Device, ScopeId = markerScopeId,
             Payload = DateTime.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture)
         });
         // The totals and the marker are committed in one save, so if it fails, neither is written

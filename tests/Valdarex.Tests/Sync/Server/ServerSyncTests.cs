@@ -9,6 +9,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Valdarex.Auth.Entities;
 using Valdarex.Catalog.Entities;
+using Valdarex.POS.Entities;
+using Valdarex.Sync.Protocol;
 using Valdarex.Ui.Core.Infrastructure.Auth;
 using Valdarex.Ui.Core.Infrastructure.Data;
 using Valdarex.Ui.Core.Infrastructure.Sync;
@@ -62,6 +64,9 @@ public sealed class ServerSyncTests : IAsyncLifetime
         Assert.Equal(OwnerEmail, user.Email);
         Assert.Equal(["CUP", "USD"], currencies);
         Assert.Equal(1, registers);
+        // It came as the snapshot, not replayed from the event feed.
+        var sources = await b.InScopeAsync(db => db.ChangeLogs.Select(c => c.FieldChanges).Distinct().ToListAsync());
+        Assert.Equal([SnapshotJson.SnapshotMarker], sources);
     }
 
     [Fact]
@@ -81,7 +86,7 @@ public sealed class ServerSyncTests : IAsyncLifetime
         var pulled = await b.SyncAsync();
 
         Assert.True(pulled.Completed);
-        Assert.Contains(nameof(Product), pulled.AppliedTypes!);
+        Assert.Contains(nameof(Product), pulled.AppliedEntityTypes!);
         var arrived = await b.InScopeAsync(db => db.Set<Product>().IgnoreQueryFilters().SingleAsync(p => p.Id == product.Id));
         Assert.Equal("Café molido 250 g", arrived.Name);
     }

@@ -5,6 +5,7 @@ using System.Net.Http;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Valdarex.Auth.Abstractions;
 using Valdarex.Sync.Abstractions;
 using Valdarex.Sync;
 using Valdarex.Ui.Core.Infrastructure.Auth;
@@ -70,7 +71,8 @@ internal sealed class SyncDevice : IAsyncDisposable
     public static async Task<SyncDevice> CreateAsync(TestServer server)
     {
         var device = new SyncDevice(server);
-        await device.InScopeAsync(db => db.Database.MigrateAsync());
+        // The schema as the model has it (the migrations are the schema issue's).
+        await device.InScopeAsync(db => db.Database.EnsureCreatedAsync());
         return device;
     }
 
