@@ -4,8 +4,9 @@
  * in the text form the devices fingerprint their own tables with: key "=>" values joined by '|',
  * strings length-prefixed, null as "~", dates as UTC milliseconds, numbers without trailing zeros,
  * booleans as 1/0; rows sorted ordinally and hashed with SHA-256. Only the payload is known here,
- * not the devices' database model: columns are the payload's scalar properties, so a property a
- * device serializes but does not store makes that table read as different.
+ * not the devices' database model: columns are the payload's scalar properties less navigations
+ * and the derived values listed below, so another property a device serializes but does not store
+ * makes that table read as different.
  */
 using System.Globalization;
 using System.Security.Cryptography;
@@ -32,16 +33,31 @@ public static class TableFingerprints
         ["UserRole"] = ["UserId", "RoleId"],
     };
 
-    /// <summary>Columns that travel but are not compared (derived values and picture bytes).</summary>
+    /// <summary>
+    /// Properties that travel but are not columns of the devices' tables, or are not compared:
+    /// values worked out from other properties, and picture bytes.
+    /// </summary>
     private static readonly HashSet<(string, string)> Excluded =
     [
         ("LotMovement", "ResultingStock"),
         ("ProductImage", "Bytes"),
         ("ProductImage", "ThumbnailBytes"),
+        ("Product", "IsPack"),
+        ("Product", "HoldsStock"),
+        ("UnitOfMeasure", "IsComposite"),
+        ("UnitOfMeasure", "HasFixedFactor"),
+        ("EmailDomain", "Name"),
+        ("WriteOffReason", "IsSystem"),
+        ("StockProduction", "IsCancelled"),
+        ("StockWriteOff", "IsCancelled"),
+        ("JobPosition", "HourlyWage"),
+        ("CostSheet", "IsDraft"),
+        ("CostSheet", "IsComplement"),
+        ("CostSheet", "IsExpenses"),
+        ("CostSheet", "IsBaseOnly"),
+        ("PackageItem", "BaseQuantity"),
+        ("PackageItem", "UnitPurchaseCost"),
     ];
-
-    /// <summary>The Setting scope that stays with a user and is not compared.</summary>
-    private const int UserScope = 2;
 
     public static SyncVerifyResponse Verify(SyncStore store, Guid organizationId)
     {
@@ -59,16 +75,17 @@ public static class TableFingerprints
         var payloads = store.LivePayloads(organizationId, entityType);
         if (entityType == "RolePermission")
             return RolePermissionRows(store, organizationId, payloads);
-        if (entityType == "Setting")
-            payloads = payloads.Where(p => Value(p, "Scope") is not { ValueKind: JsonValueKind.Number } s
-                                           || s.GetInt32() != UserScope).ToList();
 
         var natural = NaturalKeys.TryGetValue(entityType, out var keys);
         var keyNames = natural ? keys! : ["Id"];
+        var names = payloads.SelectMany(p => p.EnumerateObject()).Select(p => Pascal(p.Name)).ToHashSet(StringComparer.Ordinal);
         var columns = payloads
             .SelectMany(p => p.EnumerateObject())
             .Where(p => p.Value.ValueKind is not (JsonValueKind.Object or JsonValueKind.Array))
             .Select(p => Pascal(p.Name))
+            // A null reference beside its own key column (Currency beside CurrencyId) is a
+            // navigation, not a column; IsDeleted is worked out from DeletedAt.
+            .Where(n => !names.Contains(n + "Id") && n != "IsDeleted")
             .Where(n => !keyNames.Contains(n) && !(natural && n == "Id") && !Excluded.Contains((entityType, n)))
             .Distinct(StringComparer.Ordinal)
             .Order(StringComparer.Ordinal)

@@ -116,9 +116,10 @@ public sealed class SyncFingerprint
         // Only the filter named "SoftDelete" is ignored, so soft-deleted rows are counted. Other
         // query filters still apply.
         IQueryable<T> query = _db.Set<T>().AsNoTracking().IgnoreQueryFilters(["SoftDelete"]);
-        // Settings with User scope are left out of both the fingerprint and the row listing.
+        // Settings with Device scope never leave this installation, so they are left out of both
+        // the fingerprint and the row listing.
         if (typeof(T) == typeof(Setting))
-            query = (IQueryable<T>)(object)((IQueryable<Setting>)(object)query).Where(s => s.Scope != SettingScope.User);
+            query = (IQueryable<T>)(object)((IQueryable<Setting>)(object)query).Where(s => s.Scope != SettingScope.Device);
 
         var columnNames = plan.KeyColumns.Concat(plan.ValueColumns).ToArray();
         var types = plan.KeyTypes.Concat(plan.ValueTypes).ToArray();

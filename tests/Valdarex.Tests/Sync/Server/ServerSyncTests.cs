@@ -136,6 +136,44 @@ public sealed class ServerSyncTests : IAsyncLifetime
         Assert.True(await a.InScopeAsync(db => db.ChangeLogs.AnyAsync(c => c.EntityType == nameof(Product) && c.SyncedAt == null)));
     }
 
+    [Fact]
+    public async Task Verify_names_the_row_a_device_has_not_pulled_and_agrees_once_it_has()
+    {
+        var (a, owner, code) = await FirstDeviceAsync();
+        var b = await JoinedDeviceAsync(owner, code);
+        var product = new Product { OrganizationId = owner.OrganizationId, Name = "Frijoles 500 g" };
+        await a.InScopeAsync(db =>
+        {
+            db.Set<Product>().Add(product);
+            return db.SaveChangesAsync();
+        });
+        Assert.True((await a.SyncAsync()).Completed);
+
+        using (var scope = b.Services.CreateScope())
+        {
+            var client = scope.ServiceProvider.GetRequiredService<ApiSyncClient>();
+            var fingerprint = scope.ServiceProvider.GetRequiredService<SyncFingerprint>();
+            var server = await client.VerifyAsync();
+            Assert.NotNull(server);
+
+            var behind = Assert.Single(SyncVerifier.Compare(await fingerprint.ComputeAsync(), server.Tables),
+                d => d.EntityType == nameof(Product));
+            Assert.Equal((0, 1), (behind.LocalCount, behind.ServerCount));
+            var row = Assert.Single(SyncVerifier.CompareRows(
+                (await fingerprint.ComputeRowsAsync(nameof(Product)))!, (await client.VerifyRowsAsync(nameof(Product)))!));
+            Assert.Equal((product.Id.ToString("D"), SyncRowDifferenceKind.OnlyServer), (row.Key, row.Kind));
+        }
+
+        Assert.True((await b.SyncAsync()).Completed);
+        using (var scope = b.Services.CreateScope())
+        {
+            var server = await scope.ServiceProvider.GetRequiredService<ApiSyncClient>().VerifyAsync();
+            var local = await scope.ServiceProvider.GetRequiredService<SyncFingerprint>().ComputeAsync();
+            // Every table the server holds, the device now holds the same: count and content.
+            Assert.All(server!.Tables, table => Assert.Contains(table, local));
+        }
+    }
+
     /// <summary>A business made on a first device, connected to the server and synced once.</summary>
     private async Task<(SyncDevice Device, StoredSession Owner, string Code)> FirstDeviceAsync()
     {

@@ -63,6 +63,7 @@ internal sealed class SyncDevice : IAsyncDisposable
         svc.AddScoped<SyncEventApplier>();
         svc.AddScoped<SyncInitialUpload>();
         svc.AddScoped<SyncCycle>();
+        svc.AddScoped<SyncFingerprint>();
         svc.AddScoped<IPasswordHasher, BcryptPasswordHasher>();
         svc.AddScoped<LocalInstallService>();
         Services = svc.BuildServiceProvider();
