@@ -154,12 +154,12 @@ public interface IDialogService
     ///
     /// <para>
     /// <paramref name="confirmLabel"/> is the verb; the button otherwise answers "OK" to a question
-    /// that was never asked. <paramref name="isDanger"/> paints it red, and only for the deletes and
+    /// that was never asked. <paramref name="destructive"/> paints it red, and only for the deletes and
     /// cancels that genuinely cannot be taken back: a button that is red for everything is red for
     /// nothing.
     /// </para>
     /// </summary>
-    Task<bool> ConfirmAsync(string title, string message, string confirmLabel, bool isDanger = false);
+    Task<bool> ConfirmAsync(string title, string message, string confirmLabel, bool destructive = false);
 
     /// <summary>A message with a single button labelled <paramref name="okLabel"/>.</summary>
     Task AlertAsync(string title, string message, string okLabel);
@@ -171,7 +171,7 @@ public interface IDialogService
     Task<SimpleNameResult?> ShowSimpleNameDialogAsync(
         string title,
         string nameLabel,
-        string existingName,
+        string? existingName = null,
         string? secondaryLabel = null,
         string? existingSecondary = null);
 
@@ -308,24 +308,4 @@ public interface IDialogService
         Valdarex.POS.PendingFixedMonth month,
         IReadOnlyList<Currency> currencies)
         => Task.FromResult<IReadOnlyList<Valdarex.POS.FixedMonthLine>?>(null);
-}
-
-/// <summary>
-/// A view model hosted in a dialog or drawer.
-///
-/// <para><c>RequestClose</c> asks the host to close it; the flag tells the host whether anything
-/// was committed.</para>
-/// </summary>
-public interface IDialogViewModel
-{
-    /// <summary>
-    /// Raise it with false for a plain dismissal; the flag means the same as the committed result
-    /// of ShowCustomDrawerAsync.
-    /// </summary>
-    event Action<bool> RequestClose;
-
-    /// <summary>
-    /// Whether the user has unsaved inputs the drawer would silently destroy on close.
-    /// </summary>
-    bool HasUnsavedChanges => false;
 }

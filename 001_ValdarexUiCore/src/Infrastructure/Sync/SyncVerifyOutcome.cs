@@ -10,6 +10,5 @@ public enum SyncVerifyOutcome
     Inconclusive,
     NotConnected,
     Unreachable,
-    Blocked,
-    Unavailable = NotConnected
+    Blocked
 }
