@@ -72,8 +72,7 @@ internal sealed class SyncDevice : IAsyncDisposable
     public static async Task<SyncDevice> CreateAsync(TestServer server)
     {
         var device = new SyncDevice(server);
-        // The schema as the model has it (the migrations are the schema issue's).
-        await device.InScopeAsync(db => db.Database.EnsureCreatedAsync());
+        await device.InScopeAsync(db => db.Database.MigrateAsync());
         return device;
     }
 
