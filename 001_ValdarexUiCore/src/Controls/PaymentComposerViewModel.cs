@@ -775,6 +775,7 @@ public partial class PaymentComposerViewModel(
 
     private void NotifyTotalsChanged()
     {
+        OnPropertyChanged(nameof(HasPayment));
         OnPropertyChanged(nameof(PaidBase));
         OnPropertyChanged(nameof(Remaining));
         OnPropertyChanged(nameof(Change));
