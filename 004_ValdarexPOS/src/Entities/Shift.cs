@@ -4,6 +4,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 using Valdarex.POS.Enums;
 using Valdarex.Sync;
 
@@ -39,5 +40,6 @@ public class ShiftCashCount
     public string? Denominations { get; set; }
     public DateTime CreatedAt { get; init; } = DateTime.UtcNow;
     public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
+    [JsonIgnore]
     public Shift Shift { get; init; } = null!;
 }

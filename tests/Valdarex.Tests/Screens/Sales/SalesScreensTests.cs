@@ -1,0 +1,134 @@
+using Valdarex.Catalog.Abstractions;
+using Valdarex.Catalog.Entities;
+using Valdarex.HeadlessShell;
+using Valdarex.POS.Abstractions;
+using Valdarex.POS.Entities;
+using Valdarex.POS.Enums;
+using Valdarex.Ui.Core.Localization;
+using Valdarex.Ui.Core.Views.Customers;
+using Valdarex.Ui.Core.Views.POS;
+using Xunit;
+
+namespace Valdarex.Tests.Screens.Sales;
+
+/// <summary>
+/// The point of sale's checkout, orders and customers, behind the licence check: a business made by
+/// the install wizard's provisioning, the dialogs' view models over its currencies, and the sale
+/// going through the audited sale service into the real repositories.
+/// </summary>
+public sealed class SalesScreensTests
+{
+    /// <summary>The checkout as the POS opens it: the business's currencies and their current rates to the base.</summary>
+    private static async Task<CheckoutDialogViewModel> CheckoutAsync(SalesHost host, decimal total, decimal usdRate)
+    {
+        var org = host.Session.OrganizationId;
+        var currencies = await host.Get<ICurrencyRepository>().GetAllAsync(org);
+        var cup = currencies.Single(c => c.IsBase);
+        var usd = currencies.Single(c => c.Code == "USD");
+        await host.Get<IExchangeRateRepository>().SaveAsync(new ExchangeRate
+        {
+            OrganizationId = org, CurrencyId = usd.Id, BaseCurrencyId = cup.Id, Rate = usdRate,
+        });
+        var rates = new Dictionary<Guid, decimal>();
+        foreach (var c in currencies.Where(c => !c.IsBase))
+            rates[c.Id] = (await host.Get<IExchangeRateRepository>().GetCurrentAsync(org, c.Id, cup.Id))!.Rate;
+
+        var vm = new CheckoutDialogViewModel([], new TextQrCodeService(), host.Get<ILocalizationService>());
+        vm.Initialize(total, currencies, rates, await host.Get<IPaymentAccountRepository>().GetAllAsync(org));
+        return vm;
+    }
+
+    private static async Task<Shift> OpenShiftAsync(SalesHost host)
+    {
+        var org = host.Session.OrganizationId;
+        var register = (await host.Get<ICashRegisterRepository>().GetAllAsync(org)).First();
+        var cup = await host.Get<ICurrencyRepository>().GetBaseAsync(org);
+        return await host.Get<IShiftService>().OpenAsync(org, register.Id, host.Session.UserId,
+            [new ShiftCashCount { CurrencyId = cup!.Id, InitialAmount = 0m }]);
+    }
+
+    [Fact]
+    public async Task A_checkout_is_charged_and_stored_with_its_payments()
+    {
+        await using var host = await SalesHost.StartAsync();
+        var shift = await OpenShiftAsync(host);
+        var checkout = await CheckoutAsync(host, 250m, 300m);
+        checkout.ConfirmCommand.Execute(null);
+
+        var org = host.Session.OrganizationId;
+        var cup = await host.Get<ICurrencyRepository>().GetBaseAsync(org);
+        var sale = await host.Get<ISaleService>().CreateAsync(new Sale
+        {
+            OrganizationId = org, CreatedByUserId = host.Session.UserId, CurrencyId = cup!.Id,
+            AppliedExchangeRate = 1, Total = checkout.Total, RegisteredInShiftId = shift.Id,
+            Items = [new SaleItem { Description = "Café", Quantity = 1, UnitPrice = 250m, Subtotal = 250m }],
+            Payments = [.. checkout.Result.Select(p => new SalePayment
+            {
+                OrganizationId = org, ShiftId = shift.Id, Method = p.Method, Amount = p.Amount, CurrencyId = p.CurrencyId,
+                AppliedRate = p.AppliedRate, ConfirmedAt = p.Confirmed ? DateTime.UtcNow : null,
+            })],
+        });
+
+        var stored = await host.Get<ISaleRepository>().GetByIdAsync(sale.Id);
+        Assert.Equal((250m, 250m, PaymentState.Settled), (stored!.Total, stored.AmountPaid, stored.PaymentState));
+    }
+
+    [Fact]
+    public async Task A_payment_short_of_the_total_is_refused_and_change_is_given_in_the_base_currency()
+    {
+        await using var host = await SalesHost.StartAsync();
+        var checkout = await CheckoutAsync(host, 500m, 300m);
+        var cash = checkout.Composer.Lines.Single();
+
+        cash.Amount = 400m;
+        Assert.False(checkout.ConfirmCommand.CanExecute(null));
+
+        // Two dollars at 300 for a total of 500: the change is 100 in the base currency.
+        cash.SelectedCurrency = cash.CurrencyOptions.Single(o => o.Code == "USD");
+        cash.Amount = 2m;
+        Assert.True(checkout.ConfirmCommand.CanExecute(null));
+        checkout.ConfirmCommand.Execute(null);
+        Assert.Equal(100m, checkout.ConfirmedChange);
+    }
+
+    [Fact]
+    public async Task An_order_deposit_is_counted_once()
+    {
+        await using var host = await SalesHost.StartAsync();
+        var shift = await OpenShiftAsync(host);
+        var org = host.Session.OrganizationId;
+        var cup = await host.Get<ICurrencyRepository>().GetBaseAsync(org);
+        var sales = host.Get<ISaleService>();
+        var order = await sales.CreateAsync(new Sale
+        {
+            OrganizationId = org, CreatedByUserId = host.Session.UserId, CurrencyId = cup!.Id, AppliedExchangeRate = 1,
+            Total = 1000m, Fulfilment = SaleFulfilment.Pending,
+            Items = [new SaleItem { Description = "Tarta", Quantity = 1, UnitPrice = 1000m, Subtotal = 1000m }],
+        });
+
+        await sales.AddPaymentAsync(order.Id, new SalePayment
+        {
+            OrganizationId = org, SaleId = order.Id, ShiftId = shift.Id, Method = PaymentMethod.Cash, Amount = 300m,
+            CurrencyId = cup.Id, AppliedRate = 1m, ConfirmedAt = DateTime.UtcNow,
+        });
+
+        var stored = await host.Get<ISaleRepository>().GetByIdAsync(order.Id);
+        var inShift = await host.Get<ISaleRepository>().GetPaymentsByShiftAsync(org, shift.Id);
+        Assert.Equal((300m, 700m, 1), (stored!.AmountPaid, stored.Balance, inShift.Count));
+    }
+
+    [Fact]
+    public void An_empty_customer_name_is_refused()
+    {
+        var dialog = new CustomerDialogViewModel(new KeyLocalizationService());
+        dialog.Initialize(null);
+        var closed = false;
+        dialog.RequestClose += _ => closed = true;
+
+        dialog.Name = "   ";
+        dialog.ConfirmCommand.Execute(null);
+
+        Assert.False(closed);
+        Assert.Equal("Str_Customers_NameRequired", dialog.ErrorMessage);
+    }
+}
