@@ -1,6 +1,9 @@
 using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
 using Valdarex.HeadlessShell;
+using Valdarex.Inventory.Abstractions;
+using Valdarex.Inventory.Entities;
+using Valdarex.Inventory.Enums;
 using Valdarex.POS.Abstractions;
 using Valdarex.POS.Entities;
 using Valdarex.POS.Enums;
@@ -115,6 +118,39 @@ public sealed class SalesScreensTests
         var stored = await host.Get<ISaleRepository>().GetByIdAsync(order.Id);
         var inShift = await host.Get<ISaleRepository>().GetPaymentsByShiftAsync(org, shift.Id);
         Assert.Equal((300m, 700m, 1), (stored!.AmountPaid, stored.Balance, inShift.Count));
+    }
+
+    [Fact]
+    public async Task An_annulled_sale_returns_its_stock()
+    {
+        await using var host = await SalesHost.StartAsync();
+        var shift = await OpenShiftAsync(host);
+        var org = host.Session.OrganizationId;
+        var cup = await host.Get<ICurrencyRepository>().GetBaseAsync(org);
+        var product = new Product { OrganizationId = org, Name = "Refresco" };
+        await host.Get<IProductRepository>().SaveAsync(product);
+        var lot = new Lot { OrganizationId = org, ProductId = product.Id, Code = "L-1", FinalUnitCost = 50m, CostCurrencyId = cup!.Id };
+        await host.Get<ILotRepository>().SaveAsync(lot);
+        var place = (await host.Get<ILocationRepository>().GetAllAsync(org)).First();
+        await host.Get<ILotMovementRepository>().AddAsync(new LotMovement
+        {
+            LotId = lot.Id, LocationId = place.Id, Type = LotMovementType.Entry, Quantity = 10m, ResultingStock = 10m, UserId = host.Session.UserId,
+        });
+        var sales = host.Get<ISaleService>();
+        var sale = await sales.CreateAsync(new Sale
+        {
+            OrganizationId = org, CreatedByUserId = host.Session.UserId, CurrencyId = cup.Id, AppliedExchangeRate = 1,
+            Total = 300m, RegisteredInShiftId = shift.Id,
+            Items = [new SaleItem { ProductId = product.Id, Description = product.Name, Quantity = 3, UnitPrice = 100m, Subtotal = 300m }],
+            Payments = [new SalePayment { OrganizationId = org, ShiftId = shift.Id, Method = PaymentMethod.Cash, Amount = 300m, CurrencyId = cup.Id, AppliedRate = 1m, ConfirmedAt = DateTime.UtcNow }],
+        });
+        var movements = host.Get<ILotMovementRepository>();
+        Assert.Equal(7m, await movements.SumQuantityByProductAsync(org, product.Id));
+
+        await sales.CancelAsync(sale.Id, host.Session.UserId, "error de cobro");
+
+        Assert.Equal(10m, await movements.SumQuantityByProductAsync(org, product.Id));
+        Assert.Equal(SaleFulfilment.Cancelled, (await host.Get<ISaleRepository>().GetByIdAsync(sale.Id))!.Fulfilment);
     }
 
     [Fact]
