@@ -73,6 +73,8 @@ internal sealed class SalesHost : IAsyncDisposable
         svc.AddScoped<ISaleService, AuditingSaleService>();
         svc.AddScoped<ShiftService>();
         svc.AddScoped<IShiftService, AuditingShiftService>();
+        svc.AddScoped<CashWithdrawalService>();
+        svc.AddScoped<ICashWithdrawalService, AuditingCashWithdrawalService>();
         host._services = svc.BuildServiceProvider();
 
         await DatabaseBootstrapper.MigrateAsync(host._services);

@@ -154,6 +154,34 @@ public sealed class SalesScreensTests
     }
 
     [Fact]
+    public async Task Cash_leaves_the_drawer_only_up_to_what_it_holds_and_the_shift_closes_even()
+    {
+        await using var host = await SalesHost.StartAsync();
+        var org = host.Session.OrganizationId;
+        var cup = await host.Get<ICurrencyRepository>().GetBaseAsync(org);
+        var register = (await host.Get<ICashRegisterRepository>().GetAllAsync(org)).First();
+        var shifts = host.Get<IShiftService>();
+        var shift = await shifts.OpenAsync(org, register.Id, host.Session.UserId,
+            [new ShiftCashCount { CurrencyId = cup!.Id, InitialAmount = 100m }]);
+        await host.Get<ISaleService>().CreateAsync(new Sale
+        {
+            OrganizationId = org, CreatedByUserId = host.Session.UserId, CurrencyId = cup.Id, AppliedExchangeRate = 1,
+            Total = 300m, RegisteredInShiftId = shift.Id,
+            Items = [new SaleItem { Description = "Pan", Quantity = 1, UnitPrice = 300m, Subtotal = 300m }],
+            Payments = [new SalePayment { OrganizationId = org, ShiftId = shift.Id, Method = PaymentMethod.Cash, Amount = 300m, CurrencyId = cup.Id, AppliedRate = 1m, ConfirmedAt = DateTime.UtcNow }],
+        });
+        var cash = host.Get<ICashWithdrawalService>();
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            cash.RegisterAsync(shift.Id, cup.Id, 500m, 1m, "banco", host.Session.UserId));
+        await cash.RegisterAsync(shift.Id, cup.Id, 150m, 1m, "banco", host.Session.UserId);
+        Assert.Equal(250m, await cash.AvailableAsync(shift.Id, cup.Id));
+
+        var closed = await shifts.CloseAsync(shift.Id, [new ShiftCashCount { CurrencyId = cup.Id, ActualAmount = 250m }]);
+        Assert.Equal((ShiftStatus.Closed, 0m), (closed.Status, closed.CashCounts.Single().Difference));
+    }
+
+    [Fact]
     public void An_empty_customer_name_is_refused()
     {
         var dialog = new CustomerDialogViewModel(new KeyLocalizationService());
