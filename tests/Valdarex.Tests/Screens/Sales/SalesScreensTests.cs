@@ -182,6 +182,40 @@ public sealed class SalesScreensTests
     }
 
     [Fact]
+    public async Task A_new_customer_shows_their_purchases_with_only_delivered_sales_in_the_total()
+    {
+        await using var host = await SalesHost.StartAsync();
+        var shift = await OpenShiftAsync(host);
+        var org = host.Session.OrganizationId;
+        var cup = await host.Get<ICurrencyRepository>().GetBaseAsync(org);
+        var dialog = new CustomerDialogViewModel(host.Get<ILocalizationService>());
+        dialog.Initialize(null);
+        dialog.Name = " Marta Gómez ";
+        dialog.Phone = "5355501234";
+        dialog.ConfirmCommand.Execute(null);
+        var draft = dialog.Result;
+        var customer = new Customer
+        {
+            OrganizationId = org, Name = draft.Name, Phone = draft.Phone, Email = draft.Email, Notes = draft.Notes, Active = draft.Active,
+        };
+        await host.Get<ICustomerRepository>().SaveAsync(customer);
+
+        var sales = host.Get<ISaleService>();
+        foreach (var (total, fulfilment) in new[] { (400m, SaleFulfilment.Delivered), (900m, SaleFulfilment.Pending) })
+            await sales.CreateAsync(new Sale
+            {
+                OrganizationId = org, CreatedByUserId = host.Session.UserId, CustomerId = customer.Id, CurrencyId = cup!.Id,
+                AppliedExchangeRate = 1, Total = total, Fulfilment = fulfilment, RegisteredInShiftId = shift.Id,
+                Items = [new SaleItem { Description = "Encargo", Quantity = 1, UnitPrice = total, Subtotal = total }],
+            });
+
+        var history = new CustomerHistoryViewModel(host.Get<ISaleRepository>(), host.Session, host.Get<ILocalizationService>());
+        await history.InitializeAsync((await host.Get<ICustomerRepository>().GetByIdAsync(customer.Id))!, "CUP");
+
+        Assert.Equal(("Marta Gómez", 2, 400m), (history.CustomerName, history.Rows.Count, history.PageTotal));
+    }
+
+    [Fact]
     public void An_empty_customer_name_is_refused()
     {
         var dialog = new CustomerDialogViewModel(new KeyLocalizationService());
