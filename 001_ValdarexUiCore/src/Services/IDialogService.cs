@@ -171,7 +171,7 @@ public interface IDialogService
     Task<SimpleNameResult?> ShowSimpleNameDialogAsync(
         string title,
         string nameLabel,
-        string existingName,
+        string? existingName = null,
         string? secondaryLabel = null,
         string? existingSecondary = null);
 

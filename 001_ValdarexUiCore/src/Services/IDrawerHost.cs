@@ -8,18 +8,6 @@ using Valdarex.Ui.Core.Shell;
 
 namespace Valdarex.Ui.Core.Services;
 
-public enum DrawerStackMode
-{
-    Push,
-    Replace
-}
-
-public enum DrawerWidth
-{
-    Standard,
-    Wide
-}
-
 /// <summary>Shows views in the side drawer of the shell.</summary>
 public interface IDrawerHost
 {

@@ -131,14 +131,14 @@ public sealed class NewProductFlow
 
         var dialogResult = await dialogService.ShowProductDialogAsync(
             orgId,
-            product: null,
+            existing: null,
             categories,
             brands,
             uoms,
-            checkBarcodeUniqueness: barcode => IsBarcodeUniqueAsync(barcode, excludeProductId: null),
-            createBrand: CreateBrandAsync,
-            createUnitOfMeasure: CreateUnitOfMeasureAsync,
-            createCategory: async name =>
+            isBarcodeUniqueAsync: barcode => IsBarcodeUniqueAsync(barcode, excludeProductId: null),
+            createBrandAsync: CreateBrandAsync,
+            createUnitOfMeasureAsync: CreateUnitOfMeasureAsync,
+            createCategoryAsync: async name =>
             {
                 // The category is persisted first and only then passed to onCategoryCreated, so
                 // the caller's list never gains a category whose save threw.
@@ -229,10 +229,10 @@ public sealed class NewProductFlow
             await categoryRepo.GetAllAsync(orgId),
             await brandRepo.GetAllAsync(orgId),
             await unitOfMeasureRepo.GetAllAsync(orgId),
-            checkBarcodeUniqueness: barcode => IsBarcodeUniqueAsync(barcode, excludeProductId: product.Id),
-            createBrand: CreateBrandAsync,
-            createUnitOfMeasure: CreateUnitOfMeasureAsync,
-            createCategory: CreateCategoryAsync);
+            isBarcodeUniqueAsync: barcode => IsBarcodeUniqueAsync(barcode, excludeProductId: product.Id),
+            createBrandAsync: CreateBrandAsync,
+            createUnitOfMeasureAsync: CreateUnitOfMeasureAsync,
+            createCategoryAsync: CreateCategoryAsync);
 
         if (dialogResult is null)
         {

@@ -3,7 +3,6 @@ using System.Globalization;
 using Valdarex.Catalog;
 using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
-using Valdarex.Catalog.ValueObjects;
 using Valdarex.Inventory;
 using Valdarex.Inventory.Abstractions;
 using Valdarex.Inventory.Entities;

@@ -22,7 +22,7 @@ public partial class ChoiceDialogViewModel : ObservableObject, IDialogViewModel
 
     [ObservableProperty] private ChoiceOption? _selected;
 
-    public ChoiceDialogViewModel(string label, IReadOnlyList<ChoiceOption> options, Guid? selectedId)
+    public ChoiceDialogViewModel(string label, IReadOnlyList<ChoiceOption> options, Guid? selectedId = null)
     {
         Label = label;
         Options = new ObservableCollection<ChoiceOption>(options);

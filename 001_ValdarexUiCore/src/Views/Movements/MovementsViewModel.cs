@@ -193,7 +193,7 @@ public partial class MovementsViewModel : PagedListViewModelBase
         await ResetAndLoadAsync();
     }
 
-    protected override async Task<(int fetched, int total)> LoadPageAsync(int skip, bool append)
+    protected override async Task<(int Loaded, int Total)> LoadPageAsync(int skip, bool append)
     {
         // Despite its name the bound is inclusive: a ToDate of any day at 15:30 becomes
         // 23:59:59.9999999 of that same day, so the whole day is included. FromDate is passed with

@@ -100,7 +100,7 @@ public partial class BrandsViewModel(
         if (!HasCatalogManage) return;
         var titleKey = brand.Active ? "Str_Nomenclators_ConfirmDeactivateTitle" : "Str_Nomenclators_ConfirmActivateTitle";
         var messageKey = brand.Active ? "Str_Nomenclators_ConfirmDeactivateMessage" : "Str_Nomenclators_ConfirmActivateMessage";
-        if (!await dialogService.ConfirmAsync(loc.Get(titleKey), loc.Get(messageKey), loc.Get("Str_Common_Confirm"), danger: brand.Active)) return;
+        if (!await dialogService.ConfirmAsync(loc.Get(titleKey), loc.Get(messageKey), loc.Get("Str_Common_Confirm"), destructive: brand.Active)) return;
         brand.Active = !brand.Active;
         await brandRepo.SaveAsync(brand);
         Refresh(brand);
@@ -128,7 +128,7 @@ public partial class BrandsViewModel(
             return;
         }
 
-        if (!await dialogService.ConfirmAsync(loc.Get("Str_Nomenclators_ConfirmDeleteTitle"), loc.Get("Str_Nomenclators_ConfirmDeleteMessage"), loc.Get("Str_Common_Delete"), danger: true))
+        if (!await dialogService.ConfirmAsync(loc.Get("Str_Nomenclators_ConfirmDeleteTitle"), loc.Get("Str_Nomenclators_ConfirmDeleteMessage"), loc.Get("Str_Common_Delete"), destructive: true))
             return;
 
         await brandRepo.DeleteAsync(brand.Id);

@@ -69,7 +69,7 @@ public partial class CurrenciesViewModel : ObservableObject
             return;
         }
 
-        var currency = await _dialogService.ShowCurrencyDialogAsync(_session.OrganizationId);
+        var currency = await _dialogService.ShowCurrencyDialogAsync(_session.OrganizationId, null);
         if (currency is null) return;
 
         await _currencyRepo.SaveAsync(currency);

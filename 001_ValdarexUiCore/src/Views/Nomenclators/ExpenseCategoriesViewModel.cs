@@ -53,7 +53,7 @@ public partial class ExpenseCategoriesViewModel : ObservableObject
         SortChoices.AddBoth(SortOptions, _loc, "name", "Str_Common_SortFieldName", SortKind.Text);
         SelectedSort = SortOptions[0];
 
-        var items = await _expenseCategoryRepo.GetAllAsync(_session.OrganizationId, activeOnly: true);
+        var items = await _expenseCategoryRepo.GetAllAsync(_session.OrganizationId, includeInactive: false);
         _all = items.ToList();
         Filter();
     }
@@ -105,7 +105,7 @@ public partial class ExpenseCategoriesViewModel : ObservableObject
         if (!HasExpensesManage) return;
 
         var result = await _dialogs.ShowSimpleNameDialogAsync(
-            _loc.Get("Str_Settings_EditExpenseCategory"), _loc.Get("Str_Products_Name"), currentName: category.Name);
+            _loc.Get("Str_Settings_EditExpenseCategory"), _loc.Get("Str_Products_Name"), existingName: category.Name);
         if (result is null) return;
 
         category.Name = result.Name;
@@ -125,7 +125,7 @@ public partial class ExpenseCategoriesViewModel : ObservableObject
         var titleKey = category.Active ? "Str_Nomenclators_ConfirmDeactivateTitle" : "Str_Nomenclators_ConfirmActivateTitle";
         var messageKey = category.Active ? "Str_Nomenclators_ConfirmDeactivateMessage" : "Str_Nomenclators_ConfirmActivateMessage";
         if (!await _dialogs.ConfirmAsync(_loc.Get(titleKey), _loc.Get(messageKey),
-                _loc.Get("Str_Common_Confirm"), isDestructive: category.Active)) return;
+                _loc.Get("Str_Common_Confirm"), destructive: category.Active)) return;
 
         category.Active = !category.Active;
         await _expenseCategoryRepo.SaveAsync(category);
@@ -164,7 +164,7 @@ public partial class ExpenseCategoriesViewModel : ObservableObject
         if (!await _dialogs.ConfirmAsync(
                 _loc.Get("Str_Nomenclators_ConfirmDeleteTitle"),
                 _loc.Get("Str_Nomenclators_ConfirmDeleteMessage"),
-                _loc.Get("Str_Common_Delete"), isDestructive: true)) return;
+                _loc.Get("Str_Common_Delete"), destructive: true)) return;
 
         await _expenseCategoryRepo.DeleteAsync(category.Id);
         _all.Remove(category);

@@ -154,7 +154,7 @@ namespace Valdarex.Ui.Core.Views.Nomenclators
             var titleKey = location.Active ? "Str_Nomenclators_ConfirmDeactivateTitle" : "Str_Nomenclators_ConfirmActivateTitle";
             var messageKey = location.Active ? "Str_Nomenclators_ConfirmDeactivateMessage" : "Str_Nomenclators_ConfirmActivateMessage";
             if (!await _dialogService.ConfirmAsync(_loc.Get(titleKey), _loc.Get(messageKey),
-                    _loc.Get("Str_Common_Confirm"), isDestructive: location.Active))
+                    _loc.Get("Str_Common_Confirm"), destructive: location.Active))
                 return;
 
             var wasActive = location.Active;

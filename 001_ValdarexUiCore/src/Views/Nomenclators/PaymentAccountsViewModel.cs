@@ -108,7 +108,7 @@ public partial class PaymentAccountsViewModel : ObservableObject
     private async Task Add()
     {
         if (!HasFinanceManage) return;
-        var saved = await _dialogService.ShowPaymentAccountDialogAsync(_session.OrganizationId, _currencies, account: null);
+        var saved = await _dialogService.ShowPaymentAccountDialogAsync(_session.OrganizationId, _currencies, existing: null);
         if (saved is null) return;
 
         await _accountRepo.SaveAsync(saved);
@@ -123,7 +123,7 @@ public partial class PaymentAccountsViewModel : ObservableObject
     private async Task Edit(PaymentAccountRow row)
     {
         if (!HasFinanceManage) return;
-        var saved = await _dialogService.ShowPaymentAccountDialogAsync(_session.OrganizationId, _currencies, account: row.Account);
+        var saved = await _dialogService.ShowPaymentAccountDialogAsync(_session.OrganizationId, _currencies, existing: row.Account);
         if (saved is null) return;
 
         await _accountRepo.SaveAsync(saved);

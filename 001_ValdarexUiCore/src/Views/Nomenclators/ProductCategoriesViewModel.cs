@@ -108,9 +108,9 @@ public partial class ProductCategoriesViewModel : ObservableObject
         Filter();
 
         await _auditLogger.LogAsync(
-            eventCode: "category.created",
+            action: "category.created",
             category: AuditCategory.Data,
-            description: string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorCreated"), _loc.Get("Str_Products_Category"), category.Name),
+            summary: string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorCreated"), _loc.Get("Str_Products_Category"), category.Name),
             entityType: "Category",
             entityId: category.Id);
     }
@@ -123,7 +123,7 @@ public partial class ProductCategoriesViewModel : ObservableObject
             return;
         }
 
-        var result = await _dialogService.ShowSimpleNameDialogAsync(_loc.Get("Str_Products_EditCategory"), _loc.Get("Str_Products_Name"), initialName: category.Name);
+        var result = await _dialogService.ShowSimpleNameDialogAsync(_loc.Get("Str_Products_EditCategory"), _loc.Get("Str_Products_Name"), existingName: category.Name);
         if (result is null)
         {
             return;
@@ -135,9 +135,9 @@ public partial class ProductCategoriesViewModel : ObservableObject
         Refresh(category);
 
         await _auditLogger.LogAsync(
-            eventCode: "category.edited",
+            action: "category.edited",
             category: AuditCategory.Data,
-            description: string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorEdited"), _loc.Get("Str_Products_Category"), category.Name),
+            summary: string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorEdited"), _loc.Get("Str_Products_Category"), category.Name),
             entityType: "Category",
             entityId: category.Id);
     }
@@ -212,9 +212,9 @@ public partial class ProductCategoriesViewModel : ObservableObject
         Filter();
 
         await _auditLogger.LogAsync(
-            eventCode: "category.deleted",
+            action: "category.deleted",
             category: AuditCategory.Data,
-            description: string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorDeleted"), _loc.Get("Str_Products_Category"), category.Name),
+            summary: string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_NomenclatorDeleted"), _loc.Get("Str_Products_Category"), category.Name),
             entityType: "Category",
             entityId: category.Id);
     }

@@ -113,7 +113,7 @@ public partial class SuppliersViewModel : ObservableObject
         await _auditLogger.LogAsync("supplier.created", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get("Str_Audit_NomenclatorCreated"), _loc.Get("Str_Nav_Suppliers"), sup.Name),
-            entityKind: "Supplier", entityId: sup.Id).ConfigureAwait(true);
+            entityType: "Supplier", entityId: sup.Id).ConfigureAwait(true);
     }
 
     /// <summary>Edita nombre y descripción de un proveedor.</summary>
@@ -137,7 +137,7 @@ public partial class SuppliersViewModel : ObservableObject
         await _auditLogger.LogAsync("supplier.edited", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get("Str_Audit_NomenclatorEdited"), _loc.Get("Str_Nav_Suppliers"), supplier.Name),
-            entityKind: "Supplier", entityId: supplier.Id).ConfigureAwait(true);
+            entityType: "Supplier", entityId: supplier.Id).ConfigureAwait(true);
     }
 
     /// <summary>Activa o desactiva un proveedor, previa confirmación.</summary>
@@ -162,7 +162,7 @@ public partial class SuppliersViewModel : ObservableObject
             string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get(supplier.Active ? "Str_Audit_NomenclatorActivated" : "Str_Audit_NomenclatorDeactivated"),
                 _loc.Get("Str_Nav_Suppliers"), supplier.Name),
-            entityKind: "Supplier", entityId: supplier.Id).ConfigureAwait(true);
+            entityType: "Supplier", entityId: supplier.Id).ConfigureAwait(true);
     }
 
     /// <summary>Reemplaza la instancia editada en la colección visible.</summary>
@@ -205,7 +205,7 @@ public partial class SuppliersViewModel : ObservableObject
         await _auditLogger.LogAsync("supplier.deleted", AuditCategory.Data,
             string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get("Str_Audit_NomenclatorDeleted"), _loc.Get("Str_Nav_Suppliers"), supplier.Name),
-            entityKind: "Supplier", entityId: supplier.Id).ConfigureAwait(true);
+            entityType: "Supplier", entityId: supplier.Id).ConfigureAwait(true);
     }
 
     /// <summary>Devuelve null si está vacío/espacios; en otro caso recortado.</summary>

@@ -24,7 +24,6 @@ using Valdarex.Inventory.Enums;
 using Valdarex.Recipes;
 using Valdarex.Recipes.Abstractions;
 using Valdarex.Sync;
-using Valdarex.Sync.Entities;
 using Valdarex.Ui.Core.Controls;
 using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Localization;

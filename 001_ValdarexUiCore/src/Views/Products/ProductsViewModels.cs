@@ -1,14 +1,10 @@
 using Valdarex.Catalog.Entities;
-using Valdarex.Catalog.Interfaces;
 using Valdarex.Finance;
 using Valdarex.Recipes.Abstractions;
 using Valdarex.Recipes.Entities;
 using Valdarex.Recipes.Enums;
-using Valdarex.Ui.Core.Configuration;
 using Valdarex.Ui.Core.Controls;
 using Valdarex.Ui.Core.Localization;
-using Valdarex.Ui.Core.Platform;
-using Valdarex.Ui.Core.Security;
 using Valdarex.Ui.Core.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -25,8 +21,14 @@ public record CostSheetInfo(Guid CostSheetId);
 public record ProductRow(
     Product Product, decimal? Stock, bool IsLow, CostSheetInfo Sheet,
     decimal? UnitCost = null, decimal? Price = null, bool CanSeeCost = false, bool CanReorder = false,
-    object? Thumbnail = null)
+    object? Thumbnail = null, string Presentation = "", string PackOf = "")
 {
+    /// <summary>Whether the product keeps stock of its own; a pack's stock is its parent's.</summary>
+    public bool HoldsStock => Product.HoldsStock;
+
+    /// <summary>Whether the product is a pack of another product.</summary>
+    public bool IsPack => Product.IsPack;
+
     /// <summary>True when a cost sheet already exists for the product.</summary>
     public bool HasSheet => Sheet is not null;
 }

@@ -8,7 +8,6 @@ using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Mvvm;
 using Valdarex.Ui.Core.Services;
-using Valdarex.Ui.Core.Views.Barcodes;
 using Valdarex.Ui.Core.Views.Common;
 using Valdarex.Ui.Core.Views.Reports;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -449,7 +448,7 @@ public partial class PackageItemFormDialogViewModel : ObservableObject, IDialogV
         var manufacturedOn = ManufacturedOn is { } mfg ? DateOnly.FromDateTime(mfg) : (DateOnly?)null;
         var expiresOn = ExpiresOn is { } exp ? DateOnly.FromDateTime(exp) : (DateOnly?)null;
         var lotCheck = LotDateRules.Check(manufacturedOn, expiresOn, DateOnly.FromDateTime(LocalDay.Today));
-        if (lotCheck != LotDateCheck.None)
+        if (lotCheck != LotDateCheck.Ok)
         {
             ErrorMessage = loc.Get(LotDateMessages.KeyFor(lotCheck));
             HasError = true;
@@ -521,6 +520,10 @@ public partial class PackageItemFormDialogViewModel : ObservableObject, IDialogV
         SelectedProductItem = Products.FirstOrDefault(p => p.Product.Id == value.Product.Id);
         _suppressDuplicateCheck = false;
     }
+
+    /// <summary>The per-unit preview shows while a format of more than one unit is picked.</summary>
+    private void UpdateFormatPreview() =>
+        ShowFormatPreview = SelectedFormat is { UnitsPerFormat: > 1m } && Quantity > 0m;
 
     partial void OnQuantityChanged(decimal value) => UpdateFormatPreview();
 

@@ -369,7 +369,7 @@ public partial class PackageItemsEditorViewModel : ObservableObject
         PackageName = package.Name;
         PackageDescription = package.Description ?? string.Empty;
         PurchaseDateText = FormatDate(package.PurchaseDate);
-        IsConfirmed = package.Status != PackageStatus.Drafted;
+        IsConfirmed = package.Status != PackageStatus.Draft;
         OnPropertyChanged(nameof(ShowConfirmButton));
         BuildRates(rateToBaseByCurrency);
         CanRevert = canRevert;
@@ -645,7 +645,13 @@ public partial class PackageItemsEditorViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async Task OpenAddItemDialog()
+    private Task OpenAddItemDialog() => AddItemAsync(null);
+
+    /// <summary>
+    /// Opens the line editor for a new line, with <paramref name="product"/> already picked when
+    /// given. False when the operator closes the editor without adding.
+    /// </summary>
+    public async Task<bool> AddItemAsync(Product? product)
     {
         var result = await _dialogs.ShowPackageItemDialogAsync(
             _products,
@@ -655,17 +661,19 @@ public partial class PackageItemsEditorViewModel : ObservableObject
             _loadPurchaseUnitsAsync,
             _createPurchaseUnitAsync,
             Items.ToList(),
-            newProductCreator: _createProductAsync,
-            supplierChoices: SupplierChoicesFor(editing: null),
-            adjustPriceAction: _adjustPriceAsync,
-            destinationChoices: DestinationChoicesFor());
+            createProductAsync: _createProductAsync,
+            suppliers: SupplierChoicesFor(editing: null),
+            adjustPriceAsync: _adjustPriceAsync,
+            destinations: DestinationChoicesFor(),
+            preselected: product);
         if (result is null)
         {
-            return;
+            return false;
         }
 
         var row = Items.FirstOrDefault(i => i.ProductId == result.ProductId);
         await ApplyItemResultAsync(result, row);
+        return true;
     }
 
     private SupplierChoices? SupplierChoicesFor(PackageItemRow? editing)
@@ -695,11 +703,11 @@ public partial class PackageItemsEditorViewModel : ObservableObject
             _loadPurchaseUnitsAsync,
             _createPurchaseUnitAsync,
             Items.ToList(),
-            editingItem: row,
-            newProductCreator: _createProductAsync,
-            supplierChoices: SupplierChoicesFor(row),
-            adjustPriceAction: _adjustPriceAsync,
-            destinationChoices: DestinationChoicesFor());
+            editingRow: row,
+            createProductAsync: _createProductAsync,
+            suppliers: SupplierChoicesFor(row),
+            adjustPriceAsync: _adjustPriceAsync,
+            destinations: DestinationChoicesFor());
         if (result is null)
         {
             return;

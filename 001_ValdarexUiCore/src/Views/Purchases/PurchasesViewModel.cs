@@ -286,7 +286,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
     /// The base class calls this with the offset to load from. When append is false the page
     /// replaces the visible rows; when true it extends them.
     /// </summary>
-    protected override async Task<(int itemCount, int totalCount)> LoadPageAsync(int skip, bool append)
+    protected override async Task<(int Loaded, int Total)> LoadPageAsync(int skip, bool append)
     {
         // The end date is inclusive: it runs to the last tick of that day.
         var page = await _packageRepo.GetPageAsync(
@@ -356,7 +356,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
         if (draft is null) return null;
         // The package's destination location is asked for next.
         var (destCancelled, destId) = await PurchaseDestination.AskAsync(
-                _locationRepo, _settingsRepo, _dialogService, _session, Loc);
+                _locationRepo, _settingsRepo, _dialogService, _session, Loc, current: null);
         if (destCancelled) return null; // operator cancelled the destination picker
         var package = new Package
         {

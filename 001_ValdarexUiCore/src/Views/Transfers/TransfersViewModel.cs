@@ -215,12 +215,12 @@ public partial class TransfersViewModel : ObservableObject
         // that is S, otherwise the first warehouse other than S, otherwise any other place.
         var to = Pick(request?.ToLocationId) ??
             Pick(register_location) ??
-            _places.FirstOrDefault(l => l.Kind == Inventory.Enums.LocationKind.Store) ??
+            _places.FirstOrDefault(l => l.Kind == global::Valdarex.Inventory.Enums.LocationKind.Store) ??
             _places.FirstOrDefault();
 
         var from = Pick(request?.FromLocationId, to?.Id) ??
             Pick(_viewing?.LocationId, to?.Id) ??
-            _places.FirstOrDefault(l => l.Kind == Inventory.Enums.LocationKind.Warehouse && l.Id != to?.Id) ??
+            _places.FirstOrDefault(l => l.Kind == global::Valdarex.Inventory.Enums.LocationKind.Warehouse && l.Id != to?.Id) ??
             _places.FirstOrDefault(l => l.Id != to?.Id);
 
         // Either end can stay null when no active place qualifies; with a single active location

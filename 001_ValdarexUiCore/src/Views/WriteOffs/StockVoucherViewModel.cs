@@ -172,7 +172,7 @@ public abstract partial class StockVoucherViewModel : ObservableObject
             // one, then the first shop, then any active location; with none active, Place stays
             // null and Confirm cannot run.
             var chosen = Find(_viewing?.LocationId) ?? Find(here)
-                         ?? _places.FirstOrDefault(l => l.Kind == LocationKind.Shop)
+                         ?? _places.FirstOrDefault(l => l.Kind == LocationKind.Store)
                          ?? _places.FirstOrDefault();
             Place = chosen == null ? null : new ChoiceOption(chosen.Id, chosen.Name);
         }

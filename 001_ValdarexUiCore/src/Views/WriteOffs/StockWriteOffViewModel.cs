@@ -294,7 +294,7 @@ public partial class StockWriteOffViewModel : StockVoucherViewModel
         // in the question.
         if (!await Dialogs.ConfirmAsync(Title, string.Format(CultureInfo.CurrentCulture,
                 Loc.Get("Str_WriteOff_ReasonDeleteAsk"), row.Label),
-            Loc.Get("Str_Common_Delete"), danger: true)) return;
+            Loc.Get("Str_Common_Delete"), destructive: true)) return;
         await RunReasonAsync(() => _reasonService.DeleteAsync(row.Id));
     }
 

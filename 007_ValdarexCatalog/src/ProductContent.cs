@@ -1,0 +1,14 @@
+using Valdarex.Catalog.Entities;
+
+namespace Valdarex.Catalog;
+
+/// <summary>
+/// The content rule of a product: a product sold in a composite unit whose content varies from
+/// item to item (a sack, a jar) states its content in the unit's base unit.
+/// </summary>
+public static class ProductContent
+{
+    /// <summary>Whether a product in <paramref name="unit"/> needs its content entered.</summary>
+    public static bool RequiresContent(UnitOfMeasure? unit) =>
+        unit is { IsComposite: true, VariableContent: true };
+}
