@@ -1,0 +1,130 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Valdarex.Audit.Abstractions;
+using Valdarex.Auth.Abstractions;
+using Valdarex.Catalog.Abstractions;
+using Valdarex.HeadlessShell;
+using Valdarex.Inventory;
+using Valdarex.Inventory.Abstractions;
+using Valdarex.Licensing;
+using Valdarex.Licensing.Abstractions;
+using Valdarex.Ui.Core.Infrastructure.Auth;
+using Valdarex.Ui.Core.Infrastructure.Data;
+using Valdarex.Ui.Core.Infrastructure.Data.Repositories;
+using Valdarex.Ui.Core.Infrastructure.Licensing;
+using Valdarex.Ui.Core.Localization;
+using Valdarex.Ui.Core.Services;
+
+namespace Valdarex.Tests.Screens.Stock;
+
+/// <summary>
+/// The services the inventory and nomenclator screens take, registered as CoreServices registers
+/// them (CoreServices itself is not in the build yet), over a new SQLite file, with the stand-in
+/// shell's console dialogs reading the lines a test types. The business comes from
+/// LocalInstallService as the install wizard creates it, and its administrator is signed in as the
+/// wizard signs them in; the licence stays as it is: none.
+/// </summary>
+public sealed class StockScreensHost : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"valdarex-stock-{Guid.NewGuid():N}");
+    private readonly StringWriter _typed = new();
+    private StringReader _input = new(string.Empty);
+
+    public ServiceProvider Services { get; }
+    public IServiceScope Scope { get; private set; } = null!;
+    public StringWriter Shown { get; } = new();
+
+    public StockScreensHost()
+    {
+        Directory.CreateDirectory(_dir);
+        var svc = new ServiceCollection();
+        svc.AddLogging();
+        svc.AddSingleton<ISessionService, SessionService>();
+        svc.AddDbContext<ValdarexDbContext>(
+            opts => SqliteOptions.UseValdarexSqlite(opts, $"Data Source={Path.Combine(_dir, "valdarex.db")}"),
+            ServiceLifetime.Scoped, ServiceLifetime.Scoped);
+        svc.AddSingleton<IPasswordHasher, BcryptPasswordHasher>();
+        svc.AddScoped(sp => new LocalInstallService(sp.GetRequiredService<ValdarexDbContext>(),
+            sp.GetRequiredService<IPasswordHasher>(), new DeviceConfigService(Path.Combine(_dir, "device.json")),
+            new LocalTokenStore(Path.Combine(_dir, "session.json"))));
+
+        // As CoreServices registers them.
+        svc.AddScoped<IAuditLogger, AuditLogger>();
+        svc.AddScoped<IAuditLogRepository, AuditLogRepository>();
+        svc.AddScoped<IUserRepository, UserRepository>();
+        svc.AddScoped<IBrandRepository, BrandRepository>();
+        svc.AddScoped<ICategoryRepository, CategoryRepository>();
+        svc.AddScoped<IProductRepository, ProductRepository>();
+        svc.AddScoped<ICurrencyRepository, CurrencyRepository>();
+        svc.AddScoped<IUnitOfMeasureRepository, UnitOfMeasureRepository>();
+        svc.AddScoped<ISettingsRepository, SettingsRepository>();
+        svc.AddScoped<ILotRepository, LotRepository>();
+        svc.AddScoped<ILotMovementRepository, LotMovementRepository>();
+        svc.AddScoped<ILocationRepository, LocationRepository>();
+        svc.AddScoped<ILocationPlan, LicensedLocationPlan>();
+        svc.AddScoped<IStockTransferRepository, StockTransferRepository>();
+        svc.AddScoped<LocationService>();
+        svc.AddScoped<TransferService>();
+
+        // The licence services, with this test's files in place of the instance's.
+        svc.AddSingleton<IMachineFingerprint, LinuxMachineFingerprint>();
+        svc.AddSingleton<ILicenseValidator>(sp => new LicenseVerifier(
+            sp.GetRequiredService<IMachineFingerprint>(), new FixedClock()));
+        svc.AddSingleton<ILicenseStateService>(sp => new LicenseStateService(
+            sp.GetRequiredService<ILicenseValidator>(), sp.GetRequiredService<IMachineFingerprint>(),
+            new LocalLicenseStore(Path.Combine(_dir, "license.json")),
+            () => sp.GetRequiredService<ISessionService>().OrganizationId));
+        svc.AddSingleton<IFeatureService, LicenseBackedFeatureService>();
+
+        // The stand-in shell's services.
+        svc.AddSingleton(_ => new HeadlessTerminal(new DeferredReader(() => _input), Shown));
+        svc.AddSingleton<ConsoleScreens>();
+        svc.AddSingleton<IDialogService, ConsoleDialogService>();
+        svc.AddSingleton<ILocalizationService, KeyLocalizationService>();
+        Services = svc.BuildServiceProvider();
+    }
+
+    /// <summary>Migrates the file, creates the business as the install wizard does and signs its administrator in.</summary>
+    public async Task<Guid> InstallAsync()
+    {
+        await DatabaseBootstrapper.MigrateAsync(Services);
+        Scope = Services.CreateScope();
+        var stored = await Scope.ServiceProvider.GetRequiredService<LocalInstallService>()
+            .ProvisionLocalAsync("Bodega Sol", "Ana", "ana@example.com", "secreto-123");
+        Services.GetRequiredService<ISessionService>().SetSession(
+            stored.UserId, stored.OrganizationId, stored.DeviceId, stored.UserName, stored.UserEmail,
+            stored.PermissionKeys, stored.AccessToken, stored.RefreshToken);
+        return stored.OrganizationId;
+    }
+
+    /// <summary>A screen as the container would build it.</summary>
+    public T Screen<T>() => ActivatorUtilities.CreateInstance<T>(Scope.ServiceProvider);
+
+    public T Get<T>() where T : notnull => Scope.ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>The lines the user types next.</summary>
+    public void Types(params string[] lines) => _input = new StringReader(string.Join('\n', lines) + "\n");
+
+    public void Dispose()
+    {
+        Scope?.Dispose();
+        Services.Dispose();
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    /// <summary>The machine's clock; no anchor file, no server time.</summary>
+    private sealed class FixedClock : ITrustedTimeClock
+    {
+        public DateTime GetTrustedNow() => DateTime.UtcNow;
+        public void UpdateWithServerTime(DateTime serverTime) { }
+        public void UpdateWithEventTime(DateTime eventTime) { }
+        public bool IsClockAnomaly(TimeSpan? tolerance = null) => false;
+    }
+
+    private sealed class DeferredReader(Func<TextReader> current) : TextReader
+    {
+        public override string? ReadLine() => current().ReadLine();
+    }
+}
