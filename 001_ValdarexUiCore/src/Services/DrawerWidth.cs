@@ -1,14 +1,8 @@
 /*
- * How the shell's side drawer (IDrawerHost) opens a view: its width, and whether it pushes onto
- * the stack or replaces the top view.
+ * How wide the shell's side drawer opens. It stood in IDrawerHost.cs, which names the shell; it
+ * stands alone so the dialog service and drawer entries can use it without the shell.
  */
 namespace Valdarex.Ui.Core.Services;
-
-public enum DrawerStackMode
-{
-    Push,
-    Replace
-}
 
 public enum DrawerWidth
 {

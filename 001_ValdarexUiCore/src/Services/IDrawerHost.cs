@@ -8,6 +8,12 @@ using Valdarex.Ui.Core.Shell;
 
 namespace Valdarex.Ui.Core.Services;
 
+public enum DrawerStackMode
+{
+    Push,
+    Replace
+}
+
 /// <summary>Shows views in the side drawer of the shell.</summary>
 public interface IDrawerHost
 {

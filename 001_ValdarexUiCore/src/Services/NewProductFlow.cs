@@ -374,9 +374,9 @@ public sealed class NewProductFlow
     {
         var setting = await settingsRepo.GetAsync(
             organizationId, "app", "cost_margin_formula");
-        // A missing row yields a null payload, which ParseFormula turns into cost-plus. The
+        // A missing row yields a null payload, which ParseFormula turns into markup on cost. The
         // comparison is exact and case-sensitive: "margin_on_price" gives MarginOnPrice, while
-        // "Margin_On_Price" or null gives CostPlusMargin.
+        // "Margin_On_Price" or null gives MarkupOnCost.
         return ParseFormula(setting?.Payload);
     }
 
@@ -384,7 +384,7 @@ public sealed class NewProductFlow
     public static CostMarginFormula ParseFormula(string? payload) =>
         payload == "margin_on_price"
             ? CostMarginFormula.MarginOnPrice
-            : CostMarginFormula.CostPlusMargin;
+            : CostMarginFormula.MarkupOnCost;
 
     #endregion
 
