@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Valdarex.Purchasing.Entities;
 
 /// <summary>
@@ -53,6 +55,7 @@ public class PackageItem
     /// <summary>Costo de compra unitario en la moneda de compra (<see cref="PurchaseCost"/> ÷ <see cref="UnitsPerFormat"/>).</summary>
     public decimal UnitPurchaseCost => UnitsPerFormat > 0 ? PurchaseCost / UnitsPerFormat : PurchaseCost;
 
+    [JsonIgnore]
     public Package Package { get; init; } = null!;
 
     /// <summary>Whether the line names a location of its own other than its package's.</summary>

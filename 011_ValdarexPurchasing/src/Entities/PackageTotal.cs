@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Valdarex.Purchasing.Entities;
 
 /// <summary>
@@ -14,5 +16,6 @@ public class PackageTotal
     public System.DateTime CreatedAt { get; init; } = System.DateTime.UtcNow;
     public System.DateTime UpdatedAt { get; set; } = System.DateTime.UtcNow;
 
+    [JsonIgnore]
     public Package Package { get; init; } = null!;
 }

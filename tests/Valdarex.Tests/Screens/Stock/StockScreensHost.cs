@@ -15,6 +15,14 @@ using Valdarex.Ui.Core.Infrastructure.Data.Repositories;
 using Valdarex.Ui.Core.Infrastructure.Licensing;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
+using Valdarex.Ui.Core.Services.Printing;
+using Valdarex.Ui.Core.Views.Products;
+using Valdarex.Finance;
+using Valdarex.Finance.Abstractions;
+using Valdarex.Purchasing;
+using Valdarex.Purchasing.Abstractions;
+using Valdarex.Recipes;
+using Valdarex.Recipes.Abstractions;
 
 namespace Valdarex.Tests.Screens.Stock;
 
@@ -66,6 +74,24 @@ public sealed class StockScreensHost : IDisposable
         svc.AddScoped<IStockTransferRepository, StockTransferRepository>();
         svc.AddScoped<LocationService>();
         svc.AddScoped<TransferService>();
+        svc.AddScoped<IExchangeRateRepository, ExchangeRateRepository>();
+        svc.AddScoped<IProductImageRepository, ProductImageRepository>();
+        svc.AddSingleton<IProductImageCache, ProductImageCache>();
+        svc.AddScoped<ICatalogPriceResolver, CatalogPriceResolver>();
+        svc.AddScoped<IPackageRepository, PackageRepository>();
+        svc.AddScoped<ILotOriginRepository, LotOriginRepository>();
+        svc.AddScoped<IPurchaseExpenseConceptRepository, PurchaseExpenseConceptRepository>();
+        svc.AddScoped<ISupplierRepository, SupplierRepository>();
+        svc.AddScoped<ICostSheetRepository, CostSheetRepository>();
+        svc.AddScoped<IPackageService, PackageService>();
+        svc.AddScoped<IExchangeService, ExchangeService>();
+        svc.AddScoped<ICurrencyConverter, CurrencyConverter>();
+        svc.AddScoped<ICostSheetCalculator, CostSheetCalculator>();
+        svc.AddScoped<IProductCostResolver, ProductCostResolver>();
+        svc.AddScoped<IProductPriceService, ProductPriceService>();
+        svc.AddTransient<AdjustPriceDialogViewModel>();
+        svc.AddTransient<ProductCreator>();
+        svc.AddTransient<NewProductFlow>();
 
         // The licence services, with this test's files in place of the instance's.
         svc.AddSingleton<IMachineFingerprint, LinuxMachineFingerprint>();
@@ -82,6 +108,8 @@ public sealed class StockScreensHost : IDisposable
         svc.AddSingleton<ConsoleScreens>();
         svc.AddSingleton<IDialogService, ConsoleDialogService>();
         svc.AddSingleton<ILocalizationService, KeyLocalizationService>();
+        svc.AddSingleton<IPrintService, TextPrintService>();
+        svc.AddSingleton<IProductImageEncoder, SkiaProductImageEncoder>();
         Services = svc.BuildServiceProvider();
     }
 
