@@ -13,6 +13,9 @@ using Valdarex.Ui.Core.Infrastructure.Auth;
 using Valdarex.Ui.Core.Infrastructure.Data;
 using Valdarex.Ui.Core.Infrastructure.Data.Repositories;
 using Valdarex.Ui.Core.Infrastructure.Licensing;
+using Valdarex.Ui.Core.Infrastructure.Services;
+using Valdarex.POS;
+using Valdarex.POS.Abstractions;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Printing;
@@ -75,6 +78,13 @@ public sealed class StockScreensHost : IDisposable
         svc.AddScoped<LocationService>();
         svc.AddScoped<TransferService>();
         svc.AddScoped<IExchangeRateRepository, ExchangeRateRepository>();
+        svc.AddScoped<ICashRegisterRepository, CashRegisterRepository>();
+        svc.AddScoped<IShiftRepository, ShiftRepository>();
+        // The desktop's file-backed register store keeps its file in the instance folder.
+        svc.AddSingleton<IDeviceRegisterStore, InMemoryDeviceRegisterStore>();
+        svc.AddScoped<ICurrentRegister, CurrentRegister>();
+        svc.AddSingleton<ITransferLauncher, TransferLauncher>();
+        svc.AddTransient<TransferPrinter>();
         svc.AddScoped<IProductImageRepository, ProductImageRepository>();
         svc.AddSingleton<IProductImageCache, ProductImageCache>();
         svc.AddScoped<ICatalogPriceResolver, CatalogPriceResolver>();
