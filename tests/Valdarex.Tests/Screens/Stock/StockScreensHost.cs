@@ -119,6 +119,7 @@ public sealed class StockScreensHost : IDisposable
         svc.AddSingleton<IDialogService, ConsoleDialogService>();
         svc.AddSingleton<ILocalizationService, KeyLocalizationService>();
         svc.AddSingleton<IPrintService, TextPrintService>();
+        svc.AddSingleton<IFilePicker, ConsoleFilePicker>();
         svc.AddSingleton<IProductImageEncoder, SkiaProductImageEncoder>();
         Services = svc.BuildServiceProvider();
     }
