@@ -77,6 +77,9 @@ public sealed class StockScreensHost : IDisposable
         svc.AddScoped<IStockTransferRepository, StockTransferRepository>();
         svc.AddScoped<LocationService>();
         svc.AddScoped<TransferService>();
+        svc.AddScoped<IStockCountRepository, StockCountRepository>();
+        svc.AddScoped<StockCountService>();
+        svc.AddTransient<StockCountPrinter>();
         svc.AddScoped<IExchangeRateRepository, ExchangeRateRepository>();
         svc.AddScoped<ICashRegisterRepository, CashRegisterRepository>();
         svc.AddScoped<IShiftRepository, ShiftRepository>();

@@ -1,0 +1,61 @@
+using Valdarex.Catalog.Abstractions;
+using Valdarex.Catalog.Entities;
+using Valdarex.Inventory.Abstractions;
+using Valdarex.Purchasing.Abstractions;
+using Valdarex.Purchasing.Entities;
+using Valdarex.Ui.Core.Controls;
+using Valdarex.Ui.Core.Localization;
+using Valdarex.Ui.Core.Services;
+using Valdarex.Ui.Core.Views.Counts;
+using Xunit;
+
+namespace Valdarex.Tests.Screens.Stock;
+
+/// <summary>Stock count (J56): the counted figure becomes the stock of the place.</summary>
+public sealed class CountScreensTests : IDisposable
+{
+    private readonly StockScreensHost _host = new();
+
+    public void Dispose() => _host.Dispose();
+
+    [Fact]
+    public async Task A_count_refuses_a_negative_figure_and_applying_it_sets_the_places_stock()
+    {
+        var org = await _host.InstallAsync();
+        var session = _host.Get<ISessionService>();
+        var store = (await _host.Get<ILocationRepository>().GetAllAsync(org)).Single();
+        var currency = (await _host.Get<ICurrencyRepository>().GetAllAsync(org)).First(c => c.IsBase);
+        var unit = new UnitOfMeasure { OrganizationId = org, Name = "Unidad", Abbreviation = "u" };
+        await _host.Get<IUnitOfMeasureRepository>().SaveAsync(unit);
+        var product = new Product { OrganizationId = org, Name = "Jabón", UnitOfMeasureId = unit.Id, TracksStock = true };
+        await _host.Get<IProductRepository>().SaveAsync(product);
+        var packages = _host.Get<IPackageService>();
+        var package = await packages.CreateAsync(new Package
+        {
+            OrganizationId = org, Name = "Compra", PurchaseDate = DateOnly.FromDateTime(DateTime.Today), LocationId = store.Id,
+        });
+        await packages.AddItemAsync(package.Id, new PackageItem
+        {
+            PackageId = package.Id, ProductId = product.Id, Quantity = 5m, PurchaseCost = 1m,
+            PurchaseCurrencyId = currency.Id, AppliedRate = 1m,
+        });
+        await packages.ConfirmAsync(package.Id, session.UserId);
+
+        var screen = _host.Screen<StockCountViewModel>();
+        await screen.InitializeAsync();
+        Assert.Equal(store.Id, screen.Place!.Id);
+        screen.AddCommand.Execute(product);
+        var line = screen.Lines.Single();
+
+        screen.SetQuantityCommand.Execute(new QuantityChange(line, -1m));
+        Assert.Equal(_host.Get<ILocalizationService>().Get("Str_Transfer_QuantityInvalid"), screen.StatusMessage);
+
+        screen.SetQuantityCommand.Execute(new QuantityChange(line, 3m));
+        await screen.ReviewCommand.ExecuteAsync(null);
+        Assert.Single(screen.Differences);
+        _host.Types("n");
+        await screen.ApplyCommand.ExecuteAsync(null);
+
+        Assert.Equal(3m, await _host.Get<ILotMovementRepository>().SumQuantityByProductInLocationAsync(org, product.Id, store.Id));
+    }
+}
