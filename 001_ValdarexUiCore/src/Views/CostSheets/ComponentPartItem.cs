@@ -1,5 +1,4 @@
 using Valdarex.Recipes;
-using Valdarex.Ui.Core.Members;
 using System.Windows.Input;
 
 namespace Valdarex.Ui.Core.Views.CostSheets;

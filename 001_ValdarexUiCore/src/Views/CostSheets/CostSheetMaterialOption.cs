@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Valdarex.Catalog.Entities;
 using Valdarex.Recipes.Entities;
-using Valdarex.Recipes.Services;
 
 namespace Valdarex.Ui.Core.Views.CostSheets;
 

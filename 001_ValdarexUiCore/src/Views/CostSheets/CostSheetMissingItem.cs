@@ -1,6 +1,5 @@
 using System.Windows.Input;
 using Valdarex.Recipes.Enums;
-using Valdarex.Recipes.Services;
 
 namespace Valdarex.Ui.Core.Views.CostSheets;
 

@@ -113,8 +113,8 @@ public sealed partial class CostSheetParamEditorViewModel : ObservableObject, ID
             var fallback = new ParamSection(string.Empty, this);
             foreach (var choice in Choices)
                 fallback.Choices.Add(choice);
-            foreach (var field in Fields)
-                fallback.Fields.Add(field);
+            foreach (var paramField in Fields)
+                fallback.Fields.Add(paramField);
             return [fallback];
         }
     }

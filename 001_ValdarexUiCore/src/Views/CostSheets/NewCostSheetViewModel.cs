@@ -308,9 +308,7 @@ public sealed partial class NewCostSheetViewModel : ObservableObject, IDialogVie
             IsProduct ? rates : new Dictionary<Guid, decimal>(),
             IsComplement ? null : volume,
             [.. Tags.SelectedIds.ToArray()],
-            IsComplement ? CostSheetKind.Complement
-                : IsExpenses ? CostSheetKind.Expenses
-                : CostSheetKind.Normal);
+            IsComplement ? CostSheetKind.Complement : CostSheetKind.Normal);
         // Raised only after Result is set, so a handler receiving true can read it.
         RequestClose?.Invoke(true);
     }

@@ -1,4 +1,3 @@
-using Valdarex.Recipes.Services;
 using System.Windows.Input;
 
 namespace Valdarex.Ui.Core.Views.CostSheets;
