@@ -356,7 +356,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
         if (draft is null) return null;
         // The package's destination location is asked for next.
         var (destCancelled, destId) = await PurchaseDestination.AskAsync(
-                _locationRepo, _settingsRepo, _dialogService, _session, Loc);
+                _locationRepo, _settingsRepo, _dialogService, _session, Loc, current: null);
         if (destCancelled) return null; // operator cancelled the destination picker
         var package = new Package
         {
