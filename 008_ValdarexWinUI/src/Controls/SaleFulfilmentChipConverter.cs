@@ -38,7 +38,7 @@ public sealed class SaleFulfilmentChipConverter : IValueConverter
         string? key = fulfilment switch
         {
             SaleFulfilment.Pending => "Str_Orders_StatusPending",
-            SaleFulfilment.InPreparation => "Str_Orders_StatusInProgress",
+            SaleFulfilment.InProgress => "Str_Orders_StatusInProgress",
             SaleFulfilment.Ready => "Str_Orders_StatusReady",
             SaleFulfilment.Delivered => "Str_Orders_StatusDelivered",
             SaleFulfilment.Cancelled => "Str_Orders_StatusCancelled",
