@@ -1,11 +1,6 @@
-using Valdarex.Catalog.Abstractions;
-using Valdarex.Catalog.Entities;
 using Valdarex.Inventory.Abstractions;
-using Valdarex.Purchasing.Abstractions;
-using Valdarex.Purchasing.Entities;
 using Valdarex.Ui.Core.Controls;
 using Valdarex.Ui.Core.Localization;
-using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Views.Counts;
 using Xunit;
 
@@ -22,24 +17,8 @@ public sealed class CountScreensTests : IDisposable
     public async Task A_count_refuses_a_negative_figure_and_applying_it_sets_the_places_stock()
     {
         var org = await _host.InstallAsync();
-        var session = _host.Get<ISessionService>();
         var store = (await _host.Get<ILocationRepository>().GetAllAsync(org)).Single();
-        var currency = (await _host.Get<ICurrencyRepository>().GetAllAsync(org)).First(c => c.IsBase);
-        var unit = new UnitOfMeasure { OrganizationId = org, Name = "Unidad", Abbreviation = "u" };
-        await _host.Get<IUnitOfMeasureRepository>().SaveAsync(unit);
-        var product = new Product { OrganizationId = org, Name = "Jabón", UnitOfMeasureId = unit.Id, TracksStock = true };
-        await _host.Get<IProductRepository>().SaveAsync(product);
-        var packages = _host.Get<IPackageService>();
-        var package = await packages.CreateAsync(new Package
-        {
-            OrganizationId = org, Name = "Compra", PurchaseDate = DateOnly.FromDateTime(DateTime.Today), LocationId = store.Id,
-        });
-        await packages.AddItemAsync(package.Id, new PackageItem
-        {
-            PackageId = package.Id, ProductId = product.Id, Quantity = 5m, PurchaseCost = 1m,
-            PurchaseCurrencyId = currency.Id, AppliedRate = 1m,
-        });
-        await packages.ConfirmAsync(package.Id, session.UserId);
+        var product = await _host.BuyAsync(org, "Jabón", 5m, store.Id);
 
         var screen = _host.Screen<StockCountViewModel>();
         await screen.InitializeAsync();

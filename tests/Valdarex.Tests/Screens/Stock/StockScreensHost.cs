@@ -24,6 +24,8 @@ using Valdarex.Finance;
 using Valdarex.Finance.Abstractions;
 using Valdarex.Purchasing;
 using Valdarex.Purchasing.Abstractions;
+using Valdarex.Purchasing.Entities;
+using Valdarex.Catalog.Entities;
 using Valdarex.Recipes;
 using Valdarex.Recipes.Abstractions;
 
@@ -80,6 +82,11 @@ public sealed class StockScreensHost : IDisposable
         svc.AddScoped<IStockCountRepository, StockCountRepository>();
         svc.AddScoped<StockCountService>();
         svc.AddTransient<StockCountPrinter>();
+        svc.AddScoped<IStockWriteOffRepository, StockWriteOffRepository>();
+        svc.AddScoped<IWriteOffReasonRepository, WriteOffReasonRepository>();
+        svc.AddScoped<StockWriteOffService>();
+        svc.AddScoped<WriteOffReasonService>();
+        svc.AddTransient<StockWriteOffPrinter>();
         svc.AddScoped<IExchangeRateRepository, ExchangeRateRepository>();
         svc.AddScoped<ICashRegisterRepository, CashRegisterRepository>();
         svc.AddScoped<IShiftRepository, ShiftRepository>();
@@ -138,6 +145,28 @@ public sealed class StockScreensHost : IDisposable
             stored.UserId, stored.OrganizationId, stored.DeviceId, stored.UserName, stored.UserEmail,
             stored.PermissionKeys, stored.AccessToken, stored.RefreshToken);
         return stored.OrganizationId;
+    }
+
+    /// <summary>Buys <paramref name="quantity"/> units of a new product into <paramref name="locationId"/> through the purchasing service.</summary>
+    public async Task<Product> BuyAsync(Guid org, string name, decimal quantity, Guid locationId)
+    {
+        var currency = (await Get<ICurrencyRepository>().GetAllAsync(org)).First(c => c.IsBase);
+        var unit = new UnitOfMeasure { OrganizationId = org, Name = "Unidad " + name, Abbreviation = "u" };
+        await Get<IUnitOfMeasureRepository>().SaveAsync(unit);
+        var product = new Product { OrganizationId = org, Name = name, UnitOfMeasureId = unit.Id, TracksStock = true };
+        await Get<IProductRepository>().SaveAsync(product);
+        var packages = Get<IPackageService>();
+        var package = await packages.CreateAsync(new Package
+        {
+            OrganizationId = org, Name = "Compra " + name, PurchaseDate = DateOnly.FromDateTime(DateTime.Today), LocationId = locationId,
+        });
+        await packages.AddItemAsync(package.Id, new PackageItem
+        {
+            PackageId = package.Id, ProductId = product.Id, Quantity = quantity, PurchaseCost = 1m,
+            PurchaseCurrencyId = currency.Id, AppliedRate = 1m,
+        });
+        await packages.ConfirmAsync(package.Id, Services.GetRequiredService<ISessionService>().UserId);
+        return product;
     }
 
     /// <summary>A screen as the container would build it.</summary>

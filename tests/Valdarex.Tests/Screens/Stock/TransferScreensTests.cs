@@ -1,11 +1,6 @@
-using Valdarex.Catalog.Abstractions;
-using Valdarex.Catalog.Entities;
 using Valdarex.Inventory;
 using Valdarex.Inventory.Abstractions;
 using Valdarex.Inventory.Enums;
-using Valdarex.Purchasing.Abstractions;
-using Valdarex.Purchasing.Entities;
-using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Views.Transfers;
 using Xunit;
 
@@ -22,25 +17,9 @@ public sealed class TransferScreensTests : IDisposable
     public async Task A_unit_moved_from_the_store_leaves_it_and_reaches_the_warehouse()
     {
         var org = await _host.InstallAsync();
-        var session = _host.Get<ISessionService>();
         var store = (await _host.Get<ILocationRepository>().GetAllAsync(org)).Single();
         var warehouse = await _host.Get<LocationService>().CreateAsync(org, "Almacén", LocationKind.Warehouse);
-        var currency = (await _host.Get<ICurrencyRepository>().GetAllAsync(org)).First(c => c.IsBase);
-        var unit = new UnitOfMeasure { OrganizationId = org, Name = "Unidad", Abbreviation = "u" };
-        await _host.Get<IUnitOfMeasureRepository>().SaveAsync(unit);
-        var product = new Product { OrganizationId = org, Name = "Aceite", UnitOfMeasureId = unit.Id, TracksStock = true };
-        await _host.Get<IProductRepository>().SaveAsync(product);
-        var packages = _host.Get<IPackageService>();
-        var package = await packages.CreateAsync(new Package
-        {
-            OrganizationId = org, Name = "Compra", PurchaseDate = DateOnly.FromDateTime(DateTime.Today), LocationId = store.Id,
-        });
-        await packages.AddItemAsync(package.Id, new PackageItem
-        {
-            PackageId = package.Id, ProductId = product.Id, Quantity = 5m, PurchaseCost = 3m,
-            PurchaseCurrencyId = currency.Id, AppliedRate = 1m,
-        });
-        await packages.ConfirmAsync(package.Id, session.UserId);
+        var product = await _host.BuyAsync(org, "Aceite", 5m, store.Id);
 
         var screen = _host.Screen<TransfersViewModel>();
         await screen.InitializeAsync();

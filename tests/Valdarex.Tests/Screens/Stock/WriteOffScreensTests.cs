@@ -1,0 +1,35 @@
+using Valdarex.Inventory.Abstractions;
+using Valdarex.Ui.Core.Views.WriteOffs;
+using Xunit;
+
+namespace Valdarex.Tests.Screens.Stock;
+
+/// <summary>Write-offs (J55): a reason added from the screen, and a unit written off with it.</summary>
+public sealed class WriteOffScreensTests : IDisposable
+{
+    private readonly StockScreensHost _host = new();
+
+    public void Dispose() => _host.Dispose();
+
+    [Fact]
+    public async Task A_unit_written_off_leaves_the_store()
+    {
+        var org = await _host.InstallAsync();
+        var store = (await _host.Get<ILocationRepository>().GetAllAsync(org)).Single();
+        var product = await _host.BuyAsync(org, "Leche", 5m, store.Id);
+
+        var screen = _host.Screen<StockWriteOffViewModel>();
+        await screen.InitializeAsync();
+        _host.Types("Vencido");
+        await screen.AddReasonCommand.ExecuteAsync(null);
+        Assert.Contains(screen.ReasonRows, r => r.Label == "Vencido");
+        Assert.NotNull(screen.Reason);
+
+        await screen.AddCommand.ExecuteAsync(product);
+        _host.Types("n");
+        await screen.ConfirmCommand.ExecuteAsync(null);
+
+        Assert.Equal(4m, await _host.Get<ILotMovementRepository>().SumQuantityByProductInLocationAsync(org, product.Id, store.Id));
+        Assert.Empty(screen.Lines);
+    }
+}
