@@ -17,6 +17,7 @@ using Valdarex.Auth.Abstractions;
 using Valdarex.Audit.Abstractions;
 using Valdarex.Catalog;
 using Valdarex.Catalog.Abstractions;
+using Valdarex.Audit;
 using Valdarex.Catalog.Entities;
 using Valdarex.Inventory;
 using Valdarex.Inventory.Abstractions;
@@ -392,7 +393,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
             _session.OrganizationId, skip, PageSize,
             string.IsNullOrWhiteSpace(SearchText), SearchText,
             _selectedCategoryId, SelectedSort?.Value, SelectedSort?.Descending == true,
-            supplies: OnlySupplies ? true : null);
+            isSupply: OnlySupplies ? true : null);
         var rows = await BuildRowsAsync(page.Items.ToList());
         // On a fresh load the grid is cleared only after the new rows are built, so it never sits
         // empty while data is fetched.
@@ -785,10 +786,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
             if (active.Count > 1)
             {
                 var choice = new Views.Locations.ChoiceDialogViewModel(Loc.Get("Str_Inventory_AdjustWhere"),
-                    new ChoiceOption[]
-                    {
-                        .. active.Select(l => new ChoiceOption(l.Id, l.Name)),
-                    });
+                    [.. active.Select(l => new ChoiceOption(l.Id, l.Name))]);
                 var chosen = await _dialogs.ShowCustomDrawerAsync(
                     Loc.Get("Str_Inventory_AdjustWhere"), choice);
                 if (!chosen) return;
