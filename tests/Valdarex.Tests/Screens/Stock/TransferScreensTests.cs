@@ -1,12 +1,13 @@
 using Valdarex.Inventory;
 using Valdarex.Inventory.Abstractions;
 using Valdarex.Inventory.Enums;
+using Valdarex.Ui.Core.Views.Movements;
 using Valdarex.Ui.Core.Views.Transfers;
 using Xunit;
 
 namespace Valdarex.Tests.Screens.Stock;
 
-/// <summary>Transfers (J54): stock bought into the store moves to the warehouse from the transfers screen.</summary>
+/// <summary>Transfers (J54): stock bought into the store moves to the warehouse from the transfers screen; the ledger (J57) shows it.</summary>
 public sealed class TransferScreensTests : IDisposable
 {
     private readonly StockScreensHost _host = new();
@@ -34,5 +35,12 @@ public sealed class TransferScreensTests : IDisposable
         Assert.Equal(4m, await movements.SumQuantityByProductInLocationAsync(org, product.Id, store.Id));
         Assert.Equal(1m, await movements.SumQuantityByProductInLocationAsync(org, product.Id, warehouse.Id));
         Assert.Empty(screen.Lines);
+
+        // The movements ledger (J57) shows both ends of the transfer, each with its place.
+        var ledger = _host.Screen<MovementsViewModel>();
+        await ledger.InitializeAsync();
+        var moved = ledger.Rows.Where(r => r.TransferId is not null && r.ProductName == "Aceite").ToList();
+        Assert.Equal([-1m, 1m], moved.Select(r => r.Quantity).Order());
+        Assert.Equal([store.Name, warehouse.Name], moved.OrderBy(r => r.Quantity).Select(r => r.LocationName));
     }
 }
