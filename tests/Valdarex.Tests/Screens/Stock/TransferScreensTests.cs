@@ -1,17 +1,13 @@
-using Valdarex.Catalog.Abstractions;
-using Valdarex.Catalog.Entities;
 using Valdarex.Inventory;
 using Valdarex.Inventory.Abstractions;
 using Valdarex.Inventory.Enums;
-using Valdarex.Purchasing.Abstractions;
-using Valdarex.Purchasing.Entities;
-using Valdarex.Ui.Core.Services;
+using Valdarex.Ui.Core.Views.Movements;
 using Valdarex.Ui.Core.Views.Transfers;
 using Xunit;
 
 namespace Valdarex.Tests.Screens.Stock;
 
-/// <summary>Transfers (J54): stock bought into the store moves to the warehouse from the transfers screen.</summary>
+/// <summary>Transfers (J54): stock bought into the store moves to the warehouse from the transfers screen; the ledger (J57) shows it.</summary>
 public sealed class TransferScreensTests : IDisposable
 {
     private readonly StockScreensHost _host = new();
@@ -22,25 +18,9 @@ public sealed class TransferScreensTests : IDisposable
     public async Task A_unit_moved_from_the_store_leaves_it_and_reaches_the_warehouse()
     {
         var org = await _host.InstallAsync();
-        var session = _host.Get<ISessionService>();
         var store = (await _host.Get<ILocationRepository>().GetAllAsync(org)).Single();
         var warehouse = await _host.Get<LocationService>().CreateAsync(org, "Almacén", LocationKind.Warehouse);
-        var currency = (await _host.Get<ICurrencyRepository>().GetAllAsync(org)).First(c => c.IsBase);
-        var unit = new UnitOfMeasure { OrganizationId = org, Name = "Unidad", Abbreviation = "u" };
-        await _host.Get<IUnitOfMeasureRepository>().SaveAsync(unit);
-        var product = new Product { OrganizationId = org, Name = "Aceite", UnitOfMeasureId = unit.Id, TracksStock = true };
-        await _host.Get<IProductRepository>().SaveAsync(product);
-        var packages = _host.Get<IPackageService>();
-        var package = await packages.CreateAsync(new Package
-        {
-            OrganizationId = org, Name = "Compra", PurchaseDate = DateOnly.FromDateTime(DateTime.Today), LocationId = store.Id,
-        });
-        await packages.AddItemAsync(package.Id, new PackageItem
-        {
-            PackageId = package.Id, ProductId = product.Id, Quantity = 5m, PurchaseCost = 3m,
-            PurchaseCurrencyId = currency.Id, AppliedRate = 1m,
-        });
-        await packages.ConfirmAsync(package.Id, session.UserId);
+        var product = await _host.BuyAsync(org, "Aceite", 5m, store.Id);
 
         var screen = _host.Screen<TransfersViewModel>();
         await screen.InitializeAsync();
@@ -55,5 +35,12 @@ public sealed class TransferScreensTests : IDisposable
         Assert.Equal(4m, await movements.SumQuantityByProductInLocationAsync(org, product.Id, store.Id));
         Assert.Equal(1m, await movements.SumQuantityByProductInLocationAsync(org, product.Id, warehouse.Id));
         Assert.Empty(screen.Lines);
+
+        // The movements ledger (J57) shows both ends of the transfer, each with its place.
+        var ledger = _host.Screen<MovementsViewModel>();
+        await ledger.InitializeAsync();
+        var moved = ledger.Rows.Where(r => r.TransferId is not null && r.ProductName == "Aceite").ToList();
+        Assert.Equal([-1m, 1m], moved.Select(r => r.Quantity).Order());
+        Assert.Equal([store.Name, warehouse.Name], moved.OrderBy(r => r.Quantity).Select(r => r.LocationName));
     }
 }
