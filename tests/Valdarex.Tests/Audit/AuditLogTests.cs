@@ -1,7 +1,7 @@
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Valdarex.Audit;
+using Valdarex.Tests.Data;
 using Valdarex.Ui.Core.Infrastructure.Data;
 using Valdarex.Ui.Core.Infrastructure.Data.Repositories;
 using Valdarex.Ui.Core.Services;
@@ -14,13 +14,12 @@ public class AuditLogTests
     [Fact]
     public async Task Entries_written_by_the_logger_are_read_back_filtered_by_category_and_date()
     {
-        using var connection = new SqliteConnection("Data Source=:memory:");
-        connection.Open();
-        var options = new DbContextOptionsBuilder<ValdarexDbContext>().UseSqlite(connection).Options;
-        var session = new SessionService();
+        using var file = new NewDatabaseFile();
+        await DatabaseBootstrapper.MigrateAsync(file.Services);
+        using var scope = file.Services.CreateScope();
+        var session = (SessionService)scope.ServiceProvider.GetRequiredService<ISessionService>();
         session.SetSession(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), "Ana", "ana@example.com", [], "", "");
-        await using var db = new ValdarexDbContext(options, session);
-        await db.Database.EnsureCreatedAsync();
+        var db = scope.ServiceProvider.GetRequiredService<ValdarexDbContext>();
         var logger = new AuditLogger(db, session, NullLogger<AuditLogger>.Instance);
         var repo = new AuditLogRepository(db);
 
