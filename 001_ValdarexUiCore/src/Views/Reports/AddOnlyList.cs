@@ -7,3 +7,9 @@ using System.Collections.ObjectModel;
 namespace Valdarex.Ui.Core.Views.Reports;
 
 public sealed class AddOnlyList<T>(IList<T> items) : ReadOnlyCollection<T>(items);
+
+/// <summary>The rows a report hands back, read-only as <see cref="AddOnlyList{T}"/>.</summary>
+public sealed class ReportCollection<T>(IList<T> items) : ReadOnlyCollection<T>(items);
+
+/// <summary>The rows handed to a print builder, read-only as <see cref="AddOnlyList{T}"/>.</summary>
+public sealed class LightModel<T>(IList<T> items) : ReadOnlyCollection<T>(items);
