@@ -6,6 +6,9 @@
  * both read the cache through Ordered, so re-sorting only re-renders and never reloads. Changing
  * AsOf moves the sales period along with it until the operator sets the period themself.
  */
+using Valdarex.Ui.Core.Services.Printing;
+using Valdarex.Ui.Core.Services;
+using Valdarex.Ui.Core.Localization;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -47,6 +50,26 @@ public partial class InventoryValueViewModel : TabularReportViewModel
     private readonly ICashRegisterRepository? _cashRegister;
     private readonly ISheetUnitCostsLoader? _sheetLoader;
     private InventoryValueResult? _result;
+
+    public InventoryValueViewModel(
+        ISessionService session, IPrintService printService, IFilePicker filePicker, ILocalizationService loc,
+        INavigationService navigation, ISettingsRepository settings, ViewingLocation locations,
+        IProductRepository products, ILotRepository lots, ILotMovementRepository movements,
+        ICatalogPriceResolver prices, ICurrencyRepository currencies,
+        ISaleRepository? saleRepository = null, IShiftRepository? shifts = null,
+        ICashRegisterRepository? cashRegister = null, ISheetUnitCostsLoader? sheetLoader = null)
+        : base(session, printService, filePicker, loc, navigation, settings, locations)
+    {
+        _products = products;
+        _lots = lots;
+        _movements = movements;
+        _prices = prices;
+        _currencies = currencies;
+        _saleRepository = saleRepository;
+        _shifts = shifts;
+        _cashRegister = cashRegister;
+        _sheetLoader = sheetLoader;
+    }
 
     /// <summary>The stock as at this day; null means as it stands now. This report is end-of-day, so an
     /// earlier day means "as at the close of that day": movements later in the day are left out.</summary>
@@ -230,7 +253,7 @@ public partial class InventoryValueViewModel : TabularReportViewModel
         if (IsPast)
         {
             // The cutoff is the end of the chosen day, not its start.
-            var cutoff = LocalDay.RangeUtc(AsOfDay, AsOfDay).To;
+            var cutoff = LocalDay.RangeUtc(AsOfDay, AsOfDay).Item2;
             movements = movements.Where(m => m.CreatedAt <= cutoff);
         }
         // If there is no base currency, prices stay an empty map and Build receives no prices at

@@ -5,6 +5,10 @@
  * places and reasons once. It then calls PeriodAsync for each period in turn. The finished
  * statement is kept in _statement, which both Present and ExportCells read.
  */
+using Valdarex.Ui.Core.Services.Printing;
+using Valdarex.Ui.Core.Localization;
+using Valdarex.Ui.Core.Controls;
+using Valdarex.Catalog.Abstractions;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,7 +19,6 @@ using Valdarex.Inventory.Entities;
 using Valdarex.POS;
 using Valdarex.POS.Abstractions;
 using Valdarex.POS.Entities;
-using Valdarex.Ui.Core.Components;
 using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Export;
@@ -77,6 +80,26 @@ public class PeriodResultViewModel : TabularReportViewModel
     /// </summary>
     private string? _fixedNotice;
 
+    public PeriodResultViewModel(
+        ISessionService session, IPrintService printService, IFilePicker filePicker, ILocalizationService loc,
+        INavigationService navigation, ISettingsRepository settings, ViewingLocation locations,
+        ISaleRepository saleRepo, ILotMovementRepository movementRepo, IShiftRepository shiftRepo,
+        IExpenseRepository expenseRepo, IStockWriteOffRepository writeOffRepo, IWriteOffReasonRepository reasonRepo,
+        ICashRegisterRepository? registerRepo = null, ISheetUnitCostsLoader? sheetCosts = null,
+        IFixedExpenseService? fixedExpenseService = null)
+        : base(session, printService, filePicker, loc, navigation, settings, locations)
+    {
+        _saleRepo = saleRepo;
+        _movementRepo = movementRepo;
+        _shiftRepo = shiftRepo;
+        _expenseRepo = expenseRepo;
+        _writeOffRepo = writeOffRepo;
+        _reasonRepo = reasonRepo;
+        _registerRepo = registerRepo;
+        _sheetCosts = sheetCosts;
+        _fixedExpenseService = fixedExpenseService;
+    }
+
     /// <summary>The period being reported, for what the UI has to say next to it.</summary>
     public PeriodResult? Current => _current;
 
@@ -103,7 +126,7 @@ public class PeriodResultViewModel : TabularReportViewModel
         new(Loc.Get("Str_PeriodResult_ColConcept"), 300, false),
         new(Loc.Get("Str_PeriodResult_ColPeriod"), 150, true),
         new(Loc.Get("Str_PeriodResult_ColPrevious"), 150, true),
-        new(Loc.Get("Str_PeriodResult_ColVariation"), 110, IsNumeric: true),
+        new(Loc.Get("Str_PeriodResult_ColVariation"), 110, Right: true),
     ];
 
     // ─── Loading ────────────────────────────────────────────────────────────

@@ -28,3 +28,6 @@ public enum WriteOffGroup { Reason, Person, Place }
 
 /// <summary>Why a product counts as slow-moving stock.</summary>
 public enum SlowMovingClass { NoMovement, Slow }
+
+/// <summary>Which classes the slow-moving screen lists.</summary>
+public enum SlowMovingFilter { All, NoMovement, Slow }

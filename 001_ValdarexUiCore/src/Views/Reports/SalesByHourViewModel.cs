@@ -6,6 +6,10 @@
  * Present, while a weekday change calls Changed. ExportCells reuses the table's ordering so the
  * spreadsheet matches the screen.
  */
+using Valdarex.Ui.Core.Formatting;
+using Valdarex.Ui.Core.Services.Printing;
+using Valdarex.Ui.Core.Services;
+using Valdarex.Catalog.Abstractions;
 using System.Collections.ObjectModel;
 using Valdarex.POS.Abstractions;
 using Valdarex.Ui.Core.Controls;
@@ -25,9 +29,13 @@ public sealed record WeekdayChoice(DayOfWeek? Day, string Label);
 /// The weekday picker includes an "all weekdays" option alongside each concrete weekday.
 /// </summary>
 public partial class SalesByHourViewModel(
+    ISessionService session, IPrintService printService, IFilePicker filePicker, ILocalizationService loc,
+    INavigationService navigation, ISettingsRepository settings, ViewingLocation locations,
     ISaleRepository sales,
     IShiftRepository shifts,
-    ICashRegisterRepository? registers = null) : TabularReportViewModel
+    ICashRegisterRepository? registers = null)
+    : TabularReportViewModel(session, printService, filePicker, loc, navigation, settings, locations,
+        LocalDay.Today.AddDays(-(SalesByHourViewModel.DefaultDays - 1)))
 {
     public const int DefaultDays = 30;
 
@@ -117,7 +125,7 @@ public partial class SalesByHourViewModel(
     {
         // Passes hour ascending as the default key, and the same ordering feeds both the table and
         // the export.
-        var (key, descending) = SortBy("hour", descending: false);
+        var (key, descending) = SortBy("hour", fallbackDescending: false);
         return HourlySalesReport.Sort(r.Hours, key, descending);
     }
 
@@ -149,7 +157,7 @@ public partial class SalesByHourViewModel(
         {
             var locs = Valdarex.POS.SaleLocations.Build(orgId,
                 await shifts.GetAllAsync(orgId),
-                await registers.GetAllAsync(orgId, activeOnly: true));
+                await registers.GetAllAsync(orgId, includeInactive: false));
             rows = locs.Filter(rows, place);
         }
         _result = HourlySalesReport.Build(rows, from, to, ActiveZone, SelectedWeekday?.Day);

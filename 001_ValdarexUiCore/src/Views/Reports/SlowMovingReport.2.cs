@@ -48,18 +48,18 @@ public static class SlowMovingReport
             (!locationId.HasValue || m.LocationId == locationId.Value) &&
             productOfLot.ContainsKey(m.LotId)).ToList();
 
-        // Sold = stock that left by sale — Sell/Return only, never Transfer
+        // Sold = stock that left by sale — Sale/Cancellation only, never Transfer
         // (a 500-unit branch move must not read as "sold") and never Entries.
         var soldByProduct = inLocation
-            .Where(m => (m.Type == LotMovementType.Sell ||
-                         m.Type == LotMovementType.Return)
+            .Where(m => (m.Type == LotMovementType.Sale ||
+                         m.Type == LotMovementType.Cancellation)
                         && m.CreatedAt >= fromUtc && m.CreatedAt <= toUtc)
             .GroupBy(m => productOfLot[m.LotId])
             .ToDictionary(g => g.Key, g => (decimal)-g.Sum(m => m.Quantity));
 
-        // The last sale ignores the date window and Return rows, so it can fall before fromUtc.
+        // The last sale ignores the date window and Cancellation rows, so it can fall before fromUtc.
         var lastSale = inLocation
-            .Where(m => m.Type == LotMovementType.Sell)
+            .Where(m => m.Type == LotMovementType.Sale)
             .GroupBy(m => productOfLot[m.LotId])
             .ToDictionary(g => g.Key, g => g.Max(m => m.CreatedAt));
 
