@@ -182,8 +182,8 @@ public class ProductControlReport
             var state = daysUntilExpiry switch
             {
                 { } d when d < 0 => ExpiryState.Expired,
-                { } d when d <= soonDays => ExpiryState.ExpiringSoon,
-                _ => ExpiryState.Ok,
+                { } d when d <= soonDays => ExpiryState.Soon,
+                _ => ExpiryState.None,
             };
             if (expiry == ProductControlExpiryFilter.Expired && state != ExpiryState.Expired)
                 continue;

@@ -438,26 +438,26 @@ public partial class SalesByDayViewModel : ObservableObject, IDisposable
             // WeekdayCells must keep exactly this order.
             List<SalesByDayColumn> columns =
             [
-                new SalesByDayColumn(_loc.Get(ByWeekday ? "Str_SalesByDay_ColWeekday" : "Str_SalesByDay_ColDay"), 130, right: false),
+                new SalesByDayColumn(_loc.Get(ByWeekday ? "Str_SalesByDay_ColWeekday" : "Str_SalesByDay_ColDay"), 130, Right: false),
             ];
             if (ByWeekday)
             {
-                columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColDays"), 70, right: true));
+                columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColDays"), 70, Right: true));
             }
-            columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColSales"), 90, right: true));
-            columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColSold"), 140, right: true));
+            columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColSales"), 90, Right: true));
+            columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColSold"), 140, Right: true));
             if (ByWeekday)
             {
-                columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColAveragePerDay"), 150, right: true));
+                columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColAveragePerDay"), 150, Right: true));
             }
-            columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColAverage"), 140, right: true));
+            columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColAverage"), 140, Right: true));
             if (ByWeekday)
             {
-                columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColShare"), 90, right: true));
+                columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColShare"), 90, Right: true));
             }
             if (CanSeeCost)
             {
-                columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColProfit"), 140, right: true));
+                columns.Add(new SalesByDayColumn(_loc.Get("Str_SalesByDay_ColProfit"), 140, Right: true));
             }
             return columns;
         }

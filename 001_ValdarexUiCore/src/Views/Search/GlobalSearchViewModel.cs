@@ -42,6 +42,9 @@ public sealed record SearchRow(
     public bool IsResult => Kind == SearchRowKind.Result;
 }
 
+/// <summary>What a row of the search list is: a group header, a result or a group's "view all" link.</summary>
+public enum SearchRowKind { Header, Result, ViewAll }
+
 /// <summary>
 /// The header search palette: a debounced "find anything" box over the
 /// business's own data, grouped by what it is, opening the right screen for

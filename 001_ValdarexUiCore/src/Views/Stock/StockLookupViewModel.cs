@@ -498,7 +498,7 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
 
         // The last cell is flagged; in the listing it is always the total or quantity column.
         var cells = texts.Select((t, i) => new ReportCell(t, cols[i].Width, cols[i].Right,
-                IsLast: i == texts.Count - 1))
+                Bold: i == texts.Count - 1))
             .ToList();
         return new StockLookupRow(r.Product, r.Total, r.Quantity, cells);
     }
