@@ -31,10 +31,10 @@ public enum GrowthTrend { Up, Down, Same }
 public sealed record GrowthVerdict(
     GrowthPeriod Period,
     GrowthTrend Trend,
-    decimal Change,
+    decimal InventoryChange,
     decimal? Result,
-    GrowthTrend? TrendInBase,
-    decimal? ChangeInBase);
+    GrowthTrend? FxTrend,
+    decimal? FxChangeFraction);
 
 /// <summary>The whole comparison: what was built and what it means.</summary>
 public sealed record GrowthResult(

@@ -22,7 +22,7 @@ using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Export;
-using Valdarex.Ui.Core.Validation;
+using Valdarex.Ui.Core.Services.Printing;
 using Valdarex.Ui.Core.Views.Dashboard;
 using Valdarex.Ui.Core.Views.Expenses;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -113,11 +113,12 @@ public partial class BusinessGrowthViewModel : TabularReportViewModel
         ICashRegisterRepository registers,
         ISheetUnitCostsLoader? consignment,
         IFixedExpenseService fixedExpenses,
-        ICatalogLookups catalogs,
-        ISessionContext session,
+        ISessionService session,
+        IPrintService printService,
+        IFilePicker filePicker,
         ILocalizationService loc,
-        ExportService exporter)
-        : base(session, loc, exporter)
+        ViewingLocation locations)
+        : base(session, printService, filePicker, loc, navigation, settings, locations)
     {
         _saleRepository = sales;
         _movementRepository = movements;
@@ -145,7 +146,6 @@ public partial class BusinessGrowthViewModel : TabularReportViewModel
             new(GrowthMeasure.Sold, loc.Get("Str_Growth_MeasureSold")),
             new(GrowthMeasure.Inventory, loc.Get("Str_Growth_MeasureInventory")),
         ];
-        Locations = new LocationFilterAdapter(catalogs, session, loc);
     }
 
     public ObservableCollection<WeekBar> Bars { get; } = [];
@@ -449,7 +449,7 @@ public partial class BusinessGrowthViewModel : TabularReportViewModel
         }
 
         SlowMovingResult slow = SlowMovingReport.Build(
-            _products, _lots, _movements, fromUtc, toUtc, StuckDays, threshold, place, LocalDay.ActiveZone);
+            _products, _lots, _movements, fromUtc, toUtc, StuckDays, threshold, place, LocalDay.ActiveZone, orderByValue: false);
         _stuckNoMovement = slow.NoMovementValue;
         _stuckSlow = slow.SlowValue;
         // Current inventory cost comes from the same cached products, lots and movements, for the

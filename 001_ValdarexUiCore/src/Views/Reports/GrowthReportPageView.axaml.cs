@@ -2,7 +2,6 @@
  * Immutable value records pair a currency or growth measure with its display label.
  */
 using System;
-using Valdarex.POS.Application.Pos.Reporting.Growth;
 
 namespace Valdarex.Ui.Core.Views.Reports;
 
