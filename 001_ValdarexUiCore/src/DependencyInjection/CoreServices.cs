@@ -229,6 +229,7 @@ public static class CoreServices
       // Both stores are process-wide. DeviceConfigService is also where the "api" client reads its
       // address.
       svc.AddSingleton<LocalTokenStore>();
+      svc.AddSingleton<IUserSessionRevoker, StoredSessionRevoker>();
       svc.AddSingleton<DeviceConfigService>();
       // Device credential store: Mobile keeps it at the server-credential path;
       // the Desktop uses the default location.

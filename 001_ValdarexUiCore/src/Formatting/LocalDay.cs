@@ -42,7 +42,7 @@ public static class LocalDay
 
     public static System.DateTime Today => Now.Date;
 
-    public static System.DateTime ToLocal(System.DateTime utc) =>
+    public static System.DateTime ToLocal(this System.DateTime utc) =>
         System.DateTime.SpecifyKind(
             System.TimeZoneInfo.ConvertTimeFromUtc(System.DateTime.SpecifyKind(utc, System.DateTimeKind.Utc), CurrentZone),
             System.DateTimeKind.Unspecified);

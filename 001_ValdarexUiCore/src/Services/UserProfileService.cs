@@ -12,7 +12,7 @@ public sealed class UserProfileService(IUserRepository users, ISessionService se
     public async Task<IReadOnlyList<SigningUser>> GetActiveAsync(CancellationToken ct = default)
     {
         List<SigningUser> entries = [];
-        IReadOnlyList<User> all = await users.GetAllAsync(session.OrganizationId, activeOnly: false, orderBy: "name", takenOnly: false, ct);
+        IReadOnlyList<User> all = await users.GetAllAsync(session.OrganizationId, sortBy: "name", ct: ct);
 
         entries.AddRange(all.Select(u => new SigningUser(u.Id, u.Name, u.JobTitle)));
         return entries.AsReadOnly();

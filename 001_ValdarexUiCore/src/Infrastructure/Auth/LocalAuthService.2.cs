@@ -57,9 +57,10 @@ public class LocalAuthService
             u.Id,
             u.Name,
             u.Email,
-            u.UserRoles.Select(ur => ur.Role?.Name).Where(n => !string.IsNullOrEmpty(n)).Cast<string>().ToArray(),
+            u.UserRoles.Select(ur => ur.Role?.Name).FirstOrDefault(n => !string.IsNullOrEmpty(n)) ?? string.Empty,
             u.UserRoles.Any(ur => ur.Role is { IsSystem: true }),
-            u.MustChangePassword)).ToList();
+            !string.IsNullOrEmpty(u.PinHash),
+            u.PinLength ?? 0)).ToList();
     }
 
     /// <summary>

@@ -15,5 +15,5 @@ public sealed record RecoveryOutcome(
 
     public static RecoveryOutcome Recovered(Guid userId) => new(RecoveryStatus.Recovered, userId);
 
-    public static RecoveryOutcome Locked(TimeSpan left) => new(RecoveryStatus.LockedOut, LockedFor: left);
+    public static RecoveryOutcome Locked(TimeSpan left) => new(RecoveryStatus.Locked, LockedFor: left);
 }

@@ -67,7 +67,7 @@ public sealed class BusinessIconService
     {
         var setting = await this._settings.GetAsync(
             organizationId ?? this._session.OrganizationId,
-            SettingGroup, SettingName, cancellationToken: ct);
+            SettingGroup, SettingName, ct: ct);
 
         if (string.IsNullOrWhiteSpace(setting?.Payload))
         {

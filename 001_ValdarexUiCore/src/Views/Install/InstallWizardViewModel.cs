@@ -405,7 +405,7 @@ public partial class InstallWizardViewModel : ObservableObject
 
         // An installation that already has a name skips the naming step.
         Step = string.IsNullOrWhiteSpace(_instances.Current.Name)
-            ? InstallWizardStep.ConfirmOrganization
+            ? InstallWizardStep.InstanceName
             : InstallWizardStep.Local;
     }
 
@@ -432,7 +432,7 @@ public partial class InstallWizardViewModel : ObservableObject
         Step = Step switch
         {
             InstallWizardStep.Local => string.IsNullOrWhiteSpace(_instances.Current.Name)
-                ? InstallWizardStep.ConfirmOrganization
+                ? InstallWizardStep.InstanceName
                 : InstallWizardStep.ChooseMode,
             InstallWizardStep.ChooseOrganization => InstallWizardStep.Connected,
             _ => InstallWizardStep.ChooseMode,

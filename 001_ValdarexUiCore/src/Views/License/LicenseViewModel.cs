@@ -121,7 +121,9 @@ public partial class LicenseViewModel : ObservableObject
         }
     }
 
-    public bool HasLicensingManage => _session.Can("licensing.manage");
+    // Before anyone signs in (the start-up activation window, the login screen's link) the token
+    // itself is the authority, as in the install wizard; inside a session it takes licensing.manage.
+    public bool HasLicensingManage => !_session.IsAuthenticated || _session.Can("licensing.manage");
 
     // ── Properties ────────────────────────────────────────────────────────
 

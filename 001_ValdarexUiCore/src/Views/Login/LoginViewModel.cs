@@ -9,7 +9,6 @@ using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Enums;
 using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Infrastructure.Auth;
-using Valdarex.Ui.Core.Infrastructure.Navigation;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Updates;
 using Valdarex.Ui.Core.Views.Account;
@@ -420,7 +419,7 @@ public partial class LoginViewModel : ObservableObject
         try
         {
             var outcome = await _passwordChanger.ChangeAfterResetAsync(result.UserId, RecoveryPassword, RecoveryConfirmation);
-            if (outcome != PasswordChangeOutcome.Succeeded)
+            if (outcome != PasswordChangeOutcome.Changed)
             {
                 RecoveryError = _loc.Get(PasswordChanger.ErrorKey(outcome));
                 return;
@@ -543,7 +542,9 @@ public partial class LoginViewModel : ObservableObject
             result.DeviceId,
             result.UserName,
             result.UserEmail,
-            result.PermissionKeys);
+            result.PermissionKeys,
+            string.Empty,
+            string.Empty);
         _targetResolver.Remember(new Valdarex.Ui.Core.Infrastructure.Auth.LoginTarget(result.OrganizationId, result.DeviceId));
 
         if (result.MustChangePassword && _passwordChanger is not null)
