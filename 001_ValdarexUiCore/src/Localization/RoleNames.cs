@@ -1,22 +1,28 @@
+/*
+ * How a role's name is shown: the system roles every business gets (administrator, manager,
+ * cashier) in the chosen language, under the same keys the home screens use for them, and any
+ * other role by the name it was given.
+ */
 using Valdarex.Auth.Entities;
 
 namespace Valdarex.Ui.Core.Localization;
 
-/// <summary>
-/// The name a role is shown under: a system role in the interface language, any other as it was typed.
-/// </summary>
+/// <summary>Display names of roles.</summary>
 public static class RoleNames
 {
-    private static readonly Dictionary<string, string> SystemKeys = new()
+    /// <summary>The shown name of <paramref name="role"/>.</summary>
+    public static string Display(Role role, ILocalizationService loc) => Display(role.Name, role.IsSystem, loc);
+
+    /// <summary>The shown name of a role stored as <paramref name="name"/>.</summary>
+    public static string Display(string name, bool isSystem, ILocalizationService loc)
     {
-        [Valdarex.Auth.Constants.SystemRoles.Administrator] = "Str_Role_Admin",
-        [Valdarex.Auth.Constants.SystemRoles.Manager] = "Str_Role_Manager",
-        [Valdarex.Auth.Constants.SystemRoles.Cashier] = "Str_Role_Cashier",
-    };
-
-    public static string Display(string roleLabel, bool isSystem, ILocalizationService loc)
-        => isSystem && SystemKeys.TryGetValue(roleLabel, out var key) ? loc.Get(key) : roleLabel;
-
-    public static string Display(Role? role, ILocalizationService loc)
-        => role is null ? string.Empty : Display(role.Name, role.IsSystem, loc);
+        var key = !isSystem ? null : name switch
+        {
+            "Administrator" => "Str_Role_Admin",
+            "Manager" => "Str_Role_Manager",
+            "Cashier" => "Str_Role_Cashier",
+            _ => null,
+        };
+        return key is null ? name : loc.Get(key);
+    }
 }

@@ -1,33 +1,30 @@
+/*
+ * Each user's language, kept in the settings table where the first sign-up writes the
+ * administrator's: group "app", name "language", scope User with the user's id. Sign-in applies it
+ * and the account page changes it.
+ */
 using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
 using Valdarex.Catalog.Enums;
 
 namespace Valdarex.Ui.Core.Services;
 
-/// <summary>
-/// The language a user has chosen for themselves: the user-scoped "app/language" setting that a new
-/// business seeds for its administrator, read at sign-in and written from the account and login screens.
-/// </summary>
-public sealed class UserLanguagePreference
+/// <summary>Reads and stores the language a user has chosen.</summary>
+public sealed class UserLanguagePreference(ISettingsRepository settings)
 {
-    private const string Group = "app";
-    private const string Name = "language";
+    public const string Group = "app";
+    public const string Name = "language";
 
-    private readonly ISettingsRepository _settings;
-
-    public UserLanguagePreference(ISettingsRepository settings)
+    /// <summary>The user's language code, or null when the user never chose one.</summary>
+    public async Task<string?> GetAsync(Guid organizationId, Guid userId, CancellationToken ct = default)
     {
-        _settings = settings;
-    }
-
-    public async Task<string?> GetAsync(Guid organizationId, Guid userId)
-    {
-        var row = await _settings.GetAsync(organizationId, Group, Name, SettingScope.User, userId);
+        var row = await settings.GetAsync(organizationId, Group, Name, SettingScope.User, userId, ct);
         return string.IsNullOrWhiteSpace(row?.Payload) ? null : row.Payload;
     }
 
-    public Task SetAsync(Guid organizationId, Guid userId, string language)
-        => _settings.SaveAsync(new Setting
+    /// <summary>Stores <paramref name="language"/> as the user's language.</summary>
+    public Task SetAsync(Guid organizationId, Guid userId, string language, CancellationToken ct = default)
+        => settings.SaveAsync(new Setting
         {
             OrganizationId = organizationId,
             Group = Group,
@@ -35,6 +32,5 @@ public sealed class UserLanguagePreference
             Scope = SettingScope.User,
             ScopeId = userId,
             Payload = language,
-            UpdatedAt = DateTime.UtcNow,
-        });
+        }, ct);
 }
