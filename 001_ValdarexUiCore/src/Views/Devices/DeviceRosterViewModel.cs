@@ -107,7 +107,7 @@ public sealed partial class DeviceRosterViewModel : ObservableObject
             string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get("Str_Devices_RevokeMessage"), device.Name),
             _loc.Get("Str_Devices_Revoke"),
-            isDestructive: true)) return;
+            destructive: true)) return;
 
         IsBusy = true;
         ErrorText = string.Empty;

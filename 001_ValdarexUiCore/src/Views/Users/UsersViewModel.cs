@@ -152,7 +152,7 @@ public partial class UsersViewModel : ObservableObject
         var permissions = await csq.GetAllPermissionsAsync();
 
         await css.ShowRolesDialogAsync(roles, permissions,
-            addRoleAction: async name =>
+            createRoleAsync: async name =>
             {
                 var role = new Role { OrganizationId = orgId, Name = name, IsSystem = false };
                 await csq.SaveAsync(role);
@@ -161,7 +161,7 @@ public partial class UsersViewModel : ObservableObject
                 "Role", role.Id);
                 return role;
             },
-            saveRoleAction: async (roleId, permissionIds) =>
+            savePermissionsAsync: async (roleId, permissionIds) =>
             {
                 await csq.SetPermissionsAsync(roleId, permissionIds);
                 // The sessions of users holding this role drop so the change takes effect.
