@@ -84,4 +84,21 @@ public class AccountTests
         Assert.Equal(PinChangeOutcome.Saved, await pins.SetOwnAsync(AccountWorld.Password, "258013"));
         Assert.True(await pins.HasOwnPinAsync());
     }
+
+    [Fact]
+    public async Task A_password_change_ends_the_stored_session_that_the_next_start_would_restore()
+    {
+        using var world = await AccountWorld.StartAsync();
+        var tokens = world.Get<LocalTokenStore>();
+        Assert.Equal(world.OwnerId, tokens.Load()!.UserId); // the install wizard's stored session
+        var owner = await world.Get<LocalAuthService>().LoadResultAsync(world.OrganizationId, world.DeviceId, world.OwnerId);
+        world.Session.SetSession(owner!.UserId, owner.OrganizationId, owner.DeviceId, owner.UserName, owner.UserEmail,
+            owner.PermissionKeys, string.Empty, string.Empty);
+
+        var changer = world.Get<PasswordChanger>();
+        Assert.Equal(PasswordChangeOutcome.Changed, await changer.ChangeAsync(AccountWorld.Password, "otraDueña1", "otraDueña1"));
+        Assert.Null(tokens.Load());
+
+        Assert.Equal(PasswordChangeOutcome.Changed, await world.Get<PasswordChanger>().ChangeAsync("otraDueña1", AccountWorld.Password, AccountWorld.Password));
+    }
 }

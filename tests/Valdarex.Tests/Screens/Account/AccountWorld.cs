@@ -197,6 +197,7 @@ internal sealed class AccountWorld : IDisposable
 
         // The stand-in shell's services (HeadlessHost.AddHeadlessHost)
         svc.AddSingleton(new HeadlessTerminal(TextReader.Null, TextWriter.Null));
+        svc.AddSingleton<IApplicationHost, ConsoleApplicationHost>();
         svc.AddSingleton<ILocalizationService, KeyLocalizationService>();
         svc.AddSingleton<IMachineFingerprint, LinuxMachineFingerprint>();
         svc.AddSingleton<IInstanceLauncher, ConsoleInstanceLauncher>();
