@@ -269,6 +269,9 @@ public partial class PaymentComposerViewModel(
     public string PaymentError => Lines.Select(l => l.Error).FirstOrDefault(e => e.Length > 0) ?? string.Empty;
 
     /// <summary>True when the order can be finished: nothing amiss and nothing still owed (unless underpayment is allowed).</summary>
+    /// <summary>Whether any line holds an amount yet.</summary>
+    public bool HasPayment => PaidBase > 0;
+
     public bool IsBalanced => PaymentError.Length == 0 && (_allowUnderpayment ? PaidBase > 0 : PaidBase >= Total);
 
     /// <summary>
@@ -362,15 +365,12 @@ public partial class PaymentComposerViewModel(
         AfterLineChanged(null);
     }
 
-    /// <summary>A new total for the open composition: the absorbing line takes up the difference.</summary>
+    /// <summary>Takes a new total on an open step; the absorber line takes up the difference.</summary>
     public void ApplyTotal(decimal total)
     {
         Total = total;
         AfterLineChanged(null);
     }
-
-    /// <summary>Whether any line carries an amount.</summary>
-    public bool HasPayment => Lines.Any(l => l.HasAmount);
 
     /// <summary>Re-keys every line to fresh rates, leaving the amounts as they were entered.</summary>
     public void ApplyRates(IReadOnlyDictionary<Guid, decimal> ratesToBase)
@@ -780,6 +780,7 @@ public partial class PaymentComposerViewModel(
         OnPropertyChanged(nameof(Remaining));
         OnPropertyChanged(nameof(Change));
         OnPropertyChanged(nameof(IsBalanced));
+        OnPropertyChanged(nameof(HasPayment));
         OnPropertyChanged(nameof(PaymentError));
         OnPropertyChanged(nameof(ReferenceLine));
         OnPropertyChanged(nameof(ReferenceCurrencyCode));
