@@ -17,6 +17,10 @@ using Valdarex.Ui.Core.Views.Account;
 using Valdarex.Ui.Core.Views.Instances;
 using Valdarex.Ui.Core.Views.License;
 using Valdarex.Ui.Core.Views.Users;
+using Valdarex.Ui.Core.Views.Install;
+using Valdarex.Ui.Core.Infrastructure.Sync;
+using Valdarex.Ui.Core.Services.Branding;
+using Valdarex.WinUI.Navigation;
 using Valdarex.Auth.Entities;
 
 namespace Valdarex.Tests.Screens.Account;
@@ -117,6 +121,14 @@ internal sealed class AccountWorld : IDisposable
 
     public void Dispose() => Services.Dispose();
 
+    /// <summary>The windows the stand-in shell would open; these tests stop before any opens.</summary>
+    private sealed class NoWindows : IShellPresenter
+    {
+        public void ShowShell() => throw new InvalidOperationException("No shell in these tests.");
+
+        public void ShowLogin() => throw new InvalidOperationException("No login window in these tests.");
+    }
+
     private sealed record Business(Guid OrganizationId, Guid DeviceId, Guid OwnerId, string OwnerEmail, string? RecoveryCode);
 
     private static async Task<Business> CreateBusinessAsync(ServiceProvider services)
@@ -157,6 +169,7 @@ internal sealed class AccountWorld : IDisposable
             opts => SqliteOptions.UseValdarexSqlite(opts, $"Data Source={InstanceLocation.DatabasePath}"),
             ServiceLifetime.Scoped,
             ServiceLifetime.Scoped);
+        svc.AddHttpClient("api");
         svc.AddSingleton<IInstanceService, InstanceService>();
 
         // CoreServices.AddAuth (Desktop)
@@ -166,6 +179,8 @@ internal sealed class AccountWorld : IDisposable
         svc.AddSingleton<LocalTokenStore>();
         svc.AddSingleton<IUserSessionRevoker, StoredSessionRevoker>();
         svc.AddSingleton<DeviceConfigService>();
+        svc.AddSingleton<DeviceCredentialStore>();
+        svc.AddTransient<ServerEnrollmentClient>();
         svc.AddScoped<PinAttemptLimiter>();
         svc.AddSingleton<RecoveryAttemptLimiter>();
         svc.AddScoped<PasswordRecoveryService>();
@@ -180,12 +195,17 @@ internal sealed class AccountWorld : IDisposable
         // CoreServices.AddRepositories
         svc.AddScoped<ISettingsRepository, SettingsRepository>();
         svc.AddScoped<LocalInstallService>();
+        svc.AddScoped<BusinessIconService>();
+        svc.AddScoped<AppIconProvider>(_ => new AppIconProvider(""));
+        svc.AddSingleton<IBusinessIconRenderer, NullBusinessIconRenderer>();
 
         // CoreServices.AddSyncAndLicensing (licensing)
         svc.AddSingleton<LocalLicenseStore>();
         svc.AddSingleton<ITrustedTimeClock, LocalTrustedTimeClock>();
         svc.AddSingleton<ILicenseValidator, LicenseVerifier>();
         svc.AddSingleton<ILicenseStateService, LicenseStateService>();
+        svc.AddSingleton<DeviceSyncAuth>();
+        svc.AddSingleton<ServerConnection>();
 
         // CoreServices.AddValdarexViewModels
         svc.AddTransient<UserLanguagePreference>();
@@ -194,12 +214,19 @@ internal sealed class AccountWorld : IDisposable
         svc.AddTransient<PinManager>();
         svc.AddTransient<AccountViewModel>();
         svc.AddTransient<LicenseViewModel>();
+        svc.AddTransient<InstallWizardViewModel>();
 
         // The stand-in shell's services (HeadlessHost.AddHeadlessHost)
         svc.AddSingleton(new HeadlessTerminal(TextReader.Null, TextWriter.Null));
         svc.AddSingleton<IApplicationHost, ConsoleApplicationHost>();
         svc.AddSingleton<ILocalizationService, KeyLocalizationService>();
         svc.AddSingleton<IMachineFingerprint, LinuxMachineFingerprint>();
+        svc.AddSingleton<ISecretProtector>(new KeyFileSecretProtector(Path.Combine(Root, "secret.key")));
+        svc.AddSingleton<IFilePicker, ConsoleFilePicker>();
+        svc.AddSingleton<IProductImageEncoder, SkiaProductImageEncoder>();
+        svc.AddSingleton<ConsoleScreens>();
+        svc.AddSingleton<IShellPresenter, NoWindows>();
+        svc.AddSingleton<INavigationService, ConsoleNavigation>();
         svc.AddSingleton<IInstanceLauncher, ConsoleInstanceLauncher>();
         svc.AddSingleton<BusinessSwitcherViewModel>();
 
