@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
-using Valdarex.Ui.Core.Infrastructure.Navigation;
 using System.ComponentModel;
 using Valdarex.Ui.Core.Infrastructure.Sync;
 using Valdarex.Ui.Core.Views.Login;
@@ -13,8 +12,6 @@ using Valdarex.POS.Abstractions;
 using Valdarex.POS.Entities;
 using Valdarex.POS.Enums;
 using Valdarex.POS.Services;
-using Valdarex.POS.Validation;
-using Valdarex.Ui.Core.Compatibility;
 using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;

@@ -22,7 +22,6 @@ using Valdarex.Inventory;
 using Valdarex.Inventory.Abstractions;
 using Valdarex.Recipes;
 using Valdarex.Ui.Core.Localization;
-using Valdarex.Ui.Core.ViewModels.Reports;
 
 /// <summary>
 /// Builds the available-products sheet: the sellable catalog priced in the target currency,

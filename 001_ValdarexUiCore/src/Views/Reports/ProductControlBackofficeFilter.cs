@@ -1,4 +1,3 @@
-using Valdarex.Catalog.Products;
 
 namespace Valdarex.Ui.Core.Views.Reports;
 
