@@ -10,6 +10,7 @@ using Valdarex.Recipes.Abstractions;
 using Valdarex.Recipes.Entities;
 using Valdarex.Recipes.Enums;
 using Valdarex.Ui.Core.Formatting;
+using Valdarex.Ui.Core.Services;
 
 namespace Valdarex.Ui.Core.Views.CostSheets;
 
@@ -86,7 +87,7 @@ public partial class CostSheetEditorViewModel
                 identification.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ColProduct"), "param:product", Products, "Name", SelectedProduct, v => SelectedProduct = v as Product));
                 if (HasVersions)
                 {
-                    identification.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ColVersion"), "param:version", Versions, "Label", SelectedVersion, v => SelectedVersion = v as ProductVersion));
+                    identification.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ColVersion"), "param:version", Versions, "Label", SelectedVersion, v => SelectedVersion = v as CostSheetVersionOption));
                 }
                 identification.AddField(Percent(_loc.Get("Str_CostSheet_ParamCapacity"), "param:capacity", CapacityUtilizationInput, v => CapacityUtilizationInput = v));
                 var volume = guided.AddSection(_loc.Get("Str_CostSheet_SecVolume"));
@@ -122,8 +123,8 @@ public partial class CostSheetEditorViewModel
                 }
                 // Who prepared the budget and who authorised it. Neither is required.
                 var signatures = guided.AddSection(_loc.Get("Str_CostSheet_SecSignatures"));
-                signatures.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ParamPreparedBy"), "param:preparedby", Signers, "Label", SelectedPreparedBy, v => SelectedPreparedBy = v as ProductionSigner));
-                signatures.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ParamApprovedBy"), "param:approvedby", Signers, "Label", SelectedApprovedBy, v => SelectedApprovedBy = v as ProductionSigner));
+                signatures.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ParamPreparedBy"), "param:preparedby", Signers, "Label", SelectedPreparedBy, v => SelectedPreparedBy = v as SigningUser));
+                signatures.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ParamApprovedBy"), "param:approvedby", Signers, "Label", SelectedApprovedBy, v => SelectedApprovedBy = v as SigningUser));
                 var reference = new ParamField(_loc.Get("Str_CostSheet_ParamReferencePrices"), "param:reference", ReferencePrices, v => ReferencePrices = v, false, false);
                 signatures.AddField(reference);
                 return guided;
@@ -288,7 +289,7 @@ public partial class CostSheetEditorViewModel
             row.Type = category switch
             {
                 OfficialRow.Fuel => CostSheetLineType.Fuel,
-                OfficialRow.Electricity => CostSheetLineType.Electricity,
+                OfficialRow.Electricity => CostSheetLineType.Energy,
                 _ => CostSheetLineType.Water
             };
             row.TypeLabel = LabelOf(row.Type);

@@ -149,7 +149,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     private void AddDefaultUtilityLines()
     {
         // Filas OFICIALES, no nombres.
-        var utilities = new[] { (OfficialRow.Electricity, CostSheetLineType.Electricity),
+        var utilities = new[] { (OfficialRow.Electricity, CostSheetLineType.Energy),
                                 (OfficialRow.Water, CostSheetLineType.Water),
                                 (OfficialRow.Telecommunications, CostSheetLineType.Telephone) };
         foreach (var (category, type) in utilities)

@@ -513,7 +513,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
             OrganizationId = _session.OrganizationId,
             Name = name,
             BaseCurrencyId = _baseCurrencyId,
-            Kind = CostSheetKind.Expenses,
+            Kind = CostSheetKind.Normal,
             Status = CostSheetStatus.Draft,
             IsCurrent = false,
             VersionNumber = 0,

@@ -255,7 +255,7 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
             return;
         }
         // Operativa 20260719-02: en materiales cantidad y unidad deben rellenarse juntas.
-        if (IsRecipe && Working.QuantityCheckResult is QuantityCheck.MissingQuantity or QuantityCheck.MissingUnit)
+        if (IsRecipe && !string.IsNullOrEmpty(Working.QuantityProblem))
         {
             ErrorMessage = string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get("Str_CostSheet_Missing_QuantityUnit"), Working.Description);
