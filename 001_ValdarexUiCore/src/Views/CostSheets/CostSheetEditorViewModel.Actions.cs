@@ -8,7 +8,6 @@
  * _settingVersion, _loadingParameters and _syncingMoney are raised only around assignments this
  * code makes itself.
  */
-using Valdarex.Auth.Enums;
 using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
 using Valdarex.Catalog.Enums;

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Valdarex.Ui.Core.Localization;
-using Valdarex.Catalog.ApplicationService;
 using System.Globalization;
 
 namespace Valdarex.Ui.Core.Views.CostSheets;
