@@ -264,8 +264,8 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
 
         var (todayFrom, todayTo) = LocalDay.RangeUtc(today, today);
         var todaySales = await _saleRepo.GetByDateRangeAsync(orgId, todayFrom, todayTo);
-        var active = todaySales.Where(s => s.Fulfilment != SaleFulfilment.Rejected && s.PaymentState != PaymentState.Cancelled).ToList();
-        var cancelled = todaySales.Count(s => s.Fulfilment == SaleFulfilment.Rejected);
+        var active = todaySales.Where(s => s.Fulfilment != SaleFulfilment.Cancelled).ToList();
+        var cancelled = todaySales.Count(s => s.Fulfilment == SaleFulfilment.Cancelled);
 
         SalesTodayText = active.Count.ToString(CultureInfo.CurrentCulture);
         TransactionsText = active.Count.ToString(CultureInfo.CurrentCulture);
@@ -374,7 +374,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
                 code,
                 Money(s.Total),
                 LocalDay.ToLocal(s.CreatedAt).ToString("HH:mm", CultureInfo.CurrentCulture),
-                s.Fulfilment == SaleFulfilment.Rejected));
+                s.Fulfilment == SaleFulfilment.Cancelled));
         }
 
         if (CanSeeRegisters)
@@ -425,7 +425,8 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
                     _loc.Get("Str_Common_NA"),
                     _loc.Get("Str_Common_NA"),
                     _loc.Get("Str_Dashboard_StatusClosed"),
-                    false));
+                    false,
+                    null));
                 continue;
             }
 

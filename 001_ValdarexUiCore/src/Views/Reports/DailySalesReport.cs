@@ -234,34 +234,41 @@ public sealed record DailySalesResult(
     int Sales,
     decimal Net,
     decimal DailyAverage,
-    DailySalesRow? BusiestDay,
+    DailySalesRow? BestDay,
     decimal? Profit);
 
-/// <summary>Un día de la semana del desglose: <c>DaysInWindow</c> es cuántas
+/// <summary>Un día de la semana del desglose: <c>Occurrences</c> es cuántas
 /// veces cae ese día en el rango, <c>AveragePerDay</c> los ingresos repartidos
 /// entre esas veces, <c>AverageTicket</c> los ingresos por venta y
-/// <c>AveragePerSale</c> la parte de los ingresos del rango que corresponde a
+/// <c>Share</c> la parte de los ingresos del rango que corresponde a
 /// ese día de la semana.</summary>
 public sealed record WeekdaySalesRow(
     DayOfWeek Weekday,
-    int DaysInWindow,
+    int Occurrences,
     int Sales,
     decimal Net,
     decimal AveragePerDay,
     decimal AverageTicket,
-    decimal AveragePerSale,
-    decimal? Profit);
+    decimal Share,
+    decimal? Profit)
+{
+    /// <summary>El beneficio repartido entre las veces que cae el día (0 si no cae ninguna; null sin beneficios).</summary>
+    public decimal? AverageProfitPerDay =>
+        Profit is { } profit
+            ? (Occurrences > 0 ? profit / Occurrences : 0m)
+            : null;
+}
 
 /// <summary>Desglose por día de la semana de un informe por día
 /// (<see cref="DailySalesReport.ByWeekday"/>): siempre los 7 días de la semana,
-/// empezando por el primer día pedido. <c>BestAverageDay</c> es el día de mayor
-/// promedio por día — null si ningún día tiene ingresos; <c>TotalProfit</c> es el
+/// empezando por el primer día pedido. <c>BestWeekday</c> es el día de mayor
+/// promedio por día — null si ningún día tiene ingresos; <c>Profit</c> es el
 /// beneficio del informe por día de origen (null si no se llevaban beneficios).</summary>
 public sealed record WeekdaySalesResult(
     IReadOnlyList<WeekdaySalesRow> Weekdays,
-    int DaysCovered,
+    int Days,
     int Sales,
     decimal Net,
     decimal DailyAverage,
-    WeekdaySalesRow? BestAverageDay,
-    decimal? TotalProfit);
+    WeekdaySalesRow? BestWeekday,
+    decimal? Profit);

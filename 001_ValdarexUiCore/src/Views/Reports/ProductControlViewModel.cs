@@ -170,8 +170,8 @@ public partial class ProductControlViewModel : ObservableObject, IDisposable
             // entries) add no segment.
             var segments = new List<string> { ModeLabel };
             if (_locations?.Label is { Length: > 0 }) segments.Add(_locations.Label);
-            if (SelectedCategory is { Id: not Guid.Empty }) segments.Add(SelectedCategory.Label);
-            if (SelectedProduct is { Id: not Guid.Empty }) segments.Add(SelectedProduct.Label);
+            if (SelectedCategory is { } && SelectedCategory.Id != Guid.Empty) segments.Add(SelectedCategory.Label);
+            if (SelectedProduct is { } && SelectedProduct.Id != Guid.Empty) segments.Add(SelectedProduct.Label);
             if (GroupByProduct) segments.Add(_loc.Get("Str_Reports_Control_GroupedSubtitle"));
             return string.Join(" · ", segments);
         }
@@ -289,14 +289,14 @@ public partial class ProductControlViewModel : ObservableObject, IDisposable
             var rows = await _report.BuildAsync(
                 _session.OrganizationId,
                 _locations?.LocationId,
-                SelectedCategory is { Id: not Guid.Empty } category ? category.Id : null,
-                SelectedProduct is { Id: not Guid.Empty } product ? product.Id : null,
+                SelectedCategory is { } category && category.Id != Guid.Empty ? category.Id : null,
+                SelectedProduct is { } product && product.Id != Guid.Empty ? product.Id : null,
                 ExpiryFilter,
                 Math.Max(0, Days),
                 DateOnly.FromDateTime(LocalDay.Today),
                 CultureInfo.CurrentCulture,
-                sortKey: SelectedSort?.Value ?? "expires",
-                sortDescending: SelectedSort?.Descending == true,
+                sortBy: SelectedSort?.Value ?? "expires",
+                descending: SelectedSort?.Descending == true,
                 soonDays: SoonDays,
                 groupByProduct: GroupByProduct,
                 lotCountFormat: _loc.Get("Str_Reports_Control_LotCount"),

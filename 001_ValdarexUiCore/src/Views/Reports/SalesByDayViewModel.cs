@@ -380,7 +380,7 @@ public partial class SalesByDayViewModel : ObservableObject, IDisposable
                 // Shifts and active registers are reloaded on every load, so the place windows
                 // reflect the current register list.
                 SaleLocations windows = SaleLocations.Build(orgId, await _shifts.GetAllAsync(orgId),
-                    await _registers.GetAllAsync(orgId, onlyActive: true));
+                    await _registers.GetAllAsync(orgId, includeInactive: false));
                 sales = windows.Filter(sales, place);
             }
 
@@ -586,7 +586,7 @@ public partial class SalesByDayViewModel : ObservableObject, IDisposable
             // The highest charted value sets the scale; the first weekday that reaches it is
             // highlighted, and none is highlighted when the top is zero or less.
             decimal top = week.Weekdays.Max(weekday => WeekdayValue(weekday));
-            WeekdaySalesRow? best = top > 0 ? week.Weekdays.First(weekday => WeekdayValue(weekday) == top) : null;
+            WeekdaySalesRow? bestBar = top > 0 ? week.Weekdays.First(weekday => WeekdayValue(weekday) == top) : null;
             // The bars keep the calendar's own order of the week, whatever the table is sorted by.
             foreach (WeekdaySalesRow weekday in week.Weekdays)
             {
@@ -599,7 +599,7 @@ public partial class SalesByDayViewModel : ObservableObject, IDisposable
                 Bars.Add(new WeekBar(
                     Capitalized(culture.DateTimeFormat.GetAbbreviatedDayName(weekday.Weekday)),
                     charted, Math.Max(height, charted > 0 ? 4 : 0),
-                    best is not null && weekday.Weekday == best.Weekday,
+                    bestBar is not null && weekday.Weekday == bestBar.Weekday,
                     WeekdayName(weekday.Weekday) + ": " + Money(charted)));
             }
             // The headline uses the result's own best weekday and its average per day, so it can

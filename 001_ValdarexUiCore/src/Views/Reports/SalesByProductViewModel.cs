@@ -152,11 +152,11 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
             {
                 parts.Add(SelectedShift.Label);
             }
-            if (SelectedCashier is { Id: not Guid.Empty })
+            if (SelectedCashier is { } && SelectedCashier.Id != Guid.Empty)
             {
                 parts.Add(SelectedCashier.Label);
             }
-            if (SelectedCategory is { Id: not Guid.Empty })
+            if (SelectedCategory is { } && SelectedCategory.Id != Guid.Empty)
             {
                 parts.Add(SelectedCategory.Label);
             }
@@ -229,8 +229,8 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
         _memory.RememberProducts(new ReportsFilterMemory.ProductSalesSnapshot(
             _session.UserId, from, to,
             SelectedShift?.ShiftId,
-            SelectedCashier is { Id: not Guid.Empty } c ? c.Id : null,
-            SelectedCategory is { Id: not Guid.Empty } k ? k.Id : null,
+            SelectedCashier is { } c && c.Id != Guid.Empty ? c.Id : null,
+            SelectedCategory is { } k && k.Id != Guid.Empty ? k.Id : null,
             ByCategory));
     }
 
@@ -301,7 +301,7 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
     {
         // The place narrows the shifts too: the cashiers are whoever opened one in it.
         await LoadShiftChoicesAsync(null,
-            SelectedCashier is { Id: not Guid.Empty } c ? c.Id : null);
+            SelectedCashier is { } c && c.Id != Guid.Empty ? c.Id : null);
         await LoadAsync();
     }
 
@@ -360,9 +360,9 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
             _result = await _report.BuildAsync(new SalesByProductRequest(
                 _session.OrganizationId, from, to,
                 SelectedShift?.ShiftId,
-                SelectedCashier is { Id: not Guid.Empty } c ? c.Id : null,
+                SelectedCashier is { } c && c.Id != Guid.Empty ? c.Id : null,
                 _locations?.LocationId,
-                SelectedCategory is { Id: not Guid.Empty } cat ? cat.Id : null,
+                SelectedCategory is { } cat && cat.Id != Guid.Empty ? cat.Id : null,
                 ByCategory, CanSeeCost,
                 Compare, Unsold,
                 SelectedSort?.Value ?? "net",
@@ -422,8 +422,8 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
             QuantityChange: Percent(r.QuantityChange, r.IsNew),
             Stock: r.Stock is { } s ? CatalogTextFormat.Quantity(s, culture) : "—",
             Coverage: r.CoverageDays is { } days ? string.Format(culture, _loc.Get("Str_SalesByProduct_DaysFormat"), Math.Round(days, 1)) : "—",
-            ChangeUp: r.NetChange > 0m,
-            ChangeDown: r.NetChange < 0m);
+            Up: r.NetChange > 0m,
+            Down: r.NetChange < 0m);
     }
 
     private void Present()
@@ -542,7 +542,7 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
             var orgId = _session.OrganizationId;
             var filter = new ProductSalesFilter(orgId, measureFromUtc, measureToUtc,
                 SelectedShift?.ShiftId,
-                SelectedCashier is { Id: not Guid.Empty } c ? c.Id : null,
+                SelectedCashier is { } c && c.Id != Guid.Empty ? c.Id : null,
                 _locations?.LocationId,
                 null);
             var tickets = await _saleRepository.GetProductTicketsAsync(filter, productId, TicketsShown);
@@ -622,8 +622,8 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
             new PrintTable(
                 [.. cols.Select(c => c.Header)],
                 body,
-                Alignments: [.. cols.Select(c => c.Right ? PrintAlign.Right : PrintAlign.Left)],
-                TotalRows: ShowTotals ? new[] { body.Count - 1 } : null),
+                ColumnAlignments: [.. cols.Select(c => c.Right ? PrintAlign.Right : PrintAlign.Left)],
+                BoldRows: ShowTotals ? new[] { body.Count - 1 } : null),
         ], true);
     }
 

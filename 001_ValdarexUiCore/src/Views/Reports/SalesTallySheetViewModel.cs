@@ -225,7 +225,7 @@ public partial class SalesTallySheetViewModel : ObservableObject, IDisposable
             return;
         }
 
-        printService.Print(await this.GetPrintableDocumentAsync(), title: Title);
+        printService.Print(await this.GetPrintableDocumentAsync(), documentTitle: Title);
     }
 
     [RelayCommand]

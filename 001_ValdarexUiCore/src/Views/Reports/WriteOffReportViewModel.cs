@@ -261,8 +261,8 @@ public partial class WriteOffReportViewModel : ObservableObject
         {
             // Empty date pickers fall back to the same 30-day default the constructor sets.
             var range = LocalDay.RangeUtc(DateFrom ?? LocalDay.Today.AddDays(-30), DateTo ?? LocalDay.Today);
-            var fromUtc = range.From;
-            var toUtc = range.To;
+            var fromUtc = range.Item1;
+            var toUtc = range.Item2;
             // The upper bound sent to the repository is range.To moved one tick later.
             var all = await _writeOffRepo.GetRangeAsync(_session.OrganizationId, fromUtc, toUtc.AddTicks(1));
 
@@ -347,8 +347,7 @@ public partial class WriteOffReportViewModel : ObservableObject
                 _loc.Get("Str_WriteOff_Beneficiary"), _loc.Get("Str_WriteOff_ColQuantity"),
                 _loc.Get("Str_WriteOff_ColCost"),
             },
-            rows,
-            totalsRow: true);
+            rows);
     }
 
     /// <summary>Prints the report.</summary>
