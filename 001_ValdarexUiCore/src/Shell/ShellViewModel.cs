@@ -200,7 +200,7 @@ public partial class ShellViewModel : ObservableObject
 
 		// Create returns null on success or an error message. The message is shown as returned,
 		// under the same dialog title.
-		var error = _businesses.Create(result.Name);
+		var error = _businesses.Create(result.Name, closeThisWindow: false);
 		if (error != null)
 			await _dialogService.AlertAsync(_loc.Get("Str_Business_NewTitle"), error, _loc.Get("Str_Common_Accept"));
 	}

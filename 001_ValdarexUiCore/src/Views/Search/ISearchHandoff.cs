@@ -24,6 +24,10 @@ public enum SearchTarget
     InvoicePreview,
     Invoice,
     Authorization,
+
+    // Names the screens take their hand-off under; same values as above, no new target.
+    Catalog = Table,
+    StockLookup = Movement,
 }
 
 /// <summary>

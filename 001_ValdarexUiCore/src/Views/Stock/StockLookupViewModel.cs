@@ -289,7 +289,7 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
             // 'all' and every row's category name comes from an empty lookup.
             var categories = _categoryRepo == null
                 ? Array.Empty<Category>()
-                : await _categoryRepo.GetAllAsync(orgId, activeOnly: true);
+                : await _categoryRepo.GetAllAsync(orgId);
             _categoryNames = categories.ToDictionary(c => c.Id, c => c.Name);
 
             CategoryOptions.Clear();
@@ -370,7 +370,7 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
         try
         {
             var orgId = _session.OrganizationId;
-            var products = await _productRepo.GetAllAsync(orgId, activeOnly: true);
+            var products = await _productRepo.GetAllAsync(orgId);
             // With no cut, the sums cover the whole ledger, which is today's stock.
             var sums = await _movementRepo.SumQuantityByProductAndLocationAsync(orgId, CutUtc());
             // Superseded: a newer reload owns the screen, so this one leaves products, sums and
@@ -397,7 +397,7 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
     }
 
     /// <summary>The instant the counted day ends, UTC; none for today.</summary>
-    private DateTime? CutUtc() => IsPast ? LocalDay.RangeUtc(AsOfDay, AsOfDay).To : (DateTime?)null;
+    private DateTime? CutUtc() => IsPast ? LocalDay.RangeUtc(AsOfDay, AsOfDay).Item2 : (DateTime?)null;
 
     /// <summary>
     /// Rebuilds the listing, columns, rows, counts and status from the cached products and sums. It
@@ -431,10 +431,10 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
         var perPlace = filter.PlaceId == null && _places.Count > 1;
         var columns = new List<ReportColumn>
         {
-            new(_loc.Get("Str_Stock_ColProduct"), ProductWidth),
-            new(_loc.Get("Str_Stock_ColCode"), CodeWidth),
-            new(_loc.Get("Str_Stock_ColCategory"), CategoryWidth),
-            new(_loc.Get("Str_Stock_ColUnit"), UnitWidth),
+            new(_loc.Get("Str_Stock_ColProduct"), ProductWidth, Right: false),
+            new(_loc.Get("Str_Stock_ColCode"), CodeWidth, Right: false),
+            new(_loc.Get("Str_Stock_ColCategory"), CategoryWidth, Right: false),
+            new(_loc.Get("Str_Stock_ColUnit"), UnitWidth, Right: false),
         };
         if (perPlace)
             columns.AddRange(_places.Select(pl => new ReportColumn(pl.Name, QuantityWidth, Right: true)));
@@ -702,7 +702,7 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
         blocks.Add(new PrintTable(
             new List<string>(columns.Select(c => c.Header)),
             rows,
-            Align: new List<PrintAlign>(columns.Select(c => c.Right ? PrintAlign.Right : PrintAlign.Left))));
+            ColumnAlignments: new List<PrintAlign>(columns.Select(c => c.Right ? PrintAlign.Right : PrintAlign.Left))));
         return new PrintDocumentModel(blocks);
     }
 
