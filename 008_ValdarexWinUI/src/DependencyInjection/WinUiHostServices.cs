@@ -3,6 +3,7 @@ using Microsoft.UI.Dispatching;
 
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
+using Valdarex.Ui.Core.Views.AuditLog;
 using Valdarex.Ui.Core.Views.Customers;
 using Valdarex.Ui.Core.Views.CostSheets;
 using Valdarex.Ui.Core.Views.Dashboard;
@@ -112,6 +113,16 @@ public static class WinUiHostServices
         registry.Register<SalesByProductViewModel, SalesByProductPage>();
         registry.Register<StockLookupViewModel, StockLookupPage>();
         registry.Register<ReportsHubViewModel, ReportsHubPage>();
+        registry.Register<SalesTallySheetViewModel, SalesTallySheetPage>();
+        registry.Register<SalesByDayViewModel, SalesByDayPage>();
+        registry.Register<SalesByHourViewModel, SalesByHourPage>();
+        registry.Register<InventoryValueViewModel, InventoryValuePage>();
+        registry.Register<PeriodResultViewModel, PeriodResultPage>();
+        registry.Register<BusinessGrowthViewModel, BusinessGrowthPage>();
+        registry.Register<SlowMovingViewModel, SlowMovingPage>();
+        registry.Register<TransferPaymentsViewModel, TransferPaymentsPage>();
+        registry.Register<StockProductionViewModel, StockWriteOffPage>();
+        registry.Register<AuditLogViewModel, AuditLogPage>();
         return registry;
     }
 }
