@@ -33,9 +33,9 @@ public interface ICostSheetLineEditorSource
 
     bool CanAddCommonExpenses { get; }
 
-    Task<string> ApplyExpenseBaseAsync(CostSheetLineRow working, CostSheetMaterialOption option);
+    Task<string?> ApplyExpenseBaseAsync(CostSheetLineRow working, CostSheetMaterialOption option);
 
-    IngredientSuggestion SuggestIngredient(string description);
+    IngredientSuggestion? SuggestIngredient(string description);
 
     JobPositionFormViewModel PositionForm { get; }
 
@@ -54,5 +54,5 @@ public interface ICostSheetLineEditorSource
 
     Task<CostSheetMaterialOption> CreateMaterialAsync(string name);
 
-    void BeginPositionEdit(CostSheetLineRow target, string prefill, bool editing);
+    void BeginPositionEdit(CostSheetLineRow target, string? prefill, bool editing);
 }

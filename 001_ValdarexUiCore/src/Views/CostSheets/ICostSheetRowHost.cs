@@ -16,7 +16,7 @@ public interface ICostSheetRowHost
 
     void ResetRow(CostSheetLineRow row);
 
-    void CreatePosition(CostSheetLineRow row, string prefill);
+    void CreatePosition(CostSheetLineRow row, string? prefill);
 
     void EditPosition(CostSheetLineRow row);
 
