@@ -35,7 +35,8 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
         Working.PropertyChanged += (_, e) =>
         {
             if (!_loading) { _dirty = true; }
-            if (e.PropertyName is nameof(CostSheetLineRow.Type) or nameof(CostSheetLineRow.ComponentSheetId))
+            if (e.PropertyName is nameof(CostSheetLineRow.Type) or nameof(CostSheetLineRow.ComponentSheetId)
+                or nameof(CostSheetLineRow.ProductId))
             {
                 OnPropertyChanged(nameof(IsComponent));
                 OnPropertyChanged(nameof(ShowIngredientFields));
@@ -91,6 +92,10 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
 
     /// <summary>En materiales de componente solo se edita el uso; los datos de adquisición no aplican.</summary>
     public bool ShowIngredientFields => IsRecipe && !IsComponent;
+
+    /// <summary>F14: la línea lleva un producto del catálogo cuyo precio de compra puede tomar.</summary>
+    public bool CanUsePurchasePrice => IsRecipe && Working.ProductId is { } productId
+        && _source.Materials.Any(m => !m.IsSheetOnly && m.Id == productId);
 
     public string ComponentNote => IsComponent
         ? string.Format(System.Globalization.CultureInfo.CurrentCulture,
@@ -212,6 +217,9 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
         catch (InvalidOperationException) { }
     }
 
+    /// <summary>La copia se edita cuando la hoja de la línea lo permite.</summary>
+    bool ICostSheetRowHost.IsEditable => _original.Host?.IsEditable ?? true;
+
     void ICostSheetRowHost.RemoveRow(CostSheetLineRow row) { /* el editor trabaja sobre su copia */ }
     void ICostSheetRowHost.OpenRow(CostSheetLineRow row) { /* ya está abierta */ }
 
@@ -232,12 +240,12 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
 
     void ICostSheetRowHost.CreatePosition(CostSheetLineRow row, string? prefill)
     {
-        _source.BeginPositionEdit(row, prefill, edit: false);
+        _source.BeginPositionEdit(row, prefill, editing: false);
     }
 
     void ICostSheetRowHost.EditPosition(CostSheetLineRow row)
     {
-        _source.BeginPositionEdit(row, prefillName: null, edit: true);
+        _source.BeginPositionEdit(row, prefill: null, editing: true);
     }
 
     void ICostSheetRowHost.RowChosen(CostSheetLineRow row, OfficialRow? choice)
