@@ -37,7 +37,7 @@ public partial class SettingsViewModel : ObservableObject
             list.AddRange(PriceRounding.Options.Select(step =>
                 new OutOfStockOption(
                     PriceRounding.SerializeStep(step),
-                    step == 0m ? _loc.Get("Str_Settings_PriceRounding_None") : PriceRounding.SerializeStep(step))));
+                    step == 0m ? loc.Get("Str_Settings_PriceRounding_None") : PriceRounding.SerializeStep(step))));
             // A new list is built on every get, so the labels follow the current localization.
             return list.AsReadOnly();
         }
@@ -53,16 +53,16 @@ public partial class SettingsViewModel : ObservableObject
     /// This is a separate gate from CanChangeUseOrders: it reads the release flag, so the switch
     /// can be unavailable even with customers enabled.
     /// </summary>
-    public bool CanUseOrdersSwitch => _release.IsEnabled("orders");
+    public bool CanUseOrdersSwitch => featureService.IsEnabled("orders");
     /// <summary>
     /// The values go through PosStockPolicy.Serialize, the same serializer InitializeAsync applies
     /// to the parsed payload, so the selected mode always matches one of these entries.
     /// </summary>
     public IReadOnlyList<OutOfStockOption> OutOfStockOptions =>
     [
-        new OutOfStockOption(PosStockPolicy.Serialize(OutOfStockMode.Sell), _loc.Get("Str_Settings_OutOfStock_Sell")),
-        new OutOfStockOption(PosStockPolicy.Serialize(OutOfStockMode.Show), _loc.Get("Str_Settings_OutOfStock_Show")),
-        new OutOfStockOption(PosStockPolicy.Serialize(OutOfStockMode.Hide), _loc.Get("Str_Settings_OutOfStock_Hide"))
+        new OutOfStockOption(PosStockPolicy.Serialize(OutOfStockMode.Sell), loc.Get("Str_Settings_OutOfStock_Sell")),
+        new OutOfStockOption(PosStockPolicy.Serialize(OutOfStockMode.Show), loc.Get("Str_Settings_OutOfStock_Show")),
+        new OutOfStockOption(PosStockPolicy.Serialize(OutOfStockMode.Hide), loc.Get("Str_Settings_OutOfStock_Hide"))
     ];
 
     /// <summary>
@@ -72,9 +72,9 @@ public partial class SettingsViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<DecimalSeparatorOption> DecimalSeparatorOptions =>
     [
-        new DecimalSeparatorOption(NumberFormatPreference.Serialize(DecimalSeparatorChoice.Auto), _loc.Get("Str_Settings_DecimalSeparator_Auto")),
-        new DecimalSeparatorOption(NumberFormatPreference.Serialize(DecimalSeparatorChoice.Point), _loc.Get("Str_Settings_DecimalSeparator_Point")),
-        new DecimalSeparatorOption(NumberFormatPreference.Serialize(DecimalSeparatorChoice.Comma), _loc.Get("Str_Settings_DecimalSeparator_Comma"))
+        new DecimalSeparatorOption(NumberFormatPreference.Serialize(DecimalSeparatorChoice.Auto), loc.Get("Str_Settings_DecimalSeparator_Auto")),
+        new DecimalSeparatorOption(NumberFormatPreference.Serialize(DecimalSeparatorChoice.Point), loc.Get("Str_Settings_DecimalSeparator_Point")),
+        new DecimalSeparatorOption(NumberFormatPreference.Serialize(DecimalSeparatorChoice.Comma), loc.Get("Str_Settings_DecimalSeparator_Comma"))
     ];
 
     /// <summary>
@@ -83,8 +83,8 @@ public partial class SettingsViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<CostMarginFormulaOption> CostMarginFormulaOptions =>
     [
-        new CostMarginFormulaOption("markup_on_cost", _loc.Get("Str_Settings_CostMarginFormula_MarkupOnCost")),
-        new CostMarginFormulaOption("margin_on_price", _loc.Get("Str_Settings_CostMarginFormula_MarginOnPrice"))
+        new CostMarginFormulaOption("markup_on_cost", loc.Get("Str_Settings_CostMarginFormula_MarkupOnCost")),
+        new CostMarginFormulaOption("margin_on_price", loc.Get("Str_Settings_CostMarginFormula_MarginOnPrice"))
     ];
 
     /// <summary>
@@ -93,8 +93,8 @@ public partial class SettingsViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<CostSheetActivityOption> CostSheetComponentUpdateOptions =>
     [
-        new CostSheetActivityOption("notify", _loc.Get("Str_Settings_CostSheet_ComponentUpdateNotify")),
-        new CostSheetActivityOption("auto", _loc.Get("Str_Settings_CostSheet_ComponentUpdateAuto"))
+        new CostSheetActivityOption("notify", loc.Get("Str_Settings_CostSheet_ComponentUpdateNotify")),
+        new CostSheetActivityOption("auto", loc.Get("Str_Settings_CostSheet_ComponentUpdateAuto"))
     ];
 
     /// <summary>
@@ -103,9 +103,9 @@ public partial class SettingsViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<CostSheetActivityOption> CostSheetPriceRoundingOptions =>
     [
-        new CostSheetActivityOption("down", _loc.Get("Str_Settings_CostSheet_RoundingDown")),
-        new CostSheetActivityOption("nearest", _loc.Get("Str_Settings_CostSheet_RoundingNearest")),
-        new CostSheetActivityOption("up", _loc.Get("Str_Settings_CostSheet_RoundingUp"))
+        new CostSheetActivityOption("down", loc.Get("Str_Settings_CostSheet_RoundingDown")),
+        new CostSheetActivityOption("nearest", loc.Get("Str_Settings_CostSheet_RoundingNearest")),
+        new CostSheetActivityOption("up", loc.Get("Str_Settings_CostSheet_RoundingUp"))
     ];
 
     /// <summary>The shop's monthly output as currently entered, normalized
@@ -138,14 +138,18 @@ public partial class SettingsViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<CostSheetActivityOption> CostSheetActivityOptions =>
     [
-        new CostSheetActivityOption("production", _loc.Get("Str_Settings_CostSheet_ActivityProduction")),
-        new CostSheetActivityOption("services", _loc.Get("Str_Settings_CostSheet_ActivityServices"))
+        new CostSheetActivityOption("production", loc.Get("Str_Settings_CostSheet_ActivityProduction")),
+        new CostSheetActivityOption("services", loc.Get("Str_Settings_CostSheet_ActivityServices"))
     ];
 
     /// <summary>
     /// Available languages.
     /// </summary>
-    public IReadOnlyList<LanguageOption> Languages { get; }
+    public IReadOnlyList<LanguageOption> Languages { get; } =
+    [
+        new LanguageOption("es", loc.Get("Str_Settings_Language_Es")),
+        new LanguageOption("en", loc.Get("Str_Settings_Language_En")),
+    ];
 
     /// <summary>
     /// Re-applies the user's effective business icon (uploaded custom
@@ -161,14 +165,14 @@ public partial class SettingsViewModel : ObservableObject
     /// </summary>
     private async Task LoadBusinessIconAsync()
     {
-        var png = await _businessIcon.GetPngAsync();
-        BusinessIconPreview = png is null ? null : BusinessIconImage.Decode(png, BusinessIconPreviewSize);
+        var png = await businessIcon.GetPngAsync();
+        BusinessIconPreview = png is null ? null : imageEncoder.Decode(png, BusinessIconPreviewSize);
         HasCustomBusinessIcon = BusinessIconPreview is not null;
     }
 
-    public bool HasSettingsManage => _session.Can("settings.manage");
+    public bool HasSettingsManage => session.Can("settings.manage");
 
-    public bool HasBackupManage => _session.Can("backup.manage");
+    public bool HasBackupManage => session.Can("backup.manage");
 
     /// <summary>
     /// Called by the icon editor with finished bytes. No command CanExecute covers this path, so
@@ -186,9 +190,9 @@ public partial class SettingsViewModel : ObservableObject
         BusinessIconError = string.Empty;
         // The editor already produced exact 24×24/48×48 from the dragged
         // region — store its bytes as-is, no center-crop/resize here.
-        if (!await _businessIcon.SetPrerenderedPngAsync(png))
+        if (!await businessIcon.SetPrerenderedPngAsync(png))
         {
-            BusinessIconError = _loc.Get("Str_Settings_BusinessIcon_Invalid");
+            BusinessIconError = loc.Get("Str_Settings_BusinessIcon_Invalid");
             return;
         }
 
@@ -216,11 +220,11 @@ public partial class SettingsViewModel : ObservableObject
         // backup placed them (deferred-cleanup contract).
         if (IsServerHosted)
         {
-            await _businessIcon.ClearSettingOnlyAsync();
+            await businessIcon.ClearSettingOnlyAsync();
         }
         else
         {
-            await _businessIcon.ClearAsync();
+            await businessIcon.ClearAsync();
         }
 
         // The reload runs after either kind of clear, so the preview shows whatever GetPngAsync
@@ -228,24 +232,24 @@ public partial class SettingsViewModel : ObservableObject
         await LoadBusinessIconAsync();
     }
 
-    public string DeviceId => _session.DeviceId.ToString();
+    public string DeviceId => session.DeviceId.ToString();
 
     /// <summary>
     /// Picks the online or local label purely from IsConnected.
     /// </summary>
-    public string AuthModeLabel => _loc.Get(IsConnected ? "Str_Settings_AuthMode_Online" : "Str_Settings_AuthMode_Local");
+    public string AuthModeLabel => loc.Get(IsConnected ? "Str_Settings_AuthMode_Online" : "Str_Settings_AuthMode_Local");
 
     /// <summary>
     /// Built by concatenation: the status text, a separator, the localized "today at" label, then
     /// LastSyncText, in that order.
     /// </summary>
-    public string LastSyncDisplay => SyncStatusText + " · " + _loc.Get("Str_Common_TodayAt") + LastSyncText;
+    public string LastSyncDisplay => SyncStatusText + " · " + loc.Get("Str_Common_TodayAt") + LastSyncText;
 
     public bool IsLocalMode => !IsConnected;
 
-    public bool HasMultiDeviceLicense => _release.IsEnabled("multi_device");
+    public bool HasMultiDeviceLicense => featureService.IsEnabled("multi_device");
 
-    public string LicenseDisplay => _loc.Get(HasMultiDeviceLicense ? "Str_Settings_Server_LicenseOk" : "Str_Settings_Server_LicenseMissing");
+    public string LicenseDisplay => loc.Get(HasMultiDeviceLicense ? "Str_Settings_Server_LicenseOk" : "Str_Settings_Server_LicenseMissing");
 
     /// <summary>
     /// Permission is checked before the license, so a user without settings.manage sees the
@@ -253,8 +257,8 @@ public partial class SettingsViewModel : ObservableObject
     /// blocks connecting.
     /// </summary>
     public string ConnectBlockedReason => HasSettingsManage
-        ? (HasMultiDeviceLicense ? string.Empty : _loc.Get("Str_Settings_Server_NeedsLicense"))
-        : _loc.Get("Str_Settings_Server_NeedsPermission");
+        ? (HasMultiDeviceLicense ? string.Empty : loc.Get("Str_Settings_Server_NeedsLicense"))
+        : loc.Get("Str_Settings_Server_NeedsPermission");
 
     /// <summary>
     /// This is also false while IsConnecting is set, so connect and reauthorize, which share this
@@ -270,7 +274,7 @@ public partial class SettingsViewModel : ObservableObject
     /// Fills the localized about template with the display version and the same protocol literal
     /// used by the checks below. Server-hosted runs use a different template.
     /// </summary>
-    public string AppVersionText => string.Format(CultureInfo.CurrentCulture, _loc.Get(IsServerHosted ? "Str_Settings_About_Server" : "Str_Settings_About_App"), AppVersionInfo.Display, "4.8");
+    public string AppVersionText => string.Format(CultureInfo.CurrentCulture, loc.Get(IsServerHosted ? "Str_Settings_About_Server" : "Str_Settings_About_App"), AppVersionInfo.Display, "4.8");
 
     public bool HasServerProtocol => ServerProtocol is not null;
     /// <summary>
@@ -281,8 +285,8 @@ public partial class SettingsViewModel : ObservableObject
     public string ServerProtocolText => ServerProtocol is null
         ? string.Empty
         : string.IsNullOrEmpty(ServerVersion)
-            ? string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Settings_About_ServerProtocol"), ServerProtocol)
-            : string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Settings_About_ServerVersion"), ServerVersion, ServerProtocol);
+            ? string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Settings_About_ServerProtocol"), ServerProtocol)
+            : string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Settings_About_ServerVersion"), ServerVersion, ServerProtocol);
 
     /// <summary>
     /// True when the server reports a protocol whose text differs ordinally from the literal. It is
@@ -293,10 +297,10 @@ public partial class SettingsViewModel : ObservableObject
                                     && !string.Equals(ServerProtocol, "4.8", StringComparison.Ordinal))
                                    || RequiredProtocol is not null;
     /// <summary>
-    /// _sync may be null, so this yields null both when there is no sync service and when no
+    /// connection may be null, so this yields null both when there is no sync service and when no
     /// mismatch is recorded.
     /// </summary>
-    private string? RequiredProtocol => _sync?.ProtocolMismatch?.Required;
+    private string? RequiredProtocol => connection?.ProtocolMismatch?.Required;
 
     /// <summary>
     /// Empty unless a required protocol is recorded. In that case SyncProtocolNotice builds the
@@ -304,7 +308,7 @@ public partial class SettingsViewModel : ObservableObject
     /// </summary>
     public string ProtocolNotice => RequiredProtocol is not { } required ? string.Empty
         : Valdarex.Ui.Core.Infrastructure.Sync.SyncProtocolNotice.Describe(
-            _loc, required, "4.8");
+            loc, required, "4.8");
     /// <summary>
     /// Depends on ProtocolNotice being empty exactly when no mismatch is recorded.
     /// </summary>
@@ -335,7 +339,7 @@ public partial class SettingsViewModel : ObservableObject
     /// </summary>
     public async Task RefreshServerInfoAsync()
     {
-        if (_sync is null || !_sync.IsConnected)
+        if (connection is null || !connection.IsConnected)
         {
             return;
         }
@@ -343,10 +347,10 @@ public partial class SettingsViewModel : ObservableObject
         ServerHealth? info = null;
         // Cancellation propagates to the caller. Any other failure leaves info null, which the UI
         // update below turns into a cleared protocol and version.
-        try { info = await _sync.ReadServerInfoAsync(); } catch (OperationCanceledException) { throw; } catch { }
-        // The assignments run through _ui.InvokeAsync because this continues after an await and
+        try { info = await connection.ReadServerInfoAsync(); } catch (OperationCanceledException) { throw; } catch { }
+        // The assignments run through ui.InvokeAsync because this continues after an await and
         // the properties feed view bindings.
-        await _ui.InvokeAsync(() =>
+        await ui.InvokeAsync(() =>
         {
             // Empty body (old servers/empty DB) degrades to "Servidor:"
             // without the protocol instead of failing.
@@ -373,17 +377,17 @@ public partial class SettingsViewModel : ObservableObject
     /// </summary>
     private void RefreshConnection()
     {
-        if (_sync is null)
+        if (connection is null)
         {
             return;
         }
 
-        IsConnected = _sync.IsConnected;
-        ConnectedServer = _sync.ServerUrl ?? string.Empty;
-        OrganizationCode = _sync.OrganizationCode ?? string.Empty;
+        IsConnected = connection.IsConnected;
+        ConnectedServer = connection.ServerUrl ?? string.Empty;
+        OrganizationCode = connection.OrganizationCode ?? string.Empty;
         // When the device is disconnected because the stored credential cannot be read, the
         // reauthorization form is offered instead of only the plain connect path.
-        if (!IsConnected && _sync.CredentialUnreadable)
+        if (!IsConnected && connection.CredentialUnreadable)
         {
             OfferReauthorization();
         }
@@ -411,12 +415,12 @@ public partial class SettingsViewModel : ObservableObject
     /// Requires an existing connection and excludes a change already in flight, so two address
     /// changes cannot overlap.
     /// </summary>
-    public bool CanChangeServerNow => HasSettingsManage && IsConnected && _sync is not null && !IsChangingServer;
+    public bool CanChangeServerNow => HasSettingsManage && IsConnected && connection is not null && !IsChangingServer;
 
     [RelayCommand(CanExecute = nameof(CanChangeServerNow))]
     private async Task ChangeServerAddress()
     {
-        if (_sync is null)
+        if (connection is null)
         {
             return;
         }
@@ -427,12 +431,12 @@ public partial class SettingsViewModel : ObservableObject
         var url = NewServerUrl.Trim();
         if (url.Length == 0)
         {
-            ConnectionResult = _loc.Get("Str_Install_ServerUrlRequired");
+            ConnectionResult = loc.Get("Str_Install_ServerUrlRequired");
             return;
         }
         if (!Valdarex.Ui.Core.Infrastructure.Sync.ServerConnection.IsValidAddress(url))
         {
-            ConnectionResult = _loc.Get("Str_Settings_Server_UrlInvalid");
+            ConnectionResult = loc.Get("Str_Settings_Server_UrlInvalid");
             return;
         }
 
@@ -441,10 +445,10 @@ public partial class SettingsViewModel : ObservableObject
         IsChangingServer = true;
         try
         {
-            var outcome = await _sync.ChangeAddressAsync(url);
+            var outcome = await connection.ChangeAddressAsync(url);
             if (!outcome.Succeeded)
             {
-                ConnectionResult = _loc.Get(ServerErrorKeys.For(outcome.Error));
+                ConnectionResult = loc.Get(ServerErrorKeys.For(outcome.Error));
                 return;
             }
 
@@ -452,7 +456,7 @@ public partial class SettingsViewModel : ObservableObject
             // as stored by the sync service, not the typed text.
             RefreshConnection();
             NewServerUrl = ConnectedServer;
-            ConnectionResult = string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Settings_Server_AddressChanged"), ConnectedServer);
+            ConnectionResult = string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Settings_Server_AddressChanged"), ConnectedServer);
             // Not awaited: the server-info refresh runs on its own and marshals its results to the
             // UI itself.
             _ = RefreshServerInfoAsync();
@@ -470,7 +474,7 @@ public partial class SettingsViewModel : ObservableObject
         var url = ConnectUrl.Trim();
         if (string.IsNullOrWhiteSpace(url))
         {
-            ConnectionResult = _loc.Get("Str_Install_ServerUrlRequired");
+            ConnectionResult = loc.Get("Str_Install_ServerUrlRequired");
             return;
         }
 
@@ -479,12 +483,12 @@ public partial class SettingsViewModel : ObservableObject
         {
             // The name sent at registration is the stored business name when it is non-blank,
             // otherwise the current user's name.
-            var branding = await _settings.GetAsync(_session.OrganizationId, "app", "business_name");
-            var displayName = !string.IsNullOrWhiteSpace(branding?.Payload) ? branding!.Payload! : _session.UserName;
-            var outcome = await _sync!.RegisterAsync(url, _session.OrganizationId, displayName, _session.DeviceId);
+            var branding = await settingsRepo.GetAsync(session.OrganizationId, "app", "business_name");
+            var displayName = !string.IsNullOrWhiteSpace(branding?.Payload) ? branding!.Payload! : session.UserName;
+            var outcome = await connection!.RegisterAsync(url, session.OrganizationId, displayName, session.DeviceId);
             if (!outcome.Succeeded)
             {
-                ConnectionResult = _loc.Get(ServerErrorKeys.For(outcome.Error));
+                ConnectionResult = loc.Get(ServerErrorKeys.For(outcome.Error));
                 // Only this error opens the reauthorization form. Every other error just shows its
                 // message.
                 if (outcome.Error == ServerError.CurrentCredentialRequired)
@@ -498,10 +502,10 @@ public partial class SettingsViewModel : ObservableObject
             // if an earlier failure had opened it.
             NeedsReauthorization = false;
             RefreshConnection();
-            ConnectionResult = string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Settings_Server_Connected"), outcome.OrganizationCode);
+            ConnectionResult = string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Settings_Server_Connected"), outcome.OrganizationCode);
             // The first sync starts in the background, and the command finishes without waiting
             // for it.
-            _sync.StartFirstSyncInBackground();
+            connection.StartFirstSyncInBackground();
         }
         finally
         {
@@ -518,7 +522,7 @@ public partial class SettingsViewModel : ObservableObject
         // sync service's organization code.
         if (ReauthCode.Length == 0)
         {
-            ReauthCode = _sync!.OrganizationCode ?? string.Empty;
+            ReauthCode = connection!.OrganizationCode ?? string.Empty;
         }
         NeedsReauthorization = true;
     }
@@ -530,7 +534,7 @@ public partial class SettingsViewModel : ObservableObject
         var url = ConnectUrl.Trim();
         if (string.IsNullOrWhiteSpace(url))
         {
-            ConnectionResult = _loc.Get("Str_Install_ServerUrlRequired");
+            ConnectionResult = loc.Get("Str_Install_ServerUrlRequired");
             return;
         }
 
@@ -538,27 +542,27 @@ public partial class SettingsViewModel : ObservableObject
         // untrimmed, so a password made only of spaces is accepted.
         if (string.IsNullOrWhiteSpace(ReauthCode) || string.IsNullOrWhiteSpace(ReauthEmail) || ReauthPassword.Length == 0)
         {
-            ConnectionResult = _loc.Get("Str_Settings_Server_Reauth_Required");
+            ConnectionResult = loc.Get("Str_Settings_Server_Reauth_Required");
             return;
         }
 
         IsConnecting = true;
         try
         {
-            var outcome = await _sync!.ReauthorizeAsync(url, ReauthCode.Trim(), ReauthEmail.Trim(), ReauthPassword, _session.DeviceId);
+            var outcome = await connection!.ReauthorizeAsync(url, ReauthCode.Trim(), ReauthEmail.Trim(), ReauthPassword, session.DeviceId);
             // The password field is cleared once the call returns, whether or not it succeeded, so
             // a later attempt needs it entered again.
             ReauthPassword = string.Empty;
             if (!outcome.Succeeded)
             {
-                ConnectionResult = _loc.Get(ServerErrorKeys.For(outcome.Error));
+                ConnectionResult = loc.Get(ServerErrorKeys.For(outcome.Error));
                 return;
             }
 
             NeedsReauthorization = false;
             RefreshConnection();
-            ConnectionResult = string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Settings_Server_Connected"), outcome.OrganizationCode);
-            _sync.StartFirstSyncInBackground();
+            ConnectionResult = string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Settings_Server_Connected"), outcome.OrganizationCode);
+            connection.StartFirstSyncInBackground();
         }
         finally
         {
@@ -571,21 +575,21 @@ public partial class SettingsViewModel : ObservableObject
     {
         // Disconnect runs first, then the refresh, so IsConnected and every derived gate switch
         // back to local mode.
-        _sync!.Disconnect();
+        connection!.Disconnect();
         RefreshConnection();
-        ConnectionResult = _loc.Get("Str_Settings_Server_Disconnected");
+        ConnectionResult = loc.Get("Str_Settings_Server_Disconnected");
     }
 
     [RelayCommand]
     private void CopyOrganizationCode()
     {
-        _clipboard.CopyToClipboard(OrganizationCode);
+        applicationHost.CopyToClipboard(OrganizationCode);
     }
 
     [RelayCommand]
     private void CopyDeviceId()
     {
-        _clipboard.CopyToClipboard(DeviceId);
+        applicationHost.CopyToClipboard(DeviceId);
     }
 
     /// <summary>
@@ -595,78 +599,78 @@ public partial class SettingsViewModel : ObservableObject
     /// </summary>
     public async Task InitializeAsync()
     {
-        var orgId = _session.OrganizationId;
+        var orgId = session.OrganizationId;
         await LoadTicketPrinterAsync();
 
-        if (_instance is not null)
+        if (instances is not null)
         {
-            InstanceName = _instance.Current.Name;
+            InstanceName = instances.Current.Name;
         }
 
-        var language = await _uiLanguage.GetAsync(orgId, _session.UserId);
+        var language = await userLanguage.GetAsync(orgId, session.UserId);
         // With no stored language the fallback is "es".
         SelectedLanguage = language ?? "es";
 
         // User override beats the declared default, which beats the current theme.
-        var userTheme = await _settings.GetAsync(orgId, "app", "theme", SettingScope.User, _session.UserId);
-        SelectedTheme = userTheme?.Payload ?? _defaults?.Theme ?? _theme.CurrentTheme;
+        var userTheme = await settingsRepo.GetAsync(orgId, "app", "theme", SettingScope.User, session.UserId);
+        SelectedTheme = userTheme?.Payload ?? deviceConfig?.Theme ?? theme.CurrentTheme;
 
-        var businessName = await _settings.GetAsync(orgId, "app", "business_name");
+        var businessName = await settingsRepo.GetAsync(orgId, "app", "business_name");
         BusinessName = businessName?.Payload ?? string.Empty;
 
-        var posName = await _settings.GetAsync(orgId, "app", "pos_name");
+        var posName = await settingsRepo.GetAsync(orgId, "app", "pos_name");
         PosName = posName?.Payload ?? string.Empty;
 
-        var defaultMargin = await _settings.GetAsync(orgId, "purchasing", "default_margin");
+        var defaultMargin = await settingsRepo.GetAsync(orgId, "purchasing", "default_margin");
         // Kept as raw text, and "0" is shown when nothing is stored.
         DefaultMarginInput = defaultMargin?.Payload ?? "0";
 
-        var costMarginFormula = await _settings.GetAsync(orgId, "app", "cost_margin_formula");
+        var costMarginFormula = await settingsRepo.GetAsync(orgId, "app", "cost_margin_formula");
         SelectedCostMarginFormula = costMarginFormula?.Payload ?? "markup_on_cost";
 
-        var roundingStep = await _settings.GetAsync(orgId, "app", "price_rounding_step");
+        var roundingStep = await settingsRepo.GetAsync(orgId, "app", "price_rounding_step");
         // Parsing then serializing turns a missing or unparsable payload into whatever ParseStep
         // returns. It is written in the same form PriceRoundingOptions uses for its values.
         SelectedPriceRoundingStep = PriceRounding.SerializeStep(PriceRounding.ParseStep(roundingStep?.Payload));
 
-        var billDenominations = await _settings.GetAsync(orgId, "app", "bill_denominations");
+        var billDenominations = await settingsRepo.GetAsync(orgId, "app", "bill_denominations");
         // Round-tripping through Parse and ToDisplay means the input shows the normalized list,
         // not the raw stored text.
         BillDenominationsInput = Views.BillCounter.BillDenominations.ToDisplay(
             Views.BillCounter.BillDenominations.Parse(billDenominations?.Payload));
 
-        var pinnedLimit = await _settings.GetAsync(orgId, "app", "pos_pinned_limit");
+        var pinnedLimit = await settingsRepo.GetAsync(orgId, "app", "pos_pinned_limit");
         PinnedLimitInput = PosGridOrder.ParsePinnedLimit(pinnedLimit?.Payload).ToString(CultureInfo.CurrentCulture);
 
-        var outOfStock = await _settings.GetAsync(orgId, "app", "pos_out_of_stock");
+        var outOfStock = await settingsRepo.GetAsync(orgId, "app", "pos_out_of_stock");
         SelectedOutOfStockMode = PosStockPolicy.Serialize(PosStockPolicy.Parse(outOfStock?.Payload));
 
-        var freeLines = await _settings.GetAsync(orgId, "app", "pos_free_lines");
+        var freeLines = await settingsRepo.GetAsync(orgId, "app", "pos_free_lines");
         PosFreeLinesEnabled = PosLineOptions.Parse(freeLines?.Payload);
 
-        var editLines = await _settings.GetAsync(orgId, "app", "pos_edit_lines");
+        var editLines = await settingsRepo.GetAsync(orgId, "app", "pos_edit_lines");
         PosEditLinesEnabled = PosLineOptions.Parse(editLines?.Payload);
 
-        var useOrdersSetting = await _settings.GetAsync(orgId, "app", "use_orders");
-        var useCustomersSetting = await _settings.GetAsync(orgId, "app", "use_customers");
+        var useOrdersSetting = await settingsRepo.GetAsync(orgId, "app", "use_orders");
+        var useCustomersSetting = await settingsRepo.GetAsync(orgId, "app", "use_customers");
         PosUseCustomersEnabled = PosLineOptions.ParseUseCustomers(useCustomersSetting?.Payload);
         // A stored use_orders value is ignored while customers are off, so PosUseOrdersEnabled is
         // never true unless PosUseCustomersEnabled is.
         PosUseOrdersEnabled = PosUseCustomersEnabled
             && PosLineOptions.ParseUseOrders(useOrdersSetting?.Payload);
 
-        var decimalSeparator = await _settings.GetAsync(orgId, "app", "decimal_separator");
+        var decimalSeparator = await settingsRepo.GetAsync(orgId, "app", "decimal_separator");
         SelectedDecimalSeparator = NumberFormatPreference.Serialize(NumberFormatPreference.Parse(decimalSeparator?.Payload));
 
         // Purchases defaults: hidden in single-location shops (no
         // destination choice to default).
-        var places = _locations is null
+        var places = locationRepo is null
             ? new List<Valdarex.Inventory.Entities.Location>()
-            : (await _locations.GetAllAsync(orgId)).Where(l => l.Active).ToList();
+            : (await locationRepo.GetAllAsync(orgId)).Where(l => l.Active).ToList();
         // "last" is always the first option. The active places follow, each with its id as the
         // value and its name as the label.
         PurchaseDestinationOptions.Clear();
-        PurchaseDestinationOptions.Add(new OutOfStockOption("last", _loc.Get("Str_Settings_PurchaseDestination_Last")));
+        PurchaseDestinationOptions.Add(new OutOfStockOption("last", loc.Get("Str_Settings_PurchaseDestination_Last")));
         foreach (var place in places)
         {
             PurchaseDestinationOptions.Add(new OutOfStockOption(place.Id.ToString(), place.Name));
@@ -677,14 +681,14 @@ public partial class SettingsViewModel : ObservableObject
         // A saved default pointing at a retired place degrades to Last
         // rather than display a dead selection.
         var defaultId = Valdarex.Ui.Core.Views.Purchases.PurchaseDestination.ParseDefault(
-            (await _settings.GetAsync(orgId, "inventory", "purchase_default"))?.Payload);
-        // When _locations is null the places list is empty, so any saved id fails the check and
+            (await settingsRepo.GetAsync(orgId, "inventory", "purchase_default"))?.Payload);
+        // When locationRepo is null the places list is empty, so any saved id fails the check and
         // serializes as null, the same as a retired place.
         SelectedPurchaseDestination = Valdarex.Ui.Core.Views.Purchases.PurchaseDestination.SerializeDefault(
             defaultId is { } id && places.Any(p => p.Id == id) ? id : null);
 
         // Cost Sheet fill defaults (listing unit-cost calculator).
-        var sheet = await Valdarex.Ui.Core.Views.CostSheets.CostSheetDefaults.LoadAsync(_settings, orgId);
+        var sheet = await Valdarex.Ui.Core.Views.CostSheets.CostSheetDefaults.LoadAsync(settingsRepo, orgId);
         CostSheetActivity = Valdarex.Ui.Core.Views.CostSheets.CostSheetDefaults.SerializeActivity(sheet.Activity);
         // FormatPercent is used for every numeric cost-sheet field, not only percentages. For
         // example, 12.5000 becomes "12.5", and a null value becomes empty text.
@@ -706,9 +710,9 @@ public partial class SettingsViewModel : ObservableObject
         CostSheetComponentUpdate = sheet.ComponentUpdate;
 
         CostSheetSigners.Clear();
-        if (_signers is not null)
+        if (signingUsers is not null)
         {
-            foreach (var user in await _signers.GetActiveAsync())
+            foreach (var user in await signingUsers.GetActiveAsync())
             {
                 CostSheetSigners.Add(user);
             }
@@ -723,16 +727,16 @@ public partial class SettingsViewModel : ObservableObject
         await LoadBusinessIconAsync();
         // The subscription happens only when a status service exists. Later status updates then
         // arrive through OnSyncStatusChanged.
-        if (_syncStatus is not null)
+        if (syncService is not null)
         {
-            _syncStatus!.StatusChanged += OnSyncStatusChanged;
+            syncService!.StatusChanged += OnSyncStatusChanged;
         }
-        SyncStatusText = _loc.Get("Str_Sync_Synced");
+        SyncStatusText = loc.Get("Str_Sync_Synced");
         // Non-null seed only: the footer text binding evaluates while
         // this async init is still awaiting stores.
         LastSyncText = Valdarex.Ui.Core.Formatting.LocalDay.Now.ToString("HH:mm", CultureInfo.CurrentCulture);
 
-        var baseCurrency = (await _currency.GetAllAsync(orgId, true)).FirstOrDefault(c => c.IsBase);
+        var baseCurrency = (await currencyRepo.GetAllAsync(orgId, true)).FirstOrDefault(c => c.IsBase);
         // When no currency is marked as base, a fixed literal label is shown instead.
         BaseCurrencyDisplay = baseCurrency is not null ? $"{baseCurrency.Code} — {baseCurrency.Name}" : "CUP — Peso Cubano";
 

@@ -16,52 +16,34 @@ using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Infrastructure.Auth;
 using Valdarex.Ui.Core.Infrastructure.Sync;
 using Valdarex.Ui.Core.Services.Backup;
-using Valdarex.Ui.Core.Services.Licensing;
-using Valdarex.Ui.Core.Services.Pos;
 using Valdarex.Ui.Core.Services.Printing;
-using Valdarex.Ui.Core.Infrastructure.Branding;
 using Valdarex.Ui.Core.Infrastructure.Instances;
-using Valdarex.Ui.Core.Services.Scanner;
-using Valdarex.Ui.Core.Services.Settings;
 using Valdarex.Ui.Core.Views.Account;
 using Valdarex.Ui.Core.Views.CostSheets;
-using Valdarex.Ui.Core.Views.WorkSpaces;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Valdarex.Recipes.Enums;
-using Valdarex.Ui.Core.Services.Reports;
 
 namespace Valdarex.Ui.Core.Views.Settings;
 
 public partial class SettingsViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private string _instanceName;
-
-    [ObservableProperty]
-    private string _instanceNameError;
-
-    [ObservableProperty]
-    private string _currentTab;
-
-    [ObservableProperty]
-    private bool _hasPurchaseSettings;
-
-    [ObservableProperty]
-    private string _selectedPurchaseDestination;
-
-    [ObservableProperty]
-    private string _businessName;
-
-    [ObservableProperty]
-    private string _posName;
-
-    [ObservableProperty]
-    private string _selectedLanguage;
-
     /// <summary>Parses a localized percent field.</summary>
     private static decimal? ParsePercent(string text) =>
         Formatting.DecimalInput.TryParse(text, out var value) ? value : null;
+
+    /// <summary>
+    /// Null when the field is blank or holds a number from 0 to max; otherwise the localized range
+    /// message naming the field (label is a resource key).
+    /// </summary>
+    private string? CheckCostSheetInput(string label, string text, decimal max)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return null;
+        var culture = CultureInfo.CurrentCulture;
+        return Formatting.DecimalInput.TryParse(text, out var value) && value >= 0m && value <= max
+            ? null
+            : string.Format(culture, loc.Get("Str_Settings_CostSheet_ErrorRange"), loc.Get(label), max.ToString("0.##", culture));
+    }
 
     // Raised off the UI thread: everything the card binds to is updated
     // through the dispatcher.
@@ -69,7 +51,7 @@ public partial class SettingsViewModel : ObservableObject
     {
         // Every property change happens inside this callback, so bindings are only touched on the
         // dispatcher's thread.
-        _dispatcher.InvokeAsync(() =>
+        ui.InvokeAsync(() =>
         {
             IsSyncing = status == SyncStatus.Syncing;
 
@@ -77,16 +59,16 @@ public partial class SettingsViewModel : ObservableObject
             // label.
             SyncStatusText = status switch
             {
-                SyncStatus.Syncing => _localizer.Get("Str_Sync_Syncing"),
-                SyncStatus.Synced => _localizer.Get("Str_Sync_Synced"),
-                SyncStatus.Error => _localizer.Get("Str_Sync_Error"),
+                SyncStatus.Syncing => loc.Get("Str_Sync_Syncing"),
+                SyncStatus.Synced => loc.Get("Str_Sync_Synced"),
+                SyncStatus.Error => loc.Get("Str_Sync_Error"),
 
                 // A blocked/mismatched device has no running synchronizer, so
                 // without these the card would keep the idle label indefinitely
                 // — the very state where the account owner needs to act.
-                SyncStatus.LicenseBlocked => _localizer.Get("Str_Sync_LicenseBlocked"),
-                SyncStatus.DeviceBlocked => _localizer.Get("Str_Sync_DeviceBlocked"),
-                SyncStatus.ProtocolMismatch => _localizer.Get("Str_Sync_ProtocolMismatch"),
+                SyncStatus.LicenseBlocked => loc.Get("Str_Sync_LicenseBlocked"),
+                SyncStatus.DeviceBlocked => loc.Get("Str_Sync_DeviceBlocked"),
+                SyncStatus.ProtocolMismatch => loc.Get("Str_Sync_ProtocolMismatch"),
                 _ => SyncStatusText
             };
 
@@ -109,7 +91,7 @@ public partial class SettingsViewModel : ObservableObject
 
     /// <summary>
     /// Validates the cost-sheet composition before anything is written: every
-    /// field must be filled in and within its limit, and the combined overhead
+    /// filled-in field must be within its limit, and the combined overhead
     /// cannot exceed the cap of the sheet's activity.
     /// Returns the user-facing reason, or null when the values are accepted.
     /// </summary>
@@ -142,9 +124,9 @@ public partial class SettingsViewModel : ObservableObject
             + (ParsePercent(CostSheetAdminOverheadPercentInput) ?? 0m)
             + (ParsePercent(CostSheetDistributionOverheadPercentInput) ?? 0m);
 
-        // Any activity other than Service is checked against the production cap.
+        // Any activity other than Services is checked against the production cap.
         var isService = CostSheetDefaults.ParseActivity(CostSheetActivity)
-            == Valdarex.Recipes.Enums.CostSheetActivity.Service;
+            == Valdarex.Recipes.Enums.CostSheetActivity.Services;
         // If the chosen cap doesn't parse, the fallback is 100 for services and 150 otherwise.
         // Example: production 60 + admin 50 + distribution 45 = 155 against a production cap of
         // 150, so the error reads with "155" and "150". At exactly 150 the values pass, because
@@ -155,7 +137,7 @@ public partial class SettingsViewModel : ObservableObject
             ?? (isService ? 100m : 150m);
 
         return overhead > cap
-            ? string.Format(culture, _localizer.Get("Str_Settings_CostSheet_ErrorOverheadAboveCap"),
+            ? string.Format(culture, loc.Get("Str_Settings_CostSheet_ErrorOverheadAboveCap"),
                 overhead.ToString("0.####", culture), cap.ToString("0.##", culture))
             : null;
     }
@@ -165,7 +147,7 @@ public partial class SettingsViewModel : ObservableObject
     /// is already running.
     /// </summary>
     public bool CanVerifyNow => HasSettingsManage
-        && _syncVerifier is not null
+        && syncVerifier is not null
         && !IsVerifying;
 
     public bool HasVerifyResult => VerifyResult.Length > 0;
@@ -175,18 +157,18 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanVerifyNow))]
     private async Task VerifyWithServer()
     {
-        if (_syncVerifier is null)
+        if (syncVerifier is null)
             return;
 
         // The working message and empty details are set before the await, so stale results from an
         // earlier check are never shown next to the new one.
         IsVerifying = true;
-        VerifyResult = _localizer.Get("Str_Settings_Server_Verify_Working");
+        VerifyResult = loc.Get("Str_Settings_Server_Verify_Working");
         VerifyDetails = Array.Empty<string>();
 
         try
         {
-            var result = await _syncVerifier.VerifyAsync();
+            var result = await syncVerifier.VerifyAsync();
             VerifyResult = DescribeVerification(result);
             VerifyDetails = DescribeDetails(result);
         }
@@ -194,7 +176,7 @@ public partial class SettingsViewModel : ObservableObject
         {
             // Any failure other than cancellation is shown as an unreachable server. Cancellation
             // passes through to the caller.
-            VerifyResult = _localizer.Get(ServerErrorKeys.For(ServerError.Unreachable));
+            VerifyResult = loc.Get(ServerErrorKeys.For(ServerError.Unreachable));
         }
         finally
         {
@@ -215,15 +197,15 @@ public partial class SettingsViewModel : ObservableObject
         {
             SyncVerifyOutcome.Matches => string.Format(
                 CultureInfo.CurrentCulture,
-                _localizer.Get("Str_Settings_Server_Verify_Match"),
+                loc.Get("Str_Settings_Server_Verify_Match"),
                 checkedAt),
             SyncVerifyOutcome.Differs => string.Format(
                 CultureInfo.CurrentCulture,
-                _localizer.Get("Str_Settings_Server_Verify_Differs"),
+                loc.Get("Str_Settings_Server_Verify_Differs"),
                 checkedAt),
-            SyncVerifyOutcome.Inconclusive => _localizer.Get("Str_Settings_Server_Verify_Inconclusive"),
-            SyncVerifyOutcome.Blocked when result.Blocked is { } blocked => _localizer.Get(ServerErrorKeys.For(blocked)),
-            _ => _localizer.Get(ServerErrorKeys.For(ServerError.Unreachable))
+            SyncVerifyOutcome.Inconclusive => loc.Get("Str_Settings_Server_Verify_Inconclusive"),
+            SyncVerifyOutcome.Blocked when result.Blocked is { } blocked => loc.Get(ServerErrorKeys.For(blocked)),
+            _ => loc.Get(ServerErrorKeys.For(ServerError.Unreachable))
         };
     }
 
@@ -236,18 +218,18 @@ public partial class SettingsViewModel : ObservableObject
         if (result.PendingEvents > 0)
             details.Add(string.Format(
                 CultureInfo.CurrentCulture,
-                _localizer.Get("Str_Settings_Server_Verify_Pending"),
+                loc.Get("Str_Settings_Server_Verify_Pending"),
                 result.PendingEvents));
 
         // The server holds changes this device has not pulled yet.
         if (result.ServerHasUnpulled)
-            details.Add(_localizer.Get("Str_Settings_Server_Verify_ServerAhead"));
+            details.Add(loc.Get("Str_Settings_Server_Verify_ServerAhead"));
 
         // A null rejection list is treated as empty.
         foreach (var entity in result.Rejections ?? [])
             details.Add(string.Format(
                 CultureInfo.CurrentCulture,
-                _localizer.Get("Str_Settings_Server_Verify_Rejected"),
+                loc.Get("Str_Settings_Server_Verify_Rejected"),
                 entity));
 
         foreach (var difference in result.Differences)
@@ -259,7 +241,7 @@ public partial class SettingsViewModel : ObservableObject
             // line readable.
             var summary = string.Format(
                 CultureInfo.CurrentCulture,
-                _localizer.Get("Str_Settings_Server_Verify_Row"),
+                loc.Get("Str_Settings_Server_Verify_Row"),
                 table,
                 difference.LocalCount,
                 difference.ServerCount);
@@ -267,7 +249,7 @@ public partial class SettingsViewModel : ObservableObject
             // Equal counts alone would read as agreement, so say that the
             // content differs.
             details.Add(difference.SameCountDifferentContent
-                ? $"{summary} {_localizer.Get("Str_Settings_Server_Verify_SameCount")}"
+                ? $"{summary} {loc.Get("Str_Settings_Server_Verify_SameCount")}"
                 : summary);
 
             // List the differing rows themselves, not only the counts.
@@ -276,28 +258,28 @@ public partial class SettingsViewModel : ObservableObject
                 {
                     SyncRowDifferenceKind.OnlyHere => string.Format(
                         CultureInfo.CurrentCulture,
-                        _localizer.Get("Str_Settings_Server_Verify_RowOnlyHere"),
+                        loc.Get("Str_Settings_Server_Verify_RowOnlyHere"),
                         row.Key),
                     SyncRowDifferenceKind.OnlyServer => string.Format(
                         CultureInfo.CurrentCulture,
-                        _localizer.Get("Str_Settings_Server_Verify_RowOnlyServer"),
+                        loc.Get("Str_Settings_Server_Verify_RowOnlyServer"),
                         row.Key),
                     _ => string.Format(
                         CultureInfo.CurrentCulture,
-                        _localizer.Get("Str_Settings_Server_Verify_RowContent"),
+                        loc.Get("Str_Settings_Server_Verify_RowContent"),
                         row.Key,
                         string.Join("; ", row.Columns
                             .Take(4)
                             .Select(c => string.Format(
                                 CultureInfo.CurrentCulture,
-                                _localizer.Get("Str_Settings_Server_Verify_Column"),
+                                loc.Get("Str_Settings_Server_Verify_Column"),
                                 c.Column, c.Local, c.Server))))
                 });
         }
 
         // The check only compares; say so, so nobody assumes it repaired anything.
         if (result.Differences.Count > 0 || result.Outcome == SyncVerifyOutcome.Inconclusive)
-            details.Add(_localizer.Get("Str_Settings_Server_Verify_NothingChanged"));
+            details.Add(loc.Get("Str_Settings_Server_Verify_NothingChanged"));
 
         // An empty list means nothing beyond the summary line is shown.
         return details;
@@ -310,7 +292,7 @@ public partial class SettingsViewModel : ObservableObject
         // then puts a space between a lowercase letter and the uppercase letter after it, so
         // "CostSheetItem" becomes "Cost Sheet Item".
         var key = "Str_Sync_Table_" + entityType;
-        var localized = _localizer.Get(key);
+        var localized = loc.Get(key);
         return localized != key && !string.IsNullOrWhiteSpace(localized)
             ? localized
             : System.Text.RegularExpressions.Regex.Replace(entityType, "(?<=[a-z])(?=[A-Z])", " ");
@@ -321,7 +303,7 @@ public partial class SettingsViewModel : ObservableObject
     /// handler.
     /// </summary>
     [RelayCommand(CanExecute = nameof(HasSettingsManage))]
-    private async Task ForceSync() => await _syncOrchestrator.SyncNowAsync();
+    private async Task ForceSync() => await syncService.SyncNowAsync();
 
     [RelayCommand]
     private async Task ChangePassword()
@@ -333,7 +315,7 @@ public partial class SettingsViewModel : ObservableObject
 
         // The changer does all the checking and returns an outcome. Any outcome other than Changed
         // is mapped to a localized error key.
-        var outcome = await new PasswordChanger(_session, _authService, _auditLog, _passwordHasher)
+        var outcome = await new PasswordChanger(userRepo, passwordHasher, session, sessionRevoker)
             .ChangeAsync(CurrentPassword, NewPassword, ConfirmPassword);
         if (outcome != PasswordChangeOutcome.Changed)
         {
@@ -346,12 +328,12 @@ public partial class SettingsViewModel : ObservableObject
         CurrentPassword = string.Empty;
         NewPassword = string.Empty;
         ConfirmPassword = string.Empty;
-        PasswordStatusMessage = _localizer.Get("Str_Settings_PasswordChanged");
+        PasswordStatusMessage = loc.Get("Str_Settings_PasswordChanged");
     }
 
     private void ShowPasswordError(string key)
     {
-        PasswordErrorMessage = _localizer.Get(key);
+        PasswordErrorMessage = loc.Get(key);
         HasPasswordError = true;
     }
 
@@ -365,7 +347,7 @@ public partial class SettingsViewModel : ObservableObject
     public string BackupsLocation =>
         string.Format(
             CultureInfo.CurrentCulture,
-            _localizer.Get("Str_Backup_Location"),
+            loc.Get("Str_Backup_Location"),
             InstanceLocation.BackupsDirectory);
 
     /// <summary>
@@ -375,7 +357,7 @@ public partial class SettingsViewModel : ObservableObject
     private void LoadBackups()
     {
         Backups.Clear();
-        foreach (var file in _backups.List())
+        foreach (var file in backups.List())
             Backups.Add(ToRow(file));
     }
 
@@ -387,7 +369,7 @@ public partial class SettingsViewModel : ObservableObject
         file,
         file.CreatedAt.ToString("dd/MM/yyyy HH:mm", CultureInfo.CurrentCulture),
         FormatSize(file.SizeBytes),
-        _localizer.Get(file.IsAutomatic ? "Str_Backup_Automatic" : "Str_Backup_Manual"));
+        loc.Get(file.IsAutomatic ? "Str_Backup_Automatic" : "Str_Backup_Manual"));
 
     /// <summary>
     /// Below 1 MiB the size is shown in whole KB, otherwise in MB with one decimal. Examples:
@@ -408,20 +390,20 @@ public partial class SettingsViewModel : ObservableObject
 
         try
         {
-            var file = await _backups.CreateAsync(automatic: false);
+            var file = await backups.CreateAsync(automatic: false);
             // The list is reloaded only after a successful create. On failure it stays as it was
             // and the exception message is shown.
             LoadBackups();
             BackupStatus = string.Format(
                 CultureInfo.CurrentCulture,
-                _localizer.Get("Str_Backup_Created"),
+                loc.Get("Str_Backup_Created"),
                 Path.GetFileName(file.Path));
         }
         catch (Exception ex)
         {
             BackupStatus = string.Format(
                 CultureInfo.CurrentCulture,
-                _localizer.Get("Str_Backup_Failed"),
+                loc.Get("Str_Backup_Failed"),
                 ex.Message);
         }
     }
@@ -443,9 +425,9 @@ public partial class SettingsViewModel : ObservableObject
 
         // A cancelled dialog returns null, and then nothing is written and the status is left
         // alone.
-        var path = await _fileDialog.PickFileToSaveAsync(
-            _localizer.Get("Str_Diagnostics_FileFilter"),
-            _diagnostics.SuggestedFileName);
+        var path = await filePicker.PickFileToSaveAsync(
+            loc.Get("Str_Diagnostics_FileFilter"),
+            diagnostics.SuggestedFileName);
 
         if (path is null)
             return;
@@ -453,17 +435,17 @@ public partial class SettingsViewModel : ObservableObject
         try
         {
             // The status reports the chosen path on success, or the exception message on failure.
-            await _diagnostics.ExportAsync(path);
+            await diagnostics.ExportAsync(path);
             DiagnosticsStatus = string.Format(
                 CultureInfo.CurrentCulture,
-                _localizer.Get("Str_Diagnostics_Exported"),
+                loc.Get("Str_Diagnostics_Exported"),
                 path);
         }
         catch (Exception ex)
         {
             DiagnosticsStatus = string.Format(
                 CultureInfo.CurrentCulture,
-                _localizer.Get("Str_Diagnostics_Failed"),
+                loc.Get("Str_Diagnostics_Failed"),
                 ex.Message);
         }
     }
@@ -476,8 +458,8 @@ public partial class SettingsViewModel : ObservableObject
 
         // The picker opens in the backups directory, and the file name becomes the confirmation
         // label.
-        var path = await _fileDialog.PickFileToOpenAsync(
-            _localizer.Get("Str_Backup_FileFilter"),
+        var path = await filePicker.PickFileToOpenAsync(
+            loc.Get("Str_Backup_FileFilter"),
             InstanceLocation.BackupsDirectory);
 
         if (path is null)
@@ -495,35 +477,35 @@ public partial class SettingsViewModel : ObservableObject
 
         // The destructive confirmation comes before anything is staged. Declining leaves
         // everything untouched.
-        var confirmed = await _dialog.ConfirmAsync(
-            _localizer.Get("Str_Backup_ConfirmTitle"),
-            string.Format(CultureInfo.CurrentCulture, _localizer.Get("Str_Backup_ConfirmMessage"), label),
-            _localizer.Get("Str_Backup_ConfirmAction"),
-            isDestructive: true);
+        var confirmed = await dialogs.ConfirmAsync(
+            loc.Get("Str_Backup_ConfirmTitle"),
+            string.Format(CultureInfo.CurrentCulture, loc.Get("Str_Backup_ConfirmMessage"), label),
+            loc.Get("Str_Backup_ConfirmAction"),
+            destructive: true);
 
         if (confirmed is false)
             return;
 
         // Staging validates the file first. A rejected file only shows the reason and doesn't shut
         // down.
-        var validation = await _backups.StageRestoreAsync(path);
+        var validation = await backups.StageRestoreAsync(path);
         if (validation.IsValid is false)
         {
-            await _dialog.AlertAsync(
-                _localizer.Get("Str_Backup_RejectedTitle"),
+            await dialogs.AlertAsync(
+                loc.Get("Str_Backup_RejectedTitle"),
                 DescribeProblem(validation),
-                _localizer.Get("Str_Common_Close"));
+                loc.Get("Str_Common_Close"));
             return;
         }
 
-        await _dialog.AlertAsync(
-            _localizer.Get("Str_Backup_StagedTitle"),
-            _localizer.Get("Str_Backup_StagedMessage"),
-            _localizer.Get("Str_Common_Close"));
+        await dialogs.AlertAsync(
+            loc.Get("Str_Backup_StagedTitle"),
+            loc.Get("Str_Backup_StagedMessage"),
+            loc.Get("Str_Common_Close"));
 
         // Shutdown runs only after a valid staging and once the user has dismissed the staged
         // alert.
-        _shutdown.Shutdown();
+        applicationHost.Shutdown();
     }
 
     private string DescribeProblem(BackupValidation validation)
@@ -532,13 +514,13 @@ public partial class SettingsViewModel : ObservableObject
         // listed here is reported as unreadable.
         return validation.Problem switch
         {
-            BackupProblem.NotAValdarexDatabase => _localizer.Get("Str_Backup_Rejected_NotValdarex"),
+            BackupProblem.NotAValdarexDatabase => loc.Get("Str_Backup_Rejected_NotValdarex"),
             BackupProblem.FromNewerVersion => string.Format(
                 CultureInfo.CurrentCulture,
-                _localizer.Get("Str_Backup_Rejected_Newer"),
+                loc.Get("Str_Backup_Rejected_Newer"),
                 validation.Detail),
-            BackupProblem.FileMissing => _localizer.Get("Str_Backup_Rejected_Missing"),
-            _ => _localizer.Get("Str_Backup_Rejected_Unreadable")
+            BackupProblem.FileMissing => loc.Get("Str_Backup_Rejected_Missing"),
+            _ => loc.Get("Str_Backup_Rejected_Unreadable")
         };
     }
 
@@ -548,7 +530,7 @@ public partial class SettingsViewModel : ObservableObject
     /// Printers cannot be listed off Windows, so the card stays away from
     /// there instead of offering a menu with nothing in it.
     /// </summary>
-    public bool TicketPrinterSupported => _ticketPrinter is { IsSupported: true } && _ticketPrinterSetting is not null;
+    public bool TicketPrinterSupported => ticketPrinter is { IsSupported: true } && ticketPrinterSetting is not null;
 
     /// <summary>
     /// The empty value stands for "no printer", so any non-empty selection counts as a chosen
@@ -583,6 +565,21 @@ public partial class SettingsViewModel : ObservableObject
     public Task TicketPrinterSaved { get; private set; } = Task.CompletedTask;
 
     /// <summary>
+    /// Saves the chosen printer, except while the list is being loaded. The save is kept in
+    /// TicketPrinterSaved rather than awaited.
+    /// </summary>
+    partial void OnSelectedTicketPrinterChanged(string value)
+    {
+        OnPropertyChanged(nameof(SelectedTicketPrinterOption));
+        OnPropertyChanged(nameof(HasTicketPrinter));
+        if (_loadingTicketPrinter || ticketPrinterSetting is null)
+            return;
+
+        TicketPrinterStatus = string.Empty;
+        TicketPrinterSaved = ticketPrinterSetting.SaveAsync(value);
+    }
+
+    /// <summary>
     /// The list order is: the "none" entry, the installed printers, then the saved printer if it
     /// isn't installed. The selection is assigned last, so its option already exists when the
     /// binding looks for it. For example, if "P1" is saved but not installed, it is appended with
@@ -600,17 +597,17 @@ public partial class SettingsViewModel : ObservableObject
         {
             // Both dependencies are non-null here, because `TicketPrinterSupported` has already
             // checked them.
-            var saved = await _ticketPrinterSetting!.GetAsync();
-            var installed = _ticketPrinter!.InstalledPrinters();
+            var saved = await ticketPrinterSetting!.GetAsync();
+            var installed = ticketPrinter!.InstalledPrinters();
 
             TicketPrinters.Clear();
-            TicketPrinters.Add(new TicketPrinterOption(string.Empty, _localizer.Get("Str_Settings_TicketPrinterNone")));
+            TicketPrinters.Add(new TicketPrinterOption(string.Empty, loc.Get("Str_Settings_TicketPrinterNone")));
             foreach (var name in installed)
                 TicketPrinters.Add(new TicketPrinterOption(name, name));
 
             if (saved is not null && TicketPrinters.All(o => o.Value != saved))
                 TicketPrinters.Add(new TicketPrinterOption(saved,
-                    string.Format(_localizer.Get("Str_Settings_TicketPrinterMissing"), saved)));
+                    string.Format(loc.Get("Str_Settings_TicketPrinterMissing"), saved)));
 
             // With no saved preference, the "none" entry is selected.
             SelectedTicketPrinter = saved ?? string.Empty;
@@ -641,19 +638,19 @@ public partial class SettingsViewModel : ObservableObject
             // shows which printer received it.
             var model = new PrintDocumentModel(new PrintBlock[]
             {
-                new PrintHeading(_localizer.Get("Str_Settings_TicketPrinterTestTitle")),
-                new PrintParagraph(_localizer.Get("Str_Settings_TicketPrinterTestLine")),
-                new PrintKeyValue(_localizer.Get("Str_Settings_TicketPrinter"), name)
+                new PrintHeading(loc.Get("Str_Settings_TicketPrinterTestTitle")),
+                new PrintParagraph(loc.Get("Str_Settings_TicketPrinterTestLine")),
+                new PrintKeyValue(loc.Get("Str_Settings_TicketPrinter"), name)
             }, false);
 
-            await _ticketPrinter!.PrintAsync(name, model, _localizer.Get("Str_Settings_TicketPrinterTestTitle"));
+            await ticketPrinter!.PrintAsync(name, model, loc.Get("Str_Settings_TicketPrinterTestTitle"));
             // The success message names the printer. Any exception is caught and its message is
             // shown in the status instead.
-            TicketPrinterStatus = string.Format(_localizer.Get("Str_Settings_TicketPrinterTestOk"), name);
+            TicketPrinterStatus = string.Format(loc.Get("Str_Settings_TicketPrinterTestOk"), name);
         }
         catch (Exception ex)
         {
-            TicketPrinterStatus = string.Format(_localizer.Get("Str_Settings_TicketPrinterTestFailed"), ex.Message);
+            TicketPrinterStatus = string.Format(loc.Get("Str_Settings_TicketPrinterTestFailed"), ex.Message);
         }
     }
 }

@@ -200,8 +200,8 @@ public partial class SettingsViewModel(
     [ObservableProperty] private string _connectUrl = "http://localhost:5000";
     [ObservableProperty] private string _connectionResult = string.Empty;
     [ObservableProperty] private bool _isConnecting;
-    [ObservableProperty] private string _serverProtocol = string.Empty;
-    [ObservableProperty] private string _serverVersion = string.Empty;
+    [ObservableProperty] private string? _serverProtocol;
+    [ObservableProperty] private string? _serverVersion;
     [ObservableProperty] private string _newServerUrl = string.Empty;
     [ObservableProperty] private bool _isChangingServer;
     [ObservableProperty] private bool _needsReauthorization;
