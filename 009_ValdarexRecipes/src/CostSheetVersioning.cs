@@ -138,6 +138,16 @@ public static class CostSheetVersioning
     };
 
     /// <summary>
+    /// The version a draft replaces when it is published: the version it was drafted from, else
+    /// the product's current version; never the draft itself.
+    /// </summary>
+    public static CostSheet? PreviousVersionFor(CostSheet draft, CostSheet? previous, CostSheet? current)
+    {
+        var replaced = previous ?? current;
+        return replaced?.Id == draft.Id ? null : replaced;
+    }
+
+    /// <summary>
     /// Publishes a draft: assigns the next version number, stamps the publication and flips the
     /// currency pointer. The previous current version (if any) stops being current but stays
     /// readable forever.

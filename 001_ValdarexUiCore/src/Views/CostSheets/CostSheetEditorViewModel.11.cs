@@ -3,8 +3,8 @@
  * toward the base, defaults, signers, units and positions. It then gives each cost line its
  * reference values and origin text from expense averages, newest purchase lots or position
  * salaries. It also refreshes product line prices from their last purchase and saves an edited
- * monthly volume. LoadLookupsAsync fills fields that the other methods share, such as
- * _baseCurrencyId, _systemRates and _defaults, and PersistVolumeAsync keeps _defaults matched to
+ * monthly volume. LoadCurrenciesAndFormulaAsync fills fields that the other methods share, such as
+ * _baseCurrencyId, _systemRates and _defaults, and SaveSharedVolumeAsync keeps _defaults matched to
  * what it saves.
  */
 using System.Globalization;
@@ -15,7 +15,6 @@ using Valdarex.Inventory.Entities;
 using Valdarex.Recipes;
 using Valdarex.Recipes.Entities;
 using Valdarex.Recipes.Enums;
-using Valdarex.Ui.Core.Services.Inventory;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -23,7 +22,7 @@ namespace Valdarex.Ui.Core.Views.CostSheets;
 
 public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowHost, IDisposable, ICostSheetLineEditorSource
 {
-    public async Task LoadLookupsAsync()
+    private async Task LoadCurrenciesAndFormulaAsync()
     {
         // Each collection is cleared before it is refilled, so calling the load again replaces
         // entries instead of duplicating them.
@@ -34,9 +33,9 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         // at all it becomes Guid.Empty.
         _baseCurrencyId = (Currencies.FirstOrDefault(c => c.IsBase) ?? Currencies.FirstOrDefault())?.Id ?? Guid.Empty;
         var formula = await _settings.GetAsync(_session.OrganizationId, "app", "cost_margin_formula");
-        // Any other payload, including a missing setting, selects MarginOverPrice.
+        // Any other payload, including a missing setting, selects Default.
         _formula = formula?.Payload == "margin_on_price"
-            ? CostMarginFormula.MarginOnPrice : CostMarginFormula.MarginOverPrice;
+            ? CostMarginFormula.MarginOnPrice : CostMarginFormula.Default;
         // Cleared so that a currency that is now inactive or base keeps no stale rate from an
         // earlier load.
         _systemRates.Clear();
@@ -60,7 +59,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     /// Records where each line's value comes from, with a text explaining it: the last
     /// purchase of a product, the current monthly average of an expense, or the position's salary.
     /// </summary>
-    private async Task FillSystemValuesAsync()
+    private async Task MarkSystemValuesAsync()
     {
         // Excluded lines are included so that they get reference values and origin text as well.
         var visible = Lines.Concat(_excluded).ToList();
@@ -77,14 +76,14 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                 // still gets the expense origin text.
                 case CostSheetLineSource.Expense when l.SourceId is Guid expenseId:
                 {
-                    var avg = _averages.FirstOrDefault(a => a.MasterLineId == expenseId);
+                    var avg = _averages.FirstOrDefault(a => a.CategoryId == expenseId);
                     l.SystemValues = avg is null ? null
                         : new LineSystemValues(null, avg.MonthlyAverage, null, null, null);
                     l.OriginText = ExpenseOriginText();
                     break;
                 }
 
-                case CostSheetLineSource.Product when l.ProductId is Guid productId:
+                case CostSheetLineSource.Purchase when l.ProductId is Guid productId:
                 {
                     // The last purchase keeps its own currency; the newest lot's created
                     // timestamp dates it.
@@ -95,7 +94,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                     // resolver.
                     var lot = lots.OrderByDescending(l => l.CreatedAt).FirstOrDefault();
                     l.SystemValues = last is null ? null
-                        : new LineSystemValues(last.Value.UnitPrice, null, null, null, last.Value.CurrencyId);
+                        : new LineSystemValues(last.Value.Amount, null, null, null, last.Value.CurrencyId);
                     l.OriginText = last is null
                         ? _loc.Get("Str_CostSheet_OriginNoPurchase")
                         : PurchaseOriginText(lot?.CreatedAt);
@@ -138,13 +137,13 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
             // values.
             line.CurrencyId = cost.Value.CurrencyId;
             line.CurrencyCode = CodeOf(cost.Value.CurrencyId);
-            line.UnitPrice = cost.Value.UnitPrice;
+            line.UnitPrice = cost.Value.Amount;
             line.Recompute();
             line.LoadInputs();
-            // Only Product-sourced lines have their SystemValues replaced; other lines that carry
+            // Only Purchase-sourced lines have their SystemValues replaced; other lines that carry
             // a product keep theirs.
-            if (line.Source == CostSheetLineSource.Product)
-                line.SystemValues = new LineSystemValues(cost.Value.UnitPrice, null,
+            if (line.Source == CostSheetLineSource.Purchase)
+                line.SystemValues = new LineSystemValues(cost.Value.Amount, null,
                     null, null, cost.Value.CurrencyId);
             filled++;
         }
@@ -163,7 +162,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     /// Persists the sheet's edited monthly volume as the new shared figure and
     /// keeps the loaded defaults in step with it.
     /// </summary>
-    private async Task PersistVolumeAsync()
+    private async Task SaveSharedVolumeAsync()
     {
         // Does nothing unless the volume was edited.
         if (!_volumeEdited) return;

@@ -1,10 +1,7 @@
 using System.Windows;
 using Valdarex.Recipes;
 using Valdarex.Recipes.Enums;
-using Valdarex.Ui.Core.Layout;
 using Valdarex.Ui.Core.Localization;
-using Valdarex.Ui.Core.Members;
-using Valdarex.Ui.Core.Theming;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -37,7 +34,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
             line.Recompute();
             line.LoadInputs();
 
-            if (line.Source == CostSheetLineSource.SystemPriced)
+            if (line.Source == CostSheetLineSource.Purchase)
                 line.SystemValues = new LineSystemValues(latest.Value.Amount, null, null, null, latest.Value.CurrencyId);
 
             updated++;

@@ -76,6 +76,20 @@ public partial class CostSheetEditorViewModel
         .FirstOrDefault();
 
     /// <summary>
+    /// Points an option at its sheet; when the sheet being edited may not take that sheet as a
+    /// component (a cycle, too deep, an unpublished product sheet), the option is disabled with
+    /// the reason.
+    /// </summary>
+    private void Resolve(CostSheetMaterialOption option, CostSheet sheet, CostSheet? parent)
+    {
+        option.ComponentSheetId = sheet.Id;
+        option.SheetVersion = sheet.VersionNumber;
+        ComponentCheck check = parent is null ? ComponentCheck.Ok
+            : CostSheetComposition.CanReference(parent, sheet, Resolver);
+        option.DisabledReason = check == ComponentCheck.Ok ? null : _loc.Get("Str_CostSheet_Component" + check);
+    }
+
+    /// <summary>
     /// Marks product materials that have a sheet, appends sheet-only options for sheets without a
     /// loaded product, and refills ExpenseBases, all from the current _publishedSheets.
     /// </summary>
@@ -116,8 +130,8 @@ public partial class CostSheetEditorViewModel
             // The option's id is the sheet id, with a zero price in the base currency, and because
             // it is sheet-only, BuildComponentLine gives its line no ProductId.
             var option = new CostSheetMaterialOption(
-                sheet.Id, sheet.Name, isService: false, price: 0m,
-                baseCurrencyId: _baseCurrencyId, baseCurrencyCode: CodeOf(_baseCurrencyId))
+                sheet.Id, sheet.Name, isSupply: false, unitCost: 0m,
+                currencyId: _baseCurrencyId, currencyCode: CodeOf(_baseCurrencyId))
             {
                 IsSheetOnly = true,
                 // The version number tells apart entries with identical names.
@@ -138,8 +152,8 @@ public partial class CostSheetEditorViewModel
             // Expense bases take current or draft expense sheets, drafts included whether or not
             // they are base-only, and are built like sheet-only options.
             var option = new CostSheetMaterialOption(
-                sheet.Id, sheet.Name, isService: false, price: 0m,
-                baseCurrencyId: _baseCurrencyId, baseCurrencyCode: CodeOf(_baseCurrencyId))
+                sheet.Id, sheet.Name, isSupply: false, unitCost: 0m,
+                currencyId: _baseCurrencyId, currencyCode: CodeOf(_baseCurrencyId))
             {
                 IsSheetOnly = true,
                 Badge = _loc.Get("Str_CostSheet_KindExpenses"),
@@ -276,11 +290,11 @@ public partial class CostSheetEditorViewModel
             // have a key for each row.
             var rowRecipe = recipeParts[row.Id] = [];
             var rowExpense = expenseParts[row.Id] = [];
-            foreach (ExpandedLine part in expanded.Where(e => e.RowId == row.Id))
+            foreach (ExpandedLine part in expanded.Where(e => e.TopComponentLineId == row.Id))
             {
                 // Excluded parts get no cost, so their item shows empty cost text.
                 decimal? cost = part.IsExcluded ? null
-                    : line?.Parts.FirstOrDefault(p => p.LineId == part.Line.Id)?.CostInBaseCurrency;
+                    : line?.Parts.FirstOrDefault(p => p.Expanded.Line.Id == part.Line.Id)?.CostInBaseCurrency;
                 ComponentPartItem item = PartItem(part, cost);
                 rowParts.Add(item);
                 // Expense types are checked first, then labor, and everything else counts as a
@@ -304,7 +318,7 @@ public partial class CostSheetEditorViewModel
             row.Parts = rowParts;
             // Lists only the parts that are not removed, while Parts keeps all of them.
             row.PartsText = string.Join(Environment.NewLine,
-                rowParts.Where(p => !p.IsRemoved).Select(p => p.Text));
+                rowParts.Where(p => !p.IsExcluded).Select(p => p.Text));
             // For an expense reference no quantity is appended.
             row.DetailText = row.IsExpenseReference
                 ? string.Empty
@@ -316,7 +330,7 @@ public partial class CostSheetEditorViewModel
         string signature = string.Join('\n', recipeParts.Values.SelectMany(p => p)
             .Concat(laborParts)
             .Concat(expenseParts.Values.SelectMany(p => p))
-            .Select(p => CostSheetComposition.ReturnSignature(p.Expanded.Line)));
+            .Select(p => $"{p.Expanded!.Line.Id}|{p.Expanded.Path}|{p.IsExcluded}"));
         // InheritedRowOf creates rows with new Guids, so rebuilding only when the signature
         // changes keeps the inherited rows stable when only costs change.
         if (signature != _inheritedSignature)
@@ -381,7 +395,7 @@ public partial class CostSheetEditorViewModel
                         : null);
                 // A position is set only for JobPosition sources, and it is null when the id is
                 // not in Positions.
-                row.SelectedPosition = line.Source == CostSheetLineSource.JobPosition
+                row.SelectedPosition = line.Source == CostSheetLineSource.Position
                     ? Positions.FirstOrDefault(p => p.Id == line.SourceId)
                     : null;
             }

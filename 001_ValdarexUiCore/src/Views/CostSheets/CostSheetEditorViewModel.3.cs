@@ -181,7 +181,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         {
             ErrorMessage = string.Format(CultureInfo.CurrentCulture,
                 _loc.Get("Str_CostSheet_PublishRefused"),
-                string.Join(" ", compliance.Select(p => p.Problem)));
+                string.Join(" ", compliance.Select(p => p.Message)));
             return;
         }
 
@@ -500,10 +500,12 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
        no sheet yet, which must look like an unpublished sheet. */
     private void NotifyDraftState()
     {
-        // These three depend on _current, which changes without their own notifications.
+        // These depend on _current, which changes without their own notifications.
         OnPropertyChanged(nameof(IsDraft));
+        OnPropertyChanged(nameof(HasSavedDraft));
         OnPropertyChanged(nameof(VersionHeaderText));
         OnPropertyChanged(nameof(HasSheetRates));
+        DiscardDraftCommand.NotifyCanExecuteChanged();
     }
 
     /* What publishing would change, against the published version. No published
@@ -569,14 +571,12 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         try
         {
             SheetRates.Clear();
-            // Lists currencies other than the base that have an agreed base rate, a lot not
-            // deleted, or a line on this sheet. The default currency comes first, then the rest by
-            // code in ordinal order, e.g. CHF before GBP.
+            // Lists currencies other than the base that have a current rate toward the base or a
+            // line on this sheet, in the currencies' own order, then by code in ordinal order.
             foreach (var currency in Currencies.Where(c => c.Id != _baseCurrencyId
-                                                           && (c.AgreedBaseRate.HasValue
-                                                               || c.Lots.Any(l => l.DeletedAt is null)
+                                                           && (_systemRates.ContainsKey(c.Id)
                                                                || sheet.Lines.Any(l => l.CurrencyId == c.Id)))
-                         .OrderBy(c => c.Default ? 0 : 1).ThenBy(c => c.Code, StringComparer.Ordinal))
+                         .OrderBy(c => c.Order).ThenBy(c => c.Code, StringComparer.Ordinal))
             {
                 var saved = sheet.Rates.FirstOrDefault(r => r.CurrencyId == currency.Id);
                 var row = new CostSheetRateRow(currency.Id, currency.Code)

@@ -18,8 +18,6 @@ using CommunityToolkit.Mvvm.Input;
 using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
 using Valdarex.Finance.Abstractions;
-using Valdarex.Finance.Entities;
-using Valdarex.Licensing.Services;
 using Valdarex.Recipes;
 using Valdarex.Recipes.Abstractions;
 using Valdarex.Recipes.Entities;
@@ -199,7 +197,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 
     public bool IsComplement => Kind == CostSheetKind.Complement;
 
-    public bool IsExpenses => Kind == CostSheetKind.Expenses;
+    public bool IsExpenses => Kind is not (CostSheetKind.Product or CostSheetKind.Complement);
 
     public bool IsProductSheet => Kind == CostSheetKind.Product;
 
@@ -304,7 +302,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         {
             // A draft is saved first and the saved sheet is the one frozen.
             var sheet = _current is { IsDraft: true }
-                ? await SaveDraftAsync(calculate: true, assignVersion: true)
+                ? await SaveDraftAsync(true, true)
                 : _current;
 
             // The sheet passed in is the saved one, and the returned sheet is what the cascade
@@ -320,16 +318,16 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                 _current = updatedTo;
                 _published = updatedTo;
                 IsReadOnly = false;
-                LoadRates(updatedTo, refreshSystemRates: false);
+                LoadRates(updatedTo, false);
                 await ReloadVersionsAsync();
                 NotifyDraftState();
             }
 
             // The runner receives a factory for the print preparer rather than a preparer, and
-            // runs with userInitiated set to false.
+            // runs without asking first.
             var result = await new CostSheetCascadeRunner(_costSheets, _calculator, _dialogs, _loc,
                 () => new CostSheetPrintPreparer(_costSheets, _calculator, _products, _unitRepo, _currencies, _settings,
-                    _positionRepo), _printing, _tagRepo).RunAsync(updatedTo, _defaults, _formula, userInitiated: false);
+                    _positionRepo), _printing, _tagRepo).RunAsync(updatedTo, _defaults, _formula, false);
 
             // Reports the number of updated sheets when the cascade changed anything, and
             // otherwise that all users were already up to date.
@@ -368,21 +366,22 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     {
         // Blank inputs show as a dash and others are trimmed, so "  15 " shows as "15".
         static string P(string input) => string.IsNullOrWhiteSpace(input) ? "—" : input.Trim();
+        string F(string key, params object[] args) => string.Format(CultureInfo.CurrentCulture, _loc.Get(key), args);
         // Production, admin and distribution share one template, each with its own value; taxes
         // fill two slots; and the adjusted text appends the suggestion after a middle dot while
         // one is shown. An unknown key gives an empty string.
         return key switch
         {
-            "vacations" => FormatArg(nameof(Resources.Str_CostSheet_ParamText_Vacations), P(VacationPercentInput)),
-            "production" => FormatArg(nameof(Resources.Str_CostSheet_ParamText_OfDirectSalary), P(ProductionOverheadPercentInput)),
-            "admin" => FormatArg(nameof(Resources.Str_CostSheet_ParamText_OfDirectSalary), P(AdminOverheadPercentInput)),
-            "distribution" => FormatArg(nameof(Resources.Str_CostSheet_ParamText_OfDirectSalary), P(DistributionOverheadPercentInput)),
-            "salaryshare" => FormatArg(nameof(Resources.Str_CostSheet_ParamText_SalaryShare), P(OverheadSalarySharePercentInput)),
-            "taxes" => FormatArg(nameof(Resources.Str_CostSheet_ParamText_Taxes),
+            "vacations" => F("Str_CostSheet_ParamText_Vacations", P(VacationPercentInput)),
+            "production" => F("Str_CostSheet_ParamText_OfDirectSalary", P(ProductionOverheadPercentInput)),
+            "admin" => F("Str_CostSheet_ParamText_OfDirectSalary", P(AdminOverheadPercentInput)),
+            "distribution" => F("Str_CostSheet_ParamText_OfDirectSalary", P(DistributionOverheadPercentInput)),
+            "salaryshare" => F("Str_CostSheet_ParamText_SalaryShare", P(OverheadSalarySharePercentInput)),
+            "taxes" => F("Str_CostSheet_ParamText_Taxes",
                 P(PayrollTaxPercentInput), P(SalesTaxPercentInput)),
-            "margin" => FormatArg(nameof(Resources.Str_CostSheet_ParamText_Margin), P(MarginPercentInput)),
-            "suggested" => FormatArg(nameof(Resources.Str_CostSheet_ParamText_Suggested), P(SuggestedPriceInput)),
-            "adjusted" => FormatArg(nameof(Resources.Str_CostSheet_ParamText_Adjusted), P(AdjustedUnitPriceInput))
+            "margin" => F("Str_CostSheet_ParamText_Margin", P(MarginPercentInput)),
+            "suggested" => F("Str_CostSheet_ParamText_Suggested", P(SuggestedPriceInput)),
+            "adjusted" => F("Str_CostSheet_ParamText_Adjusted", P(AdjustedUnitPriceInput))
                 + (HasAdjustedSuggestion ? " · " + AdjustedSuggestionText : string.Empty),
             _ => string.Empty
         };
@@ -468,210 +467,6 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                 _loc.Get("Str_Common_Accept"));
         }
     }
-
-    private CostSheetParamEditorViewModel? BuildParamEditor(string key, string? rowLabel, string? focusKey = null)
-    {
-        // Builds a plain ParamField; the same helper also serves the margin, the prices and the
-        // capacity field.
-        ParamField Percent(string label, string id, string current, Action<string> apply)
-            => new(label, id, current, apply);
-
-        // All seven shared fields are built on every call, although each key uses only some of
-        // them.
-        var vacations = Percent(_loc.Get("Str_CostSheet_ParamVacation"), "param:vacations",
-            VacationPercentInput, v => VacationPercentInput = v);
-        var production = Percent(_loc.Get("Str_CostSheet_ParamProductionOverhead"), "param:production",
-            ProductionOverheadPercentInput, v => ProductionOverheadPercentInput = v);
-        var admin = Percent(_loc.Get("Str_CostSheet_ParamAdminOverhead"), "param:admin",
-            AdminOverheadPercentInput, v => AdminOverheadPercentInput = v);
-        var distribution = Percent(_loc.Get("Str_CostSheet_ParamDistributionOverhead"), "param:distribution",
-            DistributionOverheadPercentInput, v => DistributionOverheadPercentInput = v);
-        var salaryShare = Percent(_loc.Get("Str_CostSheet_ParamSalaryShare"), "param:salaryshare",
-            OverheadSalarySharePercentInput, v => OverheadSalarySharePercentInput = v);
-        var payroll = Percent(_loc.Get("Str_CostSheet_ParamPayrollTax"), "param:payroll",
-            PayrollTaxPercentInput, v => PayrollTaxPercentInput = v);
-        var sales = Percent(_loc.Get("Str_CostSheet_ParamSalesTax"), "param:sales",
-            SalesTaxPercentInput, v => SalesTaxPercentInput = v);
-
-        // Each key gives a drawer with its fields: "overheads" groups the three overhead percents
-        // with the salary share, "taxes" pairs payroll and sales tax, and an unknown key gives
-        // null.
-        return key switch
-        {
-            "vacations" => BuildDrawer(vacations.Label, [vacations]),
-            "production" => BuildDrawer(production.Label, [production]),
-            "admin" => BuildDrawer(admin.Label, [admin]),
-            "distribution" => BuildDrawer(distribution.Label, [distribution]),
-            "salaryshare" => BuildDrawer(salaryShare.Label, [salaryShare]),
-            "overheads" => BuildDrawer(_loc.Get("Str_CostSheet_SecOverheads"),
-                [production, admin, distribution, salaryShare]),
-            "taxes" => BuildDrawer(_loc.Get("Str_CostSheet_Row10"), [payroll, sales]),
-            "margin" => BuildDrawer(_loc.Get("Str_CostSheet_MarginPercent"),
-                [Percent(_loc.Get("Str_CostSheet_MarginPercent"), "param:margin", MarginPercentInput, v => MarginPercentInput = v)]),
-            "suggested" => BuildDrawer(_loc.Get("Str_CostSheet_SuggestedPrice"),
-                [Percent(_loc.Get("Str_CostSheet_SuggestedPrice"), "param:suggested", SuggestedPriceInput, v => SuggestedPriceInput = v)]),
-            "adjusted" => BuildAdjustedDrawer(),
-            "header" => BuildGeneralDataEditor(focusKey),
-            _ => null
-        };
-
-        // The adjusted-price drawer, with the real margin note and the suggestion when it can be used.
-        CostSheetParamEditorViewModel BuildAdjustedDrawer()
-        {
-            // The row label becomes the title when one is given. A suggested value is set only
-            // while CanUseSuggestion holds, so the drawer never offers a suggestion equal to the
-            // typed price.
-            var drawer = new CostSheetParamEditorViewModel(rowLabel ?? _loc.Get("Str_CostSheet_ParamAdjustedPrice"), _loc)
-            {
-                Note = AdjustedRealMarginText,
-                SuggestionText = AdjustedSuggestionText,
-                SuggestedValue = CanUseSuggestion && _suggestedAdjustedPrice is { } suggested
-                    ? suggested.ToString("N2", CultureInfo.CurrentCulture)
-                    : null
-            };
-            drawer.Fields.Add(Percent(_loc.Get("Str_CostSheet_ParamAdjustedPrice"), "param:adjusted", AdjustedUnitPriceInput, v => AdjustedUnitPriceInput = v));
-            return drawer;
-        }
-
-        // The header drawer: general data grouped in sections (product, volume, the rates of the
-        // sheet's currencies, then the signatures).
-        CostSheetParamEditorViewModel BuildGeneralDataEditor(string? focusKey)
-        {
-            var culture = CultureInfo.CurrentCulture;
-            // The rates hint appears only when the sheet has currencies of its own; focusKey here
-            // is this function's parameter.
-            var drawer = new CostSheetParamEditorViewModel(_loc.Get("Str_CostSheet_GdTitle"), _loc)
-            {
-                InitialFocusKey = focusKey,
-                Note = HasSheetRates ? _loc.Get("Str_CostSheet_RatesHint") : string.Empty
-            };
-
-            var product = drawer.AddSection(_loc.Get("Str_CostSheet_ColProduct"));
-            // The name field is multi-line and required.
-            product.AddField(new ParamField(_loc.Get("Str_CostSheet_Name"), "param:name", Name, v => Name = v, IsSingleLine: false)
-            {
-                IsRequired = true
-            });
-            product.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ColProduct"), "param:product",
-                Products, "Name", SelectedProduct, v => SelectedProduct = v));
-            // The version choice is offered only when versions exist.
-            if (HasVersions)
-            {
-                product.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ColVersion"), "param:version",
-                    Versions, "Label", SelectedVersion, v => SelectedVersion = v));
-            }
-            product.AddField(Percent(_loc.Get("Str_CostSheet_ParamCapacity"), "param:capacity",
-                CapacityUtilizationInput, v => CapacityUtilizationInput = v));
-
-            var volume = drawer.AddSection(_loc.Get("Str_CostSheet_SecVolume"));
-            // The hint is the origin text if there is one, the review note if needed, and always
-            // the shared-volume note, joined with spaces.
-            var hintParts = new List<string>();
-            if (VolumeOriginText.Length > 0) hintParts.Add(VolumeOriginText);
-            if (VolumeNeedsReview) hintParts.Add(_loc.Get("Str_CostSheet_VolumeReview"));
-            hintParts.Add(_loc.Get("Str_CostSheet_VolumeShared"));
-            var volumeField = new ParamField(_loc.Get("Str_CostSheet_ParamMonthlyVolume"), "param:volume",
-                MonthlyVolumeInput, v => MonthlyVolumeInput = v) { Hint = string.Join(" ", hintParts) };
-            volume.AddField(volumeField);
-            // Without a system volume, the drawer offers no suggestion.
-            if (_systemVolume is { } systemVolume)
-            {
-                // The system volume is offered as a suggestion, rounded to four decimals.
-                drawer.SuggestionField = volumeField;
-                // The text shows at most two decimals while the value given to FormatNumber keeps
-                // four, so 152.33337 reads 152.33 but fills 152.3334.
-                drawer.SuggestionText = string.Format(culture, _loc.Get("Str_CostSheet_VolumeSalesSuggestion"),
-                    PeriodText, systemVolume.ToString("0.##", culture));
-                drawer.SuggestedValue = FormatNumber(Math.Round(systemVolume, 4));
-            }
-
-            if (HasSheetRates)
-            {
-                var rates = drawer.AddSection(_loc.Get("Str_CostSheet_SecRates"));
-                // Each rate field is labelled with the sheet currency and the base currency code,
-                // and keyed by the currency code.
-                var baseCode = CodeOf(_baseCurrencyId);
-                foreach (var row in SheetRates)
-                {
-                    // The callback writes into the rate row itself, and RatesText reads
-                    // row.RateInput, which is why OpenParamAsync raises RatesText after the drawer
-                    // closes.
-                    rates.AddField(new ParamField(
-                            string.Format(culture, _loc.Get("Str_CostSheet_RateFieldLabel"), row.Code, baseCode),
-                            "param:rate:" + row.Code, row.RateInput, v => row.RateInput = v)
-                        { Hint = row.SystemRateText });
-                }
-            }
-
-            // Both signer choices draw from the same Signers list.
-            var signatures = drawer.AddSection(_loc.Get("Str_CostSheet_SecSignatures"));
-            signatures.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ParamPreparedBy"), "param:preparedby", Signers,
-                "Label", SelectedPreparedBy, v => SelectedPreparedBy = v));
-            signatures.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ParamApprovedBy"), "param:approvedby", Signers,
-                "Label", SelectedApprovedBy, v => SelectedApprovedBy = v));
-            signatures.AddField(new ParamField(_loc.Get("Str_CostSheet_ParamReferencePrices"), "param:reference",
-                ReferencePrices, v => ReferencePrices = v, IsSingleLine: false));
-
-            return drawer;
-        }
-
-        CostSheetParamEditorViewModel BuildDrawer(string title, ParamField[] fields)
-            => new CostSheetParamEditorViewModel(title, _loc).WithFields(fields);
-    }
-
-    public bool IsNotGuided => !IsGuided;
-
-    public event Action? GuideRequested;
-
-    [RelayCommand]
-    private void Guide() => GuideRequested?.Invoke();
-
-    public bool ShowTabBody => !IsGuidedBasics;
-
-    public string BaseCurrencyCode => CodeOf(_baseCurrencyId);
-
-    /// <summary>Loads the organization's known ingredient lines once, for the ingredient suggestions.</summary>
-    private async Task EnsureReuseLoadedAsync()
-    {
-        // The flag is set before the load, so a failed load is not retried and a second call
-        // during the load does not start another one.
-        if (_reuseLoaded) return;
-        _reuseLoaded = true;
-        try
-        {
-            _knownIngredients = await _costSheets.GetIngredientLinesAsync(_session.OrganizationId);
-        }
-        catch (InvalidOperationException)
-        {
-            // No suggestions when the lines cannot be loaded.
-        }
-    }
-
-    /// <summary>Suggests a known ingredient line from another sheet for the typed description.</summary>
-    IngredientSuggestion? ICostSheetLineEditorSource.SuggestIngredient(string description)
-    {
-        // Lines of the shown sheet are excluded, so a sheet is not offered its own ingredients;
-        // with no sheet loaded, no line is excluded.
-        var otherSheetLines = _knownIngredients.Lines.Where(l => l.CostSheetId != _current?.Id);
-        // The matching itself is left to IngredientMemory, and a null match means no suggestion.
-        var match = IngredientMemory.Suggest(description, otherSheetLines);
-        if (match == null) return null;
-
-        // The source sheet's name is looked up by id and is empty when it is unknown.
-        return new IngredientSuggestion(match, _knownIngredients.SheetNames.GetValueOrDefault(match.CostSheetId, string.Empty));
-    }
-
-    public ObservableCollection<UnitOfMeasure> Units { get; }
-
-    public ObservableCollection<JobPosition> Positions { get; }
-
-    public ObservableCollection<ExpenseRowOption> ExpenseRowOptions { get; }
-
-    public ObservableCollection<CostSheetMaterialOption> Materials { get; }
-
-    public ObservableCollection<CostSheetLineRow> RecipeRows { get; }
-
-    public ObservableCollection<CostSheetLineRow> LaborRows { get; }
 
     public ObservableCollection<CostSheetLineRow> ExpenseReferenceRows { get; }
 

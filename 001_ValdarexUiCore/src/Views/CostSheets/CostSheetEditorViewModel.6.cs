@@ -12,7 +12,6 @@ using System.Text.Json;
 using Valdarex.Recipes;
 using Valdarex.Recipes.Entities;
 using Valdarex.Recipes.Enums;
-using Valdarex.Recipes.Services;
 using Valdarex.Recipes.ValueObjects;
 using Valdarex.Ui.Core.Formatting;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -36,14 +35,25 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         // The culture is captured once, so every number and date in the messages is formatted the
         // same way during this pass.
         var culture = CultureInfo.CurrentCulture;
+        // Reviews whose notice is marked as seen go here instead of the checklist.
+        var silencedItems = new List<CostSheetMissingItem>();
         // Every entry passes through this helper. AddMissing and AddReview only fix the level, so
         // an action button or notice text needs a direct call to Add.
         void Add(CostSheetMissingSection section, CostSheetMissingLevel level, string text, string focusKey,
             CostSheetSections? tab = null, string? actionText = null, IRelayCommand? action = null,
             string? noticeText = null)
         {
-            items.Add(new CostSheetMissingItem(section, text, focusKey, tab, level, actionText, action,
-                noticeText));
+            var item = new CostSheetMissingItem(text, focusKey, level, section, tab)
+            {
+                ActionText = actionText,
+                ActionCommand = action,
+                NoticeText = noticeText,
+            };
+            // A review whose notice the person marked as seen goes to the silenced list.
+            if (level == CostSheetMissingLevel.Review && tab is { } mark && IsMarked(mark))
+                silencedItems.Add(item);
+            else
+                items.Add(item);
         }
         void AddMissing(CostSheetMissingSection section, string text, string focusKey,
             CostSheetSections? tab = null)
@@ -56,7 +66,6 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         // sentence with "Flour" in it.
         string F(string key, params object[] args) => string.Format(culture, _loc.Get(key), args);
 
-        var silencedItems = new List<CostSheetMissingItem>();
         // Expense-only sheets get just the volume check and the per-line expense checks. Every
         // other check lives in the else branch.
         if (IsExpenses)
@@ -65,7 +74,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
             // as missing.
             if (Volume() is not > 0)
                 AddMissing(CostSheetMissingSection.Expenses, _loc.Get("Str_CostSheet_Missing_Volume"), "header",
-                    CostSheetSections.Volume);
+                    null);
             // Excluded lines are skipped, so a line the person has set aside produces no entries
             // here.
             foreach (var row in Lines.Where(l => l.Section == CostSheetSection.Expense && !l.IsExcluded))
@@ -128,9 +137,9 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                         F("Str_CostSheet_Review_BaseHasNewerVersion", newerBase.Name,
                             newerBase.VersionNumber, LocalDay.ToLocal(newerBase.PublishedAt ?? newerBase.UpdatedAt)
                                 .ToString("d", culture), publishedBase.VersionNumber),
-                        row.QuantityFocusKey, CostSheetSections.BaseSheets,
+                        row.QuantityFocusKey, CostSheetSections.BaseOutdated,
                         _loc.Get("Str_CostSheet_UpdateBase"),
-                        new RelayCommand(() => UpdateBaseVersion(row)));
+                        new RelayCommand(() => UpdateBase(row)));
                 }
             }
             // The bulk entry appears only when two or more bases are stale. With exactly one, the
@@ -175,7 +184,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                 if (rate is not > 0)
                     AddReview(CostSheetMissingSection.Sheet,
                         F("Str_CostSheet_Review_NoRate", rateRow.Code, rateRow.SystemRateText),
-                        "header", CostSheetSections.Currency);
+                        "header", CostSheetSections.ForeignRates);
             }
 
             // Complement sheets skip both the labour-presence check and the vacation check.
@@ -186,7 +195,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                 // it is checked even when all the labour comes from a component.
                 if (LaborRows.Count == 0 && !HasActiveComponentSalary)
                     AddMissing(CostSheetMissingSection.Labor, _loc.Get("Str_CostSheet_Missing_NoLabor"), "labor:add",
-                        CostSheetSections.LaborCost);
+                        CostSheetSections.Labor);
                 else
                 {
                     var vacation = ParseNumber(VacationPercentInput);
@@ -238,7 +247,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                     F("Str_CostSheet_Review_BaseLaborDuplicate", positionName, position,
                         Math.Round((inherited.Line.TimeNormHours ?? 0m) * 60m, 2).ToString("0.##", culture),
                         Math.Round((own.TimeNormHours ?? 0m) * 60m, 2).ToString("0.##", culture)),
-                    own.MinutesFocusKey, CostSheetSections.BaseDuplicate,
+                    own.MinutesFocusKey, CostSheetSections.BaseLaborReviewed,
                     noticeText: _loc.Get("Str_CostSheet_Review_BaseLaborAdditional"));
             }
             if (!IsComplement)
@@ -248,13 +257,12 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                 // rows do not count.
                 var hasExpenses = ExpenseReferenceRows.Count > 0
                     || Lines.Any(l => l.Section == CostSheetSection.Expense
-                        && OfficialRows.OfficialRowOf(l.Type) is OfficialRow.Other
-                            or OfficialRow.ProductionOverhead or OfficialRow.AdministrationOverhead
-                            or OfficialRow.DistributionOverhead);
-                // The entry opens the Volume tab even though the problem concerns expenses.
+                        && Valdarex.Recipes.OfficialRows.OfficialRowOf(l.Type) is OfficialRow.Other
+                            or OfficialRow.ProductionOverhead or OfficialRow.AdminOverhead
+                            or OfficialRow.Distribution);
                 if (!hasExpenses)
                     AddMissing(CostSheetMissingSection.Expenses, _loc.Get("Str_CostSheet_Missing_NoExpenses"), "expenses",
-                        CostSheetSections.Volume);
+                        null);
                 // Only included own rows with a description are compared, so blank or excluded
                 // rows never count as duplicates.
                 foreach (var own in ExpenseRows.Where(r => !r.IsExcluded && !string.IsNullOrWhiteSpace(r.Description)))
@@ -265,7 +273,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                         .FirstOrDefault(inherited => BelongsInSheet(own, inherited)) is not null)
                         AddReview(CostSheetMissingSection.Expenses,
                             F("Str_CostSheet_Review_DuplicateExpenseLine", own.Description),
-                            own.RowChoiceFocusKey, CostSheetSections.ExpenseAlert);
+                            own.RowChoiceFocusKey, null);
                 }
                 // Volume() is called again at each check, so each check reads the current value.
                 if (Volume() is not > 0)
@@ -275,7 +283,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                     // volume message is used.
                     AddMissing(CostSheetMissingSection.Sheet, _systemVolume is null && HasProduct
                         ? F("Str_CostSheet_Missing_NoSales", PeriodText)
-                        : _loc.Get("Str_CostSheet_Missing_Volume"), "header", CostSheetSections.Volume);
+                        : _loc.Get("Str_CostSheet_Missing_Volume"), "header", null);
                 }
                 // A volume different from the sales register is worth a second look.
                 if (Volume() is { } writtenVolume && _systemVolume is { } soldVolume
@@ -286,7 +294,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                     AddReview(CostSheetMissingSection.Sheet,
                         F("Str_CostSheet_Review_VolumeDiffers",
                             writtenVolume.ToString("0.##", culture), soldVolume.ToString("0.##", culture)),
-                        "header", CostSheetSections.SalesVolume);
+                        "header", CostSheetSections.VolumeDiffers);
                 }
 
                 // The business's own volume — an entry that disagrees with it is pointed out.
@@ -299,21 +307,21 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                     AddReview(CostSheetMissingSection.Sheet,
                         F("Str_CostSheet_Review_VolumeNotBusiness",
                             sheetVolume.ToString("0.##", culture), businessVolume.ToString("0.##", culture)),
-                        "header", CostSheetSections.BusinessVolume);
+                        "header", CostSheetSections.VolumeNotBusiness);
                 }
 
                 // An expense filed under the general row whose description suggests an overhead row.
                 foreach (var row in Lines.Where(l => l.Section == CostSheetSection.Expense
-                    && !l.IsExcluded && OfficialRows.OfficialRowOf(l.Type) == OfficialRow.Other
+                    && !l.IsExcluded && Valdarex.Recipes.OfficialRows.OfficialRowOf(l.Type) == OfficialRow.Other
                     && !string.IsNullOrWhiteSpace(l.Description)))
                 {
                     // Only a suggestion of administration or distribution overhead triggers an
                     // entry. Any other suggestion, including none, is ignored.
                     var suggested = CostSheetAutoFill.SuggestRow(row.Description);
-                    if (suggested is OfficialRow.AdministrationOverhead or OfficialRow.DistributionOverhead)
+                    if (suggested is OfficialRow.AdminOverhead or OfficialRow.Distribution)
                         AddReview(CostSheetMissingSection.Expenses,
                             F("Str_CostSheet_Review_Row3LooksGeneral", row.Description,
-                                OfficialRows.NumberOf(suggested)),
+                                Valdarex.Recipes.OfficialRows.NumberOf(suggested)),
                             row.RowChoiceFocusKey, CostSheetSections.Expenses);
                 }
 
@@ -333,7 +341,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                             F("Str_CostSheet_Review_ShareOverBusinessVolume", row.Description,
                                 row.AllocationPercent!.Value.ToString("0.##", culture),
                                 shareVolume.ToString("0.##", culture)),
-                            row.RowChoiceFocusKey, CostSheetSections.AllocationShare);
+                            row.RowChoiceFocusKey, CostSheetSections.ShareOverBusinessVolume);
                     }
                 }
 
@@ -365,9 +373,9 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                     if (reviewCost.ProductionOverhead == 0)
                         AddReview(CostSheetMissingSection.Sheet, F("Str_CostSheet_Review_OverheadRow", "4"), "overheads", CostSheetSections.ProductionOverhead);
                     if (reviewCost.AdminOverhead == 0)
-                        AddReview(CostSheetMissingSection.Sheet, F("Str_CostSheet_Review_OverheadRow", "6"), "overheads", CostSheetSections.AdministrationOverhead);
+                        AddReview(CostSheetMissingSection.Sheet, F("Str_CostSheet_Review_OverheadRow", "6"), "overheads", CostSheetSections.AdminOverhead);
                     if (reviewCost.Distribution == 0)
-                        AddReview(CostSheetMissingSection.Sheet, F("Str_CostSheet_Review_OverheadRow", "7"), "overheads", CostSheetSections.DistributionOverhead);
+                        AddReview(CostSheetMissingSection.Sheet, F("Str_CostSheet_Review_OverheadRow", "7"), "overheads", CostSheetSections.Distribution);
 
                     // Overheads above the share of direct salary the activity allows.
                     var limit = _defaults.MaxOverheadPercentOf(_defaults.Activity);
@@ -385,46 +393,20 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                                 limit.ToString("0.##", culture),
                                 reviewCost.DirectSalary.ToString("N2", culture),
                                 (overheadSum - reviewCost.DirectSalary * limit / 100m).ToString("N2", culture)),
-                            "overheads", CostSheetSections.OverheadLimit);
+                            "overheads", CostSheetSections.OverheadOverLimit);
                     }
-
-                    // Each call returns the names of items cut from that overhead row, compared
-                    // with its typed percent. An empty array means nothing was cut.
-                    var production = _costSheetService.WhateverWasCut(OfficialRow.ProductionOverhead, reviewCost.ProductionOverheadLines, ProductionOverheadPercentInput);
-                    var administration = _costSheetService.WhateverWasCut(OfficialRow.AdministrationOverhead, reviewCost.AdminOverheadLines, AdminOverheadPercentInput);
-                    var distribution = _costSheetService.WhateverWasCut(OfficialRow.DistributionOverhead, reviewCost.DistributionLines, DistributionOverheadPercentInput);
-                    // These are added at Missing level, so they land in ToComplete. The singular
-                    // or plural template is chosen by how many names were returned.
-                    if (production.Length > 0)
-                        AddMissing(CostSheetMissingSection.Sheet,
-                            F(production.Length == 1 ? "Str_CostSheet_Review_ScrapsOutsideForm"
-                                : "Str_CostSheet_Review_ScrapsOutsideFormPlural",
-                                string.Join(", ", production)),
-                            RateKey(OfficialRow.ProductionOverhead), CostSheetSections.OutsideForm);
-                    if (administration.Length > 0)
-                        AddMissing(CostSheetMissingSection.Sheet,
-                            F(administration.Length == 1 ? "Str_CostSheet_Review_ScrapsOutsideForm"
-                                : "Str_CostSheet_Review_ScrapsOutsideFormPlural",
-                                string.Join(", ", administration)),
-                            RateKey(OfficialRow.AdministrationOverhead), CostSheetSections.OutsideForm);
-                    if (distribution.Length > 0)
-                        AddMissing(CostSheetMissingSection.Sheet,
-                            F(distribution.Length == 1 ? "Str_CostSheet_Review_ScrapsOutsideForm"
-                                : "Str_CostSheet_Review_ScrapsOutsideFormPlural",
-                                string.Join(", ", distribution)),
-                            RateKey(OfficialRow.DistributionOverhead), CostSheetSections.OutsideForm);
 
                     // Taxes are checked only when a computed cost exists, like the other cost
                     // checks in this block.
                     if (reviewCost.Taxes == 0)
                         AddReview(CostSheetMissingSection.Sheet, _loc.Get("Str_CostSheet_Review_Taxes"), "taxes",
-                            CostSheetSections.TransactionAndSalesTaxes);
+                            CostSheetSections.Taxes);
                 }
 
                 // An empty, unparsable or zero adjusted price gives a review entry.
                 if (ParseNumber(AdjustedUnitPriceInput) is not > 0)
                     AddReview(CostSheetMissingSection.Sheet, _loc.Get("Str_CostSheet_Review_AdjustedPrice"), "adjusted",
-                        CostSheetSections.Price);
+                        CostSheetSections.AdjustedPrice);
                 // Signer checks are skipped entirely on a read-only sheet.
                 if (!IsReadOnly)
                 {
@@ -432,11 +414,11 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                     // separate message that names them.
                     if (SelectedPreparedBy is null)
                         AddReview(CostSheetMissingSection.Sheet, _loc.Get("Str_CostSheet_Review_NoPreparedBy"), "header",
-                            CostSheetSections.Validation);
+                            CostSheetSections.Signers);
                     else if (string.IsNullOrWhiteSpace(SelectedPreparedBy.JobTitle))
                         AddReview(CostSheetMissingSection.Sheet,
                             F("Str_CostSheet_Review_SignerNoTitle", SelectedPreparedBy.Name), "header",
-                            CostSheetSections.Validation);
+                            CostSheetSections.Signers);
 
                     // If the approver is the same person as the preparer, a missing title is not
                     // reported a second time.
@@ -444,11 +426,11 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                     // A missing approver is reported whether or not a preparer is chosen.
                     if (second is null)
                         AddReview(CostSheetMissingSection.Sheet, _loc.Get("Str_CostSheet_Review_NoApprovedBy"), "header",
-                            CostSheetSections.Validation);
+                            CostSheetSections.Signers);
                     else if (string.IsNullOrWhiteSpace(second.JobTitle) && second.Id != SelectedPreparedBy?.Id)
                         AddReview(CostSheetMissingSection.Sheet,
                             F("Str_CostSheet_Review_SignerNoTitle", second.Name), "header",
-                            CostSheetSections.Validation);
+                            CostSheetSections.Signers);
                 }
             }
         }
@@ -477,7 +459,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 
         // A utility row marked as not applicable is shown silenced.
         foreach (var row in ExpenseRows)
-            row.IsSilenced = OfficialRows.OfficialRowOf(row.Type) switch
+            row.IsSilenced = Valdarex.Recipes.OfficialRows.OfficialRowOf(row.Type) switch
             {
                 OfficialRow.Fuel => FuelNotApplicable,
                 OfficialRow.Energy => EnergyNotApplicable,
@@ -513,4 +495,20 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         OnPropertyChanged(nameof(ReviewCount));
         NotifyBadges();
     }
+
+    // An own labour row by time norm, the kind an inherited labour part can repeat.
+    private static bool SilenceableLaborRow(CostSheetLineRow row) => row.TimeNormHours is not null;
+
+    // The same labour: the same position when the own row has one, else the same description.
+    private static bool SameLabor(CostSheetLineRow own, CostSheetLine inherited) =>
+        own.SelectedPosition is { } position
+            ? inherited.Source == CostSheetLineSource.Position && inherited.SourceId == position.Id
+            : string.Equals(own.Description?.Trim(), inherited.Description.Trim(), StringComparison.CurrentCultureIgnoreCase);
+
+    // An own expense row that an inherited one already carries: the same expense category, or
+    // the same description.
+    private static bool BelongsInSheet(CostSheetLineRow own, CostSheetLineRow inherited) =>
+        own is { Source: CostSheetLineSource.Expense, SourceId: { } category }
+            ? inherited.Source == CostSheetLineSource.Expense && inherited.SourceId == category
+            : string.Equals(own.Description?.Trim(), inherited.Description?.Trim(), StringComparison.CurrentCultureIgnoreCase);
 }

@@ -229,7 +229,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                 working.UnitPrice = line.UnitPrice;
                 working.PackagePrice = null;
                 working.PackageContent = null;
-                working.Source = CostSheetLineSource.Material;
+                working.Source = CostSheetLineSource.Purchase;
                 working.SourceId = material.Id;
                 working.IsAdjusted = false;
                 working.SystemValues = system;
@@ -324,7 +324,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         // covers only this row and the edited sheet's Lines stay untouched.
         var preview = BuildPreviewSheet();
         preview.Lines.Clear();
-        preview.Lines.Add(LineOf(working, preview.Id, preview.BaseCurrencyId, sortOrder: 0, normalize: true));
+        preview.Lines.Add(LineOf(working, preview.Id, preview.BaseCurrencyId, 0, keepRowId: true));
 
         // The gate is taken only around the calculation, after the preview sheet is built.
         await _gate.WaitAsync();
@@ -368,8 +368,8 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         // average cost of 0 in the base currency and no component sheet, and is added to
         // Materials.
         var option = new CostSheetMaterialOption(
-            product.Id, product.Name, IsSupply: true, AverageCost: 0m,
-            _baseCurrencyId, CodeOf(_baseCurrencyId), ComponentSheetId: null);
+            product.Id, product.Name, true, 0m,
+            _baseCurrencyId, CodeOf(_baseCurrencyId));
 
         Materials.Add(option);
         return option;
@@ -470,9 +470,9 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 
         try
         {
-            // Each selection comes from Match, given the stored user id, name and position.
-            SelectedPreparedBy = Match(sheet.PreparedByUserId, sheet.PreparedByName, sheet.PreparedByPosition);
-            SelectedApprovedBy = Match(sheet.ApprovedByUserId, sheet.ApprovedByName, sheet.ApprovedByPosition);
+            // Each selection comes from ResolveSigner, given the stored user id, name and position.
+            SelectedPreparedBy = ResolveSigner(sheet.PreparedByUserId, sheet.PreparedByName, sheet.PreparedByPosition);
+            SelectedApprovedBy = ResolveSigner(sheet.ApprovedByUserId, sheet.ApprovedByName, sheet.ApprovedByPosition);
         }
         finally
         {
@@ -581,7 +581,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
             }
 
             // Expenses sheets open on the Expenses tab, and all others open on Materials.
-            CurrentTab = IsExpenses ? CostSheetTab.Expenses : CostSheetTab.Materials;
+            CurrentTab = IsExpenses ? CostSheetTab.Expenses : CostSheetTab.Material;
         }
         finally
         {
@@ -624,7 +624,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         }
 
         // The monthly volume fills the input only for Expenses sheets and only when positive.
-        if (setup.Kind == CostSheetKind.Expenses
+        if (setup.Kind is not (CostSheetKind.Product or CostSheetKind.Complement)
             && setup.MonthlyVolume is { } volume
             && volume > 0m)
         {
@@ -662,44 +662,4 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 
         await Tags.LoadAsync(ids);
     }
-
-    // =================== Estado observable ===================
-
-    [ObservableProperty]
-    private bool _hasUnsavedChanges;
-
-    /// <summary>
-    /// CommunityToolkit.Mvvm generates a public property with change notification from each of
-    /// these fields, for example Name from _name.
-    /// </summary>
-    [ObservableProperty]
-    private string _name;
-
-    [ObservableProperty]
-    private string _productName;
-
-    /// <summary>
-    /// The margin is kept as typed text, and ApplySetup writes it already formatted by
-    /// FormatNumber.
-    /// </summary>
-    [ObservableProperty]
-    private string _marginPercentInput;
-
-    /// <summary>
-    /// These result fields hold display strings, not numbers.
-    /// </summary>
-    [ObservableProperty]
-    private string _totalCostText;
-
-    [ObservableProperty]
-    private string _directCostText;
-
-    [ObservableProperty]
-    private string _addedValueText;
-
-    [ObservableProperty]
-    private string _calculatedPriceText;
-
-    [ObservableProperty]
-    private string _salePriceText;
 }

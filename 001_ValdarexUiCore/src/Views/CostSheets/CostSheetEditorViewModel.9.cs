@@ -19,109 +19,6 @@ namespace Valdarex.Ui.Core.Views.CostSheets;
 /// </summary>
 public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowHost, IDisposable, ICostSheetLineEditorSource
 {
-    /// <summary>
-    /// The sheet kind drives tab visibility, complement and expense displays, and publish or update
-    /// availability, so each dependent computed property is re-raised here and UpdateUsersCommand
-    /// re-checks whether it can run.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsComplement))]
-    [NotifyPropertyChangedFor(nameof(IsExpenses))]
-    [NotifyPropertyChangedFor(nameof(IsProductSheet))]
-    [NotifyPropertyChangedFor(nameof(ShowSheetTab))]
-    [NotifyPropertyChangedFor(nameof(ShowExpensesTab))]
-    [NotifyPropertyChangedFor(nameof(ShowMaterialTab))]
-    [NotifyPropertyChangedFor(nameof(ShowSalaryTab))]
-    [NotifyPropertyChangedFor(nameof(CanShowPublish))]
-    [NotifyPropertyChangedFor(nameof(ComplementCostText))]
-    [NotifyPropertyChangedFor(nameof(HasComplementUsers))]
-    [NotifyPropertyChangedFor(nameof(CanShowUpdateUsers))]
-    [NotifyPropertyChangedFor(nameof(CanAddCommonExpenses))]
-    [NotifyPropertyChangedFor(nameof(CanExtractExpenses))]
-    [NotifyCanExecuteChangedFor(nameof(UpdateUsersCommand))]
-    public partial CostSheetKind Kind { get; set; }
-
-    [ObservableProperty]
-    public partial string ExpensesMonthlyText { get; set; } = "0";
-
-    [ObservableProperty]
-    public partial string ExpensesPerUnitLabel { get; set; } = AppTerms.ExpensesPerUnitLabel();
-
-    /// <summary>
-    /// The user count feeds both the in-use text and whether updating users is offered, so the
-    /// command's CanExecute is re-evaluated on every change.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasComplementUsers))]
-    [NotifyPropertyChangedFor(nameof(ComplementInUseText))]
-    [NotifyPropertyChangedFor(nameof(CanShowUpdateUsers))]
-    [NotifyCanExecuteChangedFor(nameof(UpdateUsersCommand))]
-    public partial int ComplementUsers { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsNotGuided))]
-    public partial bool IsGuided { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowTabBody))]
-    public partial bool IsGuidedBasics { get; set; }
-
-    [ObservableProperty]
-    public partial CostSheetMaterialOption? NewMaterial { get; set; }
-
-    [ObservableProperty]
-    public partial string ProductCode { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial string ProductUnitText { get; set; } = "1";
-
-    [ObservableProperty]
-    public partial string ProductSalePriceText { get; set; } = "0,00";
-
-    [ObservableProperty]
-    public partial string VolumeOriginText { get; set; } = "0";
-
-    [ObservableProperty]
-    public partial bool IsVolumeAdjusted { get; set; }
-
-    [ObservableProperty]
-    public partial bool VolumeNeedsEstimate { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SystemUpdatesText))]
-    public partial bool HasSystemUpdates { get; set; }
-
-    [ObservableProperty]
-    public partial bool VolumeNeedsReview { get; set; }
-
-    [ObservableProperty]
-    public partial CostSheetTab CurrentTab { get; set; }
-
-    /// <summary>
-    /// The folded and expanded flags are two views of one state, so folding also notifies
-    /// IsGeneralDataExpanded.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsGeneralDataExpanded))]
-    public partial bool IsGeneralDataFolded { get; set; }
-
-    [ObservableProperty]
-    public partial bool MissingExpanded { get; set; }
-
-    [ObservableProperty]
-    public partial string LaborSubtotalText { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial string VacationsText { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial string LaborTotalText { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial SigningUser? SelectedPreparedBy { get; set; }
-
-    [ObservableProperty]
-    public partial SigningUser? SelectedApprovedBy { get; set; }
 
     partial void OnNameChanged(string value) =>
         // El resumen del apartado colapsado refleja el nombre al vuelo.
@@ -185,7 +82,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         OnPropertyChanged(nameof(IsEditable));
         foreach (var line in Lines)
             line.RefreshCanReorder();
-        UpdatePricesFromPurchasesCommand.NotifyCanExecuteChanged();
+        UpdateToCurrentPricesCommand.NotifyCanExecuteChanged();
         UpdateFromSystemCommand.NotifyCanExecuteChanged();
         SaveCommand.NotifyCanExecuteChanged();
         PublishCommand.NotifyCanExecuteChanged();

@@ -126,6 +126,42 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         await RefreshComplementUsersAsync();
     }
 
+    /// <summary>Muestra una versión guardada: cabecera, parámetros, tasas y filas.</summary>
+    private void LoadVersion(CostSheet sheet)
+    {
+        _current = sheet;
+        Kind = sheet.Kind;
+        IsArchived = sheet.DeletedAt is not null;
+        // A published version that is no longer current is only read.
+        IsReadOnly = sheet.Status == CostSheetStatus.Published && !sheet.IsCurrent;
+        _volumeEdited = false;
+        Name = sheet.Name;
+        Write(() =>
+        {
+            MarginPercentInput = sheet.MarginPercent?.ToString("G", System.Globalization.CultureInfo.CurrentCulture) ?? string.Empty;
+            SuggestedPriceInput = sheet.SuggestedPrice?.ToString("N2", System.Globalization.CultureInfo.CurrentCulture) ?? string.Empty;
+        });
+        LoadParameters(sheet);
+        LoadRates(sheet, false);
+
+        _bulk = true;
+        try
+        {
+            Lines.Clear();
+            foreach (var line in sheet.Lines.OrderBy(l => l.SortOrder))
+                Lines.Add(RowOf(line));
+        }
+        finally
+        {
+            _bulk = false;
+        }
+
+        _excluded.Clear();
+        RebuildSections();
+        OnPropertyChanged(nameof(HasLines));
+        NotifyDraftState();
+    }
+
     /// <summary>Empieza un documento nuevo con los valores por defecto.</summary>
     private void StartNewDraft(string defaultName)
     {

@@ -21,6 +21,12 @@ public partial class CostSheetEditorViewModel
     {
         ParamField Percent(string label, string k, string current, Action<string> apply) =>
             new(label, k, current, apply, true, false);
+        CostSheetParamEditorViewModel Section(string title, params ParamField[] fields)
+        {
+            var editor = new CostSheetParamEditorViewModel(title, _loc) { InitialFocusKey = focusKey ?? string.Empty };
+            foreach (var field in fields) editor.Fields.Add(field);
+            return editor;
+        }
 
         var vacations = Percent(_loc.Get("Str_CostSheet_ParamVacation"), "param:vacations", VacationPercentInput, v => VacationPercentInput = v);
         var production = Percent(_loc.Get("Str_CostSheet_ParamProductionOverhead"), "param:production", ProductionOverheadPercentInput, v => ProductionOverheadPercentInput = v);
@@ -84,7 +90,7 @@ public partial class CostSheetEditorViewModel
                 };
                 var identification = guided.AddSection(_loc.Get("Str_CostSheet_ColProduct"));
                 identification.AddField(new ParamField(_loc.Get("Str_CostSheet_Name"), "param:name", Name, v => Name = v, false, false) { IsRequired = true });
-                identification.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ColProduct"), "param:product", Products, "Name", SelectedProduct, v => SelectedProduct = v as Product));
+                identification.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ColProduct"), "param:product", Products, "Name", SelectedProduct, v => SelectedProduct = v as CostSheetProductOption));
                 if (HasVersions)
                 {
                     identification.AddChoice(new ParamChoice(_loc.Get("Str_CostSheet_ColVersion"), "param:version", Versions, "Label", SelectedVersion, v => SelectedVersion = v as CostSheetVersionOption));
@@ -148,6 +154,9 @@ public partial class CostSheetEditorViewModel
     public bool ShowTabBody => !IsGuidedBasics;
 
     public string? BaseCurrencyCode => CodeOf(_baseCurrencyId);
+
+    // The newest other sheet with expenses, offered for copying.
+    private CostSheet? _copySource;
 
     // Loads, once, the newest sheet that has expenses (offered for copying) and
     // the organization's saved ingredient lines (used for suggestions).
@@ -375,7 +384,7 @@ public partial class CostSheetEditorViewModel
         foreach (var row in CostSheetAutoFill.ExpenseRows)
         {
             ExpenseRowOptions.Add(new ExpenseRowOption(row,
-                $"{OfficialRows.NumberOf(row)} · {_loc.Get("Str_CostSheet_RowChoice_" + row)}"));
+                $"{Valdarex.Recipes.OfficialRows.NumberOf(row)} · {_loc.Get("Str_CostSheet_RowChoice_" + row)}"));
         }
         ExpenseRowOptions.Add(new ExpenseRowOption(null, _loc.Get("Str_CostSheet_RowChoice_None")));
     }
@@ -383,7 +392,7 @@ public partial class CostSheetEditorViewModel
     // The option a stored line should open on: its own official row.
     private ExpenseRowOption RowOptionOf(CostSheetLineType type)
     {
-        OfficialRow row = OfficialRows.OfficialRowOf(type);
+        OfficialRow row = Valdarex.Recipes.OfficialRows.OfficialRowOf(type);
         return ExpenseRowOptions.FirstOrDefault(o => o.Row == row)!;
     }
 
@@ -488,6 +497,30 @@ public partial class CostSheetEditorViewModel
             _gate.Release();
         }
         RequestAutoSave();
+    }
+
+    // A material's line, priced from its product's last purchase in that purchase's currency,
+    // with the purchase as its system values and origin; a product never bought keeps no price.
+    private async Task<(CostSheetLine Line, LineSystemValues? System, string Origin)> BuildMaterialLineAsync(
+        CostSheetMaterialOption option)
+    {
+        var last = await _costResolver.ResolveFromLotInLotCurrencyAsync(_session.OrganizationId, option.Id);
+        var line = new CostSheetLine
+        {
+            Type = CostSheetLineType.Material,
+            Source = CostSheetLineSource.Purchase,
+            SourceId = option.Id,
+            ProductId = option.Id,
+            Description = option.Name,
+            UnitOfMeasureId = option.UnitOfMeasureId,
+            CurrencyId = last?.CurrencyId ?? _baseCurrencyId,
+            UnitPrice = last?.Amount,
+        };
+        if (last is not { } purchase)
+            return (line, null, _loc.Get("Str_CostSheet_OriginNoPurchase"));
+        var lots = await _lots.GetByProductAsync(_session.OrganizationId, option.Id);
+        return (line, new LineSystemValues(purchase.Amount, null, null, null, purchase.CurrencyId),
+            PurchaseOriginText(lots.OrderByDescending(l => l.CreatedAt).FirstOrDefault()?.CreatedAt));
     }
 
     // A fresh, empty row for a section. An empty row defaults its yield to 1.

@@ -144,14 +144,14 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 
     /// <summary>
     /// Matches on the official row, not on the description, so a renamed electricity line still
-    /// counts as present. Telecommunications is added with the Telephone line type.
+    /// counts as present. Internet goes to the general other-expenses row, with the Other line type.
     /// </summary>
     private void AddDefaultUtilityLines()
     {
         // Filas OFICIALES, no nombres.
         var utilities = new[] { (OfficialRow.Electricity, CostSheetLineType.Energy),
                                 (OfficialRow.Water, CostSheetLineType.Water),
-                                (OfficialRow.Telecommunications, CostSheetLineType.Telephone) };
+                                (OfficialRow.Other, CostSheetLineType.Other) };
         foreach (var (category, type) in utilities)
         {
             // Nunca duplicar las filas de gasto: si la ficha ya lleva una de esa fila, no se añade.
@@ -652,6 +652,14 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         CostSheetMissingSection.Expenses => CostSheetTab.Expenses,
         _ => CostSheetTab.Sheet
     };
+
+    // Los avisos de cada sección, y los faltantes y datos por confirmar de toda la ficha.
+    public int SheetIssueCount => Missing.Count(m => m.Section == CostSheetMissingSection.Sheet);
+    public int RecipeIssueCount => Missing.Count(m => m.Section == CostSheetMissingSection.Recipe);
+    public int LaborIssueCount => Missing.Count(m => m.Section == CostSheetMissingSection.Labor);
+    public int ExpensesIssueCount => Missing.Count(m => m.Section == CostSheetMissingSection.Expenses);
+    public int MissingCount => Missing.Count(m => m.IsMissing);
+    public int ReviewCount => Missing.Count(m => m.IsReview);
 
     // Las bolitas de cada pestaña: cada una cuenta los avisos de su pestaña.
     public int SheetBadge => SheetIssueCount;

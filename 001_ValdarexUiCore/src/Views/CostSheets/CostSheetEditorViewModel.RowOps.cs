@@ -404,6 +404,9 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 
     public ObservableCollection<CostSheetProductOption> Products { get; }
 
+    /// <summary>Whether the sheet is assigned to a product.</summary>
+    public bool HasProduct => _productId is not null;
+
     /// <summary>
     /// A new list with localized labels is built on every read; Utility and Component are not
     /// offered here.
@@ -608,7 +611,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         await LoadProductInfoAsync();
 
         // Vuelve a traer los datos del sistema para el producto elegido.
-        await RefreshFromSystemAsync(includeExpenses: true, includeTable: false, noticeIfEmpty: false);
+        await RefreshFromSystemAsync(true, false, false);
         // Recalculation runs last, after the chain, lot flag, product info and system data have
         // been refreshed.
         await RecalculateAsync();

@@ -284,7 +284,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     private JobPositionFormViewModel? _positionForm;
     private CostSheetLineRow? _positionTarget;
     private InlineFormViewModel? _materialForm;
-    private CostSheetPeriod? _period;
+    private CostSheetPeriod _period;
     private CostSheetSourceData? _data;
     private IReadOnlyList<ExpenseAverage>? _averages;
     private decimal? _systemVolume;
@@ -523,7 +523,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         foreach (CostSheetLineRow row in moving)
         {
             // Lines keep the order of ExpenseRows, numbered 0, 1, 2 and so on.
-            CostSheetLine line = LineOf(row, sheet.Id, _baseCurrencyId, order++);
+            CostSheetLine line = LineOf(row, sheet.Id, _baseCurrencyId, order++, keepRowId: false);
             // With a volume of 500, every moved line gets a Yield of 500; with no positive volume,
             // Yield is left as LineOf set it.
             if (volume is > 0) line.Yield = volume.Value;

@@ -12,6 +12,9 @@ public sealed record CostSheetMissingItem(
 {
     public string ActionText { get; init; }
 
+    // Una nota que acompaña al aviso, como la de una mano de obra heredada.
+    public string? NoticeText { get; init; }
+
     // Un ActionText sin comando no muestra botón: el comando es la fuente de verdad.
     public bool HasAction => ActionCommand != null && ActionText != null;
     public ICommand GoCommand { get; init; }

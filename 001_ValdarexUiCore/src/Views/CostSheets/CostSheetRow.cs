@@ -50,6 +50,8 @@ public record CostSheetRow(CostSheet Sheet, string ProductName, bool IsAssigned,
     /// <summary>Si es un complemento: sin producto propio ni precio de lista.</summary>
     public bool IsComplement => Sheet.IsComplement;
 
+    public bool IsExpenses => Sheet.IsExpenses;
+
     /// <summary>Nombre del complemento y su celda fija; vacío en las fichas normales.</summary>
     public string ComplementLabel { get; init; } = string.Empty;
 
@@ -82,4 +84,10 @@ public record CostSheetRow(CostSheet Sheet, string ProductName, bool IsAssigned,
 
     /// <summary>Si se muestra el chip de borrador: la ficha o su producto tienen borrador, salvo en el complemento.</summary>
     public bool ShowDraftChip => (HasDraft || Sheet.IsDraft) && !IsComplement;
+
+    // A draft to throw away: the row's own, or the pending one of its published version.
+    public bool ShowDiscardDraft => HasDraft || Sheet.IsDraft;
+
+    // The label of the action that swaps the sheet between product and complement.
+    public string ConvertText { get; init; } = string.Empty;
 }

@@ -263,7 +263,7 @@ public sealed partial class CostSheetWizardViewModel : ObservableObject, IDispos
                 CostSheetWizardStep.Material => CostSheetTab.Material,
                 CostSheetWizardStep.Labor => CostSheetTab.Salary,
                 CostSheetWizardStep.Expenses => CostSheetTab.Expenses,
-                _ => editor.IsComplement ? CostSheetTab.Material : CostSheetTab.Summary,
+                _ => editor.IsComplement ? CostSheetTab.Material : CostSheetTab.Sheet,
             };
         }
         RefreshSteps();

@@ -429,7 +429,7 @@ public partial class CostSheetsViewModel : PagedListViewModelBase
         // The cascade receives CreatePrintPreparer, the same builder this page's print commands
         // use.
         var result = await new CostSheetCascadeRunner(costSheetRepo, costSheetCalculator, dialogService, Loc,
-            CreatePrintPreparer, printService, tagRepo).RunAsync(sheet, defaults, formula);
+            CreatePrintPreparer, printService, tagRepo).RunAsync(sheet, defaults, formula, false);
 
         // Nothing needed an update; say so rather than leave the button looking like it did nothing.
         if (!result.Any) await dialogService.AlertAsync(
@@ -530,7 +530,7 @@ public partial class CostSheetsViewModel : PagedListViewModelBase
         // The wizard starts only when the product has neither a current sheet nor a draft. Either
         // one is enough to open the editor instead.
         if (await costSheetRepo.GetCurrentByProductAsync(productId) is null
-            && await costSheetRepo.GetDraftAsync(productId) is null)
+            && await costSheetRepo.GetDraftAsync(productId, null) is null)
         {
             await StartNewSheetAsync(productId);
             return;
@@ -703,7 +703,7 @@ public partial class CostSheetsViewModel : PagedListViewModelBase
         {
             // An empty product name is passed on as null.
             input = await CreatePrintPreparer().PrepareAsync(sheet, session.OrganizationId, await LoadFormulaAsync(),
-                productName: string.IsNullOrEmpty(row.ProductName) ? null : row.ProductName);
+                productNameOverride: string.IsNullOrEmpty(row.ProductName) ? null : row.ProductName);
         }
         catch (InvalidOperationException ex)
         {
@@ -783,7 +783,7 @@ public partial class CostSheetsViewModel : PagedListViewModelBase
             try
             {
                 inputs.Add(await preparer.PrepareAsync(sheet, session.OrganizationId, formula,
-                    productName: string.IsNullOrEmpty(productName) ? null : productName));
+                    productNameOverride: string.IsNullOrEmpty(productName) ? null : productName));
             }
             catch (InvalidOperationException ex)
             {
