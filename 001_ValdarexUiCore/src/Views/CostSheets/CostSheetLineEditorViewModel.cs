@@ -113,6 +113,11 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
     public ObservableCollection<ExpenseRowOption> ExpenseRowOptions => _source.ExpenseRowOptions;
     public ObservableCollection<CostSheetMaterialOption> Materials => _source.Materials;
 
+    /// <summary>Hojas de gastos comunes que una línea de gasto puede tomar como base.</summary>
+    public ObservableCollection<CostSheetMaterialOption> ExpenseBases => _source.ExpenseBases;
+
+    public bool CanAddCommonExpenses => _source.CanAddCommonExpenses;
+
     /// <summary>Formulario inline para crear un material nuevo desde el editor (F2).</summary>
     public InlineFormViewModel MaterialForm { get; }
 
@@ -129,6 +134,8 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
     [ObservableProperty] private Currency? _selectedCurrency;
 
     [ObservableProperty] private CostSheetMaterialOption? _selectedMaterial;
+
+    [ObservableProperty] private CostSheetMaterialOption? _selectedExpenseBase;
 
     [ObservableProperty] private string _errorMessage = string.Empty;
 
@@ -208,7 +215,7 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
     void ICostSheetRowHost.RowEdited(CostSheetLineRow row)
     {
         OnPropertyChanged(nameof(PackageUnitPriceText));
-        _ = RefreshAmountAsync(row);
+        _source.Track(RefreshAmountAsync(row));
     }
 
     private async Task RefreshAmountAsync(CostSheetLineRow row)
@@ -321,7 +328,21 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
     {
         if (_loading || value is null) { return; }
         _dirty = true;
-        _ = ApplyMaterialAsync(value);
+        _source.Track(ApplyMaterialAsync(value));
+    }
+
+    partial void OnSelectedExpenseBaseChanged(CostSheetMaterialOption? value)
+    {
+        if (_loading || value is null) { return; }
+        _dirty = true;
+        _source.Track(ApplyExpenseBaseAsync(value));
+    }
+
+    private async Task ApplyExpenseBaseAsync(CostSheetMaterialOption option)
+    {
+        // Solo un duplicado devuelve texto: la misma base ya está en la hoja.
+        ErrorMessage = await _source.ApplyExpenseBaseAsync(Working, option) ?? string.Empty;
+        OnPropertyChanged(nameof(PackageUnitPriceText));
     }
 
     private async Task ApplyMaterialAsync(CostSheetMaterialOption option, bool asPurchase = false)
