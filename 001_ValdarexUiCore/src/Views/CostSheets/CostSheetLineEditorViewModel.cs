@@ -35,7 +35,8 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
         Working.PropertyChanged += (_, e) =>
         {
             if (!_loading) { _dirty = true; }
-            if (e.PropertyName is nameof(CostSheetLineRow.Type) or nameof(CostSheetLineRow.ComponentSheetId))
+            if (e.PropertyName is nameof(CostSheetLineRow.Type) or nameof(CostSheetLineRow.ComponentSheetId)
+                or nameof(CostSheetLineRow.ProductId))
             {
                 OnPropertyChanged(nameof(IsComponent));
                 OnPropertyChanged(nameof(ShowIngredientFields));
@@ -92,6 +93,10 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
     /// <summary>En materiales de componente solo se edita el uso; los datos de adquisición no aplican.</summary>
     public bool ShowIngredientFields => IsRecipe && !IsComponent;
 
+    /// <summary>F14: la línea lleva un producto del catálogo cuyo precio de compra puede tomar.</summary>
+    public bool CanUsePurchasePrice => IsRecipe && Working.ProductId is { } productId
+        && _source.Materials.Any(m => !m.IsSheetOnly && m.Id == productId);
+
     public string ComponentNote => IsComponent
         ? string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 _loc.Get("Str_CostSheet_ComponentLinked"),
@@ -107,6 +112,11 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
     public ObservableCollection<JobPosition> Positions => _source.Positions;
     public ObservableCollection<ExpenseRowOption> ExpenseRowOptions => _source.ExpenseRowOptions;
     public ObservableCollection<CostSheetMaterialOption> Materials => _source.Materials;
+
+    /// <summary>Hojas de gastos comunes que una línea de gasto puede tomar como base.</summary>
+    public ObservableCollection<CostSheetMaterialOption> ExpenseBases => _source.ExpenseBases;
+
+    public bool CanAddCommonExpenses => _source.CanAddCommonExpenses;
 
     /// <summary>Formulario inline para crear un material nuevo desde el editor (F2).</summary>
     public InlineFormViewModel MaterialForm { get; }
@@ -124,6 +134,8 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
     [ObservableProperty] private Currency? _selectedCurrency;
 
     [ObservableProperty] private CostSheetMaterialOption? _selectedMaterial;
+
+    [ObservableProperty] private CostSheetMaterialOption? _selectedExpenseBase;
 
     [ObservableProperty] private string _errorMessage = string.Empty;
 
@@ -203,7 +215,7 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
     void ICostSheetRowHost.RowEdited(CostSheetLineRow row)
     {
         OnPropertyChanged(nameof(PackageUnitPriceText));
-        _ = RefreshAmountAsync(row);
+        _source.Track(RefreshAmountAsync(row));
     }
 
     private async Task RefreshAmountAsync(CostSheetLineRow row)
@@ -211,6 +223,9 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
         try { row.UnitCostText = await _source.PreviewUnitCostAsync(row); }
         catch (InvalidOperationException) { }
     }
+
+    /// <summary>La copia se edita cuando la hoja de la línea lo permite.</summary>
+    bool ICostSheetRowHost.IsEditable => _original.Host?.IsEditable ?? true;
 
     void ICostSheetRowHost.RemoveRow(CostSheetLineRow row) { /* el editor trabaja sobre su copia */ }
     void ICostSheetRowHost.OpenRow(CostSheetLineRow row) { /* ya está abierta */ }
@@ -232,12 +247,12 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
 
     void ICostSheetRowHost.CreatePosition(CostSheetLineRow row, string? prefill)
     {
-        _source.BeginPositionEdit(row, prefill, edit: false);
+        _source.BeginPositionEdit(row, prefill, editing: false);
     }
 
     void ICostSheetRowHost.EditPosition(CostSheetLineRow row)
     {
-        _source.BeginPositionEdit(row, prefillName: null, edit: true);
+        _source.BeginPositionEdit(row, prefill: null, editing: true);
     }
 
     void ICostSheetRowHost.RowChosen(CostSheetLineRow row, OfficialRow? choice)
@@ -313,7 +328,21 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
     {
         if (_loading || value is null) { return; }
         _dirty = true;
-        _ = ApplyMaterialAsync(value);
+        _source.Track(ApplyMaterialAsync(value));
+    }
+
+    partial void OnSelectedExpenseBaseChanged(CostSheetMaterialOption? value)
+    {
+        if (_loading || value is null) { return; }
+        _dirty = true;
+        _source.Track(ApplyExpenseBaseAsync(value));
+    }
+
+    private async Task ApplyExpenseBaseAsync(CostSheetMaterialOption option)
+    {
+        // Solo un duplicado devuelve texto: la misma base ya está en la hoja.
+        ErrorMessage = await _source.ApplyExpenseBaseAsync(Working, option) ?? string.Empty;
+        OnPropertyChanged(nameof(PackageUnitPriceText));
     }
 
     private async Task ApplyMaterialAsync(CostSheetMaterialOption option, bool asPurchase = false)
