@@ -126,7 +126,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
             // values and origin are cleared.
             working.Quiet(() =>
             {
-                working.Type = CostSheetLineType.ComponentSheet;
+                working.Type = CostSheetLineType.Component;
                 working.TypeLabel = LabelOf(working.Type);
                 working.Description = component.Description;
                 working.ProductId = component.ProductId;
@@ -171,7 +171,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 
                 working.Quiet(() =>
                 {
-                    working.Type = CostSheetLineType.ComponentSheet;
+                    working.Type = CostSheetLineType.Component;
                     working.TypeLabel = LabelOf(working.Type);
                     working.Description = component.Description;
                     working.ProductId = component.ProductId;
