@@ -1,0 +1,80 @@
+using Valdarex.HeadlessShell;
+using Xunit;
+
+namespace Valdarex.Tests.Screens.Settings;
+
+/// <summary>J80: backups on the settings screen's respaldo tab.</summary>
+public sealed class BackupSettingsTests : IAsyncLifetime
+{
+    private readonly SettingsScreensHost _host = new();
+
+    public async Task InitializeAsync() => await _host.InstallAsync();
+
+    public async Task DisposeAsync() => await _host.DisposeAsync();
+
+    [Fact]
+    public async Task A_backup_made_on_the_tab_is_listed_and_restoring_it_stages_it_and_closes_the_program()
+    {
+        var screen = await _host.OpenAsync();
+        screen.SetTabCommand.Execute("respaldo");
+        Assert.Empty(screen.Backups);
+
+        await screen.CreateBackupCommand.ExecuteAsync(null);
+
+        var row = Assert.Single(screen.Backups);
+        Assert.Equal("Str_Backup_Manual", row.Kind);
+        Assert.Equal("Str_Backup_Created", screen.BackupStatus);
+        _host.Types("y");
+        await screen.RestoreBackupCommand.ExecuteAsync(row);
+        Assert.True(File.Exists(_host.Backups.PendingRestorePath));
+        Assert.True(_host.Get<HeadlessTerminal>().Closed);
+    }
+
+    [Fact]
+    public async Task A_file_that_is_no_database_of_the_program_is_refused_with_its_reason()
+    {
+        var screen = await _host.OpenAsync();
+        var other = Path.Combine(Path.GetTempPath(), $"other-{Guid.NewGuid():N}.db");
+        await File.WriteAllTextAsync(other, "not a database");
+        _host.Types(other, "y");
+
+        await screen.RestoreFromFileCommand.ExecuteAsync(null);
+
+        File.Delete(other);
+        Assert.Contains("[Str_Backup_RejectedTitle] Str_Backup_Rejected_Unreadable", _host.Shown.ToString());
+        Assert.False(File.Exists(_host.Backups.PendingRestorePath));
+        Assert.False(_host.Get<HeadlessTerminal>().Closed);
+    }
+
+    [Fact]
+    public async Task Declining_the_confirmation_stages_nothing()
+    {
+        var screen = await _host.OpenAsync();
+        await screen.CreateBackupCommand.ExecuteAsync(null);
+        _host.Types("n");
+
+        await screen.RestoreBackupCommand.ExecuteAsync(screen.Backups[0]);
+
+        Assert.False(File.Exists(_host.Backups.PendingRestorePath));
+        Assert.False(_host.Get<HeadlessTerminal>().Closed);
+    }
+
+    [Fact]
+    public async Task Without_backup_manage_nothing_is_made_or_restored()
+    {
+        var owner = await _host.OpenAsync();
+        await owner.CreateBackupCommand.ExecuteAsync(null);
+        var session = _host.Session;
+        session.SetSession(session.UserId, session.OrganizationId, session.DeviceId, session.UserName,
+            session.UserEmail, ["settings.manage"], string.Empty, string.Empty);
+        var screen = await _host.OpenAsync();
+        _host.Types("y");
+
+        await screen.CreateBackupCommand.ExecuteAsync(null);
+        await screen.RestoreBackupCommand.ExecuteAsync(owner.Backups[0]);
+
+        Assert.False(screen.CreateBackupCommand.CanExecute(null));
+        Assert.Single(Directory.GetFiles(_host.Backups.BackupsDirectory));
+        Assert.False(File.Exists(_host.Backups.PendingRestorePath));
+    }
+}
