@@ -1,0 +1,72 @@
+using Valdarex.Ui.Core.Infrastructure.Auth;
+using Valdarex.Ui.Core.Infrastructure.Sync;
+using Xunit;
+
+namespace Valdarex.Tests.Screens.Settings;
+
+/// <summary>J79: the organization's devices on the settings screen's equipos tab, and the connection they rest on.</summary>
+public sealed class DevicesSettingsTests : IAsyncLifetime
+{
+    private readonly SettingsScreensHost _host = new();
+    private StoredSession _owner = null!;
+
+    public async Task InitializeAsync() => _owner = await _host.InstallAsync();
+
+    public async Task DisposeAsync() => await _host.DisposeAsync();
+
+    [Fact]
+    public async Task A_device_registered_with_the_server_sees_itself_on_the_roster_and_cannot_revoke_itself()
+    {
+        var registered = await _host.Get<ServerConnection>().RegisterAsync(
+            SettingsScreensHost.ServerUrl, _owner.OrganizationId, "Bodega Sol", _owner.DeviceId);
+        Assert.Equal(ServerError.None, registered.Error);
+        var screen = await _host.OpenAsync();
+        screen.SetTabCommand.Execute("equipos");
+        Assert.True(screen.IsEquiposTab);
+        Assert.True(screen.CanManageDevices);
+        Assert.True(screen.IsConnected);
+
+        await screen.Roster!.LoadCommand.ExecuteAsync(null);
+
+        var device = Assert.Single(screen.Roster.Roster!.Devices);
+        Assert.True(device.IsThisDevice);
+        Assert.Equal(string.Empty, screen.Roster.ErrorText);
+        await screen.Roster.RevokeCommand.ExecuteAsync(device);
+        await screen.Roster.LoadCommand.ExecuteAsync(null);
+        Assert.Null(Assert.Single(screen.Roster.Roster!.Devices).RevokedAt);
+    }
+
+    [Fact]
+    public async Task Without_a_server_the_roster_says_it_needs_one()
+    {
+        var screen = await _host.OpenAsync();
+
+        await screen.Roster!.LoadCommand.ExecuteAsync(null);
+
+        Assert.Equal("Str_Devices_NeedsServer", screen.Roster.ErrorText);
+        Assert.Null(screen.Roster.Roster);
+    }
+
+    [Fact]
+    public async Task Without_the_multi_device_licence_the_screen_does_not_connect_and_says_why()
+    {
+        var screen = await _host.OpenAsync();
+
+        Assert.False(screen.CanConnectNow);
+        Assert.False(screen.ConnectToServerCommand.CanExecute(null));
+        Assert.Equal("Str_Settings_Server_NeedsLicense", screen.ConnectBlockedReason);
+        Assert.True(screen.IsLocalMode);
+    }
+
+    [Fact]
+    public async Task Without_devices_manage_the_devices_tab_is_not_offered()
+    {
+        var session = _host.Session;
+        session.SetSession(session.UserId, session.OrganizationId, session.DeviceId, session.UserName,
+            session.UserEmail, ["settings.manage"], string.Empty, string.Empty);
+
+        var screen = await _host.OpenAsync();
+
+        Assert.False(screen.CanManageDevices);
+    }
+}
