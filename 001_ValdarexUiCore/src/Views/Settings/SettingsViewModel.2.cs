@@ -202,6 +202,46 @@ public partial class SettingsViewModel : ObservableObject
     }
 
     /// <summary>
+    /// Picks a picture and makes it the business icon: cropped to a square, stored and applied to
+    /// this computer. A file that cannot be read as an image leaves the icon as it was and shows
+    /// the invalid text.
+    /// </summary>
+    [RelayCommand(CanExecute = nameof(HasSettingsManage))]
+    private async Task ChangeBusinessIcon()
+    {
+        if (!HasSettingsManage)
+        {
+            return;
+        }
+
+        BusinessIconError = string.Empty;
+        var path = await filePicker.PickFileToOpenAsync(loc.Get("Str_Settings_BusinessIcon_FileFilter"));
+        if (string.IsNullOrEmpty(path))
+        {
+            return;
+        }
+
+        bool stored;
+        try
+        {
+            await using var stream = System.IO.File.OpenRead(path);
+            stored = await businessIcon.SetFromFileAsync(stream);
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        {
+            stored = false;
+        }
+
+        if (!stored)
+        {
+            BusinessIconError = loc.Get("Str_Settings_BusinessIcon_Invalid");
+            return;
+        }
+
+        await LoadBusinessIconAsync();
+    }
+
+    /// <summary>
     /// The inner permission check repeats the CanExecute gate, so a direct call without
     /// settings.manage still does nothing.
     /// </summary>
