@@ -1,4 +1,6 @@
 using Valdarex.HeadlessShell;
+using Valdarex.Ui.Core.Services.Backup;
+using Valdarex.Ui.Core.Views.Settings;
 using Xunit;
 
 namespace Valdarex.Tests.Screens.Settings;
@@ -15,15 +17,16 @@ public sealed class BackupSettingsTests : IAsyncLifetime
     [Fact]
     public async Task A_backup_made_on_the_tab_is_listed_and_restoring_it_stages_it_and_closes_the_program()
     {
+        var first = await _host.OpenAsync();
+        await first.CreateBackupCommand.ExecuteAsync(null);
+        Assert.Equal("Str_Backup_Created", first.BackupStatus);
         var screen = await _host.OpenAsync();
-        screen.SetTabCommand.Execute("respaldo");
         Assert.Empty(screen.Backups);
 
-        await screen.CreateBackupCommand.ExecuteAsync(null);
+        screen.SetTabCommand.Execute("respaldo");
 
         var row = Assert.Single(screen.Backups);
         Assert.Equal("Str_Backup_Manual", row.Kind);
-        Assert.Equal("Str_Backup_Created", screen.BackupStatus);
         _host.Types("y");
         await screen.RestoreBackupCommand.ExecuteAsync(row);
         Assert.True(File.Exists(_host.Backups.PendingRestorePath));
@@ -36,9 +39,10 @@ public sealed class BackupSettingsTests : IAsyncLifetime
         var screen = await _host.OpenAsync();
         var other = Path.Combine(Path.GetTempPath(), $"other-{Guid.NewGuid():N}.db");
         await File.WriteAllTextAsync(other, "not a database");
-        _host.Types(other, "y");
+        _host.Types("y");
 
-        await screen.RestoreFromFileCommand.ExecuteAsync(null);
+        await screen.RestoreBackupCommand.ExecuteAsync(
+            new BackupRow(new BackupFile(other, DateTime.Now, 14, false), "hoy", "1 KB", "Str_Backup_Manual"));
 
         File.Delete(other);
         Assert.Contains("[Str_Backup_RejectedTitle] Str_Backup_Rejected_Unreadable", _host.Shown.ToString());

@@ -57,6 +57,8 @@ public sealed class SettingsScreensHost : IAsyncDisposable
         _server = SyncServerProgram.Build([], b => b.WebHost.UseTestServer());
         _server.StartAsync().GetAwaiter().GetResult();
         var server = (TestServer)_server.Services.GetRequiredService<IServer>();
+        // Every path is this host's own: the instance location is the process's, and the account
+        // screens' tests choose it.
         Backups = new BackupPaths(Path.Combine(_dir, "backups"), Path.Combine(_dir, "restore", "pending.db"));
 
         var svc = new ServiceCollection();
@@ -90,7 +92,9 @@ public sealed class SettingsScreensHost : IAsyncDisposable
         svc.AddScoped<LocalAuthService>();
         svc.AddSingleton<RecoveryAttemptLimiter>();
         svc.AddScoped<PasswordRecoveryService>();
-        svc.AddScoped<BusinessIconService>();
+        svc.AddScoped(sp => new BusinessIconService(sp.GetRequiredService<ISettingsRepository>(),
+            sp.GetRequiredService<IBusinessIconRenderer>(), sp.GetRequiredService<ISessionService>(),
+            sp.GetRequiredService<AppIconProvider>(), brandingDirectory: Path.Combine(_dir, "branding")));
         svc.AddScoped<AppIconProvider>(_ => new AppIconProvider(""));
         svc.AddSingleton<IBusinessIconRenderer, NullBusinessIconRenderer>();
         svc.AddSingleton(new FileLogWriter(Path.Combine(_dir, "logs")));
@@ -98,9 +102,11 @@ public sealed class SettingsScreensHost : IAsyncDisposable
         svc.AddScoped<IBackupService, BackupService>();
         svc.AddScoped<IDiagnosticsExporter, DiagnosticsExporter>();
         svc.AddSingleton<IMachineFingerprint, LinuxMachineFingerprint>();
-        svc.AddSingleton<ITrustedTimeClock, LocalTrustedTimeClock>();
-        svc.AddSingleton<ILicenseValidator, LicenseVerifier>();
-        svc.AddSingleton<ILicenseStateService, LicenseStateService>();
+        svc.AddSingleton<ILicenseValidator>(sp => new LicenseVerifier(
+            sp.GetRequiredService<IMachineFingerprint>(), new MachineClock()));
+        svc.AddSingleton<ILicenseStateService>(sp => new LicenseStateService(
+            sp.GetRequiredService<ILicenseValidator>(), sp.GetRequiredService<IMachineFingerprint>(),
+            sp.GetRequiredService<LocalLicenseStore>(), () => sp.GetRequiredService<ISessionService>().OrganizationId));
         svc.AddSingleton<IFeatureService, LicenseBackedFeatureService>();
         svc.AddTransient<ServerEnrollmentClient>();
         svc.AddSingleton<DeviceSyncAuth>();
@@ -166,6 +172,15 @@ public sealed class SettingsScreensHost : IAsyncDisposable
         await _server.DisposeAsync();
         SqliteConnection.ClearAllPools();
         try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
+    }
+
+    /// <summary>The machine's clock; no anchor file, no server time.</summary>
+    private sealed class MachineClock : ITrustedTimeClock
+    {
+        public DateTime GetTrustedNow() => DateTime.UtcNow;
+        public void UpdateWithServerTime(DateTime serverTime) { }
+        public void UpdateWithEventTime(DateTime eventTime) { }
+        public bool IsClockAnomaly(TimeSpan? tolerance = null) => false;
     }
 
     private sealed class DeferredReader(Func<TextReader> current) : TextReader
