@@ -154,7 +154,7 @@ public sealed partial class GlobalSearchService
         // instead of running the remaining queries.
         ct.ThrowIfCancellationRequested();
         // Either permission opens the product group. Catalog viewers and sellers both need to find
-        // products, and NavigatesToCatalogOnOpen later separates the two.
+        // products, and CanViewAll (the catalog link) later separates the two.
         bool canCatalog = session.Can("catalog.view") || session.Can("sales.create");
         if (canCatalog)
         {
@@ -313,9 +313,9 @@ public sealed partial class GlobalSearchService
             (s.Total.ToString("N2", CultureInfo.CurrentCulture) + " " + baseCode).Trim()))
             .ToList();
 
-        // IsTruncated compares the whole materialised list, not the five shown rows.
+        // HasMore compares the whole materialised list, not the five shown rows.
         return new SearchGroup(SearchGroupKind.Tickets, localization.Get("Str_Search_Group_Tickets"),
-            results, IsTruncated: list.Count > PerGroup);
+            results, HasMore: list.Count > PerGroup, CanViewAll: false);
     }
 
     /// <summary>
@@ -387,13 +387,13 @@ public sealed partial class GlobalSearchService
                 ? cost.ToString("N2", CultureInfo.CurrentCulture) + " " + baseCurrency!.Code
                 : string.Empty;
             return new SearchResult(SearchGroupKind.Products, p.Id, p.Name,
-                string.Join(" · ", detail), price, IsExactMatch: string.Equals(p.Barcode, query, StringComparison.OrdinalIgnoreCase));
+                string.Join(" · ", detail), price, ExactMatch: string.Equals(p.Barcode, query, StringComparison.OrdinalIgnoreCase));
         }).ToList();
 
-        // A seller without catalog.view still sees products, but opening one is flagged not to
-        // navigate to the catalog.
+        // A seller without catalog.view still sees products, but the group offers no "view all" link
+        // into the catalog.
         return new SearchGroup(SearchGroupKind.Products, localization.Get("Str_Search_Group_Products"),
-            results, IsTruncated: ordered.Count > PerGroup, NavigatesToCatalogOnOpen: session.Can("catalog.view"));
+            results, HasMore: ordered.Count > PerGroup, CanViewAll: session.Can("catalog.view"));
     }
 
     private async Task<SearchGroup?> SearchCustomersAsync(string query, CancellationToken ct)
@@ -407,7 +407,7 @@ public sealed partial class GlobalSearchService
         var results = found.Take(PerGroup)
             .Select(c => new SearchResult(SearchGroupKind.Customers, c.Id, c.Name, c.Phone ?? string.Empty, "")).ToList();
         return new SearchGroup(SearchGroupKind.Customers, localization.Get("Str_Search_Group_Customers"),
-            results, IsTruncated: found.Count > PerGroup, NavigatesToCatalogOnOpen: true);
+            results, HasMore: found.Count > PerGroup, CanViewAll: true);
     }
 
     /// <summary>Screens the shell can take over the content area with.</summary>
@@ -507,7 +507,7 @@ public sealed partial class GlobalSearchService
             SearchGroupKind.Screens,
             localization.Get("Str_Search_Group_Screens"),
             matches.Take(PerGroup).ToList(),
-            IsTruncated: matches.Count > PerGroup);
+            HasMore: matches.Count > PerGroup, CanViewAll: false);
     }
 
     /// <summary>

@@ -134,7 +134,7 @@ public sealed partial class GlobalSearchViewModel : ObservableObject, IDisposabl
     private SearchContext Context() => new(
         key => SectionGate?.Invoke(key) ?? (_shell is not null && Shell.ShellGates.IsAllowed(_shell, key)),
         // The location the shell is currently viewing, if any.
-        ViewingLocationId: _shell?.Viewing?.LocationId);
+        LocationId: _shell?.Viewing?.LocationId);
 
     /// <summary>
     /// Started fire-and-forget, so cancellation is swallowed here; RunAsync already turns other
@@ -370,7 +370,7 @@ public sealed partial class GlobalSearchViewModel : ObservableObject, IDisposabl
                 if (!locked)
                 {
                     _handoff.Leave(new SearchRequest(
-                        SearchTarget.Customers, Focus: result.Id, FilterText: result.Title));
+                        SearchTarget.Customer, result.Id, result.Title));
                     _navigation.NavigateTo<CustomersViewModel>();
                 }
                 break;
@@ -394,14 +394,14 @@ public sealed partial class GlobalSearchViewModel : ObservableObject, IDisposabl
         if (_session.Can("catalog.manage"))
         {
             _handoff.Leave(new SearchRequest(
-                SearchTarget.Catalog, Focus: result.Id, FilterText: result.Title));
+                SearchTarget.Catalog, result.Id, result.Title));
             _navigation.NavigateTo<ProductCatalogViewModel>();
             return;
         }
         if (_session.Can("inventory.view"))
         {
             _handoff.Leave(new SearchRequest(
-                SearchTarget.StockLookup, Focus: result.Id, FilterText: result.Title));
+                SearchTarget.StockLookup, result.Id, result.Title));
             _navigation.NavigateTo<StockLookupViewModel>();
             return;
         }
@@ -409,7 +409,7 @@ public sealed partial class GlobalSearchViewModel : ObservableObject, IDisposabl
         {
             // No focus here: the match is found by its title through the
             // catalog filter.
-            _handoff.Leave(new SearchRequest(SearchTarget.Catalog, FilterText: result.Title));
+            _handoff.Leave(new SearchRequest(SearchTarget.Catalog, null, result.Title));
             _navigation.NavigateTo<ProductCatalogViewModel>();
         }
     }
@@ -429,11 +429,11 @@ public sealed partial class GlobalSearchViewModel : ObservableObject, IDisposabl
         switch (group.Kind)
         {
             case SearchGroupKind.Products:
-                _handoff.Leave(new SearchRequest(SearchTarget.Catalog, FilterText: query));
+                _handoff.Leave(new SearchRequest(SearchTarget.Catalog, null, query));
                 _navigation.NavigateTo<ProductCatalogViewModel>();
                 break;
             case SearchGroupKind.Customers:
-                _handoff.Leave(new SearchRequest(SearchTarget.Customers, FilterText: query));
+                _handoff.Leave(new SearchRequest(SearchTarget.Customer, null, query));
                 _navigation.NavigateTo<CustomersViewModel>();
                 break;
         }

@@ -21,6 +21,12 @@ public enum SearchGroupKind
     Supplier,
     Sale,
     CashMovement,
+
+    // Names the search service and palette group under; same values as above, no new kind.
+    Tickets = Sale,
+    Products = Product,
+    Customers = Customer,
+    Screens = Table,
 }
 
 /// <summary>
