@@ -16,6 +16,7 @@ using Valdarex.Ui.Core.Infrastructure.Licensing;
 using Valdarex.Ui.Core.Infrastructure.Services;
 using Valdarex.POS;
 using Valdarex.POS.Abstractions;
+using Valdarex.POS.Services;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Printing;
@@ -28,6 +29,14 @@ using Valdarex.Purchasing.Entities;
 using Valdarex.Catalog.Entities;
 using Valdarex.Recipes;
 using Valdarex.Recipes.Abstractions;
+using Valdarex.Ui.Core.Formatting;
+using Valdarex.Ui.Core.Infrastructure.Sync;
+using Valdarex.Ui.Core.ViewModels;
+using Valdarex.Ui.Core.Views.Dashboard;
+using Valdarex.Ui.Core.Views.Reports;
+using Valdarex.Ui.Core.Views.Search;
+using Valdarex.Ui.Core.Views.Stock;
+using Valdarex.WinUI.Navigation;
 
 namespace Valdarex.Tests.Screens.Stock;
 
@@ -58,9 +67,7 @@ public sealed class StockScreensHost : IDisposable
             opts => SqliteOptions.UseValdarexSqlite(opts, $"Data Source={Path.Combine(_dir, "valdarex.db")}"),
             ServiceLifetime.Scoped, ServiceLifetime.Scoped);
         svc.AddSingleton<IPasswordHasher, BcryptPasswordHasher>();
-        svc.AddScoped(sp => new LocalInstallService(sp.GetRequiredService<ValdarexDbContext>(),
-            sp.GetRequiredService<IPasswordHasher>(), new DeviceConfigService(Path.Combine(_dir, "device.json")),
-            new LocalTokenStore(Path.Combine(_dir, "session.json"))));
+        svc.AddScoped<LocalInstallService>();
 
         // As CoreServices registers them.
         svc.AddScoped<IAuditLogger, AuditLogger>();
@@ -113,6 +120,66 @@ public sealed class StockScreensHost : IDisposable
         svc.AddTransient<ProductCreator>();
         svc.AddTransient<NewProductFlow>();
 
+        // The sales, shift and expense side, and what the dashboard and reports read.
+        svc.AddScoped<ISaleRepository, SaleRepository>();
+        svc.AddScoped<IExpenseRepository, ExpenseRepository>();
+        svc.AddScoped<IExpenseCategoryRepository, ExpenseCategoryRepository>();
+        svc.AddScoped<ICashWithdrawalRepository, CashWithdrawalRepository>();
+        svc.AddScoped<ICancellationRepository, CancellationRepository>();
+        svc.AddScoped<IPaymentAccountRepository, PaymentAccountRepository>();
+        svc.AddScoped<INotificationMuteRepository, NotificationMuteRepository>();
+        svc.AddScoped<IStockProductionRepository, StockProductionRepository>();
+        svc.AddScoped<StockProductionService>();
+        svc.AddScoped<IStandardCostResolver, StandardCostResolver>();
+        svc.AddScoped<ISheetUnitCostsLoader, SheetUnitCostsLoader>();
+        svc.AddScoped<LotDateService>();
+        svc.AddScoped<ILotDateService, AuditingLotDateService>();
+        svc.AddScoped<IDeviceContext, SessionDeviceContext>();
+        svc.AddScoped<SaleService>();
+        svc.AddScoped<ISaleService, AuditingSaleService>();
+        svc.AddScoped<ShiftService>();
+        svc.AddScoped<IShiftService, AuditingShiftService>();
+        svc.AddScoped<ExpenseService>(sp => new ExpenseService(
+            sp.GetRequiredService<IExpenseRepository>(), sp.GetRequiredService<IExpenseCategoryRepository>(),
+            () => DateOnly.FromDateTime(LocalDay.Today)));
+        svc.AddScoped<IExpenseService, AuditingExpenseService>();
+        svc.AddScoped<FixedExpenseService>();
+        svc.AddScoped<IFixedExpenseService, AuditingFixedExpenseService>();
+        svc.AddScoped<CashWithdrawalService>();
+        svc.AddScoped<ICashWithdrawalService, AuditingCashWithdrawalService>();
+        svc.AddSingleton<IViewingLocationSource, ScopedViewingLocationSource>();
+        svc.AddSingleton<ViewingLocation>();
+        svc.AddSingleton<ReportsFilterMemory>();
+        svc.AddSingleton<ISearchHandoff, SearchHandoff>();
+        svc.AddSingleton<LocalTokenStore>(_ => new LocalTokenStore(Path.Combine(_dir, "session.json")));
+        svc.AddSingleton<DeviceConfigService>(_ => new DeviceConfigService(Path.Combine(_dir, "device.json")));
+        svc.AddSingleton<DeviceCredentialStore>();
+        svc.AddSingleton<DeviceSyncAuth>();
+        svc.AddSingleton<ServerConnection>();
+        svc.AddSingleton<SyncBackgroundService>();
+        svc.AddSingleton<ISyncStatusSource, SyncStatusSource>();
+
+        // The screens the reports hub and the dashboard open, resolved by the navigation as WinUI's is.
+        svc.AddTransient<DashboardViewModel>();
+        svc.AddTransient<ReportsHubViewModel>();
+        svc.AddTransient<AvailableProductsReport>();
+        svc.AddTransient<AvailableProductsViewModel>();
+        svc.AddTransient<ProductControlReport>();
+        svc.AddTransient<ProductControlViewModel>();
+        svc.AddTransient<LotDatesDialogViewModel>();
+        svc.AddTransient<SalesTallySheetReport>();
+        svc.AddTransient<SalesTallySheetViewModel>();
+        svc.AddTransient<SalesByProductReport>();
+        svc.AddTransient<SalesByProductViewModel>();
+        svc.AddTransient<SalesByDayViewModel>();
+        svc.AddTransient<SalesByHourViewModel>();
+        svc.AddTransient<InventoryValueViewModel>();
+        svc.AddTransient<PeriodResultViewModel>();
+        svc.AddTransient<BusinessGrowthViewModel>();
+        svc.AddTransient<SlowMovingViewModel>();
+        svc.AddTransient<WriteOffReportViewModel>();
+        svc.AddTransient<StockLookupViewModel>();
+
         // The licence services, with this test's files in place of the instance's.
         svc.AddSingleton<IMachineFingerprint, LinuxMachineFingerprint>();
         svc.AddSingleton<ILicenseValidator>(sp => new LicenseVerifier(
@@ -131,6 +198,10 @@ public sealed class StockScreensHost : IDisposable
         svc.AddSingleton<IPrintService, TextPrintService>();
         svc.AddSingleton<IFilePicker, ConsoleFilePicker>();
         svc.AddSingleton<IProductImageEncoder, SkiaProductImageEncoder>();
+        svc.AddSingleton<IUiDispatcher, InlineUiDispatcher>();
+        svc.AddSingleton<ISecretProtector>(new KeyFileSecretProtector(Path.Combine(_dir, "secret.key")));
+        svc.AddSingleton<IShellPresenter, NoWindows>();
+        svc.AddSingleton<INavigationService, ConsoleNavigation>();
         Services = svc.BuildServiceProvider();
     }
 
@@ -192,6 +263,14 @@ public sealed class StockScreensHost : IDisposable
         public void UpdateWithServerTime(DateTime serverTime) { }
         public void UpdateWithEventTime(DateTime eventTime) { }
         public bool IsClockAnomaly(TimeSpan? tolerance = null) => false;
+    }
+
+    /// <summary>The windows the stand-in shell would open; these tests stop before any opens.</summary>
+    private sealed class NoWindows : IShellPresenter
+    {
+        public void ShowShell() => throw new InvalidOperationException("No shell in these tests.");
+
+        public void ShowLogin() => throw new InvalidOperationException("No login window in these tests.");
     }
 
     private sealed class DeferredReader(Func<TextReader> current) : TextReader
