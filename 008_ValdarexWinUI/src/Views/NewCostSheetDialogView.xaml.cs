@@ -1,4 +1,3 @@
-using Valdarex.WinUI.Dialogs;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 
