@@ -147,13 +147,13 @@ public sealed partial class OrdersPage : ViewModelPage
 
     public static Brush StatusBackground(Valdarex.POS.Enums.SaleFulfilment status)
     {
-        // Only Delivered and Overdue get their own colours; every other status uses the primary
+        // Only Delivered and Cancelled get their own colours; every other status uses the primary
         // colours.
         return (Brush)Application.Current.Resources[
             status switch
             {
                 Valdarex.POS.Enums.SaleFulfilment.Delivered => "TableHeaderBrush",
-                Valdarex.POS.Enums.SaleFulfilment.Overdue => "DangerLightBrush",
+                Valdarex.POS.Enums.SaleFulfilment.Cancelled => "DangerLightBrush",
                 _ => "PrimaryLightBrush",
             }];
     }
@@ -164,7 +164,7 @@ public sealed partial class OrdersPage : ViewModelPage
             status switch
             {
                 Valdarex.POS.Enums.SaleFulfilment.Delivered => "TextSecondaryBrush",
-                Valdarex.POS.Enums.SaleFulfilment.Overdue => "DangerDarkBrush",
+                Valdarex.POS.Enums.SaleFulfilment.Cancelled => "DangerDarkBrush",
                 _ => "PrimaryBrush",
             }];
     }

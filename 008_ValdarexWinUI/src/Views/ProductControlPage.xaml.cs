@@ -31,7 +31,7 @@ public sealed partial class ProductControlPage
         (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources[state switch
         {
             ExpiryState.Expired => "DangerBrush",
-            ExpiryState.DueSoon => "WarningDarkBrush",
+            ExpiryState.Soon => "WarningDarkBrush",
             _ => "TextPrimaryBrush",
         }];
 

@@ -263,7 +263,7 @@ public sealed partial class ReportsPage : ViewModelPage
     {
         // A pending payment outranks fulfilment, so a cancelled sale whose payment is still
         // pending shows as pending.
-        if (payment == PaymentState.Pending)
+        if (payment == PaymentState.PendingConfirmation)
         {
             return "pending";
         }
