@@ -201,56 +201,6 @@ public partial class ExpenseDialogViewModel : ObservableObject, IDialogViewModel
     }
 
     /// <summary>
-    /// Fills the choices and the fields: a new expense starts today, on the base currency, the
-    /// first category and a day cover; an edited one shows its own values, and its structure
-    /// (cover and repetition) stays as it is. The snapshot taken last is what unsaved changes are
-    /// measured against.
-    /// </summary>
-    public void Initialize(IReadOnlyList<Currency> currencies, IReadOnlyList<ExpenseCategory> categories, Expense? editing = null)
-    {
-        Currencies.Clear();
-        foreach (var currency in currencies.OrderBy(c => c.Order))
-            Currencies.Add(currency);
-        Categories.Clear();
-        foreach (var category in categories)
-            Categories.Add(category);
-        Covers.Clear();
-        Covers.Add(new ExpenseCoverChoice(ExpensePeriod.Day, loc.Get("Str_Expenses_CoverDay")));
-        Covers.Add(new ExpenseCoverChoice(ExpensePeriod.Month, loc.Get("Str_Expenses_CoverMonth")));
-
-        IsEditing = editing is not null;
-        if (editing is null)
-        {
-            SelectedCurrency = Currencies.FirstOrDefault(c => c.IsBase) ?? Currencies.FirstOrDefault();
-            SelectedCategory = Categories.FirstOrDefault();
-            SelectedCover = Covers[0];
-            Day = LocalDay.Today;
-        }
-        else
-        {
-            Description = editing.Description;
-            Amount = editing.Amount;
-            SelectedCurrency = Currencies.FirstOrDefault(c => c.Id == editing.CurrencyId);
-            SelectedCategory = Categories.FirstOrDefault(c => c.Id == editing.CategoryId);
-            SelectedCover = Covers.FirstOrDefault(c => c.Period == editing.Period);
-            Day = editing.Date.ToDateTime(TimeOnly.MinValue);
-            Month.Set(editing.Date);
-            Repeats = editing.IsFixed;
-            if (RecurrenceRule.TryParse(editing.Recurrence, out var rule))
-                SelectedRecurrence = Recurrences.FirstOrDefault(r => r.Rule == rule) ?? SelectedRecurrence;
-            NoEnd = editing.FixedUntil is null;
-            if (editing.FixedUntil is { } until)
-            {
-                Until.Set(until);
-                UntilDay = until.ToDateTime(TimeOnly.MinValue);
-            }
-        }
-
-        Notify();
-        _snapshot = CurrentSnapshot();
-    }
-
-    /// <summary>
     /// Builds a value tuple, so two snapshots are equal when every element is equal. The rule is
     /// compared by its string form and both days by their Date part, so a time-of-day difference
     /// does not count as a change.

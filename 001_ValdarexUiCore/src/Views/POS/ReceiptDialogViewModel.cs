@@ -25,14 +25,6 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
     [ObservableProperty] private decimal _total;
     [ObservableProperty] private decimal _change;
 
-    /// <summary>True when the sale was rung up at stock cost.</summary>
-    [ObservableProperty] private bool _isAtCost;
-
-    /// <summary>Whether the sale may still be cancelled from the receipt; the host decides it.</summary>
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(CancelSaleCommand))]
-    private bool _canCancel;
-
     public event System.Action<bool>? RequestClose;
 
     public ReceiptDialogViewModel(IPrintService printService, ILocalizationService loc)
@@ -69,9 +61,6 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
     /// <summary>Supplies the delegate the confirm action runs for a payment row.</summary>
     public Func<Guid, Task>? ConfirmPaymentHandler { get; set; }
 
-    /// <summary>Supplies the delegate the cancel action runs for the whole sale.</summary>
-    public Func<Task>? CancelHandler { get; set; }
-
     public void Initialize(
         string businessName,
         string saleNumber,
@@ -81,8 +70,7 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
         IReadOnlyList<ReceiptLineItem> items,
         IReadOnlyList<ReceiptPaymentLine> payments,
         decimal total,
-        decimal change,
-        bool atCost = false)
+        decimal change)
     {
         BusinessName = businessName;
         SaleNumber = saleNumber;
@@ -91,7 +79,6 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
         BaseCurrencyCode = baseCurrencyCode;
         Total = total;
         Change = change;
-        IsAtCost = atCost;
         Items.Clear();
         foreach (var item in items)
             Items.Add(item);
@@ -116,9 +103,6 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
         if (line is null || ConfirmPaymentHandler is null) return;
         await ConfirmPaymentHandler(line.PaymentId);
     }
-
-    [RelayCommand(CanExecute = nameof(CanCancel))]
-    private Task CancelSale() => CancelHandler?.Invoke() ?? Task.CompletedTask;
 
     [RelayCommand]
     private void Close() => RequestClose?.Invoke(true);

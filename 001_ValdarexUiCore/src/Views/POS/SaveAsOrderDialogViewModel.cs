@@ -55,7 +55,7 @@ public partial class SaveAsOrderDialogViewModel : ObservableObject, IDialogViewM
 
     public void Initialize(
         IReadOnlyList<Customer> customers, bool hasOpenShift,
-        Func<Task<Customer?>> requestNewCustomerAsync, bool canAddCustomer = true, Guid? preferredCustomerId = null)
+        Func<Task<Customer?>> requestNewCustomerAsync, bool canAddCustomer = true)
     {
         _requestNewCustomerAsync = requestNewCustomerAsync;
         CanAddCustomer = canAddCustomer;
@@ -63,7 +63,7 @@ public partial class SaveAsOrderDialogViewModel : ObservableObject, IDialogViewM
         Customers.Clear();
         foreach (var customer in customers)
             Customers.Add(customer);
-        SelectedCustomer = Customers.FirstOrDefault(c => c.Id == preferredCustomerId);
+        SelectedCustomer = null;
         DueDate = null;
         Notes = string.Empty;
         ErrorMessage = string.Empty;

@@ -171,8 +171,7 @@ public partial class PackageItemFormDialogViewModel : ObservableObject, IDialogV
         Func<NewProductPrefill, Task<Product?>>? createProductAsync = null,
         SupplierChoices? suppliers = null,
         Func<Guid, string, Task>? adjustPriceAsync = null,
-        DestinationChoices? destinations = null,
-        Product? preselected = null)
+        DestinationChoices? destinations = null)
     {
         _adjustPriceAsync = adjustPriceAsync;
         OnPropertyChanged(nameof(CanAdjustPrice));
@@ -239,7 +238,7 @@ public partial class PackageItemFormDialogViewModel : ObservableObject, IDialogV
         }
         else
         {
-            SelectedProductItem = Products.FirstOrDefault(p => p.Product.Id == preselected?.Id);
+            SelectedProductItem = null;
             SelectedSupplier = Suppliers.FirstOrDefault(s => s.Id == suppliers?.DefaultSupplierId);
             Quantity = 1m;
             PurchaseCost = 0m;
