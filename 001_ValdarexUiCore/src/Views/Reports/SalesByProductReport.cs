@@ -233,7 +233,8 @@ public class SalesByProductReport
             totalCost is { } c && countedNet > 0
                 ? (countedNet - c) / countedNet
                 : null,
-            days);
+            days,
+            grouped.Sum(l => l.AtCostNet));
 
         IReadOnlyList<ProductSalesLine> Group(IReadOnlyList<ProductSalesLine> source)
         {
@@ -255,7 +256,8 @@ public class SalesByProductReport
                     g.Sum(l => l.Net),
                     g.All(l => l.Cost is not null)
                         ? g.Sum(l => l.Cost!.Value)
-                        : null)));
+                        : null,
+                    g.Sum(l => l.AtCostNet))));
 
             IReadOnlyList<ProductSalesLine> grouped = new ReportCollection<ProductSalesLine>(list);
 

@@ -132,6 +132,7 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string _totalCostText = string.Empty;
     [ObservableProperty] private string _totalProfitText = string.Empty;
     [ObservableProperty] private string _totalMarginText = string.Empty;
+    [ObservableProperty] private string _atCostText = string.Empty;
     [ObservableProperty] private string _ticketsTitle = string.Empty;
     [ObservableProperty] private bool _hasTickets;
     [ObservableProperty] private string _ticketsNote = string.Empty;
@@ -452,6 +453,7 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
         TotalCostText = _result?.Cost is { } cost ? Money(cost) : "—";
         TotalProfitText = _result?.Profit is { } profit ? Money(profit) : "—";
         TotalMarginText = _result?.Margin is { } margin ? margin.ToString("P1", CultureInfo.CurrentCulture) : "—";
+        AtCostText = _result is { AtCostNet: > 0m } atCost ? Money(atCost.AtCostNet) + " · " + _loc.Get("Str_Sales_AtCost") : string.Empty;
 
         Bars.Clear();
         // The chart reads the net by default; the profit read is a person's to choose.
