@@ -582,7 +582,7 @@ public sealed class WinUiDialogService : IDialogService
             var prepared = vm.PreparedImage;
             // When nothing was removed or prepared, the image stays null, and the result carries
             // no image instruction.
-            image = prepared is null ? null : new PendingProductImage(prepared.Bytes, prepared.Thumbnail);
+            image = prepared is null ? null : new PendingProductImage(prepared.Bytes, prepared.Thumbnail, Remove: false);
         }
 
         return new ProductDialogResult(vm.Result, image);

@@ -201,6 +201,36 @@ public partial class ExpenseDialogViewModel : ObservableObject, IDialogViewModel
     }
 
     /// <summary>
+    /// Fills the pickers (the base currency first chosen) and, when editing, the expense's own
+    /// values; the snapshot taken last is what HasUnsavedChanges compares against.
+    /// </summary>
+    public void Initialize(IReadOnlyList<Currency> currencies, IReadOnlyList<ExpenseCategory> categories, Expense? editing = null)
+    {
+        Currencies.Clear();
+        foreach (var c in currencies.OrderBy(c => c.Order))
+            Currencies.Add(c);
+        Categories.Clear();
+        foreach (var c in categories)
+            Categories.Add(c);
+
+        IsEditing = editing is not null;
+        if (editing is not null)
+        {
+            Description = editing.Description;
+            Amount = editing.Amount;
+            Day = editing.Date.ToDateTime(TimeOnly.MinValue);
+            Month = new MonthYearPicker(editing.Date, null, 10, 10);
+            Repeats = editing.IsFixed;
+        }
+
+        SelectedCurrency = Currencies.FirstOrDefault(c => c.Id == editing?.CurrencyId)
+            ?? Currencies.FirstOrDefault(c => c.IsBase) ?? Currencies.FirstOrDefault();
+        SelectedCategory = Categories.FirstOrDefault(c => c.Id == editing?.CategoryId) ?? Categories.FirstOrDefault();
+        OnSelectedCoverChanged(SelectedCover);
+        _snapshot = CurrentSnapshot();
+    }
+
+    /// <summary>
     /// Builds a value tuple, so two snapshots are equal when every element is equal. The rule is
     /// compared by its string form and both days by their Date part, so a time-of-day difference
     /// does not count as a change.

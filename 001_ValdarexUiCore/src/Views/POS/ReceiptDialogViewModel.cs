@@ -61,6 +61,15 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
     /// <summary>Supplies the delegate the confirm action runs for a payment row.</summary>
     public Func<Guid, Task>? ConfirmPaymentHandler { get; set; }
 
+    /// <summary>Supplies the delegate the cancel action runs for the sale.</summary>
+    public Func<Task>? CancelHandler { get; set; }
+
+    /// <summary>Whether the sale can be cancelled from the receipt; the caller decides.</summary>
+    [ObservableProperty] private bool _canCancel;
+
+    /// <summary>The sale was made at cost: the printed receipt says so under the total.</summary>
+    public bool AtCost { get; private set; }
+
     public void Initialize(
         string businessName,
         string saleNumber,
@@ -70,7 +79,8 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
         IReadOnlyList<ReceiptLineItem> items,
         IReadOnlyList<ReceiptPaymentLine> payments,
         decimal total,
-        decimal change)
+        decimal change,
+        bool atCost = false)
     {
         BusinessName = businessName;
         SaleNumber = saleNumber;
@@ -79,6 +89,7 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
         BaseCurrencyCode = baseCurrencyCode;
         Total = total;
         Change = change;
+        AtCost = atCost;
         Items.Clear();
         foreach (var item in items)
             Items.Add(item);
@@ -93,7 +104,7 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
     {
         var document = SaleReceiptPrintDocumentBuilder.Build(
             BusinessName, SaleNumber, DateText, CashierName, BaseCurrencyCode,
-            Items, Payments, Total, Change, HasChange, _loc);
+            Items, Payments, Total, Change, HasChange, _loc, AtCost);
         _printService.Print(document, _loc.Get("Str_POS_ReceiptTitle"));
     }
 
@@ -102,6 +113,13 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
     {
         if (line is null || ConfirmPaymentHandler is null) return;
         await ConfirmPaymentHandler(line.PaymentId);
+    }
+
+    [RelayCommand]
+    private async Task Cancel()
+    {
+        if (!CanCancel || CancelHandler is null) return;
+        await CancelHandler();
     }
 
     [RelayCommand]

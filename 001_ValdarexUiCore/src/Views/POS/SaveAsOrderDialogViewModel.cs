@@ -55,7 +55,8 @@ public partial class SaveAsOrderDialogViewModel : ObservableObject, IDialogViewM
 
     public void Initialize(
         IReadOnlyList<Customer> customers, bool hasOpenShift,
-        Func<Task<Customer?>> requestNewCustomerAsync, bool canAddCustomer = true)
+        Func<Task<Customer?>> requestNewCustomerAsync, bool canAddCustomer = true,
+        Guid? preferredCustomerId = null)
     {
         _requestNewCustomerAsync = requestNewCustomerAsync;
         CanAddCustomer = canAddCustomer;
@@ -63,7 +64,7 @@ public partial class SaveAsOrderDialogViewModel : ObservableObject, IDialogViewM
         Customers.Clear();
         foreach (var customer in customers)
             Customers.Add(customer);
-        SelectedCustomer = null;
+        SelectedCustomer = Customers.FirstOrDefault(c => c.Id == preferredCustomerId);
         DueDate = null;
         Notes = string.Empty;
         ErrorMessage = string.Empty;

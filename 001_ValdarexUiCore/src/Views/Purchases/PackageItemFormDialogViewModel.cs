@@ -171,7 +171,8 @@ public partial class PackageItemFormDialogViewModel : ObservableObject, IDialogV
         Func<NewProductPrefill, Task<Product?>>? createProductAsync = null,
         SupplierChoices? suppliers = null,
         Func<Guid, string, Task>? adjustPriceAsync = null,
-        DestinationChoices? destinations = null)
+        DestinationChoices? destinations = null,
+        Product? preselected = null)
     {
         _adjustPriceAsync = adjustPriceAsync;
         OnPropertyChanged(nameof(CanAdjustPrice));
@@ -238,7 +239,7 @@ public partial class PackageItemFormDialogViewModel : ObservableObject, IDialogV
         }
         else
         {
-            SelectedProductItem = null;
+            SelectedProductItem = Products.FirstOrDefault(p => p.Product.Id == preselected?.Id);
             SelectedSupplier = Suppliers.FirstOrDefault(s => s.Id == suppliers?.DefaultSupplierId);
             Quantity = 1m;
             PurchaseCost = 0m;
