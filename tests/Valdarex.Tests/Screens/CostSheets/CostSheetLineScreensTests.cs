@@ -4,6 +4,8 @@ using Valdarex.Catalog.Entities;
 using Valdarex.HeadlessShell;
 using Valdarex.Inventory.Abstractions;
 using Valdarex.Recipes.Abstractions;
+using Valdarex.Recipes.Entities;
+using Valdarex.Recipes.Enums;
 using Valdarex.Tests.Screens.Stock;
 using Valdarex.Ui.Core.Infrastructure.Data.Repositories;
 using Valdarex.Ui.Core.Services;
@@ -81,6 +83,40 @@ public sealed class CostSheetLineScreensTests
         user.Does(d => d.Working.UnitPriceInput = (purchase + 1m).ToString(System.Globalization.CultureInfo.InvariantCulture), "run Confirm");
         await editor.EditLineAsync(row);
         Assert.Equal((purchase + 1m, true), (row.UnitPrice, row.IsAdjusted));
+    }
+
+    [Fact]
+    public async Task A_labour_line_is_costed_by_its_position_and_minutes_and_an_expense_line_takes_the_official_row_picked()
+    {
+        using var host = new StockScreensHost();
+        var org = await host.InstallAsync();
+        var baker = new JobPosition { OrganizationId = org, Name = "Panadero", MonthlySalary = 3800m, MonthlyHours = 190m };
+        await ActivatorUtilities.CreateInstance<JobPositionRepository>(host.Scope.ServiceProvider).SaveAsync(baker);
+        var user = new DrawerUser();
+        var editor = await OpenNewSheetAsync(host, user);
+
+        // 30 minutes of one baker at 3800 / 190 = 20 an hour.
+        user.Does(d =>
+        {
+            d.Working.Description = "Hornear";
+            d.Working.SelectedPosition = d.Positions.Single(p => p.Id == baker.Id);
+            d.Working.MinutesInput = "30";
+        }, "run Confirm");
+        await editor.AddLaborRowCommand.ExecuteAsync(null);
+        var labour = Assert.Single(editor.LaborRows);
+        Assert.Equal((0.5m, 20m, 10m, CostSheetLineSource.Position, (Guid?)baker.Id),
+            (labour.TimeNormHours, labour.HourlyWage, labour.TotalCost, labour.Source, labour.SourceId));
+
+        // The official row picked in the drawer retypes the sheet's line.
+        user.Does(d =>
+        {
+            d.Working.Description = "Agua del local";
+            d.Working.MonthlyAmountInput = "300";
+            d.Working.SelectedRowChoice = d.ExpenseRowOptions.Single(o => o.Row == OfficialRow.Water);
+        }, "run Confirm");
+        await editor.AddManualExpenseCommand.ExecuteAsync(null);
+        var expense = Assert.Single(editor.ExpenseRows, r => r.Description == "Agua del local");
+        Assert.Equal((CostSheetLineType.Water, 300m), (expense.Type, expense.TotalCost));
     }
 
     /// <summary>A new sheet as the list opens it, with the stand-in shell's drawer worked by <paramref name="user"/>.</summary>
