@@ -71,7 +71,7 @@ public partial class SettingsViewModel : ObservableObject
             }
         }
 
-        // The language goes to userLanguage, keyed by organization and user, not to the settings store.
+        // The language goes to userLanguage, keyed by organization and user.
         await userLanguage.SetAsync(session.OrganizationId, session.UserId, SelectedLanguage);
         // Blank business or till names are skipped, so the stored value stays instead of being
         // overwritten with empty text.
@@ -184,7 +184,7 @@ public partial class SettingsViewModel : ObservableObject
                 }
                 .SaveAsync(settingsRepo, session.OrganizationId);
         // The theme, separator and locale change the running UI only after every write has
-        // completed; deviceConfig may be null, in which case the theme is stored but not applied here.
+        // completed; deviceConfig may be null, in which case the theme is stored but not kept for this device.
         deviceConfig?.SetTheme(SelectedTheme);
         loc.SetDecimalSeparator(separator);
         theme.Apply(SelectedTheme);

@@ -37,6 +37,24 @@ public sealed class DevicesSettingsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_connected_device_moves_to_a_new_address_and_a_malformed_one_is_refused()
+    {
+        await _host.Get<ServerConnection>().RegisterAsync(
+            SettingsScreensHost.ServerUrl, _owner.OrganizationId, "Bodega Sol", _owner.DeviceId);
+        var screen = await _host.OpenAsync();
+        Assert.Equal(SettingsScreensHost.ServerUrl, screen.NewServerUrl);
+
+        screen.NewServerUrl = "tienda-norte:5000";
+        await screen.ChangeServerAddressCommand.ExecuteAsync(null);
+        Assert.Equal("Str_Settings_Server_UrlInvalid", screen.ConnectionResult);
+
+        screen.NewServerUrl = "http://tienda-norte:5000";
+        await screen.ChangeServerAddressCommand.ExecuteAsync(null);
+        Assert.Equal("Str_Settings_Server_AddressChanged", screen.ConnectionResult);
+        Assert.Equal("http://tienda-norte:5000", screen.ConnectedServer);
+    }
+
+    [Fact]
     public async Task Without_a_server_the_roster_says_it_needs_one()
     {
         var screen = await _host.OpenAsync();
