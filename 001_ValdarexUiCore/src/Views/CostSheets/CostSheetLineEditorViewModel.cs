@@ -43,6 +43,11 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
                 OnPropertyChanged(nameof(CanUsePurchasePrice));
                 OnPropertyChanged(nameof(ComponentNote));
             }
+            // Un producto de contenido variable medido en la unidad base toma su empaque del catálogo.
+            if (!_loading && e.PropertyName is nameof(CostSheetLineRow.SelectedUnit))
+            {
+                source.Track(PrefillVariableContentAsync());
+            }
         };
         Section = Working.Section;
         SelectedCurrency = source.Currencies.FirstOrDefault(c => c.Id == Working.CurrencyId);
@@ -336,6 +341,11 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
         if (_loading || value is null) { return; }
         _dirty = true;
         _source.Track(ApplyExpenseBaseAsync(value));
+    }
+
+    private async Task PrefillVariableContentAsync()
+    {
+        if (await _source.PrefillVariableContentAsync(Working)) { OnPropertyChanged(nameof(PackageUnitPriceText)); }
     }
 
     private async Task ApplyExpenseBaseAsync(CostSheetMaterialOption option)
