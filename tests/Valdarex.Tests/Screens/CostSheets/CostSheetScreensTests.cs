@@ -108,4 +108,60 @@ public sealed class CostSheetScreensTests : IDisposable
         var price = Assert.Single(await _host.Get<IProductRepository>().GetPricesAsync(bread.Id));
         Assert.Equal(Math.Round(published.SuggestedPrice!.Value, 2), price.Price);
     }
+
+    /// <summary>A published current sheet for the product, one line of flour, stored as publishing leaves it.</summary>
+    private async Task<CostSheet> PublishedSheetAsync(Product product, Product flour)
+    {
+        var org = _host.Get<ISessionService>().OrganizationId;
+        var baseCurrency = (await _host.Get<ICurrencyRepository>().GetAllAsync(org)).First(c => c.IsBase);
+        var sheet = new CostSheet
+        {
+            OrganizationId = org, Name = product.Name, ProductId = product.Id, BaseCurrencyId = baseCurrency.Id,
+            Kind = CostSheetKind.Product, Status = CostSheetStatus.Published, IsCurrent = true, VersionNumber = 1,
+            PublishedAt = DateTime.UtcNow, MarginPercent = 20m,
+        };
+        sheet.Lines.Add(new CostSheetLine
+        {
+            CostSheetId = sheet.Id, Type = CostSheetLineType.Ingredient, Source = CostSheetLineSource.Purchase,
+            ProductId = flour.Id, Description = flour.Name, Quantity = 2m, UnitPrice = 1m, CurrencyId = baseCurrency.Id,
+        });
+        await _host.Get<ICostSheetRepository>().SaveAsync(sheet);
+        return sheet;
+    }
+
+    [Fact]
+    public async Task The_list_duplicates_a_sheet_into_a_draft_archives_it_and_restores_it()
+    {
+        var (bread, flour, _) = await BakeryAsync();
+        var original = await PublishedSheetAsync(bread, flour);
+        var list = List();
+        await list.InitializeAsync();
+        var row = Assert.Single(list.Rows);
+
+        await list.DuplicateSheetCommand.ExecuteAsync(row);
+        // The copy opens in the editor as a draft of its own, with the original's lines.
+        var copy = await _host.Get<ICostSheetRepository>().GetByIdAsync(list.Editor!.OpenSheetId!.Value);
+        Assert.NotEqual(original.Id, copy!.Id);
+        Assert.Equal(CostSheetStatus.Draft, copy.Status);
+        Assert.Equal("PanStr_CostSheets_CopySuffix", copy.Name);
+        Assert.Equal(flour.Id, Assert.Single(copy.Lines).ProductId);
+        list.Editor.CloseCommand.Execute(null);
+        await list.GoToPageCommand.ExecuteAsync(1);
+        Assert.Null(list.Editor);
+        Assert.Equal(2, list.Rows.Count);
+
+        _host.Types("y");
+        await list.ArchiveSheetCommand.ExecuteAsync(list.Rows.Single(r => r.Sheet.Id == original.Id));
+        Assert.DoesNotContain(list.Rows, r => r.Sheet.Id == original.Id);
+        Assert.Null(await _host.Get<ICostSheetRepository>().GetByIdAsync(original.Id));
+
+        list.SelectedFilter = list.FilterOptions.Single(f => f.Value == CostSheetsViewModel.FilterArchived);
+        await list.GoToPageCommand.ExecuteAsync(1);
+        var archived = Assert.Single(list.Rows);
+        Assert.True(archived.IsArchived);
+        await list.RestoreSheetCommand.ExecuteAsync(archived);
+        Assert.Empty(list.Rows);
+        var restored = await _host.Get<ICostSheetRepository>().GetByIdAsync(original.Id);
+        Assert.True(restored is { IsCurrent: true, DeletedAt: null });
+    }
 }
