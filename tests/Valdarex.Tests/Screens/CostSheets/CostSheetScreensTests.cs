@@ -164,4 +164,44 @@ public sealed class CostSheetScreensTests : IDisposable
         var restored = await _host.Get<ICostSheetRepository>().GetByIdAsync(original.Id);
         Assert.True(restored is { IsCurrent: true, DeletedAt: null });
     }
+
+    [Fact]
+    public async Task The_wizard_walks_material_labour_expenses_and_review_and_finishes_into_the_saved_draft()
+    {
+        var (bread, flour, _) = await BakeryAsync();
+        var (list, wizard, editor) = await NewSheetAsync(bread, "Pan");
+        Assert.Same(editor, list.Editor);
+        Assert.Equal(CostSheetWizardStep.Material, wizard.Step);
+        Assert.Equal(CostSheetTab.Material, editor.CurrentTab);
+        editor.NewMaterial = editor.Materials.Single(m => m.Id == flour.Id);
+        await editor.WhenIdleAsync();
+
+        await wizard.NextCommand.ExecuteAsync(null);
+        Assert.Equal(CostSheetTab.Salary, editor.CurrentTab);
+        await wizard.NextCommand.ExecuteAsync(null);
+        Assert.Equal(CostSheetTab.Expenses, editor.CurrentTab);
+        await wizard.NextCommand.ExecuteAsync(null);
+        Assert.Equal(CostSheetWizardStep.Review, wizard.Step);
+        Assert.Equal(CostSheetTab.Sheet, editor.CurrentTab);
+        Assert.False(wizard.CanGoNext);
+
+        // The blank utility lines a new sheet starts with keep it from being saved.
+        Guid? finished = null;
+        wizard.Finished += id => finished = id;
+        await wizard.FinishCommand.ExecuteAsync(null);
+        Assert.Null(finished);
+        Assert.Equal("Str_CostSheet_ErrorDescriptionRequired", editor.ErrorMessage);
+
+        foreach (var utility in editor.ExpenseRows.ToList())
+            utility.RemoveCommand.Execute(null);
+        await wizard.FinishCommand.ExecuteAsync(null);
+        Assert.NotNull(finished);
+        var saved = await _host.Get<ICostSheetRepository>().GetByIdAsync(finished!.Value);
+        Assert.Equal(CostSheetStatus.Draft, saved!.Status);
+        Assert.Equal(flour.Id, Assert.Single(saved.Lines).ProductId);
+        // The list drops the wizard and opens the saved sheet in a plain editor.
+        for (var i = 0; i < 300 && list.Editor?.OpenSheetId != finished; i++) await Task.Delay(10);
+        Assert.Null(list.Wizard);
+        Assert.Equal(finished, list.Editor!.OpenSheetId);
+    }
 }
