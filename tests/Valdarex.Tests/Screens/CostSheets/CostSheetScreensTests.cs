@@ -204,4 +204,53 @@ public sealed class CostSheetScreensTests : IDisposable
         Assert.Null(list.Wizard);
         Assert.Equal(finished, list.Editor!.OpenSheetId);
     }
+
+    [Fact]
+    public async Task Publishing_is_refused_above_the_margin_reference_and_held_back_while_data_is_missing()
+    {
+        var (bread, flour, _) = await BakeryAsync();
+        var (_, _, editor) = await NewSheetAsync(bread, "Pan");
+        foreach (var utility in editor.ExpenseRows.ToList())
+            utility.RemoveCommand.Execute(null);
+        // An ingredient with no quantity yet: the checklist lists it as missing.
+        editor.NewMaterial = editor.Materials.Single(m => m.Id == flour.Id);
+        await editor.WhenIdleAsync();
+        var sheets = _host.Get<ICostSheetRepository>();
+
+        editor.MarginPercentInput = "45";
+        await editor.PublishCommand.ExecuteAsync(null);
+        Assert.StartsWith("Str_CostSheet_PublishRefused", editor.ErrorMessage);
+        Assert.Null(await sheets.GetCurrentByProductAsync(bread.Id));
+
+        editor.MarginPercentInput = "20";
+        _host.Types("n");
+        await editor.PublishCommand.ExecuteAsync(null);
+        Assert.Contains(editor.ToComplete, m => m.Text == "Str_CostSheet_Missing_Quantity");
+        Assert.Null(await sheets.GetCurrentByProductAsync(bread.Id));
+        Assert.True(editor.IsDraft);
+    }
+
+    [Fact]
+    public async Task A_sheet_is_offered_other_sheets_as_components_but_never_itself()
+    {
+        var (bread, flour, _) = await BakeryAsync();
+        var breadSheet = await PublishedSheetAsync(bread, flour);
+        var list = List();
+        await list.InitializeAsync();
+        await list.EditSheetCommand.ExecuteAsync(Assert.Single(list.Rows));
+        var own = list.Editor!.Materials.Single(m => m.Id == bread.Id);
+        Assert.Equal(breadSheet.Id, own.ComponentSheetId);
+        Assert.Equal("Str_CostSheet_ComponentCycle", own.DisabledReason);
+        list.Editor.CloseCommand.Execute(null);
+
+        var sandwich = new Product { OrganizationId = bread.OrganizationId, Name = "Bocadillo" };
+        await _host.Get<IProductRepository>().SaveAsync(sandwich);
+        var (_, _, editor) = await NewSheetAsync(sandwich, "Bocadillo");
+        var breadOption = editor.Materials.Single(m => m.Id == bread.Id);
+        Assert.Null(breadOption.DisabledReason);
+        editor.NewMaterial = breadOption;
+        await editor.WhenIdleAsync();
+        var component = editor.RecipeRows.Single(r => r.IsComponent);
+        Assert.Equal(breadSheet.Id, component.ComponentSheetId);
+    }
 }
