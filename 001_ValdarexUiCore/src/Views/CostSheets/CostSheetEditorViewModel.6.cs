@@ -48,6 +48,12 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                 ActionText = actionText,
                 ActionCommand = action,
                 NoticeText = noticeText,
+                // Going to an entry opens its section's tab and asks the screen to focus its field.
+                GoCommand = new RelayCommand(() =>
+                {
+                    CurrentTab = TabOf(section);
+                    RequestFocus(focusKey);
+                }),
             };
             // A review whose notice the person marked as seen goes to the silenced list.
             if (level == CostSheetMissingLevel.Review && tab is { } mark && IsMarked(mark))
@@ -466,6 +472,9 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
                 OfficialRow.Water => WaterNotApplicable,
                 _ => false,
             };
+
+        // The offer to copy expenses follows the lines just checked.
+        RefreshCopyOffer();
 
         // The collection is cleared and refilled, not replaced, so bindings keep the same
         // instance.
