@@ -110,7 +110,7 @@ public sealed class CostSheetScreensTests : IDisposable
     }
 
     /// <summary>A published current sheet for the product, one line of flour, stored as publishing leaves it.</summary>
-    private async Task<CostSheet> PublishedSheetAsync(Product product, Product flour)
+    private async Task<CostSheet> PublishedSheetAsync(Product product, Product flour, decimal? monthlyRent = null)
     {
         var org = _host.Get<ISessionService>().OrganizationId;
         var baseCurrency = (await _host.Get<ICurrencyRepository>().GetAllAsync(org)).First(c => c.IsBase);
@@ -125,6 +125,12 @@ public sealed class CostSheetScreensTests : IDisposable
             CostSheetId = sheet.Id, Type = CostSheetLineType.Ingredient, Source = CostSheetLineSource.Purchase,
             ProductId = flour.Id, Description = flour.Name, Quantity = 2m, UnitPrice = 1m, CurrencyId = baseCurrency.Id,
         });
+        if (monthlyRent is { } rent)
+            sheet.Lines.Add(new CostSheetLine
+            {
+                CostSheetId = sheet.Id, Type = CostSheetLineType.Rent, Description = "Alquiler", TotalCost = rent,
+                Yield = 1000m, CurrencyId = baseCurrency.Id, SortOrder = 1,
+            });
         await _host.Get<ICostSheetRepository>().SaveAsync(sheet);
         return sheet;
     }
@@ -252,5 +258,28 @@ public sealed class CostSheetScreensTests : IDisposable
         await editor.WhenIdleAsync();
         var component = editor.RecipeRows.Single(r => r.IsComponent);
         Assert.Equal(breadSheet.Id, component.ComponentSheetId);
+    }
+
+    [Fact]
+    public async Task A_new_sheet_without_expenses_of_its_own_is_offered_another_sheets_expenses_and_copies_them()
+    {
+        var (bread, flour, _) = await BakeryAsync();
+        await PublishedSheetAsync(bread, flour, monthlyRent: 300m);
+        var cake = new Product { OrganizationId = bread.OrganizationId, Name = "Bizcocho" };
+        await _host.Get<IProductRepository>().SaveAsync(cake);
+        var (_, _, editor) = await NewSheetAsync(cake, "Bizcocho");
+        // The blank utility lines a new sheet starts with are expenses of its own.
+        Assert.False(editor.CanCopyExpenses);
+
+        foreach (var utility in editor.ExpenseRows.ToList())
+            utility.RemoveCommand.Execute(null);
+        await editor.WhenIdleAsync();
+        Assert.True(editor.CanCopyExpenses);
+        await editor.CopyExpensesCommand.ExecuteAsync(null);
+        await editor.WhenIdleAsync();
+
+        var copied = Assert.Single(editor.ExpenseRows);
+        Assert.Equal("Alquiler", copied.Description);
+        Assert.Equal(300m, copied.TotalCost);
     }
 }
