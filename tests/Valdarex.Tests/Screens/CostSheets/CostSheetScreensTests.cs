@@ -136,7 +136,7 @@ public sealed class CostSheetScreensTests : IDisposable
     }
 
     [Fact]
-    public async Task The_list_duplicates_a_sheet_into_a_draft_archives_it_and_restores_it()
+    public async Task The_list_duplicates_a_sheet_converts_the_fresh_copy_prints_archives_and_restores()
     {
         var (bread, flour, _) = await BakeryAsync();
         var original = await PublishedSheetAsync(bread, flour);
@@ -155,6 +155,22 @@ public sealed class CostSheetScreensTests : IDisposable
         await list.GoToPageCommand.ExecuteAsync(1);
         Assert.Null(list.Editor);
         Assert.Equal(2, list.Rows.Count);
+
+        // Only a sheet that never went to print changes kind: the copy becomes a complement.
+        _host.Types("y");
+        await list.ConvertKindCommand.ExecuteAsync(list.Rows.Single(r => r.Sheet.Id == copy.Id));
+        var converted = await _host.Get<ICostSheetRepository>().GetByIdAsync(copy.Id);
+        Assert.Equal(CostSheetKind.Complement, converted!.Kind);
+        Assert.Null(converted.ProductId);
+        await list.ConvertKindCommand.ExecuteAsync(list.Rows.Single(r => r.Sheet.Id == original.Id));
+        Assert.Contains("Str_CostSheets_ConvertNeedsFresh", _host.Shown.ToString());
+        Assert.Equal(CostSheetKind.Product, (await _host.Get<ICostSheetRepository>().GetByIdAsync(original.Id))!.Kind);
+
+        // Printing gives the sheet's rows.
+        await list.PrintSheetCommand.ExecuteAsync(list.Rows.Single(r => r.Sheet.Id == original.Id));
+        var printed = _host.Shown.ToString();
+        Assert.Contains("---- print: Str_CostSheet_DialogTitle ----", printed);
+        Assert.Contains("Harina", printed[printed.LastIndexOf("---- print:", StringComparison.Ordinal)..]);
 
         _host.Types("y");
         await list.ArchiveSheetCommand.ExecuteAsync(list.Rows.Single(r => r.Sheet.Id == original.Id));
