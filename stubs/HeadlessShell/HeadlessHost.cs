@@ -48,7 +48,7 @@ public static class HeadlessHost
     }
 
     /// <summary>Selects the instance to use under <paramref name="dataRoot"/>, once per process.</summary>
-    private static void SelectInstance(string dataRoot)
+    public static void SelectInstance(string dataRoot)
     {
         var root = Path.GetFullPath(dataRoot);
         if (InstanceLocation.Current is not null && InstanceLocation.Root == root)
@@ -94,7 +94,7 @@ public static class HeadlessHost
     }
 
     /// <summary>What AddWinUiHost registers, one stand-in for each WinUI service.</summary>
-    private static void AddHeadlessHost(IServiceCollection svc, HeadlessTerminal terminal)
+    public static void AddHeadlessHost(IServiceCollection svc, HeadlessTerminal terminal)
     {
         svc.AddSingleton(terminal);
         svc.AddSingleton<IUiDispatcher, InlineUiDispatcher>();
