@@ -32,6 +32,7 @@ using Valdarex.Recipes.Abstractions;
 using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Infrastructure.Sync;
 using Valdarex.Ui.Core.ViewModels;
+using Valdarex.Ui.Core.Views.BillCounter;
 using Valdarex.Ui.Core.Views.Dashboard;
 using Valdarex.Ui.Core.Views.Reports;
 using Valdarex.Ui.Core.Views.Search;
@@ -150,10 +151,15 @@ public sealed class StockScreensHost : IDisposable
         svc.AddSingleton<IViewingLocationSource, ScopedViewingLocationSource>();
         svc.AddSingleton<ViewingLocation>();
         svc.AddSingleton<ReportsFilterMemory>();
+        svc.AddSingleton<IBillDenominationsSource, BillDenominationsSource>();
+        svc.AddSingleton<IPaymentQrPayloadBuilder, TransferQrPayloadBuilder>();
+        svc.AddSingleton<IPaymentQrPayloadBuilder, OnlinePaymentQrPayloadBuilder>();
         svc.AddSingleton<ISearchHandoff, SearchHandoff>();
         svc.AddSingleton<LocalTokenStore>(_ => new LocalTokenStore(Path.Combine(_dir, "session.json")));
         svc.AddSingleton<DeviceConfigService>(_ => new DeviceConfigService(Path.Combine(_dir, "device.json")));
         svc.AddSingleton<DeviceCredentialStore>();
+        svc.AddHttpClient("api");
+        svc.AddTransient<ServerEnrollmentClient>();
         svc.AddSingleton<DeviceSyncAuth>();
         svc.AddSingleton<ServerConnection>();
         svc.AddSingleton<SyncBackgroundService>();
@@ -184,16 +190,18 @@ public sealed class StockScreensHost : IDisposable
         svc.AddSingleton<IMachineFingerprint, LinuxMachineFingerprint>();
         svc.AddSingleton<ILicenseValidator>(sp => new LicenseVerifier(
             sp.GetRequiredService<IMachineFingerprint>(), new FixedClock()));
+        svc.AddSingleton(new LocalLicenseStore(Path.Combine(_dir, "license.json")));
         svc.AddSingleton<ILicenseStateService>(sp => new LicenseStateService(
             sp.GetRequiredService<ILicenseValidator>(), sp.GetRequiredService<IMachineFingerprint>(),
-            new LocalLicenseStore(Path.Combine(_dir, "license.json")),
+            sp.GetRequiredService<LocalLicenseStore>(),
             () => sp.GetRequiredService<ISessionService>().OrganizationId));
         svc.AddSingleton<IFeatureService, LicenseBackedFeatureService>();
 
         // The stand-in shell's services.
         svc.AddSingleton(_ => new HeadlessTerminal(new DeferredReader(() => _input), Shown));
         svc.AddSingleton<ConsoleScreens>();
-        svc.AddSingleton<IDialogService, ConsoleDialogService>();
+        svc.AddSingleton(FormDialogs.Over);
+        svc.AddSingleton<IQrCodeService, TextQrCodeService>();
         svc.AddSingleton<ILocalizationService, KeyLocalizationService>();
         svc.AddSingleton<IPrintService, TextPrintService>();
         svc.AddSingleton<IFilePicker, ConsoleFilePicker>();
@@ -244,6 +252,9 @@ public sealed class StockScreensHost : IDisposable
     public T Screen<T>() => ActivatorUtilities.CreateInstance<T>(Scope.ServiceProvider);
 
     public T Get<T>() where T : notnull => Scope.ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>What the user does on the next form of type <typeparamref name="T"/> a screen opens.</summary>
+    public void Fills<T>(Action<T> fill) => FormDialogs.Fill(Services.GetRequiredService<IDialogService>(), fill);
 
     /// <summary>The lines the user types next.</summary>
     public void Types(params string[] lines) => _input = new StringReader(string.Join('\n', lines) + "\n");
