@@ -33,7 +33,10 @@ using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Infrastructure.Sync;
 using Valdarex.Ui.Core.ViewModels;
 using Valdarex.Ui.Core.Views.BillCounter;
+using Valdarex.Ui.Core.Views.Customers;
 using Valdarex.Ui.Core.Views.Dashboard;
+using Valdarex.Ui.Core.Views.Orders;
+using Valdarex.Ui.Core.Views.POS;
 using Valdarex.Ui.Core.Views.Reports;
 using Valdarex.Ui.Core.Views.Search;
 using Valdarex.Ui.Core.Views.Stock;
@@ -123,6 +126,7 @@ public sealed class StockScreensHost : IDisposable
 
         // The sales, shift and expense side, and what the dashboard and reports read.
         svc.AddScoped<ISaleRepository, SaleRepository>();
+        svc.AddScoped<ICustomerRepository, CustomerRepository>();
         svc.AddScoped<IExpenseRepository, ExpenseRepository>();
         svc.AddScoped<IExpenseCategoryRepository, ExpenseCategoryRepository>();
         svc.AddScoped<ICashWithdrawalRepository, CashWithdrawalRepository>();
@@ -164,6 +168,22 @@ public sealed class StockScreensHost : IDisposable
         svc.AddSingleton<ServerConnection>();
         svc.AddSingleton<SyncBackgroundService>();
         svc.AddSingleton<ISyncStatusSource, SyncStatusSource>();
+
+        // The point of sale's user state, one per process on the desktop, and its helpers.
+        svc.AddScoped<IProductGridArranger, ProductGridArranger>();
+        svc.AddSingleton<IPendingPaymentsMonitor, PendingPaymentsMonitor>();
+        svc.AddSingleton<ICartService, CartService>();
+        svc.AddSingleton<OrdersSwitch>();
+        svc.AddSingleton<IInventoryFlow, InventoryFlow>();
+        svc.AddTransient<CashWithdrawalFlow>();
+        svc.AddSingleton<ITicketPrinter, NoTicketPrinter>();
+        svc.AddSingleton<TicketPrinterSetting>();
+        svc.AddSingleton<ReceiptAutoPrint>();
+        svc.AddTransient<OrderActions>();
+        svc.AddTransient<PosOrdersDrawerViewModel>();
+        svc.AddTransient<PosViewModel>();
+        svc.AddTransient<OrdersViewModel>();
+        svc.AddTransient<CustomersViewModel>();
 
         // The screens the reports hub and the dashboard open, resolved by the navigation as WinUI's is.
         svc.AddTransient<DashboardViewModel>();
