@@ -67,6 +67,13 @@ public sealed partial class SegmentedSelector
         => ItemLabelConverter?.Convert(item, typeof(string), null, string.Empty) as string
            ?? item.ToString() ?? string.Empty;
 
+    /// <summary>Re-reads each segment's label through <see cref="ItemLabelConverter"/>, for labels that change while the items stay.</summary>
+    public void RefreshLabels()
+    {
+        foreach (var segment in Host.Children.OfType<ToggleButton>())
+            segment.Content = LabelOf(segment.Tag);
+    }
+
     /// <summary>Builds one equal-width segment per item.</summary>
     private void Rebuild()
     {
