@@ -55,8 +55,7 @@ public partial class SaveAsOrderDialogViewModel : ObservableObject, IDialogViewM
 
     public void Initialize(
         IReadOnlyList<Customer> customers, bool hasOpenShift,
-        Func<Task<Customer?>> requestNewCustomerAsync, bool canAddCustomer = true,
-        Guid? preferredCustomerId = null)
+        Func<Task<Customer?>> requestNewCustomerAsync, bool canAddCustomer = true, Guid? preferredCustomerId = null)
     {
         _requestNewCustomerAsync = requestNewCustomerAsync;
         CanAddCustomer = canAddCustomer;
