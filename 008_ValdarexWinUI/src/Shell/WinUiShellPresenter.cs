@@ -115,6 +115,18 @@ public sealed class WinUiShellPresenter : IShellPresenter
 
         CurrentWindow = next;
         _shellScope = scope;
+        // A window the user closes is no longer current, and its shell scope ends with it.
+        next.Closed += (_, _) =>
+        {
+            if (!ReferenceEquals(CurrentWindow, next))
+            {
+                return;
+            }
+
+            CurrentWindow = null;
+            _shellScope?.Dispose();
+            _shellScope = null;
+        };
         next.Activate();
 
         if (previous is not null && !ReferenceEquals(previous, next))
