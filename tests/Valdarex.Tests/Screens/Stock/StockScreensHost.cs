@@ -16,6 +16,7 @@ using Valdarex.Ui.Core.Infrastructure.Licensing;
 using Valdarex.Ui.Core.Infrastructure.Services;
 using Valdarex.POS;
 using Valdarex.POS.Abstractions;
+using Valdarex.POS.Services;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Printing;
@@ -28,6 +29,18 @@ using Valdarex.Purchasing.Entities;
 using Valdarex.Catalog.Entities;
 using Valdarex.Recipes;
 using Valdarex.Recipes.Abstractions;
+using Valdarex.Ui.Core.Formatting;
+using Valdarex.Ui.Core.Infrastructure.Sync;
+using Valdarex.Ui.Core.ViewModels;
+using Valdarex.Ui.Core.Views.BillCounter;
+using Valdarex.Ui.Core.Views.Customers;
+using Valdarex.Ui.Core.Views.Dashboard;
+using Valdarex.Ui.Core.Views.Orders;
+using Valdarex.Ui.Core.Views.POS;
+using Valdarex.Ui.Core.Views.Reports;
+using Valdarex.Ui.Core.Views.Search;
+using Valdarex.Ui.Core.Views.Stock;
+using Valdarex.WinUI.Navigation;
 
 namespace Valdarex.Tests.Screens.Stock;
 
@@ -58,9 +71,7 @@ public sealed class StockScreensHost : IDisposable
             opts => SqliteOptions.UseValdarexSqlite(opts, $"Data Source={Path.Combine(_dir, "valdarex.db")}"),
             ServiceLifetime.Scoped, ServiceLifetime.Scoped);
         svc.AddSingleton<IPasswordHasher, BcryptPasswordHasher>();
-        svc.AddScoped(sp => new LocalInstallService(sp.GetRequiredService<ValdarexDbContext>(),
-            sp.GetRequiredService<IPasswordHasher>(), new DeviceConfigService(Path.Combine(_dir, "device.json")),
-            new LocalTokenStore(Path.Combine(_dir, "session.json"))));
+        svc.AddScoped<LocalInstallService>();
 
         // As CoreServices registers them.
         svc.AddScoped<IAuditLogger, AuditLogger>();
@@ -113,24 +124,112 @@ public sealed class StockScreensHost : IDisposable
         svc.AddTransient<ProductCreator>();
         svc.AddTransient<NewProductFlow>();
 
+        // The sales, shift and expense side, and what the dashboard and reports read.
+        svc.AddScoped<ISaleRepository, SaleRepository>();
+        svc.AddScoped<ICustomerRepository, CustomerRepository>();
+        svc.AddScoped<IExpenseRepository, ExpenseRepository>();
+        svc.AddScoped<IExpenseCategoryRepository, ExpenseCategoryRepository>();
+        svc.AddScoped<ICashWithdrawalRepository, CashWithdrawalRepository>();
+        svc.AddScoped<ICancellationRepository, CancellationRepository>();
+        svc.AddScoped<IPaymentAccountRepository, PaymentAccountRepository>();
+        svc.AddScoped<INotificationMuteRepository, NotificationMuteRepository>();
+        svc.AddScoped<IStockProductionRepository, StockProductionRepository>();
+        svc.AddScoped<StockProductionService>();
+        svc.AddScoped<IStandardCostResolver, StandardCostResolver>();
+        svc.AddScoped<ISheetUnitCostsLoader, SheetUnitCostsLoader>();
+        svc.AddScoped<LotDateService>();
+        svc.AddScoped<ILotDateService, AuditingLotDateService>();
+        svc.AddScoped<IDeviceContext, SessionDeviceContext>();
+        svc.AddScoped<SaleService>();
+        svc.AddScoped<ISaleService, AuditingSaleService>();
+        svc.AddScoped<ShiftService>();
+        svc.AddScoped<IShiftService, AuditingShiftService>();
+        svc.AddScoped<ExpenseService>(sp => new ExpenseService(
+            sp.GetRequiredService<IExpenseRepository>(), sp.GetRequiredService<IExpenseCategoryRepository>(),
+            () => DateOnly.FromDateTime(LocalDay.Today)));
+        svc.AddScoped<IExpenseService, AuditingExpenseService>();
+        svc.AddScoped<FixedExpenseService>();
+        svc.AddScoped<IFixedExpenseService, AuditingFixedExpenseService>();
+        svc.AddScoped<CashWithdrawalService>();
+        svc.AddScoped<ICashWithdrawalService, AuditingCashWithdrawalService>();
+        svc.AddSingleton<IViewingLocationSource, ScopedViewingLocationSource>();
+        svc.AddSingleton<ViewingLocation>();
+        svc.AddSingleton<ReportsFilterMemory>();
+        svc.AddSingleton<IBillDenominationsSource, BillDenominationsSource>();
+        svc.AddSingleton<IPaymentQrPayloadBuilder, TransferQrPayloadBuilder>();
+        svc.AddSingleton<IPaymentQrPayloadBuilder, OnlinePaymentQrPayloadBuilder>();
+        svc.AddSingleton<ISearchHandoff, SearchHandoff>();
+        svc.AddSingleton<LocalTokenStore>(_ => new LocalTokenStore(Path.Combine(_dir, "session.json")));
+        svc.AddSingleton<DeviceConfigService>(_ => new DeviceConfigService(Path.Combine(_dir, "device.json")));
+        svc.AddSingleton<DeviceCredentialStore>();
+        svc.AddHttpClient("api");
+        svc.AddTransient<ServerEnrollmentClient>();
+        svc.AddSingleton<DeviceSyncAuth>();
+        svc.AddSingleton<ServerConnection>();
+        svc.AddSingleton<SyncBackgroundService>();
+        svc.AddSingleton<ISyncStatusSource, SyncStatusSource>();
+
+        // The point of sale's user state, one per process on the desktop, and its helpers.
+        svc.AddScoped<IProductGridArranger, ProductGridArranger>();
+        svc.AddSingleton<IPendingPaymentsMonitor, PendingPaymentsMonitor>();
+        svc.AddSingleton<ICartService, CartService>();
+        svc.AddSingleton<OrdersSwitch>();
+        svc.AddSingleton<IInventoryFlow, InventoryFlow>();
+        svc.AddTransient<CashWithdrawalFlow>();
+        svc.AddSingleton<ITicketPrinter, NoTicketPrinter>();
+        svc.AddSingleton<TicketPrinterSetting>();
+        svc.AddSingleton<ReceiptAutoPrint>();
+        svc.AddTransient<OrderActions>();
+        svc.AddTransient<PosOrdersDrawerViewModel>();
+        svc.AddTransient<PosViewModel>();
+        svc.AddTransient<OrdersViewModel>();
+        svc.AddTransient<CustomersViewModel>();
+
+        // The screens the reports hub and the dashboard open, resolved by the navigation as WinUI's is.
+        svc.AddTransient<DashboardViewModel>();
+        svc.AddTransient<ReportsHubViewModel>();
+        svc.AddTransient<AvailableProductsReport>();
+        svc.AddTransient<AvailableProductsViewModel>();
+        svc.AddTransient<ProductControlReport>();
+        svc.AddTransient<ProductControlViewModel>();
+        svc.AddTransient<LotDatesDialogViewModel>();
+        svc.AddTransient<SalesTallySheetReport>();
+        svc.AddTransient<SalesTallySheetViewModel>();
+        svc.AddTransient<SalesByProductReport>();
+        svc.AddTransient<SalesByProductViewModel>();
+        svc.AddTransient<SalesByDayViewModel>();
+        svc.AddTransient<SalesByHourViewModel>();
+        svc.AddTransient<InventoryValueViewModel>();
+        svc.AddTransient<PeriodResultViewModel>();
+        svc.AddTransient<BusinessGrowthViewModel>();
+        svc.AddTransient<SlowMovingViewModel>();
+        svc.AddTransient<WriteOffReportViewModel>();
+        svc.AddTransient<StockLookupViewModel>();
+
         // The licence services, with this test's files in place of the instance's.
         svc.AddSingleton<IMachineFingerprint, LinuxMachineFingerprint>();
         svc.AddSingleton<ILicenseValidator>(sp => new LicenseVerifier(
             sp.GetRequiredService<IMachineFingerprint>(), new FixedClock()));
+        svc.AddSingleton(new LocalLicenseStore(Path.Combine(_dir, "license.json")));
         svc.AddSingleton<ILicenseStateService>(sp => new LicenseStateService(
             sp.GetRequiredService<ILicenseValidator>(), sp.GetRequiredService<IMachineFingerprint>(),
-            new LocalLicenseStore(Path.Combine(_dir, "license.json")),
+            sp.GetRequiredService<LocalLicenseStore>(),
             () => sp.GetRequiredService<ISessionService>().OrganizationId));
         svc.AddSingleton<IFeatureService, LicenseBackedFeatureService>();
 
         // The stand-in shell's services.
         svc.AddSingleton(_ => new HeadlessTerminal(new DeferredReader(() => _input), Shown));
         svc.AddSingleton<ConsoleScreens>();
-        svc.AddSingleton<IDialogService, ConsoleDialogService>();
+        svc.AddSingleton(FormDialogs.Over);
+        svc.AddSingleton<IQrCodeService, TextQrCodeService>();
         svc.AddSingleton<ILocalizationService, KeyLocalizationService>();
         svc.AddSingleton<IPrintService, TextPrintService>();
         svc.AddSingleton<IFilePicker, ConsoleFilePicker>();
         svc.AddSingleton<IProductImageEncoder, SkiaProductImageEncoder>();
+        svc.AddSingleton<IUiDispatcher, InlineUiDispatcher>();
+        svc.AddSingleton<ISecretProtector>(new KeyFileSecretProtector(Path.Combine(_dir, "secret.key")));
+        svc.AddSingleton<IShellPresenter, NoWindows>();
+        svc.AddSingleton<INavigationService, ConsoleNavigation>();
         Services = svc.BuildServiceProvider();
     }
 
@@ -174,6 +273,9 @@ public sealed class StockScreensHost : IDisposable
 
     public T Get<T>() where T : notnull => Scope.ServiceProvider.GetRequiredService<T>();
 
+    /// <summary>What the user does on the next form of type <typeparamref name="T"/> a screen opens.</summary>
+    public void Fills<T>(Action<T> fill) => FormDialogs.Fill(Services.GetRequiredService<IDialogService>(), fill);
+
     /// <summary>The lines the user types next.</summary>
     public void Types(params string[] lines) => _input = new StringReader(string.Join('\n', lines) + "\n");
 
@@ -192,6 +294,14 @@ public sealed class StockScreensHost : IDisposable
         public void UpdateWithServerTime(DateTime serverTime) { }
         public void UpdateWithEventTime(DateTime eventTime) { }
         public bool IsClockAnomaly(TimeSpan? tolerance = null) => false;
+    }
+
+    /// <summary>The windows the stand-in shell would open; these tests stop before any opens.</summary>
+    private sealed class NoWindows : IShellPresenter
+    {
+        public void ShowShell() => throw new InvalidOperationException("No shell in these tests.");
+
+        public void ShowLogin() => throw new InvalidOperationException("No login window in these tests.");
     }
 
     private sealed class DeferredReader(Func<TextReader> current) : TextReader
