@@ -298,4 +298,27 @@ public sealed class CostSheetScreensTests : IDisposable
         Assert.Equal("Alquiler", copied.Description);
         Assert.Equal(300m, copied.TotalCost);
     }
+
+    [Fact]
+    public async Task An_archived_sheet_opened_from_the_archive_is_restored_from_its_editor()
+    {
+        var (bread, flour, _) = await BakeryAsync();
+        var original = await PublishedSheetAsync(bread, flour);
+        var list = List();
+        await list.InitializeAsync();
+        _host.Types("y");
+        await list.ArchiveSheetCommand.ExecuteAsync(Assert.Single(list.Rows));
+        list.SelectedFilter = list.FilterOptions.Single(f => f.Value == CostSheetsViewModel.FilterArchived);
+        await list.GoToPageCommand.ExecuteAsync(1);
+
+        await list.EditSheetCommand.ExecuteAsync(Assert.Single(list.Rows));
+        var editor = list.Editor!;
+        Assert.True(editor.IsArchived);
+        Assert.True(editor.RestoreCommand.CanExecute(null));
+        await editor.RestoreCommand.ExecuteAsync(null);
+
+        Assert.False(editor.IsArchived);
+        Assert.Equal("Str_CostSheet_Restored", editor.StatusMessage);
+        Assert.NotNull(await _host.Get<ICostSheetRepository>().GetByIdAsync(original.Id));
+    }
 }
