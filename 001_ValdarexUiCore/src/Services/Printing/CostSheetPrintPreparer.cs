@@ -124,7 +124,7 @@ public sealed class CostSheetPrintPreparer
     public async Task MarkPrintedAsync(Guid sheetId, DateTime nowUtc, CancellationToken ct = default)
     {
         var sheet = await costSheets.GetByIdAsync(sheetId, ct);
-        if (sheet is null || sheet.Status != CostSheetStatus.Draft)
+        if (sheet is null || sheet.Status != CostSheetStatus.Published)
         {
             return;
         }
