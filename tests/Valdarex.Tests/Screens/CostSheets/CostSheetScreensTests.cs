@@ -250,6 +250,7 @@ public sealed class CostSheetScreensTests : IDisposable
         Assert.Contains(editor.ToComplete, m => m.Text == "Str_CostSheet_Missing_Quantity");
         Assert.Null(await sheets.GetCurrentByProductAsync(bread.Id));
         Assert.True(editor.IsDraft);
+        await editor.WhenSavedAsync();
     }
 
     [Fact]
@@ -264,6 +265,8 @@ public sealed class CostSheetScreensTests : IDisposable
         Assert.Equal(breadSheet.Id, own.ComponentSheetId);
         Assert.Equal("Str_CostSheet_ComponentCycle", own.DisabledReason);
         list.Editor.CloseCommand.Execute(null);
+        // Closing reloads the list; the next screen waits for that load on the shared context.
+        await list.GoToPageCommand.ExecuteAsync(1);
 
         var sandwich = new Product { OrganizationId = bread.OrganizationId, Name = "Bocadillo" };
         await _host.Get<IProductRepository>().SaveAsync(sandwich);
@@ -274,6 +277,7 @@ public sealed class CostSheetScreensTests : IDisposable
         await editor.WhenIdleAsync();
         var component = editor.RecipeRows.Single(r => r.IsComponent);
         Assert.Equal(breadSheet.Id, component.ComponentSheetId);
+        await editor.WhenSavedAsync();
     }
 
     [Fact]
@@ -297,6 +301,7 @@ public sealed class CostSheetScreensTests : IDisposable
         var copied = Assert.Single(editor.ExpenseRows);
         Assert.Equal("Alquiler", copied.Description);
         Assert.Equal(300m, copied.TotalCost);
+        await editor.WhenSavedAsync();
     }
 
     [Fact]
@@ -320,5 +325,25 @@ public sealed class CostSheetScreensTests : IDisposable
         Assert.False(editor.IsArchived);
         Assert.Equal("Str_CostSheet_Restored", editor.StatusMessage);
         Assert.NotNull(await _host.Get<ICostSheetRepository>().GetByIdAsync(original.Id));
+    }
+
+    [Fact]
+    public async Task The_editor_prints_the_sheet_it_shows_and_a_published_version_records_the_print()
+    {
+        var (bread, flour, _) = await BakeryAsync();
+        var original = await PublishedSheetAsync(bread, flour);
+        var list = List();
+        await list.InitializeAsync();
+        await list.EditSheetCommand.ExecuteAsync(Assert.Single(list.Rows));
+        var editor = list.Editor!;
+        Assert.Equal(original.Id, editor.OpenSheetId);
+
+        _host.Types("y", "y");
+        await editor.PrintCommand.ExecuteAsync(null);
+
+        var printed = _host.Shown.ToString();
+        Assert.Contains("---- print: Str_CostSheet_DialogTitle ----", printed);
+        Assert.Contains("Harina", printed[printed.LastIndexOf("---- print:", StringComparison.Ordinal)..]);
+        Assert.NotNull((await _host.Get<ICostSheetRepository>().GetByIdAsync(original.Id))!.LastPrintedAt);
     }
 }
