@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
 using Valdarex.Inventory.Abstractions;
+using Valdarex.Recipes;
 using Valdarex.Recipes.Abstractions;
 using Valdarex.Recipes.Entities;
 using Valdarex.Recipes.Enums;
@@ -345,5 +346,24 @@ public sealed class CostSheetScreensTests : IDisposable
         Assert.Contains("---- print: Str_CostSheet_DialogTitle ----", printed);
         Assert.Contains("Harina", printed[printed.LastIndexOf("---- print:", StringComparison.Ordinal)..]);
         Assert.NotNull((await _host.Get<ICostSheetRepository>().GetByIdAsync(original.Id))!.LastPrintedAt);
+    }
+
+    [Fact]
+    public async Task The_list_discards_a_published_sheets_pending_draft_and_keeps_the_version()
+    {
+        var (bread, flour, _) = await BakeryAsync();
+        var original = await PublishedSheetAsync(bread, flour);
+        var sheets = _host.Get<ICostSheetRepository>();
+        await sheets.SaveAsync(CostSheetVersioning.StartDraft(original));
+        var list = List();
+        await list.InitializeAsync();
+        var row = Assert.Single(list.Rows);
+        Assert.True(row.ShowDiscardDraft);
+
+        _host.Types("y");
+        await list.DiscardDraftCommand.ExecuteAsync(row);
+        Assert.Null(await sheets.GetDraftAsync(null, original.Id));
+        Assert.False(Assert.Single(list.Rows).ShowDiscardDraft);
+        Assert.True((await sheets.GetByIdAsync(original.Id)) is { IsCurrent: true });
     }
 }
