@@ -51,6 +51,8 @@ namespace Valdarex.Ui.Core.Views.Orders
         /// </summary>
         private Guid? _customerFilterId;
 
+        public bool HasCustomerFilter => _customerFilterId is not null;
+
         [ObservableProperty]
         private string _customerFilterName = null!;
 
