@@ -39,7 +39,6 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
     private readonly ISyncStatusSource _syncStatus;
     private readonly IUiDispatcher _ui;
     private readonly ViewingLocation? _locations;
-    private readonly CashWithdrawalFlow? _withdrawalFlow;
     private readonly SerialReload _loads = new();
     private Action? _placeHandler;
     private bool _closed;
@@ -77,8 +76,6 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(OpenShiftCommand))]
     [NotifyCanExecuteChangedFor(nameof(CloseShiftCommand))]
-    [NotifyPropertyChangedFor(nameof(CanWithdrawCash))]
-    [NotifyCanExecuteChangedFor(nameof(WithdrawCashCommand))]
     private bool _hasActiveShift;
     [ObservableProperty] private string _shiftOpenedAtText;
     [ObservableProperty] private string _shiftErrorMessage;
@@ -100,8 +97,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
         ILocalizationService loc,
         ISyncStatusSource syncStatus,
         IUiDispatcher ui,
-        ViewingLocation? locations = null,
-        CashWithdrawalFlow? withdrawalFlow = null)
+        ViewingLocation? locations = null)
     {
         _saleRepo = saleRepo;
         _shiftRepo = shiftRepo;
@@ -120,7 +116,6 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
         _syncStatus = syncStatus;
         _ui = ui;
         _locations = locations;
-        _withdrawalFlow = withdrawalFlow;
         _variant = RoleResolver.Variant(_session);
         _title = string.Empty;
         _roleLabel = string.Empty;
@@ -565,24 +560,6 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
     }
 
     private bool CanCloseShift() => HasActiveShift && CanCloseShiftsHere;
-
-    public bool CanWithdrawCash => HasActiveShift && _withdrawalFlow is not null && _session.Can("shifts.withdraw");
-
-    // The cashier's withdraw/deposit button: the same flow as the POS, then the cards reload
-    // (cash in the drawer changes); a failed movement says why, a cancel says nothing.
-    [RelayCommand(CanExecute = nameof(CanWithdrawCash))]
-    private async Task WithdrawCash()
-    {
-        using var _ = await EnterShiftActionAsync();
-        if (_activeShift is null || _withdrawalFlow is null) return;
-
-        ShiftErrorMessage = string.Empty;
-        var result = await _withdrawalFlow.RunAsync(_activeShift);
-        if (result.Done)
-            await InitializeAsync();
-        else
-            ShiftErrorMessage = result.Error;
-    }
 
     [RelayCommand]
     private async Task OpenShiftForRegister(RegisterRow row)
