@@ -201,32 +201,52 @@ public partial class ExpenseDialogViewModel : ObservableObject, IDialogViewModel
     }
 
     /// <summary>
-    /// Fills the pickers (the base currency first chosen) and, when editing, the expense's own
-    /// values; the snapshot taken last is what HasUnsavedChanges compares against.
+    /// Fills the choices and the fields: a new expense starts today, on the base currency, the
+    /// first category and a day cover; an edited one shows its own values, and its structure
+    /// (cover and repetition) stays as it is. The snapshot taken last is what unsaved changes are
+    /// measured against.
     /// </summary>
     public void Initialize(IReadOnlyList<Currency> currencies, IReadOnlyList<ExpenseCategory> categories, Expense? editing = null)
     {
         Currencies.Clear();
-        foreach (var c in currencies.OrderBy(c => c.Order))
-            Currencies.Add(c);
+        foreach (var currency in currencies.OrderBy(c => c.Order))
+            Currencies.Add(currency);
         Categories.Clear();
-        foreach (var c in categories)
-            Categories.Add(c);
+        foreach (var category in categories)
+            Categories.Add(category);
+        Covers.Clear();
+        Covers.Add(new ExpenseCoverChoice(ExpensePeriod.Day, loc.Get("Str_Expenses_CoverDay")));
+        Covers.Add(new ExpenseCoverChoice(ExpensePeriod.Month, loc.Get("Str_Expenses_CoverMonth")));
 
         IsEditing = editing is not null;
-        if (editing is not null)
+        if (editing is null)
+        {
+            SelectedCurrency = Currencies.FirstOrDefault(c => c.IsBase) ?? Currencies.FirstOrDefault();
+            SelectedCategory = Categories.FirstOrDefault();
+            SelectedCover = Covers[0];
+            Day = LocalDay.Today;
+        }
+        else
         {
             Description = editing.Description;
             Amount = editing.Amount;
+            SelectedCurrency = Currencies.FirstOrDefault(c => c.Id == editing.CurrencyId);
+            SelectedCategory = Categories.FirstOrDefault(c => c.Id == editing.CategoryId);
+            SelectedCover = Covers.FirstOrDefault(c => c.Period == editing.Period);
             Day = editing.Date.ToDateTime(TimeOnly.MinValue);
-            Month = new MonthYearPicker(editing.Date, null, 10, 10);
+            Month.Set(editing.Date);
             Repeats = editing.IsFixed;
+            if (RecurrenceRule.TryParse(editing.Recurrence, out var rule))
+                SelectedRecurrence = Recurrences.FirstOrDefault(r => r.Rule == rule) ?? SelectedRecurrence;
+            NoEnd = editing.FixedUntil is null;
+            if (editing.FixedUntil is { } until)
+            {
+                Until.Set(until);
+                UntilDay = until.ToDateTime(TimeOnly.MinValue);
+            }
         }
 
-        SelectedCurrency = Currencies.FirstOrDefault(c => c.Id == editing?.CurrencyId)
-            ?? Currencies.FirstOrDefault(c => c.IsBase) ?? Currencies.FirstOrDefault();
-        SelectedCategory = Categories.FirstOrDefault(c => c.Id == editing?.CategoryId) ?? Categories.FirstOrDefault();
-        OnSelectedCoverChanged(SelectedCover);
+        Notify();
         _snapshot = CurrentSnapshot();
     }
 

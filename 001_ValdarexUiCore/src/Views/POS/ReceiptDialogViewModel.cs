@@ -25,6 +25,14 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
     [ObservableProperty] private decimal _total;
     [ObservableProperty] private decimal _change;
 
+    /// <summary>True when the sale was rung up at stock cost.</summary>
+    [ObservableProperty] private bool _isAtCost;
+
+    /// <summary>Whether the sale may still be cancelled from the receipt; the host decides it.</summary>
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(CancelSaleCommand))]
+    private bool _canCancel;
+
     public event System.Action<bool>? RequestClose;
 
     public ReceiptDialogViewModel(IPrintService printService, ILocalizationService loc)
@@ -61,14 +69,8 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
     /// <summary>Supplies the delegate the confirm action runs for a payment row.</summary>
     public Func<Guid, Task>? ConfirmPaymentHandler { get; set; }
 
-    /// <summary>Supplies the delegate the cancel action runs for the sale.</summary>
+    /// <summary>Supplies the delegate the cancel action runs for the whole sale.</summary>
     public Func<Task>? CancelHandler { get; set; }
-
-    /// <summary>Whether the sale can be cancelled from the receipt; the caller decides.</summary>
-    [ObservableProperty] private bool _canCancel;
-
-    /// <summary>The sale was made at cost: the printed receipt says so under the total.</summary>
-    public bool AtCost { get; private set; }
 
     public void Initialize(
         string businessName,
@@ -89,7 +91,7 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
         BaseCurrencyCode = baseCurrencyCode;
         Total = total;
         Change = change;
-        AtCost = atCost;
+        IsAtCost = atCost;
         Items.Clear();
         foreach (var item in items)
             Items.Add(item);
@@ -104,7 +106,7 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
     {
         var document = SaleReceiptPrintDocumentBuilder.Build(
             BusinessName, SaleNumber, DateText, CashierName, BaseCurrencyCode,
-            Items, Payments, Total, Change, HasChange, _loc, AtCost);
+            Items, Payments, Total, Change, HasChange, _loc);
         _printService.Print(document, _loc.Get("Str_POS_ReceiptTitle"));
     }
 
@@ -115,12 +117,8 @@ public partial class ReceiptDialogViewModel : ObservableObject, IDialogViewModel
         await ConfirmPaymentHandler(line.PaymentId);
     }
 
-    [RelayCommand]
-    private async Task Cancel()
-    {
-        if (!CanCancel || CancelHandler is null) return;
-        await CancelHandler();
-    }
+    [RelayCommand(CanExecute = nameof(CanCancel))]
+    private Task CancelSale() => CancelHandler?.Invoke() ?? Task.CompletedTask;
 
     [RelayCommand]
     private void Close() => RequestClose?.Invoke(true);
