@@ -301,19 +301,19 @@ namespace Valdarex.WinUI.Views
             NavigateToReportsCommand.NotifyCanExecuteChanged();
             NavigateToCashRegistersCommand.NotifyCanExecuteChanged();
             NavigateToUsersCommand.NotifyCanExecuteChanged();
-            // Several cards share the Pos link; each one is checked and given its command
+            // Several cards share the Sales link; each one is checked and given its command
             // separately.
-            LinkCard(LastSaleCard, DashboardLink.Pos);
-            LinkCard(CancelledCard, DashboardLink.Pos);
-            LinkCard(ManagerKpiSales, DashboardLink.Pos);
-            LinkCard(ManagerKpiRevenue, DashboardLink.Pos);
+            LinkCard(LastSaleCard, DashboardLink.Sales);
+            LinkCard(CancelledCard, DashboardLink.Sales);
+            LinkCard(ManagerKpiSales, DashboardLink.Sales);
+            LinkCard(ManagerKpiRevenue, DashboardLink.Sales);
             LinkCard(ManagerKpiLowStock, DashboardLink.LowStock);
-            LinkCard(ManagerKpiProfit, DashboardLink.Pos);
-            LinkCard(ManagerKpiShifts, DashboardLink.ShiftHistory);
-            LinkCard(AdminKpiSales, DashboardLink.Pos);
-            LinkCard(AdminKpiRevenue, DashboardLink.Pos);
+            LinkCard(ManagerKpiProfit, DashboardLink.Sales);
+            LinkCard(ManagerKpiShifts, DashboardLink.Shifts);
+            LinkCard(AdminKpiSales, DashboardLink.Sales);
+            LinkCard(AdminKpiRevenue, DashboardLink.Sales);
             LinkCard(AdminKpiLowStock, DashboardLink.LowStock);
-            LinkCard(AdminKpiProfit, DashboardLink.Pos);
+            LinkCard(AdminKpiProfit, DashboardLink.Sales);
             LinkCard(AdminKpiDevices, DashboardLink.Devices);
             LinkCard(AdminKpiLicense, DashboardLink.License);
 
@@ -351,8 +351,8 @@ namespace Valdarex.WinUI.Views
         public static Brush SyncToneBrush(SyncCardTone tone) =>
             tone switch
             {
-                SyncCardTone.Synced => (Brush)Application.Current.Resources["SuccessBrush"],
-                SyncCardTone.Attention => (Brush)Application.Current.Resources["DangerBrush"],
+                SyncCardTone.Good => (Brush)Application.Current.Resources["SuccessBrush"],
+                SyncCardTone.Bad => (Brush)Application.Current.Resources["DangerBrush"],
                 _ => (Brush)Application.Current.Resources["TextMutedBrush"]
             };
 

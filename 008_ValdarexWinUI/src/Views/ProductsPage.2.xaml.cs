@@ -79,7 +79,7 @@ public sealed partial class ProductsPage : ViewModelPage
             StockText.Foreground = StockNumberBrush(row.Stock, row.IsLow);
             StockText.Text = StockNumberText(row.Stock);
             ReorderBadge.Visibility = VisibilityHelpers.BoolToVisibility(row.CanReorder);
-            PackOfBadge.Visibility = VisibilityHelpers.StringToVisibility(row.PackOfLabel);
+            PackOfBadge.Visibility = VisibilityHelpers.StringToVisibility(row.PackOf);
         }
     }
 }

@@ -374,14 +374,14 @@ public sealed partial class ProductsPage : ViewModelPage
     public static string FormatMovementNumber(decimal value)
         => CatalogTextFormat.Quantity(value, CultureInfo.CurrentCulture);
 
-    /// <summary>A pill chip's colours per movement type — success for a purchase,
-    /// warning for a loss, danger for a waste, primary for the rest.</summary>
+    /// <summary>A pill chip's colours per movement type — success for an entry,
+    /// warning for a correction, danger for a write-off, primary for the rest.</summary>
     public static Microsoft.UI.Xaml.Media.Brush MovementChipBackground(Inventory.Enums.LotMovementType type)
         => ThemeBrush(type switch
         {
-            Inventory.Enums.LotMovementType.Purchase => "SuccessLightBrush",
-            Inventory.Enums.LotMovementType.Loss => "WarningLightBrush",
-            Inventory.Enums.LotMovementType.Waste => "DangerLightBrush",
+            Inventory.Enums.LotMovementType.Entry => "SuccessLightBrush",
+            Inventory.Enums.LotMovementType.Correction => "WarningLightBrush",
+            Inventory.Enums.LotMovementType.WriteOff => "DangerLightBrush",
             _ => "PrimaryLightBrush",
         });
 
@@ -392,9 +392,9 @@ public sealed partial class ProductsPage : ViewModelPage
     public static Microsoft.UI.Xaml.Media.Brush MovementChipForeground(Inventory.Enums.LotMovementType type)
         => ThemeBrush(type switch
         {
-            Inventory.Enums.LotMovementType.Purchase => "SuccessDarkBrush",
-            Inventory.Enums.LotMovementType.Loss => "WarningDarkBrush",
-            Inventory.Enums.LotMovementType.Waste => "DangerDarkBrush",
+            Inventory.Enums.LotMovementType.Entry => "SuccessDarkBrush",
+            Inventory.Enums.LotMovementType.Correction => "WarningDarkBrush",
+            Inventory.Enums.LotMovementType.WriteOff => "DangerDarkBrush",
             _ => "PrimaryBrush",
         });
 

@@ -76,6 +76,8 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(OpenShiftCommand))]
     [NotifyCanExecuteChangedFor(nameof(CloseShiftCommand))]
+    [NotifyPropertyChangedFor(nameof(CanWithdrawCash))]
+    [NotifyCanExecuteChangedFor(nameof(WithdrawCashCommand))]
     private bool _hasActiveShift;
     [ObservableProperty] private string _shiftOpenedAtText;
     [ObservableProperty] private string _shiftErrorMessage;
@@ -97,8 +99,10 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
         ILocalizationService loc,
         ISyncStatusSource syncStatus,
         IUiDispatcher ui,
-        ViewingLocation? locations = null)
+        ViewingLocation? locations = null,
+        CashWithdrawalFlow? withdrawalFlow = null)
     {
+        _withdrawalFlow = withdrawalFlow;
         _saleRepo = saleRepo;
         _shiftRepo = shiftRepo;
         _currentRegister = currentRegister;
@@ -560,6 +564,26 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
     }
 
     private bool CanCloseShift() => HasActiveShift && CanCloseShiftsHere;
+
+    private readonly CashWithdrawalFlow? _withdrawalFlow;
+
+    public bool CanWithdrawCash => HasActiveShift && _withdrawalFlow is not null && _session.Can("shifts.withdraw");
+
+    /// <summary>
+    /// Runs the cash withdrawal or deposit flow against the open shift, as the POS does; a done
+    /// movement reloads the cards, a failed one says why.
+    /// </summary>
+    [RelayCommand(CanExecute = nameof(CanWithdrawCash))]
+    private async Task WithdrawCash()
+    {
+        if (_activeShift is null || _withdrawalFlow is null) return;
+        ShiftErrorMessage = string.Empty;
+        var result = await _withdrawalFlow.RunAsync(_activeShift);
+        if (result.Done)
+            await InitializeAsync();
+        else
+            ShiftErrorMessage = result.Error;
+    }
 
     [RelayCommand]
     private async Task OpenShiftForRegister(RegisterRow row)
