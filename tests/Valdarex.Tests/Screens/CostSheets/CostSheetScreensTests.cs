@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
 using Valdarex.Inventory.Abstractions;
+using Valdarex.Recipes;
 using Valdarex.Recipes.Abstractions;
 using Valdarex.Recipes.Entities;
 using Valdarex.Recipes.Enums;
@@ -250,6 +251,7 @@ public sealed class CostSheetScreensTests : IDisposable
         Assert.Contains(editor.ToComplete, m => m.Text == "Str_CostSheet_Missing_Quantity");
         Assert.Null(await sheets.GetCurrentByProductAsync(bread.Id));
         Assert.True(editor.IsDraft);
+        await editor.WhenSavedAsync();
     }
 
     [Fact]
@@ -264,6 +266,8 @@ public sealed class CostSheetScreensTests : IDisposable
         Assert.Equal(breadSheet.Id, own.ComponentSheetId);
         Assert.Equal("Str_CostSheet_ComponentCycle", own.DisabledReason);
         list.Editor.CloseCommand.Execute(null);
+        // Closing reloads the list; the next screen waits for that load on the shared context.
+        await list.GoToPageCommand.ExecuteAsync(1);
 
         var sandwich = new Product { OrganizationId = bread.OrganizationId, Name = "Bocadillo" };
         await _host.Get<IProductRepository>().SaveAsync(sandwich);
@@ -274,6 +278,7 @@ public sealed class CostSheetScreensTests : IDisposable
         await editor.WhenIdleAsync();
         var component = editor.RecipeRows.Single(r => r.IsComponent);
         Assert.Equal(breadSheet.Id, component.ComponentSheetId);
+        await editor.WhenSavedAsync();
     }
 
     [Fact]
@@ -297,5 +302,68 @@ public sealed class CostSheetScreensTests : IDisposable
         var copied = Assert.Single(editor.ExpenseRows);
         Assert.Equal("Alquiler", copied.Description);
         Assert.Equal(300m, copied.TotalCost);
+        await editor.WhenSavedAsync();
+    }
+
+    [Fact]
+    public async Task An_archived_sheet_opened_from_the_archive_is_restored_from_its_editor()
+    {
+        var (bread, flour, _) = await BakeryAsync();
+        var original = await PublishedSheetAsync(bread, flour);
+        var list = List();
+        await list.InitializeAsync();
+        _host.Types("y");
+        await list.ArchiveSheetCommand.ExecuteAsync(Assert.Single(list.Rows));
+        list.SelectedFilter = list.FilterOptions.Single(f => f.Value == CostSheetsViewModel.FilterArchived);
+        await list.GoToPageCommand.ExecuteAsync(1);
+
+        await list.EditSheetCommand.ExecuteAsync(Assert.Single(list.Rows));
+        var editor = list.Editor!;
+        Assert.True(editor.IsArchived);
+        Assert.True(editor.RestoreCommand.CanExecute(null));
+        await editor.RestoreCommand.ExecuteAsync(null);
+
+        Assert.False(editor.IsArchived);
+        Assert.Equal("Str_CostSheet_Restored", editor.StatusMessage);
+        Assert.NotNull(await _host.Get<ICostSheetRepository>().GetByIdAsync(original.Id));
+    }
+
+    [Fact]
+    public async Task The_editor_prints_the_sheet_it_shows_and_a_published_version_records_the_print()
+    {
+        var (bread, flour, _) = await BakeryAsync();
+        var original = await PublishedSheetAsync(bread, flour);
+        var list = List();
+        await list.InitializeAsync();
+        await list.EditSheetCommand.ExecuteAsync(Assert.Single(list.Rows));
+        var editor = list.Editor!;
+        Assert.Equal(original.Id, editor.OpenSheetId);
+
+        _host.Types("y", "y");
+        await editor.PrintCommand.ExecuteAsync(null);
+
+        var printed = _host.Shown.ToString();
+        Assert.Contains("---- print: Str_CostSheet_DialogTitle ----", printed);
+        Assert.Contains("Harina", printed[printed.LastIndexOf("---- print:", StringComparison.Ordinal)..]);
+        Assert.NotNull((await _host.Get<ICostSheetRepository>().GetByIdAsync(original.Id))!.LastPrintedAt);
+    }
+
+    [Fact]
+    public async Task The_list_discards_a_published_sheets_pending_draft_and_keeps_the_version()
+    {
+        var (bread, flour, _) = await BakeryAsync();
+        var original = await PublishedSheetAsync(bread, flour);
+        var sheets = _host.Get<ICostSheetRepository>();
+        await sheets.SaveAsync(CostSheetVersioning.StartDraft(original));
+        var list = List();
+        await list.InitializeAsync();
+        var row = Assert.Single(list.Rows);
+        Assert.True(row.ShowDiscardDraft);
+
+        _host.Types("y");
+        await list.DiscardDraftCommand.ExecuteAsync(row);
+        Assert.Null(await sheets.GetDraftAsync(null, original.Id));
+        Assert.False(Assert.Single(list.Rows).ShowDiscardDraft);
+        Assert.True((await sheets.GetByIdAsync(original.Id)) is { IsCurrent: true });
     }
 }
