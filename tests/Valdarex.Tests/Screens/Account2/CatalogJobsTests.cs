@@ -1,0 +1,107 @@
+using Valdarex.Catalog.Abstractions;
+using Valdarex.Catalog.Entities;
+using Valdarex.Tests.Screens.Account;
+using Valdarex.Ui.Core.Localization;
+using Valdarex.Ui.Core.Views.AuditLog;
+using Valdarex.Ui.Core.Views.Products;
+using Valdarex.Ui.Core.Views.Search;
+using Xunit;
+
+namespace Valdarex.Tests.Screens.Account2;
+
+/// <summary>The product catalog's jobs (J47, J49) and the audit log that records them (J78), the owner signed in.</summary>
+[Collection(AccountCollection.Name)]
+public class CatalogJobsTests
+{
+    [Fact]
+    public async Task A_product_is_deactivated_on_confirmation_and_deleted_and_the_audit_log_lists_both()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var name = "Ron " + Guid.NewGuid().ToString("N")[..6];
+        var product = new Product { OrganizationId = app.OrganizationId, Name = name };
+        await app.Get<IProductRepository>().SaveAsync(product);
+        var catalog = await OpenCatalogAsync(app, name);
+
+        app.Types("n");
+        await catalog.ToggleActiveCommand.ExecuteAsync(Assert.Single(catalog.Products));
+        app.Types("y");
+        await catalog.ToggleActiveCommand.ExecuteAsync(Assert.Single(catalog.Products));
+        Assert.False((await Reread(app, product.Id))!.Active);
+
+        await catalog.DeleteProductCommand.ExecuteAsync(Assert.Single(catalog.Products));
+        Assert.Empty(catalog.Products);
+        Assert.Null(await Reread(app, product.Id));
+
+        var log = app.Get<AuditLogViewModel>();
+        await log.InitializeAsync();
+        log.SelectedSort = log.SortOptions.First(o => o.Value == "createdAt" && o.Descending);
+        await WaitAsync(() => log.Rows.Count(r => r.EntityId == product.Id) == 2);
+        var path = Path.Combine(Path.GetTempPath(), $"audit-{Guid.NewGuid():N}.csv");
+        app.Types(path);
+        await log.ExportCsvCommand.ExecuteAsync(null);
+        try
+        {
+            var deleted = string.Format(System.Globalization.CultureInfo.CurrentCulture,
+                app.Get<ILocalizationService>().Get("Str_Audit_ProductDeleted"), name);
+            Assert.Contains(deleted, File.ReadAllText(path));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public async Task A_product_that_owns_packs_is_not_deleted()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var name = "Cerveza " + Guid.NewGuid().ToString("N")[..6];
+        var unit = new Product { OrganizationId = app.OrganizationId, Name = name, TracksStock = true };
+        await app.Get<IProductRepository>().SaveAsync(unit);
+        await app.Get<IProductRepository>().SaveAsync(new Product
+        {
+            OrganizationId = app.OrganizationId, Name = "Caja " + name, PackOfProductId = unit.Id, UnitsPerPack = 24m,
+        });
+        var catalog = await OpenCatalogAsync(app, name[^6..]);
+
+        await catalog.DeleteProductCommand.ExecuteAsync(catalog.Products.Single(r => r.Product.Id == unit.Id));
+
+        Assert.NotNull(await Reread(app, unit.Id));
+        Assert.Contains(app.Get<ILocalizationService>().Get("Str_Product_PackDeleteBlockedTitle"), app.Shown.ToString());
+    }
+
+    [Fact]
+    public async Task Adjusting_the_stock_of_a_product_without_lots_says_there_is_none_to_adjust()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var name = "Harina " + Guid.NewGuid().ToString("N")[..6];
+        await app.Get<IProductRepository>().SaveAsync(new Product { OrganizationId = app.OrganizationId, Name = name, TracksStock = true });
+        var catalog = await OpenCatalogAsync(app, name);
+
+        await catalog.AdjustStockCommand.ExecuteAsync(Assert.Single(catalog.Products));
+
+        Assert.Contains(app.Get<ILocalizationService>().Get("Str_Inventory_NoLots"), app.Shown.ToString());
+    }
+
+    /// <summary>The catalog as the title bar's search opens it for <paramref name="text"/>.</summary>
+    internal static async Task<ProductsViewModel> OpenCatalogAsync(OwnerShell app, string text)
+    {
+        app.Get<ISearchHandoff>().Leave(new SearchRequest(SearchTarget.Catalog, null, text));
+        var catalog = app.Get<ProductsViewModel>();
+        await catalog.InitializeAsync();
+        return catalog;
+    }
+
+    private static async Task<Product?> Reread(OwnerShell app, Guid id)
+    {
+        using var scope = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(app.Services);
+        return await Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions
+            .GetRequiredService<IProductRepository>(scope.ServiceProvider).GetByIdAsync(id);
+    }
+
+    private static async Task WaitAsync(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+}

@@ -1,0 +1,153 @@
+using System.Globalization;
+using Microsoft.Extensions.DependencyInjection;
+using Valdarex.Catalog.Abstractions;
+using Valdarex.Catalog.Entities;
+using Valdarex.HeadlessShell;
+using Valdarex.Inventory.Abstractions;
+using Valdarex.Inventory.Entities;
+using Valdarex.Inventory.Enums;
+using Valdarex.Tests.Screens.Account;
+using Valdarex.Ui.Core.Localization;
+using Valdarex.Ui.Core.Services;
+using Valdarex.Ui.Core.Services.Notifications;
+using Valdarex.Ui.Core.Shell;
+using Valdarex.Ui.Core.Views.BillCounter;
+using Valdarex.Ui.Core.Views.Nomenclators;
+using Valdarex.Ui.Core.Views.POS;
+using Xunit;
+
+namespace Valdarex.Tests.Screens.Account2;
+
+/// <summary>The shell's own jobs (J8, J10, J11, J12, J15) over the program's container, the owner signed in.</summary>
+[Collection(AccountCollection.Name)]
+public class ShellJobsTests
+{
+    [Fact]
+    public async Task Signing_out_asks_about_the_cart_then_empties_it_ends_the_session_and_opens_login()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var shell = app.Get<ShellViewModel>();
+        var cart = app.Get<ICartService>();
+        cart.Items.Add(new CartItem("Café", 1m, 10m, "CUP"));
+
+        app.Types("n");
+        await shell.LogoutCommand.ExecuteAsync(null);
+        Assert.True(app.Session.IsAuthenticated);
+        Assert.Single(cart.Items);
+
+        app.Types("y");
+        await shell.LogoutCommand.ExecuteAsync(null);
+        Assert.False(app.Session.IsAuthenticated);
+        Assert.Empty(cart.Items);
+        Assert.Equal(ConsoleStartupScreens.Login, app.Get<ConsoleScreens>().CurrentName);
+    }
+
+    [Fact]
+    public async Task A_product_that_falls_to_its_minimum_rings_the_bell_and_opening_it_shows_the_catalog()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var shell = app.Get<ShellViewModel>();
+        shell.Initialize();
+        await shell.RefreshNotificationsCommand.ExecuteAsync(null);
+        var before = shell.Notifications.FirstOrDefault(n => n.SourceKey == StockNotificationSource.LowKey)?.Detail;
+
+        await StockAsync(app, "Azúcar " + Guid.NewGuid().ToString("N")[..6], minStock: 5m, quantity: 2m);
+        await shell.RefreshNotificationsCommand.ExecuteAsync(null);
+
+        var low = Assert.Single(shell.Notifications, n => n.SourceKey == StockNotificationSource.LowKey);
+        Assert.NotEqual(before, low.Detail);
+        Assert.Equal(shell.Notifications.Count, shell.NotificationCount);
+        shell.OpenNotificationCommand.Execute(low);
+        Assert.Equal(nameof(Valdarex.Ui.Core.Views.Products.ProductCatalogViewModel), app.Get<ConsoleScreens>().CurrentName);
+    }
+
+    [Fact]
+    public async Task The_rates_drawer_refuses_a_rate_that_is_no_positive_number_and_keeps_a_new_one_the_chip_shows()
+    {
+        using var app = await OwnerShell.StartAsync();
+        // As the dialog service opens it from the rate chip.
+        var drawer = ActivatorUtilities.CreateInstance<ExchangeRatesDrawerViewModel>(app.Get<IServiceProvider>());
+        await drawer.InitializeAsync();
+        var usd = Assert.Single(drawer.Rows);
+
+        usd.RateInput = "0";
+        await drawer.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal(app.Get<ILocalizationService>().Get("Str_Rates_InvalidRate"), drawer.ErrorMessage);
+
+        var rate = 300 + Random.Shared.Next(200);
+        usd.RateInput = rate.ToString(CultureInfo.CurrentCulture);
+        bool? closed = null;
+        drawer.RequestClose += ok => closed = ok;
+        await drawer.ConfirmCommand.ExecuteAsync(null);
+
+        Assert.True(closed);
+        var shell = app.Get<ShellViewModel>();
+        await shell.RefreshRateChipAsync();
+        Assert.Equal($"1 USD = {rate} CUP", shell.RateChipText);
+    }
+
+    [Fact]
+    public async Task The_bill_counter_counts_the_businesss_own_denominations()
+    {
+        using var app = await OwnerShell.StartAsync();
+        await app.Get<ISettingsRepository>().SaveAsync(new Setting
+        {
+            OrganizationId = app.OrganizationId,
+            Group = BillDenominations.SettingGroup,
+            Name = BillDenominations.SettingName,
+            Scope = Valdarex.Catalog.Enums.SettingScope.Organization,
+            Payload = BillDenominations.Serialize([1000m, 200m]),
+        });
+
+        var counter = new BillCounterViewModel(await app.Get<IBillDenominationsSource>().GetAsync());
+        Assert.Equal(["1000", "200"], counter.Rows.Select(r => r.Denomination));
+        counter.Rows[0].Quantity = "2";
+        counter.Rows[1].Quantity = "3";
+        counter.AddRowCommand.Execute(null);
+        counter.Rows[2].Denomination = "50";
+        counter.Rows[2].Quantity = "1";
+
+        Assert.Equal((2650m, 6m), (counter.Total, counter.Notes));
+        counter.Rows[2].RemoveCommand.Execute(null);
+        Assert.Equal(2600m, counter.Total);
+    }
+
+    [Fact]
+    public async Task The_place_chosen_to_view_is_the_one_the_next_start_shows()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var store = new Location { OrganizationId = app.OrganizationId, Name = "Almacén " + Guid.NewGuid().ToString("N")[..6], Active = true };
+        await app.Get<ILocationRepository>().SaveAsync(store);
+
+        var viewing = app.Get<ViewingLocation>();
+        await viewing.LoadAsync();
+        Assert.True(viewing.ShowPicker);
+        viewing.Selected = viewing.Options.Single(o => o.LocationId == store.Id);
+
+        using var next = await OwnerShell.StartAsync();
+        var shown = next.Get<ViewingLocation>();
+        for (var i = 0; i < 50 && shown.LocationId != store.Id; i++)
+        {
+            await Task.Delay(100);
+            shown.Forget();
+            await shown.LoadAsync();
+        }
+        Assert.Equal(store.Id, shown.LocationId);
+    }
+
+    /// <summary>A product kept in stock with <paramref name="quantity"/> on one lot.</summary>
+    internal static async Task<Product> StockAsync(OwnerShell app, string name, decimal minStock, decimal quantity)
+    {
+        var product = new Product { OrganizationId = app.OrganizationId, Name = name, TracksStock = true, MinStock = minStock };
+        await app.Get<IProductRepository>().SaveAsync(product);
+        var currency = (await app.Get<ICurrencyRepository>().GetAllAsync(app.OrganizationId)).First(c => c.IsBase);
+        var lot = new Lot { OrganizationId = app.OrganizationId, ProductId = product.Id, Code = "L-" + name, CostCurrencyId = currency.Id, FinalUnitCost = 1m };
+        await app.Get<ILotRepository>().SaveAsync(lot);
+        await app.Get<ILotMovementRepository>().AddAsync(new LotMovement
+        {
+            LotId = lot.Id, Type = LotMovementType.Entry,
+            Quantity = quantity, ResultingStock = quantity, UserId = app.Session.UserId,
+        });
+        return product;
+    }
+}
