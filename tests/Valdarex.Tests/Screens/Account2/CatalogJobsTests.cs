@@ -1,6 +1,12 @@
 using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
+using Valdarex.HeadlessShell;
+using Valdarex.Recipes.Abstractions;
+using Valdarex.Recipes.Entities;
+using Valdarex.Recipes.Enums;
 using Valdarex.Tests.Screens.Account;
+using Valdarex.Ui.Core.Shell;
+using Valdarex.Ui.Core.Views.CostSheets;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Views.AuditLog;
 using Valdarex.Ui.Core.Views.Products;
@@ -9,7 +15,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Account2;
 
-/// <summary>The product catalog's jobs (J47, J49) and the audit log that records them (J78), the owner signed in.</summary>
+/// <summary>The product catalog's jobs (J47-J51) and the audit log that records them (J78), the owner signed in.</summary>
 [Collection(AccountCollection.Name)]
 public class CatalogJobsTests
 {
@@ -83,11 +89,71 @@ public class CatalogJobsTests
         Assert.Contains(app.Get<ILocalizationService>().Get("Str_Inventory_NoLots"), app.Shown.ToString());
     }
 
-    /// <summary>The catalog as the title bar's search opens it for <paramref name="text"/>.</summary>
+    [Fact]
+    public async Task A_price_adjusted_from_the_catalog_is_the_products_stored_price()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var name = "Miel " + Guid.NewGuid().ToString("N")[..6];
+        var product = new Product { OrganizationId = app.OrganizationId, Name = name };
+        await app.Get<IProductRepository>().SaveAsync(product);
+        var baseId = (await app.Get<ICurrencyRepository>().GetBaseAsync(app.OrganizationId))!.Id;
+        var catalog = await OpenCatalogAsync(app, name);
+
+        app.OnDialog<AdjustPriceDialogViewModel>(d => d.Editor.Section.SalePrices.Single(r => r.CurrencyId == baseId).Amount = 25m, "run Confirm");
+        await catalog.AdjustPriceCommand.ExecuteAsync(Assert.Single(catalog.Products));
+
+        var price = Assert.Single(await app.Get<IProductRepository>().GetPricesAsync(product.Id));
+        Assert.Equal((baseId, 25m), (price.CurrencyId, price.Price));
+    }
+
+    [Fact]
+    public async Task A_cost_sheet_assigned_in_the_catalog_is_the_products_and_opens_in_the_cost_sheets()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var name = "Pan " + Guid.NewGuid().ToString("N")[..6];
+        var product = new Product { OrganizationId = app.OrganizationId, Name = name };
+        await app.Get<IProductRepository>().SaveAsync(product);
+        var sheet = new CostSheet
+        {
+            OrganizationId = app.OrganizationId, Name = "Ficha " + name, Kind = CostSheetKind.Product, IsCurrent = true,
+            BaseCurrencyId = (await app.Get<ICurrencyRepository>().GetBaseAsync(app.OrganizationId))!.Id,
+        };
+        await app.Get<ICostSheetRepository>().SaveAsync(sheet);
+        var shell = app.Get<ShellViewModel>();
+        shell.Initialize();
+        var catalog = await OpenCatalogAsync(app, name);
+
+        app.OnDialog<AssignCostSheetDialogViewModel>(d => { }, "run Confirm");
+        app.OnDialog<AssignCostSheetDialogViewModel>(d => d.SelectedSheet = d.Sheets.Single(s => s.Id == sheet.Id), "run Confirm");
+        await catalog.AssignCostSheetCommand.ExecuteAsync(Assert.Single(catalog.Products));
+
+        Assert.Equal(sheet.Id, (await app.Get<ICostSheetRepository>().GetCurrentByProductAsync(product.Id))?.Id);
+        Assert.Contains(app.Get<ILocalizationService>().Get("Str_CostSheets_ErrorSelectRequired"), app.Shown.ToString());
+        await catalog.OpenProductCostSheetCommand.ExecuteAsync(Assert.Single(catalog.Products));
+        Assert.Equal(nameof(CostSheetsViewModel), app.Get<ConsoleScreens>().CurrentName);
+    }
+
+    [Fact]
+    public async Task The_low_stock_filter_keeps_only_products_under_their_minimum()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var low = await ShellJobsTests.StockAsync(app, "Arroz " + tag, minStock: 5m, quantity: 3m);
+        await ShellJobsTests.StockAsync(app, "Frijol " + tag, minStock: 5m, quantity: 6m);
+        var catalog = await OpenCatalogAsync(app, tag);
+        Assert.Equal(2, catalog.Products.Count);
+
+        catalog.OnlyLowStock = true;
+
+        await WaitAsync(() => catalog.Products.Count == 1);
+        Assert.Equal(low.Id, catalog.Products.Single().Product.Id);
+    }
+
+    /// <summary>The catalog's productos tab, as the title bar's search opens it for <paramref name="text"/>.</summary>
     internal static async Task<ProductsViewModel> OpenCatalogAsync(OwnerShell app, string text)
     {
         app.Get<ISearchHandoff>().Leave(new SearchRequest(SearchTarget.Catalog, null, text));
-        var catalog = app.Get<ProductsViewModel>();
+        var catalog = app.Get<ProductCatalogViewModel>().ProductsViewModel;
         await catalog.InitializeAsync();
         return catalog;
     }

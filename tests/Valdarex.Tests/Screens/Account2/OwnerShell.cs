@@ -18,12 +18,12 @@ internal sealed class OwnerShell : IDisposable
     private readonly AccountWorld _world;
     private readonly IHost _host;
     private readonly IServiceScope _scope;
-    private TextReader _input = new StringReader(string.Empty);
+    private readonly Queue<Func<string>> _typed = new();
 
     private OwnerShell(AccountWorld world)
     {
         _world = world;
-        _host = HeadlessHost.Build(TestInstance.Root, new HeadlessTerminal(new DeferredReader(() => _input), Shown));
+        _host = HeadlessHost.Build(TestInstance.Root, new HeadlessTerminal(new TypedLines(_typed), Shown));
         _scope = _host.Services.CreateScope();
     }
 
@@ -49,7 +49,18 @@ internal sealed class OwnerShell : IDisposable
     public T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
 
     /// <summary>The lines the user types next.</summary>
-    public void Types(params string[] lines) => _input = new StringReader(string.Join('\n', lines) + "\n");
+    public void Types(params string[] lines)
+    {
+        _typed.Clear();
+        foreach (var line in lines) _typed.Enqueue(() => line);
+    }
+
+    /// <summary>What the user does on the dialog then open, of type <typeparamref name="T"/>, before typing <paramref name="line"/>.</summary>
+    public void OnDialog<T>(Action<T> act, string line) => _typed.Enqueue(() =>
+    {
+        act((T)Get<ConsoleScreens>().CurrentViewModel!);
+        return line;
+    });
 
     public void Dispose()
     {
@@ -58,8 +69,8 @@ internal sealed class OwnerShell : IDisposable
         _world.Dispose();
     }
 
-    private sealed class DeferredReader(Func<TextReader> current) : TextReader
+    private sealed class TypedLines(Queue<Func<string>> typed) : TextReader
     {
-        public override string? ReadLine() => current().ReadLine();
+        public override string? ReadLine() => typed.TryDequeue(out var next) ? next() : null;
     }
 }

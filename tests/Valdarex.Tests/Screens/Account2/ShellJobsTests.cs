@@ -7,6 +7,7 @@ using Valdarex.Inventory.Abstractions;
 using Valdarex.Inventory.Entities;
 using Valdarex.Inventory.Enums;
 using Valdarex.Tests.Screens.Account;
+using Valdarex.Ui.Core.Infrastructure.Sync;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Notifications;
@@ -14,11 +15,12 @@ using Valdarex.Ui.Core.Shell;
 using Valdarex.Ui.Core.Views.BillCounter;
 using Valdarex.Ui.Core.Views.Nomenclators;
 using Valdarex.Ui.Core.Views.POS;
+using Valdarex.Ui.Core.Views.Settings;
 using Xunit;
 
 namespace Valdarex.Tests.Screens.Account2;
 
-/// <summary>The shell's own jobs (J8, J10, J11, J12, J15) over the program's container, the owner signed in.</summary>
+/// <summary>The shell's own jobs (J8, J10, J11, J12, J14 up to the licence, J15, J81) over the program's container, the owner signed in.</summary>
 [Collection(AccountCollection.Name)]
 public class ShellJobsTests
 {
@@ -119,20 +121,60 @@ public class ShellJobsTests
         var store = new Location { OrganizationId = app.OrganizationId, Name = "Almacén " + Guid.NewGuid().ToString("N")[..6], Active = true };
         await app.Get<ILocationRepository>().SaveAsync(store);
 
-        var viewing = app.Get<ViewingLocation>();
-        await viewing.LoadAsync();
-        Assert.True(viewing.ShowPicker);
-        viewing.Selected = viewing.Options.Single(o => o.LocationId == store.Id);
-
-        using var next = await OwnerShell.StartAsync();
-        var shown = next.Get<ViewingLocation>();
-        for (var i = 0; i < 50 && shown.LocationId != store.Id; i++)
+        try
         {
-            await Task.Delay(100);
-            shown.Forget();
-            await shown.LoadAsync();
+            var viewing = app.Get<ViewingLocation>();
+            await viewing.LoadAsync();
+            Assert.True(viewing.ShowPicker);
+            viewing.Selected = viewing.Options.Single(o => o.LocationId == store.Id);
+
+            using var next = await OwnerShell.StartAsync();
+            var shown = next.Get<ViewingLocation>();
+            for (var i = 0; i < 50 && shown.LocationId != store.Id; i++)
+            {
+                await Task.Delay(100);
+                shown.Forget();
+                await shown.LoadAsync();
+            }
+            Assert.Equal(store.Id, shown.LocationId);
         }
-        Assert.Equal(store.Id, shown.LocationId);
+        finally
+        {
+            // The business the other tests share keeps one place, so every screen shows all its stock.
+            store.Active = false;
+            await app.Get<ILocationRepository>().SaveAsync(store);
+        }
+    }
+
+    [Fact]
+    public async Task Sync_now_without_the_multi_device_licence_runs_no_cycle()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var shell = app.Get<ShellViewModel>();
+        shell.Initialize();
+        var sync = app.Get<SyncBackgroundService>();
+        var reported = new List<SyncStatus>();
+        sync.StatusChanged += reported.Add;
+
+        await shell.SyncNowCommand.ExecuteAsync(null);
+
+        Assert.Empty(reported);
+        Assert.False(shell.IsSyncing);
+        Assert.Null(await sync.SyncNowAsync());
+    }
+
+    [Fact]
+    public async Task The_update_folder_picked_on_the_updates_tab_is_the_one_the_tab_shows_next_time_and_a_build_from_sources_checks_nothing()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var folder = Path.Combine(Path.GetTempPath(), "valdarex-updates-" + Guid.NewGuid().ToString("N")[..6]);
+        var updates = app.Get<UpdatesViewModel>();
+
+        app.Types(folder);
+        await updates.BrowseCommand.ExecuteAsync(null);
+
+        Assert.Equal(folder, app.Get<UpdatesViewModel>().Source);
+        Assert.False(updates.CheckCommand.CanExecute(null));
     }
 
     /// <summary>A product kept in stock with <paramref name="quantity"/> on one lot.</summary>
