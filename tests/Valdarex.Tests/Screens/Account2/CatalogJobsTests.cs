@@ -1,6 +1,8 @@
 using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
+using Microsoft.Extensions.DependencyInjection;
 using Valdarex.HeadlessShell;
+using Valdarex.Inventory.Enums;
 using Valdarex.Recipes.Abstractions;
 using Valdarex.Recipes.Entities;
 using Valdarex.Recipes.Enums;
@@ -90,6 +92,33 @@ public class CatalogJobsTests
     }
 
     [Fact]
+    public async Task A_stock_correction_on_a_lot_changes_the_rows_stock_and_shows_in_the_products_history()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var name = "Aceite " + Guid.NewGuid().ToString("N")[..6];
+        var product = await ShellJobsTests.StockAsync(app, name, minStock: 0m, quantity: 5m);
+        var (dialogs, forms) = StockForms.Over(app.Services, form =>
+        {
+            form.ConfirmCommand.Execute(null);
+            Assert.Equal(app.Get<ILocalizationService>().Get("Str_Inventory_AdjustZero"), form.ErrorMessage);
+            form.Quantity = -2m;
+            form.Note = "roto";
+            form.ConfirmCommand.Execute(null);
+        });
+        app.Get<ISearchHandoff>().Leave(new SearchRequest(SearchTarget.Catalog, null, name));
+        var catalog = ActivatorUtilities.CreateInstance<ProductsViewModel>(app.Get<IServiceProvider>(), dialogs);
+        await catalog.InitializeAsync();
+
+        await catalog.AdjustStockCommand.ExecuteAsync(Assert.Single(catalog.Products));
+        Assert.Equal(3m, Assert.Single(catalog.Products).Stock);
+
+        await catalog.ShowHistoryCommand.ExecuteAsync(Assert.Single(catalog.Products));
+        var correction = Assert.Single(forms.History, m => m.Type == LotMovementType.Correction);
+        Assert.Equal((-2m, 3m, "roto"), (correction.Quantity, correction.ResultingStock, correction.Note));
+        Assert.Equal(app.Session.UserName, forms.HistoryUsers[correction.UserId]);
+    }
+
+    [Fact]
     public async Task A_price_adjusted_from_the_catalog_is_the_products_stored_price()
     {
         using var app = await OwnerShell.StartAsync();
@@ -160,9 +189,8 @@ public class CatalogJobsTests
 
     private static async Task<Product?> Reread(OwnerShell app, Guid id)
     {
-        using var scope = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(app.Services);
-        return await Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions
-            .GetRequiredService<IProductRepository>(scope.ServiceProvider).GetByIdAsync(id);
+        using var scope = app.Services.CreateScope();
+        return await scope.ServiceProvider.GetRequiredService<IProductRepository>().GetByIdAsync(id);
     }
 
     private static async Task WaitAsync(Func<bool> done)
