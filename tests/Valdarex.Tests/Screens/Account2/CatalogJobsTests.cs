@@ -11,16 +11,44 @@ using Valdarex.Ui.Core.Shell;
 using Valdarex.Ui.Core.Views.CostSheets;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Views.AuditLog;
+using Valdarex.Ui.Core.Services;
+using Valdarex.Ui.Core.Views.Inventory;
 using Valdarex.Ui.Core.Views.Products;
 using Valdarex.Ui.Core.Views.Search;
 using Xunit;
 
 namespace Valdarex.Tests.Screens.Account2;
 
-/// <summary>The product catalog's jobs (J47-J51) and the audit log that records them (J78), the owner signed in.</summary>
+/// <summary>The product catalog's jobs (J46-J51) and the audit log that records them (J78), the owner signed in.</summary>
 [Collection(AccountCollection.Name)]
 public class CatalogJobsTests
 {
+    [Fact]
+    public async Task A_new_product_made_a_pack_of_another_is_stored_as_its_pack_and_listed_on_the_parents_form()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var name = "Agua " + Guid.NewGuid().ToString("N")[..6];
+        var unit = new Product { OrganizationId = app.OrganizationId, Name = name, TracksStock = true };
+        await app.Get<IProductRepository>().SaveAsync(unit);
+        var (dialogs, forms) = ShellForms.Over(app.Services);
+        var flow = ActivatorUtilities.CreateInstance<NewProductFlow>(app.Get<IServiceProvider>(), dialogs);
+
+        forms.Fill<ProductDialogViewModel>(async form =>
+        {
+            form.Name = "Paquete " + name;
+            form.Packs!.SelectedParent = form.Packs.ParentCandidates.Single(p => p.Id == unit.Id);
+            form.Packs.UnitsPerPack = "6";
+            await form.ConfirmCommand.ExecuteAsync(null);
+        });
+        var pack = await flow.CreateAsync();
+
+        var stored = (await Reread(app, pack!.Id))!;
+        Assert.Equal((unit.Id, 6m), (stored.PackOfProductId, stored.UnitsPerPack));
+        var parentsForm = app.Get<ProductPacksSectionViewModel>();
+        await parentsForm.InitializeAsync(app.OrganizationId, await Reread(app, unit.Id));
+        Assert.Equal(pack.Id, Assert.Single(parentsForm.Packs).Id);
+    }
+
     [Fact]
     public async Task A_product_is_deactivated_on_confirmation_and_deleted_and_the_audit_log_lists_both()
     {
@@ -97,13 +125,15 @@ public class CatalogJobsTests
         using var app = await OwnerShell.StartAsync();
         var name = "Aceite " + Guid.NewGuid().ToString("N")[..6];
         var product = await ShellJobsTests.StockAsync(app, name, minStock: 0m, quantity: 5m);
-        var (dialogs, forms) = StockForms.Over(app.Services, form =>
+        var (dialogs, forms) = ShellForms.Over(app.Services);
+        forms.Fill<StockAdjustDialogViewModel>(form =>
         {
             form.ConfirmCommand.Execute(null);
             Assert.Equal(app.Get<ILocalizationService>().Get("Str_Inventory_AdjustZero"), form.ErrorMessage);
             form.Quantity = -2m;
             form.Note = "roto";
             form.ConfirmCommand.Execute(null);
+            return Task.CompletedTask;
         });
         app.Get<ISearchHandoff>().Leave(new SearchRequest(SearchTarget.Catalog, null, name));
         var catalog = ActivatorUtilities.CreateInstance<ProductsViewModel>(app.Get<IServiceProvider>(), dialogs);
