@@ -193,7 +193,7 @@ public class CatalogJobsTests
     }
 
     [Fact]
-    public async Task The_low_stock_filter_keeps_only_products_under_their_minimum()
+    public async Task The_low_stock_filter_keeps_only_products_under_their_minimum_and_the_printed_listing_follows_it()
     {
         using var app = await OwnerShell.StartAsync();
         var tag = Guid.NewGuid().ToString("N")[..6];
@@ -206,6 +206,29 @@ public class CatalogJobsTests
 
         await WaitAsync(() => catalog.Products.Count == 1);
         Assert.Equal(low.Id, catalog.Products.Single().Product.Id);
+
+        catalog.PrintCommand.Execute(null);
+        var printed = app.Shown.ToString();
+        Assert.Contains("Arroz " + tag, printed);
+        Assert.DoesNotContain("Frijol " + tag, printed);
+        Assert.Contains(app.Get<ILocalizationService>().Get("Str_Products_FilterLowStock"), printed);
+    }
+
+    [Fact]
+    public async Task A_product_pinned_in_the_catalog_stays_pinned()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var name = "Leche " + Guid.NewGuid().ToString("N")[..6];
+        var product = new Product { OrganizationId = app.OrganizationId, Name = name };
+        await app.Get<IProductRepository>().SaveAsync(product);
+        var catalog = await OpenCatalogAsync(app, name);
+
+        await catalog.TogglePinCommand.ExecuteAsync(Assert.Single(catalog.Products));
+
+        Assert.Equal(string.Empty, catalog.ErrorMessage);
+        Assert.True((await Reread(app, product.Id))!.IsPinned);
+        await catalog.TogglePinCommand.ExecuteAsync(Assert.Single(catalog.Products));
+        Assert.False((await Reread(app, product.Id))!.IsPinned);
     }
 
     /// <summary>The catalog's productos tab, as the title bar's search opens it for <paramref name="text"/>.</summary>
