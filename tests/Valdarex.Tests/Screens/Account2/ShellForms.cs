@@ -1,18 +1,20 @@
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
+using Valdarex.Auth.Entities;
 using Valdarex.Catalog.Entities;
 using Valdarex.Inventory.Entities;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Views.Inventory;
 using Valdarex.Ui.Core.Views.Products;
+using Valdarex.Ui.Core.Views.Users;
 
 namespace Valdarex.Tests.Screens.Account2;
 
 /// <summary>
-/// The program's dialog service with two of the WinUI shell's forms in place of the console's
-/// cancelled ones, the product form and the stock adjustment: each view model made and initialized
-/// as WinUiDialogService makes it and filled as the user would (a form nobody fills is cancelled).
+/// The program's dialog service with some of the WinUI shell's forms in place of the console's
+/// cancelled ones (the product form, the stock adjustment, the roles drawer): each view model made and initialized
+/// as WinUiDialogService makes it and filled as the user would (a form nobody fills is cancelled); the roles drawer likewise.
 /// The movement history it would show is kept for the test to read.
 /// </summary>
 public class ShellForms : DispatchProxy
@@ -46,6 +48,11 @@ public class ShellForms : DispatchProxy
                 return AdjustAsync(loc, args!);
             case nameof(IDialogService.ShowProductDialogAsync):
                 return ProductAsync(args!);
+            case nameof(IDialogService.ShowRolesDialogAsync):
+                var roles = new RolesDialogViewModel(loc);
+                roles.Initialize((IReadOnlyList<Role>)args![0]!, (IReadOnlyList<Permission>)args[1]!,
+                    (Func<string, Task<Role>>)args[2]!, (Func<Guid, IReadOnlyList<Guid>, Task>)args[3]!);
+                return ShowAsync(roles);
             case nameof(IDialogService.ShowLotMovementHistoryDialogAsync):
                 History = (IReadOnlyList<LotMovement>)args![1]!;
                 HistoryUsers = (IReadOnlyDictionary<Guid, string>)args[3]!;
