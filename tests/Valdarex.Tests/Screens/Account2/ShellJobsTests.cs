@@ -89,7 +89,7 @@ public class ShellJobsTests
     }
 
     [Fact]
-    public async Task The_bill_counter_counts_the_businesss_own_denominations()
+    public async Task The_bill_counter_counts_the_businesss_own_denominations_and_flags_a_row_that_is_no_number()
     {
         using var app = await OwnerShell.StartAsync();
         await app.Get<ISettingsRepository>().SaveAsync(new Setting
@@ -110,8 +110,10 @@ public class ShellJobsTests
         counter.Rows[2].Quantity = "1";
 
         Assert.Equal((2650m, 6m), (counter.Total, counter.Notes));
+        counter.Rows[2].Denomination = "cincuenta";
+        Assert.Equal((2600m, true), (counter.Total, counter.HasError));
         counter.Rows[2].RemoveCommand.Execute(null);
-        Assert.Equal(2600m, counter.Total);
+        Assert.Equal((2600m, false), (counter.Total, counter.HasError));
     }
 
     [Fact]
