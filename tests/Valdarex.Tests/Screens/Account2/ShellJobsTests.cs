@@ -1,5 +1,6 @@
 using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
+using Valdarex.Auth.Abstractions;
 using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
 using Valdarex.HeadlessShell;
@@ -20,7 +21,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Account2;
 
-/// <summary>The shell's own jobs (J8, J10, J11, J12, J14 up to the licence, J15, J81) over the program's container, the owner signed in.</summary>
+/// <summary>The shell's own jobs (J8, J10, J11, J12, J13 from the user chip, J14 up to the licence, J15, J81) over the program's container, the owner signed in.</summary>
 [Collection(AccountCollection.Name)]
 public class ShellJobsTests
 {
@@ -42,6 +43,20 @@ public class ShellJobsTests
         Assert.False(app.Session.IsAuthenticated);
         Assert.Empty(cart.Items);
         Assert.Equal(ConsoleStartupScreens.Login, app.Get<ConsoleScreens>().CurrentName);
+    }
+
+    [Fact]
+    public async Task The_account_drawer_from_the_user_chip_saves_the_signed_in_users_own_profile()
+    {
+        using var app = await OwnerShell.StartAsync();
+        var title = "Jefa " + Guid.NewGuid().ToString("N")[..6];
+        app.Types($"set JobTitle {title}", "run SaveProfile", "close");
+
+        await app.Get<ShellViewModel>().OpenAccountCommand.ExecuteAsync(null);
+
+        using var scope = app.Services.CreateScope();
+        var stored = await scope.ServiceProvider.GetRequiredService<IUserRepository>().GetByIdAsync(app.Session.UserId);
+        Assert.True(title == stored?.JobTitle, app.Shown.ToString());
     }
 
     [Fact]
