@@ -4,6 +4,7 @@ using Valdarex.Auth.Abstractions;
 using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
 using Valdarex.HeadlessShell;
+using Valdarex.Inventory;
 using Valdarex.Inventory.Abstractions;
 using Valdarex.Inventory.Entities;
 using Valdarex.Inventory.Enums;
@@ -21,7 +22,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Account2;
 
-/// <summary>The shell's own jobs (J8, J10, J11, J12, J13 from the user chip, J14 up to the licence, J15, J81) over the program's container, the owner signed in.</summary>
+/// <summary>The shell's own jobs (J8, J10, J11, J12, J13 from the user chip, J14 and J15 up to the licence, J81) over the program's container, the owner signed in.</summary>
 [Collection(AccountCollection.Name)]
 public class ShellJobsTests
 {
@@ -132,35 +133,17 @@ public class ShellJobsTests
     }
 
     [Fact]
-    public async Task The_place_chosen_to_view_is_the_one_the_next_start_shows()
+    public async Task Without_a_licence_for_more_places_no_store_is_added_and_no_place_filters_what_the_screens_show()
     {
         using var app = await OwnerShell.StartAsync();
-        var store = new Location { OrganizationId = app.OrganizationId, Name = "Almacén " + Guid.NewGuid().ToString("N")[..6], Active = true };
-        await app.Get<ILocationRepository>().SaveAsync(store);
 
-        try
-        {
-            var viewing = app.Get<ViewingLocation>();
-            await viewing.LoadAsync();
-            Assert.True(viewing.ShowPicker);
-            viewing.Selected = viewing.Options.Single(o => o.LocationId == store.Id);
+        await Assert.ThrowsAsync<LocationLimitException>(() => app.Get<LocationService>()
+            .CreateAsync(app.OrganizationId, "Almacén " + Guid.NewGuid().ToString("N")[..6], LocationKind.Store));
 
-            using var next = await OwnerShell.StartAsync();
-            var shown = next.Get<ViewingLocation>();
-            for (var i = 0; i < 50 && shown.LocationId != store.Id; i++)
-            {
-                await Task.Delay(100);
-                shown.Forget();
-                await shown.LoadAsync();
-            }
-            Assert.Equal(store.Id, shown.LocationId);
-        }
-        finally
-        {
-            // The business the other tests share keeps one place, so every screen shows all its stock.
-            store.Active = false;
-            await app.Get<ILocationRepository>().SaveAsync(store);
-        }
+        var viewing = app.Get<ViewingLocation>();
+        await viewing.LoadAsync();
+        Assert.False(viewing.ShowPicker);
+        Assert.Null(viewing.LocationId);
     }
 
     [Fact]
