@@ -45,6 +45,15 @@ internal sealed class OwnerShell : IDisposable
         return shell;
     }
 
+    /// <summary>A user added on the users screen with <paramref name="roleName"/>, signed in here in the owner's place.</summary>
+    public async Task SignInNewUserAsync(string roleName)
+    {
+        await _world.SignInNewUserAsync(roleName);
+        var user = _world.Session;
+        Session.SetSession(user.UserId, user.OrganizationId, user.DeviceId, user.UserName, user.UserEmail,
+            user.PermissionKeys, string.Empty, string.Empty);
+    }
+
     /// <summary>A service or screen from the scope the shell window's screens share.</summary>
     public T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
 

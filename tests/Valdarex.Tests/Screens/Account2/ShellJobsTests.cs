@@ -105,6 +105,22 @@ public class ShellJobsTests
     }
 
     [Fact]
+    public async Task A_cashier_sees_the_rates_but_confirming_the_drawer_changes_none()
+    {
+        using var app = await OwnerShell.StartAsync();
+        await app.SignInNewUserAsync("Cashier");
+        var before = await app.Get<IDialogService>().GetRateSummaryAsync();
+        var drawer = ActivatorUtilities.CreateInstance<ExchangeRatesDrawerViewModel>(app.Get<IServiceProvider>());
+        await drawer.InitializeAsync();
+        Assert.True(drawer.IsReadOnly);
+
+        Assert.Single(drawer.Rows).RateInput = "999";
+        await drawer.ConfirmCommand.ExecuteAsync(null);
+
+        Assert.Equal(before, await app.Get<IDialogService>().GetRateSummaryAsync());
+    }
+
+    [Fact]
     public async Task The_bill_counter_counts_the_businesss_own_denominations_and_flags_a_row_that_is_no_number()
     {
         using var app = await OwnerShell.StartAsync();
