@@ -84,6 +84,7 @@ public partial class ShellViewModel : ObservableObject
 	/// </summary>
 	private readonly IInventoryFlow? _flow;
 	private readonly IBillDenominationsSource? _billDenominations;
+	private readonly LocalTokenStore? _tokenStore;
 
 	/// <summary>
 	/// Set in the same dispatcher call that refills Notifications, so the badge and the list always
@@ -143,7 +144,8 @@ public partial class ShellViewModel : ObservableObject
 		ViewingLocation? viewing = null,
 		SyncPhotosProgress? photos = null,
 		IInventoryFlow? flow = null,
-		IBillDenominationsSource? billDenominations = null)
+		IBillDenominationsSource? billDenominations = null,
+		LocalTokenStore? tokenStore = null)
 	{
 		_session = session;
 		_navigation = navigation;
@@ -165,6 +167,7 @@ public partial class ShellViewModel : ObservableObject
 		_photos = photos;
 		_flow = flow;
 		_billDenominations = billDenominations;
+		_tokenStore = tokenStore;
 	}
 
 	public BusinessSwitcherViewModel? Businesses => _businesses;
@@ -1484,6 +1487,7 @@ public partial class ShellViewModel : ObservableObject
 
 		_cart.Clear();
 		_session.ClearSession();
+		_tokenStore?.Clear();
 		_navigation.ShowLogin();
 	}
 

@@ -41,6 +41,7 @@ public partial class LoginViewModel : ObservableObject
     private readonly IApplicationHost? _applicationHost;
     private readonly BusinessSwitcherViewModel? _businesses;
     private readonly IUpdateService? _updates;
+    private readonly LocalTokenStore? _tokenStore;
     private string? _languagePickedHere;
 
     public LoginViewModel(
@@ -59,7 +60,8 @@ public partial class LoginViewModel : ObservableObject
         PasswordChanger? passwordChanger = null,
         IApplicationHost? applicationHost = null,
         BusinessSwitcherViewModel? businesses = null,
-        IUpdateService? updates = null)
+        IUpdateService? updates = null,
+        LocalTokenStore? tokenStore = null)
     {
         _localAuth = localAuth;
         _sessionService = sessionService;
@@ -77,6 +79,7 @@ public partial class LoginViewModel : ObservableObject
         _applicationHost = applicationHost;
         _businesses = businesses;
         _updates = updates;
+        _tokenStore = tokenStore;
     }
 
     /// <summary>
@@ -564,6 +567,13 @@ public partial class LoginViewModel : ObservableObject
 
     private async Task FinishSignInAsync(LocalAuthResult result)
     {
+        // Who is signed in, so a restart does not log them out (InstanceLocation.SessionPath).
+        _tokenStore?.Save(new StoredSession
+        {
+            ExpiresAt = DateTime.MaxValue, UserId = result.UserId, OrganizationId = result.OrganizationId,
+            DeviceId = result.DeviceId, UserName = result.UserName, UserEmail = result.UserEmail,
+            PermissionKeys = result.PermissionKeys,
+        });
         await ApplyUserLanguageAsync(result.OrganizationId, result.UserId);
         await ApplyBusinessNumberFormatAsync(result.OrganizationId);
         _navigation.ShowShell();

@@ -9,6 +9,7 @@ using Valdarex.Inventory.Abstractions;
 using Valdarex.Inventory.Entities;
 using Valdarex.Inventory.Enums;
 using Valdarex.Tests.Screens.Account;
+using Valdarex.Ui.Core.Infrastructure.Auth;
 using Valdarex.Ui.Core.Infrastructure.Sync;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
@@ -44,6 +45,9 @@ public class ShellJobsTests
         Assert.False(app.Session.IsAuthenticated);
         Assert.Empty(cart.Items);
         Assert.Equal(ConsoleStartupScreens.Login, app.Get<ConsoleScreens>().CurrentName);
+        // The next start restores nobody, and still knows the business.
+        Assert.Null(app.Get<LocalTokenStore>().Load());
+        Assert.NotNull(await app.Get<LoginTargetResolver>().ResolveAsync());
     }
 
     [Fact]
