@@ -103,6 +103,7 @@ public class LocalInstallService
             _db.Settings.Add(new Setting { OrganizationId = orgId, Group = "app", Name = "business_icon", Payload = Convert.ToBase64String(businessIconPng) });
 
         await _db.SaveChangesAsync(ct);
+        await WriteOffReasonSeed.EnsureAsync(_db, orgId, ct);
 
         _deviceConfig.SetAuthMode("local");
         // Session (local mode: no cloud tokens; expiry = max so it never expires on its own).

@@ -44,4 +44,30 @@ public sealed class PosScreenTests : IDisposable
         var sales = await _host.Get<ISaleRepository>().GetByDateRangeAsync(shop.Org, DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddHours(1));
         Assert.Contains(sales, s => s.Total == 200m && s.Items.Single().Quantity == 2m);
     }
+
+    [Fact]
+    public async Task A_cart_given_away_leaves_the_stock_as_a_gift_write_off_and_sells_nothing()
+    {
+        var (shop, pos) = await TwoBagsOfRiceInTheCartAsync();
+
+        _host.Types("y");
+        await pos.GiveAwayCommand.ExecuteAsync(null);
+
+        Assert.False(pos.StatusIsError, pos.StatusMessage);
+        Assert.Empty(pos.Cart);
+        Assert.Equal(4m, await _host.Get<ILotMovementRepository>().SumQuantityByProductAsync(shop.Org, shop.Rice.Id));
+        var writeOffs = await _host.Get<IStockWriteOffRepository>().GetRecentAsync(shop.Org, 10);
+        Assert.Equal([1m, 2m], writeOffs.Select(w => w.Lines.Sum(l => l.Quantity)).Order());
+    }
+
+    [Fact]
+    public async Task Selling_at_cost_reprices_the_cart_to_what_the_rice_cost()
+    {
+        var (_, pos) = await TwoBagsOfRiceInTheCartAsync();
+
+        await pos.SellAtCostCommand.ExecuteAsync(null);
+
+        Assert.True(pos.IsAtCost);
+        Assert.Equal((1m, 2m), (pos.Cart.Single().UnitPrice, pos.CartTotal));
+    }
 }
