@@ -34,8 +34,8 @@ public class SaleService : ISaleService
 
     private static readonly Dictionary<SaleFulfilment, SaleFulfilment[]> Transitions = new()
     {
-        [SaleFulfilment.Pending]    = [SaleFulfilment.InProgress, SaleFulfilment.Ready, SaleFulfilment.Cancelled],
-        [SaleFulfilment.InProgress] = [SaleFulfilment.Pending, SaleFulfilment.Ready, SaleFulfilment.Cancelled],
+        [SaleFulfilment.Pending]    = [SaleFulfilment.InProgress, SaleFulfilment.Ready, SaleFulfilment.Delivered, SaleFulfilment.Cancelled],
+        [SaleFulfilment.InProgress] = [SaleFulfilment.Pending, SaleFulfilment.Ready, SaleFulfilment.Delivered, SaleFulfilment.Cancelled],
         [SaleFulfilment.Ready]      = [SaleFulfilment.InProgress, SaleFulfilment.Delivered, SaleFulfilment.Cancelled],
         [SaleFulfilment.Delivered]  = [],
         [SaleFulfilment.Cancelled]  = []

@@ -9,6 +9,7 @@ using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Printing;
 using Valdarex.Ui.Core.Views.BillCounter;
+using Valdarex.Ui.Core.Views.Orders;
 using Valdarex.Ui.Core.Views.POS;
 using Valdarex.Ui.Core.Views.Shifts;
 
@@ -47,6 +48,8 @@ public class FormDialogs : DispatchProxy
         nameof(IDialogService.ShowCheckoutDialogAsync) => CheckoutAsync((decimal)args![0]!,
             (IReadOnlyList<Currency>)args[1]!, (IReadOnlyDictionary<Guid, decimal>)args[2]!,
             (IReadOnlyList<PaymentAccount>)args[3]!, (bool)args[4]!, (bool)args[6]!),
+        nameof(IDialogService.ShowSaveAsOrderDialogAsync) => SaveAsOrderAsync((bool)args![0]!),
+        nameof(IDialogService.ShowOrderPaymentDialogAsync) => OrderPaymentAsync((SaleRow)args![0]!, (Guid)args[1]!, (bool)args[2]!),
         _ => method.Invoke(_console, args),
     };
 
@@ -89,5 +92,28 @@ public class FormDialogs : DispatchProxy
         var vm = new CheckoutDialogViewModel(_services.GetServices<IPaymentQrPayloadBuilder>(), Get<IQrCodeService>(), Get<ILocalizationService>());
         vm.Initialize(total, currencies, ratesToBase, paymentAccounts, customers, null, showCustomer, isOrder: isOrder);
         return Show(vm) ? new CheckoutResult(vm.Result, vm.ConfirmedChange, vm.ConfirmedCustomerId, vm.SaleId, vm.KeepOpen) : null;
+    }
+
+    private async Task<SaveAsOrderResult?> SaveAsOrderAsync(bool hasOpenShift)
+    {
+        using var scope = _services.CreateScope();
+        var vm = new SaveAsOrderDialogViewModel(Get<ILocalizationService>());
+        vm.Initialize(await scope.ServiceProvider.GetRequiredService<ICustomerRepository>().GetAllAsync(Get<ISessionService>().OrganizationId),
+            hasOpenShift, () => Task.FromResult<Customer?>(null), canAddCustomer: false);
+        return Show(vm) ? vm.Result : null;
+    }
+
+    private async Task<OrderPaymentResult?> OrderPaymentAsync(SaleRow row, Guid shiftId, bool canDeliver)
+    {
+        using var scope = _services.CreateScope();
+        var org = Get<ISessionService>().OrganizationId;
+        var currencies = await scope.ServiceProvider.GetRequiredService<ICurrencyRepository>().GetAllAsync(org);
+        var rates = new Dictionary<Guid, decimal> { [row.Sale.CurrencyId] = 1m };
+        foreach (var currency in currencies.Where(c => c.Id != row.Sale.CurrencyId))
+            if (await scope.ServiceProvider.GetRequiredService<IExchangeRateRepository>().GetCurrentAsync(org, currency.Id, row.Sale.CurrencyId) is { } rate)
+                rates[currency.Id] = rate.Rate;
+        var vm = new OrderPaymentDialogViewModel(_services.GetServices<IPaymentQrPayloadBuilder>(), Get<IQrCodeService>(), Get<ILocalizationService>());
+        vm.Initialize(row, shiftId, currencies, rates, await scope.ServiceProvider.GetRequiredService<IPaymentAccountRepository>().GetAllAsync(org), canDeliver);
+        return Show(vm) ? new OrderPaymentResult(vm.Result, vm.DeliverRequested) : null;
     }
 }
