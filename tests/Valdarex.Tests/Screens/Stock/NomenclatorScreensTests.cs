@@ -1,4 +1,8 @@
+using Valdarex.Auth.Abstractions;
 using Valdarex.Catalog.Abstractions;
+using Valdarex.Catalog.Entities;
+using Valdarex.POS.Abstractions;
+using Valdarex.Purchasing.Abstractions;
 using Valdarex.Inventory.Abstractions;
 using Valdarex.Inventory.Enums;
 using Valdarex.Ui.Core.Localization;
@@ -7,7 +11,8 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Stock;
 
-/// <summary>Nomenclators: brands (J63) and locations with the plan's limit (J73).</summary>
+/// <summary>Nomenclators: brands (J63), categories (J64), expense categories (J66), purchase expense concepts (J67),
+/// suppliers (J68), cash registers (J71), e-mail domains (J72) and locations with the plan's limit (J73).</summary>
 public sealed class NomenclatorScreensTests : IDisposable
 {
     private readonly StockScreensHost _host = new();
@@ -50,5 +55,74 @@ public sealed class NomenclatorScreensTests : IDisposable
         await locations.AddCommand.ExecuteAsync(null);
 
         Assert.Equal(2, (await _host.Get<ILocationRepository>().GetAllAsync(org)).Count);
+    }
+
+    [Fact]
+    public async Task A_category_typed_in_is_saved_and_one_a_product_uses_cannot_be_deleted()
+    {
+        var org = await _host.InstallAsync();
+        var categories = _host.Screen<ProductCategoriesViewModel>();
+        await categories.InitializeAsync();
+        _host.Types("Granos");
+        await categories.AddCommand.ExecuteAsync(null);
+        var granos = (await _host.Get<ICategoryRepository>().GetAllAsync(org)).Single(c => c.Name == "Granos");
+        await _host.Get<IProductRepository>().SaveAsync(new Product { OrganizationId = org, Name = "Arroz", CategoryId = granos.Id });
+
+        _host.Types("y");
+        await categories.DeleteCommand.ExecuteAsync(categories.Categories.Single(c => c.Id == granos.Id));
+
+        Assert.Contains(_host.Get<ILocalizationService>().Get("Str_Nomenclators_CannotDeleteProductsMessage"), _host.Shown.ToString());
+        Assert.NotNull(await _host.Get<ICategoryRepository>().GetByIdAsync(granos.Id));
+    }
+
+    [Fact]
+    public async Task Expense_categories_concepts_and_suppliers_typed_in_are_saved()
+    {
+        var org = await _host.InstallAsync();
+        var expenses = _host.Screen<ExpenseCategoriesViewModel>();
+        var concepts = _host.Screen<PurchaseExpenseConceptsViewModel>();
+        var suppliers = _host.Screen<SuppliersViewModel>();
+        await expenses.InitializeAsync();
+        await concepts.InitializeAsync();
+        await suppliers.InitializeAsync();
+
+        _host.Types("Alquiler");
+        await expenses.AddCommand.ExecuteAsync(null);
+        _host.Types("Flete");
+        await concepts.AddCommand.ExecuteAsync(null);
+        _host.Types("Molinos del Sur", "arroz y harina");
+        await suppliers.AddCommand.ExecuteAsync(null);
+
+        Assert.Contains(await _host.Get<IExpenseCategoryRepository>().GetAllAsync(org), c => c.Name == "Alquiler");
+        Assert.Contains(await _host.Get<IPurchaseExpenseConceptRepository>().GetAllAsync(org), c => c.Name == "Flete");
+        Assert.Contains(await _host.Get<ISupplierRepository>().GetAllAsync(org), s => s is { Name: "Molinos del Sur", Description: "arroz y harina" });
+    }
+
+    [Fact]
+    public async Task A_second_register_is_placed_in_the_only_store()
+    {
+        var org = await _host.InstallAsync();
+        var store = (await _host.Get<ILocationRepository>().GetAllAsync(org)).Single();
+        var registers = _host.Screen<CashRegistersViewModel>();
+        await registers.InitializeAsync();
+
+        _host.Types("Caja 2");
+        await registers.AddCommand.ExecuteAsync(null);
+
+        Assert.Equal(store.Id, (await _host.Get<ICashRegisterRepository>().GetAllAsync(org)).Single(r => r.Name == "Caja 2").LocationId);
+    }
+
+    [Fact]
+    public async Task An_email_domain_is_asked_again_until_it_is_valid_and_is_saved_normalized()
+    {
+        var org = await _host.InstallAsync();
+        var domains = _host.Screen<EmailDomainsViewModel>();
+        await domains.InitializeAsync();
+
+        _host.Types("no es un dominio", "@Esquina.Test");
+        await domains.AddCommand.ExecuteAsync(null);
+
+        Assert.Contains(_host.Get<ILocalizationService>().Get("Str_Nomenclators_EmailDomains_Invalid"), _host.Shown.ToString());
+        Assert.True(await _host.Get<IEmailDomainRepository>().ExistsAsync(org, "esquina.test"));
     }
 }

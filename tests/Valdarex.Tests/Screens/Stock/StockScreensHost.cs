@@ -79,6 +79,7 @@ public sealed class StockScreensHost : IDisposable
         svc.AddScoped<IAuditLogRepository, AuditLogRepository>();
         svc.AddScoped<IUserRepository, UserRepository>();
         svc.AddScoped<IBrandRepository, BrandRepository>();
+        svc.AddScoped<IEmailDomainRepository, EmailDomainRepository>();
         svc.AddScoped<ICategoryRepository, CategoryRepository>();
         svc.AddScoped<IProductRepository, ProductRepository>();
         svc.AddScoped<ICurrencyRepository, CurrencyRepository>();
