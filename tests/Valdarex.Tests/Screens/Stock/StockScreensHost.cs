@@ -197,6 +197,7 @@ public sealed class StockScreensHost : IDisposable
 
         // The screens the reports hub and the dashboard open, resolved by the navigation as WinUI's is.
         svc.AddTransient<DashboardViewModel>();
+        svc.AddTransient<ReportsViewModel>();
         svc.AddTransient<ReportsHubViewModel>();
         svc.AddTransient<AvailableProductsReport>();
         svc.AddTransient<AvailableProductsViewModel>();
