@@ -31,6 +31,7 @@ using Valdarex.Recipes;
 using Valdarex.Recipes.Abstractions;
 using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Infrastructure.Sync;
+using Valdarex.Ui.Core.Services.Notifications;
 using Valdarex.Ui.Core.ViewModels;
 using Valdarex.Ui.Core.Views.BillCounter;
 using Valdarex.Ui.Core.Views.Customers;
@@ -78,6 +79,7 @@ public sealed class StockScreensHost : IDisposable
         svc.AddScoped<IAuditLogRepository, AuditLogRepository>();
         svc.AddScoped<IUserRepository, UserRepository>();
         svc.AddScoped<IBrandRepository, BrandRepository>();
+        svc.AddScoped<IEmailDomainRepository, EmailDomainRepository>();
         svc.AddScoped<ICategoryRepository, CategoryRepository>();
         svc.AddScoped<IProductRepository, ProductRepository>();
         svc.AddScoped<ICurrencyRepository, CurrencyRepository>();
@@ -181,12 +183,21 @@ public sealed class StockScreensHost : IDisposable
         svc.AddSingleton<ReceiptAutoPrint>();
         svc.AddTransient<OrderActions>();
         svc.AddTransient<PosOrdersDrawerViewModel>();
+        svc.AddSingleton<INotificationMuteService, NotificationMuteService>();
+        svc.AddSingleton<INotificationCenter, NotificationCenter>();
+        svc.AddSingleton<INotificationSource, PendingPaymentsNotificationSource>();
+        svc.AddSingleton<INotificationSource, StockNotificationSource>();
+        svc.AddSingleton<INotificationSource, SyncPendingNotificationSource>();
+        svc.AddSingleton<INotificationSource, LicenseNotificationSource>();
+        svc.AddSingleton<INotificationSource, RecoveryCodeNotificationSource>();
+        svc.AddSingleton<INotificationSource, OrderNotificationSource>();
         svc.AddTransient<PosViewModel>();
         svc.AddTransient<OrdersViewModel>();
         svc.AddTransient<CustomersViewModel>();
 
         // The screens the reports hub and the dashboard open, resolved by the navigation as WinUI's is.
         svc.AddTransient<DashboardViewModel>();
+        svc.AddTransient<ReportsViewModel>();
         svc.AddTransient<ReportsHubViewModel>();
         svc.AddTransient<AvailableProductsReport>();
         svc.AddTransient<AvailableProductsViewModel>();
