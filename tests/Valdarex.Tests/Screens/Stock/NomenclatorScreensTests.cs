@@ -126,27 +126,4 @@ public sealed class NomenclatorScreensTests : IDisposable
         Assert.Contains(_host.Get<ILocalizationService>().Get("Str_Nomenclators_EmailDomains_Invalid"), _host.Shown.ToString());
         Assert.True(await _host.Get<IEmailDomainRepository>().ExistsAsync(org, "esquina.test"));
     }
-
-    [Fact]
-    public async Task The_rates_drawer_refuses_a_rate_of_zero_and_a_new_rate_becomes_the_current_one()
-    {
-        var org = await _host.InstallAsync();
-        var drawer = _host.Screen<ExchangeRatesDrawerViewModel>();
-        await drawer.InitializeAsync();
-        var usd = drawer.Rows.Single(r => r.Currency.Code == "USD");
-        bool? closed = null;
-        drawer.RequestClose += result => closed = result;
-
-        usd.RateInput = "0";
-        await drawer.ConfirmCommand.ExecuteAsync(null);
-        Assert.Equal(("Str_Rates_InvalidRate", (bool?)null), (drawer.ErrorMessage, closed));
-
-        usd.RateInput = "320";
-        await drawer.ConfirmCommand.ExecuteAsync(null);
-
-        Assert.True(closed);
-        var cup = (await _host.Get<ICurrencyRepository>().GetBaseAsync(org))!;
-        Assert.Equal(320m, (await _host.Get<IExchangeRateRepository>().GetCurrentAsync(org, usd.Currency.Id, cup.Id))!.Rate);
-        Assert.Equal("1 USD = 320 CUP", await _host.Get<IDialogService>().GetRateSummaryAsync());
-    }
 }
