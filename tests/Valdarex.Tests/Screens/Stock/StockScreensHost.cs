@@ -32,7 +32,11 @@ using Valdarex.Recipes.Abstractions;
 using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Infrastructure.Sync;
 using Valdarex.Ui.Core.ViewModels;
+using Valdarex.Ui.Core.Views.BillCounter;
+using Valdarex.Ui.Core.Views.Customers;
 using Valdarex.Ui.Core.Views.Dashboard;
+using Valdarex.Ui.Core.Views.Orders;
+using Valdarex.Ui.Core.Views.POS;
 using Valdarex.Ui.Core.Views.Reports;
 using Valdarex.Ui.Core.Views.Search;
 using Valdarex.Ui.Core.Views.Stock;
@@ -122,6 +126,7 @@ public sealed class StockScreensHost : IDisposable
 
         // The sales, shift and expense side, and what the dashboard and reports read.
         svc.AddScoped<ISaleRepository, SaleRepository>();
+        svc.AddScoped<ICustomerRepository, CustomerRepository>();
         svc.AddScoped<IExpenseRepository, ExpenseRepository>();
         svc.AddScoped<IExpenseCategoryRepository, ExpenseCategoryRepository>();
         svc.AddScoped<ICashWithdrawalRepository, CashWithdrawalRepository>();
@@ -150,14 +155,35 @@ public sealed class StockScreensHost : IDisposable
         svc.AddSingleton<IViewingLocationSource, ScopedViewingLocationSource>();
         svc.AddSingleton<ViewingLocation>();
         svc.AddSingleton<ReportsFilterMemory>();
+        svc.AddSingleton<IBillDenominationsSource, BillDenominationsSource>();
+        svc.AddSingleton<IPaymentQrPayloadBuilder, TransferQrPayloadBuilder>();
+        svc.AddSingleton<IPaymentQrPayloadBuilder, OnlinePaymentQrPayloadBuilder>();
         svc.AddSingleton<ISearchHandoff, SearchHandoff>();
         svc.AddSingleton<LocalTokenStore>(_ => new LocalTokenStore(Path.Combine(_dir, "session.json")));
         svc.AddSingleton<DeviceConfigService>(_ => new DeviceConfigService(Path.Combine(_dir, "device.json")));
         svc.AddSingleton<DeviceCredentialStore>();
+        svc.AddHttpClient("api");
+        svc.AddTransient<ServerEnrollmentClient>();
         svc.AddSingleton<DeviceSyncAuth>();
         svc.AddSingleton<ServerConnection>();
         svc.AddSingleton<SyncBackgroundService>();
         svc.AddSingleton<ISyncStatusSource, SyncStatusSource>();
+
+        // The point of sale's user state, one per process on the desktop, and its helpers.
+        svc.AddScoped<IProductGridArranger, ProductGridArranger>();
+        svc.AddSingleton<IPendingPaymentsMonitor, PendingPaymentsMonitor>();
+        svc.AddSingleton<ICartService, CartService>();
+        svc.AddSingleton<OrdersSwitch>();
+        svc.AddSingleton<IInventoryFlow, InventoryFlow>();
+        svc.AddTransient<CashWithdrawalFlow>();
+        svc.AddSingleton<ITicketPrinter, NoTicketPrinter>();
+        svc.AddSingleton<TicketPrinterSetting>();
+        svc.AddSingleton<ReceiptAutoPrint>();
+        svc.AddTransient<OrderActions>();
+        svc.AddTransient<PosOrdersDrawerViewModel>();
+        svc.AddTransient<PosViewModel>();
+        svc.AddTransient<OrdersViewModel>();
+        svc.AddTransient<CustomersViewModel>();
 
         // The screens the reports hub and the dashboard open, resolved by the navigation as WinUI's is.
         svc.AddTransient<DashboardViewModel>();
@@ -184,16 +210,18 @@ public sealed class StockScreensHost : IDisposable
         svc.AddSingleton<IMachineFingerprint, LinuxMachineFingerprint>();
         svc.AddSingleton<ILicenseValidator>(sp => new LicenseVerifier(
             sp.GetRequiredService<IMachineFingerprint>(), new FixedClock()));
+        svc.AddSingleton(new LocalLicenseStore(Path.Combine(_dir, "license.json")));
         svc.AddSingleton<ILicenseStateService>(sp => new LicenseStateService(
             sp.GetRequiredService<ILicenseValidator>(), sp.GetRequiredService<IMachineFingerprint>(),
-            new LocalLicenseStore(Path.Combine(_dir, "license.json")),
+            sp.GetRequiredService<LocalLicenseStore>(),
             () => sp.GetRequiredService<ISessionService>().OrganizationId));
         svc.AddSingleton<IFeatureService, LicenseBackedFeatureService>();
 
         // The stand-in shell's services.
         svc.AddSingleton(_ => new HeadlessTerminal(new DeferredReader(() => _input), Shown));
         svc.AddSingleton<ConsoleScreens>();
-        svc.AddSingleton<IDialogService, ConsoleDialogService>();
+        svc.AddSingleton(FormDialogs.Over);
+        svc.AddSingleton<IQrCodeService, TextQrCodeService>();
         svc.AddSingleton<ILocalizationService, KeyLocalizationService>();
         svc.AddSingleton<IPrintService, TextPrintService>();
         svc.AddSingleton<IFilePicker, ConsoleFilePicker>();
@@ -244,6 +272,9 @@ public sealed class StockScreensHost : IDisposable
     public T Screen<T>() => ActivatorUtilities.CreateInstance<T>(Scope.ServiceProvider);
 
     public T Get<T>() where T : notnull => Scope.ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>What the user does on the next form of type <typeparamref name="T"/> a screen opens.</summary>
+    public void Fills<T>(Action<T> fill) => FormDialogs.Fill(Services.GetRequiredService<IDialogService>(), fill);
 
     /// <summary>The lines the user types next.</summary>
     public void Types(params string[] lines) => _input = new StringReader(string.Join('\n', lines) + "\n");
