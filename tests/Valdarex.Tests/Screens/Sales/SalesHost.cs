@@ -1,27 +1,16 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
-using Valdarex.Audit.Abstractions;
-using Valdarex.Auth.Abstractions;
-using Valdarex.Catalog.Abstractions;
 using Valdarex.HeadlessShell;
-using Valdarex.Inventory.Abstractions;
-using Valdarex.POS;
-using Valdarex.POS.Abstractions;
-using Valdarex.POS.Services;
-using Valdarex.Ui.Core.Infrastructure.Auth;
 using Valdarex.Ui.Core.Infrastructure.Data;
-using Valdarex.Ui.Core.Infrastructure.Data.Repositories;
-using Valdarex.Ui.Core.Infrastructure.Services;
-using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 
 namespace Valdarex.Tests.Screens.Sales;
 
 /// <summary>
-/// The sales screens' services registered as CoreServices.AddValdarexCore registers them (the
-/// context on a new SQLite file, the repositories, the audited POS services), with the stand-in
-/// shell's localization, and a business created through LocalInstallService as the install wizard
-/// creates it, signed in as its administrator.
+/// The program's container as the start builds it (ScratchInstance: CoreServices.AddValdarexCore
+/// and the stand-in shell's services) over a database and instance files of this host's own, with
+/// a business created through LocalInstallService as the install wizard creates it, signed in as
+/// its administrator. The licence stays as it is: none.
 /// </summary>
 internal sealed class SalesHost : IAsyncDisposable
 {
@@ -38,44 +27,7 @@ internal sealed class SalesHost : IAsyncDisposable
     {
         var host = new SalesHost();
         Directory.CreateDirectory(host._dir);
-        var svc = new ServiceCollection();
-        svc.AddLogging();
-        svc.AddSingleton<SessionService>();
-        svc.AddSingleton<ISessionService>(sp => sp.GetRequiredService<SessionService>());
-        svc.AddSingleton<ILocalizationService, KeyLocalizationService>();
-        svc.AddDbContext<ValdarexDbContext>(
-            opts => SqliteOptions.UseValdarexSqlite(opts, $"Data Source={Path.Combine(host._dir, "valdarex.db")}"),
-            ServiceLifetime.Scoped,
-            ServiceLifetime.Scoped);
-        svc.AddSingleton(new LocalTokenStore(Path.Combine(host._dir, "session.dat")));
-        svc.AddSingleton(new DeviceConfigService(Path.Combine(host._dir, "device.json")));
-        svc.AddScoped<IPasswordHasher, BcryptPasswordHasher>();
-        svc.AddScoped<LocalInstallService>();
-        svc.AddScoped<IAuditLogger, AuditLogger>();
-        svc.AddScoped<IAuditLogRepository, AuditLogRepository>();
-        svc.AddScoped<ICustomerRepository, CustomerRepository>();
-        svc.AddScoped<IProductRepository, ProductRepository>();
-        svc.AddScoped<ICurrencyRepository, CurrencyRepository>();
-        svc.AddScoped<IExchangeRateRepository, ExchangeRateRepository>();
-        svc.AddScoped<ISettingsRepository, SettingsRepository>();
-        svc.AddScoped<ILotRepository, LotRepository>();
-        svc.AddScoped<ILotMovementRepository, LotMovementRepository>();
-        svc.AddScoped<ILocationRepository, LocationRepository>();
-        svc.AddScoped<ISaleRepository, SaleRepository>();
-        svc.AddScoped<IShiftRepository, ShiftRepository>();
-        svc.AddScoped<ICashRegisterRepository, CashRegisterRepository>();
-        svc.AddScoped<IExpenseRepository, ExpenseRepository>();
-        svc.AddScoped<ICashWithdrawalRepository, CashWithdrawalRepository>();
-        svc.AddScoped<ICancellationRepository, CancellationRepository>();
-        svc.AddScoped<IPaymentAccountRepository, PaymentAccountRepository>();
-        svc.AddScoped<IDeviceContext, SessionDeviceContext>();
-        svc.AddScoped<SaleService>();
-        svc.AddScoped<ISaleService, AuditingSaleService>();
-        svc.AddScoped<ShiftService>();
-        svc.AddScoped<IShiftService, AuditingShiftService>();
-        svc.AddScoped<CashWithdrawalService>();
-        svc.AddScoped<ICashWithdrawalService, AuditingCashWithdrawalService>();
-        host._services = svc.BuildServiceProvider();
+        host._services = ScratchInstance.Compose(host._dir, new HeadlessTerminal(TextReader.Null, TextWriter.Null)).BuildServiceProvider();
 
         await DatabaseBootstrapper.MigrateAsync(host._services);
         host._scope = host._services.CreateScope();
