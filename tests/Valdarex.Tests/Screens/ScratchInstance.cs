@@ -13,8 +13,6 @@ using Valdarex.Ui.Core.Infrastructure.Licensing;
 using Valdarex.Ui.Core.Infrastructure.Services;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Backup;
-using Valdarex.Ui.Core.Services.Branding;
-using Valdarex.Ui.Core.Services.Diagnostics;
 
 namespace Valdarex.Tests.Screens;
 
@@ -22,8 +20,10 @@ namespace Valdarex.Tests.Screens;
 /// The program's composition as HeadlessHost.Build makes it (CoreServices.AddValdarexCore on the
 /// Desktop profile, then the stand-in shell's services), for a test that wants a business of its
 /// own: a process selects one instance (InstanceLocation) once, so what the composition points at
-/// that instance's files is pointed at <c>dir</c> instead - the database and the process-wide
-/// stores the screens write. Nothing else is registered by hand.
+/// that instance's files is pointed at <c>dir</c> instead: the database (the context's options and
+/// the licence state's reading of the organization) and the process-wide stores the screens write
+/// (the stored session, the device configuration, the server credentials and their key, the
+/// backups, the device's register). Nothing else is registered by hand.
 /// </summary>
 internal static class ScratchInstance
 {
@@ -41,14 +41,11 @@ internal static class ScratchInstance
         svc.AddSingleton(new DeviceConfigService(Path.Combine(dir, "device.json")));
         svc.AddSingleton<ISecretProtector>(new KeyFileSecretProtector(Path.Combine(dir, "secret.key")));
         svc.AddSingleton(sp => new DeviceCredentialStore(Path.Combine(dir, "server.json"), sp.GetRequiredService<ISecretProtector>()));
-        svc.AddSingleton(new LocalLicenseStore(Path.Combine(dir, "license.json")));
         svc.AddSingleton<ILicenseStateService>(sp => new LicenseStateService(sp.GetRequiredService<ILicenseValidator>(),
             sp.GetRequiredService<IMachineFingerprint>(), sp.GetRequiredService<LocalLicenseStore>(),
             () => InstanceOrganization.Read(database)));
         svc.AddSingleton(new BackupPaths(Path.Combine(dir, "backups"), Path.Combine(dir, "restore-pending.db")));
-        svc.AddSingleton(new FileLogWriter(Path.Combine(dir, "logs")));
-        svc.AddScoped(sp => ActivatorUtilities.CreateInstance<BusinessIconService>(sp, Path.Combine(dir, "branding")));
-        // FileDeviceRegisterStore's file sits in the selected instance's folder, whatever the host.
+        // FileDeviceRegisterStore keeps its file in the selected instance's folder, whatever the host.
         svc.AddSingleton<IDeviceRegisterStore, InMemoryDeviceRegisterStore>();
         return svc;
     }
