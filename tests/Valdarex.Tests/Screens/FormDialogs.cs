@@ -9,8 +9,11 @@ using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Printing;
 using Valdarex.Ui.Core.Views.BillCounter;
+using Valdarex.Ui.Core.Views.Common;
+using Valdarex.Ui.Core.Views.Nomenclators;
 using Valdarex.Ui.Core.Views.Orders;
 using Valdarex.Ui.Core.Views.POS;
+using Valdarex.Ui.Core.Views.Settings;
 using Valdarex.Ui.Core.Views.Shifts;
 
 namespace Valdarex.Tests.Screens;
@@ -50,6 +53,11 @@ public class FormDialogs : DispatchProxy
             (IReadOnlyList<PaymentAccount>)args[3]!, (bool)args[4]!, (bool)args[6]!),
         nameof(IDialogService.ShowSaveAsOrderDialogAsync) => SaveAsOrderAsync((bool)args![0]!),
         nameof(IDialogService.ShowOrderPaymentDialogAsync) => OrderPaymentAsync((SaleRow)args![0]!, (Guid)args[1]!, (bool)args[2]!),
+        nameof(IDialogService.ShowUnitOfMeasureDialogAsync) => UnitOfMeasureAsync((IReadOnlyList<UnitOfMeasure>)args![0]!,
+            (UnitOfMeasure?)args[1], (UnitOfMeasure?)args[2]),
+        nameof(IDialogService.ShowCurrencyDialogAsync) => CurrencyAsync((Guid)args![0]!, (Currency?)args[1]),
+        nameof(IDialogService.ShowPaymentAccountDialogAsync) => PaymentAccountAsync((Guid)args![0]!,
+            (IReadOnlyList<Currency>)args[1]!, (PaymentAccount?)args[2]),
         _ => method.Invoke(_console, args),
     };
 
@@ -115,5 +123,26 @@ public class FormDialogs : DispatchProxy
         var vm = new OrderPaymentDialogViewModel(_services.GetServices<IPaymentQrPayloadBuilder>(), Get<IQrCodeService>(), Get<ILocalizationService>());
         vm.Initialize(row, shiftId, currencies, rates, await scope.ServiceProvider.GetRequiredService<IPaymentAccountRepository>().GetAllAsync(org), canDeliver);
         return Show(vm) ? new OrderPaymentResult(vm.Result, vm.DeliverRequested) : null;
+    }
+
+    private Task<UnitOfMeasureDraft?> UnitOfMeasureAsync(IReadOnlyList<UnitOfMeasure> baseCandidates, UnitOfMeasure? existing, UnitOfMeasure? fixedBase)
+    {
+        var vm = new UnitOfMeasureDialogViewModel(Get<ILocalizationService>());
+        vm.Initialize(baseCandidates, existing, fixedBase);
+        return Task.FromResult(Show(vm) ? vm.Result : null);
+    }
+
+    private Task<Currency?> CurrencyAsync(Guid organizationId, Currency? existing)
+    {
+        var vm = new CurrencyDialogViewModel(Get<ILocalizationService>());
+        vm.Initialize(organizationId, existing);
+        return Task.FromResult(Show(vm) ? vm.Result : null);
+    }
+
+    private Task<PaymentAccount?> PaymentAccountAsync(Guid organizationId, IReadOnlyList<Currency> currencies, PaymentAccount? existing)
+    {
+        var vm = new PaymentAccountDialogViewModel(Get<ILocalizationService>());
+        vm.Initialize(organizationId, currencies, existing);
+        return Task.FromResult(Show(vm) ? vm.Result : null);
     }
 }
