@@ -1,0 +1,162 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Valdarex.Auth.Entities;
+using Valdarex.Catalog.Entities;
+using Valdarex.HeadlessShell;
+using Valdarex.Licensing.Abstractions;
+using Valdarex.Tests.Sync.Server;
+using Valdarex.Ui.Core.DependencyInjection;
+using Valdarex.Ui.Core.Infrastructure.Auth;
+using Valdarex.Ui.Core.Infrastructure.Data;
+using Valdarex.Ui.Core.Infrastructure.Instances;
+using Valdarex.Ui.Core.Infrastructure.Licensing;
+using Valdarex.Ui.Core.Infrastructure.Sync;
+using Valdarex.Ui.Core.Localization;
+using Valdarex.Ui.Core.Services;
+using Valdarex.Ui.Core.Views.Install;
+using Xunit;
+using SyncServerProgram = Valdarex.Stubs.SyncServer.Program;
+
+namespace Valdarex.Tests.Screens.Account2;
+
+/// <summary>
+/// J2: the install wizard joins a business that another device keeps on the server (the in-process
+/// sync server replacement), downloads it and opens sign-in; no licence comes with it, so the next
+/// start stops at activation.
+/// </summary>
+public sealed class JoinServerTests : IAsyncLifetime
+{
+    private const string OwnerEmail = "ana@tiendasur.test";
+    private const string OwnerPassword = "Clave-Segura-1";
+
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"valdarex-join-{Guid.NewGuid():N}");
+    private WebApplication _server = null!;
+    private SyncDevice _first = null!;
+    private ServiceProvider _device = null!;
+
+    public async Task InitializeAsync()
+    {
+        _server = SyncServerProgram.Build([], b => b.WebHost.UseTestServer());
+        await _server.StartAsync();
+        var server = (TestServer)_server.Services.GetRequiredService<IServer>();
+
+        // The business, made and pushed by its first device.
+        _first = await SyncDevice.CreateAsync(server);
+        StoredSession owner;
+        using (var scope = _first.Services.CreateScope())
+            owner = await scope.ServiceProvider.GetRequiredService<LocalInstallService>()
+                .ProvisionLocalAsync("Tienda Sur", "Ana", OwnerEmail, OwnerPassword);
+        _first.Session.SetSession(owner.UserId, owner.OrganizationId, owner.DeviceId, owner.UserName, owner.UserEmail,
+            owner.PermissionKeys, string.Empty, string.Empty);
+        await _first.Connection.RegisterAsync(SyncDevice.ServerUrl, owner.OrganizationId, "Tienda Sur", owner.DeviceId);
+        await _first.SyncAsync();
+
+        _device = NewDevice(server);
+        await DatabaseBootstrapper.MigrateAsync(_device);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _device.DisposeAsync();
+        await _first.DisposeAsync();
+        await _server.DisposeAsync();
+        SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public async Task The_wizard_joins_the_business_on_the_server_downloads_it_and_the_next_start_asks_for_a_licence()
+    {
+        var wizard = _device.GetRequiredService<InstallWizardViewModel>();
+        wizard.SelectConnectedCommand.Execute(null);
+        Assert.Equal(InstallWizardStep.Connected, wizard.Step);
+
+        wizard.ServerUrl = SyncServerProgram.DefaultUrl;
+        await wizard.TestConnectionCommand.ExecuteAsync(null);
+        Assert.True(wizard.ConnectionOk);
+
+        wizard.AdminEmail = OwnerEmail;
+        wizard.AdminPassword = OwnerPassword;
+        await wizard.ConfirmConnectedCommand.ExecuteAsync(null);
+
+        Assert.False(wizard.HasError, wizard.ErrorMessage);
+        Assert.Equal(ConsoleStartupScreens.Login, _device.GetRequiredService<ConsoleScreens>().CurrentName);
+        Assert.Equal(SyncServerProgram.DefaultUrl, _device.GetRequiredService<DeviceConfigService>().ApiUrl);
+        Assert.Equal("Tienda Sur", _device.GetRequiredService<IInstanceService>().Current.Name);
+        using (var scope = _device.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ValdarexDbContext>();
+            Assert.Equal(OwnerEmail, (await db.Set<User>().IgnoreQueryFilters().SingleAsync()).Email);
+            Assert.Contains(await db.Set<Currency>().IgnoreQueryFilters().ToListAsync(), c => c.IsBase);
+        }
+
+        // No licence came from the server: the program started again stops at activation.
+        Assert.False(_device.GetRequiredService<ILicenseStateService>().Current.IsValid);
+        HeadlessHost.ShowInitialScreen(_device, _device.GetRequiredService<ConsoleStartupScreens>());
+        Assert.Equal(ConsoleStartupScreens.Activation, _device.GetRequiredService<ConsoleScreens>().CurrentName);
+    }
+
+    [Fact]
+    public async Task The_wizard_needs_an_address_and_a_person_the_business_knows_before_it_joins()
+    {
+        var wizard = _device.GetRequiredService<InstallWizardViewModel>();
+        var loc = _device.GetRequiredService<ILocalizationService>();
+        wizard.SelectConnectedCommand.Execute(null);
+
+        wizard.ServerUrl = " ";
+        await wizard.ConfirmConnectedCommand.ExecuteAsync(null);
+        Assert.Equal(loc.Get("Str_Install_ServerUrlRequired"), wizard.ErrorMessage);
+
+        wizard.ServerUrl = SyncServerProgram.DefaultUrl;
+        wizard.AdminEmail = "nadie@tiendasur.test";
+        wizard.AdminPassword = OwnerPassword;
+        await wizard.ConfirmConnectedCommand.ExecuteAsync(null);
+
+        Assert.Equal(loc.Get("Str_Server_Error_InvalidCredentials"), wizard.ErrorMessage);
+        Assert.Equal(InstallWizardStep.Connected, wizard.Step);
+        Assert.False(_device.GetRequiredService<ServerConnection>().IsConnected);
+        using var scope = _device.CreateScope();
+        Assert.False(await scope.ServiceProvider.GetRequiredService<ValdarexDbContext>().Set<User>().IgnoreQueryFilters().AnyAsync());
+    }
+
+    /// <summary>
+    /// The joining device as the program composes it (CoreServices on the Desktop profile and the
+    /// stand-in shell's services), with its own files in a scratch folder in place of the run's
+    /// instance (which holds another business) and the "api" client handed to the test server.
+    /// </summary>
+    private ServiceProvider NewDevice(TestServer server)
+    {
+        Directory.CreateDirectory(_dir);
+        var database = Path.Combine(_dir, "valdarex.db");
+        var svc = new ServiceCollection();
+        svc.AddLogging();
+        CoreServices.AddValdarexCore(svc, new ConfigurationBuilder().Build(), ValdarexHostProfile.Desktop);
+        HeadlessHost.AddHeadlessHost(svc, new HeadlessTerminal(TextReader.Null, new StringWriter()));
+
+        svc.RemoveAll<IDbContextOptionsConfiguration<ValdarexDbContext>>();
+        svc.AddDbContext<ValdarexDbContext>(
+            opts => SqliteOptions.UseValdarexSqlite(opts, $"Data Source={database}"),
+            ServiceLifetime.Scoped, ServiceLifetime.Scoped);
+        svc.AddHttpClient("api").ConfigurePrimaryHttpMessageHandler(server.CreateHandler);
+        svc.AddSingleton(new DeviceConfigService(Path.Combine(_dir, "device.json")));
+        svc.AddSingleton(new LocalTokenStore(Path.Combine(_dir, "session.json")));
+        svc.AddSingleton(new LocalLicenseStore(Path.Combine(_dir, "license.json")));
+        svc.AddSingleton(new DeviceCredentialStore(Path.Combine(_dir, "server.json"),
+            new KeyFileSecretProtector(Path.Combine(_dir, "secret.key"))));
+        svc.AddSingleton<ILicenseStateService>(sp => new LicenseStateService(
+            sp.GetRequiredService<ILicenseValidator>(), sp.GetRequiredService<IMachineFingerprint>(),
+            sp.GetRequiredService<LocalLicenseStore>(), () => InstanceOrganization.Read(database)));
+        // A new, unnamed instance of its own.
+        var registry = new InstanceRegistry(Path.Combine(_dir, "root"));
+        registry.Seed([new InstanceInfo(InstanceLocation.CurrentId, string.Empty, "instance", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow)]);
+        svc.AddSingleton<IInstanceService>(new InstanceService(() => registry));
+        return svc.BuildServiceProvider();
+    }
+}
