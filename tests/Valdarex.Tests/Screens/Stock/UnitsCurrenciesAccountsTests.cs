@@ -17,7 +17,7 @@ public sealed class UnitsCurrenciesAccountsTests : IDisposable
     public void Dispose() => _host.Dispose();
 
     [Fact]
-    public async Task A_unit_and_a_pack_of_it_typed_into_the_form_are_saved_and_listed_again()
+    public async Task A_unit_and_a_pack_of_it_typed_into_the_form_are_saved_listed_again_and_the_base_is_kept_while_the_pack_uses_it()
     {
         var org = await _host.InstallAsync();
         var units = _host.Screen<UnitsOfMeasureViewModel>();
@@ -47,6 +47,12 @@ public sealed class UnitsCurrenciesAccountsTests : IDisposable
         var again = _host.Screen<UnitsOfMeasureViewModel>();
         await again.InitializeAsync();
         Assert.Equal(["Kilogramo", "Saco"], again.UnitsOfMeasure.Select(u => u.Name));
+
+        // The pack's base stays while the pack uses it.
+        _host.Types("y");
+        await again.DeleteCommand.ExecuteAsync(again.UnitsOfMeasure.Single(u => u.Name == "Kilogramo"));
+        Assert.Contains(_host.Get<ILocalizationService>().Get("Str_Nomenclators_CannotDeleteBaseUnitMessage"), _host.Shown.ToString());
+        Assert.Equal(2, (await _host.Get<IUnitOfMeasureRepository>().GetAllAsync(org)).Count);
     }
 
     [Fact]
