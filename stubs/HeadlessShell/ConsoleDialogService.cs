@@ -1,9 +1,10 @@
 /*
  * Stands in for 008's WinUiDialogService (IDialogService): a question, a message, a name prompt and a
- * choice are answered on the console as the user types; the licence dialog and a custom drawer open
- * their view model as a console screen until it closes. Every other dialog is a form this console
- * does not lay out: it says so and answers as its Cancel does (null, false or nothing), which every
- * caller already handles. The rate summary is read as WinUI reads it.
+ * choice are answered on the console as the user types; the licence dialog, a custom drawer and the
+ * unit, currency and payment-account forms open their view model as a console screen until it
+ * closes. Every other dialog is a form this console does not lay out: it says so and answers as its
+ * Cancel does (null, false or nothing), which every caller already handles. The rate summary is read
+ * as WinUI reads it.
  */
 using Valdarex.Auth.Entities;
 using Valdarex.Catalog.Abstractions;
@@ -109,6 +110,16 @@ public sealed class ConsoleDialogService(
         return rate is null ? string.Empty : $"1 {foreign.Code} = {rate.Rate:0.####} {baseCurrency.Code}";
     }
 
+    /// <summary>The strings the forms show, as the WinUI service hands them to each form it makes.</summary>
+    private Ui.Core.Localization.ILocalizationService Localization
+    {
+        get
+        {
+            using var scope = scopeFactory.CreateScope();
+            return scope.ServiceProvider.GetRequiredService<Ui.Core.Localization.ILocalizationService>();
+        }
+    }
+
     // --- forms this console does not lay out: each answers as its Cancel does ---------------------
 
     private Task<T?> Cancelled<T>(string dialog)
@@ -177,11 +188,19 @@ public sealed class ConsoleDialogService(
     public Task<StockAdjustment?> ShowStockAdjustDialogAsync(string productName, IReadOnlyList<LotOption> lots, UnitOfMeasure? unit = null) =>
         Cancelled<StockAdjustment>("stock adjustment");
 
-    public Task<Currency?> ShowCurrencyDialogAsync(Guid organizationId, Currency? existing) =>
-        Cancelled<Currency>("currency");
+    public async Task<Currency?> ShowCurrencyDialogAsync(Guid organizationId, Currency? existing)
+    {
+        var vm = new Ui.Core.Views.Settings.CurrencyDialogViewModel(Localization);
+        vm.Initialize(organizationId, existing);
+        return await ShowCustomDrawerAsync("currency", vm) ? vm.Result : null;
+    }
 
-    public Task<PaymentAccount?> ShowPaymentAccountDialogAsync(Guid organizationId, IReadOnlyList<Currency> currencies, PaymentAccount? existing) =>
-        Cancelled<PaymentAccount>("payment account");
+    public async Task<PaymentAccount?> ShowPaymentAccountDialogAsync(Guid organizationId, IReadOnlyList<Currency> currencies, PaymentAccount? existing)
+    {
+        var vm = new Ui.Core.Views.Nomenclators.PaymentAccountDialogViewModel(Localization);
+        vm.Initialize(organizationId, currencies, existing);
+        return await ShowCustomDrawerAsync("payment account", vm) ? vm.Result : null;
+    }
 
     public Task<Ui.Core.Views.Purchases.PackageDraft?> ShowPackageDialogAsync(Package? existing = null, IReadOnlyList<Ui.Core.Views.Purchases.PackageRateInput>? rates = null) =>
         Cancelled<Ui.Core.Views.Purchases.PackageDraft>("package");
@@ -197,8 +216,12 @@ public sealed class ConsoleDialogService(
         Product? preselected = null) =>
         Cancelled<Ui.Core.Views.Purchases.PackageItemFormResult>("package item");
 
-    public Task<UnitOfMeasureDraft?> ShowUnitOfMeasureDialogAsync(IReadOnlyList<UnitOfMeasure> baseCandidates, UnitOfMeasure? existing = null, UnitOfMeasure? fixedBase = null) =>
-        Cancelled<UnitOfMeasureDraft>("unit of measure");
+    public async Task<UnitOfMeasureDraft?> ShowUnitOfMeasureDialogAsync(IReadOnlyList<UnitOfMeasure> baseCandidates, UnitOfMeasure? existing = null, UnitOfMeasure? fixedBase = null)
+    {
+        var vm = new UnitOfMeasureDialogViewModel(Localization);
+        vm.Initialize(baseCandidates, existing, fixedBase);
+        return await ShowCustomDrawerAsync("unit of measure", vm) ? vm.Result : null;
+    }
 
     public Task<PackageExpenseDraft?> ShowPackageExpenseDialogAsync(
         IReadOnlyList<Currency> currencies, IReadOnlyList<PurchaseExpenseConcept> concepts,
