@@ -38,34 +38,21 @@ public sealed class JoinServerTests : IAsyncLifetime
 
     private readonly string _dir = Path.Combine(Path.GetTempPath(), $"valdarex-join-{Guid.NewGuid():N}");
     private WebApplication _server = null!;
-    private SyncDevice _first = null!;
+    private readonly List<SyncDevice> _firstDevices = [];
     private ServiceProvider _device = null!;
 
     public async Task InitializeAsync()
     {
         _server = SyncServerProgram.Build([], b => b.WebHost.UseTestServer());
         await _server.StartAsync();
-        var server = (TestServer)_server.Services.GetRequiredService<IServer>();
-
-        // The business, made and pushed by its first device.
-        _first = await SyncDevice.CreateAsync(server);
-        StoredSession owner;
-        using (var scope = _first.Services.CreateScope())
-            owner = await scope.ServiceProvider.GetRequiredService<LocalInstallService>()
-                .ProvisionLocalAsync("Tienda Sur", "Ana", OwnerEmail, OwnerPassword);
-        _first.Session.SetSession(owner.UserId, owner.OrganizationId, owner.DeviceId, owner.UserName, owner.UserEmail,
-            owner.PermissionKeys, string.Empty, string.Empty);
-        await _first.Connection.RegisterAsync(SyncDevice.ServerUrl, owner.OrganizationId, "Tienda Sur", owner.DeviceId);
-        await _first.SyncAsync();
-
-        _device = NewDevice(server);
+        _device = NewDevice(Server);
         await DatabaseBootstrapper.MigrateAsync(_device);
     }
 
     public async Task DisposeAsync()
     {
         await _device.DisposeAsync();
-        await _first.DisposeAsync();
+        foreach (var device in _firstDevices) await device.DisposeAsync();
         await _server.DisposeAsync();
         SqliteConnection.ClearAllPools();
         try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
@@ -74,6 +61,7 @@ public sealed class JoinServerTests : IAsyncLifetime
     [Fact]
     public async Task The_wizard_joins_the_business_on_the_server_downloads_it_and_the_next_start_asks_for_a_licence()
     {
+        var organization = await BusinessOnServerAsync("Tienda Sur", OwnerEmail);
         var wizard = _device.GetRequiredService<InstallWizardViewModel>();
         wizard.SelectConnectedCommand.Execute(null);
         Assert.Equal(InstallWizardStep.Connected, wizard.Step);
@@ -93,7 +81,8 @@ public sealed class JoinServerTests : IAsyncLifetime
         using (var scope = _device.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ValdarexDbContext>();
-            Assert.Equal(OwnerEmail, (await db.Set<User>().IgnoreQueryFilters().SingleAsync()).Email);
+            Assert.True((await db.Set<User>().IgnoreQueryFilters().SingleAsync()) is { Email: OwnerEmail } owner
+                && owner.OrganizationId == organization);
             Assert.Contains(await db.Set<Currency>().IgnoreQueryFilters().ToListAsync(), c => c.IsBase);
         }
 
@@ -106,6 +95,7 @@ public sealed class JoinServerTests : IAsyncLifetime
     [Fact]
     public async Task The_wizard_needs_an_address_and_a_person_the_business_knows_before_it_joins()
     {
+        await BusinessOnServerAsync("Tienda Sur", OwnerEmail);
         var wizard = _device.GetRequiredService<InstallWizardViewModel>();
         var loc = _device.GetRequiredService<ILocalizationService>();
         wizard.SelectConnectedCommand.Execute(null);
@@ -124,6 +114,47 @@ public sealed class JoinServerTests : IAsyncLifetime
         Assert.False(_device.GetRequiredService<ServerConnection>().IsConnected);
         using var scope = _device.CreateScope();
         Assert.False(await scope.ServiceProvider.GetRequiredService<ValdarexDbContext>().Set<User>().IgnoreQueryFilters().AnyAsync());
+    }
+
+    [Fact]
+    public async Task With_two_businesses_on_the_server_the_wizard_lists_them_and_joins_the_one_chosen()
+    {
+        await BusinessOnServerAsync("Tienda Sur", OwnerEmail);
+        var norte = await BusinessOnServerAsync("Tienda Norte", "luis@tiendanorte.test");
+        var wizard = _device.GetRequiredService<InstallWizardViewModel>();
+        wizard.SelectConnectedCommand.Execute(null);
+        wizard.ServerUrl = SyncServerProgram.DefaultUrl;
+        wizard.AdminEmail = "luis@tiendanorte.test";
+        wizard.AdminPassword = OwnerPassword;
+
+        await wizard.ConfirmConnectedCommand.ExecuteAsync(null);
+        Assert.Equal(InstallWizardStep.ChooseOrganization, wizard.Step);
+        Assert.Equal(["Tienda Norte", "Tienda Sur"], wizard.Organizations.Select(o => o.Name).Order());
+
+        await wizard.ChooseOrganizationCommand.ExecuteAsync(wizard.Organizations.Single(o => o.Name == "Tienda Norte"));
+
+        Assert.Equal(ConsoleStartupScreens.Login, _device.GetRequiredService<ConsoleScreens>().CurrentName);
+        using var scope = _device.CreateScope();
+        var user = await scope.ServiceProvider.GetRequiredService<ValdarexDbContext>().Set<User>().IgnoreQueryFilters().SingleAsync();
+        Assert.Equal(norte, user.OrganizationId);
+    }
+
+    private TestServer Server => (TestServer)_server.Services.GetRequiredService<IServer>();
+
+    /// <summary>A business made and pushed to the server by its first device; its organization.</summary>
+    private async Task<Guid> BusinessOnServerAsync(string name, string ownerEmail)
+    {
+        var first = await SyncDevice.CreateAsync(Server);
+        _firstDevices.Add(first);
+        StoredSession owner;
+        using (var scope = first.Services.CreateScope())
+            owner = await scope.ServiceProvider.GetRequiredService<LocalInstallService>()
+                .ProvisionLocalAsync(name, "Ana", ownerEmail, OwnerPassword);
+        first.Session.SetSession(owner.UserId, owner.OrganizationId, owner.DeviceId, owner.UserName, owner.UserEmail,
+            owner.PermissionKeys, string.Empty, string.Empty);
+        await first.Connection.RegisterAsync(SyncDevice.ServerUrl, owner.OrganizationId, name, owner.DeviceId);
+        await first.SyncAsync();
+        return owner.OrganizationId;
     }
 
     /// <summary>
