@@ -132,7 +132,8 @@ public partial class UnitsOfMeasureViewModel : ObservableObject
             Abbreviation = draft.Abbreviation,
             BaseUnitId = draft.BaseUnitId,
             Factor = draft.Factor,
-            AllowsDecimals = draft.AllowsDecimals
+            AllowsDecimals = draft.AllowsDecimals,
+            VariableContent = draft.VariableContent
         };
 
         await _uomRepo.SaveAsync(uom);
@@ -166,6 +167,7 @@ public partial class UnitsOfMeasureViewModel : ObservableObject
         uom.BaseUnitId = draft.BaseUnitId;
         uom.Factor = draft.Factor;
         uom.AllowsDecimals = draft.AllowsDecimals;
+        uom.VariableContent = draft.VariableContent;
         await _uomRepo.SaveAsync(uom);
         Refresh(uom);
         await _auditLogger.LogAsync(

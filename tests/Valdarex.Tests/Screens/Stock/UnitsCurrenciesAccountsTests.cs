@@ -17,7 +17,7 @@ public sealed class UnitsCurrenciesAccountsTests : IDisposable
     public void Dispose() => _host.Dispose();
 
     [Fact]
-    public async Task A_unit_and_a_pack_of_it_typed_into_the_form_are_saved_listed_again_and_the_base_is_kept_while_the_pack_uses_it()
+    public async Task A_unit_and_its_packs_typed_into_the_form_are_saved_listed_again_and_the_base_is_kept_while_they_use_it()
     {
         var org = await _host.InstallAsync();
         var units = _host.Screen<UnitsOfMeasureViewModel>();
@@ -39,20 +39,29 @@ public sealed class UnitsCurrenciesAccountsTests : IDisposable
             form.ConfirmCommand.Execute(null);
         });
         await units.AddCommand.ExecuteAsync(null);
+        _host.Fills<UnitOfMeasureDialogViewModel>(form =>
+        {
+            form.Name = "Racimo";
+            form.SelectedBase = form.BaseUnits.Single(b => b.Unit?.Name == "Kilogramo");
+            form.VariableContent = true;
+            form.ConfirmCommand.Execute(null);
+        });
+        await units.AddCommand.ExecuteAsync(null);
 
         var saved = await _host.Get<IUnitOfMeasureRepository>().GetAllAsync(org);
         var kilo = saved.Single(u => u.Name == "Kilogramo");
         Assert.True(kilo is { Abbreviation: "kg", AllowsDecimals: true, BaseUnitId: null });
-        Assert.Contains(saved, u => u is { Name: "Saco", Factor: 50m } && u.BaseUnitId == kilo.Id);
+        Assert.Contains(saved, u => u is { Name: "Saco", Factor: 50m, VariableContent: false } && u.BaseUnitId == kilo.Id);
+        Assert.Contains(saved, u => u is { Name: "Racimo", Factor: 1m, VariableContent: true } && u.BaseUnitId == kilo.Id);
         var again = _host.Screen<UnitsOfMeasureViewModel>();
         await again.InitializeAsync();
-        Assert.Equal(["Kilogramo", "Saco"], again.UnitsOfMeasure.Select(u => u.Name));
+        Assert.Equal(["Kilogramo", "Racimo", "Saco"], again.UnitsOfMeasure.Select(u => u.Name));
 
-        // The pack's base stays while the pack uses it.
+        // The packs' base stays while they use it.
         _host.Types("y");
         await again.DeleteCommand.ExecuteAsync(again.UnitsOfMeasure.Single(u => u.Name == "Kilogramo"));
         Assert.Contains(_host.Get<ILocalizationService>().Get("Str_Nomenclators_CannotDeleteBaseUnitMessage"), _host.Shown.ToString());
-        Assert.Equal(2, (await _host.Get<IUnitOfMeasureRepository>().GetAllAsync(org)).Count);
+        Assert.Equal(3, (await _host.Get<IUnitOfMeasureRepository>().GetAllAsync(org)).Count);
     }
 
     [Fact]
