@@ -15,7 +15,6 @@ using Valdarex.Ui.Core.Shell;
 using Valdarex.Ui.Core.Views.Login;
 using Valdarex.Ui.Core.Views.Products;
 using Valdarex.Ui.Core.Views.Settings;
-using Valdarex.Ui.Core.Views.Software;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

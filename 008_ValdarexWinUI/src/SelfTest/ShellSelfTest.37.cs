@@ -11,13 +11,10 @@ using Valdarex.POS.Abstractions;
 using Valdarex.POS.Entities;
 using Valdarex.POS.Enums;
 using Valdarex.Ui.Core.Services;
-using Valdarex.Ui.Core.Services.Messaging;
 using Valdarex.Ui.Core.Shell;
 using Valdarex.Ui.Core.Views.Reports;
-using Valdarex.WinUI.Authentication;
 using Valdarex.WinUI.Controls;
 using Valdarex.WinUI.Navigation;
-using Valdarex.WinUI.Services.Messaging;
 using Valdarex.WinUI.Shell;
 using Valdarex.WinUI.Views;
 

@@ -559,4 +559,15 @@ public static partial class ShellSelfTest
             rig.Window.Close();
         }
     }
+
+    // The rig MountRegisterTableAsync builds; ShellSelfTest.45 holds it too, beside repeats of
+    // LoginRig (.44) and ReportsFixture (.37), and stays out of the build.
+    private sealed record RegisterTableRig(
+        Microsoft.UI.Xaml.Window Window,
+        Valdarex.WinUI.Controls.CashRegisterTable Table,
+        RegisterRow Open,
+        RegisterRow Closed,
+        List<object> RowCalls,
+        List<object> OpenCalls,
+        List<object> CloseCalls);
 }

@@ -245,7 +245,7 @@ public static partial class ShellSelfTest
         {
             return errorReason is not null
                 ? errorReason
-                : await CheckActiveSwitchesAsync(window, page, "Productos");
+                : await RunToggleChecksAsync(window, page, "Productos");
         }
         finally
         {
@@ -269,7 +269,7 @@ public static partial class ShellSelfTest
             }
 
             mount.Page.ViewModel.SetTabCommand.Execute("brands");
-            return await CheckActiveSwitchesAsync(mount.Window, mount.Page, "Nomencladores / Marcas");
+            return await RunToggleChecksAsync(mount.Window, mount.Page, "Nomencladores / Marcas");
         }
         finally
         {

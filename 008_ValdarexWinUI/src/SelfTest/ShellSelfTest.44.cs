@@ -65,7 +65,7 @@ public static partial class ShellSelfTest
             ActivateCalls++;
             Current = licenseJson == GoodToken
                 ? LicenseValidationResult.Ok(new LicenseToken { Customer = "Guard customer", Features = ["pos"] })
-                : LicenseValidationResult.Fail(LicenseStatus.Invalid, "The pasted licence is not valid.");
+                : LicenseValidationResult.Fail(LicenseStatus.Tampered, "The pasted licence is not valid.");
             Changed?.Invoke();
             return Current;
         }

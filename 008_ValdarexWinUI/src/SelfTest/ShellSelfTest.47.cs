@@ -87,6 +87,11 @@ public static partial class ShellSelfTest
     };
 
     /// <summary>
+    /// The admin dashboard's section headers, past the weekly chart's, whose action leads to a screen.
+    /// </summary>
+    private static readonly string[] AdminHeaderNames = ["AdminUsersHeader"];
+
+    /// <summary>
     ///  The registers table on the admin dashboard: the open register's row is
     ///  painted, the table is wired to the ViewModel's commands, and its
     ///  "Ver detalles" button opens the shift-detail drawer for that row.

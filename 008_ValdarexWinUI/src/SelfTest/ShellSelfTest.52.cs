@@ -16,6 +16,10 @@ public static partial class ShellSelfTest
     /// bounds of its own grid cell, and be centred under the "Active" header of its column.
     /// </para>
     /// </summary>
+    /// <summary>The widths <see cref="RunToggleChecksAsync"/> lays the page out at: the narrowest window
+    /// (compact), and a medium and a wide one (Responsive.Breakpoints).</summary>
+    private static readonly double[] ToggleWidths = [Responsive.Breakpoints.MinimumWindowWidth, 1092, 1366];
+
     private static async Task<string?> RunToggleChecksAsync(Window window, FrameworkElement page, string what)
     {
         var scale = page.XamlRoot.RasterizationScale;

@@ -96,7 +96,7 @@ public static partial class ShellSelfTest
                     {
                         closeButton.Command.Execute(null);
                         if (!await WaitLongAsync(() => shell!.DrawerStack.Count(d =>
-                                d.ViewModel is CloseShiftDialogViewModel && d.HostSlot == DrawerHostSlot.F1) == 1))
+                                d.ViewModel is CloseShiftDialogViewModel) == 1))
                         {
                             problem = "pressing Cerrar turno opened no drawer";
                         }

@@ -3,7 +3,6 @@ using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml.Input;
-using Valdarex.Ui.Core.Navigation;
 using Valdarex.Ui.Core.Services.Printing;
 using Valdarex.WinUI.Navigation;
 using Valdarex.WinUI.Services.Printing;

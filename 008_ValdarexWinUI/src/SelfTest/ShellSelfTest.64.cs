@@ -66,7 +66,7 @@ public static partial class ShellSelfTest
             if (task.IsFaulted)
                 return "saving threw " + task.Exception!.GetBaseException().Message;
 
-            if (!vm.Accounts.Any(row => row.Alias == alias))
+            if (!vm.Accounts.Any(row => row.Account.Alias == alias))
                 return "the saved account is not in the list";
 
             var saved = await accounts.GetAllAsync(organizationId, true);

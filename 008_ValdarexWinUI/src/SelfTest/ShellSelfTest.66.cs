@@ -73,7 +73,7 @@ public static partial class ShellSelfTest
             if (item.SelectedProduct?.Name != name)
                 return $"after saving, the line has \"{item.SelectedProduct?.Name}\" selected instead of the new product";
 
-            if (!item.Products.Any(p => p.Id == createdId))
+            if (!item.Products.Any(p => p.Product.Id == createdId))
                 return "the new product is not in the combo's list";
 
             if (item.Quantity != 7m)

@@ -123,8 +123,8 @@ public static partial class ShellSelfTest
             var row = table.RowsRepeater.TryGetElement(index);
             var loc = services.GetRequiredService<ILocalizationService>();
             var buttons = FindAllDescendants<Button>(row).ToList();
-            var adjust = buttons.FirstOrDefault(b => Equals(b.Content, loc.GetString("AdjustPrice")));
-            var recalculate = buttons.FirstOrDefault(b => Equals(b.Content, loc.GetString("Recalculate")));
+            var adjust = buttons.FirstOrDefault(b => Equals(b.Content, loc.Get("Str_Reports_Available_AdjustPrice")));
+            var recalculate = buttons.FirstOrDefault(b => Equals(b.Content, loc.Get("Str_Reports_Available_Recalculate")));
             if (adjust is null || recalculate is null)
                 return "the row has no Ajustar precio / Recalcular buttons (is the difference shown?)";
 

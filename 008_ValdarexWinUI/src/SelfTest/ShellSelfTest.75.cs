@@ -32,14 +32,14 @@ public static partial class ShellSelfTest
 
         if (await InvokeAsync(view, "InstanceNameContinue") is { } emptyContinueFailure) return emptyContinueFailure;
 
-        if (!await WaitUntilAsync(() => !string.IsNullOrEmpty(vm.InstanceNameError), 2))
+        if (!await WaitUntilAsync(() => !string.IsNullOrEmpty(vm.ErrorMessage), 2))
             return "an empty business name raised no error";
 
         if (vm.Step != InstallWizardStep.InstanceName)
             return "an empty business name moved on";
 
         nameBox.Text = "Guard business";
-        if (!await WaitUntilAsync(() => vm.InstanceName == "Guard business", 2))
+        if (!await WaitUntilAsync(() => vm.InstanceNameInput == "Guard business", 2))
             return "the name box is not bound to the ViewModel";
 
         if (await InvokeAsync(view, "InstanceNameContinue") is { } continueFailure) return continueFailure;

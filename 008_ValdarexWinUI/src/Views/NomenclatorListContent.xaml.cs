@@ -53,6 +53,9 @@ public sealed partial class NomenclatorListContent : UserControl
     public static readonly DependencyProperty BadgeTemplateProperty =
         DependencyProperty.Register(nameof(BadgeTemplate), typeof(DataTemplate), typeof(NomenclatorListContent), new PropertyMetadata(null));
 
+    /// <summary>How many rows the list shows.</summary>
+    public int ItemCount => ItemsList.Items.Count;
+
     private void Attach()
     {
         ItemsList.ItemsSource = DataContext?.GetType().GetProperties()

@@ -44,6 +44,10 @@ public partial class CurrenciesViewModel : ObservableObject
     [ObservableProperty]
     private SortOption? _selectedSort;
 
+    /// <summary>True while <see cref="InitializeAsync"/> loads the currencies.</summary>
+    [ObservableProperty]
+    private bool _isBusy;
+
     private List<Currency> _all = [];
 
     /// <summary>Monedas visibles según el filtro y el orden actuales.</summary>
@@ -162,6 +166,7 @@ public partial class CurrenciesViewModel : ObservableObject
 
     public async Task InitializeAsync()
     {
+        IsBusy = true;
         SortOptions.Clear();
         SortChoices.AddBoth(SortOptions, _loc, "name", "Str_Common_SortFieldName", SortKind.Text);
         SelectedSort = SortOptions[0];
@@ -169,6 +174,7 @@ public partial class CurrenciesViewModel : ObservableObject
         var items = await _currencyRepo.GetAllAsync(_session.OrganizationId, true);
         _all = items.ToList();
         Filter();
+        IsBusy = false;
     }
 
     private void Filter()

@@ -52,6 +52,10 @@ public partial class EmailDomainsViewModel : ObservableObject
     [ObservableProperty]
     private SortOption? _selectedSort;
 
+    /// <summary>True while <see cref="InitializeAsync"/> loads the domains.</summary>
+    [ObservableProperty]
+    private bool _isBusy;
+
     private List<EmailDomain> _all = [];
 
     /// <summary>Capacidad de la sesión para gestionar dominios (<c>users.manage</c>).</summary>
@@ -66,6 +70,7 @@ public partial class EmailDomainsViewModel : ObservableObject
     /// <summary>Carga el maestro y vuelca los dominios visibles.</summary>
     public async Task InitializeAsync()
     {
+        IsBusy = true;
         SortOptions.Clear();
         SortChoices.AddBoth(SortOptions, _loc, "name", "Str_Common_SortFieldName", SortKind.Text);
         SelectedSort = SortOptions[0];
@@ -73,6 +78,7 @@ public partial class EmailDomainsViewModel : ObservableObject
         var items = await _domainRepo.GetAllAsync(_session.OrganizationId, true);
         _all = items.ToList();
         Filter();
+        IsBusy = false;
     }
 
     private void Filter()

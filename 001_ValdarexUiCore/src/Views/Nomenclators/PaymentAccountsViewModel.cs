@@ -59,7 +59,11 @@ public partial class PaymentAccountsViewModel : ObservableObject
         var currencies = await _currencyRepo.GetAllAsync(_session.OrganizationId, true);
         _currencies = currencies.ToList();
         await ReloadAsync();
+        IsInitialized = true;
     }
+
+    /// <summary>True once <see cref="InitializeAsync"/> has loaded the accounts.</summary>
+    public bool IsInitialized { get; private set; }
 
     /// <summary>Includes inactive accounts, so an admin can see (and re-activate) one that's
     /// currently hidden.</summary>
