@@ -46,11 +46,11 @@ public static partial class ShellSelfTest
 	/// </summary>
 	private static async Task<string?> LoginRecoveryRefusesNonAdministratorAsync(IServiceProvider services)
 	{
-		var (rig, failure) = await MountLoginForRecoveryAsync(
+		var (rig, failure) = await BuildLoginRigAsync(
 			services,
-			"R3CV-ER7C-QDE2-K9MN-PQRS-TUVW",
-			false,
-			false);
+			recoveryCode: "R3CV-ER7C-QDE2-K9MN-PQRS-TUVW",
+			administrator: false,
+			mustChangePassword: false);
 
 		if (rig is null)
 		{
@@ -66,13 +66,13 @@ public static partial class ShellSelfTest
 			await Task.Delay(150);
 
 			// The tile beside the selected account offers the link.
-			var linkProblem = InvokeNamed(page, "TileForgotButton");
+			var linkProblem = await InvokeAsync(page, "TileForgotButton");
 			if (linkProblem is not null)
 			{
 				return linkProblem;
 			}
 
-			if (!await WaitUntilAsync(() => vm.RecoveryStep == LoginRecoveryStep.WithCode, timeoutSeconds: 2))
+			if (!await WaitUntilAsync(() => vm.RecoveryStep == LoginRecoveryStep.Code, seconds: 2))
 			{
 				return "the link did not open the recovery panel";
 			}
@@ -85,13 +85,13 @@ public static partial class ShellSelfTest
 			((FormPasswordBox)FindNamedElement(page, "RecoveryConfirmBox")!).Password = "brand-new";
 			await Task.Delay(150);
 
-			var submitProblem = InvokeNamed(page, "RecoverySubmitButton");
+			var submitProblem = await InvokeAsync(page, "RecoverySubmitButton");
 			if (submitProblem is not null)
 			{
 				return submitProblem;
 			}
 
-			if (!await WaitUntilAsync(() => vm.RecoveryError.Length > 0, timeoutSeconds: 2))
+			if (!await WaitUntilAsync(() => vm.RecoveryError.Length > 0, seconds: 2))
 			{
 				return "a non-administrator account produced no message";
 			}
@@ -103,7 +103,7 @@ public static partial class ShellSelfTest
 				return "the explanation is not painted on the recovery panel";
 			}
 
-			if (vm.RecoveryStep != LoginRecoveryStep.WithCode)
+			if (vm.RecoveryStep != LoginRecoveryStep.Code)
 			{
 				return "the refusal left the code panel";
 			}
@@ -149,11 +149,11 @@ public static partial class ShellSelfTest
 	/// </summary>
 	private static async Task<string?> LoginMustChangeAsync(IServiceProvider services)
 	{
-		var (rig, failure) = await MountLoginForRecoveryAsync(
+		var (rig, failure) = await BuildLoginRigAsync(
 			services,
-			null,
-			true,
-			true);
+			recoveryCode: null,
+			administrator: true,
+			mustChangePassword: true);
 
 		if (rig is null)
 		{
@@ -169,7 +169,7 @@ public static partial class ShellSelfTest
 			((FormPasswordBox)FindNamedElement(page, "TilePasswordBox")!).Password = "secret1";
 			await Task.Delay(100);
 
-			var signInProblem = InvokeNamed(page, "TileSignInButton");
+			var signInProblem = await InvokeAsync(page, "TileSignInButton");
 			if (signInProblem is not null)
 			{
 				return signInProblem;
@@ -181,7 +181,7 @@ public static partial class ShellSelfTest
 				() => vm.RecoveryStep == LoginRecoveryStep.MustChangePassword
 					&& FindNamedElement(page, "MustChangeSubmitButton") is { } forcedSubmit
 					&& OnScreenAndSized(forcedSubmit, page),
-				timeoutSeconds: 2))
+				seconds: 2))
 			{
 				return "signing in with a password somebody else chose did not open the forced change";
 			}
@@ -196,13 +196,13 @@ public static partial class ShellSelfTest
 			((FormPasswordBox)FindNamedElement(page, "RecoveryConfirmBox")!).Password = "abc";
 			await Task.Delay(150);
 
-			var shortSubmitProblem = InvokeNamed(page, "MustChangeSubmitButton");
+			var shortSubmitProblem = await InvokeAsync(page, "MustChangeSubmitButton");
 			if (shortSubmitProblem is not null)
 			{
 				return shortSubmitProblem;
 			}
 
-			if (!await WaitUntilAsync(() => vm.RecoveryError.Length > 0, timeoutSeconds: 2))
+			if (!await WaitUntilAsync(() => vm.RecoveryError.Length > 0, seconds: 2))
 			{
 				return "a too-short password produced no message";
 			}
@@ -218,7 +218,7 @@ public static partial class ShellSelfTest
 			((FormPasswordBox)FindNamedElement(page, "RecoveryConfirmBox")!).Password = "my-own-one";
 			await Task.Delay(150);
 
-			var validSubmitProblem = InvokeNamed(page, "MustChangeSubmitButton");
+			var validSubmitProblem = await InvokeAsync(page, "MustChangeSubmitButton");
 			if (validSubmitProblem is not null)
 			{
 				return validSubmitProblem;
@@ -226,7 +226,7 @@ public static partial class ShellSelfTest
 
 			if (!await WaitUntilAsync(
 				() => rig.Navigation.ShellCalls == 1,
-				timeoutSeconds: 15))
+				seconds: 15))
 			{
 				return "choosing a valid new password did not open the shell";
 			}
@@ -299,7 +299,7 @@ public static partial class ShellSelfTest
 			// Recycling-safe resolution: wait for a REAL realized row before
 			// touching any pointer math, so this never swallows a deferred
 			// render into a blind screen-position fallback.
-			if (!await WaitUntilAsync(() => DirectChildren<Border>(rows).Count >= 2, timeoutSeconds: 2))
+			if (!await WaitUntilAsync(() => DirectChildren<Border>(rows).Count >= 2, seconds: 2))
 			{
 				return $"ItemsRepeater only ever realized {DirectChildren<Border>(rows).Count} row(s) — cannot resolve a second row to drop onto";
 			}
@@ -479,7 +479,7 @@ public static partial class ShellSelfTest
 				return "no descendant named \"Rows\" was found";
 			}
 
-			if (!await WaitUntilAsync(() => DirectChildren<Border>(rows).Count >= 1, timeoutSeconds: 2))
+			if (!await WaitUntilAsync(() => DirectChildren<Border>(rows).Count >= 1, seconds: 2))
 			{
 				return "ItemsRepeater never realized a single row";
 			}

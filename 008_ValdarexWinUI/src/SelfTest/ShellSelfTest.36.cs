@@ -50,13 +50,13 @@ public static partial class ShellSelfTest
             // Not a fixed millisecond delay: the catalog is read off the disk.
             if (!await WaitUntilAsync(
                     () => page.ViewModel is not null && page.ViewModel.Products.Count > 0,
-                    timeoutSeconds: 2))
+                    seconds: 2))
                 return "PosViewModel never loaded a product for this check to act on";
             var vm = page.ViewModel;
 
             if (!await WaitUntilAsync(
                     () => page.XamlRoot is not null && VisualTreeHelper.GetChildrenCount(page) > 0,
-                    timeoutSeconds: 2))
+                    seconds: 2))
                 return "the page never laid out — no template was ever applied, so a "
                      + "visual-tree search would find nothing for the wrong reason";
             // Turn arrange mode on exactly the way the real gear button does
@@ -91,7 +91,7 @@ public static partial class ShellSelfTest
                         card = all.FirstOrDefault(c => c.IsArranging);
                         return card is not null;
                     },
-                    timeoutSeconds: 2))
+                    seconds: 2))
                 return "no realized ProductCard ever turned IsArranging on — PosPage's own "
                      + "ViewModel.PropertyChanged handler did not reach it";
 
@@ -240,11 +240,11 @@ public static partial class ShellSelfTest
 
         // Fotos de la verificación visual de E45: son de una copia aislada
         // y no se tocan.
-        var photoDir = Path.Combine(AppContext.BaseDirectory, "report-locations-shots");
+        var photoDir = System.IO.Path.Combine(AppContext.BaseDirectory, "report-locations-shots");
         Directory.CreateDirectory(photoDir);
 
         // El producto vive en la sede, sin existencia en ninguna otra.
-        string warehouseId;
+        Guid warehouseId;
         string productName;
         using (var scope = services.CreateScope())
         {
@@ -279,7 +279,7 @@ public static partial class ShellSelfTest
             await scope.ServiceProvider.GetRequiredService<Inventory.Abstractions.ILotMovementRepository>()
                 .AddAsync(new Inventory.Entities.LotMovement
                 {
-                    LotId = lot.Id, LocationId = warehouseId, Type = Inventory.Enums.LotMovementType.Purchase,
+                    LotId = lot.Id, LocationId = warehouseId, Type = Inventory.Enums.LotMovementType.Entry,
                     Quantity = 9m, ResultingStock = 9m, UserId = session.UserId
                 });
         }
@@ -357,21 +357,21 @@ public static partial class ShellSelfTest
 
             // Todas: lleva la fila del almacén.
             vm.Locations.Selected = vm.Locations.Options.First(o => o.LocationId is null);
-            if (!await WaitUntilAsync(() => vm.Rows.Any(r => r.ProductName == productName), 2))
+            if (!await WaitUntilAsync(() => vm.Rows.Any(r => r.Name == productName), 2))
                 failures.Add("[1] \"Todas\" does not list the warehouse product");
             var everywhere = vm.Rows.Count;
 
             // La sede del producto: lleva solo lo que tiene en esa sede.
-            vm.Locations.Selected = vm.Locations.Options.First(o => o.LocationId?.ToString() == warehouseId);
+            vm.Locations.Selected = vm.Locations.Options.First(o => o.LocationId == warehouseId);
             if (!await WaitUntilAsync(() =>
                      vm.Rows.Count < everywhere &&
-                     vm.Rows.Any(r => r.ProductName == productName), 2))
+                     vm.Rows.Any(r => r.Name == productName), 2))
             {
                 failures.Add($"[1] the warehouse list holds {vm.Rows.Count} row(s) of {everywhere}: "
                     + "it should be fewer and keep the warehouse product");
             }
             await Task.Delay(500);
-            await SavePngAsync(frame, Path.Combine(photoDir, "price-list-warehouse.png"));
+            await SavePngAsync(frame, System.IO.Path.Combine(photoDir, "price-list-warehouse.png"));
 
             // Ventas: con la sede, pinta su KPI y su hoja.
             navigation.NavigateTo<ReportsViewModel>();
@@ -382,7 +382,7 @@ public static partial class ShellSelfTest
             var salesShown = await PickerShowsSelectionAsync("sales");
             if (salesShown is not null)
                 failures.Add(salesShown);
-            await SavePngAsync(frame, Path.Combine(photoDir, "sales.png"));
+            await SavePngAsync(frame, System.IO.Path.Combine(photoDir, "sales.png"));
 
             // Dashboard: el VM vivo toma la sede de aquí.
             navigation.NavigateTo<DashboardViewModel>();
@@ -452,5 +452,20 @@ public static partial class ShellSelfTest
         await checkAsync(
             "reports.sales-by-product-opens-with-its-columns-and-cost-follows-costs-view",
             () => WithPermissionsAsync(services, ManagerKeys, () => SalesByProductOpensAsync(services)));
+    }
+
+    /// <summary>Saves what <paramref name="element"/> draws as a PNG file at <paramref name="path"/>.</summary>
+    private static async Task SavePngAsync(UIElement element, string path)
+    {
+        var bitmap = new Microsoft.UI.Xaml.Media.Imaging.RenderTargetBitmap();
+        await bitmap.RenderAsync(element);
+        var pixels = System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.ToArray(await bitmap.GetPixelsAsync());
+        using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
+        var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, stream);
+        encoder.SetPixelData(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied,
+            (uint)bitmap.PixelWidth, (uint)bitmap.PixelHeight, 96, 96, pixels);
+        await encoder.FlushAsync();
+        using var file = File.Create(path);
+        await WindowsRuntimeStreamExtensions.AsStreamForRead(stream.GetInputStreamAt(0)).CopyToAsync(file);
     }
 }

@@ -65,7 +65,7 @@ public static partial class ShellSelfTest
 				bool HeaderDrawn() =>
 					page.HeaderRepeater.ItemsSourceView?.Count == vm.Columns.Count;
 
-				if (!await WaitUntilAsync(HeaderDrawn, timeoutSeconds: 2))
+				if (!await WaitUntilAsync(HeaderDrawn, seconds: 2))
 					return $"the header draws {page.HeaderRepeater.ItemsSourceView?.Count} cells " +
 						$"for {vm.Columns.Count} columns";
 
@@ -292,11 +292,11 @@ public static partial class ShellSelfTest
 				var badge = window!.PendingPaymentsBadge;
 				shell.PendingPaymentsCount = 3;
 				bool BadgeShowsThree() => badge.Visibility == Visibility.Visible && badge.Value == 3;
-				if (!await WaitUntilAsync(BadgeShowsThree, timeoutSeconds: 2))
+				if (!await WaitUntilAsync(BadgeShowsThree, seconds: 2))
 					return $"with 3 payments pending the badge is {badge.Visibility} with value {badge.Value}";
 
 				shell.PendingPaymentsCount = 0;
-				if (!await WaitUntilAsync(() => badge.Visibility == Visibility.Collapsed, timeoutSeconds: 2))
+				if (!await WaitUntilAsync(() => badge.Visibility == Visibility.Collapsed, seconds: 2))
 					return "with no payment pending the badge is still showing";
 
 				return null;
@@ -336,9 +336,9 @@ public static partial class ShellSelfTest
 						"command though Reportes exists";
 
 				command.Execute(null);
-				if (!await WaitUntilAsync(() => shell!.ActiveSection == "reports", timeoutSeconds: 2))
+				if (!await WaitUntilAsync(() => shell!.ActiveSection == "reports", seconds: 2))
 					return $"\"VER TODO\" left the shell in \"{shell!.ActiveSection}\", not \"reports\"";
-				if (!await WaitUntilAsync(() => shell!.CurrentViewModel is ReportsViewModel, timeoutSeconds: 2))
+				if (!await WaitUntilAsync(() => shell!.CurrentViewModel is ReportsViewModel, seconds: 2))
 					return "\"VER TODO\" did not open the Reportes ViewModel";
 
 				return null;
@@ -377,7 +377,7 @@ public static partial class ShellSelfTest
 					var rows = ReportsRowNumbers(page);
 					return rows.Exists(t => t.Text == fixture!.DeliveredNumber);
 				}
-				if (!await WaitUntilAsync(TableDrawn, timeoutSeconds: 2))
+				if (!await WaitUntilAsync(TableDrawn, seconds: 2))
 					return $"the delivered sale {fixture!.DeliveredNumber} never got a painted row " +
 						$"({ReportsRowNumbers(page).Count} row(s) painted, {vm.Sales.Count} in the ViewModel)";
 
@@ -390,7 +390,7 @@ public static partial class ShellSelfTest
 				// ViewModel's own number into is what the page must draw.
 				bool SoldCardDrew()
 					=> FindDescendant<TextBlock>(page, "KpiSold")?.Text == ReportsPage.FormatMoney(vm.TotalSold);
-				if (!await WaitUntilAsync(SoldCardDrew, timeoutSeconds: 2))
+				if (!await WaitUntilAsync(SoldCardDrew, seconds: 2))
 					return $"the \"Vendido\" card shows \"{FindDescendant<TextBlock>(page, "KpiSold")?.Text}\", " +
 						$"the ViewModel holds {ReportsPage.FormatMoney(vm.TotalSold)}";
 
@@ -485,7 +485,7 @@ public static partial class ShellSelfTest
 					}
 					return vm.TotalSold <= 0m || (badgeOk && !badgeRight);
 				}
-				if (!await WaitUntilAsync(ProfitDrew, timeoutSeconds: 2))
+				if (!await WaitUntilAsync(ProfitDrew, seconds: 2))
 					return $"card \"{FindDescendant<TextBlock>(page, "KpiProfit")?.Text}\" / hint " +
 						$"\"{FindDescendant<TextBlock>(page, "KpiProfitHint")?.Text}\" (scope badge " +
 						$"\"{FindDescendant<TextBlock>(page, "ProfitScopeBadge")?.Text}\", hint " +
@@ -572,7 +572,7 @@ public static partial class ShellSelfTest
 				if (!await WaitUntilAsync(
 					() => ReportsRowOf(page!, fixture!.CancelledNumber) is not null
 						&& ReportsRowOf(page!, fixture.DeliveredNumber) is not null,
-					timeoutSeconds: 2))
+					seconds: 2))
 					return "the delivered and the cancelled sale never both got a painted row";
 
 				var cancelledRow = ReportsRowOf(page!, fixture!.CancelledNumber)!;
@@ -637,7 +637,7 @@ public static partial class ShellSelfTest
 
 				var toggle = (ToggleSwitch)page.FindName("PendingToggle");
 				toggle.IsOn = true;
-				if (!await WaitUntilAsync(() => vm.OnlyPendingPayments, timeoutSeconds: 2))
+				if (!await WaitUntilAsync(() => vm.OnlyPendingPayments, seconds: 2))
 					return "turning the switch on did not set OnlyPendingPayments on the ViewModel";
 				if (vm.Sales.Count >= before)
 					return $"the filter did not narrow the list ({before} before, {vm.Sales.Count} after)";
@@ -650,7 +650,7 @@ public static partial class ShellSelfTest
 				bool Repainted()
 					=> ReportsRowOf(page, fixture!.PendingNumber) is not null
 						&& ReportsRowOf(page, fixture.DeliveredNumber) is null;
-				if (!await WaitUntilAsync(Repainted, timeoutSeconds: 2))
+				if (!await WaitUntilAsync(Repainted, seconds: 2))
 					return "the table did not repaint to the narrowed list";
 
 				return null;

@@ -82,7 +82,7 @@ public static partial class ShellSelfTest
             var vm = page.ViewModel;
             if (!await WaitUntilAsync(
                 () => ReportsRowOf(page, fixture.DeliveredNumber) is not null,
-                timeoutSeconds: 2))
+                seconds: 2))
             {
                 return "the delivered sale never got a painted row";
             }
@@ -106,7 +106,7 @@ public static partial class ShellSelfTest
             actions.ViewCommand!.Execute(sale);
             if (!await WaitUntilAsync(
                 () => shell.DrawerStack.Any(d => d.ViewModel is ReceiptDialogViewModel),
-                timeoutSeconds: 2))
+                seconds: 2))
             {
                 return "pressing the eye did not open the sale detail drawer";
             }
@@ -116,7 +116,7 @@ public static partial class ShellSelfTest
             cancelButton.Command!.Execute(sale);
             if (!await WaitUntilAsync(
                 () => shell.DrawerStack.Any(d => d.ViewModel is SimpleNameDialogViewModel),
-                timeoutSeconds: 2))
+                seconds: 2))
             {
                 return "pressing Anular did not ask for a reason";
             }
@@ -304,7 +304,7 @@ public static partial class ShellSelfTest
         var rig = new RegisterTableRig(window, table, open, closed, rowCalls, openCalls, closeCalls);
         if (!await WaitUntilAsync(
             () => RowOf(table, open) is not null && RowOf(table, closed) is not null,
-            timeoutSeconds: 2))
+            seconds: 2))
         {
             window.Close();
             return (null, "the table never realized its two rows");
@@ -316,7 +316,7 @@ public static partial class ShellSelfTest
     private static async Task SettleAsync(CashRegisterTable table, double width)
     {
         table.Width = width;
-        await WaitUntilAsync(() => Math.Abs(table.ActualWidth - width) < 0.5, timeoutSeconds: 2);
+        await WaitUntilAsync(() => Math.Abs(table.ActualWidth - width) < 0.5, seconds: 2);
         // The visibility and the layout state settle a pass behind the measurement
         await Task.Delay(120);
         table.UpdateLayout();
@@ -458,7 +458,7 @@ public static partial class ShellSelfTest
                         : null;
                     return details is { IsLoaded: true };
                 },
-                timeoutSeconds: 2))
+                seconds: 2))
             {
                 return "the menu opened without a \"Ver detalles\" item";
             }

@@ -42,7 +42,7 @@ public static partial class ShellSelfTest
 
             if (!await WaitUntilAsync(
                 () => VisibleSettingsSections(page!).SequenceEqual(["UpdatesSection"]),
-                maxSeconds: 2))
+                seconds: 2))
                 return "after clicking UpdatesTab the visible sections are ["
                     + string.Join(", ", VisibleSettingsSections(page!)) + "]";
 
@@ -123,12 +123,12 @@ public static partial class ShellSelfTest
 
         if (!await WaitUntilAsync(
                 () => page.ViewModel?.SyncStatusText?.Length > 0,
-                maxSeconds: 2))
+                seconds: 2))
             return (window, page, navigation, "the settings ViewModel never finished InitializeAsync");
 
         if (!await WaitUntilAsync(
                 () => page.XamlRoot is not null && VisualTreeHelper.GetChildrenCount(page) > 0,
-                maxSeconds: 2))
+                seconds: 2))
             return (window, page, navigation, "the page never laid out - no template was ever applied");
 
         await Task.Delay(150);
@@ -212,7 +212,7 @@ public static partial class ShellSelfTest
 
             if (!await WaitUntilAsync(
                     () => frame.Content is SettingsPage { ViewModel: not null },
-                    maxSeconds: 2))
+                    seconds: 2))
                 return "selecting the entry showed " + (frame.Content?.GetType().Name ?? "nothing")
                     + " instead of a SettingsPage with its ViewModel";
 
@@ -241,7 +241,7 @@ public static partial class ShellSelfTest
             var vm = page!.ViewModel;
             if (!await WaitUntilAsync(
                     () => VisibleSettingsSections(page!).SequenceEqual(["GeneralSection"]),
-                    maxSeconds: 2))
+                    seconds: 2))
                 return "the page opens on General, but shows ["
                     + string.Join(", ", VisibleSettingsSections(page!)) + "]";
 
@@ -265,7 +265,7 @@ public static partial class ShellSelfTest
 
                 if (!await WaitUntilAsync(
                         () => VisibleSettingsSections(page!).SequenceEqual([section]),
-                        maxSeconds: 2))
+                        seconds: 2))
                     return $"after clicking {tab} the visible sections are [{string.Join(", ", VisibleSettingsSections(page!))}], expected only [{section}] (CurrentTab={vm.CurrentTab}, expected {key})";
             }
 
@@ -313,7 +313,7 @@ public static partial class ShellSelfTest
                 combo.SelectedValue = point;
                 if (!await WaitUntilAsync(
                         () => vm.SelectedDecimalSeparator == point,
-                        maxSeconds: 2))
+                        seconds: 2))
                     return "choosing Punto in the combo left the ViewModel at \""
                         + vm.SelectedDecimalSeparator + "\" - the binding is not two-way";
             }

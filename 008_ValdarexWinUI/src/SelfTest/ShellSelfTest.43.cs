@@ -59,7 +59,7 @@ public static partial class ShellSelfTest
 		try
 		{
 			var task = open(dialogs);
-			if (!await WaitUntilAsync(() => shell.DrawerStack.Count > 0 || task.IsCompleted, timeoutSeconds: 2))
+			if (!await WaitUntilAsync(() => shell.DrawerStack.Count > 0 || task.IsCompleted, seconds: 2))
 			{
 				return "the form neither opened a drawer nor completed";
 			}
@@ -117,7 +117,7 @@ public static partial class ShellSelfTest
 		var opened = ClickTab(mounted.Page, "UsersTab");
 		if (opened is not null) return (mounted.Window, mounted.Page, mounted.Navigation, opened);
 		var vm = mounted.Page.ViewModel.UsersViewModel;
-		if (!await WaitUntilAsync(() => vm.Users.Count > 0, timeoutSeconds: 2))
+		if (!await WaitUntilAsync(() => vm.Users.Count > 0, seconds: 2))
 		{
 			return (mounted.Window, mounted.Page, mounted.Navigation, "the Usuarios tab never loaded a user (the copy has at least its admin)");
 		}
@@ -149,7 +149,7 @@ public static partial class ShellSelfTest
 				return "the hosted UsersContent is not bound to SettingsViewModel.UsersViewModel";
 			}
 			if (!await WaitUntilAsync(() => FindAllDescendants<RowActionButtons>(content).Any(),
-				timeoutSeconds: 2))
+				seconds: 2))
 			{
 				return "the ViewModel has users but the tab painted no row (no RowActionButtons was realized)";
 			}
@@ -229,7 +229,7 @@ public static partial class ShellSelfTest
 
 			var invoked = await InvokeButtonAsync(page, "AddUserButton");
 			if (invoked is not null) return invoked;
-			if (!await WaitUntilAsync(() => shell.DrawerStack.Count > 0 || escaped is not null, timeoutSeconds: 2))
+			if (!await WaitUntilAsync(() => shell.DrawerStack.Count > 0 || escaped is not null, seconds: 2))
 			{
 				return "Nuevo usuario neither opened a drawer nor faulted";
 			}
@@ -275,7 +275,7 @@ public static partial class ShellSelfTest
 				{
 					var banner = FindNamedElement((FrameworkElement)entry.View, "ErrorBanner") as FormErrorBanner;
 					return banner is not null && banner.ErrorMessage == dialog.ErrorMessage;
-				}, timeoutSeconds: 2))
+				}, seconds: 2))
 				{
 					return "the duplicate-email error is on the ViewModel but the drawer's banner never carried it";
 				}
@@ -289,7 +289,7 @@ public static partial class ShellSelfTest
 			dialog.Email = "guard-" + unique + "@example.test";
 			await dialog.ConfirmCommand.ExecuteAsync(null);
 			if (!await WaitUntilAsync(() => users.Users.Count == before + 1
-				&& users.Users.Any(u => u.Email == dialog.Email), timeoutSeconds: 2))
+				&& users.Users.Any(u => u.Email == dialog.Email), seconds: 2))
 			{
 				return "after confirming a new user it never appeared in the list";
 			}
@@ -342,7 +342,7 @@ public static partial class ShellSelfTest
 			if (error is not null) return error;
 			var invoked = await InvokeButtonAsync(page, "ManageRolesButton");
 			if (invoked is not null) return invoked;
-			if (!await WaitUntilAsync(() => shell.DrawerStack.Count > 0 || escaped is not null, timeoutSeconds: 2))
+			if (!await WaitUntilAsync(() => shell.DrawerStack.Count > 0 || escaped is not null, seconds: 2))
 			{
 				return "Gestionar roles neither opened a drawer nor faulted";
 			}
@@ -370,7 +370,7 @@ public static partial class ShellSelfTest
 			{
 				var notice = FindNamedElement(view, "SystemRoleNotice");
 				return notice is not null && notice.Visibility == Visibility.Visible;
-			}, timeoutSeconds: 2))
+			}, seconds: 2))
 			{
 				return "selecting a system role did not show its read-only notice";
 			}

@@ -32,7 +32,7 @@ public static partial class ShellSelfTest
         var viewModel = ActivatorUtilities.CreateInstance<CostSheetEditorViewModel>(scope.ServiceProvider);
         await viewModel.InitializeForNewStandaloneAsync();
 
-        foreach (var section in new[] { CostSheetSection.Materials, CostSheetSection.Labor, CostSheetSection.Expenses })
+        foreach (var section in new[] { CostSheetSection.Recipe, CostSheetSection.Labor, CostSheetSection.Expense })
         {
             var line = viewModel.NewLineRow(section);
             line.Description = "Fila " + section;
@@ -51,10 +51,10 @@ public static partial class ShellSelfTest
 
                 var tabs = new (CostSheetTab Tab, string Name, DataTableShell Table)[]
                 {
-                    (CostSheetTab.Official, "Resultado", view.OfficialRowsList),
-                    (CostSheetTab.Recipe, "Receta", view.RecipeList),
-                    (CostSheetTab.Labor, "Salario", view.LaborList),
-                    (CostSheetTab.Expense, "Otros gastos", view.ExpenseList),
+                    (CostSheetTab.Sheet, "Resultado", view.OfficialRowsList),
+                    (CostSheetTab.Material, "Receta", view.RecipeList),
+                    (CostSheetTab.Salary, "Salario", view.LaborList),
+                    (CostSheetTab.Expenses, "Otros gastos", view.ExpenseList),
                 };
 
                 foreach (var (tab, name, table) in tabs)

@@ -70,7 +70,7 @@ public static partial class ShellSelfTest
                 scope.ServiceProvider.GetRequiredService<Valdarex.Ui.Core.Services.IDialogService>(),
                 scope.ServiceProvider.GetRequiredService<Valdarex.Catalog.Abstractions.ISettingsRepository>(),
                 localization,
-                scope.ServiceProvider.GetRequiredService<Valdarex.Ui.Core.Localization.UserLanguagePreference>());
+                scope.ServiceProvider.GetRequiredService<Valdarex.Ui.Core.Services.UserLanguagePreference>());
 
             // Start in Spanish so that tapping EN is a real change.
             localization.SetLanguage("es");
@@ -113,7 +113,7 @@ public static partial class ShellSelfTest
             if (localization.CurrentLanguage != "en")
                 return "after the page rebuilt and the person signed in the language is \"" + localization.CurrentLanguage + "\", they had picked English";
 
-            var savedLanguage = await scope.ServiceProvider.GetRequiredService<Valdarex.Ui.Core.Localization.UserLanguagePreference>()
+            var savedLanguage = await scope.ServiceProvider.GetRequiredService<Valdarex.Ui.Core.Services.UserLanguagePreference>()
                 .GetAsync(organizationId, probe.Id);
             if (savedLanguage != "en")
                 return $"the saved preference is \"{savedLanguage ?? "none"}\", expected \"en\"";
@@ -129,7 +129,7 @@ public static partial class ShellSelfTest
 
             // Drop the probe's own settings (its saved language) together with the probe itself.
             db.Settings.RemoveRange(db.Settings.IgnoreQueryFilters(["SoftDelete"])
-                .Where(s => s.Scope == SettingScope.User && s.ScopeId == probe.Id));
+                .Where(s => s.Scope == Valdarex.Catalog.Enums.SettingScope.User && s.ScopeId == probe.Id));
             db.Users.Remove(probe);
             await db.SaveChangesAsync();
             try { Directory.Delete(selftestRoot, recursive: true); } catch (IOException) { }
