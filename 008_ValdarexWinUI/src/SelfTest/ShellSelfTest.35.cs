@@ -62,7 +62,7 @@ public static partial class ShellSelfTest
 			var page = rig.Page;
 			var vm = rig.Vm;
 
-			page.SelectTile(vm.Accounts.Single(a => a.Name == RecoveryProbeName));
+			vm.SelectAccountCommand.Execute(vm.Accounts.Single(a => a.Name == RecoveryProbeName));
 			await Task.Delay(150);
 
 			// The tile beside the selected account offers the link.
@@ -165,7 +165,7 @@ public static partial class ShellSelfTest
 			var page = rig.Page;
 			var vm = rig.Vm;
 
-			page.SelectTile(vm.Accounts.Single(a => a.Name == RecoveryProbeName));
+			vm.SelectAccountCommand.Execute(vm.Accounts.Single(a => a.Name == RecoveryProbeName));
 			((FormPasswordBox)FindNamedElement(page, "TilePasswordBox")!).Password = "secret1";
 			await Task.Delay(100);
 
@@ -178,9 +178,9 @@ public static partial class ShellSelfTest
 			// Not the generic message the same password gets from another
 			// account: the flag is what decides it.
 			if (!await WaitUntilAsync(
-				() => vm.RecoveryStep == LoginRecoveryStep.MustChangePassword
-					&& FindNamedElement(page, "MustChangeSubmitButton") is { } forcedSubmit
-					&& OnScreenAndSized(forcedSubmit, page),
+				() => vm.RecoveryStep == LoginRecoveryStep.MustChange
+					&& FindNamedElement(page, "MustChangeSubmitButton") is FrameworkElement forcedSubmit
+					&& EffectivelyVisible(forcedSubmit, page) && forcedSubmit.ActualWidth > 0 && forcedSubmit.ActualHeight > 0,
 				seconds: 2))
 			{
 				return "signing in with a password somebody else chose did not open the forced change";

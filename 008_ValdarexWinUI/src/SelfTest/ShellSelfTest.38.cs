@@ -350,20 +350,6 @@ public static partial class ShellSelfTest
 
     /// <summary>Where a grid column's cell begins, from the row's own origin — what
     /// the table header drew is what the row must draw.</summary>
-    private static double ColumnLeft(Grid grid, int index)
-    {
-        double left = 0;
-        for (int i = 0; i < index; i++)
-        {
-            left += grid.ColumnDefinitions[i].ActualWidth;
-        }
-        return left;
-    }
-
-    private static Windows.Foundation.Rect BoundsIn(FrameworkElement element, UIElement relativeTo) =>
-        element.TransformToVisual(relativeTo)
-            .TransformBounds(new Windows.Foundation.Rect(0, 0, element.ActualWidth, element.ActualHeight));
-
     private static string ButtonLabel(Button button) =>
         button.Content as string ?? (AutomationProperties.GetAutomationId(button) is { Length: > 0 } id
             ? id
