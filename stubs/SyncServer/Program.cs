@@ -6,8 +6,9 @@
  * Its sync endpoints (api/v1/sync/...) do the real work, in memory: they keep what each device of an
  * organization pushes, give it to the other devices on pull and in the snapshot, answer verify
  * from what they hold, and refuse a revoked device. Enrollment and the device token (sign-in) are
- * a plain stand-in: joining needs an e-mail of a user the organization has synced, the password is
- * not checked, and the device-token answer never carries a licence. The vendor operator endpoints
+ * a plain stand-in: joining needs an e-mail of a user the organization has synced and the device's
+ * own licence (a device that brings none is answered license_required), the password is not
+ * checked, and neither the join nor the device-token answer ever carries a licence. The vendor operator endpoints
  * answer in their error shape only: no operator signs in, and every licence request is refused.
  * No licence is checked here: the devices keep their own licence check.
  */
@@ -124,6 +125,11 @@ public static class Program
                     && p.Value.ValueKind == JsonValueKind.String
                     && string.Equals(p.Value.GetString(), body.Email.Trim(), StringComparison.OrdinalIgnoreCase)));
             if (!known) return Error(StatusCodes.Status401Unauthorized, "invalid_credentials");
+
+            // No licence can be issued here: a device that brings none is asked for one.
+            if (string.IsNullOrWhiteSpace(body.LicenseToken))
+                return Error(StatusCodes.Status403Forbidden, "license_required",
+                    new { organizationId = organization.Id, organizationName = organization.Name });
 
             var token = store.Enroll(organization.Id, body.DeviceId, body.DeviceName ?? string.Empty);
             return Results.Json(new

@@ -10,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Valdarex.Auth.Entities;
 using Valdarex.Catalog.Entities;
 using Valdarex.HeadlessShell;
+using Valdarex.Licensing;
 using Valdarex.Licensing.Abstractions;
 using Valdarex.Tests.Sync.Server;
 using Valdarex.Ui.Core.DependencyInjection;
@@ -27,9 +28,8 @@ using SyncServerProgram = Valdarex.Stubs.SyncServer.Program;
 namespace Valdarex.Tests.Screens.Account2;
 
 /// <summary>
-/// J2: the install wizard joins a business that another device keeps on the server (the in-process
-/// sync server replacement), downloads it and opens sign-in; no licence comes with it, so the next
-/// start stops at activation.
+/// J2: the install wizard finds a business that another device keeps on the server (the in-process
+/// sync server replacement); the device brings no licence, so the join stops at activation.
 /// </summary>
 public sealed class JoinServerTests : IAsyncLifetime
 {
@@ -59,7 +59,7 @@ public sealed class JoinServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_wizard_joins_the_business_on_the_server_downloads_it_and_the_next_start_asks_for_a_licence()
+    public async Task The_wizard_finds_the_business_on_the_server_and_stops_at_its_licence()
     {
         var organization = await BusinessOnServerAsync("Tienda Sur", OwnerEmail);
         var wizard = _device.GetRequiredService<InstallWizardViewModel>();
@@ -74,22 +74,14 @@ public sealed class JoinServerTests : IAsyncLifetime
         wizard.AdminPassword = OwnerPassword;
         await wizard.ConfirmConnectedCommand.ExecuteAsync(null);
 
+        // The device brings no licence: the wizard asks for one, for that business, before joining.
         Assert.False(wizard.HasError, wizard.ErrorMessage);
-        Assert.Equal(ConsoleStartupScreens.Login, _device.GetRequiredService<ConsoleScreens>().CurrentName);
-        Assert.Equal(SyncServerProgram.DefaultUrl, _device.GetRequiredService<DeviceConfigService>().ApiUrl);
-        Assert.Equal("Tienda Sur", _device.GetRequiredService<IInstanceService>().Current.Name);
-        using (var scope = _device.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<ValdarexDbContext>();
-            Assert.True((await db.Set<User>().IgnoreQueryFilters().SingleAsync()) is { Email: OwnerEmail } owner
-                && owner.OrganizationId == organization);
-            Assert.Contains(await db.Set<Currency>().IgnoreQueryFilters().ToListAsync(), c => c.IsBase);
-        }
-
-        // No licence came from the server: the program started again stops at activation.
-        Assert.False(_device.GetRequiredService<ILicenseStateService>().Current.IsValid);
-        HeadlessHost.ShowInitialScreen(_device, _device.GetRequiredService<ConsoleStartupScreens>());
-        Assert.Equal(ConsoleStartupScreens.Activation, _device.GetRequiredService<ConsoleScreens>().CurrentName);
+        Assert.Equal(InstallWizardStep.Activation, wizard.Step);
+        Assert.Equal("Tienda Sur", wizard.ActivationOrganizationName);
+        Assert.True(LicenseRequestCode.TryDecode(wizard.RequestCode, out var asked, out _) && asked == organization);
+        Assert.False(_device.GetRequiredService<ServerConnection>().IsConnected);
+        using var scope = _device.CreateScope();
+        Assert.False(await scope.ServiceProvider.GetRequiredService<ValdarexDbContext>().Set<User>().IgnoreQueryFilters().AnyAsync());
     }
 
     [Fact]
@@ -133,10 +125,9 @@ public sealed class JoinServerTests : IAsyncLifetime
 
         await wizard.ChooseOrganizationCommand.ExecuteAsync(wizard.Organizations.Single(o => o.Name == "Tienda Norte"));
 
-        Assert.Equal(ConsoleStartupScreens.Login, _device.GetRequiredService<ConsoleScreens>().CurrentName);
-        using var scope = _device.CreateScope();
-        var user = await scope.ServiceProvider.GetRequiredService<ValdarexDbContext>().Set<User>().IgnoreQueryFilters().SingleAsync();
-        Assert.Equal(norte, user.OrganizationId);
+        Assert.Equal(InstallWizardStep.Activation, wizard.Step);
+        Assert.Equal("Tienda Norte", wizard.ActivationOrganizationName);
+        Assert.True(LicenseRequestCode.TryDecode(wizard.RequestCode, out var asked, out _) && asked == norte);
     }
 
     private TestServer Server => (TestServer)_server.Services.GetRequiredService<IServer>();

@@ -48,6 +48,7 @@ public sealed class ServerSyncTests : IAsyncLifetime
         var (_, owner, code) = await FirstDeviceAsync();
 
         var b = await NewDeviceAsync();
+        b.BringLicenceFile();
         var joined = await b.Connection.JoinAsync(SyncDevice.ServerUrl, code, OwnerEmail, OwnerPassword, Guid.NewGuid());
         Assert.Equal(ServerError.None, joined.Error);
         Assert.Equal(owner.OrganizationId, joined.OrganizationId);
@@ -195,6 +196,7 @@ public sealed class ServerSyncTests : IAsyncLifetime
     private async Task<SyncDevice> JoinedDeviceAsync(StoredSession owner, string code)
     {
         var b = await NewDeviceAsync();
+        b.BringLicenceFile();
         var deviceId = Guid.NewGuid();
         Assert.Equal(ServerError.None,
             (await b.Connection.JoinAsync(SyncDevice.ServerUrl, code, OwnerEmail, OwnerPassword, deviceId)).Error);

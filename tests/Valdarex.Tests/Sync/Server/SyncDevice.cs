@@ -29,6 +29,13 @@ internal sealed class SyncDevice : IAsyncDisposable
     public DeviceSyncAuth Auth => Services.GetRequiredService<DeviceSyncAuth>();
     public ServerConnection Connection => Services.GetRequiredService<ServerConnection>();
 
+    /// <summary>
+    /// Puts a licence file on the device, which a join sends along (the server stand-in asks for one
+    /// and reads no further). It is no licence: the device's own check still refuses it.
+    /// </summary>
+    public void BringLicenceFile() =>
+        Services.GetRequiredService<LocalLicenseStore>().Save("not a licence: the device's own check refuses it");
+
     private SyncDevice(TestServer server)
     {
         _folder = Path.Combine(Path.GetTempPath(), "valdarex-sync-" + Guid.NewGuid().ToString("N"));
