@@ -8,6 +8,7 @@
  * CurrentTab, set through the generated SetTabCommand, drives the IsXxxTab flags, while the Can*
  * flags ask the session for a permission or check whether an optional service was supplied.
  */
+using System.Globalization;
 using System.Collections.ObjectModel;
 
 using Valdarex.Auth.Abstractions;
@@ -106,7 +107,9 @@ public partial class SettingsViewModel(
     /// InstanceNameError next to it is empty when there is no error, and HasInstanceNameError reads
     /// its length.
     /// </summary>
-    [ObservableProperty] private string _instanceName = string.Empty;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(BusinessIconLetter))]
+    private string _instanceName = string.Empty;
     [ObservableProperty] private string _instanceNameError = string.Empty;
     /// <summary>
     /// This is the key of the open tab and starts on general. Each IsXxxTab flag compares it with
@@ -117,7 +120,10 @@ public partial class SettingsViewModel(
     [ObservableProperty] private string _selectedPurchaseDestination = "last";
     [ObservableProperty] private string _businessName = string.Empty;
     [ObservableProperty] private string _posName = string.Empty;
-    [ObservableProperty] private string _selectedLanguage = "es";
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsLayoutWarningVisible))]
+    [NotifyPropertyChangedFor(nameof(LayoutWarningKey))]
+    private string _selectedLanguage = "es";
     [ObservableProperty] private string _selectedTheme = "violet";
     /// <summary>
     /// Numeric settings are kept as the raw text the user typed, so an incomplete or non-numeric
@@ -287,6 +293,14 @@ public partial class SettingsViewModel(
     /// <summary>Shows the Updates tab only where there is an in-app updater.</summary>
     public bool CanUpdate => Updates is not null;
 
+    /// <summary>
+    /// Why the updater cannot check or install here (a copy not run from the installer's root, which
+    /// UpdateCoordinator answers NotApplicable); empty when nothing blocks it.
+    /// </summary>
+    public string UpdateBlockedMessage => Updates is { IsInstalled: false }
+        ? loc.Get("Str_Settings_Updates_NotInstalled")
+        : string.Empty;
+
     /// <summary>The Devices tab's content.</summary>
     public Valdarex.Ui.Core.Views.Devices.DeviceRosterViewModel? Roster { get; } = roster;
 
@@ -342,6 +356,18 @@ public partial class SettingsViewModel(
     /// True for any non-empty error text.
     /// </summary>
     public bool HasInstanceNameError => InstanceNameError.Length > 0;
+    /// <summary>
+    /// The letter the business icon shows where there is no custom image: the first letter of the
+    /// business (instance) name, empty while that name is blank.
+    /// </summary>
+    public string BusinessIconLetter =>
+        InstanceName.Trim() is { Length: > 0 } name ? name[..1].ToUpper(CultureInfo.CurrentCulture) : string.Empty;
+    /// <summary>
+    /// Save stores the language for the user, and sign-in applies it (LoginViewModel), so a language
+    /// other than the running one shows on the next sign-in; the page says so while they differ.
+    /// </summary>
+    public bool IsLayoutWarningVisible => SelectedLanguage != loc.CurrentLanguage;
+    public string LayoutWarningKey => IsLayoutWarningVisible ? loc.Get("Str_Settings_LanguageNextSignIn") : string.Empty;
     /// <summary>
     /// The collection starts empty and the property has no setter, so options are added to this one
     /// collection rather than replacing it.
