@@ -187,6 +187,9 @@ public partial class SettingsViewModel : ObservableObject
         // completed; deviceConfig may be null, in which case the theme is stored but not kept for this device.
         deviceConfig?.SetTheme(SelectedTheme);
         loc.SetDecimalSeparator(separator);
+        loc.SetLanguage(SelectedLanguage);
+        OnPropertyChanged(nameof(IsLayoutWarningVisible));
+        OnPropertyChanged(nameof(LayoutWarningKey));
         theme.Apply(SelectedTheme);
         // The confirmation is set only when no early return happened.
         StatusMessage = loc.Get("Str_Settings_SavedOk");

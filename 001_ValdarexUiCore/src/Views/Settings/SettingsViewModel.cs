@@ -363,11 +363,11 @@ public partial class SettingsViewModel(
     public string BusinessIconLetter =>
         InstanceName.Trim() is { Length: > 0 } name ? name[..1].ToUpper(CultureInfo.CurrentCulture) : string.Empty;
     /// <summary>
-    /// Save stores the language for the user, and sign-in applies it (LoginViewModel), so a language
-    /// other than the running one shows on the next sign-in; the page says so while they differ.
+    /// A language picked but not yet saved: Save applies it to the running screens (and stores it for
+    /// the user's next sign-in); the page says so while the two differ.
     /// </summary>
     public bool IsLayoutWarningVisible => SelectedLanguage != loc.CurrentLanguage;
-    public string LayoutWarningKey => IsLayoutWarningVisible ? loc.Get("Str_Settings_LanguageNextSignIn") : string.Empty;
+    public string LayoutWarningKey => IsLayoutWarningVisible ? loc.Get("Str_Settings_LanguageOnSave") : string.Empty;
     /// <summary>
     /// The collection starts empty and the property has no setter, so options are added to this one
     /// collection rather than replacing it.
