@@ -4,8 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Valdarex.Catalog.Entities;
 using Valdarex.Ui.Core.Controls;
-using Valdarex.Ui.Core.Controls.Tabs;
-using Valdarex.Ui.Core.POS.Payment;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Notifications;
 using Valdarex.Ui.Core.Shell;

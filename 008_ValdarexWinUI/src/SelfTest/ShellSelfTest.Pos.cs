@@ -5,7 +5,6 @@ using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Shell;
 using Valdarex.Ui.Core.Views.POS;
 using Valdarex.WinUI.Controls;
-using Valdarex.WinUI.Converters;
 using Valdarex.WinUI.Navigation;
 using Valdarex.WinUI.Views;
 using Microsoft.Extensions.DependencyInjection;

@@ -55,7 +55,6 @@ public static partial class ShellSelfTest
 
     public const string ProgressFileName = "selftest-progress.txt";
 
-    private const double CenterTolerance = 2;
     private const double ReducedDrawerWidth = 340;
 
     private const int RecursionBound = 12;
