@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using Valdarex.Catalog.Recipes;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Mvvm;
 using Valdarex.Ui.Core.Views.CostSheets;

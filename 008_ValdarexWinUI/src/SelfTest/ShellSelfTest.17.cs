@@ -1,15 +1,12 @@
 using System.Linq;
 using Valdarex.Auth.Abstractions;
 using Valdarex.Catalog.Abstractions;
-using Valdarex.Catalog.Attributes;
-using Valdarex.Catalog.Authorization;
 using Valdarex.Catalog.Entities;
 using Valdarex.Catalog.Enums;
 using Valdarex.POS.Abstractions;
 using Valdarex.POS.Entities;
 using Valdarex.POS.Enums;
 using Valdarex.Purchasing.Abstractions;
-using Valdarex.Ui.Core.Authorization;
 using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;

@@ -16,7 +16,6 @@ using Valdarex.WinUI.Controls;
 using Valdarex.WinUI.Navigation;
 using Valdarex.WinUI.Services;
 using Valdarex.WinUI.Shell;
-using Valdarex.WinUI.ViewModels.Navigation;
 using Valdarex.WinUI.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
