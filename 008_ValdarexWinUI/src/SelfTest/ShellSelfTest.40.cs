@@ -495,4 +495,18 @@ public static partial class ShellSelfTest
 
         return done.Task;
     }
+
+    /// <summary>The page's tab sections by <c>x:Name</c>, in the order the page lays them out.</summary>
+    private static readonly string[] SettingsSectionNames =
+    [
+        "PosSection", "PurchasesSection", "CostSheetsSection", "GeneralSection", "DevicesSection",
+        "BackupSection", "UpdatesSection", "LicenseSection", "UsersSection", "AuditSection",
+    ];
+
+    /// <summary>The culture the app formats with in <paramref name="language"/> (AppCulture).</summary>
+    private static string CultureNameFor(string language) => AppCulture.For(language).Name;
+
+    /// <summary>The decimal separator <paramref name="language"/> gets when none is chosen.</summary>
+    private static string DecimalSeparatorFor(string language) =>
+        AppCulture.For(language).NumberFormat.NumberDecimalSeparator;
 }
