@@ -74,12 +74,12 @@ public static partial class ShellSelfTest
                 scope.ServiceProvider.GetRequiredService<Ui.Core.Services.IDialogService>(),
                 scope.ServiceProvider.GetRequiredService<Valdarex.Catalog.Abstractions.ISettingsRepository>(),
                 localization,
-                scope.ServiceProvider.GetRequiredService<Ui.Core.Localization.UserLanguagePreference>(),
-                passwordRecovery: null,
-                passwordResetRequests: null,
+                scope.ServiceProvider.GetRequiredService<Ui.Core.Services.UserLanguagePreference>(),
+                recovery: null,
+                resetRequests: null,
                 passwordChanger: null!,
-                host: null,
-                businessSwitcher: null,
+                applicationHost: null,
+                businesses: null,
                 null);
 
             localization.SetLanguage("es");
@@ -102,7 +102,7 @@ public static partial class ShellSelfTest
                     + "\", the person had picked English";
 
             var saved = await scope.ServiceProvider
-                .GetRequiredService<Ui.Core.Localization.UserLanguagePreference>()
+                .GetRequiredService<Ui.Core.Services.UserLanguagePreference>()
                 .GetAsync(orgId, probe.Id);
             if (saved != "en")
                 return "the saved preference is \"" + (saved ?? "none") + "\", expected \"en\"";
@@ -114,7 +114,7 @@ public static partial class ShellSelfTest
             localization.SetLanguage(originalLanguage);
             dbx.Settings.RemoveRange(dbx.Settings
                 .IgnoreQueryFilters(["SoftDelete"])
-                .Where(s => s.Scope == SettingScope.User && s.ScopeId == probe.Id));
+                .Where(s => s.Scope == Valdarex.Catalog.Enums.SettingScope.User && s.ScopeId == probe.Id));
             dbx.Users.Remove(probe);
             await dbx.SaveChangesAsync();
             try { Directory.Delete(folder, recursive: true); }
