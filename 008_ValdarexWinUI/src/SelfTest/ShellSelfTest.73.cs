@@ -120,7 +120,7 @@ public static partial class ShellSelfTest
 
             var codePanel = FindNamedElement(view, "CodePanel") as RecoveryCodePanel;
             // The panel must show exactly the dialog's NewCode text, not a reformatted version.
-            if (codePanel is null || !await WaitUntilAsync(() => codePanel.CodeText == dialog.NewCode, 2))
+            if (codePanel is null || !await WaitUntilAsync(() => codePanel.Code == dialog.NewCode, 2))
                 return "the drawer's recovery panel was not given the new code";
 
             // A fresh scope reads the setting as the repository now sees it, independent of the
