@@ -707,7 +707,7 @@ public class ValdarexDbContext : DbContext
             e.ToTable("expenses");
             e.Ignore(ex => ex.IsDeleted);
             e.HasIndex(ex => ex.FixedSeriesId);
-            e.Property<string>(nameof(Expense.Recurrence)).HasMaxLength(200);
+            e.Property<string>(nameof(Expense.Recurrence)).HasMaxLength(200).IsRequired(false);   // null on a one-off expense
         });
 
         modelBuilder.Entity<CashWithdrawal>(e => {

@@ -995,7 +995,7 @@ namespace Valdarex.Ui.Core.Infrastructure.Data.Migrations
                     Period = table.Column<int>(type: "INTEGER", nullable: false),
                     IsFixed = table.Column<bool>(type: "INTEGER", nullable: false),
                     FixedUntil = table.Column<DateOnly>(type: "TEXT", nullable: true),
-                    Recurrence = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                    Recurrence = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
                     FixedSeriesId = table.Column<Guid>(type: "TEXT", nullable: true),
                     OrganizationId = table.Column<Guid>(type: "TEXT", nullable: false),
                     CreatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
