@@ -47,10 +47,10 @@ public static class FixedExpenses
     public static IReadOnlyList<Expense> Heads(IEnumerable<Expense> rows)
     {
         var list = new List<Expense>();
-        // Rows that are not fixed, or have no series id, are dropped; when two rows have the same
-        // Date, the one with the later CreatedAt wins.
+        // Rows with no series id are dropped; a stopped head (not fixed) stays the head, so its
+        // series stops. When two rows have the same Date, the one with the later CreatedAt wins.
         list.AddRange(
-            rows.Where(r => r.IsFixed && r.FixedSeriesId is not null).GroupBy(r => r.FixedSeriesId!.Value).Select(
+            rows.Where(r => r.FixedSeriesId is not null).GroupBy(r => r.FixedSeriesId!.Value).Select(
                 g => g.OrderByDescending(r => r.Date).ThenByDescending(r => r.CreatedAt).First()));
         return list.AsReadOnly();
     }
@@ -73,7 +73,7 @@ public static class FixedExpenses
     public static IReadOnlyList<PendingFixedMonth> Pending(IEnumerable<Expense> rows, DateOnly today)
     {
         var lines = new List<PendingFixedLine>();
-        foreach (var group in rows.Where(r => r.IsFixed && r.FixedSeriesId is not null).GroupBy(r => r.FixedSeriesId!.Value))
+        foreach (var group in rows.Where(r => r.FixedSeriesId is not null).GroupBy(r => r.FixedSeriesId!.Value))
         {
             var head = group.OrderByDescending(r => r.Date).ThenByDescending(r => r.CreatedAt).First();
             // The series' earliest date is the start, so dates missed since the first charge still
