@@ -67,6 +67,7 @@ public sealed class PosCounterJobsTests : IDisposable
     public async Task Cash_taken_out_of_the_drawer_is_refused_past_what_it_holds_and_recorded_within_it()
     {
         var (shop, pos, forms) = await CounterAsync();
+        Assert.True(pos.CanWithdrawCash);
         string? refused = null;
 
         forms.Fill<WithdrawCashDialogViewModel>(form =>

@@ -103,7 +103,7 @@ public class PosForms : DispatchProxy
             var provider = scope.ServiceProvider;
             vm.Initialize(shift, payments, await provider.GetRequiredService<IExpenseRepository>().GetByShiftAsync(shift.Id), currencies,
                 cashierName, revenueText, await provider.GetRequiredService<ICashWithdrawalRepository>().GetByShiftAsync(shift.Id),
-                session.Can("shifts.withdraw") ? CancelWithdrawalAsync : null);
+                session.Can("shifts.close") ? CancelWithdrawalAsync : null);
             vm.ShowSales(await ProfitPresentation.ForShiftAsync(provider.GetRequiredService<ISaleRepository>(),
                 provider.GetRequiredService<ILotMovementRepository>(), session, shift, payments,
                 sheetLoader: provider.GetService<ISheetUnitCostsLoader>()));
