@@ -82,7 +82,7 @@ public static partial class ShellSelfTest
             var vm = page.ViewModel;
             if (!await WaitUntilAsync(
                 () => ReportsRowOf(page, fixture.DeliveredNumber) is not null,
-                timeoutSeconds: 2))
+                seconds: 2))
             {
                 return "the delivered sale never got a painted row";
             }
@@ -106,7 +106,7 @@ public static partial class ShellSelfTest
             actions.ViewCommand!.Execute(sale);
             if (!await WaitUntilAsync(
                 () => shell.DrawerStack.Any(d => d.ViewModel is ReceiptDialogViewModel),
-                timeoutSeconds: 2))
+                seconds: 2))
             {
                 return "pressing the eye did not open the sale detail drawer";
             }
@@ -116,7 +116,7 @@ public static partial class ShellSelfTest
             cancelButton.Command!.Execute(sale);
             if (!await WaitUntilAsync(
                 () => shell.DrawerStack.Any(d => d.ViewModel is SimpleNameDialogViewModel),
-                timeoutSeconds: 2))
+                seconds: 2))
             {
                 return "pressing Anular did not ask for a reason";
             }
@@ -304,7 +304,7 @@ public static partial class ShellSelfTest
         var rig = new RegisterTableRig(window, table, open, closed, rowCalls, openCalls, closeCalls);
         if (!await WaitUntilAsync(
             () => RowOf(table, open) is not null && RowOf(table, closed) is not null,
-            timeoutSeconds: 2))
+            seconds: 2))
         {
             window.Close();
             return (null, "the table never realized its two rows");
@@ -316,7 +316,7 @@ public static partial class ShellSelfTest
     private static async Task SettleAsync(CashRegisterTable table, double width)
     {
         table.Width = width;
-        await WaitUntilAsync(() => Math.Abs(table.ActualWidth - width) < 0.5, timeoutSeconds: 2);
+        await WaitUntilAsync(() => Math.Abs(table.ActualWidth - width) < 0.5, seconds: 2);
         // The visibility and the layout state settle a pass behind the measurement
         await Task.Delay(120);
         table.UpdateLayout();
@@ -350,20 +350,6 @@ public static partial class ShellSelfTest
 
     /// <summary>Where a grid column's cell begins, from the row's own origin — what
     /// the table header drew is what the row must draw.</summary>
-    private static double ColumnLeft(Grid grid, int index)
-    {
-        double left = 0;
-        for (int i = 0; i < index; i++)
-        {
-            left += grid.ColumnDefinitions[i].ActualWidth;
-        }
-        return left;
-    }
-
-    private static Windows.Foundation.Rect BoundsIn(FrameworkElement element, UIElement relativeTo) =>
-        element.TransformToVisual(relativeTo)
-            .TransformBounds(new Windows.Foundation.Rect(0, 0, element.ActualWidth, element.ActualHeight));
-
     private static string ButtonLabel(Button button) =>
         button.Content as string ?? (AutomationProperties.GetAutomationId(button) is { Length: > 0 } id
             ? id
@@ -458,7 +444,7 @@ public static partial class ShellSelfTest
                         : null;
                     return details is { IsLoaded: true };
                 },
-                timeoutSeconds: 2))
+                seconds: 2))
             {
                 return "the menu opened without a \"Ver detalles\" item";
             }
@@ -559,4 +545,15 @@ public static partial class ShellSelfTest
             rig.Window.Close();
         }
     }
+
+    // The rig MountRegisterTableAsync builds; ShellSelfTest.45 holds it too, beside repeats of
+    // LoginRig (.44) and ReportsFixture (.37), and stays out of the build.
+    private sealed record RegisterTableRig(
+        Microsoft.UI.Xaml.Window Window,
+        Valdarex.WinUI.Controls.CashRegisterTable Table,
+        RegisterRow Open,
+        RegisterRow Closed,
+        List<object> RowCalls,
+        List<object> OpenCalls,
+        List<object> CloseCalls);
 }
