@@ -1,4 +1,5 @@
 using Valdarex.Catalog.Abstractions;
+using Valdarex.Catalog.Entities;
 using Valdarex.Inventory;
 using Valdarex.Inventory.Abstractions;
 using Valdarex.Inventory.Enums;
@@ -133,6 +134,25 @@ public sealed class PosCounterJobsTests : IDisposable
         Assert.Equal(120m, pos.Products.Single(p => p.Product.Id == shop.Rice.Id).Price);
         var price = (await _host.Get<IProductRepository>().GetPricesAsync(shop.Rice.Id)).Single();
         Assert.Equal((cup.Id, 120m), (price.CurrencyId, price.Price));
+    }
+
+    [Fact]
+    public async Task Where_the_policy_keeps_stock_from_going_below_zero_the_cart_stops_at_what_is_on_hand()
+    {
+        var shop = await ReportShop.OpenAsync(_host);
+        var salt = new Product { OrganizationId = shop.Org, Name = "Sal", TracksStock = true };
+        await _host.Get<IProductRepository>().SaveAsync(salt);
+        var pos = _host.Screen<PosViewModel>();
+        await pos.InitializeAsync();
+
+        // Four bags of beans on hand: the fifth tap is refused.
+        var beans = pos.Products.Single(p => p.Product.Id == shop.Beans.Id);
+        for (var i = 0; i < 5; i++) await pos.AddToCartCommand.ExecuteAsync(beans);
+        Assert.Equal((4m, "Str_POS_StockCapReached", true), (pos.Cart.Single().Quantity, pos.StatusMessage, pos.StatusIsError));
+
+        // None of the salt: its tile shows, but does not sell.
+        await pos.AddToCartCommand.ExecuteAsync(pos.Products.Single(p => p.Product.Id == salt.Id));
+        Assert.Equal(("Str_POS_OutOfStockBlocked", 1), (pos.StatusMessage, pos.Cart.Count));
     }
 
     [Fact]
