@@ -1,4 +1,5 @@
 using Valdarex.Catalog.Abstractions;
+using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 using Xunit;
 
@@ -24,6 +25,7 @@ public sealed class BusinessSettingsTests : IAsyncLifetime
         screen.PinnedLimitInput = "6";
         screen.SelectedOutOfStockMode = screen.OutOfStockOptions[2].Value;
         screen.SelectedTheme = "ocean";
+        screen.SelectedLanguage = "en";
         screen.PosUseCustomersEnabled = false;
         screen.CostSheetVacationPercentInput = "9.09";
 
@@ -31,6 +33,7 @@ public sealed class BusinessSettingsTests : IAsyncLifetime
 
         Assert.Equal("Str_Settings_SavedOk", screen.StatusMessage);
         Assert.Equal("ocean", _host.Get<IThemeService>().CurrentTheme);
+        Assert.Equal("en", _host.Get<ILocalizationService>().CurrentLanguage);
         var again = await _host.OpenAsync();
         Assert.Equal("Bodega Luna", again.BusinessName);
         Assert.Equal("Caja 2", again.PosName);
