@@ -170,6 +170,13 @@ public sealed partial class DataTableShell : UserControl
             new PropertyMetadata(false, static (d, e) =>
                 PointerReorderBehavior.SetIsEnabled(((DataTableShell)d).Rows, (bool)e.NewValue)));
 
+    public static readonly DependencyProperty EmptyStateProperty =
+        DependencyProperty.Register(
+            nameof(EmptyState),
+            typeof(UIElement),
+            typeof(DataTableShell),
+            new PropertyMetadata(null));
+
     public DataTableShell()
     {
         InitializeComponent();
@@ -395,6 +402,14 @@ public sealed partial class DataTableShell : UserControl
         set => SetValue(IsReorderEnabledProperty, value);
     }
 
+    // A page's own empty state (title, subtitle, hint) shown instead of the
+    // one-line EmptyMessage when there are no rows.
+    public UIElement? EmptyState
+    {
+        get => (UIElement?)GetValue(EmptyStateProperty);
+        set => SetValue(EmptyStateProperty, value);
+    }
+
     private static readonly SolidColorBrush TransparentBrush =
         new(Microsoft.UI.Colors.Transparent);
 
@@ -411,6 +426,11 @@ public sealed partial class DataTableShell : UserControl
 
     public Visibility ToVisibility(bool value) =>
         value ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+
+    public Visibility EmptyMessageVisibility(UIElement? emptyState) => ToVisibility(emptyState is null);
+
+    public Visibility EmptyStateVisibility(UIElement? emptyState, int itemCount, bool isLoading) =>
+        ToVisibility(emptyState is not null && itemCount == 0 && !isLoading);
 
     public Visibility ToVisibility(string? text) =>
         string.IsNullOrEmpty(text) ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
