@@ -8,4 +8,9 @@ namespace Valdarex.WinUI.Controls;
 /// </summary>
 public sealed class ProductRowGrid : Grid
 {
+    // Column widths the header and the rows share: the name takes the rest, the others fit their content.
+    public static GridLength WidthBarcode { get; } = GridLength.Auto;
+    public static GridLength WidthFlex { get; } = new(1, GridUnitType.Star);
+    public static GridLength WidthAuto { get; } = GridLength.Auto;
+    public static GridLength WidthActions { get; } = GridLength.Auto;
 }

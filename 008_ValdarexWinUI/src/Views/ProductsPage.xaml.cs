@@ -443,6 +443,22 @@ public sealed partial class ProductsPage : ViewModelPage
         if (ViewModel.ToggleActiveCommand.CanExecute(row)) ViewModel.ToggleActiveCommand.Execute(row);
     }
 
+    // The row buttons read their ProductRow off the DataContext and run the products view
+    // model's command for it; each command checks the user's right itself.
+    private void OnPin(object sender, RoutedEventArgs e) => RunForRow(sender, ViewModel?.TogglePinCommand);
+
+    private void OnReorder(object sender, RoutedEventArgs e) => RunForRow(sender, ViewModel?.BuyProductCommand);
+
+    private void OnAdjust(object sender, RoutedEventArgs e) => RunForRow(sender, ViewModel?.AdjustStockCommand);
+
+    private void OnMovements(object sender, RoutedEventArgs e) => RunForRow(sender, ViewModel?.ShowProductMovementsCommand);
+
+    private static void RunForRow(object sender, System.Windows.Input.ICommand? command)
+    {
+        if (command is null || sender is not FrameworkElement { DataContext: ProductRow row }) return;
+        if (command.CanExecute(row)) command.Execute(row);
+    }
+
     // A zero width collapses the column in the header and in every row.
     private static readonly GridLength ZeroWidth = new(0);
 
