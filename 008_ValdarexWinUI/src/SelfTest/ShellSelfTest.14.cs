@@ -41,7 +41,7 @@ public static partial class ShellSelfTest
             vm.VacationPercentInput = "9.09";
             await vm.WhenIdleAsync();
 
-            vm.CurrentTab = CostSheetTab.Ficha;
+            vm.CurrentTab = CostSheetTab.Sheet;
             var view = new CostSheetEditorView { DataContext = vm };
             var window = new Window { Content = view };
             try
@@ -219,7 +219,7 @@ public static partial class ShellSelfTest
                 seeded.Lines.Add(new CostSheetLine
                 {
                     CostSheetId = seeded.Id,
-                    Type = CostSheetLineType.Electricity,
+                    Type = CostSheetLineType.Energy,
                     Description = "E52 self-test energy",
                     TotalCost = 100m,
                     CurrencyId = seeded.BaseCurrencyId,

@@ -131,6 +131,10 @@ public static partial class ShellSelfTest
         }
     }
 
+    /// <summary>An open shift as it stood before the checks closed it: its register, its cashier and its opening counts.</summary>
+    private sealed record OpenShiftSnapshot(
+        System.Guid RegisterId, System.Guid UserId, System.Collections.Generic.List<(System.Guid CurrencyId, decimal Amount)> Counts);
+
     /// <summary>
     /// PASO 4b's Dashboard: a cashier group (the user has no <c>pos.manage_shifts</c>) mounts the real
     /// <see cref="DashboardPage"/> and the figures it shows match the repositories. Fails if the page is

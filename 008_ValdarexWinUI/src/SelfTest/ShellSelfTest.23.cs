@@ -8,7 +8,6 @@ using Valdarex.Ui.Core.Infrastructure.Instances;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Updates;
-using ILanguageStore = Valdarex.Ui.Core.Localization.ILanguageStore;
 using Valdarex.Ui.Core.Shell;
 using Valdarex.Ui.Core.Views.Products;
 using Valdarex.Ui.Core.Views.Reports;
@@ -33,9 +32,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.Extensions.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
 using ShellMenuEntry = Valdarex.Ui.Core.Shell.MenuEntry;
-using PrintJob = Valdarex.Ui.Core.Views.Print.PrintJob;
 using Documents = Valdarex.Ui.Core.Views.Products;
-using SelfService = Valdarex.Ui.Core.Views.Sales;
 
 namespace Valdarex.WinUI.SelfTest;
 

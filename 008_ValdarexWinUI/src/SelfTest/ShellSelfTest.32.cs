@@ -124,27 +124,6 @@ public static partial class ShellSelfTest
         }
     }
 
-    private static List<T> FindDescendants<T>(DependencyObject node) where T : DependencyObject
-    {
-        var found = new List<T>();
-        CollectDescendants(node, found);
-        return found;
-    }
-
-    private static void CollectDescendants<T>(DependencyObject node, List<T> found) where T : DependencyObject
-    {
-        var count = VisualTreeHelper.GetChildrenCount(node);
-        for (var i = 0; i < count; i++)
-        {
-            var child = VisualTreeHelper.GetChild(node, i);
-            if (child is T match)
-            {
-                found.Add(match);
-            }
-            CollectDescendants(child, found);
-        }
-    }
-
     private static async Task<string?> PurchasesDateFilterAsync(IServiceProvider services)
     {
         var (window, page, navigation, repoScope, packageRepo, inserted, failure) =

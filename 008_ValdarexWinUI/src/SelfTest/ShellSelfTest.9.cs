@@ -148,15 +148,15 @@ public static partial class ShellSelfTest
         }
 
         var worker = reopened.LaborTableRows.FirstOrDefault(r => r.IsInherited);
-        if (worker is null || !worker.CanRemoveBase || !worker.CanAdoptBase || worker.Part.AdoptCommand is null)
+        if (worker?.Part is not { CanRemove: true, CanAdopt: true, AdoptCommand: not null })
         {
             return "the inherited worker does not offer Quitar and Modificar";
         }
         var salaryBefore = reopened.OfficialRows.First(r => r.Number == "2").NewText;
 
-        worker.Part.RemoveCommand.Execute(null);
+        worker.Part.RemoveCommand!.Execute(null);
         await reopened.WhenIdleAsync();
-        if (!reopened.LaborTableRows.Single(r => r.IsInherited).IsStruck
+        if (reopened.LaborTableRows.Single(r => r.IsInherited).Part is not { IsExcluded: true }
             || reopened.HasActiveComponentSalary)
         {
             return "Quitar did not remove the inherited worker";
@@ -167,11 +167,11 @@ public static partial class ShellSelfTest
         }
 
         var removed = reopened.LaborTableRows.Single(r => r.IsInherited);
-        if (!removed.CanRestoreBase)
+        if (removed.Part is not { CanRestore: true })
         {
             return "a removed inherited line does not offer Restaurar";
         }
-        removed.Part.RestoreCommand.Execute(null);
+        removed.Part.RestoreCommand!.Execute(null);
         await reopened.WhenIdleAsync();
         return reopened.OfficialRows.First(r => r.Number == "2").NewText == salaryBefore
             ? null
@@ -199,7 +199,7 @@ public static partial class ShellSelfTest
             OrganizationId = orgId,
             Name = $"Para llevar self-test {Guid.NewGuid():N}",
             BaseCurrencyId = baseCurrency.Id,
-            Kind = CostSheetKind.WorkSheet,
+            Kind = CostSheetKind.Complement,
             Status = CostSheetStatus.Draft,
             VersionNumber = 0,
             IsCurrent = false,
@@ -265,6 +265,29 @@ public static partial class ShellSelfTest
     /// <summary>A dialog service that confirms everything — for self-test paths whose ViewModel asks before sharing a complement.</summary>
     private static IDialogService AlwaysConfirm()
         => DispatchProxy.Create<IDialogService, AlwaysYesProxy>();
+
+    /// <summary>
+    /// Answers every question the dialog service is asked with yes: a confirmation (<c>Task&lt;bool&gt;</c> or
+    /// <c>bool</c>) is true; a dialog that would return something else closes with nothing; one that returns
+    /// nothing completes at once.
+    /// </summary>
+    private class AlwaysYesProxy : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+        {
+            var returns = targetMethod?.ReturnType ?? typeof(void);
+            if (returns == typeof(bool)) return true;
+            if (returns == typeof(Task<bool>)) return Task.FromResult(true);
+            if (returns == typeof(Task)) return Task.CompletedTask;
+            if (returns.IsGenericType && returns.GetGenericTypeDefinition() == typeof(Task<>))
+            {
+                var result = returns.GenericTypeArguments[0];
+                var value = result.IsValueType ? Activator.CreateInstance(result) : null;
+                return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(result).Invoke(null, [value]);
+            }
+            return returns.IsValueType && returns != typeof(void) ? Activator.CreateInstance(returns) : null;
+        }
+    }
 
     private static async Task AddCostSheetsChecksAsync(
         Func<string, Func<Task<string?>>, Task> checkAsync,
