@@ -169,7 +169,7 @@ public static partial class ShellSelfTest
     /// Mounts every view of the views namespace in an off-screen window, records which ones
     /// load, scans them for unlabelled fields and then measures sibling controls.
     /// </summary>
-    public static async Task<CenteringReport> RunCenteringCheckAsync(IServiceProvider services)
+    private static async Task<CenteringReport> RunCenteringCheckAsync(IServiceProvider services)
     {
         var report = new CenteringReport();
         RestoreSessionIfNeeded(services);
