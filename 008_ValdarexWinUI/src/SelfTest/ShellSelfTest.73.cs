@@ -180,4 +180,24 @@ public static partial class ShellSelfTest
             await db.SaveChangesAsync();
         }
     }
+
+    // Toggles a CheckBox through its automation peer - the same path a cashier takes. The repeat
+    // ShellSelfTest.34, which stays out of the build, holds it too.
+    private static string? ToggleCheckBox(Microsoft.UI.Xaml.FrameworkElement root, string automationId)
+    {
+        var box = FindAllDescendants<Microsoft.UI.Xaml.Controls.CheckBox>(root).FirstOrDefault(c => AutomationProperties_Id(c) == automationId);
+        if (box == null)
+        {
+            return "no check box with id " + automationId;
+        }
+
+        if (Microsoft.UI.Xaml.Automation.Peers.FrameworkElementAutomationPeer.CreatePeerForElement(box)
+            .GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.Toggle) is not Microsoft.UI.Xaml.Automation.Provider.IToggleProvider toggle)
+        {
+            return automationId + " exposes no Toggle pattern";
+        }
+
+        toggle.Toggle();
+        return null;
+    }
 }
