@@ -44,7 +44,7 @@ public sealed partial class GalleryWindow : Window
         _qrCodeService = qrCodeService;
         _qrPayloadBuilders = qrPayloadBuilders;
         InitializeComponent();
-        _theme.RegisterRoot(Content);
+        _theme.RegisterRoot((FrameworkElement)Content);
         ThemePicker.ItemsSource = _theme.AvailableThemes;
         ThemePicker.SelectedItem = _theme.CurrentTheme;
         DensityPicker.ItemsSource = _density.AvailableDensities;
@@ -224,12 +224,11 @@ public sealed partial class GalleryWindow : Window
         var usd = new Currency { Id = Guid.NewGuid(), Code = "USD", Symbol = "USD", Order = 2 };
         var account = new PaymentAccount { Id = Guid.NewGuid(), Alias = "BANDEC CUP", CurrencyId = cup.Id, IsDefault = true, AccountNumber = "9204 5678 1234", NotifyPhone = "5399 1234" };
         viewModel.Initialize(
-            sale: 250m,
+            total: 250m,
             currencies: new[] { cup, usd },
-            convertersToBase: new Dictionary<Guid, decimal> { [cup.Id] = 1m, [usd.Id] = 380m },
-            accounts: new[] { account },
-            hasCash: false,
-            defaultCurrency: null);
+            ratesToBase: new Dictionary<Guid, decimal> { [cup.Id] = 1m, [usd.Id] = 380m },
+            paymentAccounts: new[] { account },
+            targetCurrency: null);
         viewModel.AddLine(PaymentLineMethod.Transfer);
         var gate = new PaymentComposer { DataContext = viewModel };
         return Section("PaymentComposer", gate);
@@ -242,12 +241,11 @@ public sealed partial class GalleryWindow : Window
         var cup = new Currency { Id = Guid.NewGuid(), Code = "CUP", Symbol = "$", IsBase = true, Order = 1 };
         var usd = new Currency { Id = Guid.NewGuid(), Code = "USD", Symbol = "USD", Order = 2 };
         viewModel.Initialize(
-            sale: 6208m,
+            total: 6208m,
             currencies: new[] { cup, usd },
-            convertersToBase: new Dictionary<Guid, decimal> { [cup.Id] = 1m, [usd.Id] = 240m },
-            accounts: Array.Empty<PaymentAccount>(),
-            hasCash: false,
-            defaultCurrency: null);
+            ratesToBase: new Dictionary<Guid, decimal> { [cup.Id] = 1m, [usd.Id] = 240m },
+            paymentAccounts: Array.Empty<PaymentAccount>(),
+            targetCurrency: null);
         viewModel.Lines[0].SelectedCurrency = viewModel.Lines[0].CurrencyOptions.First(o => o.CurrencyId == usd.Id);
         viewModel.AddLine(PaymentLineMethod.Cash).Amount = 20m;
         var summary = new PaymentSummary { Width = 420, DataContext = viewModel };
@@ -590,12 +588,11 @@ public sealed partial class GalleryWindow : Window
         var cup = new Currency { Id = Guid.NewGuid(), Code = "CUP", Symbol = "$", IsBase = true, Order = 1 };
         var usd = new Currency { Id = Guid.NewGuid(), Code = "USD", Symbol = "USD", Order = 2 };
         viewModel.Initialize(
-            sale: 150m,
+            total: 150m,
             currencies: new[] { cup, usd },
-            convertersToBase: new Dictionary<Guid, decimal> { [cup.Id] = 1m, [usd.Id] = 380m },
-            accounts: Array.Empty<PaymentAccount>(),
-            hasCash: false,
-            defaultCurrency: null);
+            ratesToBase: new Dictionary<Guid, decimal> { [cup.Id] = 1m, [usd.Id] = 380m },
+            paymentAccounts: Array.Empty<PaymentAccount>(),
+            targetCurrency: null);
         viewModel.AddLine(PaymentLineMethod.Cash).SelectedCurrency =
             viewModel.Lines[0].CurrencyOptions.First(o => o.CurrencyId == usd.Id);
         viewModel.Lines[1].Amount = 2m;
@@ -964,7 +961,7 @@ public sealed partial class GalleryWindow : Window
                 Text = "Contenido de ejemplo — cualquier vista de host va aquí.",
                 TextWrapping = TextWrapping.Wrap,
             };
-            var entry = new DrawerEntry("Ejemplo", content, DrawerWidth.Default, new GalleryDrawerViewModel())
+            var entry = new DrawerEntry("Ejemplo", content, DrawerWidth.Standard, new GalleryDrawerViewModel())
             {
                 IsTop = true,
             };
