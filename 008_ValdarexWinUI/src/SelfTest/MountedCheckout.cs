@@ -25,10 +25,10 @@ public static partial class ShellSelfTest
         WinUiNavigationService Navigation,
         ICartService Cart,
         CheckoutDialogView View,
-        CheckoutDialogViewModel Checkout,
+        CheckoutDialogViewModel ViewModel,
         PaymentComposer Body)
     {
-        public PaymentComposerViewModel Composer => Checkout.Composer;
+        public PaymentComposerViewModel Composer => ViewModel.Composer;
 
         public PaymentSummary Summary => (PaymentSummary)View.FindName("Summary");
 
@@ -36,7 +36,7 @@ public static partial class ShellSelfTest
         {
             // Cancel asks the drawer to close, which takes it off the shell's stack.
             if (Shell.DrawerStack.Count > 0)
-                Checkout.CancelCommand.Execute(null);
+                ViewModel.CancelCommand.Execute(null);
             Window.Close();
             Navigation.ClearFrame();
             PageWindow.Close();

@@ -80,7 +80,7 @@ public static partial class ShellSelfTest
     {
         using IServiceScope shellScope = services.CreateScope();
         (MountedCheckout? mounted, string missing) = await MountCheckoutAsync(services, shellScope,
-            shellWidth: 1000, shellHeight: 900);
+            heightPx: 900, widthPx: 1000);
 
         if (mounted is null)
             return missing;
@@ -90,12 +90,12 @@ public static partial class ShellSelfTest
             Valdarex.Ui.Core.Localization.ILocalizationService loc = services.GetRequiredService<Valdarex.Ui.Core.Localization.ILocalizationService>();
             Valdarex.Ui.Core.Controls.PaymentComposerViewModel composer = mounted.Composer;
 
-            Synthetic rates = SyntheticCurrencies(240m, includeTransferAccount: false, includeOtherTransferAccount: true);
+            Synthetic rates = SyntheticCurrencies(240m, usdTransfers: false, cupTransfers: true);
             composer.Initialize(
                 total: 6208m,
                 currencies: [rates.Cup, rates.Usd, rates.Eur],
-                exchangeRateService: rates.Rates,
-                transferAccounts: rates.Accounts);
+                ratesToBase: rates.Rates,
+                paymentAccounts: rates.Accounts);
             await SettleLayoutAsync(mounted);
 
             Valdarex.Ui.Core.Controls.PaymentLine line = composer.Lines[0];
@@ -170,7 +170,7 @@ public static partial class ShellSelfTest
     {
         using IServiceScope shellScope = services.CreateScope();
         (MountedCheckout? mounted, string missing) = await MountCheckoutAsync(services, shellScope,
-            shellWidth: 1000, shellHeight: 900);
+            heightPx: 900, widthPx: 1000);
 
         if (mounted is null)
             return missing;
@@ -179,12 +179,12 @@ public static partial class ShellSelfTest
         {
             Valdarex.Ui.Core.Controls.PaymentComposerViewModel composer = mounted.Composer;
 
-            Synthetic rates = SyntheticCurrencies(240m, includeTransferAccount: false, includeOtherTransferAccount: true);
+            Synthetic rates = SyntheticCurrencies(240m, usdTransfers: false, cupTransfers: true);
             composer.Initialize(
                 total: 6208m,
                 currencies: [rates.Cup, rates.Usd, rates.Eur],
-                exchangeRateService: rates.Rates,
-                transferAccounts: rates.Accounts);
+                ratesToBase: rates.Rates,
+                paymentAccounts: rates.Accounts);
 
             composer.AddLine(PaymentLineMethod.Transfer);
             await SettleLayoutAsync(mounted);
@@ -216,7 +216,7 @@ public static partial class ShellSelfTest
     {
         using IServiceScope shellScope = services.CreateScope();
         (MountedCheckout? mounted, string missing) = await MountCheckoutAsync(services, shellScope,
-            shellWidth: 1000, shellHeight: 900);
+            heightPx: 900, widthPx: 1000);
 
         if (mounted is null)
             return missing;
@@ -225,12 +225,12 @@ public static partial class ShellSelfTest
         {
             Valdarex.Ui.Core.Controls.PaymentComposerViewModel composer = mounted.Composer;
 
-            Synthetic rates = SyntheticCurrencies(240m, includeTransferAccount: false, includeOtherTransferAccount: true);
+            Synthetic rates = SyntheticCurrencies(240m, usdTransfers: false, cupTransfers: true);
             composer.Initialize(
                 total: 6208m,
                 currencies: [rates.Cup, rates.Usd, rates.Eur],
-                exchangeRateService: rates.Rates,
-                transferAccounts: rates.Accounts);
+                ratesToBase: rates.Rates,
+                paymentAccounts: rates.Accounts);
 
             composer.AddLine(PaymentLineMethod.Transfer);
             await SettleLayoutAsync(mounted);
@@ -316,7 +316,7 @@ public static partial class ShellSelfTest
     {
         using IServiceScope shellScope = services.CreateScope();
         (MountedCheckout? mounted, string missing) = await MountCheckoutAsync(services, shellScope,
-            shellWidth: 900, shellHeight: narrow ? 800 : 900);
+            heightPx: narrow ? 800 : 900, widthPx: 900);
 
         if (mounted is null)
             return missing;
@@ -427,7 +427,7 @@ public static partial class ShellSelfTest
     {
         using IServiceScope shellScope = services.CreateScope();
         (MountedCheckout? mounted, string missing) = await MountCheckoutAsync(services, shellScope,
-            shellWidth: 1000, shellHeight: 900);
+            heightPx: 900, widthPx: 1000);
 
         if (mounted is null)
             return missing;
@@ -437,12 +437,12 @@ public static partial class ShellSelfTest
             Valdarex.Ui.Core.Controls.PaymentComposerViewModel composer = mounted.Composer;
             Valdarex.Ui.Core.Localization.ILocalizationService loc = services.GetRequiredService<Valdarex.Ui.Core.Localization.ILocalizationService>();
 
-            Synthetic rates = SyntheticCurrencies(240m, includeTransferAccount: false, includeOtherTransferAccount: true);
+            Synthetic rates = SyntheticCurrencies(240m, usdTransfers: false, cupTransfers: true);
             composer.Initialize(
                 total: 6208m,
                 currencies: [rates.Cup, rates.Usd, rates.Eur],
-                exchangeRateService: rates.Rates,
-                transferAccounts: rates.Accounts);
+                ratesToBase: rates.Rates,
+                paymentAccounts: rates.Accounts);
             await SettleLayoutAsync(mounted);
 
             if (mounted.Body.AddButton is not Button add)
@@ -494,12 +494,12 @@ public static partial class ShellSelfTest
                 return "switching the new line to Transfer afterwards did not work";
 
             // Sin ninguna cuenta de transferencia el botón sigue ofrecido: añade efectivo.
-            Synthetic noTransfer = SyntheticCurrencies(240m, includeTransferAccount: false, includeOtherTransferAccount: false);
+            Synthetic noTransfer = SyntheticCurrencies(240m, usdTransfers: false, cupTransfers: false);
             composer.Initialize(
                 total: 6208m,
                 currencies: [noTransfer.Cup, noTransfer.Usd, noTransfer.Eur],
-                exchangeRateService: noTransfer.Rates,
-                transferAccounts: noTransfer.Accounts);
+                ratesToBase: noTransfer.Rates,
+                paymentAccounts: noTransfer.Accounts);
             await SettleLayoutAsync(mounted);
 
             if (!IsShown(mounted.Body.AddButton))

@@ -91,7 +91,7 @@ public static partial class ShellSelfTest
         void Abandon()
         {
             pageWindow?.Close();
-            checkoutVm?.CloseCommand.Execute(null);
+            checkoutVm?.CancelCommand.Execute(null);
         }
     }
 
@@ -124,7 +124,7 @@ public static partial class ShellSelfTest
     {
         Id = Guid.NewGuid(),
         Alias = alias,
-        Kind = PaymentAccountKind.Card,
+        Kind = PaymentAccountKind.Transfer,
         CurrencyId = currencyId,
         AccountNumber = "9204 5678 1234",
         NotifyPhone = "5399 1234",
@@ -218,11 +218,10 @@ public static partial class ShellSelfTest
             // Three currencies: the state where the line's currency can be changed.
             Synthetic synthetic = SyntheticCurrencies(240m);
             composer.Initialize(
-                charged: 6208m,
-                allowedCurrencies: [synthetic.Cup, synthetic.Usd, synthetic.Eur],
-                currencyRates: synthetic.Rates,
-                accounts: synthetic.Accounts,
-                isClosed: false);
+                total: 6208m,
+                currencies: [synthetic.Cup, synthetic.Usd, synthetic.Eur],
+                ratesToBase: synthetic.Rates,
+                paymentAccounts: synthetic.Accounts);
             await SettleLayoutAsync(mounted);
 
             if (composer.Lines.Count != 1)
@@ -272,7 +271,7 @@ public static partial class ShellSelfTest
             PaymentComposerViewModel composer = mounted.Composer;
             Synthetic synthetic = SyntheticCurrencies(239m);
             composer.Initialize(6208m, [synthetic.Cup, synthetic.Usd, synthetic.Eur],
-                synthetic.Rates, synthetic.Accounts, isClosed: false);
+                synthetic.Rates, synthetic.Accounts);
             await SettleLayoutAsync(mounted);
             PaymentLine line = composer.Lines[0];
 
@@ -336,7 +335,7 @@ public static partial class ShellSelfTest
             PaymentComposerViewModel composer = mounted.Composer;
             Synthetic synthetic = SyntheticCurrencies(240m);
             composer.Initialize(6208m, [synthetic.Cup, synthetic.Usd, synthetic.Eur],
-                synthetic.Rates, synthetic.Accounts, isClosed: false);
+                synthetic.Rates, synthetic.Accounts);
             await SettleLayoutAsync(mounted);
             PaymentLine line = composer.Lines[0];
             PaymentMethodLine control = RealizedLines(mounted.Body)[0];
@@ -406,7 +405,7 @@ public static partial class ShellSelfTest
             PaymentComposerViewModel composer = mounted.Composer;
             Synthetic synthetic = SyntheticCurrencies(240m);
             composer.Initialize(6208m, [synthetic.Cup, synthetic.Usd, synthetic.Eur],
-                synthetic.Rates, synthetic.Accounts, isClosed: false);
+                synthetic.Rates, synthetic.Accounts);
             PaymentLine first = composer.AddLine(PaymentLineMethod.Transfer);
             first.Amount = 2000m;
             PaymentLine second = composer.AddLine(PaymentLineMethod.Transfer);
@@ -481,7 +480,7 @@ public static partial class ShellSelfTest
             PaymentComposerViewModel composer = mounted.Composer;
             Synthetic synthetic = SyntheticCurrencies(240m);
             composer.Initialize(6208m, [synthetic.Cup, synthetic.Usd, synthetic.Eur],
-                synthetic.Rates, synthetic.Accounts, isClosed: false);
+                synthetic.Rates, synthetic.Accounts);
             PaymentLine transfer = composer.AddLine(PaymentLineMethod.Transfer);
             await SettleLayoutAsync(mounted);
 
@@ -497,7 +496,7 @@ public static partial class ShellSelfTest
             // With USD allowed, the composer's whole account collection is on offer.
             Synthetic withUsd = SyntheticCurrencies(240m, usdTransfers: true);
             composer.Initialize(6208m, [withUsd.Cup, withUsd.Usd, withUsd.Eur],
-                withUsd.Rates, withUsd.Accounts, isClosed: false);
+                withUsd.Rates, withUsd.Accounts);
             transfer = composer.AddLine(PaymentLineMethod.Transfer);
             if (transfer.AccountOptions.Count != 3)
             {
@@ -507,7 +506,7 @@ public static partial class ShellSelfTest
             // With no currency allowing transfers, the method selector offers only cash.
             Synthetic noTransfers = SyntheticCurrencies(240m, usdTransfers: false, cupTransfers: false);
             composer.Initialize(6208m, [noTransfers.Cup, noTransfers.Usd, noTransfers.Eur],
-                noTransfers.Rates, noTransfers.Accounts, isClosed: false);
+                noTransfers.Rates, noTransfers.Accounts);
             await SettleLayoutAsync(mounted);
             List<ToggleButton> segments = SegmentsOf(RealizedLines(mounted.Body)[0]);
             if (segments.Count != 1)
@@ -541,7 +540,7 @@ public static partial class ShellSelfTest
             ILocalizationService loc = services.GetRequiredService<ILocalizationService>();
             Synthetic synthetic = SyntheticCurrencies(240m);
             composer.Initialize(6208m, [synthetic.Cup], new Dictionary<Guid, decimal> { [synthetic.Cup.Id] = 1m },
-                accounts: Array.Empty<PaymentAccount>(), isClosed: false);
+                paymentAccounts: Array.Empty<PaymentAccount>());
             await SettleLayoutAsync(mounted);
 
             if (IsShown(RealizedLines(mounted.Body)[0].CurrencySelector))
