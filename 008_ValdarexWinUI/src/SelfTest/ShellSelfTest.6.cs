@@ -29,14 +29,12 @@ public static partial class ShellSelfTest
         try
         {
             var vm = mounted.Composer;
-            var currencies = SyntheticCurrencies(240m, effectiveOnEurUnit: false, withRates: true);
+            var currencies = SyntheticCurrencies(240m);
             vm.Initialize(
                 total: 6208m,
-                activeCurrencies: new[] { currencies.Cup, currencies.Usd, currencies.Eur },
-                rates: currencies.Rates,
-                accounts: currencies.Accounts,
-                allowCredit: false,
-                locked: null);
+                currencies: new[] { currencies.Cup, currencies.Usd, currencies.Eur },
+                ratesToBase: currencies.Rates,
+                paymentAccounts: currencies.Accounts);
             await SettleLayoutAsync(mounted);
 
             var findLeft = mounted.Summary.FindName("PaidBreakdownText");
@@ -94,14 +92,12 @@ public static partial class ShellSelfTest
         try
         {
             var vm = mounted.Composer;
-            var currencies = SyntheticCurrencies(240m, effectiveOnEurUnit: false, withRates: true);
+            var currencies = SyntheticCurrencies(240m);
             vm.Initialize(
                 total: 6208m,
-                activeCurrencies: new[] { currencies.Cup, currencies.Usd, currencies.Eur },
-                rates: currencies.Rates,
-                accounts: currencies.Accounts,
-                allowCredit: false,
-                locked: null);
+                currencies: new[] { currencies.Cup, currencies.Usd, currencies.Eur },
+                ratesToBase: currencies.Rates,
+                paymentAccounts: currencies.Accounts);
 
             // The opening line plus a transfer line: the transfer row has no currency
             // selector, so only its amount box is measured.
@@ -162,14 +158,12 @@ public static partial class ShellSelfTest
         try
         {
             var vm = mounted.Composer;
-            var currencies = SyntheticCurrencies(240m, effectiveOnEurUnit: false, withRates: true);
+            var currencies = SyntheticCurrencies(240m);
             vm.Initialize(
                 total: 6208m,
-                activeCurrencies: new[] { currencies.Cup, currencies.Usd, currencies.Eur },
-                rates: currencies.Rates,
-                accounts: currencies.Accounts,
-                allowCredit: false,
-                locked: null);
+                currencies: new[] { currencies.Cup, currencies.Usd, currencies.Eur },
+                ratesToBase: currencies.Rates,
+                paymentAccounts: currencies.Accounts);
 
             // A transfer line carries the segmented method header next to the cash line.
             vm.AddLine(PaymentLineMethod.Transfer);
@@ -212,14 +206,12 @@ public static partial class ShellSelfTest
         try
         {
             var vm = mounted.Composer;
-            var currencies = SyntheticCurrencies(240m, effectiveOnEurUnit: false, withRates: true);
+            var currencies = SyntheticCurrencies(240m);
             vm.Initialize(
                 total: 6208m,
-                activeCurrencies: new[] { currencies.Cup, currencies.Usd, currencies.Eur },
-                rates: currencies.Rates,
-                accounts: currencies.Accounts,
-                allowCredit: false,
-                locked: null);
+                currencies: new[] { currencies.Cup, currencies.Usd, currencies.Eur },
+                ratesToBase: currencies.Rates,
+                paymentAccounts: currencies.Accounts);
 
             // Enough lines for the body to overflow the drawer.
             vm.AddLine(PaymentLineMethod.Transfer);
@@ -382,11 +374,9 @@ public static partial class ShellSelfTest
             var currencies = SyntheticOneAccount();
             vm.Initialize(
                 total: 6208m,
-                activeCurrencies: new[] { currencies.Cup, currencies.Usd, currencies.Eur },
-                rates: currencies.Rates,
-                accounts: currencies.Accounts,
-                allowCredit: false,
-                locked: null);
+                currencies: new[] { currencies.Cup, currencies.Usd, currencies.Eur },
+                ratesToBase: currencies.Rates,
+                paymentAccounts: currencies.Accounts);
             await SettleLayoutAsync(mounted);
 
             var first = RealizedLines(mounted.Body)[0];
@@ -489,11 +479,9 @@ public static partial class ShellSelfTest
             var currencies = SyntheticOneAccount();
             vm.Initialize(
                 total: 6208m,
-                activeCurrencies: new[] { currencies.Cup, currencies.Usd, currencies.Eur },
-                rates: currencies.Rates,
-                accounts: currencies.Accounts,
-                allowCredit: false,
-                locked: null);
+                currencies: new[] { currencies.Cup, currencies.Usd, currencies.Eur },
+                ratesToBase: currencies.Rates,
+                paymentAccounts: currencies.Accounts);
 
             var first = vm.AddLine(PaymentLineMethod.Transfer);
             var second = vm.AddLine(PaymentLineMethod.Transfer);
@@ -518,8 +506,8 @@ public static partial class ShellSelfTest
                 return $"expected 3 line controls (cash + 2 transfers), found {controls.Count}";
             }
 
-            var qrProblem = ExpectQrCardOf(controls[1], first, caption: "first")
-                ?? ExpectQrCardOf(controls[2], second, caption: "second");
+            var qrProblem = ExpectQrCardOf(controls[1], first, name: "first")
+                ?? ExpectQrCardOf(controls[2], second, name: "second");
             if (qrProblem is not null)
             {
                 return qrProblem;
@@ -561,7 +549,7 @@ public static partial class ShellSelfTest
                 return $"\"Por confirmar\" counts {vm.PendingTransferCount} after confirming one, expected 1";
             }
 
-            var built = vm.BuildLines(orderSettled: false)
+            var built = vm.BuildLines()
                 .Where(entry => entry.PaymentAccountId is not null).ToList();
             if (built.Count != 2)
             {
