@@ -245,7 +245,7 @@ public static partial class ShellSelfTest
                     services.GetServices<IPaymentQrPayloadBuilder>(),
                     services.GetRequiredService<IQrCodeService>(),
                     services.GetRequiredService<ILocalizationService>());
-                dialogVm.Initialize(1m, [], new Dictionary<Guid, decimal>(), [], customers: null, findExistingCustomer: null, showCustomer: false);
+                dialogVm.Initialize(1m, [], new Dictionary<Guid, decimal>(), [], customers: null, showCustomer: false);
                 if (dialogVm.ShowCustomer || dialogVm.Customers.Count != 0)
                 {
                     failure = "the checkout ViewModel still offers the customer with showCustomer = false";
