@@ -3,9 +3,11 @@ using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
 using Valdarex.Inventory.Abstractions;
 using Valdarex.POS.Abstractions;
+using Valdarex.POS.Entities;
 using Valdarex.POS.Enums;
 using Valdarex.Tests.Screens.Reports;
 using Valdarex.Tests.Screens.Stock;
+using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Views.Orders;
 using Valdarex.Ui.Core.Views.POS;
 using Xunit;
@@ -14,7 +16,8 @@ namespace Valdarex.Tests.Screens.Orders;
 
 /// <summary>
 /// A cart saved as a customer's order at the POS with a deposit (J19), then settled and delivered
-/// from the orders board (J58).
+/// from the orders board (J58). Orders are a licensed feature and no licence is valid here: each
+/// test asserts the gate shut, then does the job through the services its screen calls.
 /// </summary>
 public sealed class OrderScreensTests : IDisposable
 {
@@ -22,6 +25,11 @@ public sealed class OrderScreensTests : IDisposable
 
     public void Dispose() => _host.Dispose();
 
+    /// <summary>
+    /// Two bags of rice at the counter, where the licence shuts "save as order"; the order is then
+    /// made as SaveAsOrder makes it, through the dialogs and the sale service it calls, with 50 paid
+    /// down in the open shift.
+    /// </summary>
     private async Task<(ReportShop Shop, Guid OrderId)> OrderTwoBagsWithADepositAsync()
     {
         var shop = await ReportShop.OpenAsync(_host);
@@ -32,7 +40,10 @@ public sealed class OrderScreensTests : IDisposable
         var rice = pos.Products.Single(p => p.Product.Id == shop.Rice.Id);
         await pos.AddToCartCommand.ExecuteAsync(rice);
         await pos.AddToCartCommand.ExecuteAsync(rice);
+        Assert.False(pos.CanTakeOrders);
+        Assert.False(pos.SaveAsOrderCommand.CanExecute(null));
 
+        var dialogs = _host.Get<IDialogService>();
         _host.Fills<SaveAsOrderDialogViewModel>(form =>
         {
             form.ConfirmCommand.Execute(null);
@@ -41,15 +52,34 @@ public sealed class OrderScreensTests : IDisposable
             form.TakePaymentNow = true;
             form.ConfirmCommand.Execute(null);
         });
+        var answer = (await dialogs.ShowSaveAsOrderDialogAsync(pos.HasActiveShift))!;
+        var session = _host.Get<ISessionService>();
+        var cup = (await _host.Get<ICurrencyRepository>().GetBaseAsync(shop.Org))!;
+        var order = new Sale
+        {
+            OrganizationId = shop.Org, CreatedByUserId = session.UserId, CustomerId = answer.CustomerId,
+            CurrencyId = cup.Id, AppliedExchangeRate = 1, Total = pos.CartTotal, DueDate = answer.DueDate,
+            Notes = answer.Notes, Fulfilment = SaleFulfilment.Pending, AtCost = pos.IsAtCost,
+        };
+        foreach (var line in pos.Cart)
+            order.Items.Add(new SaleItem
+            {
+                SaleId = order.Id, ProductId = line.Product?.Id, PackId = line.Pack?.Id, UnitsPerItem = line.UnitsPerPack,
+                Description = line.Description, Quantity = line.Quantity, UnitPrice = line.UnitPrice, Subtotal = line.Subtotal,
+            });
+        var sales = _host.Get<ISaleService>();
+        await sales.CreateAsync(order);
+
+        Assert.True(answer.TakePaymentNow);
+        var shift = (await _host.Get<ICurrentRegister>().GetOpenShiftAsync(shop.Org))!;
         _host.Fills<OrderPaymentDialogViewModel>(form =>
         {
             form.Composer.Lines.Single().Amount = 50m;
             form.ConfirmCommand.Execute(null);
         });
-        await pos.SaveAsOrderCommand.ExecuteAsync(null);
-
-        Assert.Empty(pos.Cart);
-        var order = (await _host.Get<ISaleRepository>().GetOpenAsync(shop.Org)).Single();
+        var paid = (await dialogs.ShowOrderPaymentDialogAsync(new SaleRow(order, answer.CustomerName, cup.Code), shift.Id))!;
+        foreach (var payment in paid.Payments)
+            await sales.AddPaymentAsync(order.Id, payment);
         return (shop, order.Id);
     }
 
@@ -65,23 +95,27 @@ public sealed class OrderScreensTests : IDisposable
         Assert.Equal(6m, await _host.Get<ILotMovementRepository>().SumQuantityByProductAsync(shop.Org, shop.Rice.Id));
     }
 
+    /// <summary>
+    /// The orders board is shut without a licence (the shell offers it only with orders on); the
+    /// rest is taken and the order delivered through the order actions the board's commands call.
+    /// </summary>
     [Fact]
     public async Task The_orders_board_takes_the_rest_and_delivers_the_order()
     {
         var (shop, orderId) = await OrderTwoBagsWithADepositAsync();
-        var board = _host.Screen<OrdersViewModel>();
-        await board.InitializeAsync();
-        var row = board.Rows.Single(r => r.Id == orderId);
-        Assert.Equal(150m, row.Balance);
+        Assert.False(_host.Get<OrdersSwitch>().IsActive);
+        var actions = _host.Get<OrderActions>();
+        async Task<SaleRow> RowAsync() => new((await _host.Get<ISaleRepository>().GetByIdAsync(orderId))!, "Marta Gómez", "CUP");
+        Assert.Equal(150m, (await RowAsync()).Balance);
 
         _host.Fills<OrderPaymentDialogViewModel>(form =>
         {
             form.Composer.Lines.Single().Amount = 150m;
             form.ConfirmCommand.Execute(null);
         });
-        await board.TakePaymentCommand.ExecuteAsync(row);
+        Assert.True(await actions.TakePaymentAsync(await RowAsync()));
         _host.Types("y");
-        await board.DeliverOrderCommand.ExecuteAsync(board.Rows.Single(r => r.Id == orderId));
+        Assert.True(await actions.CloseAsync(await RowAsync()));
 
         using var read = _host.Services.CreateScope();
         var order = (await read.ServiceProvider.GetRequiredService<ISaleRepository>().GetByIdAsync(orderId))!;
