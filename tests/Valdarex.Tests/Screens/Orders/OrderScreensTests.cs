@@ -3,7 +3,6 @@ using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
 using Valdarex.Inventory.Abstractions;
 using Valdarex.POS.Abstractions;
-using Valdarex.POS.Entities;
 using Valdarex.POS.Enums;
 using Valdarex.Tests.Screens.Reports;
 using Valdarex.Tests.Screens.Stock;
@@ -25,11 +24,6 @@ public sealed class OrderScreensTests : IDisposable
 
     public void Dispose() => _host.Dispose();
 
-    /// <summary>
-    /// Two bags of rice at the counter, where the licence shuts "save as order"; the order is then
-    /// made as SaveAsOrder makes it, through the dialogs and the sale service it calls, with 50 paid
-    /// down in the open shift.
-    /// </summary>
     private async Task<(ReportShop Shop, Guid OrderId)> OrderTwoBagsWithADepositAsync()
     {
         var shop = await ReportShop.OpenAsync(_host);
@@ -40,10 +34,7 @@ public sealed class OrderScreensTests : IDisposable
         var rice = pos.Products.Single(p => p.Product.Id == shop.Rice.Id);
         await pos.AddToCartCommand.ExecuteAsync(rice);
         await pos.AddToCartCommand.ExecuteAsync(rice);
-        Assert.False(pos.CanTakeOrders);
-        Assert.False(pos.SaveAsOrderCommand.CanExecute(null));
 
-        var dialogs = _host.Get<IDialogService>();
         _host.Fills<SaveAsOrderDialogViewModel>(form =>
         {
             form.ConfirmCommand.Execute(null);
@@ -52,35 +43,15 @@ public sealed class OrderScreensTests : IDisposable
             form.TakePaymentNow = true;
             form.ConfirmCommand.Execute(null);
         });
-        var answer = (await dialogs.ShowSaveAsOrderDialogAsync(pos.HasActiveShift))!;
-        var session = _host.Get<ISessionService>();
-        var cup = (await _host.Get<ICurrencyRepository>().GetBaseAsync(shop.Org))!;
-        var order = new Sale
-        {
-            OrganizationId = shop.Org, CreatedByUserId = session.UserId, CustomerId = answer.CustomerId,
-            CurrencyId = cup.Id, AppliedExchangeRate = 1, Total = pos.CartTotal, DueDate = answer.DueDate,
-            Notes = answer.Notes, Fulfilment = SaleFulfilment.Pending, AtCost = pos.IsAtCost,
-        };
-        foreach (var line in pos.Cart)
-            order.Items.Add(new SaleItem
-            {
-                SaleId = order.Id, ProductId = line.Product?.Id, PackId = line.Pack?.Id, UnitsPerItem = line.UnitsPerPack,
-                Description = line.Description, Quantity = line.Quantity, UnitPrice = line.UnitPrice, Subtotal = line.Subtotal,
-            });
-        var sales = _host.Get<ISaleService>();
-        await sales.CreateAsync(order);
-
-        Assert.True(answer.TakePaymentNow);
-        var shift = (await _host.Get<ICurrentRegister>().GetOpenShiftAsync(shop.Org))!;
         _host.Fills<OrderPaymentDialogViewModel>(form =>
         {
             form.Composer.Lines.Single().Amount = 50m;
             form.ConfirmCommand.Execute(null);
         });
-        var paid = (await dialogs.ShowOrderPaymentDialogAsync(new SaleRow(order, answer.CustomerName, cup.Code), shift.Id))!;
-        foreach (var payment in paid.Payments)
-            await sales.AddPaymentAsync(order.Id, payment);
-        return (shop, order.Id);
+        var orderId = await CounterOrder.SaveAsync(_host, pos);
+
+        Assert.Empty(pos.Cart);
+        return (shop, orderId);
     }
 
     [Fact]

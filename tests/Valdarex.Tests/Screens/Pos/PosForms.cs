@@ -11,14 +11,13 @@ using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Services.Printing;
 using Valdarex.Ui.Core.Views.BillCounter;
 using Valdarex.Ui.Core.Views.Expenses;
-using Valdarex.Ui.Core.Views.Orders;
 using Valdarex.Ui.Core.Views.Shifts;
 
 namespace Valdarex.Tests.Screens.Pos;
 
 /// <summary>
 /// The host's dialog service with the WinUI shell's drawers that the POS and the sales history open
-/// in place of the console's cancelled ones (the orders drawer, the cash movement, the shift
+/// in place of the console's cancelled ones (the cash movement, the shift
 /// details, the expense and fixed-expense forms, a custom drawer): each view model made and
 /// initialized as WinUiDialogService makes it and filled as the user would (a form nobody fills is
 /// cancelled). Screens built with <see cref="Screen{T}"/> get it as their dialog service.
@@ -52,7 +51,6 @@ public class PosForms : DispatchProxy
 
     protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
     {
-        nameof(IDialogService.ShowPosOrdersDrawerAsync) => OrdersDrawerAsync(),
         nameof(IDialogService.ShowWithdrawCashDialogAsync) => WithdrawCashAsync((IReadOnlyList<Currency>)args![0]!,
             (IReadOnlyDictionary<Guid, decimal>)args[1]!),
         nameof(IDialogService.ShowShiftDetailsDialogAsync) => ShiftDetailsAsync((Shift)args![0]!, (IReadOnlyList<SalePayment>)args[1]!,
@@ -76,15 +74,6 @@ public class PosForms : DispatchProxy
     }
 
     private T Get<T>() where T : notnull => _services.GetRequiredService<T>();
-
-    private async Task<bool> OrdersDrawerAsync()
-    {
-        using var scope = _services.CreateScope();
-        var vm = scope.ServiceProvider.GetRequiredService<PosOrdersDrawerViewModel>();
-        await vm.InitializeAsync();
-        await ShowAsync(vm);
-        return vm.Changed;
-    }
 
     private async Task<WithdrawCashAnswer?> WithdrawCashAsync(IReadOnlyList<Currency> currencies, IReadOnlyDictionary<Guid, decimal> available)
     {
