@@ -1,10 +1,16 @@
 using Valdarex.Ui.Core.Infrastructure.Auth;
 using Valdarex.Ui.Core.Infrastructure.Sync;
+using Valdarex.Ui.Core.Views.Settings;
 using Xunit;
 
 namespace Valdarex.Tests.Screens.Settings;
 
-/// <summary>J79: the organization's devices on the settings screen's equipos tab, and the connection they rest on.</summary>
+/// <summary>
+/// J79: the organization's devices on the settings screen's equipos tab, and the connection they
+/// rest on. Joining a server needs the multi-device licence and no licence is valid here, so the
+/// screen's connect stays shut (asserted); the device is registered through the server connection
+/// that command calls, with the same values.
+/// </summary>
 public sealed class DevicesSettingsTests : IAsyncLifetime
 {
     private readonly SettingsScreensHost _host = new();
@@ -14,13 +20,23 @@ public sealed class DevicesSettingsTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await _host.DisposeAsync();
 
-    [Fact]
-    public async Task A_device_registered_with_the_server_sees_itself_on_the_roster_and_cannot_revoke_itself()
+    /// <summary>The screen refuses to connect without the licence; the device is then registered as ConnectToServer registers it.</summary>
+    private async Task<SettingsViewModel> ConnectedAsync()
     {
+        var screen = await _host.OpenAsync();
+        Assert.False(screen.ConnectToServerCommand.CanExecute(null));
+        Assert.Equal(("Str_Settings_Server_NeedsLicense", true), (screen.ConnectBlockedReason, screen.IsLocalMode));
+
         var registered = await _host.Get<ServerConnection>().RegisterAsync(
             SettingsScreensHost.ServerUrl, _owner.OrganizationId, "Bodega Sol", _owner.DeviceId);
         Assert.Equal(ServerError.None, registered.Error);
-        var screen = await _host.OpenAsync();
+        return await _host.OpenAsync();
+    }
+
+    [Fact]
+    public async Task A_device_registered_with_the_server_sees_itself_on_the_roster_and_cannot_revoke_itself()
+    {
+        var screen = await ConnectedAsync();
         screen.SetTabCommand.Execute("equipos");
         Assert.True(screen.IsEquiposTab);
         Assert.True(screen.CanManageDevices);
@@ -39,9 +55,7 @@ public sealed class DevicesSettingsTests : IAsyncLifetime
     [Fact]
     public async Task A_connected_device_moves_to_a_new_address_and_a_malformed_one_is_refused()
     {
-        await _host.Get<ServerConnection>().RegisterAsync(
-            SettingsScreensHost.ServerUrl, _owner.OrganizationId, "Bodega Sol", _owner.DeviceId);
-        var screen = await _host.OpenAsync();
+        var screen = await ConnectedAsync();
         Assert.Equal(SettingsScreensHost.ServerUrl, screen.NewServerUrl);
 
         screen.NewServerUrl = "tienda-norte:5000";
@@ -63,17 +77,6 @@ public sealed class DevicesSettingsTests : IAsyncLifetime
 
         Assert.Equal("Str_Devices_NeedsServer", screen.Roster.ErrorText);
         Assert.Null(screen.Roster.Roster);
-    }
-
-    [Fact]
-    public async Task Without_the_multi_device_licence_the_screen_does_not_connect_and_says_why()
-    {
-        var screen = await _host.OpenAsync();
-
-        Assert.False(screen.CanConnectNow);
-        Assert.False(screen.ConnectToServerCommand.CanExecute(null));
-        Assert.Equal("Str_Settings_Server_NeedsLicense", screen.ConnectBlockedReason);
-        Assert.True(screen.IsLocalMode);
     }
 
     [Fact]
