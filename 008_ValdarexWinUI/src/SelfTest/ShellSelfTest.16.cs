@@ -164,30 +164,6 @@ public static partial class ShellSelfTest
         return nav.DisplayMode;
     }
 
-    // Deadline-bounded polling for a condition driven by an OS/WinRT event
-    // this code cannot await directly.
-    private static async Task<bool> WaitUntilAsync(System.Func<bool> condition, int seconds = 2)
-    {
-        var deadline = System.DateTime.UtcNow.AddSeconds(seconds);
-        while (System.DateTime.UtcNow < deadline)
-        {
-            if (condition())
-                return true;
-            await Task.Delay(20);
-        }
-
-        return condition();
-    }
-
-    // "#AARRGGBB" from a Brush — keeps the assertion about the actual resolved
-    // color, not about a SolidColorBrush instance identity.
-    private static string ColorOf(Brush brush)
-    {
-        if (brush is not SolidColorBrush solid)
-            return null;
-        return string.Create(CultureInfo.InvariantCulture, $"#{solid.Color.A:X2}{solid.Color.R:X2}{solid.Color.G:X2}{solid.Color.B:X2}");
-    }
-
     // --- Clientes module checks (Customers section) ---------------------
 
     private static async Task AddCustomersChecksAsync(System.Func<string, System.Func<Task<string>>, Task> checkAsync, IServiceProvider services)
@@ -450,13 +426,4 @@ public static partial class ShellSelfTest
         }
     }
 
-    private static async Task CloseAllDrawersAsync(ShellViewModel shell)
-    {
-        while (shell.DrawerStack.Count > 0)
-        {
-            var before = shell.DrawerStack.Count;
-            shell.CloseDrawerCommand.Execute(null);
-            await WaitUntilAsync(() => shell.DrawerStack.Count < before);
-        }
-    }
 }

@@ -49,18 +49,6 @@ public static partial class ShellSelfTest
             () => WithPermissionsAsync(services, CashierKeys, () => DashboardClosesTheShiftAsync(services)));
     }
 
-    private static async System.Threading.Tasks.Task<bool> WaitLongAsync(System.Func<bool> condition)
-    {
-        var deadline = System.DateTime.UtcNow.AddSeconds(10);
-        while (System.DateTime.UtcNow < deadline)
-        {
-            if (condition())
-                return true;
-            await System.Threading.Tasks.Task.Delay(20);
-        }
-        return condition();
-    }
-
     /// <summary>
     /// Opens the real shell, which (the dashboard being the default section) mounts the
     /// Dashboard page itself and loads its figures. Returns null plus an explanation when the mount refuses,

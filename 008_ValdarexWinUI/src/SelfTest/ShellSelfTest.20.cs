@@ -189,7 +189,7 @@ public static partial class ShellSelfTest
                     "navigating to ExpensesViewModel did not produce an ExpensesPage");
 
         if (!await WaitUntilAsync(() =>
-                page.ViewModel?.Expenses.Any(e => e.Id == inserted.Id) == true))
+                page.ViewModel?.Expenses.Any(e => e.Source.Id == inserted.Id) == true))
             return (window, page, navigation, repoScope, expenseRepo, inserted,
                     "the gasto this check just wrote through IExpenseRepository never showed up on the mounted Gastos page — either ExpensesPage never called InitializeAsync, or the query itself (scoped to DateTime.Today) missed a row dated today");
 
@@ -285,7 +285,7 @@ public static partial class ShellSelfTest
             if (frame.Content is not ExpensesPage page)
                 return "navigating to ExpensesViewModel did not produce an ExpensesPage";
 
-            if (!await WaitUntilAsync(() => page.ViewModel is { ShiftLabel.Length: > 0 }))
+            if (!await WaitUntilAsync(() => page.ViewModel is { IsLoading: false, BaseCode.Length: > 0 }))
                 return "ExpensesViewModel never finished loading for this check to act on";
 
             var vm = page.ViewModel!;
@@ -402,12 +402,12 @@ public static partial class ShellSelfTest
         await lots.SaveAsync(oldLot);
         await movements.AddAsync(new LotMovement
         {
-            LotId = newLot.Id, Type = LotMovementType.OpeningStock,
+            LotId = newLot.Id, Type = LotMovementType.Entry,
             Quantity = 5, ResultingStock = 5, UserId = session.UserId,
         });
         await movements.AddAsync(new LotMovement
         {
-            LotId = oldLot.Id, Type = LotMovementType.OpeningStock,
+            LotId = oldLot.Id, Type = LotMovementType.Entry,
             Quantity = 10, ResultingStock = 10, UserId = session.UserId,
         });
 

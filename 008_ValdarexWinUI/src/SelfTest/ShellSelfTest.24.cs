@@ -152,17 +152,6 @@ public static partial class ShellSelfTest
         await AddLoginPinChecksAsync(checkAsync, services);
     }
 
-    // An element counts as visible only if neither it nor any ancestor below stopAt is collapsed.
-    private static bool EffectivelyVisible(FrameworkElement element, DependencyObject stopAt)
-    {
-        for (DependencyObject? current = element; current is not null && !ReferenceEquals(current, stopAt); current = VisualTreeHelper.GetParent(current))
-        {
-            if (current is UIElement uiElement && uiElement.Visibility == Visibility.Collapsed)
-                return false;
-        }
-        return true;
-    }
-
     private static string AutomationProperties_Id(this DependencyObject element) =>
         AutomationProperties.GetAutomationId(element);
 

@@ -290,24 +290,6 @@ public static partial class ShellSelfTest
     }
 
     /// <summary>
-    /// Depth-first walk of the visual tree that yields EVERY descendant of type T rather than
-    /// stopping at the first match, so several realized cards or buttons of the same type can
-    /// be told apart.
-    /// </summary>
-    private static IEnumerable<T> FindAllDescendants<T>(DependencyObject node) where T : DependencyObject
-    {
-        int count = VisualTreeHelper.GetChildrenCount(node);
-        for (int index = 0; index < count; index++)
-        {
-            var child = VisualTreeHelper.GetChild(node, index);
-            if (child is T match)
-                yield return match;
-            foreach (var nested in FindAllDescendants<T>(child))
-                yield return nested;
-        }
-    }
-
-    /// <summary>
     /// Polls for AT LEAST one realized descendant of type T rather than checking once —
     /// ItemsRepeater realizes asynchronously.
     /// </summary>

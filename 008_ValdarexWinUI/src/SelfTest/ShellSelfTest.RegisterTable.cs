@@ -197,15 +197,6 @@ public static partial class ShellSelfTest
     }
 
     /// <summary>
-    /// Si el contenido de la ventana ya tiene el ancho pedido, con margen para el borde.
-    /// </summary>
-    private static bool ContentReached(Microsoft.UI.Xaml.Window window, double width)
-    {
-        var actual = ((Microsoft.UI.Xaml.FrameworkElement)window.Content).ActualWidth;
-        return actual <= width + 1 && actual >= width - 24;
-    }
-
-    /// <summary>
     /// El nombre de la tarjeta, o el de su tipo si no tiene.
     /// </summary>
     private static string CardName(Microsoft.UI.Xaml.FrameworkElement card) =>
@@ -259,15 +250,6 @@ public static partial class ShellSelfTest
         }
     }
 
-    private static string Localized(string key) =>
-        Valdarex.WinUI.Localization.StrExtension.Localization?.Get(key) ?? key;
-
-    /// <summary>
-    /// Solo los elementos visibles.
-    /// </summary>
-    private static IEnumerable<T> Visible<T>(IEnumerable<T> nodes) where T : Microsoft.UI.Xaml.UIElement =>
-        nodes.Where(n => n.Visibility == Microsoft.UI.Xaml.Visibility.Visible);
-
     /// <summary>
     /// Dice si no casan las filas que pinta la tabla, las que tiene el
     /// ViewModel y las cajas que hay en la base.
@@ -282,23 +264,4 @@ public static partial class ShellSelfTest
             : $"the table draws {painted} register row(s), the ViewModel holds {vm.Registers.Count}, the repository has {repositoryCount}";
     }
 
-    /// <summary>
-    /// Press que no depende de la ventana en primer plano.
-    /// </summary>
-    private static void Press(Microsoft.UI.Xaml.Controls.Button button) =>
-        ((IInvokeProvider)new ButtonAutomationPeer(button).GetPattern(PatternInterface.Invoke)!).Invoke();
-
-    /// <summary>
-    /// El primer boton visible con esa etiqueta.
-    /// </summary>
-    /// <param name="root">Raiz donde se busca.</param>
-    /// <param name="key">Clave de la etiqueta.</param>
-    /// <returns>El boton, o null si no esta.</returns>
-    private static Microsoft.UI.Xaml.Controls.Button? ButtonLabelled(
-        Microsoft.UI.Xaml.DependencyObject root, string key)
-    {
-        var label = Localized(key);
-        return FindAllDescendants<Microsoft.UI.Xaml.Controls.Button>(root)
-            .FirstOrDefault(b => b.Content as string == label && b.Visibility == Microsoft.UI.Xaml.Visibility.Visible);
-    }
 }
