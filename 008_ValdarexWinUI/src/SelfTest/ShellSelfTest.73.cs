@@ -120,7 +120,7 @@ public static partial class ShellSelfTest
 
             var codePanel = FindNamedElement(view, "CodePanel") as RecoveryCodePanel;
             // The panel must show exactly the dialog's NewCode text, not a reformatted version.
-            if (codePanel is null || !await WaitUntilAsync(() => codePanel.CodeText == dialog.NewCode, 2))
+            if (codePanel is null || !await WaitUntilAsync(() => codePanel.Code == dialog.NewCode, 2))
                 return "the drawer's recovery panel was not given the new code";
 
             // A fresh scope reads the setting as the repository now sees it, independent of the
@@ -179,5 +179,25 @@ public static partial class ShellSelfTest
             // One save writes both the password and the setting restore.
             await db.SaveChangesAsync();
         }
+    }
+
+    // Toggles a CheckBox through its automation peer - the same path a cashier takes. The repeat
+    // ShellSelfTest.34, which stays out of the build, holds it too.
+    private static string? ToggleCheckBox(Microsoft.UI.Xaml.FrameworkElement root, string automationId)
+    {
+        var box = FindAllDescendants<Microsoft.UI.Xaml.Controls.CheckBox>(root).FirstOrDefault(c => AutomationProperties_Id(c) == automationId);
+        if (box == null)
+        {
+            return "no check box with id " + automationId;
+        }
+
+        if (Microsoft.UI.Xaml.Automation.Peers.FrameworkElementAutomationPeer.CreatePeerForElement(box)
+            .GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.Toggle) is not Microsoft.UI.Xaml.Automation.Provider.IToggleProvider toggle)
+        {
+            return automationId + " exposes no Toggle pattern";
+        }
+
+        toggle.Toggle();
+        return null;
     }
 }
