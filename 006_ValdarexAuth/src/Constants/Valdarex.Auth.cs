@@ -36,6 +36,7 @@ namespace Valdarex.Auth.Constants
         public const string ShiftsOpen = "shifts.open";
         public const string ShiftsClose = "shifts.close";
         public const string ShiftsView = "shifts.view";
+        public const string ShiftsWithdraw = "shifts.withdraw";           // sacar o ingresar efectivo en el turno abierto
 
         // ── Expenses ────────────────────────────────────────────────────────
         public const string ExpensesView = "expenses.view";
@@ -56,6 +57,7 @@ namespace Valdarex.Auth.Constants
         public const string InventoryTransfer = "inventory.transfer";
         public const string InventoryCount = "inventory.count";
         public const string InventoryWriteOff = "inventory.writeoff";
+        public const string InventoryProduce = "inventory.produce";       // vale de elaboración (producción)
 
         // ── Purchasing (compras) ────────────────────────────────────────────
         public const string PurchasingView = "purchasing.view";
@@ -83,9 +85,9 @@ namespace Valdarex.Auth.Constants
         [
             SalesCreate, SalesViewAll, SalesCancel, SalesAddFreeLine, SalesEditLine, PaymentsConfirm,
             OrdersView, OrdersManage,
-            CustomersView, CustomersManage, CustomersDirectory, ShiftsOpen, ShiftsClose, ShiftsView,
+            CustomersView, CustomersManage, CustomersDirectory, ShiftsOpen, ShiftsClose, ShiftsView, ShiftsWithdraw,
             ExpensesView, ExpensesCreate, ExpensesManage, CatalogView, CatalogManage, CostsView, CostSheetsManage,
-            InventoryView, InventoryAdjust, InventoryTransfer, InventoryCount, InventoryWriteOff,
+            InventoryView, InventoryAdjust, InventoryTransfer, InventoryCount, InventoryWriteOff, InventoryProduce,
             PurchasingView, PurchasingCreate, PurchasingConfirm, FinanceManage, ReportsView, ReportsExport,
             UsersView, UsersManage, SettingsManage, BackupManage, DevicesManage, LicensingView, LicensingManage, AuditView
         ];

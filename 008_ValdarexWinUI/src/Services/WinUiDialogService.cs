@@ -922,11 +922,11 @@ public sealed class WinUiDialogService : IDialogService
         string cashierName, string revenueText)
     {
         var vm = new ShiftDetailsDialogViewModel(_printService, _localizationService);
-        // The cancel-withdrawal callback is passed only when the session holds shifts.close (the drawer's cash is the closer's);
+        // The cancel-withdrawal callback is passed only when the session holds shifts.withdraw;
         // otherwise the view-model gets null.
         vm.Initialize(shift, payments, await ShiftExpensesAsync(shift), currencies, cashierName, revenueText,
             await ShiftWithdrawalsAsync(shift),
-            _session.Can("shifts.close") ? CancelWithdrawalAsync : null);
+            _session.Can("shifts.withdraw") ? CancelWithdrawalAsync : null);
 
         // This scope closes once the sales profit is computed, before the drawer is shown, so
         // nothing in it is used while the drawer is open.

@@ -567,7 +567,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
 
     private readonly CashWithdrawalFlow? _withdrawalFlow;
 
-    public bool CanWithdrawCash => HasActiveShift && _withdrawalFlow is not null && _session.Can("shifts.close");   // the drawer's cash is the closer's: no "shifts.withdraw" right exists
+    public bool CanWithdrawCash => HasActiveShift && _withdrawalFlow is not null && _session.Can("shifts.withdraw");
 
     /// <summary>
     /// Runs the cash withdrawal or deposit flow against the open shift, as the POS does; a done

@@ -325,7 +325,7 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware, IDisp
         CheckoutCommand.NotifyCanExecuteChanged();
     }
 
-    public bool CanWithdrawCash => HasActiveShift && withdrawalFlow is not null && session.Can("shifts.close");   // the drawer's cash is the closer's: no "shifts.withdraw" right exists
+    public bool CanWithdrawCash => HasActiveShift && withdrawalFlow is not null && session.Can("shifts.withdraw");
 
     /// <summary>
     /// Runs the cash withdrawal or deposit flow against the open shift and reports the outcome in

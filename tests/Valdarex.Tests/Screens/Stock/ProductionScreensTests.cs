@@ -24,6 +24,7 @@ public sealed class ProductionScreensTests : IDisposable
         line.Quantity = 5m;
 
         line.CostText = "dos";
+        Assert.True(screen.ConfirmCommand.CanExecute(null));
         await screen.ConfirmCommand.ExecuteAsync(null);
         Assert.True(screen.StatusIsError);
         Assert.Equal(2m, await _host.Get<ILotMovementRepository>().SumQuantityByProductInLocationAsync(org, bread.Id, store.Id));
