@@ -177,6 +177,13 @@ public sealed partial class DataTableShell : UserControl
             typeof(DataTableShell),
             new PropertyMetadata(null));
 
+    public static readonly DependencyProperty ActionsProperty =
+        DependencyProperty.Register(
+            nameof(Actions),
+            typeof(object),
+            typeof(DataTableShell),
+            new PropertyMetadata(null));
+
     public DataTableShell()
     {
         InitializeComponent();
@@ -408,6 +415,14 @@ public sealed partial class DataTableShell : UserControl
     {
         get => (UIElement?)GetValue(EmptyStateProperty);
         set => SetValue(EmptyStateProperty, value);
+    }
+
+    // A page's own buttons for the whole table (add, export), at the end of
+    // the filter bar.
+    public object? Actions
+    {
+        get => GetValue(ActionsProperty);
+        set => SetValue(ActionsProperty, value);
     }
 
     private static readonly SolidColorBrush TransparentBrush =
