@@ -25,6 +25,10 @@ namespace Valdarex.WinUI.Controls
             "TextFontSize", typeof(double?), typeof(global::Valdarex.WinUI.Controls.FormTextBox), new global::Microsoft.UI.Xaml.PropertyMetadata((object)(null)));
         public static readonly global::Microsoft.UI.Xaml.DependencyProperty TextBoxHeightProperty = global::Microsoft.UI.Xaml.DependencyProperty.Register(
             "TextBoxHeight", typeof(double?), typeof(global::Valdarex.WinUI.Controls.FormTextBox), new global::Microsoft.UI.Xaml.PropertyMetadata((object)(null)));
+        public static readonly global::Microsoft.UI.Xaml.DependencyProperty PlaceholderTextProperty = global::Microsoft.UI.Xaml.DependencyProperty.Register(
+            "PlaceholderText", typeof(string), typeof(global::Valdarex.WinUI.Controls.FormTextBox), new global::Microsoft.UI.Xaml.PropertyMetadata((object)(string.Empty)));
+        public static readonly global::Microsoft.UI.Xaml.DependencyProperty InputScopeProperty = global::Microsoft.UI.Xaml.DependencyProperty.Register(
+            "InputScope", typeof(global::Microsoft.UI.Xaml.Input.InputScope), typeof(global::Valdarex.WinUI.Controls.FormTextBox), new global::Microsoft.UI.Xaml.PropertyMetadata((object)(null)));
         public static readonly global::Microsoft.UI.Xaml.DependencyProperty IsFloatingProperty = global::Microsoft.UI.Xaml.DependencyProperty.Register(
             "IsFloating", typeof(bool), typeof(global::Valdarex.WinUI.Controls.FormTextBox), new global::Microsoft.UI.Xaml.PropertyMetadata((object)(false)));
         public static readonly global::Microsoft.UI.Xaml.DependencyProperty IsFocusedProperty = global::Microsoft.UI.Xaml.DependencyProperty.Register(
@@ -143,6 +147,28 @@ namespace Valdarex.WinUI.Controls
             set
             {
                 this.SetValue(TextBoxHeightProperty, value);
+            }
+        }
+        public string PlaceholderText
+        {
+            get
+            {
+                return (string)this.GetValue(PlaceholderTextProperty);
+            }
+            set
+            {
+                this.SetValue(PlaceholderTextProperty, value);
+            }
+        }
+        public global::Microsoft.UI.Xaml.Input.InputScope InputScope
+        {
+            get
+            {
+                return (global::Microsoft.UI.Xaml.Input.InputScope)this.GetValue(InputScopeProperty);
+            }
+            set
+            {
+                this.SetValue(InputScopeProperty, value);
             }
         }
         public bool HasLabel { get => !string.IsNullOrEmpty(this.Label); }
