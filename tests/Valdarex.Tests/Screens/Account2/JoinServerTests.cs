@@ -3,24 +3,18 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Valdarex.Auth.Entities;
 using Valdarex.Catalog.Entities;
 using Valdarex.HeadlessShell;
 using Valdarex.Licensing;
-using Valdarex.Licensing.Abstractions;
 using Valdarex.Tests.Sync.Server;
-using Valdarex.Ui.Core.DependencyInjection;
 using Valdarex.Ui.Core.Infrastructure.Auth;
 using Valdarex.Ui.Core.Infrastructure.Data;
 using Valdarex.Ui.Core.Infrastructure.Instances;
 using Valdarex.Ui.Core.Infrastructure.Licensing;
 using Valdarex.Ui.Core.Infrastructure.Sync;
 using Valdarex.Ui.Core.Localization;
-using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Views.Install;
 using Xunit;
 using SyncServerProgram = Valdarex.Stubs.SyncServer.Program;
@@ -149,33 +143,17 @@ public sealed class JoinServerTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// The joining device as the program composes it (CoreServices on the Desktop profile and the
-    /// stand-in shell's services), with its own files in a scratch folder in place of the run's
-    /// instance (which holds another business) and the "api" client handed to the test server.
+    /// The joining device as the program composes it (ScratchInstance: CoreServices on the Desktop
+    /// profile and the stand-in shell's services, over files of its own in a scratch folder in place
+    /// of the run's instance, which holds another business), with its own licence file, a new
+    /// unnamed instance and the "api" client handed to the test server.
     /// </summary>
     private ServiceProvider NewDevice(TestServer server)
     {
         Directory.CreateDirectory(_dir);
-        var database = Path.Combine(_dir, "valdarex.db");
-        var svc = new ServiceCollection();
-        svc.AddLogging();
-        CoreServices.AddValdarexCore(svc, new ConfigurationBuilder().Build(), ValdarexHostProfile.Desktop);
-        HeadlessHost.AddHeadlessHost(svc, new HeadlessTerminal(TextReader.Null, new StringWriter()));
-
-        svc.RemoveAll<IDbContextOptionsConfiguration<ValdarexDbContext>>();
-        svc.AddDbContext<ValdarexDbContext>(
-            opts => SqliteOptions.UseValdarexSqlite(opts, $"Data Source={database}"),
-            ServiceLifetime.Scoped, ServiceLifetime.Scoped);
+        var svc = ScratchInstance.Compose(_dir, new HeadlessTerminal(TextReader.Null, new StringWriter()));
         svc.AddHttpClient("api").ConfigurePrimaryHttpMessageHandler(server.CreateHandler);
-        svc.AddSingleton(new DeviceConfigService(Path.Combine(_dir, "device.json")));
-        svc.AddSingleton(new LocalTokenStore(Path.Combine(_dir, "session.json")));
         svc.AddSingleton(new LocalLicenseStore(Path.Combine(_dir, "license.json")));
-        svc.AddSingleton(new DeviceCredentialStore(Path.Combine(_dir, "server.json"),
-            new KeyFileSecretProtector(Path.Combine(_dir, "secret.key"))));
-        svc.AddSingleton<ILicenseStateService>(sp => new LicenseStateService(
-            sp.GetRequiredService<ILicenseValidator>(), sp.GetRequiredService<IMachineFingerprint>(),
-            sp.GetRequiredService<LocalLicenseStore>(), () => InstanceOrganization.Read(database)));
-        // A new, unnamed instance of its own.
         var registry = new InstanceRegistry(Path.Combine(_dir, "root"));
         registry.Seed([new InstanceInfo(InstanceLocation.CurrentId, string.Empty, "instance", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow)]);
         svc.AddSingleton<IInstanceService>(new InstanceService(() => registry));
