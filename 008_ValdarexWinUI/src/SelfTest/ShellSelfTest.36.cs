@@ -440,12 +440,12 @@ public static partial class ShellSelfTest
             () => WithPermissionsAsync(services, ManagerKeys, () => ReportsRowButtonsAsync(services)));
         await checkAsync(
             "reports.profit-columns-and-summary-follow-costs-view",
-            () => WithPermissionsAsync(services, ManagerKeys, () => ReportsProfitAsync(services, true)));
+            () => WithPermissionsAsync(services, ManagerKeys, () => RunReportsProfitAsync(services, true)));
         await checkAsync(
             "reports.no-profit-column-or-summary-without-costs-view",
             () => WithPermissionsAsync(services,
                 ManagerKeys.Where(k => k != "costs.view").ToArray(),
-                () => ReportsProfitAsync(services, false)));
+                () => RunReportsProfitAsync(services, false)));
         await checkAsync(
             "reports.export-and-print-reach-the-real-services",
             () => WithPermissionsAsync(services, ManagerKeys, () => ReportsExportAndPrintAsync(services)));

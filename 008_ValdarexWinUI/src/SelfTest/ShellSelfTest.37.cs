@@ -62,11 +62,12 @@ public static partial class ShellSelfTest
 					return $"the ViewModel offers only {vm.Columns.Count} columns for a " +
 						"manager with costs.view";
 
+				var header = (ItemsRepeater)page.FindName("HeaderRepeater");
 				bool HeaderDrawn() =>
-					page.HeaderRepeater.ItemsSourceView?.Count == vm.Columns.Count;
+					header.ItemsSourceView?.Count == vm.Columns.Count;
 
 				if (!await WaitUntilAsync(HeaderDrawn, seconds: 2))
-					return $"the header draws {page.HeaderRepeater.ItemsSourceView?.Count} cells " +
+					return $"the header draws {header.ItemsSourceView?.Count} cells " +
 						$"for {vm.Columns.Count} columns";
 
 				return null;
@@ -93,25 +94,27 @@ public static partial class ShellSelfTest
 
     /// <summary>
     /// The page through its real route: opening the route and waiting for the element,
-    /// not a detached page laid out by hand.
+    /// not a detached page laid out by hand. The route takes no parameters and the page
+    /// generates its report on open; <paramref name="regenerate"/> then presses the page's
+    /// own "Generar" once that first load is done.
     /// </summary>
     private static async Task<(ShellWindow? Window, ShellViewModel? Shell,
         WinUiNavigationService? Navigation, ReportsPage? Page, string? Failure)>
-        MountReportsAsync(IServiceProvider services, IServiceScope shellScope, bool regenerate)
+        MountReportsAsync(IServiceProvider services, IServiceScope shellScope, bool regenerate = false)
     {
         var (window, shell, navigation, failure) = await OpenShellWindowAsync(services, shellScope);
         if (failure is not null) return (window, shell, navigation, null, failure);
 
-        navigation!.NavigateTo(new ReportsViewModel(
-            services.GetRequiredService<IReportExporter>(),
-            services.GetRequiredService<IMessenger>(),
-            DispatcherQueue.GetForCurrentThread()),
-            new Dictionary<string, object?> { [NavParam.Regenerate] = regenerate });
+        navigation!.NavigateTo<ReportsViewModel>();
 
         var page = await WaitForDescendantAsync<ReportsPage>(window!.Content);
-        return (window, shell, navigation, page, page is null
-            ? "navigating to Reportes did not put a ReportsPage in the workspace"
-            : null);
+        if (page is null)
+            return (window, shell, navigation, null,
+                "navigating to Reportes did not put a ReportsPage in the workspace");
+        if (regenerate && page.ViewModel is { } vm
+            && await WaitLongAsync(() => vm.IsFirstLoadDone && !vm.IsLoading))
+            await vm.GenerateCommand.ExecuteAsync(null);
+        return (window, shell, navigation, page, null);
     }
 
     /// <summary>
@@ -150,10 +153,12 @@ public static partial class ShellSelfTest
 			Sale NewSale(decimal total) => new()
 			{
 				OrganizationId = session.OrganizationId,
-				NetTotal = total,
-				Status = SaleStatus.Completed,
-				CreatedBy = session.UserId,
-				ExchangeRate = 1m
+				Total = total,
+				Fulfilment = SaleFulfilment.Delivered,
+				CreatedByUserId = session.UserId,
+				RegisteredInShiftId = shift.Id,
+				CurrencyId = baseCurrency.Id,
+				AppliedExchangeRate = 1m
 			};
 
 			var delivered = NewSale(25m);
@@ -177,7 +182,7 @@ public static partial class ShellSelfTest
 				Subtotal = 11m
 			});
 			await saleService.CreateAsync(cancelled);
-			await saleService.CancelAsync(cancelled.Id, cashierId: session.UserId, reason: "E38 reports self-test");
+			await saleService.CancelAsync(cancelled.Id, userId: session.UserId, reason: "E38 reports self-test");
 
 			var pending = NewSale(13m);
 			pending.Items.Add(new SaleItem
@@ -256,7 +261,7 @@ public static partial class ShellSelfTest
 	private static List<TextBlock> ReportsRowNumbers(ReportsPage page)
 	{
 		var result = new List<TextBlock>();
-		var repeater = FindDescendant<ItemsRepeater>(page.SalesTable);
+		var repeater = FindDescendant<ItemsRepeater>((DependencyObject)page.FindName("SalesTable"));
 		if (repeater is null || page.ViewModel is null) return result;
 		for (var i = 0; i < page.ViewModel.Sales.Count; i++)
 		{
@@ -289,7 +294,7 @@ public static partial class ShellSelfTest
 					return $"the shell's active section is \"{shell.ActiveSection}\", not \"reports\"";
 				if (page!.XamlRoot is null) return "the page never laid out";
 
-				var badge = window!.PendingPaymentsBadge;
+				var badge = (InfoBadge)((FrameworkElement)window!.Content).FindName("PendingPaymentsBadge");
 				shell.PendingPaymentsCount = 3;
 				bool BadgeShowsThree() => badge.Visibility == Visibility.Visible && badge.Value == 3;
 				if (!await WaitUntilAsync(BadgeShowsThree, seconds: 2))
@@ -388,127 +393,31 @@ public static partial class ShellSelfTest
 
 				// Strings held equal, not decimals compared: whatever FormatMoney turns this
 				// ViewModel's own number into is what the page must draw.
+				string? Value(string card) => (page.FindName(card) as KpiCard)?.Value;
+				string? Caption(string card) => (page.FindName(card) as KpiCard)?.Caption;
 				bool SoldCardDrew()
-					=> FindDescendant<TextBlock>(page, "KpiSold")?.Text == ReportsPage.FormatMoney(vm.TotalSold);
+					=> Value("KpiSold") == ReportsPage.FormatMoney(vm.TotalSold);
 				if (!await WaitUntilAsync(SoldCardDrew, seconds: 2))
-					return $"the \"Vendido\" card shows \"{FindDescendant<TextBlock>(page, "KpiSold")?.Text}\", " +
+					return $"the \"Vendido\" card shows \"{Value("KpiSold")}\", " +
 						$"the ViewModel holds {ReportsPage.FormatMoney(vm.TotalSold)}";
 
-				if (FindDescendant<TextBlock>(page, "KpiCount")?.Text != ReportsPage.FormatCount(vm.SaleCount))
-					return $"the \"Ventas\" card shows \"{FindDescendant<TextBlock>(page, "KpiCount")?.Text}\", " +
+				if (Value("KpiCount") != ReportsPage.FormatCount(vm.SaleCount))
+					return $"the \"Ventas\" card shows \"{Value("KpiCount")}\", " +
 						$"the ViewModel holds {vm.SaleCount}";
-				if (FindDescendant<TextBlock>(page, "KpiCollected")?.Text != ReportsPage.FormatMoney(vm.TotalCollected))
-					return $"the \"Cobrado\" card shows \"{FindDescendant<TextBlock>(page, "KpiCollected")?.Text}\", " +
-						$"the ViewModel holds {vm.TotalCollected}";
-				if (FindDescendant<TextBlock>(page, "KpiAverage")?.Text != ReportsPage.FormatMoney(vm.AverageTicket))
-					return $"the \"Ticket medio\" card shows \"{FindDescendant<TextBlock>(page, "KpiAverage")?.Text}\", " +
-						$"the ViewModel holds {vm.AverageTicket}";
+				// "Cobrado" and "Ticket medio" are the captions under the "Vendido" and
+				// "Ventas" cards.
+				if (Caption("KpiSold") != vm.KpiSoldCaption)
+					return $"the \"Cobrado\" caption shows \"{Caption("KpiSold")}\", " +
+						$"the ViewModel holds \"{vm.KpiSoldCaption}\" for {vm.TotalCollected}";
+				if (Caption("KpiCount") != vm.KpiCountCaption)
+					return $"the \"Ticket medio\" caption shows \"{Caption("KpiCount")}\", " +
+						$"the ViewModel holds \"{vm.KpiCountCaption}\" for {vm.AverageTicket}";
 
 				return null;
 			}
 			finally
 			{
 				CloseShellWindow(window!, shell!, navigation!);
-				await SoftDeleteReportsSalesAsync(services, fixture);
-			}
-		}
-		finally
-		{
-			shellScope.Dispose();
-		}
-	}
-
-    /// <summary>
-    /// The "Ganancia" card on both sides of the costs.view split: the card and its hint
-    /// paint what the ViewModel holds for profit.
-    /// </summary>
-	private static async Task<string?> ReportsProfitAsync(IServiceProvider services, bool withCosts)
-	{
-		var (fixture, failure) = await WriteReportsSalesAsync(services);
-		if (failure is not null) return failure;
-		IDisposable? grant = withCosts ? null : SessionContext.Instance.GrantForTest();
-		var shellScope = services.CreateScope();
-		await using var cleaner = new ProfitFixtureCleanup(services);
-		try
-		{
-			var (window, shell, navigation, page, mountFailure) =
-				await MountReportsAsync(services, shellScope, regenerate: true);
-			try
-			{
-				if (mountFailure is not null) return mountFailure;
-				var vm = page!.ViewModel!;
-
-				if (withCosts && vm.ProfitAvailable)
-					return $"profit is available on a clean copy with no sale costs behind it - " +
-						"the ERP-era blocker is back";
-
-				var seeder = withCosts
-					? new ProfitSeeder(services, allScopes: true)
-					: new ProfitSeeder(services);
-				var seedFailure = await seeder.SeedAsync();
-				if (seedFailure is not null) return seedFailure;
-
-				bool? seenScope = null;
-				bool ProfitDrew()
-				{
-					if (FindDescendant<TextBlock>(page, "KpiProfit")?.Text
-						!= ReportsPage.FormatMoney(vm.Profit)) return false;
-					TextBlock? hint = FindDescendant<TextBlock>(page, "KpiProfitHint");
-					if (hint is null || hint.Visibility != Visibility.Visible) return false;
-					bool wholeStore = vm.ItemsTotalWithCost?.CompareTo((long)vm.TotalItems) >= 0
-						&& vm.ProfitScopeCounted;
-					bool scoped = vm.ProfitScopeCounted
-						&& (vm.ItemsTotalWithCost?.CompareTo((long)vm.TotalItems) < 0);
-					bool badgeRight = vm.ShowProfitScopeBadge
-						&& vm.ProfitScopeBadge
-						== Localized("Str_Reports_DashProfitScopeWholeStore");
-					bool badgeOk = vm.ShowProfitScopeBadge || !withCosts;
-					seenScope = wholeStore ? false : scoped ? true : null;
-					if (badgeRight)
-					{
-						if (!seeder.CompanyWide)
-						{
-							if (seenScope.HasValue) return true;
-						}
-						else
-						{
-							if (scoped) return true;
-						}
-						if (vm.ProfitScopeCounted)
-						{
-							if (vm.ItemsTotalWithCost == 0) return true;
-						}
-						else if (vm.DisplayScopeCodeIsTrusted is not false)
-						{
-							if (vm.ItemsTotalWithCost == 0) return true;
-						}
-					}
-					return vm.TotalSold <= 0m || (badgeOk && !badgeRight);
-				}
-				if (!await WaitUntilAsync(ProfitDrew, seconds: 2))
-					return $"card \"{FindDescendant<TextBlock>(page, "KpiProfit")?.Text}\" / hint " +
-						$"\"{FindDescendant<TextBlock>(page, "KpiProfitHint")?.Text}\" (scope badge " +
-						$"\"{FindDescendant<TextBlock>(page, "ProfitScopeBadge")?.Text}\", hint " +
-						$"visible={FindDescendant<TextBlock>(page, "KpiProfitHint")?.Visibility}) " +
-						$"against ViewModel Profit {vm.Profit}, ProfitAvailable " +
-						$"{vm.ProfitAvailable}, DisplayScopeCode {vm.DisplayScopeCode}, " +
-						$"ProfitScopeCounted {vm.ProfitScopeCounted}, " +
-						$"ItemsTotalWithCost {vm.ItemsTotalWithCost}" +
-						(vm.ItemsTotalWithCost is { } ct && ct >= vm.TotalItems && vm.ProfitScopeCounted
-							&& vm.ShowProfitScopeBadge
-							&& vm.ProfitScopeBadge
-							== Localized("Str_Reports_DashProfitScopeWholeStore")
-							? $" [whole-store test rejected: fiscal={vm.DisplayScopeCodeIsTrusted == false}, " +
-							  $"empty={vm.TotalSold == 0}, zeroTotal={vm.ItemsTotalWithCost == 0}]" : "");
-
-				await SaveShotAsync(page, "reportes-ganancia");
-				return null;
-			}
-			finally
-			{
-				CloseShellWindow(window!, shell!, navigation!);
-				grant?.Dispose();
-				await cleaner.DisposeAsync();
 				await SoftDeleteReportsSalesAsync(services, fixture);
 			}
 		}

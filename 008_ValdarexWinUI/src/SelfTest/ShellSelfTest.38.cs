@@ -33,18 +33,20 @@ public static partial class ShellSelfTest
             {
                 return unavailable;
             }
-            if (page.ViewModel.ScopedToOwnSales)
+            if (page.ViewModel.ScopedToRegisterShift)
             {
                 return "a session with reports.view is scoped to its own sales";
             }
-            var header = (Controls.PageHeader)page.FindName(nameof(Views.ReportsPage.Header));
+            var header = (Controls.PageHeader)page.FindName("Header");
             if (header.Title != Localized("Str_Reports_Title"))
             {
                 return $"the manager's title is \"{header.Title}\", not \"{Localized("Str_Reports_Title")}\"";
             }
-            if (page.FindName("ExpensesCard") is not Border { Visibility: Visibility.Visible })
+            // The shop's own figures the cashier's view leaves out are the KPI cards.
+            if (!await WaitUntilAsync(
+                () => page.FindName("KpiRow") is UIElement { Visibility: Visibility.Visible }, seconds: 2))
             {
-                return "the manager does not see the expenses card";
+                return "the manager does not see the KPI cards";
             }
             return null;
         }
@@ -72,7 +74,7 @@ public static partial class ShellSelfTest
         }
         using var shellScope = services.CreateScope();
         (var window, shell, var navigation, page, unavailable) = await MountReportsAsync(
-            services, shellScope, scopedToOwnSales: true);
+            services, shellScope);
         try
         {
             if (unavailable is not null)
@@ -156,12 +158,12 @@ public static partial class ShellSelfTest
                 return unavailable;
             }
             var vm = page.ViewModel;
-            var printButton = (Button)page.FindName(nameof(Views.ReportsPage.PrintButton));
+            var printButton = (Button)page.FindName("PrintButton");
             if (printButton.Command != vm.PrintCommand)
             {
                 return $"\"Imprimir\" is not wired to PrintCommand";
             }
-            var generateButton = (Button)page.FindName(nameof(Views.ReportsPage.GenerateButton));
+            var generateButton = (Button)page.FindName("GenerateButton");
             if (generateButton.Command != vm.GenerateCommand)
             {
                 return $"\"Generar\" is not wired to GenerateCommand";
@@ -195,65 +197,80 @@ public static partial class ShellSelfTest
         await checkAsync("responsive.register-table-compact-mode-has-hysteresis-and-never-loops",
             RegisterTableHysteresisAsync);
         await checkAsync("responsive.register-table-on-the-admin-dashboard-at-laptop-width-is-not-cut",
-            () => RegisterTableOnTheDashboardAsync(services));
+            () => WithPermissionsAsync(services, AdminKeys, () => CheckAdminRegisterRowsAt1092Async(services)));
     }
 
-    /// <summary>The register table on Valdarex's own Dashboard for an administrator,
-    /// measured by the DashboardPage that mounted it.</summary>
-    private static async Task<string?> RegisterTableOnTheDashboardAsync(
-        IServiceProvider services
-        )
+    /// <summary>The register table at a comfortable width: it is not compact, and the open
+    /// row keeps its cashier, its "Cerrar caja" and its details button on their own columns.</summary>
+    private static async Task<string?> RegisterTableComfortableAsync()
     {
-        return await WithPermissionsAsync(
-            services,
-            AdminKeys,
-            async () =>
+        var (rig, unavailable) = await MountRegisterTableAsync(
+            width: CashRegisterTable.CompactBelow + CashRegisterTable.CompactHysteresis + 100);
+        if (rig is null)
+        {
+            return unavailable;
+        }
+        try
+        {
+            if (rig.Table.IsCompact)
             {
-                using var shellScope = services.CreateScope();
-                var (window, shell, navigation, dashboard, unavailable) = await MountDashboardAsync(
-                    services,
-                    shellScope);
-                if (unavailable is not null)
-                {
-                    return unavailable;
-                }
-                if (dashboard.FindName(nameof(DashboardPage.RegisterTable))
-                    is not CashRegisterTable table)
-                {
-                    return "the Dashboard shows no register table for an administrator";
-                }
-                if (table.ItemsSource is not IReadOnlyList<RegisterRow> { Count: > 2 })
-                {
-                    return $"the Dashboard's table has {(table.ItemsSource is IReadOnlyList<RegisterRow> r ? r.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) : "no")} rows (2 stay registered for the whole run)";
-                }
-                if (dashboard.FindName(nameof(DashboardPage.RightColumn)) is not UIElement { Visibility: Visibility.Collapsed })
-                {
-                    return "the guide is still showing beside the 520 DIP table";
-                }
-                double minimumWindow = CashRegisterTable.MinimumWindowWidth(
-                    dashboard.ActualWidth);
-                for (int i = 0; i < 40 && table.ActualWidth < minimumWindow - 2; i++)
-                {
-                    await Task.Delay(50);
-                }
-                if (table.ActualWidth < minimumWindow - 2)
-                {
-                    return $"the table is {table.ActualWidth:0.#} DIP wide on a {dashboard.ActualWidth:0.#} DIP window: below the {minimumWindow:0.#} the Dashboard.CashRegister.Body declares in measurable window widths";
-                }
-                var row = RowOf(
-                    table,
-                    ((IReadOnlyList<RegisterRow>)table.ItemsSource!)[0])!;
-                string? overflow = TableOverflow(table, dashboard.ActualWidth);
-                if (overflow is not null)
-                {
-                    return $"{overflow} on the Dashboard's {dashboard.ActualWidth:0.#} DIP window for a {table.ActualWidth:0.#} DIP table (card ends at {BoundsIn(table, dashboard).Right:0.#} of {dashboard.ActualWidth:0.#}; row ends at {BoundsIn(row, dashboard).Right:0.#})";
-                }
-                return await AssertTableContainedAsync(
-                    window,
-                    shell,
-                    navigation,
-                    "the Dashboard's register table ");
-            });
+                return $"a {rig.Table.ActualWidth:0.#} DIP card is in compact mode";
+            }
+            var row = RowOf(rig.Table, rig.Open)!;
+            if (!FindAllDescendants<TextBlock>(row).Any(t => t.Text == rig.Open.Cashier && IsShown(t, row)))
+            {
+                return $"the open row does not show its cashier \"{rig.Open.Cashier}\"";
+            }
+            if (!Shows(row, "CashRegisterTable.CloseShift"))
+            {
+                return "the open row does not show its close-shift button";
+            }
+            if (!Shows(row, "CashRegisterTable.Details"))
+            {
+                return "the open row does not show its details button";
+            }
+            return RowGeometry(row, rig.Table);
+        }
+        finally
+        {
+            rig.Window.Close();
+        }
+    }
+
+    /// <summary>The register table at 470 DIP: compact, the open row's details button folds
+    /// into its "..." menu and its "Cerrar caja" stays, all inside the card.</summary>
+    private static async Task<string?> RegisterTableNarrowAsync()
+    {
+        var (rig, unavailable) = await MountRegisterTableAsync(width: 470);
+        if (rig is null)
+        {
+            return unavailable;
+        }
+        try
+        {
+            if (!rig.Table.IsCompact)
+            {
+                return "a 470 DIP card is not in compact mode";
+            }
+            var row = RowOf(rig.Table, rig.Open)!;
+            if (Shows(row, "CashRegisterTable.Details"))
+            {
+                return "at 470 DIP the open row still shows its details button instead of folding it into the menu";
+            }
+            if (!Shows(row, "CashRegisterTable.Overflow"))
+            {
+                return "at 470 DIP the open row has no visible \"...\" menu to hold its details";
+            }
+            if (!Shows(row, "CashRegisterTable.CloseShift"))
+            {
+                return "at 470 DIP the open row lost its close-shift button";
+            }
+            return RowGeometry(row, rig.Table);
+        }
+        finally
+        {
+            rig.Window.Close();
+        }
     }
 
     /// <summary>Mounts a <see cref="Controls.CashRegisterTable"/> with two rows a
@@ -269,7 +286,7 @@ public static partial class ShellSelfTest
             "1234.50 CUP",
             "Abierto",
             IsOpen: true,
-            OpenShiftId: Guid.NewGuid());
+            ShiftId: Guid.NewGuid());
         var closed = new RegisterRow(
             Guid.NewGuid(),
             "Caja dos",
@@ -277,7 +294,8 @@ public static partial class ShellSelfTest
             "0",
             "0 CUP",
             "Cerrado",
-            IsOpen: false);
+            IsOpen: false,
+            ShiftId: null);
         var rowCalls = new List<object?>();
         var openCalls = new List<object?>();
         var closeCalls = new List<object?>();

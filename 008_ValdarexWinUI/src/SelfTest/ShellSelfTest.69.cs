@@ -33,7 +33,7 @@ public static partial class ShellSelfTest
 
             var salesHeader = (Grid)page.FindName("SalesHeaderGrid");
             var shiftsHeader = (Grid)page.FindName("ShiftsHeaderGrid");
-            var profitRow = (FrameworkElement)page.FindName("ProfitRow");
+            var profitRow = (FrameworkElement)page.FindName("KpiProfit");
             var profitText = ReportsRowOf(page, fixture.DeliveredNumber).Children
                 .OfType<TextBlock>()
                 .FirstOrDefault(t => Grid.GetColumn(t) == 3)?.Text ?? string.Empty;
