@@ -24,24 +24,22 @@ namespace Valdarex.Tests.Screens;
 /// fills is cancelled) and its answer goes back to the screen. Every other dialog is the stand-in
 /// shell's console one.
 /// </summary>
-public class FormDialogs : DispatchProxy
+public class FormDialogs : FormsProxy
 {
     private IDialogService _console = null!;
-    private IServiceProvider _services = null!;
-    private readonly Dictionary<Type, Action<object>> _fills = [];
 
     public static IDialogService Over(IServiceProvider services)
     {
         var proxy = Create<IDialogService, FormDialogs>();
         var self = (FormDialogs)(object)proxy;
         self._console = ActivatorUtilities.CreateInstance<ConsoleDialogService>(services);
-        self._services = services;
+        self.Services = services;
         return proxy;
     }
 
     /// <summary>What the user does on the next form of type <typeparamref name="T"/>.</summary>
     public static void Fill<T>(IDialogService dialogs, Action<T> fill)
-        => ((FormDialogs)(object)dialogs)._fills[typeof(T)] = vm => fill((T)vm);
+        => ((FormDialogs)(object)dialogs).Fill(fill);
 
     protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
     {
@@ -61,88 +59,76 @@ public class FormDialogs : DispatchProxy
         _ => method.Invoke(_console, args),
     };
 
-    /// <summary>The form shown and filled; true when it closed committed.</summary>
-    private bool Show(IDialogViewModel vm)
-    {
-        if (!_fills.Remove(vm.GetType(), out var fill)) return false;
-        bool? committed = null;
-        vm.RequestClose += result => committed = result;
-        fill(vm);
-        return committed == true;
-    }
-
-    private T Get<T>() where T : notnull => _services.GetRequiredService<T>();
-
-    private Task<IReadOnlyList<ShiftCashCount>?> OpenShiftAsync(IReadOnlyList<Currency> currencies)
+    private async Task<IReadOnlyList<ShiftCashCount>?> OpenShiftAsync(IReadOnlyList<Currency> currencies)
     {
         var vm = new OpenShiftDialogViewModel(Get<ILocalizationService>(), Get<IBillDenominationsSource>());
         vm.Initialize(currencies);
-        return Task.FromResult(Show(vm) ? vm.Result : null);
+        return await ShowAsync(vm) ? vm.Result : null;
     }
 
     private async Task<IReadOnlyList<ShiftCashCount>?> CloseShiftAsync(
         Shift shift, IReadOnlyList<SalePayment> payments, IReadOnlyList<Currency> currencies, string cashierName)
     {
-        using var scope = _services.CreateScope();
+        using var scope = Services.CreateScope();
         var vm = new CloseShiftDialogViewModel(Get<IPrintService>(), Get<ILocalizationService>(), Get<IBillDenominationsSource>());
         vm.Initialize(shift, payments, await scope.ServiceProvider.GetRequiredService<IExpenseRepository>().GetByShiftAsync(shift.Id),
             currencies, cashierName, await scope.ServiceProvider.GetRequiredService<ICashWithdrawalRepository>().GetByShiftAsync(shift.Id));
-        return Show(vm) ? vm.Result : null;
+        return await ShowAsync(vm) ? vm.Result : null;
     }
 
     private async Task<CheckoutResult?> CheckoutAsync(decimal total, IReadOnlyList<Currency> currencies,
         IReadOnlyDictionary<Guid, decimal> ratesToBase, IReadOnlyList<PaymentAccount> paymentAccounts, bool showCustomer, bool isOrder)
     {
-        using var scope = _services.CreateScope();
+        using var scope = Services.CreateScope();
         var customers = showCustomer
             ? await scope.ServiceProvider.GetRequiredService<ICustomerRepository>().GetAllAsync(Get<ISessionService>().OrganizationId)
             : [];
-        var vm = new CheckoutDialogViewModel(_services.GetServices<IPaymentQrPayloadBuilder>(), Get<IQrCodeService>(), Get<ILocalizationService>());
+        var vm = new CheckoutDialogViewModel(Services.GetServices<IPaymentQrPayloadBuilder>(), Get<IQrCodeService>(), Get<ILocalizationService>());
         vm.Initialize(total, currencies, ratesToBase, paymentAccounts, customers, null, showCustomer, isOrder: isOrder);
-        return Show(vm) ? new CheckoutResult(vm.Result, vm.ConfirmedChange, vm.ConfirmedCustomerId, vm.SaleId, vm.KeepOpen) : null;
+        return await ShowAsync(vm) ? new CheckoutResult(vm.Result, vm.ConfirmedChange, vm.ConfirmedCustomerId, vm.SaleId, vm.KeepOpen) : null;
     }
 
     private async Task<SaveAsOrderResult?> SaveAsOrderAsync(bool hasOpenShift)
     {
-        using var scope = _services.CreateScope();
+        using var scope = Services.CreateScope();
         var vm = new SaveAsOrderDialogViewModel(Get<ILocalizationService>());
         vm.Initialize(await scope.ServiceProvider.GetRequiredService<ICustomerRepository>().GetAllAsync(Get<ISessionService>().OrganizationId),
             hasOpenShift, () => Task.FromResult<Customer?>(null), canAddCustomer: false);
-        return Show(vm) ? vm.Result : null;
+        return await ShowAsync(vm) ? vm.Result : null;
     }
 
     private async Task<OrderPaymentResult?> OrderPaymentAsync(SaleRow row, Guid shiftId, bool canDeliver)
     {
-        using var scope = _services.CreateScope();
+        using var scope = Services.CreateScope();
         var org = Get<ISessionService>().OrganizationId;
         var currencies = await scope.ServiceProvider.GetRequiredService<ICurrencyRepository>().GetAllAsync(org);
         var rates = new Dictionary<Guid, decimal> { [row.Sale.CurrencyId] = 1m };
         foreach (var currency in currencies.Where(c => c.Id != row.Sale.CurrencyId))
             if (await scope.ServiceProvider.GetRequiredService<IExchangeRateRepository>().GetCurrentAsync(org, currency.Id, row.Sale.CurrencyId) is { } rate)
                 rates[currency.Id] = rate.Rate;
-        var vm = new OrderPaymentDialogViewModel(_services.GetServices<IPaymentQrPayloadBuilder>(), Get<IQrCodeService>(), Get<ILocalizationService>());
+        var vm = new OrderPaymentDialogViewModel(Services.GetServices<IPaymentQrPayloadBuilder>(), Get<IQrCodeService>(), Get<ILocalizationService>());
         vm.Initialize(row, shiftId, currencies, rates, await scope.ServiceProvider.GetRequiredService<IPaymentAccountRepository>().GetAllAsync(org), canDeliver);
-        return Show(vm) ? new OrderPaymentResult(vm.Result, vm.DeliverRequested) : null;
+        return await ShowAsync(vm) ? new OrderPaymentResult(vm.Result, vm.DeliverRequested) : null;
     }
 
-    private Task<UnitOfMeasureDraft?> UnitOfMeasureAsync(IReadOnlyList<UnitOfMeasure> baseCandidates, UnitOfMeasure? existing, UnitOfMeasure? fixedBase)
+    private async Task<UnitOfMeasureDraft?> UnitOfMeasureAsync(IReadOnlyList<UnitOfMeasure> baseCandidates, UnitOfMeasure? existing, UnitOfMeasure? fixedBase)
     {
         var vm = new UnitOfMeasureDialogViewModel(Get<ILocalizationService>());
         vm.Initialize(baseCandidates, existing, fixedBase);
-        return Task.FromResult(Show(vm) ? vm.Result : null);
+        return await ShowAsync(vm) ? vm.Result : null;
     }
 
-    private Task<Currency?> CurrencyAsync(Guid organizationId, Currency? existing)
+    private async Task<Currency?> CurrencyAsync(Guid organizationId, Currency? existing)
     {
         var vm = new CurrencyDialogViewModel(Get<ILocalizationService>());
         vm.Initialize(organizationId, existing);
-        return Task.FromResult(Show(vm) ? vm.Result : null);
+        return await ShowAsync(vm) ? vm.Result : null;
     }
 
-    private Task<PaymentAccount?> PaymentAccountAsync(Guid organizationId, IReadOnlyList<Currency> currencies, PaymentAccount? existing)
+    private async Task<PaymentAccount?> PaymentAccountAsync(Guid organizationId, IReadOnlyList<Currency> currencies, PaymentAccount? existing)
     {
         var vm = new PaymentAccountDialogViewModel(Get<ILocalizationService>());
         vm.Initialize(organizationId, currencies, existing);
-        return Task.FromResult(Show(vm) ? vm.Result : null);
+        return await ShowAsync(vm) ? vm.Result : null;
     }
 }

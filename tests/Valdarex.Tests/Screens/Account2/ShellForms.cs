@@ -17,11 +17,9 @@ namespace Valdarex.Tests.Screens.Account2;
 /// as WinUiDialogService makes it and filled as the user would (a form nobody fills is cancelled); the roles drawer likewise.
 /// The movement history it would show is kept for the test to read.
 /// </summary>
-public class ShellForms : DispatchProxy
+public class ShellForms : FormsProxy
 {
     private IDialogService _shell = null!;
-    private IServiceProvider _services = null!;
-    private readonly Dictionary<Type, Func<object, Task>> _fills = [];
 
     public IReadOnlyList<LotMovement> History { get; private set; } = [];
 
@@ -32,16 +30,13 @@ public class ShellForms : DispatchProxy
         var proxy = Create<IDialogService, ShellForms>();
         var self = (ShellForms)(object)proxy;
         self._shell = services.GetRequiredService<IDialogService>();
-        self._services = services;
+        self.Services = services;
         return (proxy, self);
     }
 
-    /// <summary>What the user does on the next form of type <typeparamref name="T"/>.</summary>
-    public void Fill<T>(Func<T, Task> fill) => _fills[typeof(T)] = vm => fill((T)vm);
-
     protected override object? Invoke(MethodInfo? method, object?[]? args)
     {
-        var loc = _services.GetRequiredService<ILocalizationService>();
+        var loc = Services.GetRequiredService<ILocalizationService>();
         switch (method!.Name)
         {
             case nameof(IDialogService.ShowStockAdjustDialogAsync):
@@ -71,7 +66,7 @@ public class ShellForms : DispatchProxy
 
     private async Task<ProductDialogResult?> ProductAsync(object?[] args)
     {
-        using var scope = _services.CreateScope();
+        using var scope = Services.CreateScope();
         var provider = scope.ServiceProvider;
         var vm = new ProductDialogViewModel(provider.GetRequiredService<ILocalizationService>(), (IDialogService)(object)this,
             provider.GetRequiredService<IProductImageEncoder>(), provider.GetRequiredService<IFilePicker>());
@@ -81,15 +76,5 @@ public class ShellForms : DispatchProxy
         await vm.AttachPacksAsync(provider.GetRequiredService<ProductPacksSectionViewModel>(),
             provider.GetRequiredService<ISessionService>().Can("catalog.manage"));
         return await ShowAsync(vm) && vm.Result is not null ? new ProductDialogResult(vm.Result, null!) : null;
-    }
-
-    /// <summary>The form shown and filled; true when it closed committed.</summary>
-    private async Task<bool> ShowAsync(IDialogViewModel vm)
-    {
-        if (!_fills.Remove(vm.GetType(), out var fill)) return false;
-        bool? committed = null;
-        vm.RequestClose += ok => committed = ok;
-        await fill(vm);
-        return committed == true;
     }
 }

@@ -22,11 +22,9 @@ namespace Valdarex.Tests.Screens.Pos;
 /// initialized as WinUiDialogService makes it and filled as the user would (a form nobody fills is
 /// cancelled). Screens built with <see cref="Screen{T}"/> get it as their dialog service.
 /// </summary>
-public class PosForms : DispatchProxy
+public class PosForms : FormsProxy
 {
     private IDialogService _host = null!;
-    private IServiceProvider _services = null!;
-    private readonly Dictionary<Type, Func<object, Task>> _fills = [];
 
     public IDialogService Dialogs { get; private set; } = null!;
 
@@ -35,7 +33,7 @@ public class PosForms : DispatchProxy
         var proxy = Create<IDialogService, PosForms>();
         var self = (PosForms)(object)proxy;
         self._host = host.Get<IDialogService>();
-        self._services = host.Services;
+        self.Services = host.Services;
         self.Dialogs = proxy;
         return self;
     }
@@ -43,11 +41,6 @@ public class PosForms : DispatchProxy
     /// <summary>A screen as the host's container builds it, with these forms as its dialogs.</summary>
     public static T Screen<T>(StockScreensHost host, PosForms forms, params object[] more)
         => ActivatorUtilities.CreateInstance<T>(host.Scope.ServiceProvider, [forms.Dialogs, .. more]);
-
-    /// <summary>What the user does on the next form of type <typeparamref name="T"/>.</summary>
-    public void Fill<T>(Func<T, Task> fill) => _fills[typeof(T)] = vm => fill((T)vm);
-
-    public void Fill<T>(Action<T> fill) => Fill<T>(vm => { fill(vm); return Task.CompletedTask; });
 
     protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
     {
@@ -59,21 +52,9 @@ public class PosForms : DispatchProxy
             (IReadOnlyList<ExpenseCategory>)args[1]!, (Expense?)args[2]),
         nameof(IDialogService.ShowRegisterFixedExpensesDialogAsync) => FixedMonthAsync((PendingFixedMonth)args![0]!,
             (IReadOnlyList<Currency>)args[1]!),
-        nameof(IDialogService.ShowCustomDrawerAsync) when _fills.ContainsKey(args![1]!.GetType()) => ShowAsync((IDialogViewModel)args[1]!),
+        nameof(IDialogService.ShowCustomDrawerAsync) when Fills(args![1]!) => ShowAsync((IDialogViewModel)args[1]!),
         _ => method.Invoke(_host, args),
     };
-
-    /// <summary>The form shown and filled; true when it closed committed.</summary>
-    private async Task<bool> ShowAsync(IDialogViewModel vm)
-    {
-        if (!_fills.Remove(vm.GetType(), out var fill)) return false;
-        bool? committed = null;
-        vm.RequestClose += ok => committed = ok;
-        await fill(vm);
-        return committed == true;
-    }
-
-    private T Get<T>() where T : notnull => _services.GetRequiredService<T>();
 
     private async Task<WithdrawCashAnswer?> WithdrawCashAsync(IReadOnlyList<Currency> currencies, IReadOnlyDictionary<Guid, decimal> available)
     {
@@ -87,7 +68,7 @@ public class PosForms : DispatchProxy
     {
         var session = Get<ISessionService>();
         var vm = new ShiftDetailsDialogViewModel(Get<IPrintService>(), Get<ILocalizationService>());
-        using (var scope = _services.CreateScope())
+        using (var scope = Services.CreateScope())
         {
             var provider = scope.ServiceProvider;
             vm.Initialize(shift, payments, await provider.GetRequiredService<IExpenseRepository>().GetByShiftAsync(shift.Id), currencies,
@@ -102,7 +83,7 @@ public class PosForms : DispatchProxy
 
     private async Task CancelWithdrawalAsync(Guid withdrawalId)
     {
-        using var scope = _services.CreateScope();
+        using var scope = Services.CreateScope();
         await scope.ServiceProvider.GetRequiredService<ICashWithdrawalService>().CancelAsync(withdrawalId);
     }
 
