@@ -38,7 +38,7 @@ public static partial class ShellSelfTest
         IServiceProvider services)
     {
         using var shellScope = services.CreateScope();
-        var (window, frame, page, shell, navigation, repoScope, customerRepo, saleRepo, customer, job, fatalGap) =
+        var (window, frame, page, shell, navigation, repoScope, customerRepo, (saleRepo, customer, job, fatalGap)) =
             await MountRealOrdersPageWithTempJobAsync(services, shellScope);
 
         ICartService cartService = services.GetRequiredService<ICartService>();
@@ -306,10 +306,10 @@ public static partial class ShellSelfTest
 
     private static async Task AddPosDialogsChecksAsync(Func<string, Func<Task<string?>>, Task> checkAsync, IServiceProvider services)
     {
-        await checkAsync("pos.checkout-ends-with-a-receipt-not-the-unavailable-notice", () => CheckoutEndsWithAReceiptAsync(services));
+        await checkAsync("pos.checkout-ends-with-a-receipt-not-the-unavailable-notice", () => RunCheckoutReceiptAsync(services));
         await checkAsync("pos.cart-line-dialogs-open-and-write-back-to-the-cart", () => CartLineDialogsWriteBackAsync(services));
         await checkAsync("pos.optional-lines-hidden-when-switched-off", () => OptionalLinesHiddenWhenOffAsync(services));
-        await checkAsync("pos.sale-detail-offers-confirm-only-on-the-pending-line", () => SaleDetailOffersConfirmOnlyOnThePendingLineAsync(services));
+        await checkAsync("pos.sale-detail-offers-confirm-only-on-the-pending-line", () => VerifyCatalogPricingDrawersAsync(services));
     }
 
     private static async Task CancelSelfTestSalesSinceAsync(IServiceProvider services, DateTime since)

@@ -199,7 +199,10 @@ public static partial class ShellSelfTest
         return result;
 
         Task SetSettingAsync(string key, string payload) =>
-            settings.SetAsync(orgId, "app", key, payload);
+            settings.SaveAsync(new Valdarex.Catalog.Entities.Setting
+            {
+                OrganizationId = orgId, Group = "app", Name = key, Payload = payload, UpdatedAt = DateTime.UtcNow,
+            });
     }
 
     private static async Task AddPosLayoutChecksAsync(
@@ -408,7 +411,7 @@ public static partial class ShellSelfTest
             // reported on its own rather than ending the check.
             try
             {
-                await SavePageCaptureAsync(page, System.IO.Path.Combine(
+                await SavePngAsync(page, System.IO.Path.Combine(
                     System.IO.Path.GetTempPath(), "pos-sin-turno-winui.png"));
             }
             catch (Exception ex)

@@ -37,6 +37,7 @@ public static partial class ShellSelfTest
 			cart.Clear();
 			var frame = new Frame();
 			var window = new Window { Content = frame };
+			var looks = new Dictionary<string, (bool Sale, (byte B, byte G, byte R) Background)>();
 
 			try
 			{
@@ -72,6 +73,35 @@ public static partial class ShellSelfTest
 
 				vm.HasActiveShift = false;
 				await CaptureCheckoutAsync("sin-turno", expectSale: false);
+
+				// One state of Cobrar: it is on exactly when a sale can be made, its background
+				// differs from the other kind of state's, and the page is saved for the before/after review.
+				async Task CaptureCheckoutAsync(string state, bool expectSale)
+				{
+					await Task.Delay(150);
+					page.UpdateLayout();
+					if (button.IsEnabled != expectSale)
+						failures.Add($"[{width}] {state}: Cobrar is {(button.IsEnabled ? "on" : "off")}");
+
+					var bitmap = new Microsoft.UI.Xaml.Media.Imaging.RenderTargetBitmap();
+					await bitmap.RenderAsync(button);
+					if (bitmap.PixelWidth == 0 || bitmap.PixelHeight == 0)
+					{
+						failures.Add($"[{width}] {state}: Cobrar is not drawn");
+						return;
+					}
+					var pixels = System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.ToArray(await bitmap.GetPixelsAsync());
+					var at = ((bitmap.PixelHeight / 2) * bitmap.PixelWidth + Math.Max(2, bitmap.PixelWidth / 25)) * 4;
+					var background = (B: pixels[at], G: pixels[at + 1], R: pixels[at + 2]);
+					foreach (var (other, look) in looks.Where(l => l.Value.Sale != expectSale))
+					{
+						if (Math.Abs(look.Background.R - background.R) + Math.Abs(look.Background.G - background.G) + Math.Abs(look.Background.B - background.B) < 48)
+							failures.Add($"[{width}] Cobrar looks the same {state} as {other}");
+					}
+					looks[state] = (expectSale, background);
+
+					await SavePngAsync(page, System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"cobrar-{prefix}-{state}-{width}.png"));
+				}
 			}
 			finally
 			{
@@ -142,19 +172,19 @@ public static partial class ShellSelfTest
 				return "the grid realized fewer than 4 tiles";
 
 			var positions = PosReorderHarness.Realized(repeater)
-				.Select(c => c.Index).Where(i => i >= 0).OrderBy(i => i).ToList();
+				.Select(repeater.GetElementIndex).Where(i => i >= 0).OrderBy(i => i).ToList();
 
 			// Both tiles come from one pinned block, with a tile between them.
 			int from = -1, to = -1;
 			foreach (var a in positions)
 			{
-				var pair = positions.FirstOrDefault(b => b > a + 1 && vm.PinnedFlags[b] == vm.PinnedFlags[a], -1);
+				var pair = positions.FirstOrDefault(b => b > a + 1 && vm.Products[b].IsPinned == vm.Products[a].IsPinned, -1);
 				if (pair >= 0) { from = a; to = pair; break; }
 			}
 
 			if (from < 0)
 				return $"no two realized tiles of one pinned block with a tile between them (realized indexes "
-					+ $"[{string.Join(",", positions)}], pinned [{string.Join(",", positions.Select(i => vm.PinnedFlags[i]))}])";
+					+ $"[{string.Join(",", positions)}], pinned [{string.Join(",", positions.Select(i => vm.Products[i].IsPinned))}])";
 
 			var moved = vm.Products[from];
 
@@ -171,14 +201,12 @@ public static partial class ShellSelfTest
 			var nameChanges = 0;
 			var hooked = new HashSet<ProductCard>();
 
+			// The rows are immutable: a tile changes its photo or name only when it is given another row.
 			void Hook(ProductCard card)
 			{
-				if (!hooked.Add(card) || card.DataContext is not PosProductRow row) return;
-				row.PropertyChanged += (_, args) =>
-				{
-					if (args.PropertyName == nameof(PosProductRow.Image)) photoChanges++;
-					else if (args.PropertyName == nameof(PosProductRow.ProductName)) nameChanges++;
-				};
+				if (!hooked.Add(card)) return;
+				card.RegisterPropertyChangedCallback(ProductCard.PhotoProperty, (_, _) => photoChanges++);
+				card.RegisterPropertyChangedCallback(ProductCard.ProductNameProperty, (_, _) => nameChanges++);
 			}
 
 			void OnElementPrepared(ItemsRepeater sender, ItemsRepeaterElementPreparedEventArgs args)
@@ -247,14 +275,14 @@ public static partial class ShellSelfTest
 	/// </summary>
 	private static List<string> SlotDisagreements(ItemsRepeater repeater, Valdarex.Ui.Core.Views.POS.PosViewModel vm) =>
 		FindAllDescendants<ProductCard>(repeater)
-			.Select(c => (Card: c, Index: c.Index))
-			.Where(t => t.Index >= 0 && t.Index < vm.Slots.Count)
+			.Select(c => (Card: c, Index: repeater.GetElementIndex(c)))
+			.Where(t => t.Index >= 0 && t.Index < vm.Products.Count)
 			.Where(t => t.Card.IsLoaded && t.Card.XamlRoot is not null && t.Card.ActualWidth > 0 && t.Card.ActualHeight > 0
-				&& !NearPoint(t.Card.TransformToVisual(repeater).TransformPoint(new Windows.Foundation.Point(0, 0)), vm.Slots[t.Index]))
+				&& !NearPoint(t.Card.TransformToVisual(repeater).TransformPoint(new Windows.Foundation.Point(0, 0)), PosReorderHarness.Slot(t.Card)))
 			.Select(t =>
 			{
 				var actual = t.Card.TransformToVisual(repeater).TransformPoint(new Windows.Foundation.Point(0, 0));
-				var claimed = vm.Slots[t.Index];
+				var claimed = PosReorderHarness.Slot(t.Card);
 				return $"[{t.Index}] '{t.Card.ProductName}' rests at ({actual.X:F1},{actual.Y:F1}) where its slot put it at ({claimed.X:F1},{claimed.Y:F1})";
 			})
 			.ToList();
@@ -344,7 +372,7 @@ public static partial class ShellSelfTest
 				failures.Add("[1] tapping the card body added nothing");
 			else if (cart.Items.Sum(i => i.Quantity) != before + 1)
 				failures.Add($"[1] tapping the card body added {cart.Items.Sum(i => i.Quantity) - before}, not 1");
-			else if ((cart.Items.FirstOrDefault(i => i.ProductId == row.Product.Id)?.Quantity ?? 0) != 1)
+			else if ((cart.Items.FirstOrDefault(i => i.Product?.Id == row.Product.Id)?.Quantity ?? 0) != 1)
 				failures.Add("[1] the tap added a different product than the card's own");
 
 			// — And pressing "+" adds once, without the card adding again.
@@ -419,11 +447,11 @@ public static partial class ShellSelfTest
 				else if (FindNamedElement(moved, "CardBorder") is FrameworkElement movedBody)
 				{
 					before = cart.Items.Sum(i => i.Quantity);
-					var movedBefore = cart.Items.FirstOrDefault(i => i.ProductId == row.Product.Id)?.Quantity ?? 0;
+					var movedBefore = cart.Items.FirstOrDefault(i => i.Product?.Id == row.Product.Id)?.Quantity ?? 0;
 					moved.TryActivateFromTap(movedBody);
 
 					if (cart.Items.Sum(i => i.Quantity) != before + 1
-						|| (cart.Items.FirstOrDefault(i => i.ProductId == row.Product.Id)?.Quantity ?? 0) != movedBefore + 1)
+						|| (cart.Items.FirstOrDefault(i => i.Product?.Id == row.Product.Id)?.Quantity ?? 0) != movedBefore + 1)
 						failures.Add($"[7] after recycling, a tap added {cart.Items.Sum(i => i.Quantity) - before}, not 1");
 				}
 			}
@@ -432,6 +460,64 @@ public static partial class ShellSelfTest
 		}
 		finally
 		{
+			navigation.ClearFrame();
+			window.Close();
+			cart.Clear();
+		}
+	}
+
+	/// <summary>
+	/// In Organize mode a tile is moved, not sold: a tap on a sellable card adds nothing to the
+	/// cart, and the same tap adds the product again once Organize mode is left.
+	/// </summary>
+	private static async Task<string?> PosTapWhileArrangingAsync(IServiceProvider services)
+	{
+		RestoreSessionIfNeeded(services);
+
+		using var shellScope = services.CreateScope();
+		services.GetRequiredService<IDrawerHost>().SetShell(shellScope.ServiceProvider.GetRequiredService<ShellViewModel>());
+		var cart = services.GetRequiredService<ICartService>();
+		cart.Clear();
+		var navigation = services.GetRequiredService<WinUiNavigationService>();
+
+		var frame = new Frame();
+		var window = new Window { Content = frame };
+		PosViewModel? vm = null;
+
+		try
+		{
+			var mount = await MountPosForTapAsync(navigation, frame, window, 1600, 1000);
+			if (mount.Failure is not null) return mount.Failure;
+			vm = mount.Vm!;
+
+			if (!vm.CanArrange) return "the session cannot arrange the grid, so a tap while arranging cannot be tried";
+			var row = vm.Products.FirstOrDefault(p => p.CanSell);
+			if (row is null) return "no sellable product in this database";
+			var card = await WaitForSellableCardAsync(mount.Page!, row.TileName);
+			if (card is null) return $"no card realized for \"{row.TileName}\"";
+			if (FindNamedElement(card, "CardBorder") is not FrameworkElement body) return "the card has no CardBorder";
+
+			vm.ToggleArrangeCommand.Execute(null);
+			if (!await WaitUntilAsync(() => vm.IsArranging && card.IsArranging, 2))
+				return "ToggleArrangeCommand did not put the realized card in Organize mode";
+
+			var before = cart.Items.Sum(i => i.Quantity);
+			card.TryActivateFromTap(body);
+			if (cart.Items.Sum(i => i.Quantity) != before)
+				return "a tap on the card in Organize mode added the product to the cart";
+
+			vm.ToggleArrangeCommand.Execute(null);
+			if (!await WaitUntilAsync(() => !vm.IsArranging && !card.IsArranging, 2))
+				return "leaving Organize mode did not reach the realized card";
+			card.TryActivateFromTap(body);
+			if (cart.Items.Sum(i => i.Quantity) != before + 1)
+				return "after leaving Organize mode a tap on the card did not add the product once";
+
+			return null;
+		}
+		finally
+		{
+			if (vm is { IsArranging: true }) vm.ToggleArrangeCommand.Execute(null);
 			navigation.ClearFrame();
 			window.Close();
 			cart.Clear();
