@@ -39,6 +39,77 @@ public static partial class ShellSelfTest
         var checkTimeout = TimeSpan.FromSeconds(60);
         var only = Environment.GetEnvironmentVariable("VALDAREX_SELFTEST_ONLY");
 
+        void record(string name, string? failure)
+        {
+            if (failure is null)
+            {
+                report!.AppendLine("PASS " + name);
+                return;
+            }
+            report!.AppendLine("FAIL " + name + " — " + failure);
+            failures++;
+        }
+
+        void Mark(string name)
+        {
+            try { File.WriteAllText(progressPath, name); }
+            catch (IOException)
+            {
+                // Another process holds the file for a moment. Progress is advisory; the run goes on.
+            }
+        }
+
+        void check(string name, Func<string?> guard)
+        {
+            Mark(name);
+            // The guard names the check that is running, so a binding failure raised meanwhile is reported
+            // against that check.
+            bindings.CurrentGuard = name;
+            string? failure;
+            try
+            {
+                failure = guard();
+            }
+            catch (Exception exception)
+            {
+                // The type and the top lines of the stack say what was asked; the message alone does not.
+                var frames = string.Join(" | ", (exception.StackTrace ?? string.Empty).Split('\n').Take(3).Select(line => line.Trim()));
+                failure = $"threw {exception.GetType().Name}: {exception.Message} @ {frames}";
+            }
+            record(name, failure);
+        }
+
+        async Task CheckAsync(string name, Func<Task<string?>> guard)
+        {
+            if (!string.IsNullOrEmpty(only) && !name.StartsWith(only, StringComparison.Ordinal))
+            {
+                return;
+            }
+            Mark(name);
+            bindings.CurrentGuard = name;
+            string? failure;
+            try
+            {
+                var running = guard();
+                string? outcome;
+                if (await Task.WhenAny(running, Task.Delay(checkTimeout)) == running)
+                {
+                    outcome = await running;
+                }
+                else
+                {
+                    outcome = $"timed out after {checkTimeout.TotalSeconds:0} s";
+                }
+                failure = outcome;
+            }
+            catch (Exception exception)
+            {
+                var frames = string.Join(" | ", (exception.StackTrace ?? string.Empty).Split('\n').Take(3).Select(line => line.Trim()));
+                failure = $"threw {exception.GetType().Name}: {exception.Message} @ {frames}";
+            }
+            record(name, failure);
+        }
+
         // The test runs on this window: it is shown once, parked off-screen, and closed at the end.
         var keeper = new Window { Content = new Grid() };
         keeper.AppWindow.Move(new Windows.Graphics.PointInt32(-8000, -8000));
