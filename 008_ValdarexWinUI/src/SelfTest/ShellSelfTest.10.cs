@@ -224,7 +224,7 @@ public static partial class ShellSelfTest
         inserted.Lines.Add(new Valdarex.Recipes.Entities.CostSheetLine
         {
             CostSheetId = inserted.Id,
-            Type = CostSheetLineType.Expense,
+            Type = CostSheetLineType.Sundry,
             Description = lineDescription,
             TotalCost = 5m,
             CurrencyId = currency.Id,
@@ -318,9 +318,9 @@ public static partial class ShellSelfTest
                 return "the editor's own TotalCostText never recalculated off the real line this check inserted (stayed at the \"no lines yet\" placeholder)";
             }
 
-            // Switch to the lines tab, then wait for a visible TextBlock inside the editor showing
+            // Switch to the expenses tab (the line is an expense), then wait for a visible TextBlock inside the editor showing
             // the real line's description.
-            editor.CurrentTab = CostSheetTab.Lines;
+            editor.CurrentTab = CostSheetTab.Expenses;
             if (!await WaitUntilAsync(() => FindDescendants<TextBlock>(page.Editor)
                 .Any(t => t.Text == lineDescription && EffectivelyVisible(t, page.Editor)), 2))
             {
@@ -335,6 +335,166 @@ public static partial class ShellSelfTest
             repoScope?.Dispose();
             navigation?.ClearFrame();
             window?.Close();
+        }
+    }
+
+    /// <summary>
+    /// Save persists a draft against the real database and leaves the published version alone;
+    /// Publish makes the draft the next version.
+    /// </summary>
+    private static async Task<string?> SaveKeepsADraftAndPublishMakesTheVersionAsync(IServiceProvider services)
+    {
+        RestoreSessionIfNeeded(services);
+
+        using var scope = services.CreateScope();
+        var sp = scope.ServiceProvider;
+        var orgId = sp.GetRequiredService<ISessionService>().OrganizationId;
+
+        // ------------------------------------------------------------------
+        // E5.1 self-test: Save persists a draft against a real database, Publish versions it.
+        //
+        // It drives CostSheetEditorViewModel on a temporary sheet named with a unique stamp,
+        // and afterwards sweeps every sheet carrying that stamp.
+        // ------------------------------------------------------------------
+        var currency = await sp.GetRequiredService<ICurrencyRepository>().GetBaseAsync(orgId);
+        if (currency is null)
+        {
+            return "the database has no base currency configured";
+        }
+        var costSheets = sp.GetRequiredService<ICostSheetRepository>();
+        var stamp = $"E51 self-test {Guid.NewGuid():N}";
+        var sheet = new Valdarex.Recipes.Entities.CostSheet
+        {
+            OrganizationId = orgId,
+            Name = stamp,
+            BaseCurrencyId = currency.Id,
+            MarginPercent = 30m,
+            MonthlyVolume = 900m,
+        };
+        var keepIngredient = new Valdarex.Recipes.Entities.CostSheetLine
+        {
+            CostSheetId = sheet.Id,
+            Type = CostSheetLineType.Ingredient,
+            Description = "Insumo",
+            CurrencyId = currency.Id,
+            Quantity = 2m,
+            UnitPrice = 5m,
+            SortOrder = 0,
+        };
+        keepIngredient.Normalize();
+        var keepElaboration = new Valdarex.Recipes.Entities.CostSheetLine
+        {
+            CostSheetId = sheet.Id,
+            Type = CostSheetLineType.Labor,
+            Description = "Elaboracion",
+            CurrencyId = currency.Id,
+            Workers = 1m,
+            HourlyWage = 10m,
+            TimeNormHours = 0.1m,
+            SortOrder = 1,
+        };
+        keepElaboration.Normalize();
+        sheet.Lines.Add(keepIngredient);
+        sheet.Lines.Add(keepElaboration);
+        sheet.Lines.Add(new Valdarex.Recipes.Entities.CostSheetLine
+        {
+            CostSheetId = sheet.Id,
+            Type = CostSheetLineType.Rent,
+            Description = "Arrendamiento",
+            CurrencyId = currency.Id,
+            TotalCost = 900m,
+            Yield = 900m,
+            UnitCostInLineCurrency = 1m,
+            SortOrder = 2,
+        });
+        await costSheets.SaveAsync(sheet);
+
+        // The window starts parked off-screen and is activated there so the editor lays out.
+        var vm = ActivatorUtilities.CreateInstance<CostSheetEditorViewModel>(sp);
+        var view = new CostSheetEditorView { DataContext = vm };
+        var window = new Window { Content = view };
+
+        try
+        {
+            await vm.InitializeForSheetAsync(sheet.Id);
+            await vm.WhenIdleAsync();
+            if (vm.MissingCount != 0)
+            {
+                return "the complete test sheet still reports gaps: " +
+                       string.Join(" | ", vm.Missing.Where(m => m.IsMissing).Select(m => m.Text));
+            }
+
+            window.AppWindow.Move(new PointInt32(-8000, -8000));
+            window.Activate();
+            if (!await WaitUntilAsync(() => view.ActualHeight > 0, seconds: 2))
+            {
+                return "the editor never laid out";
+            }
+
+            vm.RecipeRows[0].UnitPriceInput = "6";
+            await vm.WhenIdleAsync();
+            await vm.SaveCommand.ExecuteAsync(null);
+            await vm.WhenIdleAsync();
+
+            var draft = await costSheets.GetDraftAsync(null, sheet.Id);
+            if (draft is null)
+            {
+                return "Save did not leave a draft of the sheet";
+            }
+            if (draft.Status != CostSheetStatus.Draft || draft.IsCurrent || draft.VersionNumber != 0)
+            {
+                return "the draft is not a draft (status, current or version number are wrong)";
+            }
+            var untouched = await costSheets.GetByIdAsync(sheet.Id);
+            if (untouched is null || !untouched.IsCurrent || untouched.VersionNumber != 1)
+            {
+                return "Save touched the published version";
+            }
+            if (untouched.Lines.First(l => l.Type == CostSheetLineType.Ingredient).UnitPrice != 5m)
+            {
+                return "Save changed the published version's line instead of the draft's";
+            }
+            if (!await WaitUntilAsync(() => vm.HasUnpublishedChanges, seconds: 2))
+            {
+                return "the draft differs from the published version and the page does not say so";
+            }
+            if (!await WaitUntilAsync(() => view.DraftStrip.Visibility == Visibility.Visible, seconds: 2))
+            {
+                return "the strip \"difiere de la versión\" is not visible on the mounted editor";
+            }
+
+            await vm.PublishCommand.ExecuteAsync(null);
+
+            var page = await costSheets.GetCurrentPageAsync(orgId, 0, 20, stamp);
+            // Exactly one sheet per name, and it carries the published version.
+            var versions = page.Items.SingleOrDefault();
+            if (versions is null || versions.VersionNumber != 2 ||
+                versions.Status != CostSheetStatus.Published || versions.PublishedAt is null)
+            {
+                return "Publish did not leave version 2 as the published sheet";
+            }
+            if ((await costSheets.GetDraftAsync(null, versions.Id)) is not null ||
+                (await costSheets.GetByIdAsync(sheet.Id))?.IsCurrent == true)
+            {
+                return "after Publish there is still a draft, or version 1 is still current";
+            }
+            return null;
+        }
+        finally
+        {
+            window.Close();
+            vm.Dispose();
+
+            foreach (var row in (await costSheets.GetCurrentPageAsync(orgId, 0, 50, stamp)).Items)
+            {
+                await CleanUpTempSheetAsync(costSheets, row);
+            }
+            var stray = await costSheets.GetDraftAsync(null, sheet.Id);
+            if (stray is not null)
+            {
+                await CleanUpTempSheetAsync(costSheets, stray);
+            }
+            await CleanUpTempSheetAsync(costSheets, sheet);
         }
     }
 

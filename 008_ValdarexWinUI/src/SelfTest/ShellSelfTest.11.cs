@@ -33,7 +33,7 @@ public static partial class ShellSelfTest
         using var scope = services.CreateScope();
         var vm = ActivatorUtilities.CreateInstance<CostSheetEditorVM>(scope.ServiceProvider);
         await vm.InitializeForNewStandaloneAsync();
-        vm.Lines.Add(vm.NewLineRow(CostSheetSection.Materials));
+        vm.Lines.Add(vm.NewLineRow(CostSheetSection.Recipe));
         await vm.WhenIdleAsync();
         vm.MissingExpanded = true;
 
@@ -139,7 +139,7 @@ public static partial class ShellSelfTest
 
         void AddLine(CostSheetLineType type, string name, Action<CostSheetLine> fill)
         {
-            var line = new CostSheetLine { LineType = type, Name = name, CurrencyId = cup, SortOrder = order++ };
+            var line = new CostSheetLine { Type = type, Description = name, CurrencyId = cup, SortOrder = order++ };
             fill(line);
             sheet.Lines.Add(line);
         }
@@ -152,7 +152,7 @@ public static partial class ShellSelfTest
                 l.UnitPrice = 10m;
             });
         }
-        AddLine(CostSheetLineType.Electricity, "Electricidad", l =>
+        AddLine(CostSheetLineType.Energy, "Electricidad", l =>
         {
             l.TotalCost = 600m;
             l.Yield = 900m;
@@ -176,7 +176,7 @@ public static partial class ShellSelfTest
         });
 
         var result = await new CostSheetCalculator(new SelfTestSingleCurrencyConverter(), null)
-            .CalculateAsync(sheet, CostMarginFormula.OnCost);
+            .CalculateAsync(sheet, CostMarginFormula.MarkupOnCost);
         var document = CostSheetPrintDocumentBuilder.Build(new CostSheetPrintInput(
             sheet,
             result,
@@ -289,14 +289,14 @@ public static partial class ShellSelfTest
         using var scope = services.CreateScope();
         var vm = ActivatorUtilities.CreateInstance<CostSheetEditorVM>(scope.ServiceProvider);
         await vm.InitializeForNewStandaloneAsync();
-        vm.Lines.Add(vm.NewLineRow(CostSheetSection.Materials));
+        vm.Lines.Add(vm.NewLineRow(CostSheetSection.Recipe));
         vm.Lines.Add(vm.NewLineRow(CostSheetSection.Labor));
-        vm.Lines.Add(vm.NewLineRow(CostSheetSection.Expenses));
+        vm.Lines.Add(vm.NewLineRow(CostSheetSection.Expense));
         await vm.WhenIdleAsync();
 
         // A value the user changed away from the system's suggestion.
         var row = vm.RecipeRows[0];
-        row.Source = CostSheetLineSource.Automatic;
+        row.Source = CostSheetLineSource.Purchase;
         row.SystemValues = new LineSystemValues(10m, null, null, null, null);
         row.UnitPriceInput = "12";
         await vm.WhenIdleAsync();
@@ -335,7 +335,7 @@ public static partial class ShellSelfTest
                 await Task.Delay(400);
                 CollectAutomationIds(view, ids);
 
-                if (tab == CostSheetsTab.Materials)
+                if (tab == CostSheetsTab.Material)
                 {
                     if (!FindDescendants<TextBlock>(view).Any(t => t.Text == chip && EffectivelyVisible(t, view)))
                     {
@@ -369,7 +369,7 @@ public static partial class ShellSelfTest
         await checkAsync("costsheets.not-applicable-from-the-gap-and-chip", () =>
             NotApplicableFromTheGapAndChipAsync(services));
         await checkAsync("costsheets.editor-tables-are-the-system-table", () =>
-            EditorTablesAreTheSystemTableAsync(services));
+            SelfTestCostSheetEditorSettlesAsync(services));
         await checkAsync("costsheets.general-data-is-one-card-and-one-drawer", () =>
             GeneralDataIsOneCardAndOneDrawerAsync(services));
         await checkAsync("costsheets.header-buttons-never-clipped", () =>

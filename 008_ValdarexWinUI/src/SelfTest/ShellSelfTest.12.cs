@@ -34,7 +34,7 @@ public static partial class ShellSelfTest
         using var scope = services.CreateScope();
         var vm = ActivatorUtilities.CreateInstance<CostSheetEditorViewModel>(scope.ServiceProvider);
         await vm.InitializeForNewStandaloneAsync();
-        vm.Lines.Add(vm.NewLineRow(CostSheetSection.Material));
+        vm.Lines.Add(vm.NewLineRow(CostSheetSection.Recipe));
         await vm.WhenIdleAsync();
         vm.CurrentTab = CostSheetTab.Material;
 
@@ -55,7 +55,7 @@ public static partial class ShellSelfTest
             // La tarjeta «Datos generales» resume el tipo de cambio; se mira pasada la animación de entrada de la pestaña.
             if (vm.HasSheetRates)
             {
-                vm.CurrentTab = CostSheetTab.General;
+                vm.CurrentTab = CostSheetTab.Sheet;
                 await Task.Delay(150);
                 string code = vm.SheetRates[0].Code;
                 if (!FindDescendants<TextBlock>(view.GeneralDataCard).Any(t => t.Text.Contains(code, StringComparison.Ordinal)))
@@ -104,9 +104,9 @@ public static partial class ShellSelfTest
         using var scope = services.CreateScope();
         var vm = ActivatorUtilities.CreateInstance<CostSheetEditorViewModel>(scope.ServiceProvider);
         await vm.InitializeForNewStandaloneAsync();
-        vm.Lines.Add(vm.NewLineRow(CostSheetSection.Material));
+        vm.Lines.Add(vm.NewLineRow(CostSheetSection.Recipe));
         await vm.WhenIdleAsync();
-        vm.CurrentTab = CostSheetTab.Labor;
+        vm.CurrentTab = CostSheetTab.Salary;
         vm.MissingExpanded = true;
 
         var view = new CostSheetEditorView { DataContext = vm };
@@ -120,11 +120,11 @@ public static partial class ShellSelfTest
             if (FindDescendants<CheckBox>(view).Count(c => Equals(c.Content, label)) > 0)
                 return "a \"No aplica\" check box is still in the editor";
 
-            var gap = vm.Missing.FirstOrDefault(m => m.CanMarkNotApplicable && m.Section == CostSheetSection.Operation);
+            var gap = vm.Missing.FirstOrDefault(m => m.Silences is not null && m.Section == CostSheetMissingSection.Labor);
             if (gap == null)
                 return "the sheet without labour lists no notice a \"No aplica\" mark could silence";
 
-            if (!await WaitUntilAsync(() => NoticeButtons(view, "notapplicable").Count() == vm.Missing.Count(m => m.CanMarkNotApplicable)))
+            if (!await WaitUntilAsync(() => NoticeButtons(view, "notapplicable").Count() == vm.Missing.Count(m => m.Silences is not null)))
                 return "the list of gaps does not show a \"No aplica\" button on each notice that can be silenced (and only on those)";
 
             if (view.LaborNotApplicableChip.Visibility != Visibility.Collapsed)
@@ -142,7 +142,7 @@ public static partial class ShellSelfTest
                 return "the button of the notice did not put the \"No aplica\" mark";
             if (!await WaitUntilAsync(() => view.LaborNotApplicableChip.Visibility == Visibility.Visible))
                 return "the mark is on but the chip does not show in the header of Salario";
-            if (vm.Missing.Any(m => m.CanMarkNotApplicable && m.Section == CostSheetSection.Operation))
+            if (vm.Missing.Any(m => m.Silences is not null && m.Section == CostSheetMissingSection.Labor))
                 return "the silenced notice is still listed";
 
             // La X del chip quita la marca.
@@ -158,7 +158,7 @@ public static partial class ShellSelfTest
                 return "the chip stays after its X";
 
             // Un aviso silenciado pasa al grupo plegado de «Lo que falta», sin borde propio.
-            var review = vm.Missing.FirstOrDefault(m => m.CanMarkNotApplicable);
+            var review = vm.Missing.FirstOrDefault(m => m.Silences is not null);
             if (review == null)
                 return "no \"Revisar\" notice with a mark to silence";
             if (view.SilencedPanel.Visibility != Visibility.Collapsed)
@@ -332,17 +332,17 @@ public static partial class ShellSelfTest
         vm.Positions.Add(cashier);
         vm.Positions.Add(baker);
 
-        var material = vm.NewLineRow(Valdarex.Ui.Core.Views.CostSheets.CostSheetSection.Material);
+        var material = vm.NewLineRow(Valdarex.Ui.Core.Views.CostSheets.CostSheetSection.Recipe);
         material.Description = "Harina";
         material.SelectedUnit = vm.Units[0];
 
-        var operation = vm.NewLineRow(Valdarex.Ui.Core.Views.CostSheets.CostSheetSection.Operation);
+        var operation = vm.NewLineRow(Valdarex.Ui.Core.Views.CostSheets.CostSheetSection.Labor);
         operation.Description = "Hornear";
         operation.SelectedPosition = cashier;
 
-        var expense = vm.NewLineRow(Valdarex.Ui.Core.Views.CostSheets.CostSheetSection.IndirectExpense);
+        var expense = vm.NewLineRow(Valdarex.Ui.Core.Views.CostSheets.CostSheetSection.Expense);
         expense.Description = "Corriente";
-        expense.SelectedRowChoice = vm.ExpenseRowOptions.First(o => o.Row == Valdarex.Recipes.Enums.OfficialRow.Row18);
+        expense.SelectedRowChoice = vm.ExpenseRowOptions.First(o => o.Row == Valdarex.Recipes.Enums.OfficialRow.Energy);
 
         try
         {

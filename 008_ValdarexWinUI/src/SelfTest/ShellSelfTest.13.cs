@@ -32,7 +32,7 @@ public static partial class ShellSelfTest
         var vm = ActivatorUtilities.CreateInstance<CostSheetEditorViewModel>(scope.ServiceProvider);
         await vm.InitializeForNewStandaloneAsync();
         vm.Name = "Cafe";
-        var row = vm.NewLineRow(CostSheetSection.Material);
+        var row = vm.NewLineRow(CostSheetSection.Recipe);
         row.Description = "Insumo";
         vm.Lines.Add(row);
         await vm.WhenIdleAsync();
@@ -136,7 +136,7 @@ public static partial class ShellSelfTest
         var vm = ActivatorUtilities.CreateInstance<CostSheetEditorViewModel>(scope.ServiceProvider);
         await vm.InitializeForNewStandaloneAsync();
         await vm.WhenIdleAsync();
-        vm.CurrentTab = CostSheetTab.Recipe;
+        vm.CurrentTab = CostSheetTab.Material;
 
         var view = new CostSheetEditorView { DataContext = vm };
         var window = new Window { Content = view };
@@ -245,7 +245,7 @@ public static partial class ShellSelfTest
         using var scope = services.CreateScope();
         var vm = ActivatorUtilities.CreateInstance<CostSheetEditorViewModel>(scope.ServiceProvider);
         await vm.InitializeForNewStandaloneAsync();
-        vm.Lines.Add(vm.NewLineRow(CostSheetSection.Material));
+        vm.Lines.Add(vm.NewLineRow(CostSheetSection.Recipe));
         await vm.WhenIdleAsync();
         vm.CurrentTab = CostSheetTab.Sheet;
 
@@ -365,11 +365,11 @@ public static partial class ShellSelfTest
         var vm = ActivatorUtilities.CreateInstance<CostSheetEditorViewModel>(scope.ServiceProvider);
         await vm.InitializeForNewStandaloneAsync();
 
-        var row = vm.NewLineRow(CostSheetSection.Material);
+        var row = vm.NewLineRow(CostSheetSection.Recipe);
         row.Description = "Crema de avellana";
         vm.Lines.Add(row);
         await vm.WhenIdleAsync();
-        vm.CurrentTab = CostSheetTab.Recipe;
+        vm.CurrentTab = CostSheetTab.Material;
 
         var view = new CostSheetEditorView { DataContext = vm };
         var window = new Window { Content = view };
@@ -414,7 +414,7 @@ public static partial class ShellSelfTest
         }
 
         // The drawer carries the boxes a line needs.
-        var drawerVm = new CostSheetLineEditorViewModel(row, isAdd: false, vm, loc);
+        var drawerVm = new CostSheetLineEditorViewModel(row, isNew: false, vm, loc);
         var drawer = new CostSheetLineDialogView { DataContext = drawerVm };
         var drawerWindow = new Window { Content = drawer };
         try
