@@ -370,6 +370,8 @@ public static partial class ShellSelfTest
             BaseCurrencyId = currency.Id,
             MarginPercent = 30m,
             MonthlyVolume = 900m,
+            // The published version 1 that Save must leave alone and Publish must follow.
+            VersionNumber = 1, IsCurrent = true, Status = CostSheetStatus.Published, PublishedAt = DateTime.UtcNow,
         };
         var keepIngredient = new Valdarex.Recipes.Entities.CostSheetLine
         {
