@@ -602,6 +602,7 @@ public static partial class ShellSelfTest
                 Label = "Combo",
                 IsSearchable = searchable,
                 DisplayMemberPath = nameof(ComboOption.Label),
+                SelectedValuePath = nameof(ComboOption.Id),
             } };
             try
             {

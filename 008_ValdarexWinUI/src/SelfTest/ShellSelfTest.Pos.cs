@@ -37,29 +37,30 @@ public static partial class ShellSelfTest
             await Task.Delay(300);
             page.UpdateLayout();
 
+            // Save-as-order is an entry of the take-out menu, whose button shares the pay button's row.
             var pay = page.CheckoutButton;
-            var below = page.SaveAsOrderButton;
+            var menu = page.FindName("TakeOutButton") as FrameworkElement;
             if (!IsShown(pay))
                 return "the cart's pay button is not on screen";
-            if (!IsShown(below))
-                return "the cart's save-as-order button is not on screen (is the orders module licensed here?)";
+            if (menu is null || !IsShown(menu))
+                return "the cart's take-out menu button is not on screen";
+            if (page.SaveAsOrderButton.Visibility != Visibility.Visible)
+                return "the take-out menu offers no save-as-order (is the orders module licensed here?)";
 
             var panel = (FrameworkElement)VisualTreeHelper.GetParent(pay);
+            double LocalX(FrameworkElement element) =>
+                element.TransformToVisual(panel).TransformPoint(new Windows.Foundation.Point(0, 0)).X;
             double LocalY(FrameworkElement element) =>
                 element.TransformToVisual(panel).TransformPoint(new Windows.Foundation.Point(0, 0)).Y;
 
             var problems = new List<string>();
-            foreach (var (name, button) in new[] { ("pay", pay), ("save as order", below) })
-            {
-                if (Math.Abs(button.ActualWidth - panel.ActualWidth) > 1)
-                    problems.Add($"the {name} button is {Fmt(button.ActualWidth)} DIP wide in a {Fmt(panel.ActualWidth)} DIP panel");
-            }
-
-            if (LocalY(below) < LocalY(pay) + pay.ActualHeight - 1)
-                problems.Add("the save-as-order button is not below the pay button");
-
-            if (Math.Abs(pay.ActualHeight - below.ActualHeight) > 1)
-                problems.Add($"the pay button is {Fmt(pay.ActualHeight)} DIP tall and save-as-order {Fmt(below.ActualHeight)}");
+            double leftover = panel.ActualWidth - pay.ActualWidth - menu.ActualWidth;
+            if (leftover < 0 || leftover > 16)
+                problems.Add($"the pay button ({Fmt(pay.ActualWidth)} DIP) and the menu button ({Fmt(menu.ActualWidth)} DIP) leave {Fmt(leftover)} DIP of a {Fmt(panel.ActualWidth)} DIP panel unused or overlapping");
+            if (LocalX(menu) < LocalX(pay) + pay.ActualWidth - 1)
+                problems.Add("the take-out menu button overlaps the pay button");
+            if (Math.Abs(LocalY(menu) - LocalY(pay)) > 1)
+                problems.Add("the take-out menu button is not on the pay button's row");
 
             return problems.Count == 0 ? null : string.Join("; ", problems);
         }
@@ -136,7 +137,7 @@ public static partial class ShellSelfTest
                 new[] { synthetic.Cup, synthetic.Usd, synthetic.Eur },
                 synthetic.Rates,
                 synthetic.Accounts,
-                allowChange: false);
+                allowUnderpayment: false);
 
             var first = composer.AddLine(PaymentLineMethod.Transfer);
             first.Amount = 2000m;
@@ -171,7 +172,7 @@ public static partial class ShellSelfTest
 
             var composer = mounted.Composer;
             var synthetic = SyntheticDistinctAccounts();
-            composer.Initialize(6208m, new[] { synthetic.Cup, synthetic.Usd, synthetic.Eur }, synthetic.Rates, synthetic.Accounts, allowChange: false);
+            composer.Initialize(6208m, new[] { synthetic.Cup, synthetic.Usd, synthetic.Eur }, synthetic.Rates, synthetic.Accounts, allowUnderpayment: false);
             composer.AddLine(PaymentLineMethod.Transfer).Amount = 1000m;
             composer.AddLine(PaymentLineMethod.Transfer).Amount = 1000m;
             composer.AddLine(PaymentLineMethod.Transfer).Amount = 10m;
@@ -233,7 +234,7 @@ public static partial class ShellSelfTest
     }
 
     // The confirm button of a transfer line belongs to that line: confirming
-    // one must leave the other pending, and "Cobrar y confirmar luego" it.
+    // one must leave the other pending, and "Cobrar" it.
     private static async Task<string?> CheckoutConfirmEachTransferAsync(IServiceProvider services)
     {
         using var shellScope = services.CreateScope();
@@ -244,7 +245,7 @@ public static partial class ShellSelfTest
         {
             var composer = mounted.Composer;
             var synthetic = SyntheticDistinctAccounts();
-            composer.Initialize(6208m, new[] { synthetic.Cup, synthetic.Usd, synthetic.Eur }, synthetic.Rates, synthetic.Accounts, allowChange: false);
+            composer.Initialize(6208m, new[] { synthetic.Cup, synthetic.Usd, synthetic.Eur }, synthetic.Rates, synthetic.Accounts, allowUnderpayment: false);
             var first = composer.AddLine(PaymentLineMethod.Transfer);
             first.Amount = 2000m;
             var second = composer.AddLine(PaymentLineMethod.Transfer);
@@ -256,10 +257,9 @@ public static partial class ShellSelfTest
             var vm = mounted.ViewModel;
             if (!composer.IsBalanced)
                 return "the cash + two transfers are not balanced, so the footer cannot be measured";
-            if (vm.ConfirmCommand.CanExecute(null))
-                return "\"Cobrar\" is enabled while two transfers wait";
-            if (!vm.ChargeLaterCommand.CanExecute(null))
-                return "\"Cobrar y confirmar luego\" is disabled while two transfers wait";
+            // Cobrar charges with the transfers still waiting: each keeps its own confirmation.
+            if (!vm.ConfirmCommand.CanExecute(null))
+                return "\"Cobrar\" is disabled while two transfers wait";
 
             var lines = RealizedLines(mounted.Body);
             var firstButton = FindAllDescendants<Button>(lines[1]).FirstOrDefault(button => ReferenceEquals(button.DataContext, first));
@@ -274,17 +274,15 @@ public static partial class ShellSelfTest
             var secondButton = FindAllDescendants<Button>(lines[2]).FirstOrDefault(button => ReferenceEquals(button.DataContext, second));
             if (secondButton is null || !IsShown(secondButton))
                 return "the second transfer lost its confirm button after the first was confirmed";
-            if (vm.ConfirmCommand.CanExecute(null))
-                return "\"Cobrar\" got enabled with the second transfer still pending";
 
-            // Charge-later reads each transfer's own confirmation.
-            vm.ChargeLaterCommand.Execute(null);
+            // Cobrar reads each transfer's own confirmation.
+            vm.ConfirmCommand.Execute(null);
             var result = vm.Result;
             if (result.Count == 0)
-                return "\"Cobrar y confirmar luego\" produced no result";
-            var transfers = result.Where(line => line.PaymentMethodId == PosTestData.Metodos.Transfer.Id).ToList();
+                return "\"Cobrar\" produced no result";
+            var transfers = result.Where(line => line.Method == Valdarex.POS.Enums.PaymentMethod.Transfer).ToList();
             if (transfers.Count != 2 || !transfers[0].Confirmed || transfers[1].Confirmed)
-                return $"charge-later left the transfers' confirmation as [{string.Join(", ", transfers.Select(line => line.Confirmed))}], expected [True, False]";
+                return $"Cobrar left the transfers' confirmation as [{string.Join(", ", transfers.Select(line => line.Confirmed))}], expected [True, False]";
             return null;
         }
         finally
@@ -339,7 +337,7 @@ public static partial class ShellSelfTest
                 new[] { synthetic.Cup, synthetic.Usd, synthetic.Eur },
                 synthetic.Rates,
                 synthetic.Accounts,
-                allowChange: true);
+                allowUnderpayment: true);
             var first = composer.AddLine(PaymentLineMethod.Transfer);
             first.Amount = 2000m;
             var second = composer.AddLine(PaymentLineMethod.Transfer);
@@ -377,7 +375,7 @@ public static partial class ShellSelfTest
         await checkAsync("pos.checkout-transfer-line-has-no-currency-combo-and-no-method-combo",
             () => CheckoutTransferLineHasNoCombosAsync(services));
         await checkAsync("pos.checkout-segmented-selector-changes-only-its-own-line",
-            () => CheckoutSegmentedChangesOnlyItsLineAsync(services));
+            () => RunPaymentMethodSwitchAsync(services));
         await checkAsync("pos.checkout-line-header-does-not-repeat-the-method",
             () => CheckoutHeaderDoesNotRepeatTheMethodAsync(services));
         await AddCheckoutAdjustmentChecksAsync(checkAsync, services);
