@@ -117,10 +117,9 @@ public static partial class ShellSelfTest
                     if (shown.Count != 1)
                         return $"{moment}: {shown.Count} segments are checked on screen ({DescribeMarks(control)}), expected exactly 1";
 
-                    string shownText = TextOfSegment(shown[0]);
-                    string chosenText = MethodLabel(loc, method);
-                    if (shownText != chosenText)
-                        return $"{moment}: the checked segment reads \"{shownText}\" on screen while the model says {method} (\"{chosenText}\" expected)";
+                    // A segment stands for the method it was built from (its Tag); the transfer one reads the account's alias.
+                    if (!Equals(shown[0].Tag, method))
+                        return $"{moment}: the checked segment reads \"{TextOfSegment(shown[0])}\" on screen while the model says {method} (\"{MethodLabel(loc, method)}\")";
 
                     if (painted != 1)
                         return $"{moment}: {painted} segments are painted as chosen ({DescribeMarks(control)}), expected exactly 1";
@@ -131,7 +130,7 @@ public static partial class ShellSelfTest
             if (tick("on opening", PaymentLineMethod.Cash) is { } openMark)
                 return openMark;
 
-            ToggleButton transfer = SegmentsOf(control).First(b => TextOfSegment(b) == MethodLabel(loc, PaymentLineMethod.Transfer));
+            ToggleButton transfer = SegmentsOf(control).First(b => Equals(b.Tag, PaymentLineMethod.Transfer));
 
             // Primera pulsación, como un clic real.
             if (!PressSegment(transfer))
@@ -480,7 +479,7 @@ public static partial class ShellSelfTest
 
             // Efectivo por defecto: la segunda línea se cambia a Transferencia y tiene que poderse.
             ToggleButton? transfer = SegmentsOf(lines[1])
-                .FirstOrDefault(b => TextOfSegment(b) == MethodLabel(loc, PaymentLineMethod.Transfer));
+                .FirstOrDefault(b => Equals(b.Tag, PaymentLineMethod.Transfer));
 
             if (transfer is null)
                 return "the added line's selector has no Transfer segment";

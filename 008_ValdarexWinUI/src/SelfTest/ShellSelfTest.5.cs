@@ -345,7 +345,7 @@ public static partial class ShellSelfTest
 
             // Cash to transfer: the segment press switches the details and the currency.
             ToggleButton? transferSegment = SegmentsOf(control)
-                .FirstOrDefault(b => TextOfSegment(b) == MethodLabel(loc, PaymentLineMethod.Transfer));
+                .FirstOrDefault(b => Equals(b.Tag, PaymentLineMethod.Transfer));
             if (transferSegment is null || !PressSegment(transferSegment))
             {
                 return "the method selector has no pressable Transfer button";
@@ -367,7 +367,7 @@ public static partial class ShellSelfTest
 
             // And back: cash is in the base currency and gets it restored.
             ToggleButton? cashSegment = SegmentsOf(control)
-                .FirstOrDefault(b => TextOfSegment(b) == MethodLabel(loc, PaymentLineMethod.Cash));
+                .FirstOrDefault(b => Equals(b.Tag, PaymentLineMethod.Cash));
             if (cashSegment is null || !PressSegment(cashSegment))
             {
                 return "the method selector has no pressable Cash button";

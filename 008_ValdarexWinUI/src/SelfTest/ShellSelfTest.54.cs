@@ -115,7 +115,7 @@ public static partial class ShellSelfTest
             var lines = RealizedLines(mounted.Body);
             var segments = SegmentsOf(lines[1]);
             var transfer = segments.FirstOrDefault(
-                b => Equals(b.Content, MethodLabel(loc, PaymentLineMethod.Transfer)));
+                b => Equals(b.Tag, PaymentLineMethod.Transfer));
             if (transfer is null)
                 return $"the second line's method selector has no \"{MethodLabel(loc, PaymentLineMethod.Transfer)}\" button " +
                        $"(found {segments.Count} segmented button(s), selector is a {lines[1].MethodSelector.GetType().Name})";
@@ -134,7 +134,7 @@ public static partial class ShellSelfTest
                 return "the first line changed when the second line's method did";
 
             ToggleButton? cash = SegmentsOf(lines[1]).FirstOrDefault(
-                b => Equals(b.Content, MethodLabel(loc, PaymentLineMethod.Cash)));
+                b => Equals(b.Tag, PaymentLineMethod.Cash));
             if (cash is null || !PressSegment(cash))
                 return "no Cash button to go back with";
             await SettleLayoutAsync(mounted);

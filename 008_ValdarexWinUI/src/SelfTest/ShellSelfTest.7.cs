@@ -59,7 +59,7 @@ public static partial class ShellSelfTest
             var transferLabel = MethodLabel(loc, PaymentLineMethod.Transfer);
             for (var i = 0; i < controls.Count; i++)
             {
-                if (!SegmentsOf(controls[i]).Any(b => TextOfSegment(b) == transferLabel && b.IsEnabled))
+                if (!SegmentsOf(controls[i]).Any(b => Equals(b.Tag, PaymentLineMethod.Transfer) && b.IsEnabled))
                 {
                     return $"line {i + 1} does not offer an enabled \"{transferLabel}\" segment with one account";
                 }
@@ -94,7 +94,7 @@ public static partial class ShellSelfTest
             await SettleLayoutAsync(shell);
             var transferLabel = MethodLabel(loc, PaymentLineMethod.Transfer);
             var segment = SegmentsOf(RealizedLines(shell.Body)[0])
-                .FirstOrDefault(b => TextOfSegment(b) == transferLabel);
+                .FirstOrDefault(b => Equals(b.Tag, PaymentLineMethod.Transfer));
             if (segment is not null && segment.IsEnabled)
             {
                 return "with no allowed account the Transfer segment is offered and enabled";
@@ -232,12 +232,12 @@ public static partial class ShellSelfTest
 
     /// <summary>
     /// Selects the method a line's segmented control is offering for it, the way
-    /// the person selects it: by its own label.
+    /// the person selects it: a press on the segment that stands for it.
     /// </summary>
     private static bool PressMethod(
         ILocalizationService loc, PaymentMethodLine control, PaymentLineMethod method)
     {
-        var button = SegmentsOf(control).FirstOrDefault(b => TextOfSegment(b) == MethodLabel(loc, method));
+        var button = SegmentsOf(control).FirstOrDefault(b => Equals(b.Tag, method));
         return button is not null && PressSegment(button);
     }
 

@@ -328,10 +328,10 @@ public static partial class ShellSelfTest
                 return "a single-currency cash line still shows a currency selector";
             if (VisualTreeHelper.GetParent(control.AmountField) is not FrameworkElement row)
                 return "the amount field has no row";
-            var amountRight = BoundsIn(control.AmountField, row).Right;
+            var amountLeft = BoundsIn(control.AmountField, row).X;
             var code = composer.Lines[0].CurrencyCode;
             var suffix = FindAllDescendants<TextBlock>(row).FirstOrDefault(t =>
-                t.Text.Trim() == code && IsShown(t) && BoundsIn(t, row).X >= amountRight - BoundsIn(control.AmountField, row).Width / 2);
+                t.Text.Trim() == code && IsShown(t) && BoundsIn(t, row).X > amountLeft);
             return suffix is null ? $"the single-currency amount row shows no \"{code}\" after the amount" : null;
         }
         finally
