@@ -55,6 +55,12 @@ namespace Valdarex.WinUI.Views
 
         internal bool HeaderButtonsFolded => HeaderOverflow.Visibility == Visibility.Visible;
 
+        /// <summary>
+        /// Whether a notice of the list of gaps carries a mark that «No aplica» can put. Only such
+        /// a notice gets the button: the item templates load it (x:Load) from this.
+        /// </summary>
+        public static bool CanSilence(Valdarex.Recipes.Enums.CostSheetSections? silences) => silences is not null;
+
         private void UpdateHeaderButtons()
         {
             var width = HeaderButtonsHost.ActualWidth;
