@@ -1,7 +1,7 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
-namespace Valdarex.WinUI.SelfTest;
+namespace Valdarex.WinUI.Controls;
 
 /// <summary>An "i" glyph whose tooltip explains the field beside it; with no text it shows no tooltip.</summary>
 public sealed partial class InfoIcon : UserControl

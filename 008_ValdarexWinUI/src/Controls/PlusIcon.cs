@@ -5,7 +5,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Path = Microsoft.UI.Xaml.Shapes.Path;
 
-namespace Valdarex.WinUI.SelfTest;
+namespace Valdarex.WinUI.Controls;
 
 /// <summary>
 /// A plus sign drawn as two stroked lines, <see cref="IconSize"/> wide and high, in the

@@ -2,7 +2,7 @@ using System.Windows.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
-namespace Valdarex.WinUI.SelfTest;
+namespace Valdarex.WinUI.Controls;
 
 /// <summary>
 /// A small form opened in place (a new brand, a new unit...): a title, the form's content and
