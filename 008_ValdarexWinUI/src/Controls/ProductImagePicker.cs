@@ -3,7 +3,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 
-namespace Valdarex.WinUI.SelfTest;
+namespace Valdarex.WinUI.Controls;
 
 /// <summary>
 /// A product's picture with its three actions, in this order: choose a file, take a photo,

@@ -2,7 +2,7 @@ using System.Windows.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
-namespace Valdarex.WinUI.SelfTest;
+namespace Valdarex.WinUI.Controls;
 
 /// <summary>
 /// A barcode field: a caption, the code's text (two-way) and a scan button that runs
