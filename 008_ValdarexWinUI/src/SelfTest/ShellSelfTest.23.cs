@@ -31,7 +31,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Extensions.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
-using ShellMenuEntry = Valdarex.Ui.Core.Shell.MenuEntry;
 using Documents = Valdarex.Ui.Core.Views.Products;
 
 namespace Valdarex.WinUI.SelfTest;
@@ -64,8 +63,8 @@ public static partial class ShellSelfTest
             sp.GetRequiredService<Valdarex.Audit.Abstractions.IAuditLogger>(),
             sp.GetRequiredService<Valdarex.Ui.Core.Views.License.LicenseViewModel>(),
             sp.GetRequiredService<IDialogService>(), sp.GetRequiredService<ISettingsRepository>(),
-            loc, sp.GetRequiredService<Valdarex.Ui.Core.Localization.UserLanguagePreference>(),
-            recovery: null, requests: null, passwordChanger: null, applicationHost: null, switcher: switcher,
+            loc, sp.GetRequiredService<Valdarex.Ui.Core.Services.UserLanguagePreference>(),
+            recovery: null, resetRequests: null, passwordChanger: null, applicationHost: null, businesses: switcher,
             updates: null);
 
         Window? window = null;
@@ -103,7 +102,7 @@ public static partial class ShellSelfTest
 
             // Choosing another business opens it in its own process - the login of this one is replaced by nothing, here.
             page.ChooseBusinessForTest("Guard second");
-            if (launcher.Opened.Count != 1 || launcher.Opened[0].Instance.Id != other.Id || !launcher.Opened[0].ExitCurrent)
+            if (launcher.Opened.Count != 1 || launcher.Opened[0].Instance.Id != other.Id || !launcher.Opened[0].CloseThisWindow)
                 return "choosing another business did not ask to open it in its own process, replacing this window";
 
             // A repeated name is refused.
@@ -187,50 +186,42 @@ public static partial class ShellSelfTest
         => WithPermissionsAsync(services, CashierKeys,
             async () =>
             {
+                var loc = services.GetRequiredService<ILocalizationService>();
+                var original = loc.CurrentLanguage;
+                var other = original == "en" ? "es" : "en";
+
+                // The shell rebuilds itself through the navigation it was built with: a recording one here, so the
+                // app's own window is not replaced. The page is mounted by the real navigation service.
+                var recording = new RecordingNavigation();
+                using var shellScope = services.CreateScope();
+                var shell = ActivatorUtilities.CreateInstance<Valdarex.Ui.Core.Shell.ShellViewModel>(shellScope.ServiceProvider, recording);
+                services.GetRequiredService<IDrawerHost>().SetShell(shell);
                 var navigation = services.GetRequiredService<WinUiNavigationService>();
-                var shell = services.GetRequiredService<Valdarex.Ui.Core.Shell.ShellViewModel>();
-                var area = shell.Areas.FirstOrDefault(a => a.HasAccess(services.GetRequiredService<Valdarex.Ui.Core.Services.SessionService>()));
-                if (area == null)
-                    return "no area this session can see";
+                var window = ActivatorUtilities.CreateInstance<ShellWindow>(services, shell);
+                window.AppWindow.Move(new Windows.Graphics.PointInt32(-8000, -8000));
+                window.Activate();
                 try
                 {
-                    navigation.NavigateTo(area, parameter: null, clearHistory: true);
-                    await Task.Delay(300);
+                    navigation.NavigateTo(typeof(Valdarex.Ui.Core.Views.POS.PosViewModel));
+                    if (!await WaitUntilAsync(() => shell.CurrentViewModel is Valdarex.Ui.Core.Views.POS.PosViewModel))
+                        return "the shell never showed the sale screen";
+                    recording.Calls.Clear();
 
-                    var before = FindNamedElement(shell, "ShellNav");
-                    if (before is not ToggleMenuFlyoutItem beforeItem || !beforeItem.IsChecked)
-                        return "the rendered product area is not checked in the menu before the language changes";
-
-                    // The text the menu item shows belongs to the language it was loaded in:
-                    // the switch replaces the tree, so the rebuilt menu has to be read again.
-                    var nameBefore = (beforeItem.Tag as ShellMenuEntry)?.Item?.Name ?? "";
-
-                    var host = new RecordingApplicationHost();
-                    var loc = services.GetRequiredService<ILocalizationService>();
-                    var controller = new LanguageReloadController(navigation.Frame, loc,
-                        services.GetRequiredService<UserLanguagePreference>(),
-                        services.GetRequiredService<ISessionService>(), host);
-                    controller.SwitchTo(services.GetRequiredService<INavigationService>(), "zh");
-                    if (host.Restarts != 0)
-                        return "the shell restarted when the visible page could be reloaded: the in-app shell should not restart";
-
-                    await Task.Delay(500);
-                    var after = FindNamedElement(shell, "ShellNav");
-                    if (after is not ToggleMenuFlyoutItem afterItem)
-                        return "the rebuilt shell has no rendered navigation flyout item";
-                    if (ReferenceEquals(after, before))
-                        return "the switch reloaded the page but left the navigation of the old language on screen";
-                    if (!afterItem.IsChecked)
-                        return "the product area item of the new navigation is not selected";
-
-                    var nameAfter = (afterItem.Tag as ShellMenuEntry)?.Item?.Name ?? "";
-                    if (nameAfter == "" || nameAfter == nameBefore)
-                        return $"the navigation names were not rebuilt: still \"{nameBefore}\" after switching";
+                    loc.SetLanguage(other);
+                    if (!await WaitUntilAsync(() => recording.Calls.Count > 0))
+                        return "switching the language inside the shell left the shell of the old language on screen";
+                    if (recording.Calls is not ["shell:PosViewModel"])
+                        return $"the switch asked for [{string.Join(", ", recording.Calls)}], expected the shell rebuilt on the sale screen";
+                    if (shell.DrawerStack.Count != 0)
+                        return "the rebuild left a drawer of the old language open";
                     return null;
                 }
                 finally
                 {
+                    shell.Detach();
+                    loc.SetLanguage(original);
                     navigation.ClearFrame();
+                    window.Close();
                 }
             });
 
