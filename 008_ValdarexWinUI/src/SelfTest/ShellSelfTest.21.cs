@@ -82,7 +82,7 @@ public static partial class ShellSelfTest
         await checkAsync("image.photo-is-a-thumbnail-and-loads-in-the-edit-form",
             () => PhotoIsAThumbnailAndLoadsInTheEditFormAsync(services));
         await checkAsync("image.recycled-photo-never-leaks-to-a-product-without-one",
-            () => RecycledPhotoNeverLeaksAsync(services));
+            () => ProductPhoto_RecycledAsync_Async(services));
         await checkAsync("image.choose-photo-is-enabled-and-capture-is-not",
             ChoosePhotoIsEnabledAndCaptureIsNotAsync);
         await checkAsync("picker.registered-picker-is-real-and-translates-filters",
@@ -337,7 +337,7 @@ public static partial class ShellSelfTest
             return Task.FromResult<string?>("IQrCodeService resolves to " + qr.GetType().Name + ", not the real WinUiQrCodeService");
 
         var builder = services.GetServices<IPaymentQrPayloadBuilder>()
-            .First(b => b.Kind == POS.Enums.PaymentAccountKind.CubaTransfer);
+            .First(b => b.Kind == POS.Enums.PaymentAccountKind.Transfer);
         var account = new PaymentAccount
         {
             Id = Guid.NewGuid(),

@@ -364,21 +364,21 @@ public static partial class ShellSelfTest
         {
             return "the local step never showed";
         }
-        if (vm.AdminPassword.Length != 0)
+        if (EnteredAdminPassword(vm).Length != 0)
         {
             return "the ViewModel started with a password";
         }
 
-        FormPasswordBox box = (FormPasswordBox)FindNamedElement(view, "AdminPasswordBox")!;
+        PasswordBox box = (PasswordBox)FindNamedElement(view, "LocalPasswordBox")!;
         box.Password = "abc";
-        if (!await WaitUntilAsync(() => vm.AdminPassword == "abc", 2))
+        if (!await WaitUntilAsync(() => EnteredAdminPassword(vm) == "abc", 2))
         {
             return "typing in the password box never reached AdminPassword";
         }
 
         // A second edit still reaches it: the box keeps forwarding after the first change.
         box.Password = "abcdef0";
-        return await WaitUntilAsync(() => vm.AdminPassword == "abcdef0", 2) ? null : "a second edit did not reach AdminPassword";
+        return await WaitUntilAsync(() => EnteredAdminPassword(vm) == "abcdef0", 2) ? null : "a second edit did not reach AdminPassword";
     }
 
     /// <summary>The connected step asks for the server address, the email and the password only.</summary>

@@ -454,7 +454,12 @@ public static partial class ShellSelfTest
         {
             if (stopped != null) return stopped;
             var vm = LicenseViewModelOver(services, FakeLicenseState.NotActivated());
-            var opening = WaitForDialogAsync();
+            var opening = WaitForDialogAsync(() => dialogs.OpenLicenseDialog,
+                dialog => FindAllDescendants<LicenseContent>(dialog).Any(c => ReferenceEquals(c.DataContext, vm))
+                          || dialog.Content is LicenseContent { DataContext: var own } && ReferenceEquals(own, vm)
+                          || dialog.Content is ScrollViewer { Content: LicenseContent { DataContext: var held } } && ReferenceEquals(held, vm)
+                    ? null
+                    : "the licence dialog is not built over the view model it was handed");
             dialogs.ShowLicenseActivation(vm);
             var waited = await opening;
             if (waited != null) return waited;

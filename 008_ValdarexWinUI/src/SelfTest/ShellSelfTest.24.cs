@@ -115,7 +115,7 @@ public static partial class ShellSelfTest
             return "without a valid licence the start-up opened [" + StartupRoute(notActivated, false, false) + "], expected only the activation window";
         if (StartupRoute(notActivated, true, false) != "activation")
             return "without a valid licence but with a saved session the start-up opened [" + StartupRoute(notActivated, true, false) + "] - a session must not skip the gate";
-        foreach (var invalid in new[] { LicenseStatus.InvalidSignature, LicenseStatus.Expired, LicenseStatus.WrongMachine, LicenseStatus.Malformed, LicenseStatus.NotActivated })
+        foreach (var invalid in new[] { LicenseStatus.InvalidSignature, LicenseStatus.Expired, LicenseStatus.FingerprintMismatch, LicenseStatus.Tampered, LicenseStatus.NotActivated })
         {
             if (StartupRoute(new FakeLicenseState(LicenseValidationResult.Fail(invalid, "x")), false, false) != "activation")
                 return "a " + invalid + " licence did not open the activation window";
@@ -145,9 +145,9 @@ public static partial class ShellSelfTest
 
         await checkAsync("login.fits-without-scrolling-in-every-state", () => LoginFitsWithoutScrollingAsync(services));
 
-        await checkAsync("login.language-picked-on-the-login-survives-signing-in", () => LoginLanguageSurvivesSignInAsync(services));
+        await checkAsync("login.language-picked-on-the-login-survives-signing-in", () => ProbeLoginLanguageAsync(services));
 
-        await checkAsync("login.language-picked-on-the-login-survives-the-page-rebuild-and-sign-in", () => LoginLanguageSurvivesPageRebuildAsync(services));
+        await checkAsync("login.language-picked-on-the-login-survives-the-page-rebuild-and-sign-in", () => RunLoginPageRebuildRoundTripAsync(services));
 
         await AddLoginPinChecksAsync(checkAsync, services);
     }
@@ -157,9 +157,9 @@ public static partial class ShellSelfTest
 
     private static async Task AddLoginPinChecksAsync(Func<string, Func<Task<string?>>, Task> checkAsync, IServiceProvider services)
     {
-        await checkAsync("login.wrong-pin-says-how-many-tries-are-left", () => WithPinProbeLoginAsync(services, WrongPinSaysHowManyTriesAreLeftAsync));
+        await checkAsync("login.wrong-pin-says-how-many-tries-are-left", () => LoginPinToggleAsync(services, WrongPinSaysHowManyTriesAreLeftAsync));
 
-        await checkAsync("login.locked-pin-closes-the-keypad-and-asks-for-the-password", () => WithPinProbeLoginAsync(services, LockedPinClosesTheKeypadAsync));
+        await checkAsync("login.locked-pin-closes-the-keypad-and-asks-for-the-password", () => LoginPinToggleAsync(services, LockedPinClosesTheKeypadAsync));
     }
 
     private static async Task WrongPinAsync(LoginViewModel vm)

@@ -116,7 +116,7 @@ public static partial class ShellSelfTest
 			await cleanup();
 			return (null, "the frame did not produce a LoginPage");
 		}
-		if (!await WaitUntilAsync(() => Descendants<TextBlock>(page).Any(t => t.Text == RecoveryProbeName), 2))
+		if (!await WaitUntilAsync(() => FindAllDescendants<TextBlock>(page).Any(t => t.Text == RecoveryProbeName), 2))
 		{
 			await cleanup();
 			return (null, "the probe user's tile never appeared on the login");

@@ -176,15 +176,15 @@ public static partial class ShellSelfTest
                 }
                 // FindNamedElement searches from a DependencyObject, so a view that is not a XAML
                 // object cannot be inspected at all.
-                if (drawer.View is not DependencyObject transplant)
+                if (drawer.View is not UIElement transplant)
                 {
                     return "the drawer view is not a XAML object";
                 }
 
-                if (FindNamedElement(transplant, "PinCurrentPasswordBox")
-                    is not FormPasswordBox pinBox)
+                if (FindNamedElement(transplant, "PinPasswordBox")
+                    is not PasswordBox pinBox)
                 {
-                    return "the PIN section has no PinCurrentPasswordBox";
+                    return "the PIN section has no PinPasswordBox";
                 }
                 if (FindNamedElement(transplant, "ConfirmPasswordBox") is not FrameworkElement confirmBox)
                 {
@@ -267,30 +267,35 @@ public static partial class ShellSelfTest
                     return "\"my account\" (" + accountEntry.MinWidth
                         + "px wide) was disabled with every permission present";
                 }
-
-                // The entry's command is replaced with one that runs ChangeLanguageAsync. What
-                // follows therefore exercises that path, not the entry's original command.
-                accountEntry.Command = new AsyncRelayCommand(shell.ChangeLanguageAsync);
-
-                // A different alert is seeded first, so the comparison below can only pass if
-                // running the command replaced the text.
-                shell.SetAlert("stale");
-
-                // AsyncRelayCommand.Execute starts the task without waiting for it. The feedback
-                // text is read while ChangeLanguageAsync may still be running, so the message has
-                // to be set before its first await.
-                accountEntry.Command.Execute(null);
-
-                if (window.FeedbackText.Text != ShellResources.GetString("PermissionDeniedMessage"))
+                if (!ReferenceEquals(accountEntry.Command, shell.OpenAccountCommand))
                 {
-                    return "picking \"my account\" without the permission left the "
-                         + "window silent";
+                    return "the first entry of the account menu is not \"my account\"";
                 }
 
-                shell.SetAlert("enough time for the message timer to run out");
-                if (window.FeedbackText.Text != ShellResources.GetString("PermissionDeniedMessage"))
+                // The entry's own command, as a click runs it: the drawer opens asynchronously.
+                accountEntry.Command.Execute(null);
+                if (!await WaitUntilAsync(() => shell.DrawerStack.Count > 0, 2))
                 {
-                    return "the denial message faded while the operator could still read it";
+                    return "\"my account\" never opened a drawer";
+                }
+                var drawer = shell.DrawerStack[shell.DrawerStack.Count - 1];
+                if (drawer.ViewModel is not AccountViewModel account || drawer.View is not FrameworkElement view)
+                {
+                    return "\"my account\" opened another drawer than the account one";
+                }
+
+                // Language, password and PIN: the picker lists the view model's languages, and each section has its
+                // boxes.
+                if (!FindAllDescendants<ComboBox>(view).Any(c => ReferenceEquals(c.ItemsSource, account.Languages)))
+                {
+                    return "the account drawer has no language picker";
+                }
+                foreach (var box in new[] { "CurrentPasswordBox", "NewPasswordBox", "ConfirmPasswordBox", "PinPasswordBox", "NewPinBox" })
+                {
+                    if (FindNamedElement(view, box) is null)
+                    {
+                        return "the account drawer has no " + box;
+                    }
                 }
 
                 // Leave the drawer stack the way every other drawer check does.

@@ -22,6 +22,9 @@ public sealed partial class InstallWizardContent : UserControl
         DataContextChanged += (_, _) => Attach(DataContext as InstallWizardViewModel);
     }
 
+    /// <summary>The wizard's view model: the DataContext it was given.</summary>
+    public InstallWizardViewModel? ViewModel => _viewModel;
+
     /// <summary>Keeps the top of the wizard clear of the window's caption band.</summary>
     internal void ReserveTop(double height)
     {
