@@ -135,7 +135,12 @@ public static partial class ShellSelfTest
                     return "the nomenclators screen never mounted";
                 var page = (NomencladoresPage)window.PageFrame.Content;
                 if (!page.ViewModel!.CanLocationsTab) return "the Ubicaciones tab is not offered to the administrator";
-                page.ViewModel.SetTabCommand.Execute("Locations");
+                // Pressed as a click does: the tab's own command with its own parameter.
+                if (FindNamedElement(page, "LocationsTab") is not SettingsTabButton { Command: { } pressTab } tab)
+                    return "the nomenclators screen has no Ubicaciones tab";
+                pressTab.Execute(tab.CommandParameter);
+                if (!page.ViewModel.IsLocationsTab)
+                    return $"pressing Ubicaciones selected the tab \"{tab.CommandParameter}\", which the screen does not know as its locations tab";
                 if (!await WaitUntilAsync(() => FindNamedElement(page, "LocationsContent") is { Visibility: Visibility.Visible } list
                         && list.ActualHeight > 0, 2))
                     return "the Ubicaciones tab shows no location list";

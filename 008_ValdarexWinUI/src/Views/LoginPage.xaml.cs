@@ -10,6 +10,7 @@ using System.ComponentModel;
 using System.Globalization;
 using Valdarex.Ui.Core.Views.Instances;
 using Valdarex.Ui.Core.Views.Login;
+using Valdarex.WinUI.Controls;
 using Valdarex.WinUI.Localization;
 using Valdarex.WinUI.Responsive;
 using Microsoft.UI.Xaml;
@@ -29,6 +30,16 @@ public sealed partial class LoginPage : Page
         _clockTimer.Tick += (_, _) => UpdateClock();
         Loaded += (_, _) => { UpdateClock(); _clockTimer.Start(); };
         Unloaded += (_, _) => _clockTimer.Stop();
+
+        // The recovery boxes are never bound either: each pushes its text into the model.
+        RecoveryPasswordBox.RegisterPropertyChangedCallback(FormPasswordBox.PasswordProperty, (_, _) =>
+        {
+            if (ViewModel is { } viewModel) viewModel.RecoveryPassword = RecoveryPasswordBox.Password;
+        });
+        RecoveryConfirmBox.RegisterPropertyChangedCallback(FormPasswordBox.PasswordProperty, (_, _) =>
+        {
+            if (ViewModel is { } viewModel) viewModel.RecoveryConfirmation = RecoveryConfirmBox.Password;
+        });
     }
 
     public LoginViewModel? ViewModel { get; private set; }
@@ -69,6 +80,9 @@ public sealed partial class LoginPage : Page
 
     private static bool IsOther(BusinessOption option) => !option.IsCurrent;
 
+    /// <summary>For x:Bind: the automation id of an account's tile.</summary>
+    public static string TileId(Guid userId) => "TileAccount-" + userId.ToString("N");
+
     /// <summary>Chooses a business of the list by name, as its row's click does.</summary>
     internal void ChooseBusinessForTest(string name)
     {
@@ -93,6 +107,7 @@ public sealed partial class LoginPage : Page
         IsTwoColumns = LoginLayout.UseTwoColumns(ActualWidth, IsTwoColumns);
         Grid.SetRow(Card, IsTwoColumns ? 0 : 1);
         Grid.SetColumn(Card, IsTwoColumns ? 1 : 0);
+        Body.ColumnSpacing = IsTwoColumns ? 48 : 0;
 
         // Beside the card the clock has the card's height; above it, what the card leaves of the scroller.
         Card.Measure(new Windows.Foundation.Size(Card.Width, double.PositiveInfinity));
@@ -142,8 +157,10 @@ public sealed partial class LoginPage : Page
             return;
         }
 
+        if (ViewModel is { } previous) previous.PropertyChanged -= OnViewModelPropertyChanged;
         ViewModel = viewModel;
         DataContext = viewModel;
+        viewModel.PropertyChanged += OnViewModelPropertyChanged;
         Bindings.Update();
         AttachBusinesses(viewModel.Businesses);
         await viewModel.InitializeAsync();
@@ -153,6 +170,17 @@ public sealed partial class LoginPage : Page
     {
         base.OnNavigatedFrom(e);
         AttachBusinesses(null);
+        if (ViewModel is { } viewModel) viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+    }
+
+    /// <summary>The model drops the recovery secrets with each change of step; the boxes drop their copies too.</summary>
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(LoginViewModel.RecoveryStep))
+        {
+            RecoveryPasswordBox.Password = string.Empty;
+            RecoveryConfirmBox.Password = string.Empty;
+        }
     }
 
     /// <summary>Shows the business switch when the view model has one, and keeps its caption on the current business.</summary>
@@ -229,7 +257,7 @@ public sealed partial class LoginPage : Page
     {
         if (sender is FrameworkElement { DataContext: LoginAccountOption account })
         {
-            AccountPasswordBox.Password = string.Empty;
+            TilePasswordBox.Password = string.Empty;
             ViewModel?.SelectAccountCommand.Execute(account);
         }
     }
@@ -238,7 +266,7 @@ public sealed partial class LoginPage : Page
     {
         if (ViewModel?.SelectedAccount is { } account)
         {
-            account.Password = AccountPasswordBox.Password;
+            account.Password = TilePasswordBox.Password;
         }
     }
 
