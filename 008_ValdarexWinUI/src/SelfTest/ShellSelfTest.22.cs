@@ -175,8 +175,8 @@ public static partial class ShellSelfTest
     /// <summary>Only the expected step panel is visible; returns the first panel that is not as expected, or null.</summary>
     private static string? StepVisibilityFailure(InstallWizardContent view, string expectedStep)
     {
-        string[] steps = { "InstanceNameStep", "ChooseModeStep", "LocalStep", "ConnectedStep", "ChooseOrganizationStep", "ActivationStep", "RecoveryCodeStep" };
-        string expected = expectedStep + "Step";
+        string[] steps = { "InstanceNamePanel", "ChooseModePanel", "LocalPanel", "ConnectedPanel", "ChooseOrganizationPanel", "ActivationPanel", "RecoveryCodePanel" };
+        string expected = expectedStep + "Panel";
         foreach (string step in steps)
         {
             bool shown = IsShown(view, step);
@@ -210,7 +210,7 @@ public static partial class ShellSelfTest
         {
             return message;
         }
-        return await WaitUntilAsync(() => vm.Step == InstallWizardStep.Connected && IsShown(view, "ConnectedStep"), 2) ? null
+        return await WaitUntilAsync(() => vm.Step == InstallWizardStep.Connected && IsShown(view, "ConnectedPanel"), 2) ? null
             : "pressing the Conectado card did not show the connected step";
     }
 
@@ -221,7 +221,7 @@ public static partial class ShellSelfTest
         {
             return card;
         }
-        if (!await WaitUntilAsync(() => vm.Step == InstallWizardStep.Local && IsShown(view, "LocalStep"), 2))
+        if (!await WaitUntilAsync(() => vm.Step == InstallWizardStep.Local && IsShown(view, "LocalPanel"), 2))
         {
             return "pressing the Local card did not show the local step";
         }
@@ -231,12 +231,12 @@ public static partial class ShellSelfTest
         }
         foreach (string field in new[] { "OrganizationNameBox", "AdminNameBox", "AdminEmailBox" })
         {
-            if (FindNamedElement(view, field) is not FormTextBox)
+            if (FindNamedElement(view, field) is not TextBox)
             {
                 return "the local step has no " + field;
             }
         }
-        if (FindNamedElement(view, "AdminPasswordBox") is not FormPasswordBox)
+        if (FindNamedElement(view, "LocalPasswordBox") is not PasswordBox)
         {
             return "the local step has no password box";
         }
@@ -244,7 +244,7 @@ public static partial class ShellSelfTest
         {
             return back;
         }
-        return await WaitUntilAsync(() => vm.Step == InstallWizardStep.ChooseMode && IsShown(view, "ChooseModeStep") && !IsShown(view, "LocalStep"), 2) ? null
+        return await WaitUntilAsync(() => vm.Step == InstallWizardStep.ChooseMode && IsShown(view, "ChooseModePanel") && !IsShown(view, "LocalPanel"), 2) ? null
             : "Atras did not return to the mode cards";
     }
 
@@ -254,7 +254,7 @@ public static partial class ShellSelfTest
         ILocalizationService loc = services.GetRequiredService<ILocalizationService>();
         vm.SelectLocalCommand.Execute(null);
         vm.OrganizationName = string.Empty;
-        if (!await WaitUntilAsync(() => IsShown(view, "LocalStep"), 2))
+        if (!await WaitUntilAsync(() => IsShown(view, "LocalPanel"), 2))
         {
             return "the local step never showed";
         }
@@ -275,22 +275,22 @@ public static partial class ShellSelfTest
             return "an invalid form started provisioning";
         }
 
-        if (FindNamedElement(view, "LocalErrorText") is not TextBlock errorText
+        if (FindNamedElement(view, "ErrorText") is not TextBlock errorText
             || errorText.Visibility != Visibility.Visible
             || errorText.Text != vm.ErrorMessage)
         {
             return "the error is in the ViewModel but the step does not show it";
         }
 
-        ((FormTextBox)FindNamedElement(view, "OrganizationNameBox")!).Text = "Guard business";
-        ((FormTextBox)FindNamedElement(view, "AdminNameBox")!).Text = "Guard admin";
-        ((FormTextBox)FindNamedElement(view, "AdminEmailBox")!).Text = "guard@example.test";
+        ((TextBox)FindNamedElement(view, "OrganizationNameBox")!).Text = "Guard business";
+        ((TextBox)FindNamedElement(view, "AdminNameBox")!).Text = "Guard admin";
+        ((TextBox)FindNamedElement(view, "AdminEmailBox")!).Text = "guard@example.test";
         if (!await WaitUntilAsync(() => vm.OrganizationName == "Guard business" && vm.AdminName == "Guard admin" && vm.AdminEmail == "guard@example.test", 2))
         {
             return "typing in the boxes never reached the ViewModel (the bindings are not two-way)";
         }
 
-        ((FormPasswordBox)FindNamedElement(view, "AdminPasswordBox")!).Password = "12345";
+        ((PasswordBox)FindNamedElement(view, "LocalPasswordBox")!).Password = "12345";
         await Task.Yield();
         vm.HasError = false;
         if (await InvokeAsync(view, "LocalActionsConfirm") is { } shortConfirm)
@@ -360,7 +360,7 @@ public static partial class ShellSelfTest
     private static async Task<string?> WizardPasswordAsync(InstallWizardContent view, InstallWizardViewModel vm)
     {
         vm.SelectLocalCommand.Execute(null);
-        if (!await WaitUntilAsync(() => IsShown(view, "LocalStep"), 2))
+        if (!await WaitUntilAsync(() => IsShown(view, "LocalPanel"), 2))
         {
             return "the local step never showed";
         }
@@ -388,7 +388,7 @@ public static partial class ShellSelfTest
         {
             return card;
         }
-        if (!await WaitUntilAsync(() => IsShown(view, "ConnectedStep"), 2))
+        if (!await WaitUntilAsync(() => IsShown(view, "ConnectedPanel"), 2))
         {
             return "the connected step never showed";
         }
@@ -412,7 +412,7 @@ public static partial class ShellSelfTest
             return "the server address was pre-filled with \"" + vm.ServerUrl + "\"";
         }
 
-        FormTextBox? email = FindNamedElement(view, "JoinEmailBox") as FormTextBox;
+        TextBox? email = FindNamedElement(view, "JoinEmailBox") as TextBox;
         if (email == null)
         {
             return "no email box";
@@ -427,7 +427,7 @@ public static partial class ShellSelfTest
         {
             return back;
         }
-        return await WaitUntilAsync(() => vm.Step == InstallWizardStep.ChooseMode && IsShown(view, "ChooseModeStep"), 2) ? null
+        return await WaitUntilAsync(() => vm.Step == InstallWizardStep.ChooseMode && IsShown(view, "ChooseModePanel"), 2) ? null
             : "Atras from the connected step did not return to the choice";
     }
 
@@ -438,12 +438,12 @@ public static partial class ShellSelfTest
         {
             return card;
         }
-        if (!await WaitUntilAsync(() => IsShown(view, "ConnectedStep"), 2))
+        if (!await WaitUntilAsync(() => IsShown(view, "ConnectedPanel"), 2))
         {
             return "the connected step never showed";
         }
 
-        FormTextBox? url = FindNamedElement(view, "ServerUrlBox") as FormTextBox;
+        TextBox? url = FindNamedElement(view, "ServerUrlBox") as TextBox;
         if (url == null)
         {
             return "no server URL box";
@@ -502,7 +502,7 @@ public static partial class ShellSelfTest
         {
             return back;
         }
-        return await WaitUntilAsync(() => vm.Step == InstallWizardStep.Local && IsShown(view, "LocalStep"), 2) ? null
+        return await WaitUntilAsync(() => vm.Step == InstallWizardStep.Local && IsShown(view, "LocalPanel"), 2) ? null
             : "the \"usar modo local\" link did not open the local step";
     }
 
