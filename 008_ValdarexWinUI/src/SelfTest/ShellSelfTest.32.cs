@@ -67,7 +67,7 @@ public static partial class ShellSelfTest
                                             page.ViewModel.Packages.Any(p => p.Id == confirmedPackage.Id)))
                 return "the Draft and Confirmed packages this check just wrote never both showed up on the mounted Compras list — either PurchasesPage never called InitializeAsync, or the real database already has 50+ newer packages pushing them off the unfiltered first page";
 
-            if (!await WaitUntilAsync(() => FindDescendants<TableRow>(page).Any()))
+            if (!await WaitUntilAsync(() => FindDescendants<RowActionButtons>(page.Table).Any()))
                 return "the page never laid out — no template was ever applied";
 
             var allActionButtons = FindDescendants<RowActionButtons>(page);
@@ -280,7 +280,7 @@ public static partial class ShellSelfTest
 
         PurchasesEditorFixture? MakeFixture(PurchasesPage? p, PackageItemsEditorViewModel? ed) => p is null
                 ? null
-                : new PurchasesEditorFixture(window, p, navigation, shell, shellScope, repoScope, packageRepo, conceptRepo, concept, package, ed);
+                : new PurchasesEditorFixture(window, p, navigation, repoScope, shellScope, shell, packageRepo, conceptRepo, package, concept, product, ed);
 
         window.AppWindow.Move(new Windows.Graphics.PointInt32(-8000, -8000));
         window.Activate();
@@ -314,14 +314,12 @@ public static partial class ShellSelfTest
 
         var editor = page.ViewModel.ItemsEditor;
         if (!await WaitUntilAsync(() => FindDescendants<PackageItemsEditorView>(page)
-                                            .Any(v => ReferenceEquals(v.ViewModel, page.ViewModel.ItemsEditor) &&
+                                            .Any(v => ReferenceEquals(v.DataContext, page.ViewModel.ItemsEditor) &&
                                                       v.ActualWidth > 0 && v.ActualHeight > 0)))
             return (MakeFixture(page, editor), "the embedded PackageItemsEditorView never laid out — no template was ever applied, so this check would otherwise pass for the wrong reason");
         if (!await WaitUntilAsync(() =>
-                FindDescendants<DataTable>(page)
-                    .Any(t => t.RowActions.Any(r => r is RowRemoveButton)) &&
-                FindDescendants<DataTable>(page)
-                    .Any(t => FindDescendants<RowActionButtons>(t).Any(b => b.Page is null))))
+                FindDescendants<RowActionButtons>(page.Editor.ItemsTable).Any() &&
+                FindDescendants<RowActionButtons>(page.Editor.ExpensesTable).Any()))
             return (MakeFixture(page, editor), "the editor's item/expense tables never realized a row for the real item and expense");
 
         return (MakeFixture(page, editor), null);

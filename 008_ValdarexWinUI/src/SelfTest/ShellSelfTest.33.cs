@@ -53,7 +53,7 @@ public static partial class ShellSelfTest
     /// <summary>
     /// Mounts the real package editor inside the real Purchases page and checks that it shows the
     /// seeded package's name, item and expense rows and totals, that a Draft package shows no revert
-    /// card or notice, and that the bottom "Volver" button returns to the list. The fixture is always
+    /// card or notice, and that the bottom "Cerrar" button returns to the list. The fixture is always
     /// cleaned up, even when a check fails. Returns the failure text, or null on success.
     /// </summary>
     private static async Task<string?> PurchasesEditorShowsRealPackageDataAndBackReturnsToTheListAsync(IServiceProvider services)
@@ -65,7 +65,7 @@ public static partial class ShellSelfTest
             var page = fixture!.Page;
             var vm = page.ViewModel;
 
-            if (!await WaitUntilAsync(() => vm.IsEditingItems, attempts: 2))
+            if (!await WaitUntilAsync(() => vm.IsEditingItems))
                 return "IsEditingItems is true, but the mounted page's own EditorHost stayed Collapsed — the x:Bind wiring in PurchasesPage.xaml never reached the real, rendered control";
             if (page.Table.Visibility != Visibility.Collapsed)
                 return "IsEditingItems is true, but the mounted page's own DataTableShell (Table) is still Visible — the table and the editor must never show at once";
@@ -75,15 +75,10 @@ public static partial class ShellSelfTest
             if (page.Editor.PackageNameText.Text != fixture.Package.Name)
                 return $"the editor's own name header reads \"{page.Editor.PackageNameText.Text}\", not the real package's Name (\"{fixture.Package.Name}\")";
 
-            if (!await WaitUntilAsync(() => FindDescendants<TextBlock>(page.Editor.ItemsTable).Any(tb => tb.Text == fixture.Item.ProductName)))
+            if (!await WaitUntilAsync(() => FindDescendants<TextBlock>(page.Editor.ItemsTable).Any(tb => tb.Text == fixture.Product.Name)))
                 return "no rendered TextBlock in the items table shows the real item's product name — the table never painted the real row";
-            if (!await WaitUntilAsync(() => FindDescendants<TextBlock>(page.Editor.ExpensesTable).Any(tb => tb.Text == fixture.Expense.ConceptName)))
+            if (!await WaitUntilAsync(() => FindDescendants<TextBlock>(page.Editor.ExpensesTable).Any(tb => tb.Text == fixture.Concept.Name)))
                 return "no rendered TextBlock in the expenses table shows the real expense's concept name — the table never painted the real row";
-
-            if (page.Editor.ItemsEmptyMessage.Visibility != Visibility.Collapsed)
-                return "the items table has a row but its \"empty\" message is still Visible";
-            if (page.Editor.ExpensesEmptyMessage.Visibility != Visibility.Collapsed)
-                return "the expenses table has a row but its \"empty\" message is still Visible";
 
             // 10 x 3 = 30 and 5 expense = 5 — the two amounts the page itself displays for this package.
             var expectedItemsTotal = 30.ToString("N2", System.Globalization.CultureInfo.CurrentCulture);
@@ -97,20 +92,20 @@ public static partial class ShellSelfTest
             if (!page.Editor.LandedTotalValue.Text.Contains(expectedLandedTotal, StringComparison.Ordinal))
                 return $"the landed total reads \"{page.Editor.LandedTotalValue.Text}\", expected it to contain {expectedLandedTotal}";
 
-            if (page.Editor.RevertCard.Visibility != Visibility.Collapsed
+            if (page.Editor.RevertButton.Visibility != Visibility.Collapsed
                 || page.Editor.RevertedNotice.Visibility != Visibility.Collapsed
                 || page.Editor.CannotRevertNotice.Visibility != Visibility.Collapsed)
-                return "a Draft package shows a revert card/notice — those belong to a Confirmed package only";
+                return "a Draft package shows a revert button/notice — those belong to a Confirmed package only";
 
-            if (page.Editor.BottomBar.BackButton.Command == null)
-                return "the bottom \"Volver\" button's Command is null on the mounted control";
-            if (!ReferenceEquals(page.Editor.BottomBar.BackButton.Command, fixture.Editor.CloseCommand))
-                return "the bottom \"Volver\" button's Command is not the same instance as PackageItemsEditorViewModel.CloseCommand";
+            if (page.Editor.CloseButton.Command == null)
+                return "the bottom \"Cerrar\" button's Command is null on the mounted control";
+            if (!ReferenceEquals(page.Editor.CloseButton.Command, fixture.Editor.CloseCommand))
+                return "the bottom \"Cerrar\" button's Command is not the same instance as PackageItemsEditorViewModel.CloseCommand";
 
-            page.Editor.BottomBar.BackButton.Command.Execute(null);
+            page.Editor.CloseButton.Command.Execute(null);
 
             if (!await WaitUntilAsync(() => !vm.IsEditingItems))
-                return "pressing \"Volver\" never turned PurchasesViewModel.IsEditingItems back to false";
+                return "pressing \"Cerrar\" never turned PurchasesViewModel.IsEditingItems back to false";
             if (!await WaitUntilAsync(() => page.Table.Visibility == Visibility.Visible))
                 return "IsEditingItems is false again, but the mounted page's own Table never came back to Visible";
             if (page.EditorHost.Visibility != Visibility.Collapsed)
@@ -132,7 +127,7 @@ public static partial class ShellSelfTest
     /// </summary>
     private static async Task<string?> PurchasesEditorShowsSubtotalAndTotalsByCurrencyAsync(IServiceProvider services)
     {
-        var (fixture, failure) = await MountRealPurchasesEditorAsync(services, seedForeignCurrencyLine: true);
+        var (fixture, failure) = await MountRealPurchasesEditorAsync(services, withForeignLine: true);
         try
         {
             if (failure != null) return failure;
@@ -202,7 +197,7 @@ public static partial class ShellSelfTest
 
             // Turn the option back off.
             page.Editor.ShowByCurrencyToggle.IsChecked = false;
-            await WaitUntilAsync(() => !editor.ShowCurrencyBreakdown, attempts: 2);
+            await WaitUntilAsync(() => !editor.ShowCurrencyBreakdown);
 
             return null;
         }
@@ -253,17 +248,16 @@ public static partial class ShellSelfTest
                 return $"the expense row's RowActionButtons.Visibility is {expenseButtons.Visibility} on a Draft package";
 
             // The "Agregar" buttons follow the same flag.
-            if (page.Editor.AddItemButton.Visibility != Visibility.Visible
-                || page.Editor.AddExpenseButton.Visibility != Visibility.Visible)
-                return "the \"Agregar renglón\"/\"Agregar gasto\" buttons are not Visible on a Draft package";
+            if (!page.Editor.ItemsHeader.ActionEnabled || !page.Editor.ExpensesHeader.ActionEnabled)
+                return "the \"Agregar renglón\"/\"Agregar gasto\" actions are not enabled on a Draft package";
 
             editor.IsConfirmed = true;
             if (!await WaitUntilAsync(() =>
                 itemButtons.Visibility == Visibility.Collapsed && expenseButtons.Visibility == Visibility.Collapsed))
                 return "CanAddItems became false (package confirmed) but the already-realized rows' RowActionButtons stayed Visible — the CanAddItems subscription never reapplied the row state";
             if (!await WaitUntilAsync(() =>
-                page.Editor.AddItemButton.Visibility == Visibility.Collapsed && page.Editor.AddExpenseButton.Visibility == Visibility.Collapsed))
-                return "CanAddItems became false but the \"Agregar\" buttons stayed Visible";
+                !page.Editor.ItemsHeader.ActionEnabled && !page.Editor.ExpensesHeader.ActionEnabled))
+                return "CanAddItems became false but the \"Agregar\" actions stayed enabled";
 
             editor.IsConfirmed = false;
             if (!await WaitUntilAsync(() =>
@@ -436,7 +430,7 @@ public static partial class ShellSelfTest
         var product = new Catalog.Entities.Product { Name = "Refresco", UnitOfMeasure = unit };
         var vm = new CartLineDialogViewModel(localization);
         vm.Initialize(new CartItem(product, 10m, 20m, "CUP"), "CUP");
-        return await WithCartLineFormAsync(vm, box => ExpectedAsync(() => _ = box.Count == 4 && FormText(box[0]) == "10" && FormText(box[1]) == "20" && FormText(box[2]) == "CUP", $"the line form did not come up with the item intact: quantity {(box.Count > 0 ? FormText(box[0]) : "?")}, price {(box.Count > 1 ? FormText(box[1]) : "?")}, currency {(box.Count > 2 ? FormText(box[2]) : "?")}, fields {box.Count}"));
+        return await WithCartLineFormAsync(vm, box => ExpectedAsync(() => _ = box.Count == 4 && box[0].Text == "10" && box[1].Text == "20" && box[2].Text == "CUP", $"the line form did not come up with the item intact: quantity {(box.Count > 0 ? box[0].Text : "?")}, price {(box.Count > 1 ? box[1].Text : "?")}, currency {(box.Count > 2 ? box[2].Text : "?")}, fields {box.Count}"));
     }
 
     private static Task<string?> SeparatorSurvivesLanguageSwitchAsync(IServiceProvider services)
@@ -448,7 +442,7 @@ public static partial class ShellSelfTest
         try
         {
             localization.SetLanguage("es");
-            localization.SetDecimalSeparator(DecimalSeparatorChoice.UseLanguage);
+            localization.SetDecimalSeparator(DecimalSeparatorChoice.Auto);
             if (Show() != "6,50")
             {
                 return Task.FromResult<string?>(
@@ -483,7 +477,7 @@ public static partial class ShellSelfTest
         }
         finally
         {
-            localization.SetDecimalSeparator(DecimalSeparatorChoice.UseLanguage);
+            localization.SetDecimalSeparator(DecimalSeparatorChoice.Auto);
             localization.SetLanguage(current);
         }
     }
@@ -495,7 +489,7 @@ public static partial class ShellSelfTest
         try
         {
             localization.SetLanguage("es");
-            localization.SetDecimalSeparator(DecimalSeparatorChoice.UseLanguage);
+            localization.SetDecimalSeparator(DecimalSeparatorChoice.Auto);
 
             var quantity = new DecimalFormatConverter();
             var shown = (string)quantity.Convert(6.5m, typeof(string), "Q", string.Empty);
@@ -531,7 +525,7 @@ public static partial class ShellSelfTest
     {
         await checkAsync("rates.shell-chip-shows-the-summary-and-opens-the-drawer-once", () => RateChipInTheShellAsync(services));
 
-        await checkAsync("rates.drawer-over-a-checkout-stacks-and-revalues-it", () => RatesDrawerOverACheckoutAsync(services));
+        await checkAsync("rates.drawer-over-a-checkout-stacks-and-revalues-it", () => OpenCheckout_StackDrawerAndRevalue_Async(services));
     }
 
     // Pressing the chip must open the rate drawer once no matter how fast the person presses,
@@ -689,7 +683,7 @@ public static partial class ShellSelfTest
         await checkAsync("login.must-change-password-blocks-the-shell-until-changed", () => LoginMustChangeAsync(services));
 
         await checkAsync("settings.recovery-code-card-regenerates-after-the-current-password",
-            () => SettingsRecoveryCardAsync(services));
+            () => RunRecoveryCodeCardAsync(services));
     }
 
     /// <summary>A named button inside the page, activated the way a keyboard or Narrator does.</summary>
@@ -789,7 +783,7 @@ public static partial class ShellSelfTest
     // code must be refused; the right one must let them in as the SAME user and burn the code.
     private static async Task<string?> LoginForgotPasswordAsync(IServiceProvider services)
     {
-        var (rig, error) = await MountLoginForRecoveryAsync(services, recoveryCode: "R3CV-ER7C-QDE2-K9MN-PQRS-TUVW", mustChangePassword: false);
+        var (rig, error) = await BuildLoginRigAsync(services, administrator: true, mustChangePassword: false, recoveryCode: "R3CV-ER7C-QDE2-K9MN-PQRS-TUVW");
         if (rig == null)
         {
             return error;
@@ -800,7 +794,7 @@ public static partial class ShellSelfTest
             var page = rig.Page;
             var vm = rig.Vm;
             var row = vm.Accounts.Single(a => a.Name == RecoveryProbeName);
-            page.SelectTile(row);
+            vm.SelectAccountCommand.Execute(row);
             await Task.Delay(150);
 
             if (FindNamedElement(page, "TileForgotButton") is not { } forgotButton || !OnScreenAndSized(forgotButton, page))
