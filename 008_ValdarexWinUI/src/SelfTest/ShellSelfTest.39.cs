@@ -26,9 +26,11 @@ public static partial class ShellSelfTest
 
         Sale NewSale(decimal total)
         {
-            var sale = new Sale(currencyId) { OrganizationId = session.OrganizationId };
-            sale.ApplyTotals(subtotal: total, taxAmount: 0m);
-            return sale;
+            return new Sale
+            {
+                OrganizationId = session.OrganizationId, CurrencyId = currencyId, AppliedExchangeRate = 1m,
+                Total = total,
+            };
         }
 
         var pending = NewSale(13m);
@@ -82,7 +84,7 @@ public static partial class ShellSelfTest
                 {
                     using var shellScope = services.CreateScope();
                     var (window, shell, navigation, page, failure) =
-                        await MountReportsAsync(services, shellScope);
+                        await MountReportsAsync(services, shellScope, regenerate: false);
                     try
                     {
                         if (failure is not null) return failure;
@@ -91,7 +93,7 @@ public static partial class ShellSelfTest
                         {
                             return "the cashier's list never held both sales";
                         }
-                        if (vm.HasShiftHistory)
+                        if (vm.ShowShiftHistory)
                         {
                             return "a cashier was shown past cash shifts";
                         }
@@ -151,7 +153,7 @@ public static partial class ShellSelfTest
                 var (delivered, pending) = await WriteCashierSalesAsync(services, shiftId, currencyId);
                 using var shellScope = services.CreateScope();
                 var (window, shell, navigation, page, failure) =
-                    await MountReportsAsync(services, shellScope);
+                    await MountReportsAsync(services, shellScope, regenerate: false);
                 try
                 {
                     if (failure is not null) return failure;
@@ -222,7 +224,7 @@ public static partial class ShellSelfTest
         {
             using var shellScope = services.CreateScope();
             var (window, shell, navigation, page, failure) =
-                await MountReportsAsync(services, shellScope);
+                await MountReportsAsync(services, shellScope, regenerate: false);
             try
             {
                 if (failure is not null) return failure;
@@ -383,7 +385,7 @@ public static partial class ShellSelfTest
     private static async Task<string?> SalesPageScrollsOnLaptopsAsync(IServiceProvider services)
     {
         using var shellScope = services.CreateScope();
-        var (window, shell, navigation, page, failure) = await MountReportsAsync(services, shellScope);
+        var (window, shell, navigation, page, failure) = await MountReportsAsync(services, shellScope, regenerate: false);
         try
         {
             if (failure is not null) return failure;
@@ -393,26 +395,29 @@ public static partial class ShellSelfTest
                 await Task.Delay(400); // the shell re-measures asynchronously after a move
                 page.UpdateLayout();
 
-                var scroller = page.PageScroller;
+                // The page's own named parts, reached the way the checks above reach NoShiftState.
+                var scroller = (ScrollViewer)page.FindName("PageScroller");
+                var pageGrid = (FrameworkElement)page.FindName("PageGrid");
+                var shiftsTable = (FrameworkElement)page.FindName("ShiftsTable");
                 if (scroller.ActualHeight <= 0)
                 {
                     return $"{width}x{height}: the page scroller has no height";
                 }
-                if (page.PageGrid.ActualHeight + 0.5 < scroller.ActualHeight)
+                if (pageGrid.ActualHeight + 0.5 < scroller.ActualHeight)
                 {
-                    return $"{width}x{height}: the page grid ({page.PageGrid.ActualHeight:0}) is " +
+                    return $"{width}x{height}: the page grid ({pageGrid.ActualHeight:0}) is " +
                         $"shorter than the window ({scroller.ActualHeight:0})";
                 }
-                await ShotAsync(window, $"sales-{width}x{height}-top");
+                await SaveShotAsync((FrameworkElement)window.Content, $"sales-{width}x{height}-top");
 
                 // The last thing on the page — reached by scrolling.
                 scroller.ChangeView(null, scroller.ScrollableHeight, null, disableAnimation: true);
                 await Task.Delay(300);
-                await ShotAsync(window, $"sales-{width}x{height}-bottom");
+                await SaveShotAsync((FrameworkElement)window.Content, $"sales-{width}x{height}-bottom");
 
-                var shiftsBottom = page.ShiftsTable
+                var shiftsBottom = shiftsTable
                     .TransformToVisual(scroller)
-                    .TransformPoint(new Windows.Foundation.Point(0, page.ShiftsTable.ActualHeight)).Y;
+                    .TransformPoint(new Windows.Foundation.Point(0, shiftsTable.ActualHeight)).Y;
                 if (shiftsBottom > scroller.ActualHeight + 2)
                 {
                     return $"{width}x{height}: after scrolling to the end the shift table still ends " +
@@ -436,7 +441,7 @@ public static partial class ShellSelfTest
             // overflow and nothing to scroll.
             ResizeClient(window, page, 700, 720);
             await Task.Delay(400);
-            await ShotAsync(window, "settings-700-start");
+            await SaveShotAsync((FrameworkElement)window.Content, "settings-700-start");
             if (!strip.Overflows)
             {
                 return "at 700px wide the Ajustes tabs fit, so the overflow case is not exercised";
@@ -461,7 +466,7 @@ public static partial class ShellSelfTest
                     .GetPattern(PatternInterface.Invoke)).Invoke();
                 await Task.Delay(200);
             }
-            await ShotAsync(window, "settings-700-end");
+            await SaveShotAsync((FrameworkElement)window.Content, "settings-700-end");
             if (strip.HasMoreAfter)
             {
                 return "scrolling right never reached the end of the tabs";
@@ -484,7 +489,7 @@ public static partial class ShellSelfTest
                 await Task.Delay(400); // the shell re-measures asynchronously after a move
                 strip.ScrollBy(100000);
                 await Task.Delay(250);
-                await ShotAsync(window, $"settings-{width}x{height}");
+                await SaveShotAsync((FrameworkElement)window.Content, $"settings-{width}x{height}");
 
                 var lastRight = last.TransformToVisual(strip)
                     .TransformPoint(new Windows.Foundation.Point(last.ActualWidth, 0)).X;
