@@ -681,13 +681,13 @@ public static partial class ShellSelfTest
                     return "navigating to PurchasesViewModel did not produce a PurchasesPage";
                 }
 
-                if (!await WaitUntilAsync(() => page.ViewModel.Status == SaleStatus.Todos))
+                if (!await WaitUntilAsync(() => !page.ViewModel.IsLoading))
                 {
                     return "PurchasesViewModel never settled";
                 }
 
-                if (!await WaitUntilAsync(() => page.ViewModel.PackageItems
-                    .Any(item => item.Id == first.Id) && page.ViewModel.PackageItems
+                if (!await WaitUntilAsync(() => page.ViewModel.Packages
+                    .Any(item => item.Id == first.Id) && page.ViewModel.Packages
                     .Any(item => item.Id == second.Id)))
                 {
                     return "the two temp packages never showed up on the Compras list";
