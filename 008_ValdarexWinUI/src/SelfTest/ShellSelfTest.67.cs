@@ -52,7 +52,7 @@ public static partial class ShellSelfTest
             // window and clears the cart.
             if (error != null) return error;
             var row = checkout.Composer.AddLine(PaymentLineMethod.Cash);
-            var currency = row?.CurrencyOptions.FirstOrDefault(c => !c.IsBase);
+            var currency = row?.CurrencyOptions.FirstOrDefault(c => c.Code != checkout.Composer.BaseCurrencyCode);
             if (row == null || currency == null)
                 return "the checkout has no foreign currency to revalue";
             row.SelectedCurrency = currency;
