@@ -7,7 +7,8 @@ using Microsoft.UI.Xaml.Media;
 namespace Valdarex.WinUI.Controls;
 
 /// <summary>
-/// A tab of a settings-style strip: a plain button that shows whether it is the active tab.
+/// A tab of a settings-style strip: a plain button that shows whether it is the active tab and,
+/// when its section has gaps, how many.
 /// </summary>
 public sealed class SettingsTabButton : Button
 {
@@ -34,7 +35,27 @@ public sealed class SettingsTabButton : Button
     }
 
     public static readonly DependencyProperty LabelProperty =
-        DependencyProperty.Register(nameof(Label), typeof(string), typeof(SettingsTabButton), new PropertyMetadata(string.Empty, (d, e) => ((SettingsTabButton)d).Content = e.NewValue));
+        DependencyProperty.Register(nameof(Label), typeof(string), typeof(SettingsTabButton), new PropertyMetadata(string.Empty, (d, _) => ((SettingsTabButton)d).ApplyContent()));
+
+    /// <summary>How many gaps the tab's section has; above zero it shows as a badge beside the label.</summary>
+    public int Badge
+    {
+        get => (int)GetValue(BadgeProperty);
+        set => SetValue(BadgeProperty, value);
+    }
+
+    public static readonly DependencyProperty BadgeProperty =
+        DependencyProperty.Register(nameof(Badge), typeof(int), typeof(SettingsTabButton), new PropertyMetadata(0, (d, _) => ((SettingsTabButton)d).ApplyContent()));
+
+    /// <summary>Something the section needs is missing: the badge shows red.</summary>
+    public bool BadgeIsMissing
+    {
+        get => (bool)GetValue(BadgeIsMissingProperty);
+        set => SetValue(BadgeIsMissingProperty, value);
+    }
+
+    public static readonly DependencyProperty BadgeIsMissingProperty =
+        DependencyProperty.Register(nameof(BadgeIsMissing), typeof(bool), typeof(SettingsTabButton), new PropertyMetadata(false, (d, _) => ((SettingsTabButton)d).ApplyContent()));
 
     /// <summary>The id of the tab this button opens.</summary>
     public string TabId
@@ -45,6 +66,34 @@ public sealed class SettingsTabButton : Button
 
     public static readonly DependencyProperty TabIdProperty =
         DependencyProperty.Register(nameof(TabId), typeof(string), typeof(SettingsTabButton), new PropertyMetadata(string.Empty));
+
+    private void ApplyContent()
+    {
+        if (Badge <= 0)
+        {
+            Content = Label;
+            return;
+        }
+
+        var resources = Application.Current.Resources;
+        var badge = new Border
+        {
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(6, 0, 6, 0),
+            VerticalAlignment = VerticalAlignment.Center,
+            Background = (Brush)resources[BadgeIsMissing ? "DangerLightBrush" : "WarningLightBrush"],
+            Child = new TextBlock
+            {
+                FontSize = 11,
+                Text = Badge.ToString(System.Globalization.CultureInfo.CurrentCulture),
+                Foreground = (Brush)resources[BadgeIsMissing ? "DangerBrush" : "WarningDarkBrush"],
+            },
+        };
+        var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        content.Children.Add(new TextBlock { Text = Label, VerticalAlignment = VerticalAlignment.Center });
+        content.Children.Add(badge);
+        Content = content;
+    }
 
     private void ApplyActive()
     {
