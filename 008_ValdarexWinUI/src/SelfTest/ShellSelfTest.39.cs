@@ -84,7 +84,7 @@ public static partial class ShellSelfTest
                 {
                     using var shellScope = services.CreateScope();
                     var (window, shell, navigation, page, failure) =
-                        await MountReportsAsync(services, shellScope, regenerate: false);
+                        await MountReportsAsync(services, shellScope);
                     try
                     {
                         if (failure is not null) return failure;
@@ -153,7 +153,7 @@ public static partial class ShellSelfTest
                 var (delivered, pending) = await WriteCashierSalesAsync(services, shiftId, currencyId);
                 using var shellScope = services.CreateScope();
                 var (window, shell, navigation, page, failure) =
-                    await MountReportsAsync(services, shellScope, regenerate: false);
+                    await MountReportsAsync(services, shellScope);
                 try
                 {
                     if (failure is not null) return failure;
@@ -224,7 +224,7 @@ public static partial class ShellSelfTest
         {
             using var shellScope = services.CreateScope();
             var (window, shell, navigation, page, failure) =
-                await MountReportsAsync(services, shellScope, regenerate: false);
+                await MountReportsAsync(services, shellScope);
             try
             {
                 if (failure is not null) return failure;
@@ -385,7 +385,7 @@ public static partial class ShellSelfTest
     private static async Task<string?> SalesPageScrollsOnLaptopsAsync(IServiceProvider services)
     {
         using var shellScope = services.CreateScope();
-        var (window, shell, navigation, page, failure) = await MountReportsAsync(services, shellScope, regenerate: false);
+        var (window, shell, navigation, page, failure) = await MountReportsAsync(services, shellScope);
         try
         {
             if (failure is not null) return failure;
@@ -395,17 +395,14 @@ public static partial class ShellSelfTest
                 await Task.Delay(400); // the shell re-measures asynchronously after a move
                 page.UpdateLayout();
 
-                // The page's own named parts, reached the way the checks above reach NoShiftState.
-                var scroller = (ScrollViewer)page.FindName("PageScroller");
-                var pageGrid = (FrameworkElement)page.FindName("PageGrid");
-                var shiftsTable = (FrameworkElement)page.FindName("ShiftsTable");
+                var scroller = page.PageScroller;
                 if (scroller.ActualHeight <= 0)
                 {
                     return $"{width}x{height}: the page scroller has no height";
                 }
-                if (pageGrid.ActualHeight + 0.5 < scroller.ActualHeight)
+                if (page.PageGrid.ActualHeight + 0.5 < scroller.ActualHeight)
                 {
-                    return $"{width}x{height}: the page grid ({pageGrid.ActualHeight:0}) is " +
+                    return $"{width}x{height}: the page grid ({page.PageGrid.ActualHeight:0}) is " +
                         $"shorter than the window ({scroller.ActualHeight:0})";
                 }
                 await SaveShotAsync((FrameworkElement)window.Content, $"sales-{width}x{height}-top");
@@ -415,9 +412,9 @@ public static partial class ShellSelfTest
                 await Task.Delay(300);
                 await SaveShotAsync((FrameworkElement)window.Content, $"sales-{width}x{height}-bottom");
 
-                var shiftsBottom = shiftsTable
+                var shiftsBottom = page.ShiftsTable
                     .TransformToVisual(scroller)
-                    .TransformPoint(new Windows.Foundation.Point(0, shiftsTable.ActualHeight)).Y;
+                    .TransformPoint(new Windows.Foundation.Point(0, page.ShiftsTable.ActualHeight)).Y;
                 if (shiftsBottom > scroller.ActualHeight + 2)
                 {
                     return $"{width}x{height}: after scrolling to the end the shift table still ends " +
