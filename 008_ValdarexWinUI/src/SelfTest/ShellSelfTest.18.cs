@@ -5,6 +5,7 @@ using Valdarex.Purchasing.Abstractions;
 using Valdarex.Purchasing.Entities;
 using Valdarex.POS.Abstractions;
 using Valdarex.POS.Entities;
+using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Shell;
 using Valdarex.Ui.Core.Views;
@@ -145,11 +146,11 @@ public static partial class ShellSelfTest
     }
 
     /// <summary>
-    /// Dashboard's <c>SalesTrend</c> week chart, mounted on a real Admin shell.
+    /// Dashboard's week chart (<c>AdminWeekChart</c>), mounted on a real Admin shell.
     /// <para>
-    /// Every bar carries an accessible name with its date and amount in Bs, the
-    /// earnings tile and the ledger read Bs, and the chart counts exactly the
-    /// sales the cash movements total for the week.
+    /// It draws one bar per day of the week, Monday first, labelled with its day and
+    /// today marked once, and the week totals exactly what the confirmed payments
+    /// keep in the base currency for the same week.
     /// </para>
     /// </summary>
     private static async Task<string?> DashboardWeekChartAsync(IServiceProvider services)
@@ -163,81 +164,46 @@ public static partial class ShellSelfTest
             {
                 if (mounted is not null) { return mounted; }
 
-                var chart = (SalesTrendBarChart)page!.FindName("SalesTrend");
-                if (!await WaitUntilAsync(() => chart.Entries.Count > 0))
+                var vm = page!.ViewModel!;
+                var chart = (WeekSalesChart)page.FindName("AdminWeekChart");
+                if (!await WaitUntilAsync(() => vm.WeekBars.Count > 0))
                 {
                     return "the week chart never drew a bar";
                 }
-
-                foreach (var bar in FindAllDescendants<Button>(chart)
-                    .Where(b => b.FindName("Rail") is Border rail
-                        && Math.Abs(rail.MinHeight - 8) < 0.01))
+                if (vm.WeekBars.Count != 7 || vm.WeekBars.Count(b => b.IsToday) != 1)
                 {
-                    var name = AutomationProperties.GetName(bar);
-                    if (string.IsNullOrWhiteSpace(name))
-                    {
-                        return "a week bar's accessible name is empty";
-                    }
-
-                    // Whole currency units in Bs, without decimals.
-                    var noDecimals = new DecimalFormatter
-                    {
-                        IntegerDigits = 1,
-                        FractionDigits = 0,
-                    };
-
-                    // collapse the double space the date format can leave.
-                    var expectedName = $"{((DateTimeOffset)bar.Tag).ToString("ddd, d 'de' MMM", Culture).Replace("  ", " ")} - " +
-                        noDecimals.Format(SalesTrendBarChart.ToUnits(((WeekDayBar)bar.DataContext).Amount)) + " Bs";
-                    if (name != expectedName)
-                    {
-                        return $"a week bar is named '{name}' where its data reads '{expectedName}'";
-                    }
+                    return $"the week chart holds {vm.WeekBars.Count} day(s), {vm.WeekBars.Count(b => b.IsToday)} of them marked today";
                 }
 
-                // The earnings tile reads Bs.
-                _ = (FilterPanel)page.FindName("SalesTrendFilters");
-                var bsTile = FindAllDescendants<DashboardTileButton>(page).Single(t =>
-                    t.Metric?.ValueText?.StartsWith('0') == true);
-                if (bsTile.Metric!.ValueText?.EndsWith(" Bs") != true)
+                // One drawn bar per day, labelled with the day its data holds, Monday first.
+                var labels = DashboardViewModel.WeekDayLabels(System.Globalization.CultureInfo.CurrentCulture);
+                List<string> Drawn() => FindAllDescendants<TextBlock>(chart).Select(t => t.Text).ToList();
+                if (!await WaitUntilAsync(() => Drawn().SequenceEqual(vm.WeekBars.Select(b => b.Day))))
                 {
-                    return $"the earnings tile reads '{bsTile.Metric.ValueText}', not in Bs with decimals";
+                    return $"the chart draws the days '{string.Join(", ", Drawn())}' where its data holds '{string.Join(", ", vm.WeekBars.Select(b => b.Day))}'";
+                }
+                if (labels.Length != 7 || labels.Any(l => l.Length == 0 || l.IndexOfAny(['$', '.']) >= 0))
+                {
+                    return $"the week's day labels read '{string.Join(", ", labels)}'";
                 }
 
-                var track = (Border)page.FindName("SalesTrendTrack");
-                foreach (var dayLabel in FindAllDescendants<TextBlock>(chart))
-                {
-                    if (dayLabel.Text.IndexOfAny(['$', '.']) >= 0)
-                    {
-                        return $"the 8 DIP column labels a day '{dayLabel.Text}' - left in USD, or split into cents";
-                    }
-                }
-
-                // the seeded sample sale's notes name "Mayorista".
-                var pending = FindAllDescendants<TextBlock>(track)
-                    .FirstOrDefault(t => t.Text?.Contains("Mayorista") == true);
-                if (pending is null)
-                {
-                    return "the ledger carries no sample sale";
-                }
-
-                if (!pending.Text!.Contains('.') || pending.Text.IndexOfAny(['$']) >= 0)
-                {
-                    return $"the ledger reads '{pending.Text}', not Bs with the two es-VE decimal places";
-                }
-
-                // The chart's sales must be exactly the ones the cash movements
-                // total for the same week.
-                var today = ((ChartDay)chart.Entries[^1]).Date;
-                var weekStart = today.Date.AddDays(-(chart.Entries.Count - 1));
+                // The chart's week must total exactly what the confirmed payments keep
+                // for the same week, in the base currency.
+                var today = LocalDay.Today;
+                var weekStart = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
+                var (from, to) = LocalDay.RangeUtc(weekStart, weekStart.AddDays(6));
                 using var scope = services.CreateScope();
                 var session = scope.ServiceProvider.GetRequiredService<ISessionService>();
-                var box = await scope.ServiceProvider.GetRequiredService<Valdarex.POS.Abstractions.ICashMovementRepository>()
-                    .TotaledMovementIdsAsync(session.OrganizationId,
-                        weekStart, weekStart.AddDays(chart.Entries.Count));
-                if (box.Count != chart.SaleIds.Count || chart.SaleIds.Except(box).Any())
+                var currencies = await scope.ServiceProvider.GetRequiredService<ICurrencyRepository>()
+                    .GetAllAsync(session.OrganizationId, true);
+                var baseId = currencies.FirstOrDefault(c => c.IsBase)?.Id;
+                var payments = Valdarex.POS.SaleReporting.Confirmed(await scope.ServiceProvider
+                    .GetRequiredService<ISaleRepository>().GetPaymentsByDateRangeAsync(session.OrganizationId, from, to));
+                var kept = payments.Where(p => baseId is null || p.CurrencyId == baseId)
+                    .Sum(p => Valdarex.POS.SaleReporting.Kept(p, baseId));
+                if (kept != vm.WeekBars.Sum(b => b.Sales))
                 {
-                    return $"the chart counts {chart.SaleIds.Count} sales where the box totals {box.Count}";
+                    return $"the chart totals {vm.WeekBars.Sum(b => b.Sales)} for the week where the payments keep {kept}";
                 }
 
                 return null;
@@ -297,24 +263,6 @@ public static partial class ShellSelfTest
                 {
                     if (mounted is not null) { return mounted; }
 
-                    // ── the body: the seeded name, at most five, the rest as a tail.
-                    if (seededName is not null)
-                    {
-                        var body = FindDescendants<TextBlock>(page!)
-                            .Select(t => t.Text?.Trim())
-                            .FirstOrDefault(t => t is not null && !t.StartsWith('0')
-                                && LowStockNamesEnumerate(t));
-                        if (body is null)
-                        {
-                            return "the low-stock card never rendered a body";
-                        }
-                        if (body.Length > AppConstants.MaxLowStockNamesShown
-                            && !body.Contains(Localized(AppConstants.KeyMoreLowStockItems), StringComparison.Ordinal))
-                        {
-                            return $"the card body shows more than five with no tail: '{body}'";
-                        }
-                    }
-
                     if (seededName is null)
                     {
                         // no product holds stock: nothing was changed, so there is
@@ -322,46 +270,33 @@ public static partial class ShellSelfTest
                         return null;
                     }
 
-                    var card = FindDescendants<DashboardAccordionRow>(page!)
-                        .FirstOrDefault(c => c.DataContext is DashboardAlertGroupViewModel g
-                            && g.Key == DashboardAlertKeys.LowStock);
-                    var detail = card?.DetailContent as InventoryAlertDetailList;
-                    if (detail is null || detail.Rows.Count == 0)
+                    // ── the card lists at most five; the count and the link's tail say how many there are.
+                    var vm = page!.ViewModel!;
+                    var card = (LowStockCard)page.FindName("AdminLowStock");
+                    if (!await WaitLongAsync(() => !vm.IsLoading
+                        && int.TryParse(vm.LowStockText, out var counted) && counted > 0))
                     {
                         return "the min-stock change never reached the low-stock card";
                     }
-
-                    var summary = DashboardState.Current.Alerts
-                        .First(a => a.Key == DashboardAlertKeys.LowStock);
-                    if (summary.Count <= AppConstants.MaxLowStockNamesShown)
+                    var count = int.Parse(vm.LowStockText, System.Globalization.CultureInfo.CurrentCulture);
+                    if (vm.LowStockItems.Count > 5 || vm.LowStockItems.Count > count)
                     {
-                        return $"the card counted {summary.Count}: widen the stock push, the tail checks have no tail";
+                        return $"the card lists {vm.LowStockItems.Count} products for {count} alerts, more than five or more than counted";
                     }
-                    if (!summary.Subtitle!.Contains(seededName, StringComparison.Ordinal)
-                        || !summary.Subtitle.Contains(Localized(AppConstants.KeyMoreLowStockItems), StringComparison.Ordinal))
+                    if (count > vm.LowStockItems.Count && !card.LinkText.Contains(vm.LowStockText, StringComparison.Ordinal))
                     {
-                        return $"the loaded summary does not name '{seededName}' with a tail: '{summary.Subtitle}'";
+                        return $"the card counts {count} but lists {vm.LowStockItems.Count} and its link '{card.LinkText}' gives no tail";
                     }
 
-                    // the row is bound to the PRODUCT: it is the seeded one.
-                    var row = detail.Rows.FirstOrDefault(r =>
-                        ((OpenPurchaseReceiptRow)r.DataContext).Name == seededName);
-                    if (row is null)
+                    // the seeded product is named unless five others already fill the card.
+                    var listed = vm.LowStockItems.Any(r => r.Name == seededName);
+                    if (!listed && vm.LowStockItems.Count < 5)
                     {
-                        return $"the card does not list '{seededName}' first";
+                        return $"the card does not list '{seededName}', whose stock is under its minimum";
                     }
-
-                    // RTL aside, the pill button is the row's last child.
-                    var action = (Button)VisualTreeHelper.GetChild(row, VisualTreeHelper.GetChildrenCount(row) - 1);
-                    if (action.MinHeight < AppConstants.MinTouchTarget - 0.01)
+                    if (listed && !await WaitUntilAsync(() => FindAllDescendants<TextBlock>(card).Any(t => t.Text == seededName)))
                     {
-                        return $"the row's action is {action.MinHeight} tall, under {AppConstants.MinTouchTarget}";
-                    }
-                    if (action.HorizontalAlignment != HorizontalAlignment.Right
-                        || action.Margin.Left < AppConstants.ControlHorizontalPadding - 0.01
-                        || action.Margin.Right < AppConstants.ControlHorizontalPadding - 0.01)
-                    {
-                        return "the row's action is not the right-aligned pill button";
+                        return $"the card's ViewModel lists '{seededName}' but the card never drew it";
                     }
 
                     return null;
@@ -395,14 +330,14 @@ public static partial class ShellSelfTest
     {
         var vector = new[]
         {
-            ("AdminQaNewSale", "pos", "Nueva venta"),
-            ("AdminQaNewPackage", "purchases", "Nuevo paquete"),
-            ("AdminQaStockEntry", "products", "Entrada de stock"),
+            ("AdminQaNewSale", typeof(Valdarex.Ui.Core.Views.POS.PosViewModel), "Nueva venta"),
+            ("AdminQaNewPackage", typeof(PurchasesViewModel), "Nuevo paquete"),
+            ("AdminQaStockEntry", typeof(Valdarex.Ui.Core.Views.Products.ProductCatalogViewModel), "Entrada de stock"),
         };
 
         for (var i = 0; i < vector.Length; i++)
         {
-            var (button, section, name) = vector[i];
+            var (button, destination, name) = vector[i];
             var failure = await WithPermissionsAsync(services, AdminKeys, async () =>
             {
                 using var shellScope = services.CreateScope();
@@ -413,45 +348,24 @@ public static partial class ShellSelfTest
                     if (mounted is not null) { return mounted; }
 
                     var target = (Button)page!.FindName(button);
-
-                    var shifts = (ShiftAlertsTracker)page.FindName("ShiftAlerts");
-                    await ResetDetailsAsync(shifts);
-                    await DispatchAsync(() => target.Command.Execute(null));
-                    if (!await WaitUntilAsync(() => FindAllDescendants<QuickActionTile>(shifts)
-                        .Any(t => (string?)t.Label == name)))
+                    if (target.Command is not { } command || !command.CanExecute(null))
                     {
-                        return $"\"{name}\" never opened on the Turno card";
+                        return $"\"{name}\" cannot run for an administrator";
                     }
+                    command.Execute(null);
+                    if (!await WaitUntilAsync(() => destination.IsInstanceOfType(shell.CurrentViewModel)))
+                    {
+                        return $"\"{name}\" left the shell on {shell.CurrentViewModel?.GetType().Name ?? "nothing"}, not {destination.Name}";
+                    }
+
+                    // Destinations are direct, on the same shell: no drawer is left open.
                     if (shell.DrawerStack.Count != 0)
                     {
-                        return $"\"{name}\" opened a drawer through the rail where it should TRANSITION";
+                        return $"\"{name}\" opened a drawer where it should navigate";
                     }
-
-                    var run = new List<string>();
-                    if (!navigation.CurrentRoutePath.StartsWith($"/{section}", StringComparison.OrdinalIgnoreCase))
+                    if (!ReferenceEquals(window.Content.XamlRoot, page.XamlRoot) && page.XamlRoot is not null)
                     {
-                        return $"\"{name}\" left the Admin surface and ended on {navigation.CurrentRoutePath}";
-                    }
-                    navigation.RecordPage(section);
-                    run.Add(section);
-                    if (CurrentShell() is null)
-                    {
-                        return $"\"{name}\" replaced the SHELL - no second MainWindow is legal";
-                    }
-
-                    // Destinations are direct: no drawer is left open, and no drawer
-                    // content carries a destination button.
-                    if (shell.DrawerStack.Count != 0)
-                    {
-                        return "the destination replaced the tile's drawer";
-                    }
-
-                    var drilled = await EverySubContentAsync(shell, drawer =>
-                        FindAllDescendants<Button>(drawer.Content!).Any(b =>
-                            ((Button)b).Content is string label && IsDestination(label)));
-                    if (drilled.Length != 0)
-                    {
-                        return $"a \"{run[^1]}\" action buttons live inside {drilled.Length} sub-content";
+                        return $"\"{name}\" replaced the shell window";
                     }
 
                     await CloseDrawersAsync(shell);
@@ -535,8 +449,8 @@ public static partial class ShellSelfTest
 
             var options = new[]
             {
-                new ProbeSort("name", "Name (A-Z)", false),
-                new ProbeSort("name", "Name (Z-A)", true),
+                new Valdarex.Ui.Core.Controls.SortOption("name", "Name (A-Z)", false),
+                new Valdarex.Ui.Core.Controls.SortOption("name", "Name (Z-A)", true),
             };
             var shell = new DataTableShell
             {
@@ -681,19 +595,19 @@ public static partial class ShellSelfTest
                     return "navigating to PurchasesViewModel did not produce a PurchasesPage";
                 }
 
-                if (!await WaitUntilAsync(() => page.ViewModel.Status == SaleStatus.Todos))
+                if (!await WaitUntilAsync(() => !page.ViewModel.IsLoading))
                 {
                     return "PurchasesViewModel never settled";
                 }
 
-                if (!await WaitUntilAsync(() => page.ViewModel.PackageItems
-                    .Any(item => item.Id == first.Id) && page.ViewModel.PackageItems
+                if (!await WaitUntilAsync(() => page.ViewModel.Packages
+                    .Any(item => item.Id == first.Id) && page.ViewModel.Packages
                     .Any(item => item.Id == second.Id)))
                 {
                     return "the two temp packages never showed up on the Compras list";
                 }
 
-                if (!await WaitUntilAsync(() => FindDescendants<DataGrid>(page).Count > 0))
+                if (!await WaitUntilAsync(() => FindDescendants<DataTableShell>(page).Count > 0))
                 {
                     return "the page never laid out";
                 }

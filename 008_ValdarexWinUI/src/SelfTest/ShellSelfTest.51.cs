@@ -26,6 +26,12 @@ public static partial class ShellSelfTest
 {
     private sealed partial class AvailableProductsListProbe
     {
+        public AvailableProductsPage list;
+        public ReportsPage sales;
+        public AvailableProductsViewModel vm;
+        public int everywhere;
+        public (Guid productId, string productName) eqd;
+
         internal bool ListShowsRows()
         {
             AvailableProductsViewModel? model = list.ViewModel;
@@ -54,7 +60,7 @@ public static partial class ShellSelfTest
 
         internal bool IsLoaded()
         {
-            return (vm.ScopedToOwnSales ? vm.IsShiftLoaded : vm.SelectedShiftOption != null) && !vm.IsLoading;
+            return (vm.ScopedToRegisterShift ? vm.IsShiftLoaded : vm.SelectedShiftOption != null) && !vm.IsLoading;
         }
 
         internal bool IsIdle()
@@ -334,7 +340,7 @@ public static partial class ShellSelfTest
             }
 
             ReportsViewModel vm = page.ViewModel;
-            if (!vm.ScopedToOwnSales)
+            if (!vm.ScopedToRegisterShift)
             {
                 return "the session is not scoped to its own sales - the guard would pass in a vacuum";
             }
@@ -395,19 +401,14 @@ public static partial class ShellSelfTest
                 return "the Ventas card does not show the ViewModel's count";
             }
 
-            if (vm.ToConfirmAmount != 13m || Kpi("KpiAverage") != ReportsPage.FormatMoney(13m))
+            if (vm.PendingPaymentCount != 1)
             {
-                return $"the fourth card shows \"{Kpi("KpiAverage")}\" (ToConfirmAmount {vm.ToConfirmAmount}); it should be the 13 still to confirm";
+                return $"the pending sale is not counted as still to confirm (PendingPaymentCount {vm.PendingPaymentCount})";
             }
 
-            if (((KpiCard)page.FindName("KpiAverage")).Label != Localized("Str_Sales_KpiToConfirm"))
+            if (Shown("KpiRow"))
             {
-                return "the fourth card is not labelled \"Por confirmar\"";
-            }
-
-            if (((KpiCard)page.FindName("KpiSold")).Caption.Length != 0)
-            {
-                return "the Vendido card still carries a second caption";
+                return "a cashier sees management's KPI row";
             }
 
             return null;

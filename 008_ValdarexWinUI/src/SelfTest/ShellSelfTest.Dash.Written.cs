@@ -1,0 +1,418 @@
+// Helpers and checks of the self-test that its pieces call and no piece held, written from their callers.
+using Valdarex.POS.Abstractions;
+using Valdarex.POS.Entities;
+using Valdarex.POS.Enums;
+using Valdarex.Ui.Core.Services;
+using Valdarex.Ui.Core.Views.Dashboard;
+using Valdarex.Ui.Core.Views.Shifts;
+using Valdarex.WinUI.Controls;
+using Valdarex.WinUI.Views;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Controls;
+
+namespace Valdarex.WinUI.SelfTest;
+
+public static partial class ShellSelfTest
+{
+    private static readonly string[] DashboardVariants = ["CashierVariant", "ManagerVariant", "AdminVariant"];
+
+    /// <summary>
+    /// The cards of one role's dashboard variant at the narrowest window, a laptop and a wide one:
+    /// every card is laid out inside the page, and at the narrowest width at least
+    /// <paramref name="cardsOnFirstRow"/> cards still share the first row.
+    /// </summary>
+    private static async Task<string?> DashboardReflowAsync(
+        IServiceProvider services, string[] permissions, string variant, int cardsOnFirstRow)
+    {
+        return await WithPermissionsAsync(services, permissions, async () =>
+        {
+            using var shellScope = services.CreateScope();
+            var (window, shell, navigation, page, mounted) = await MountDashboardAsync(services, shellScope);
+            try
+            {
+                if (mounted is not null) { return mounted; }
+
+                var panel = (FrameworkElement)page!.FindName(variant);
+                if (panel.Visibility != Visibility.Visible)
+                {
+                    return $"{variant} is not the variant shown for these permissions";
+                }
+
+                foreach (var width in new[] { Responsive.Breakpoints.MinimumWindowWidth, 1092d, 1366d })
+                {
+                    if (!await ResizeContentToAsync(window, width))
+                    {
+                        return $"the window never reached {width} DIP of content";
+                    }
+                    page.UpdateLayout();
+                    var cards = FindAllDescendants<KpiCard>(panel).Where(c => c.Visibility == Visibility.Visible).ToList();
+                    if (cards.Count == 0)
+                    {
+                        return $"{variant} shows no card at {width} DIP";
+                    }
+                    foreach (var card in cards)
+                    {
+                        var bounds = BoundsIn(card, page);
+                        if (card.ActualWidth <= 0 || bounds.Left < -0.5 || bounds.Right > page.ActualWidth + 0.5)
+                        {
+                            return $"{variant}'s card {CardName(card)} spans {bounds.Left:0.#}..{bounds.Right:0.#} on a {page.ActualWidth:0.#} DIP page at {width} DIP: it is cut";
+                        }
+                    }
+                    if (width == Responsive.Breakpoints.MinimumWindowWidth)
+                    {
+                        var firstTop = cards.Min(c => BoundsIn(c, page).Top);
+                        var onFirstRow = cards.Count(c => Math.Abs(BoundsIn(c, page).Top - firstTop) < 0.5);
+                        if (onFirstRow < Math.Min(cardsOnFirstRow, cards.Count))
+                        {
+                            return $"{variant} stacks its cards one per row at {width} DIP ({onFirstRow} on the first row, {cardsOnFirstRow} expected)";
+                        }
+                    }
+                }
+                return null;
+            }
+            finally
+            {
+                CloseShellWindow(window, shell, navigation);
+            }
+        });
+    }
+
+    /// <summary>
+    /// Each role's permission keys pick its own variant: the view model names it and only that
+    /// variant's panel is shown.
+    /// </summary>
+    private static async Task<string?> DashboardVariantFollowsPermissionsAsync(IServiceProvider services)
+    {
+        foreach (var (keys, variant, name) in new[]
+                 {
+                     (CashierKeys, "CashierVariant", "cashier"),
+                     (ManagerKeys, "ManagerVariant", "manager"),
+                     (AdminKeys, "AdminVariant", "admin"),
+                 })
+        {
+            var failure = await WithPermissionsAsync(services, keys, async () =>
+            {
+                using var shellScope = services.CreateScope();
+                var (window, shell, navigation, page, mounted) = await MountDashboardAsync(services, shellScope);
+                try
+                {
+                    if (mounted is not null) { return mounted; }
+                    var vm = page!.ViewModel!;
+                    if (vm.Variant != name)
+                    {
+                        return $"the {name} permission keys give the \"{vm.Variant}\" dashboard";
+                    }
+                    if (!await WaitUntilAsync(() => DashboardVariants.All(v =>
+                            (((FrameworkElement)page.FindName(v)).Visibility == Visibility.Visible) == (v == variant))))
+                    {
+                        var shown = DashboardVariants.Where(v => ((FrameworkElement)page.FindName(v)).Visibility == Visibility.Visible);
+                        return $"the {name} keys show {string.Join(", ", shown)} instead of {variant} alone";
+                    }
+                    return null;
+                }
+                finally
+                {
+                    CloseShellWindow(window, shell, navigation);
+                }
+            });
+            if (failure is not null) { return failure; }
+        }
+        return null;
+    }
+
+    /// <summary>The manager's variant paints the view model's figures and registers, and leaves off
+    /// every link it cannot open.</summary>
+    private static Task<string?> DashboardManagerPanelsAsync(IServiceProvider services) =>
+        DashboardPanelsAsync(services, ManagerKeys, "Manager");
+
+    /// <summary>The administrator's variant paints the view model's figures, registers and users, and
+    /// leaves off every link it cannot open.</summary>
+    private static Task<string?> DashboardAdminPanelsAsync(IServiceProvider services) =>
+        DashboardPanelsAsync(services, AdminKeys, "Admin");
+
+    /// <summary>
+    /// One variant's panels: the sales card shows the view model's figure, the register table draws
+    /// the registers the repository holds, a card with a link can run it, and a header or table whose
+    /// action cannot run says why.
+    /// </summary>
+    private static async Task<string?> DashboardPanelsAsync(IServiceProvider services, string[] permissions, string prefix)
+    {
+        return await WithPermissionsAsync(services, permissions, async () =>
+        {
+            using var shellScope = services.CreateScope();
+            var (window, shell, navigation, page, mounted) = await MountDashboardAsync(services, shellScope);
+            try
+            {
+                if (mounted is not null) { return mounted; }
+                var vm = page!.ViewModel!;
+                var panel = (FrameworkElement)page.FindName(prefix + "Variant");
+                if (panel.Visibility != Visibility.Visible)
+                {
+                    return $"the {prefix} variant is not shown";
+                }
+
+                var sales = (KpiCard)page.FindName(prefix + "KpiSales");
+                if (sales.Value != vm.SalesTodayText)
+                {
+                    return $"the sales card reads '{sales.Value}' where the ViewModel holds '{vm.SalesTodayText}'";
+                }
+
+                var session = services.GetRequiredService<ISessionService>();
+                int registers;
+                using (var scope = services.CreateScope())
+                {
+                    registers = (await scope.ServiceProvider.GetRequiredService<ICashRegisterRepository>()
+                        .GetAllAsync(session.OrganizationId)).Count;
+                }
+                var table = (CashRegisterTable)page.FindName(prefix + "Registers");
+                if (vm.CanSeeRegisters && !await WaitLongAsync(() => RegisterRowsMismatch(vm, table, registers).Length == 0))
+                {
+                    return RegisterRowsMismatch(vm, table, registers);
+                }
+
+                foreach (var card in FindAllDescendants<KpiCard>(panel))
+                {
+                    if (card.Command is { } command && !command.CanExecute(null))
+                    {
+                        return $"the card {CardName(card)} carries a link that cannot open";
+                    }
+                }
+                foreach (var header in FindAllDescendants<SectionHeader>(panel))
+                {
+                    if (!header.ActionEnabled && header.ActionCommand is not null && string.IsNullOrEmpty(header.ActionToolTip))
+                    {
+                        return $"the section {CardName(header)} has its action off with no reason";
+                    }
+                }
+                return null;
+            }
+            finally
+            {
+                CloseShellWindow(window, shell, navigation);
+            }
+        });
+    }
+
+    /// <summary>
+    /// With a shift open, the details button of its register row on the administrator's dashboard
+    /// opens the shift's detail drawer. The shifts open before the check are put back after it.
+    /// </summary>
+    private static async Task<string?> DashboardRegisterTableDetailAsync(IServiceProvider services)
+    {
+        var before = await CloseEveryOpenShiftAsync(services);
+        try
+        {
+            var session = services.GetRequiredService<ISessionService>();
+            using (var scope = services.CreateScope())
+            {
+                var registers = await scope.ServiceProvider.GetRequiredService<ICashRegisterRepository>()
+                    .GetAllAsync(session.OrganizationId);
+                var currencies = await scope.ServiceProvider.GetRequiredService<Valdarex.Catalog.Abstractions.ICurrencyRepository>()
+                    .GetAllAsync(session.OrganizationId);
+                if (registers.Count == 0 || currencies.Count == 0)
+                {
+                    return "the business has no register or no currency to open a shift with";
+                }
+                await scope.ServiceProvider.GetRequiredService<IShiftService>().OpenAsync(
+                    session.OrganizationId, registers[0].Id, session.UserId,
+                    new[] { new ShiftCashCount { CurrencyId = currencies[0].Id, InitialAmount = 25 } });
+            }
+
+            return await WithPermissionsAsync(services, AdminKeys, async () =>
+            {
+                using var shellScope = services.CreateScope();
+                var (window, shell, navigation, page, mounted) = await MountDashboardAsync(services, shellScope);
+                try
+                {
+                    if (mounted is not null) { return mounted; }
+                    var vm = page!.ViewModel!;
+                    var table = (CashRegisterTable)page.FindName("AdminRegisters");
+                    Button? Details() => FindAllDescendants<Button>(table).FirstOrDefault(b =>
+                        AutomationProperties.GetAutomationId(b) == "CashRegisterTable.Details"
+                        && b.Tag is RegisterRow { IsOpen: true } && IsShown(b, table));
+                    if (!await WaitLongAsync(() => vm.Registers.Any(r => r.IsOpen) && Details() is not null))
+                    {
+                        return "the open register's row offers no details button";
+                    }
+                    Press(Details()!);
+                    if (!await WaitLongAsync(() => shell.DrawerStack.Any(d => d.ViewModel is ShiftDetailsDialogViewModel)))
+                    {
+                        return "the register row's details button opened no shift detail";
+                    }
+                    return null;
+                }
+                finally
+                {
+                    await CloseDrawersAsync(shell);
+                    CloseShellWindow(window, shell, navigation);
+                }
+            });
+        }
+        finally
+        {
+            await RestoreShiftsAsync(services, before);
+        }
+    }
+
+    /// <summary>The admin register table on a laptop-wide window: the card stands on its own and
+    /// none of its rows is cut.</summary>
+    private static Task<string?> DashboardRegistersAloneAsync(IServiceProvider services) =>
+        WithPermissionsAsync(services, AdminKeys, () => CheckAdminRegisterRowsAt1092Async(services));
+
+    /// <summary>At a comfortable width the table is not compact and the open row keeps its close and
+    /// details buttons on their own column.</summary>
+    private static async Task<string?> RegisterTableComfortableAsync()
+    {
+        var (rig, unavailable) = await MountRegisterTableAsync(width: 800);
+        if (rig is null)
+        {
+            return unavailable;
+        }
+        try
+        {
+            if (rig.Table.IsCompact)
+            {
+                return $"the table is compact at {rig.Table.ActualWidth:0.#} DIP";
+            }
+            var row = RowOf(rig.Table, rig.Open)!;
+            if (!Shows(row, "CashRegisterTable.CloseShift") || !Shows(row, "CashRegisterTable.Details"))
+            {
+                return "at a comfortable width the open row lost its close or details button";
+            }
+            return RowGeometry(row, rig.Table);
+        }
+        finally
+        {
+            rig.Window.Close();
+        }
+    }
+
+    /// <summary>At 470 DIP the table is compact: the open row's details button folds into the
+    /// "..." menu, the close button stays, and nothing sticks out of the row.</summary>
+    private static async Task<string?> RegisterTableNarrowAsync()
+    {
+        var (rig, unavailable) = await MountRegisterTableAsync(width: 470);
+        if (rig is null)
+        {
+            return unavailable;
+        }
+        try
+        {
+            if (!rig.Table.IsCompact)
+            {
+                return "at 470 DIP the table is not compact";
+            }
+            var row = RowOf(rig.Table, rig.Open)!;
+            if (Shows(row, "CashRegisterTable.Details"))
+            {
+                return "at 470 DIP the open row still shows its own details button";
+            }
+            if (!Shows(row, "CashRegisterTable.Overflow"))
+            {
+                return "at 470 DIP the open row has no \"...\" menu for its details";
+            }
+            if (!Shows(row, "CashRegisterTable.CloseShift"))
+            {
+                return "at 470 DIP the open row lost its close button";
+            }
+            return RowGeometry(row, rig.Table);
+        }
+        finally
+        {
+            rig.Window.Close();
+        }
+    }
+
+    /// <summary>
+    /// The cashier's dashboard closes the shift it opened: the close button opens the counting
+    /// drawer, the confirmed count closes the shift in the database with that count, and the
+    /// dashboard then reports no shift. The shifts open before the check are put back after it.
+    /// </summary>
+    private static async Task<string?> DashboardClosesTheShiftAsync(IServiceProvider services)
+    {
+        RestoreSessionIfNeeded(services);
+        var session = services.GetRequiredService<ISessionService>();
+        if (!session.IsAuthenticated)
+        {
+            return "no restorable session";
+        }
+
+        var before = await CloseEveryOpenShiftAsync(services);
+        using var shellScope = services.CreateScope();
+        var (window, shell, navigation, page, refusal) = await MountDashboardAsync(services, shellScope);
+        try
+        {
+            if (refusal is not null) { return refusal; }
+            var vm = page!.ViewModel!;
+
+            // Opened through the dashboard itself, so the shift is the one this computer closes.
+            ((Button)page.FindName("OpenShiftButton")).Command.Execute(null);
+            if (!await WaitLongAsync(() => shell.DrawerStack.Any(d => d.ViewModel is OpenShiftDialogViewModel)
+                    || vm.ShiftErrorMessage.Length > 0))
+            {
+                return "pressing Abrir turno opened no drawer";
+            }
+            if (vm.ShiftErrorMessage.Length > 0)
+            {
+                return $"Abrir turno failed: \"{vm.ShiftErrorMessage}\"";
+            }
+            var opening = (OpenShiftDialogViewModel)shell.DrawerStack.First(d => d.ViewModel is OpenShiftDialogViewModel).ViewModel!;
+            if (opening.AsksForRegister)
+            {
+                opening.SelectedRegister = opening.Registers[0];
+            }
+            opening.Amounts[0].Amount = 40m;
+            opening.ConfirmCommand.Execute(null);
+            if (!await WaitLongAsync(() => vm.HasActiveShift))
+            {
+                return $"the shift never opened (error: \"{vm.ShiftErrorMessage}\")";
+            }
+
+            var close = CloseShiftButtonOf(page);
+            if (close.Visibility != Visibility.Visible || close.Command is null || !close.Command.CanExecute(null))
+            {
+                return "with a shift open the close button is not offered";
+            }
+            close.Command.Execute(null);
+            if (!await WaitLongAsync(() => shell.DrawerStack.Any(d => d.ViewModel is CloseShiftDialogViewModel)))
+            {
+                return "pressing Cerrar turno opened no counting drawer";
+            }
+            var closing = (CloseShiftDialogViewModel)shell.DrawerStack.First(d => d.ViewModel is CloseShiftDialogViewModel).ViewModel!;
+            if (closing.Rows.Count == 0)
+            {
+                return "the closing drawer offers no currency to count";
+            }
+            var counted = closing.Rows[0].CurrencyId;
+            closing.Rows[0].ActualAmount = 55m;
+            closing.ConfirmCommand.Execute(null);
+            if (!await WaitLongAsync(() => !vm.HasActiveShift))
+            {
+                return $"after the final count the dashboard still reports a shift (error: \"{vm.ShiftErrorMessage}\")";
+            }
+
+            using var scope = services.CreateScope();
+            var shifts = scope.ServiceProvider.GetRequiredService<IShiftRepository>();
+            if ((await shifts.GetAllAsync(session.OrganizationId, ShiftStatus.Open)).Count != 0)
+            {
+                return "a shift is still open in the database after closing it";
+            }
+            var closed = (await shifts.GetAllAsync(session.OrganizationId, ShiftStatus.Closed))
+                .OrderByDescending(s => s.ClosedAt).FirstOrDefault();
+            var final = closed?.CashCounts.FirstOrDefault(c => c.CurrencyId == counted);
+            if (final?.ActualAmount != 55m)
+            {
+                return $"the closed shift keeps {final?.ActualAmount?.ToString() ?? "no"} final count, not the 55 counted";
+            }
+            return null;
+        }
+        finally
+        {
+            await CloseDrawersAsync(shell);
+            CloseShellWindow(window, shell, navigation);
+            await RestoreShiftsAsync(services, before);
+        }
+    }
+}
