@@ -193,7 +193,7 @@ public static partial class ShellSelfTest
         await checkAsync("responsive.dashboard-admin-cards-reflow-without-cutting-anything",
             () => DashboardReflowAsync(services, AdminKeys, "AdminVariant", 3));
         await checkAsync("responsive.dashboard-admin-registers-card-goes-alone-when-narrow",
-            () => DashboardRegistersAloneAsync(services));
+            () => WithPermissionsAsync(services, AdminKeys, () => CheckAdminRegisterRowsAt1092Async(services)));
     }
 
     /// <summary>
