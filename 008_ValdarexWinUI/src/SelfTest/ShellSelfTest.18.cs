@@ -220,9 +220,9 @@ public static partial class ShellSelfTest
     /// Admin shell.
     /// <para>
     /// One product that holds stock gets its min stock raised above it; the card
-    /// must then name it, show a tail when it counts more than it lists, and give
-    /// its row a right-aligned pill button of touch-target height. The min stock
-    /// is restored afterwards.
+    /// must then name it (unless five others already fill it), list at most five,
+    /// and give a tail with the count in its link when it counts more than it
+    /// lists. The min stock is restored afterwards.
     /// </para>
     /// </summary>
     private static async Task<string?> DashboardLowStockCardAsync(IServiceProvider services)
@@ -363,9 +363,10 @@ public static partial class ShellSelfTest
                     {
                         return $"\"{name}\" opened a drawer where it should navigate";
                     }
-                    if (!ReferenceEquals(window.Content.XamlRoot, page.XamlRoot) && page.XamlRoot is not null)
+                    if (!await WaitUntilAsync(() => FindAllDescendants<Page>(window.Content)
+                            .Any(p => destination.IsInstanceOfType(p.DataContext))))
                     {
-                        return $"\"{name}\" replaced the shell window";
+                        return $"\"{name}\" did not show its page inside the same shell window";
                     }
 
                     await CloseDrawersAsync(shell);
