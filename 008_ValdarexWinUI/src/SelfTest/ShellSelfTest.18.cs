@@ -61,8 +61,7 @@ public static partial class ShellSelfTest
                     var table = (CashRegisterTable)page.FindName("AdminRegisters");
 
                     if (!await WaitLongAsync(() => vm.Registers.Count > 0
-                        && FindAllDescendants<Button>(table).Any(b =>
-                            b.Content as string == Localized("Str_Dashboard_OpenShift"))))
+                        && RegisterTableButton(table, "CashRegisterTable.OpenShift") is not null))
                     {
                         return """no register row offers "Abrir turno" with every shift closed""";
                     }
@@ -74,7 +73,7 @@ public static partial class ShellSelfTest
 
                     // Pressing "Abrir turno" opens the counting drawer. Nothing is
                     // counted and the drawer is closed, so no session is opened.
-                    Press(ButtonLabelled(table, "Str_Dashboard_OpenShift"));
+                    Press(RegisterTableButton(table, "CashRegisterTable.OpenShift")!);
                     if (!await WaitLongAsync(() => shell.DrawerStack.Any(d =>
                         d.ViewModel is OpenShiftDialogViewModel)))
                     {
@@ -116,14 +115,14 @@ public static partial class ShellSelfTest
                     var table = (CashRegisterTable)page.FindName("AdminRegisters");
 
                     if (!await WaitLongAsync(() => vm.Registers.Any(r => r.IsOpen)
-                        && ButtonLabelled(table, "Str_Dashboard_CloseShift") is not null))
+                        && RegisterTableButton(table, "CashRegisterTable.CloseShift") is not null))
                     {
                         return "the open register's row offers no \"Cerrar turno\"";
                     }
 
                     // The shift form's own validation is not checked here; only the
                     // drawer the button opens.
-                    Press(ButtonLabelled(table, "Str_Dashboard_CloseShift"));
+                    Press(RegisterTableButton(table, "CashRegisterTable.CloseShift")!);
                     if (!await WaitLongAsync(() => shell.DrawerStack.Any(d =>
                         d.ViewModel is CloseShiftDialogViewModel)))
                     {

@@ -256,6 +256,11 @@ public static partial class ShellSelfTest
         }
     }
 
+    /// <summary>The first shown row button of the register table with that automation id.</summary>
+    private static Button? RegisterTableButton(CashRegisterTable table, string id) =>
+        FindAllDescendants<Button>(table).FirstOrDefault(b =>
+            AutomationProperties.GetAutomationId(b) == id && IsShown(b, table));
+
     /// <summary>
     /// The cashier's dashboard closes the shift it opened: the close button opens the counting
     /// drawer, the confirmed count closes the shift in the database with that count, and the
