@@ -104,6 +104,13 @@ public partial class App : Application
             }
             if (ShellSelfTest.IsRequested(Environment.GetCommandLineArgs()))
             {
+                // The self-test begins behind the licence like every start: it drives the real screens.
+                if (StartupGate.RequiresActivation(services.GetRequiredService<ILicenseStateService>().Current))
+                {
+                    _selfTestSandbox?.Dispose();
+                    Exit();
+                    return;
+                }
                 try { await ShellSelfTest.RunAsync(services); }
                 finally { _selfTestSandbox?.Dispose(); }
                 Exit();
