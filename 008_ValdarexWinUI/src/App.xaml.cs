@@ -102,15 +102,17 @@ public partial class App : Application
                 StartupCheck.Succeed();
                 return;
             }
+            // The self-test, the print test and the gallery begin behind the licence like every start.
+            var switches = Environment.GetCommandLineArgs();
+            if ((ShellSelfTest.IsRequested(switches) || PrintSmokeTest.IsRequested(switches) || ControlGallery.IsRequested(switches))
+                && StartupGate.RequiresActivation(services.GetRequiredService<ILicenseStateService>().Current))
+            {
+                _selfTestSandbox?.Dispose();
+                Exit();
+                return;
+            }
             if (ShellSelfTest.IsRequested(Environment.GetCommandLineArgs()))
             {
-                // The self-test begins behind the licence like every start: it drives the real screens.
-                if (StartupGate.RequiresActivation(services.GetRequiredService<ILicenseStateService>().Current))
-                {
-                    _selfTestSandbox?.Dispose();
-                    Exit();
-                    return;
-                }
                 try { await ShellSelfTest.RunAsync(services); }
                 finally { _selfTestSandbox?.Dispose(); }
                 Exit();
