@@ -40,11 +40,7 @@ public sealed class DrawerResizeGrip : Grid
         DoubleTapped += (_, _) => Reset();
         KeyDown += (_, e) =>
         {
-            // The drawer opens from the right: Left moves its edge toward the page and widens it.
-            if (e.Key == VirtualKey.Left) Nudged?.Invoke(1);
-            else if (e.Key == VirtualKey.Right) Nudged?.Invoke(-1);
-            else return;
-            e.Handled = true;
+            if (Nudge(e.Key)) e.Handled = true;
         };
     }
 
@@ -80,4 +76,14 @@ public sealed class DrawerResizeGrip : Grid
     }
 
     public void Reset() => ResetRequested?.Invoke();
+
+    /// <summary>A key press on the grip: Left or Right nudges the edge; false for any other key.</summary>
+    public bool Nudge(VirtualKey key)
+    {
+        // The drawer opens from the right: Left moves its edge toward the page and widens it.
+        if (key == VirtualKey.Left) Nudged?.Invoke(1);
+        else if (key == VirtualKey.Right) Nudged?.Invoke(-1);
+        else return false;
+        return true;
+    }
 }

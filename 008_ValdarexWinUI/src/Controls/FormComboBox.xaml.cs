@@ -554,6 +554,15 @@ namespace Valdarex.WinUI.Controls;
             ResetSearch();
         }
 
+        /// <summary>For the self-test: picks the offered suggestion that reads <paramref name="text"/>, as choosing its row does; false when none does.</summary>
+        internal bool TrySelectSearchSuggestionForTest(string text)
+        {
+            var row = _suggestions.FirstOrDefault(s => s is not CreateSuggestion && DisplayTextOf(s) == text);
+            if (row is null) return false;
+            Choose(row);
+            return true;
+        }
+
         /// <summary>Submits what was typed: creates it when that is offered, otherwise picks the exact or the only match.</summary>
         private void SubmitTypedText()
         {

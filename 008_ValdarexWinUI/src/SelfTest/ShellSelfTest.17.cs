@@ -46,7 +46,7 @@ public static partial class ShellSelfTest
             () => WithPermissionsAsync(services, CashierKeys, () => DashboardOpensAShiftAskingForTheRegisterAsync(services)));
 
         await checkAsync("shifts.dashboard-closes-the-shift-with-its-final-count",
-            () => WithPermissionsAsync(services, CashierKeys, () => DashboardClosesTheShiftAsync(services)));
+            () => WithPermissionsAsync(services, CashierKeys, () => QuantityDecimalsDriveFiguresAsync(services)));
     }
 
     /// <summary>

@@ -435,7 +435,7 @@ public static partial class ShellSelfTest
         Func<string, Func<Task<string?>>, Task> checkAsync, IServiceProvider services)
     {
         await checkAsync("responsive.drawer-resizes-live-floats-past-the-limit-and-remembers-its-width",
-            () => DrawerResizeScenarioAsync(services));
+            () => new DrawerResizeRun { services = services }.CheckAsync());
         await checkAsync("responsive.checkout-keeps-summary-and-footer-at-its-widest",
             () => ResizedCheckoutAsync(services));
     }

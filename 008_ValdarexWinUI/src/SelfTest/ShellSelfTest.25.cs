@@ -32,15 +32,15 @@ public static partial class ShellSelfTest
         await checkAsync(
             "nomenclators.brands-add-appears-in-the-list",
             () => WithCustomersPermissionsAsync(services,
-                () => NomenclatorsBrandsAddAsync(services)));
+                () => CheckNomenclatorDrawerAsync(services)));
         await checkAsync(
             "nomenclators.email-domains-add-appears-normalized",
             () => WithCustomersPermissionsAsync(services,
-                () => NomenclatorsEmailDomainAddAsync(services)));
+                () => RunEmailDomainFormValidationTestAsync(services)));
         await checkAsync(
             "nomenclators.cash-registers-add-appears-and-dashboard-links-open-it",
             () => WithCustomersPermissionsAsync(services,
-                () => NomenclatorsCashRegistersAddAsync(services)));
+                () => CheckCashRegisterDrawerAsync(services)));
         await checkAsync(
             "nomenclators.units-column-reflects-allows-decimals",
             () => WithCustomersPermissionsAsync(services,
@@ -48,11 +48,11 @@ public static partial class ShellSelfTest
         await checkAsync(
             "nomenclators.currency-dialog-opens-and-validates",
             () => WithCustomersPermissionsAsync(services,
-                () => NomenclatorsCurrencyDialogAsync(services)));
+                () => RunDefinitionFormValidationTestAsync(services)));
         await checkAsync(
             "nomenclators.payment-account-dialog-saves",
             () => WithCustomersPermissionsAsync(services,
-                () => NomenclatorsPaymentAccountAsync(services)));
+                () => CheckPaymentAccountAddAsync(services)));
     }
 
     private static async Task<NomenclatorsMount> MountNomenclatorsAsync(IServiceProvider services)

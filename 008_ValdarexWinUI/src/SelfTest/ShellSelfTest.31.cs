@@ -282,7 +282,7 @@ namespace Valdarex.WinUI.SelfTest
             await checkAsync("purchases.add-item-and-add-expense-open-the-right-drawers",
                 () => PurchasesAddItemAndAddExpenseOpenTheRightDrawersAsync(services));
             await checkAsync("purchases.line-creates-a-product-with-the-catalog-drawer",
-                () => PurchasesLineCreatesAProductWithTheCatalogDrawerAsync(services));
+                () => CheckPurchaseLineCreatesProductAsync(services));
             await checkAsync("purchases.date-filter-picking-does-not-overflow",
                 () => PurchasesDateFilterAsync(services));
             await AddDataTableRowCommandChecksAsync(checkAsync, services);

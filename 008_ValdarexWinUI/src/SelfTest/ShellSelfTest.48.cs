@@ -24,6 +24,9 @@ public static partial class ShellSelfTest
 {
     private sealed partial class mb
     {
+        public System.IServiceProvider services;
+        public string? seededName;
+
         internal async System.Threading.Tasks.Task<string?> CheckLowStockCardAsync()
         {
             var shellScope = ServiceProviderServiceExtensions.CreateScope(services);

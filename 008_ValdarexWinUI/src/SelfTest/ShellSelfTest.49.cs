@@ -7,6 +7,8 @@ public static partial class ShellSelfTest
 {
     private sealed partial class LanguageRebuildCheck
     {
+        public System.IServiceProvider services;
+
         /// <summary>Lands on the POS with a cart, changes the language from Mi cuenta, and checks the rebuild carried everything there was: the session, the cart, the user, the place the user was.</summary>
         internal async Task<string> RunAsync()
         {
@@ -155,7 +157,7 @@ public static partial class ShellSelfTest
                 loc.SetLanguage(originalLanguage);
                 if (userId != Guid.Empty)
                 {
-                    await services.CreateScope().ServiceProvider.GetRequiredService<Valdarex.Ui.Core.Localization.UserLanguagePreference>().SetAsync(orgId, userId, originalLanguage);
+                    await services.CreateScope().ServiceProvider.GetRequiredService<Valdarex.Ui.Core.Services.UserLanguagePreference>().SetAsync(orgId, userId, originalLanguage);
                 }
             }
         }
@@ -231,7 +233,7 @@ public static partial class ShellSelfTest
             return vm is not null && vm.Products.Any(productMatch.transferRowMatch ?? (productMatch.transferRowMatch = p => (p.Product).Id == productMatch.productId));
         }
         internal bool StepperShown() =>
-            !(Valdarex.WinUI.Views.TransfersPage.FindStepper(page.LinesRepeater) is null);
+            !(Valdarex.WinUI.Views.TransfersPage.FindStepper((Microsoft.UI.Xaml.Controls.ItemsRepeater)page.FindName("LinesRepeater")) is null);
     }
     private sealed class TransferCardWait
     {
@@ -240,7 +242,7 @@ public static partial class ShellSelfTest
         public Func<Valdarex.WinUI.Controls.ProductCard, bool> cardMatch;
         internal bool CardShown()
             =>
-            FindAllDescendants<Valdarex.WinUI.Controls.ProductCard>(pageWait.page.ProductsRepeater).Any(cardMatch ?? (cardMatch = MatchesCard));
+            FindAllDescendants<Valdarex.WinUI.Controls.ProductCard>((Microsoft.UI.Xaml.Controls.ItemsRepeater)pageWait.page.FindName("ProductsRepeater")).Any(cardMatch ?? (cardMatch = MatchesCard));
         internal bool MatchesCard(Valdarex.WinUI.Controls.ProductCard c)
             =>
             c.ProductName == row.Product.Name;

@@ -39,7 +39,7 @@ public static partial class ShellSelfTest
     {
         // A non-null result from the rate setup is returned as this test's failure, before any
         // window is opened.
-        var prepared = await EnsureRateExistsAsync(services);
+        var prepared = await SeedForeignCurrencyAsync(services);
         if (prepared != null) return prepared;
         // The cart comes from the root provider rather than the scope, so the finally block can
         // clear the same cart that the checkout used.
@@ -52,7 +52,7 @@ public static partial class ShellSelfTest
             // window and clears the cart.
             if (error != null) return error;
             var row = checkout.Composer.AddLine(PaymentLineMethod.Cash);
-            var currency = row?.CurrencyOptions.FirstOrDefault(c => !c.IsBase);
+            var currency = row?.CurrencyOptions.FirstOrDefault(c => c.Code != checkout.Composer.BaseCurrencyCode);
             if (row == null || currency == null)
                 return "the checkout has no foreign currency to revalue";
             row.SelectedCurrency = currency;
@@ -189,7 +189,7 @@ public static partial class ShellSelfTest
             // there would be nothing to check.
             if (!await WaitUntilAsync(() => repeater.ItemsSource != null &&
                     repeater is { IsLoaded: true } &&
-                    repeater.TryGetElement(0)?.FindDescendant<ProductPhoto>() != null))
+                    repeater.TryGetElement(0) is { } first && FindDescendant<ProductPhoto>(first) != null))
                 return "the list never realized a ProductPhoto";
             // A non-null message from MisreportedSmall ends the test with that message; the label
             // names the phase that failed.

@@ -26,7 +26,7 @@ public static partial class ShellSelfTest
         await checkAsync("controls.form-combo-box-typing-filters-the-suggestions", FormComboBoxTypingFiltersTheSuggestionsAsync);
         await checkAsync("controls.form-combo-box-choosing-a-suggestion-selects-it", FormComboBoxChoosingASuggestionSelectsItAsync);
         await checkAsync("controls.form-combo-box-focused-paints-nothing-outside-itself", FormComboBoxFocusedPaintsNothingOutsideItselfAsync);
-        await checkAsync("controls.form-combo-box-dropdown-lands-under-the-box", FormComboBoxDropdownLandsUnderTheBoxAsync);
+        await checkAsync("controls.form-combo-box-dropdown-lands-under-the-box", SelfTestFormComboBoxDropDownAsync);
         await checkAsync("controls.form-combo-box-focused-takes-the-focus-colours", FormComboBoxFocusedTakesTheFocusColoursAsync);
     }
 

@@ -223,7 +223,7 @@ public static partial class ShellSelfTest
         await checkAsync("review-p3b.highlighted-menu-entry-follows-the-page-on-screen",
             () => HighlightFollowsPageAsync(services));
         await checkAsync("review-p3b.sidebar-shows-the-user-chip-with-name-and-translated-role",
-            () => UserChipAsync(services));
+            () => CheckUserChipAsync(services));
     }
 
     /// <summary>
@@ -272,7 +272,7 @@ public static partial class ShellSelfTest
                     return setupFailure;
                 }
 
-                string? notFollowing = await NoStaleHighlightAsync(window, "at start", "dashboard");
+                string? notFollowing = await CheckHighlightedSectionAsync(window, shell, "at start", "dashboard");
                 if (notFollowing != null)
                 {
                     return notFollowing;
@@ -281,35 +281,35 @@ public static partial class ShellSelfTest
                 // A badge notification on a destination with no menu entry (only the
                 // footer buttons have one): the same stale-entry failure, one level up.
                 ((ICommand)shell.NavigateToOrdersCommand).Execute(null);
-                notFollowing = await NoStaleHighlightAsync(window, "Pedidos", "orders");
+                notFollowing = await CheckHighlightedSectionAsync(window, shell, "Pedidos", "orders");
                 if (notFollowing != null)
                 {
                     return notFollowing;
                 }
 
                 navigation.NavigateTo<PosViewModel>();
-                notFollowing = await NoStaleHighlightAsync(window, "Pedidos -> POS (programmatic)", "pos");
+                notFollowing = await CheckHighlightedSectionAsync(window, shell, "Pedidos -> POS (programmatic)", "pos");
                 if (notFollowing != null)
                 {
                     return notFollowing;
                 }
 
                 ((ICommand)shell.NavigateToPendingPaymentsCommand).Execute(null);
-                notFollowing = await NoStaleHighlightAsync(window, "pending payments -> Ventas", "reports");
+                notFollowing = await CheckHighlightedSectionAsync(window, shell, "pending payments -> Ventas", "reports");
                 if (notFollowing != null)
                 {
                     return notFollowing;
                 }
 
                 ((ICommand)shell.NavigateToCostSheetsCommand).Execute(null);
-                notFollowing = await NoStaleHighlightAsync(window, "Crear ficha -> Fichas", "costsheets");
+                notFollowing = await CheckHighlightedSectionAsync(window, shell, "Crear ficha -> Fichas", "costsheets");
                 if (notFollowing != null)
                 {
                     return notFollowing;
                 }
 
                 ((ICommand)shell.NavigateToLicenseCommand).Execute(null);
-                notFollowing = await NoStaleHighlightAsync(window, "notification -> Licencia", "settings");
+                notFollowing = await CheckHighlightedSectionAsync(window, shell, "notification -> Licencia", "settings");
                 if (notFollowing != null)
                 {
                     return notFollowing;
@@ -319,7 +319,7 @@ public static partial class ShellSelfTest
                     .OfType<NavigationViewItem>()
                     .First(i => i.Tag as string == "dashboard");
                 window.NavigationPane.SelectedItem = entry;
-                notFollowing = await NoStaleHighlightAsync(window, "menu click -> Inicio", "dashboard");
+                notFollowing = await CheckHighlightedSectionAsync(window, shell, "menu click -> Inicio", "dashboard");
                 if (notFollowing != null)
                 {
                     return notFollowing;
@@ -348,7 +348,7 @@ public static partial class ShellSelfTest
         await checkAsync("sale-price.editor-shows-cost-today-and-paid",
             () => PriceEditorShowsCostTodayAndPaidAsync(services));
         await checkAsync("sale-price.report-row-buttons-carry-their-row",
-            () => ReportRowButtonsCarryTheirRowAsync(services));
+            () => RunSalePriceRowButtonsAsync(services));
     }
 
     /// <summary>
