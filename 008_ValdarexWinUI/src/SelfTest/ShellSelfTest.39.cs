@@ -26,9 +26,11 @@ public static partial class ShellSelfTest
 
         Sale NewSale(decimal total)
         {
-            var sale = new Sale(currencyId) { OrganizationId = session.OrganizationId };
-            sale.ApplyTotals(subtotal: total, taxAmount: 0m);
-            return sale;
+            return new Sale
+            {
+                OrganizationId = session.OrganizationId, CurrencyId = currencyId, AppliedExchangeRate = 1m,
+                Total = total,
+            };
         }
 
         var pending = NewSale(13m);
@@ -91,7 +93,7 @@ public static partial class ShellSelfTest
                         {
                             return "the cashier's list never held both sales";
                         }
-                        if (vm.HasShiftHistory)
+                        if (vm.ShowShiftHistory)
                         {
                             return "a cashier was shown past cash shifts";
                         }
@@ -403,12 +405,12 @@ public static partial class ShellSelfTest
                     return $"{width}x{height}: the page grid ({page.PageGrid.ActualHeight:0}) is " +
                         $"shorter than the window ({scroller.ActualHeight:0})";
                 }
-                await ShotAsync(window, $"sales-{width}x{height}-top");
+                await SaveShotAsync((FrameworkElement)window.Content, $"sales-{width}x{height}-top");
 
                 // The last thing on the page — reached by scrolling.
                 scroller.ChangeView(null, scroller.ScrollableHeight, null, disableAnimation: true);
                 await Task.Delay(300);
-                await ShotAsync(window, $"sales-{width}x{height}-bottom");
+                await SaveShotAsync((FrameworkElement)window.Content, $"sales-{width}x{height}-bottom");
 
                 var shiftsBottom = page.ShiftsTable
                     .TransformToVisual(scroller)
@@ -436,7 +438,7 @@ public static partial class ShellSelfTest
             // overflow and nothing to scroll.
             ResizeClient(window, page, 700, 720);
             await Task.Delay(400);
-            await ShotAsync(window, "settings-700-start");
+            await SaveShotAsync((FrameworkElement)window.Content, "settings-700-start");
             if (!strip.Overflows)
             {
                 return "at 700px wide the Ajustes tabs fit, so the overflow case is not exercised";
@@ -461,7 +463,7 @@ public static partial class ShellSelfTest
                     .GetPattern(PatternInterface.Invoke)).Invoke();
                 await Task.Delay(200);
             }
-            await ShotAsync(window, "settings-700-end");
+            await SaveShotAsync((FrameworkElement)window.Content, "settings-700-end");
             if (strip.HasMoreAfter)
             {
                 return "scrolling right never reached the end of the tabs";
@@ -484,7 +486,7 @@ public static partial class ShellSelfTest
                 await Task.Delay(400); // the shell re-measures asynchronously after a move
                 strip.ScrollBy(100000);
                 await Task.Delay(250);
-                await ShotAsync(window, $"settings-{width}x{height}");
+                await SaveShotAsync((FrameworkElement)window.Content, $"settings-{width}x{height}");
 
                 var lastRight = last.TransformToVisual(strip)
                     .TransformPoint(new Windows.Foundation.Point(last.ActualWidth, 0)).X;
