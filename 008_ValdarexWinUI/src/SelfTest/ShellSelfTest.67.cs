@@ -39,7 +39,7 @@ public static partial class ShellSelfTest
     {
         // A non-null result from the rate setup is returned as this test's failure, before any
         // window is opened.
-        var prepared = await EnsureRateExistsAsync(services);
+        var prepared = await SeedForeignCurrencyAsync(services);
         if (prepared != null) return prepared;
         // The cart comes from the root provider rather than the scope, so the finally block can
         // clear the same cart that the checkout used.
@@ -189,7 +189,7 @@ public static partial class ShellSelfTest
             // there would be nothing to check.
             if (!await WaitUntilAsync(() => repeater.ItemsSource != null &&
                     repeater is { IsLoaded: true } &&
-                    repeater.TryGetElement(0)?.FindDescendant<ProductPhoto>() != null))
+                    repeater.TryGetElement(0) is { } first && FindDescendant<ProductPhoto>(first) != null))
                 return "the list never realized a ProductPhoto";
             // A non-null message from MisreportedSmall ends the test with that message; the label
             // names the phase that failed.
