@@ -5,6 +5,7 @@
  */
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Valdarex.Ui.Core.Views.BillCounter;
 
 namespace Valdarex.WinUI.Views;
 
@@ -13,6 +14,26 @@ public sealed partial class BillCounterView : UserControl
     public BillCounterView()
     {
         this.InitializeComponent();
+        DataContextChanged += OnDataContextChanged;
+    }
+
+    /// <summary>
+    /// The bill-counter drawer hands this view its BillCounterViewModel; the shift drawers hand it
+    /// their AmountBillCounter, whose Counter is the view model the rows and totals bind to. An
+    /// embedded counter is shown open, and opening it loads the configured bill values once.
+    /// </summary>
+    private void OnDataContextChanged(FrameworkElement sender, DataContextChangedEventArgs args)
+    {
+        if (args.NewValue is AmountBillCounter amount)
+        {
+            CounterPanel.DataContext = amount.Counter;
+            if (!amount.IsOpen)
+                amount.ToggleCommand.Execute(null);
+        }
+        else
+        {
+            CounterPanel.DataContext = args.NewValue;
+        }
     }
 
     public bool IsEmbedded
