@@ -42,6 +42,7 @@ public static partial class ShellSelfTest
         await checkAsync("install.password-reaches-the-view-model-from-code-not-binding", () => WithWizardAsync(services, WizardPasswordAsync));
         await checkAsync("install.connected-step-failed-test-is-red-and-offers-local-mode", () => WithWizardAsync(services, WizardConnectedFailureAsync));
         await checkAsync("install.connected-step-asks-for-address-email-and-password", () => WithWizardAsync(services, WizardConnectedOptionsAsync));
+        await checkAsync("install.local-path-reaches-activation-and-back", () => WithWizardAsync(services, (view, vm) => InstallWizardLocalFailureAsync(vm, view), new FakeInstances(string.Empty), FakeLicenseState.NotActivated()));
         // The presenter, the way the real app opens its windows: one wizard at a time, and a new wizard never stacks
         // on top of another.
         await checkAsync("install.presenter-closes-the-wizard-when-the-next-window-replaces-it", () => WizardPresenterClosesAsync(services));

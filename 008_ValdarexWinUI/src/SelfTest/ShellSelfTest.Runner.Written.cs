@@ -22,12 +22,13 @@ public static partial class ShellSelfTest
         await checkAsync("pos.tile-photo-fits-the-card", CheckProductCardPhotoFitsAsync);
     }
 
-    /// <summary>The dialogs a product row opens: stock correction, movement history, cost-sheet link.</summary>
+    /// <summary>The dialogs a product row opens: stock correction, movement history and its print, cost-sheet link.</summary>
     private static async Task AddProductRowDialogsChecksAsync(Func<string, Func<Task<string?>>, Task> checkAsync, IServiceProvider services)
     {
         await checkAsync("products.adjust-stock-writes-a-correction", () => AdjustStockWritesACorrectionAsync(services));
         await checkAsync("products.history-opens-with-the-real-movements", () => HistoryOpensWithTheRealMovementsAsync(services));
         await checkAsync("products.assign-cost-sheet-links-the-sheet", () => AssignCostSheetLinksTheSheetAsync(services));
+        await checkAsync("products.history-print-reaches-the-print-guard", () => CheckHistoryPrintGuardAsync(services));
     }
 
     /// <summary>
