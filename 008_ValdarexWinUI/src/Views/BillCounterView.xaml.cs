@@ -19,21 +19,12 @@ public sealed partial class BillCounterView : UserControl
 
     /// <summary>
     /// The bill-counter drawer hands this view its BillCounterViewModel; the shift drawers hand it
-    /// their AmountBillCounter, whose Counter is the view model the rows and totals bind to. An
-    /// embedded counter is shown open, and opening it loads the configured bill values once.
+    /// their AmountBillCounter, whose Counter is the view model the rows and totals bind to (the
+    /// drawer's button opens it, which loads the configured bill values once).
     /// </summary>
     private void OnDataContextChanged(FrameworkElement sender, DataContextChangedEventArgs args)
     {
-        if (args.NewValue is AmountBillCounter amount)
-        {
-            CounterPanel.DataContext = amount.Counter;
-            if (!amount.IsOpen)
-                amount.ToggleCommand.Execute(null);
-        }
-        else
-        {
-            CounterPanel.DataContext = args.NewValue;
-        }
+        CounterPanel.DataContext = args.NewValue is AmountBillCounter amount ? amount.Counter : args.NewValue;
     }
 
     public bool IsEmbedded
