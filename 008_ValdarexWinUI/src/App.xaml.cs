@@ -111,19 +111,19 @@ public partial class App : Application
                 Exit();
                 return;
             }
-            if (ShellSelfTest.IsRequested(Environment.GetCommandLineArgs()))
+            if (ShellSelfTest.IsRequested(switches))
             {
                 try { await ShellSelfTest.RunAsync(services); }
                 finally { _selfTestSandbox?.Dispose(); }
                 Exit();
                 return;
             }
-            if (PrintSmokeTest.IsRequested(Environment.GetCommandLineArgs()))
+            if (PrintSmokeTest.IsRequested(switches))
             {
                 PrintSmokeTest.Run();
                 return;
             }
-            if (ControlGallery.IsRequested(Environment.GetCommandLineArgs()))
+            if (ControlGallery.IsRequested(switches))
             {
                 ControlGallery.Run(services);
                 return;
