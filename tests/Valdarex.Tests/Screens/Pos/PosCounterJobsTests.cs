@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Valdarex.Catalog.Abstractions;
 using Valdarex.Catalog.Entities;
 using Valdarex.Inventory;
@@ -37,7 +38,7 @@ public sealed class PosCounterJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task The_shift_closed_at_the_counter_stops_checkout_and_one_opened_there_starts_it_again()
+    public async Task The_shift_closed_at_the_counter_stops_checkout_and_one_opened_there_in_two_currencies_closes_there_with_no_difference()
     {
         var (shop, pos, _) = await CounterAsync();
         var closing = (await _host.Get<ICurrentRegister>().GetOpenShiftAsync(shop.Org))!.Id;
@@ -52,16 +53,47 @@ public sealed class PosCounterJobsTests : IDisposable
         Assert.False(pos.HasActiveShift);
         Assert.Equal(ShiftStatus.Closed, (await _host.Get<IShiftRepository>().GetByIdAsync(closing))!.Status);
 
+        var cup = (await _host.Get<ICurrencyRepository>().GetBaseAsync(shop.Org))!;
+        var usd = (await _host.Get<ICurrencyRepository>().GetAllAsync(shop.Org)).Single(c => !c.IsBase);
         _host.Fills<OpenShiftDialogViewModel>(form =>
         {
-            form.Amounts[0].Amount = 40m;
+            form.Amounts.Single(a => a.CurrencyId == cup.Id).Amount = 1000m;
+            form.Amounts.Single(a => a.CurrencyId == usd.Id).Amount = 20m;
             form.ConfirmCommand.Execute(null);
         });
         await pos.OpenShiftCommand.ExecuteAsync(null);
 
         Assert.True(pos.HasActiveShift, pos.StatusMessage);
         var opened = (await _host.Get<ICurrentRegister>().GetOpenShiftAsync(shop.Org))!;
-        Assert.Equal(40m, opened.CashCounts.Sum(c => c.InitialAmount));
+        Assert.Equal(1020m, opened.CashCounts.Sum(c => c.InitialAmount));
+
+        // Two bags of rice (200) paid 50 in dollars and 150 in pesos.
+        var rice = pos.Products.Single(p => p.Product.Id == shop.Rice.Id);
+        await pos.AddToCartCommand.ExecuteAsync(rice);
+        await pos.AddToCartCommand.ExecuteAsync(rice);
+        _host.Fills<CheckoutDialogViewModel>(form =>
+        {
+            var dollars = form.Composer.Lines.Single();
+            dollars.SelectedCurrency = dollars.CurrencyOptions.Single(o => o.CurrencyId == usd.Id);
+            dollars.Amount = 50m;
+            form.Composer.AddCashLineCommand.Execute(null);
+            form.ConfirmCommand.Execute(null);
+        });
+        await pos.CheckoutCommand.ExecuteAsync(null);
+        Assert.False(pos.StatusIsError, pos.StatusMessage);
+
+        // Back at the counter later, in a screen of its own as the shell opens it, the cashier
+        // counts exactly what the close form expects: opening cash plus cash sales.
+        using var later = _host.Services.CreateScope();
+        var counter = ActivatorUtilities.CreateInstance<PosViewModel>(later.ServiceProvider);
+        await counter.InitializeAsync();
+        _host.Fills<CloseShiftDialogViewModel>(form => form.ConfirmCommand.Execute(null));
+        await counter.CloseShiftCommand.ExecuteAsync(null);
+
+        var stored = (await later.ServiceProvider.GetRequiredService<IShiftRepository>().GetByIdAsync(opened.Id))!;
+        Assert.Equal(ShiftStatus.Closed, stored.Status);
+        Assert.Equal([(cup.Id, 1150m, 0m), (usd.Id, 70m, 0m)],
+            stored.CashCounts.OrderBy(c => c.CurrencyId == usd.Id).Select(c => (c.CurrencyId, c.ActualAmount, c.Difference)));
     }
 
     [Fact]

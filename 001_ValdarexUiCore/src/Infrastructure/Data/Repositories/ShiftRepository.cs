@@ -18,6 +18,7 @@ public class ShiftRepository : IShiftRepository
 
     public async Task<Shift?> GetOpenAsync(Guid organizationId, Guid cashRegisterId, CancellationToken ct = default)
         => await _db.Set<Shift>()
+            .Include(s => s.CashCounts)
             .FirstOrDefaultAsync(s =>
                 s.OrganizationId == organizationId &&
                 s.CashRegisterId == cashRegisterId &&
