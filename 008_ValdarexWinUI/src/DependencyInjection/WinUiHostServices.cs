@@ -57,6 +57,8 @@ public static class WinUiHostServices
 
         svc.AddSingleton<IDialogService, WinUiDialogService>();
         svc.AddSingleton<Valdarex.Ui.Core.Services.Printing.IPrintService, Valdarex.WinUI.Services.Printing.WinUiPrintService>();
+        // Registered after core's NoTicketPrinter, so this one is used.
+        svc.AddSingleton<Valdarex.Ui.Core.Services.Printing.ITicketPrinter, Valdarex.WinUI.Services.Printing.WinUiTicketPrinter>();
         svc.AddSingleton<IFilePicker, Valdarex.WinUI.Services.Files.WinUiFilePicker>();
 
         svc.AddSingleton<Valdarex.Ui.Core.Services.Updates.IUpdateService,
@@ -86,6 +88,11 @@ public static class WinUiHostServices
         svc.AddSingleton<IQrCodeService, Valdarex.WinUI.Services.Images.WinUiQrCodeService>();
         svc.AddSingleton<Valdarex.WinUI.Services.Camera.IBarcodeScannerFactory,
             Valdarex.WinUI.Services.Camera.WinUiBarcodeScannerFactory>();
+
+        // Core leaves the secret protector to its host: the device's server credentials are sealed
+        // under DPAPI, for this Windows user.
+        svc.AddSingleton<Valdarex.Ui.Core.Infrastructure.Auth.ISecretProtector,
+            Valdarex.Ui.Core.Infrastructure.Auth.DpapiSecretProtector>();
 
         return svc;
     }
