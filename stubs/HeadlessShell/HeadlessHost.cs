@@ -115,6 +115,8 @@ public static class HeadlessHost
 
         svc.AddSingleton<IDialogService, ConsoleDialogService>();
         svc.AddSingleton<IPrintService, TextPrintService>();
+        // Registered after core's NoTicketPrinter, so this one is used.
+        svc.AddSingleton<ITicketPrinter, TextTicketPrinter>();
         svc.AddSingleton<IFilePicker, ConsoleFilePicker>();
 
         svc.AddSingleton<IUpdateService, NoUpdateService>();
@@ -123,8 +125,7 @@ public static class HeadlessHost
         svc.AddSingleton<INotificationSource, UpdateNotificationSource>();
 
         svc.AddSingleton<IProductImageEncoder, SkiaProductImageEncoder>();
-        // Core's renderer that renders nothing: there is no icon to paint for a console.
-        svc.AddSingleton<IBusinessIconRenderer, NullBusinessIconRenderer>();
+        svc.AddSingleton<IBusinessIconRenderer, SkiaIconRenderer>();
 
         svc.AddSingleton<IInstanceLauncher, ConsoleInstanceLauncher>();
         svc.AddSingleton<BusinessSwitcherViewModel>();

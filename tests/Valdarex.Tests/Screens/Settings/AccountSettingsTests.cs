@@ -1,10 +1,12 @@
 using Microsoft.Extensions.DependencyInjection;
+using SkiaSharp;
 using Valdarex.Ui.Core.Infrastructure.Auth;
+using Valdarex.Ui.Core.Services.Branding;
 using Xunit;
 
 namespace Valdarex.Tests.Screens.Settings;
 
-/// <summary>J83: changing one's own password on the settings screen; J75: the business icon's guard.</summary>
+/// <summary>J83: changing one's own password on the settings screen; J75: the business icon picked from a file.</summary>
 public sealed class AccountSettingsTests : IAsyncLifetime
 {
     private readonly SettingsScreensHost _host = new();
@@ -45,6 +47,27 @@ public sealed class AccountSettingsTests : IAsyncLifetime
         Assert.True(screen.HasPasswordError);
         Assert.Equal("Str_Settings_CurrentPasswordIncorrect", screen.PasswordErrorMessage);
         Assert.Equal("nueva-clave-7", screen.NewPassword);
+    }
+
+    [Fact]
+    public async Task A_picked_picture_becomes_the_business_icon_as_a_square()
+    {
+        var screen = await _host.OpenAsync();
+        var file = Path.Combine(Path.GetTempPath(), $"icon-{Guid.NewGuid():N}.png");
+        using (var picture = new SKBitmap(300, 200))
+        {
+            picture.Erase(SKColors.SteelBlue);
+            await File.WriteAllBytesAsync(file, picture.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        _host.Types(file);
+
+        await screen.ChangeBusinessIconCommand.ExecuteAsync(null);
+
+        File.Delete(file);
+        Assert.Equal(string.Empty, screen.BusinessIconError);
+        Assert.True((await _host.OpenAsync()).HasCustomBusinessIcon);
+        using var stored = SKBitmap.Decode(await _host.Get<BusinessIconService>().GetPngAsync());
+        Assert.Equal((256, 256), (stored.Width, stored.Height));
     }
 
     [Fact]
