@@ -159,12 +159,14 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
             if (!existing)
             {
                 var line = NewLineRow(CostSheetSection.Expense);
-                // Type and row choice are set inside Quiet, before LoadInputs and before Host is
-                // assigned. If ExpenseRowOptions has no entry for the category, the choice stays
-                // null.
+                // Type, label, name (its official row's, as AddUtilityExpenseAsync gives) and row
+                // choice are set inside Quiet, before LoadInputs and before Host is assigned. If
+                // ExpenseRowOptions has no entry for the category, the choice stays null.
                 line.Quiet(() =>
                 {
                     line.Type = type;
+                    line.TypeLabel = LabelOf(type);
+                    line.Description = _loc.Get("Str_CostSheet_RowChoice_" + category);
                     line.SelectedRowChoice = ExpenseRowOptions.FirstOrDefault(r => r.Row == category);
                 });
                 line.LoadInputs();
