@@ -86,9 +86,7 @@ public sealed class CostSheetScreensTests : IDisposable
         labour.HourlyWage = 12m;
         labour.MinutesInput = "30";
         editor.Lines.Add(labour);
-        // A new sheet starts with blank power, water and internet lines; this bakery pays none.
-        foreach (var utility in editor.ExpenseRows.ToList())
-            utility.RemoveCommand.Execute(null);
+        // The power, water and other-expenses lines a new sheet starts with are left untouched.
         await editor.WhenIdleAsync();
 
         await editor.SaveCommand.ExecuteAsync(null);
@@ -101,7 +99,7 @@ public sealed class CostSheetScreensTests : IDisposable
         Assert.NotNull(published);
         Assert.Equal(CostSheetStatus.Published, published!.Status);
         Assert.Equal(1, published.VersionNumber);
-        Assert.Equal(3, published.Lines.Count);
+        Assert.Equal(6, published.Lines.Count);
         var calculated = await _host.Get<ICostSheetCalculator>().CalculateAsync(published, CostMarginFormula.Default);
         Assert.Equal(calculated.TotalUnitCost, published.TotalCost);
         Assert.True(published.TotalCost > 2.5m);
@@ -208,20 +206,20 @@ public sealed class CostSheetScreensTests : IDisposable
         Assert.Equal(CostSheetTab.Sheet, editor.CurrentTab);
         Assert.False(wizard.CanGoNext);
 
-        // The blank utility lines a new sheet starts with keep it from being saved.
+        // The utility lines a new sheet starts with are left as they came, named by their official rows.
         Guid? finished = null;
         wizard.Finished += id => finished = id;
         await wizard.FinishCommand.ExecuteAsync(null);
-        Assert.Null(finished);
-        Assert.Equal("Str_CostSheet_ErrorDescriptionRequired", editor.ErrorMessage);
-
-        foreach (var utility in editor.ExpenseRows.ToList())
-            utility.RemoveCommand.Execute(null);
-        await wizard.FinishCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, editor.ErrorMessage ?? string.Empty);
         Assert.NotNull(finished);
         var saved = await _host.Get<ICostSheetRepository>().GetByIdAsync(finished!.Value);
         Assert.Equal(CostSheetStatus.Draft, saved!.Status);
-        Assert.Equal(flour.Id, Assert.Single(saved.Lines).ProductId);
+        Assert.Equal(flour.Id, Assert.Single(saved.Lines, l => l.ProductId is not null).ProductId);
+        Assert.Equal(
+            [(CostSheetLineType.Energy, "Str_CostSheet_RowChoice_" + OfficialRow.Electricity),
+             (CostSheetLineType.Water, "Str_CostSheet_RowChoice_" + OfficialRow.Water),
+             (CostSheetLineType.Other, "Str_CostSheet_RowChoice_" + OfficialRow.Other)],
+            saved.Lines.Where(l => l.ProductId is null).OrderBy(l => l.SortOrder).Select(l => (l.Type, l.Description)));
         // The list drops the wizard and opens the saved sheet in a plain editor.
         for (var i = 0; i < 300 && list.Editor?.OpenSheetId != finished; i++) await Task.Delay(10);
         Assert.Null(list.Wizard);
@@ -289,7 +287,7 @@ public sealed class CostSheetScreensTests : IDisposable
         var cake = new Product { OrganizationId = bread.OrganizationId, Name = "Bizcocho" };
         await _host.Get<IProductRepository>().SaveAsync(cake);
         var (_, _, editor) = await NewSheetAsync(cake, "Bizcocho");
-        // The blank utility lines a new sheet starts with are expenses of its own.
+        // The utility lines a new sheet starts with are expenses of its own.
         Assert.False(editor.CanCopyExpenses);
 
         foreach (var utility in editor.ExpenseRows.ToList())
