@@ -24,6 +24,8 @@ public sealed class ConsoleStartupScreens(IServiceProvider services, ConsoleScre
     public const string Shell = "shell";
     public const string OperatorConsole = "operator console";
 
+    // The scope of the login screen or shell on show, as WinUiShellPresenter keeps it: the next of
+    // either ends it, so each sign-in reads the stored accounts as they are now.
     private IServiceScope? _shellScope;
 
     public void ShowInstallWizard() =>
@@ -49,7 +51,9 @@ public sealed class ConsoleStartupScreens(IServiceProvider services, ConsoleScre
 
     public void ShowLogin()
     {
-        var viewModel = services.GetRequiredService<LoginViewModel>();
+        _shellScope?.Dispose();
+        _shellScope = services.CreateScope();
+        var viewModel = _shellScope.ServiceProvider.GetRequiredService<LoginViewModel>();
         screens.Open(Login, viewModel, viewModel.InitializeAsync);
     }
 

@@ -2,8 +2,8 @@
  * The window switcher: the application shows one top-level window at a time (install wizard,
  * licence activation, sign-in, shell or operator console), and every switch goes through here.
  * Present activates the next window before it closes the one it replaces, so the application
- * never runs out of windows between the two. The shell gets a dependency-injection scope of its
- * own, which lives as long as its window; the drawer host is pointed at each new shell.
+ * never runs out of windows between the two. The shell and sign-in each get a dependency-injection
+ * scope of their own, which lives as long as their window; the drawer host is pointed at each new shell.
  */
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Operator;
@@ -24,7 +24,7 @@ public sealed class WinUiShellPresenter : IShellPresenter
     private readonly IServiceProvider _services;
     private readonly IDrawerHost _drawerHost;
 
-    /// <summary>The scope of the shell on screen; null while another window shows.</summary>
+    /// <summary>The scope of the shell or sign-in on screen; null while another window shows.</summary>
     private IServiceScope? _shellScope;
 
     public WinUiShellPresenter(IServiceProvider services, IDrawerHost drawerHost)
@@ -59,8 +59,9 @@ public sealed class WinUiShellPresenter : IShellPresenter
 
     public void ShowLogin()
     {
-        var viewModel = _services.GetRequiredService<LoginViewModel>();
-        Present(new LoginWindow(viewModel, Theme, Localization), scope: null);
+        var scope = _services.CreateScope();
+        var viewModel = scope.ServiceProvider.GetRequiredService<LoginViewModel>();
+        Present(new LoginWindow(viewModel, Theme, Localization), scope);
     }
 
     public void ShowShell() => OpenShell(screen: null, announcement: null);

@@ -57,10 +57,11 @@ public partial class AccountViewModel : ObservableObject, IDialogViewModel
 
     public IReadOnlyList<LanguageOption> Languages { get; }
 
-    private async Task SaveLanguageAsync(string? code)
+    private async Task SaveLanguageAsync(string code)
     {
         ErrorMessage = string.Empty;
         await _languagePreference.SetAsync(_session.OrganizationId, _session.UserId, code);
+        _localization.SetLanguage(code);
         StatusMessage = _localization.Get("Str_Account_LanguageSaved");
     }
 
