@@ -1,4 +1,5 @@
 using Valdarex.Ui.Core.Infrastructure.Auth;
+using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
 using Valdarex.Ui.Core.Views.Account;
 using Xunit;
@@ -34,6 +35,7 @@ public class AccountTests
         Assert.True(vm.HasPin);
 
         vm.SelectedLanguage = "en";
+        Assert.Equal("en", world.Get<ILocalizationService>().CurrentLanguage);
 
         var again = world.Get<AccountViewModel>();
         await again.LoadAsync();

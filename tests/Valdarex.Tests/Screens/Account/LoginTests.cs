@@ -1,38 +1,67 @@
 using Microsoft.Extensions.DependencyInjection;
 using Valdarex.Auth.Abstractions;
+using Valdarex.HeadlessShell;
 using Valdarex.Ui.Core.Infrastructure.Auth;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Services;
+using Valdarex.Ui.Core.Shell;
 using Valdarex.Ui.Core.Views.Account;
+using Valdarex.Ui.Core.Views.Login;
 using Valdarex.Ui.Core.Views.Users;
 using Xunit;
 
 namespace Valdarex.Tests.Screens.Account;
 
 /// <summary>
-/// Sign-in through what LoginViewModel calls (it stays out of the build until IDialogService is in):
+/// Sign-in on the login screen as the stand-in shell shows it, and through what LoginViewModel calls:
 /// LoginTargetResolver, LocalAuthService, PasswordRecoveryService and PasswordChanger.
 /// </summary>
 [Collection(AccountCollection.Name)]
 public class LoginTests
 {
     [Fact]
-    public async Task Sign_in_with_a_password_gives_the_users_own_keys_and_a_wrong_one_gives_nothing()
+    public async Task Sign_in_with_a_password_gives_the_users_own_keys_and_after_a_change_in_my_account_takes_only_the_new_one()
     {
         using var world = await AccountWorld.StartAsync();
         var cashier = await world.SignInNewUserAsync("Cashier");
         world.Session.ClearSession();
+        var tokens = world.Get<LocalTokenStore>();
+        var installed = tokens.Load();
+        var screens = world.Get<ConsoleScreens>();
 
-        var target = await world.Get<LoginTargetResolver>().ResolveAsync();
-        var auth = world.Get<LocalAuthService>();
+        // The login screen the stand-in shell shows (ConsoleStartupScreens.ShowLogin), as its page loads and signs in.
+        async Task<LoginViewModel> SignInAsync(string email, string password)
+        {
+            var login = Assert.IsType<LoginViewModel>(screens.CurrentViewModel);
+            await login.InitializeAsync();
+            login.Username = email;
+            login.Password = password;
+            await login.LoginCommand.ExecuteAsync(null);
+            return login;
+        }
 
-        Assert.Null(await auth.AuthenticateAsync(target!.OrganizationId, target.DeviceId, cashier.Email, "equivocada"));
-        Assert.Null(await auth.AuthenticateAsync(target.OrganizationId, target.DeviceId, "nadie@shop.example", AccountWorld.Password));
+        world.Get<INavigationService>().ShowLogin();
+        Assert.Equal("Str_Login_Error_Invalid", (await SignInAsync("nadie@shop.example", AccountWorld.Password)).ErrorMessage);
+        await SignInAsync(cashier.Email, AccountWorld.Password);
+        Assert.Equal(ConsoleStartupScreens.Shell, screens.CurrentName);
+        Assert.Contains("sales.create", world.Session.PermissionKeys);
+        Assert.DoesNotContain("users.manage", world.Session.PermissionKeys);
 
-        var result = await auth.AuthenticateAsync(target.OrganizationId, target.DeviceId, cashier.Email, AccountWorld.Password);
-        Assert.Equal(cashier.Id, result!.UserId);
-        Assert.Contains("sales.create", result.PermissionKeys);
-        Assert.DoesNotContain("users.manage", result.PermissionKeys);
+        // Mi cuenta (J13) changes the password, then the shell signs out (J8).
+        var account = world.Get<AccountViewModel>();
+        account.CurrentPassword = AccountWorld.Password;
+        account.NewPassword = account.ConfirmPassword = "otraClave7";
+        await account.ChangePasswordCommand.ExecuteAsync(null);
+        await Assert.IsType<ShellViewModel>(screens.CurrentViewModel).LogoutCommand.ExecuteAsync(null);
+
+        Assert.Equal("Str_Login_Error_Invalid", (await SignInAsync(cashier.Email, AccountWorld.Password)).ErrorMessage);
+        Assert.False(world.Session.IsAuthenticated);
+        await SignInAsync(cashier.Email, "otraClave7");
+        Assert.Equal((ConsoleStartupScreens.Shell, cashier.Id), (screens.CurrentName, world.Session.UserId));
+
+        // The install wizard's stored session, which the other account tests start from.
+        if (installed is null) tokens.Clear();
+        else tokens.Save(installed);
     }
 
     [Fact]
