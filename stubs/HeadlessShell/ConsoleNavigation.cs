@@ -1,10 +1,12 @@
 /*
  * Stands in for 008's WinUiNavigationService (INavigationService): each screen view model is
  * resolved from its own dependency-injection scope, as there, and shown on the console instead of
- * in a frame. The shell, login and operator console go through the presenter, as WinUI's do.
+ * in a frame. The shell, login and operator console go through the presenter, as WinUI's do. The shell
+ * on show (handed in by the presenter, as ShellWindow hands in its own) follows the current screen.
  */
 using Microsoft.Extensions.DependencyInjection;
 using Valdarex.Ui.Core.Services;
+using Valdarex.Ui.Core.Shell;
 using Valdarex.WinUI.Navigation;
 
 namespace Valdarex.HeadlessShell;
@@ -13,6 +15,10 @@ public sealed class ConsoleNavigation(IServiceScopeFactory scopeFactory, Console
     : INavigationService
 {
     private IServiceScope? _currentScope;
+    private ShellViewModel? _shell;
+
+    public void SetShell(ShellViewModel shell)
+        => _shell = shell;
 
     public void NavigateTo<TViewModel>()
         where TViewModel : class
@@ -24,7 +30,10 @@ public sealed class ConsoleNavigation(IServiceScopeFactory scopeFactory, Console
 
         _currentScope?.Dispose();
         _currentScope = scopeFactory.CreateScope();
-        screens.Open(viewModelType.Name, _currentScope.ServiceProvider.GetRequiredService(viewModelType));
+        var viewModel = _currentScope.ServiceProvider.GetRequiredService(viewModelType);
+        screens.Open(viewModelType.Name, viewModel);
+
+        if (_shell is not null) _shell.CurrentViewModel = viewModel;
     }
 
     public void ShowShell()
@@ -38,6 +47,7 @@ public sealed class ConsoleNavigation(IServiceScopeFactory scopeFactory, Console
 
     public void ShowLogin()
     {
+        if (_shell is not null) _shell.CurrentViewModel = null;
         _currentScope?.Dispose();
         _currentScope = null;
 

@@ -59,6 +59,7 @@ public sealed class ConsoleStartupScreens(IServiceProvider services, ConsoleScre
         _shellScope = services.CreateScope();
         var shell = _shellScope.ServiceProvider.GetRequiredService<ShellViewModel>();
         services.GetRequiredService<IDrawerHost>().SetShell(shell);
+        services.GetRequiredService<ConsoleNavigation>().SetShell(shell);
         screens.Open(Shell, shell);
     }
 

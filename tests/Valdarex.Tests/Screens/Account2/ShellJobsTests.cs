@@ -65,10 +65,12 @@ public class ShellJobsTests
     }
 
     [Fact]
-    public async Task A_product_that_falls_to_its_minimum_rings_the_bell_and_opening_it_shows_the_catalog()
+    public async Task A_product_that_falls_to_its_minimum_rings_the_bell_and_opening_it_shows_the_catalog_filtered_to_low_stock()
     {
         using var app = await OwnerShell.StartAsync();
-        var shell = app.Get<ShellViewModel>();
+        // The shell the sign-in opens, as its window shows it.
+        app.Get<INavigationService>().ShowShell();
+        var shell = (ShellViewModel)app.Get<ConsoleScreens>().CurrentViewModel!;
         shell.Initialize();
         await shell.RefreshNotificationsCommand.ExecuteAsync(null);
         var before = shell.Notifications.FirstOrDefault(n => n.SourceKey == StockNotificationSource.LowKey)?.Detail;
@@ -80,7 +82,9 @@ public class ShellJobsTests
         Assert.NotEqual(before, low.Detail);
         Assert.Equal(shell.Notifications.Count, shell.NotificationCount);
         shell.OpenNotificationCommand.Execute(low);
-        Assert.Equal(nameof(Valdarex.Ui.Core.Views.Products.ProductCatalogViewModel), app.Get<ConsoleScreens>().CurrentName);
+        var catalog = Assert.IsType<Valdarex.Ui.Core.Views.Products.ProductCatalogViewModel>(shell.CurrentViewModel);
+        Assert.Same(catalog, app.Get<ConsoleScreens>().CurrentViewModel);
+        Assert.True(catalog.ProductsViewModel.OnlyLowStock);
     }
 
     [Fact]
