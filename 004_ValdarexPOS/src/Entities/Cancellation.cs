@@ -2,6 +2,7 @@
  * Records one cancellation of a sale: the sale, the user and the reason, with an id and a time set
  * when the record is created.
  */
+using System.Text.Json.Serialization;
 using Valdarex.Sync;
 
 namespace Valdarex.POS.Entities;
@@ -30,7 +31,8 @@ public class Cancellation
 
     /// <summary>
     /// This starts as null! and holds no object until something assigns it. Only SaleId is set by
-    /// the data itself.
+    /// the data itself. It is kept out of the sync payload: the sale travels in its own event.
     /// </summary>
+    [JsonIgnore]
     public Sale Sale { get; init; } = null!;
 }

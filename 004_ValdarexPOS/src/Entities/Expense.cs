@@ -23,10 +23,12 @@ public class Expense : SyncableEntity
     public DateOnly? FixedUntil { get; set; }       
     public string Recurrence { get; set; }          
     public Guid? FixedSeriesId { get; init; }       
-    public ExpenseCategory Category { get; init; } = null!;
     /// <summary>
-    /// The shift link is kept out of JSON, while the category is serialized with the expense.
+    /// The category and shift links are kept out of JSON: the payload carries their ids, and each
+    /// row travels in its own event.
     /// </summary>
+    [JsonIgnore]
+    public ExpenseCategory Category { get; init; } = null!;
     [JsonIgnore]
     public Shift Shift { get; init; } = null!;
 }

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Valdarex.Catalog.Entities;
 
 public class ExchangeRate
@@ -13,6 +15,9 @@ public class ExchangeRate
     public DateTime CreatedAt { get; init; } = DateTime.UtcNow;
     public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
 
+    // Kept out of the sync payload, which carries the ids; each currency has its own event.
+    [JsonIgnore]
     public Currency Currency { get; init; } = null!;
+    [JsonIgnore]
     public Currency BaseCurrency { get; init; } = null!;
 }

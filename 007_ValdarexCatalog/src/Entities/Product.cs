@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using Valdarex.Sync;
 
 namespace Valdarex.Catalog.Entities;
@@ -61,9 +62,13 @@ public class Product : SyncableEntity
     // Prices live here, one per currency.
     public ICollection<ProductPrice> Prices { get; init; } = [];
 
+    // The links are kept out of the sync payload, which carries their ids; each row has its own event.
+    [JsonIgnore]
     public Brand? Brand { get; set; }
 
+    [JsonIgnore]
     public Category? Category { get; set; }
 
+    [JsonIgnore]
     public UnitOfMeasure? UnitOfMeasure { get; set; }
 }

@@ -14,5 +14,7 @@ public class LotOrigin
     public System.Guid PackageItemId { get; init; }
     public System.DateTime CreatedAt { get; init; } = System.DateTime.UtcNow;
 
+    // Kept out of the sync payload, which carries the id; the package line has its own event.
+    [System.Text.Json.Serialization.JsonIgnore]
     public PackageItem PackageItem { get; init; } = null!;
 }

@@ -93,6 +93,37 @@ public sealed class ServerSyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_expense_recorded_on_one_device_is_stored_on_the_other_after_a_sync()
+    {
+        var (a, owner, code) = await FirstDeviceAsync();
+        var b = await JoinedDeviceAsync(owner, code);
+
+        // The category is still tracked when the expense is saved, as on the expense screen.
+        var expense = await a.InScopeAsync(async db =>
+        {
+            var category = new ExpenseCategory { OrganizationId = owner.OrganizationId, Name = "Local" };
+            db.Set<ExpenseCategory>().Add(category);
+            await db.SaveChangesAsync();
+            var row = new Expense
+            {
+                OrganizationId = owner.OrganizationId, CategoryId = category.Id, Description = "Alquiler",
+                Amount = 120.50m, AppliedRate = 1m, Date = DateOnly.FromDateTime(DateTime.Today),
+                CurrencyId = await db.Set<Currency>().Where(c => c.Code == "CUP").Select(c => c.Id).SingleAsync(),
+            };
+            db.Set<Expense>().Add(row);
+            await db.SaveChangesAsync();
+            return row;
+        });
+
+        Assert.True((await a.SyncAsync()).Completed);
+        Assert.True((await b.SyncAsync()).Completed);
+
+        var arrived = await b.InScopeAsync(db => db.Set<Expense>().IgnoreQueryFilters().SingleOrDefaultAsync(e => e.Id == expense.Id));
+        Assert.NotNull(arrived);
+        Assert.Equal((expense.CategoryId, 120.50m), (arrived.CategoryId, arrived.Amount));
+    }
+
+    [Fact]
     public async Task A_revoked_device_is_refused_and_what_it_records_stays_with_it()
     {
         var (a, owner, code) = await FirstDeviceAsync();
