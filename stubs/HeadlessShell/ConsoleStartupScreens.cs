@@ -57,20 +57,22 @@ public sealed class ConsoleStartupScreens(IServiceProvider services, ConsoleScre
         screens.Open(Login, viewModel, viewModel.InitializeAsync);
     }
 
-    public void ShowShell()
+    public void ShowShell() => OpenShell(screen: null, announcement: null);
+
+    public void ReloadShell(Type screen, string announcement) => OpenShell(screen, announcement);
+
+    // As WinUiShellPresenter.OpenShell: the shell lands on its start screen (or the dashboard) and
+    // hooks its launchers and refreshes as its window loads (ShellWindow calls Initialize).
+    private void OpenShell(Type? screen, string? announcement)
     {
         _shellScope?.Dispose();
         _shellScope = services.CreateScope();
         var shell = _shellScope.ServiceProvider.GetRequiredService<ShellViewModel>();
+        shell.StartScreen = screen;
+        shell.StartAnnouncement = announcement;
         services.GetRequiredService<IDrawerHost>().SetShell(shell);
         services.GetRequiredService<ConsoleNavigation>().SetShell(shell);
-        screens.Open(Shell, shell);
-    }
-
-    public void ReloadShell(Type screen, string announcement)
-    {
-        ShowShell();
-        services.GetRequiredService<INavigationService>().NavigateTo(screen);
+        screens.Open(Shell, shell, () => { shell.Initialize(); return Task.CompletedTask; });
     }
 
     public void ShowOperatorConsole() =>

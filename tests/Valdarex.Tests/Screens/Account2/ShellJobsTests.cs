@@ -68,10 +68,12 @@ public class ShellJobsTests
     public async Task A_product_that_falls_to_its_minimum_rings_the_bell_and_opening_it_shows_the_catalog_filtered_to_low_stock()
     {
         using var app = await OwnerShell.StartAsync();
-        // The shell the sign-in opens, as its window shows it.
+        // The shell the sign-in opens, as its window shows and loads it: it lands on the dashboard.
         app.Get<INavigationService>().ShowShell();
         var shell = (ShellViewModel)app.Get<ConsoleScreens>().CurrentViewModel!;
-        shell.Initialize();
+        app.Types("quit");
+        await app.Get<ConsoleScreens>().RunAsync();
+        Assert.IsType<Valdarex.Ui.Core.Views.Dashboard.DashboardViewModel>(shell.CurrentViewModel);
         await shell.RefreshNotificationsCommand.ExecuteAsync(null);
         var before = shell.Notifications.FirstOrDefault(n => n.SourceKey == StockNotificationSource.LowKey)?.Detail;
 
