@@ -44,6 +44,7 @@ public static partial class ShellSelfTest
         typeof(Valdarex.Ui.Core.Services.Branding.IAppIconProvider),
         typeof(Valdarex.Ui.Core.Infrastructure.Instances.IInstanceLauncher),
         typeof(Valdarex.Ui.Core.Services.IQrCodeService),
+        typeof(Valdarex.Ui.Core.Infrastructure.Auth.ISecretProtector),
     ];
 
     /// <summary>
