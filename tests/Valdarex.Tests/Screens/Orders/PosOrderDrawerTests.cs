@@ -7,6 +7,7 @@ using Valdarex.POS.Entities;
 using Valdarex.POS.Enums;
 using Valdarex.Tests.Screens.Reports;
 using Valdarex.Tests.Screens.Stock;
+using Valdarex.Ui.Core.Controls;
 using Valdarex.Ui.Core.Views.Orders;
 using Valdarex.Ui.Core.Views.POS;
 using Xunit;
@@ -95,6 +96,23 @@ public sealed class PosOrderDrawerTests : IDisposable
         var settled = await RereadAsync(orderId);
         Assert.Equal((SaleFulfilment.Delivered, 300m, 0m), (settled.Fulfilment, settled.AmountPaid, settled.Balance));
         Assert.Equal(3m, await _host.Get<ILotMovementRepository>().SumQuantityByProductAsync(shop.Org, shop.Rice.Id));
+    }
+
+    /// <summary>
+    /// The orders board loads the order into the counter's cart from a scope of its own, as the
+    /// shell opens each screen; the counter still refuses half a bag of rice, sold by the whole unit.
+    /// </summary>
+    [Fact]
+    public async Task An_order_loaded_from_the_board_keeps_its_whole_unit_at_the_counter()
+    {
+        var (_, pos, orderId) = await OrderAsync();
+        using (var board = _host.Services.CreateScope())
+            Assert.True(await board.ServiceProvider.GetRequiredService<OrderActions>().LoadIntoCartAsync(await RowAsync(orderId), navigate: false));
+
+        pos.SetQuantityCommand.Execute(new QuantityChange(pos.Cart.Single(), 2.5m));
+        await pos.SaveOrderChangesCommand.ExecuteAsync(null);
+
+        Assert.Equal(2m, (await RereadAsync(orderId)).Items.Single().Quantity);
     }
 
     [Fact]

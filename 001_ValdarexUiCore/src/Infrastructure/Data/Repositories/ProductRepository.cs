@@ -36,6 +36,7 @@ public class ProductRepository : IProductRepository
         await _db.Set<Product>()
             .Include(p => p.Brand)
             .Include(p => p.Category)
+            .Include(p => p.UnitOfMeasure)
             .Include(p => p.Prices)
             .FirstOrDefaultAsync(p => p.Id == id, ct);
 
