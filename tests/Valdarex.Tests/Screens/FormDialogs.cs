@@ -12,6 +12,7 @@ using Valdarex.Ui.Core.Views.BillCounter;
 using Valdarex.Ui.Core.Views.Common;
 using Valdarex.Ui.Core.Views.Nomenclators;
 using Valdarex.Ui.Core.Views.Orders;
+using Valdarex.Ui.Core.Views.Products;
 using Valdarex.Ui.Core.Views.POS;
 using Valdarex.Ui.Core.Views.Settings;
 using Valdarex.Ui.Core.Views.Shifts;
@@ -56,6 +57,7 @@ public class FormDialogs : FormsProxy
         nameof(IDialogService.ShowCurrencyDialogAsync) => CurrencyAsync((Guid)args![0]!, (Currency?)args[1]),
         nameof(IDialogService.ShowPaymentAccountDialogAsync) => PaymentAccountAsync((Guid)args![0]!,
             (IReadOnlyList<Currency>)args[1]!, (PaymentAccount?)args[2]),
+        nameof(IDialogService.ShowBarcodeScanDialogAsync) => ScanAsync(),
         _ => method.Invoke(_console, args),
     };
 
@@ -125,10 +127,33 @@ public class FormDialogs : FormsProxy
         return await ShowAsync(vm) ? vm.Result : null;
     }
 
+    /// <summary>The camera drawer as WinUiDialogService shows it; the user holds a code up to its <see cref="HeldCode"/> camera.</summary>
+    private async Task<string?> ScanAsync()
+    {
+        var camera = new HeldCode();
+        var vm = new BarcodeScanDialogViewModel(Get<ILocalizationService>(), camera);
+        vm.Initialize();
+        try { return await ShowAsync(vm, camera) ? vm.Result : null; }
+        finally { await vm.CleanupAsync(); }
+    }
+
     private async Task<PaymentAccount?> PaymentAccountAsync(Guid organizationId, IReadOnlyList<Currency> currencies, PaymentAccount? existing)
     {
         var vm = new PaymentAccountDialogViewModel(Get<ILocalizationService>());
         vm.Initialize(organizationId, currencies, existing);
         return await ShowAsync(vm) ? vm.Result : null;
     }
+}
+
+/// <summary>A plain stand-in for the camera the barcode drawer opens: it reads the code the test holds up to it.</summary>
+public sealed class HeldCode : IBarcodeScannerService
+{
+    public event Action<object>? FrameReady { add { } remove { } }
+    public event Action<string>? BarcodeDetected;
+
+    public void Show(string code) => BarcodeDetected?.Invoke(code);
+
+    public Task<bool> StartAsync() => Task.FromResult(true);
+    public Task StopAsync() => Task.CompletedTask;
+    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }

@@ -21,13 +21,14 @@ public abstract class FormsProxy : DispatchProxy
 
     protected bool Fills(object vm) => _fills.ContainsKey(vm.GetType());
 
-    /// <summary>The form shown and filled; true when it closed committed.</summary>
-    protected async Task<bool> ShowAsync(IDialogViewModel vm)
+    /// <summary>The form shown and filled (or what the user handles on it, such as a camera); true when it closed committed.</summary>
+    protected async Task<bool> ShowAsync(IDialogViewModel vm, object? handled = null)
     {
-        if (!_fills.Remove(vm.GetType(), out var fill)) return false;
+        handled ??= vm;
+        if (!_fills.Remove(handled.GetType(), out var fill)) return false;
         bool? committed = null;
         vm.RequestClose += ok => committed = ok;
-        await fill(vm);
+        await fill(handled);
         return committed == true;
     }
 

@@ -1,3 +1,5 @@
+using Microsoft.Extensions.DependencyInjection;
+using Valdarex.Catalog.Abstractions;
 using Valdarex.Inventory.Abstractions;
 using Valdarex.Ui.Core.Controls;
 using Valdarex.Ui.Core.Localization;
@@ -36,5 +38,28 @@ public sealed class CountScreensTests : IDisposable
         await screen.ApplyCommand.ExecuteAsync(null);
 
         Assert.Equal(3m, await _host.Get<ILotMovementRepository>().SumQuantityByProductInLocationAsync(org, product.Id, store.Id));
+    }
+
+    /// <summary>
+    /// A count opened in a scope of its own, as the shell opens each screen, with the soap scanned
+    /// by the camera: the count still refuses half a bar, sold by the whole unit.
+    /// </summary>
+    [Fact]
+    public async Task A_product_scanned_into_a_count_keeps_its_whole_unit()
+    {
+        var org = await _host.InstallAsync();
+        var store = (await _host.Get<ILocationRepository>().GetAllAsync(org)).Single();
+        var product = await _host.BuyAsync(org, "Jabón", 5m, store.Id);
+        product.Barcode = "7501234";
+        await _host.Get<IProductRepository>().SaveAsync(product);
+
+        using var own = _host.Services.CreateScope();
+        var screen = ActivatorUtilities.CreateInstance<StockCountViewModel>(own.ServiceProvider);
+        await screen.InitializeAsync();
+        _host.Fills<HeldCode>(camera => camera.Show("7501234"));
+        await screen.ScanCommand.ExecuteAsync(null);
+        screen.SetQuantityCommand.Execute(new QuantityChange(screen.Lines.Single(), 2.5m));
+
+        Assert.Equal(1m, screen.Lines.Single().Counted);
     }
 }

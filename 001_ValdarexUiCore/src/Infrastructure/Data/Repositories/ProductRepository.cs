@@ -98,7 +98,8 @@ public class ProductRepository : IProductRepository
 
     /// <inheritdoc />
     public async Task<Product?> GetByBarcodeAsync(Guid organizationId, string barcode, CancellationToken ct = default) =>
-        await _db.Set<Product>().FirstOrDefaultAsync(p => p.OrganizationId == organizationId && p.Barcode == barcode, ct);
+        await _db.Set<Product>().Include(p => p.UnitOfMeasure)
+            .FirstOrDefaultAsync(p => p.OrganizationId == organizationId && p.Barcode == barcode, ct);
 
     /// <summary>Lightweight catalog read — no Prices, used by Almacén.</summary>
     /// <remarks>
