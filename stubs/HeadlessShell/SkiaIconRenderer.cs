@@ -27,9 +27,9 @@ public sealed class SkiaIconRenderer : IBusinessIconRenderer
         var scale = size / (double)Math.Min(width, height);
         var scaledW = Math.Max(size, (int)Math.Round(width * scale));
         var scaledH = Math.Max(size, (int)Math.Round(height * scale));
-        using var scaled = bitmap.Resize(
-            turned ? new SKImageInfo(scaledH, scaledW) : new SKImageInfo(scaledW, scaledH),
-            new SKSamplingOptions(SKCubicResampler.Mitchell));
+        using var scaled = turned
+            ? SkiaProductImageEncoder.Scale(bitmap, scaledH, scaledW)
+            : SkiaProductImageEncoder.Scale(bitmap, scaledW, scaledH);
 
         using var square = new SKBitmap(new SKImageInfo(size, size));
         using (var canvas = new SKCanvas(square))

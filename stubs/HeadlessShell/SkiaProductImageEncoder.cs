@@ -61,6 +61,6 @@ public sealed class SkiaProductImageEncoder : IProductImageEncoder
         return data.ToArray();
     }
 
-    private static SKBitmap Scale(SKBitmap bitmap, int width, int height) =>
+    internal static SKBitmap Scale(SKBitmap bitmap, int width, int height) =>
         bitmap.Resize(new SKImageInfo(width, height), new SKSamplingOptions(SKCubicResampler.Mitchell));
 }
