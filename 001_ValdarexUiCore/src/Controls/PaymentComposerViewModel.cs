@@ -380,6 +380,11 @@ public partial class PaymentComposerViewModel(
             _rates[currencyId] = rate;
         }
 
+        if (_baseCurrencyId is { } baseId)
+        {
+            _rates[baseId] = 1;
+        }
+
         _busy = true;
 
         try
