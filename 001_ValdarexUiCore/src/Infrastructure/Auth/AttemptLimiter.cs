@@ -40,7 +40,7 @@ public abstract class AttemptLimiter
             return remaining;
         }
 
-        _state.TryRemove(key, out _);
+        _state.TryRemove(new KeyValuePair<Guid, (int Failures, DateTimeOffset? LockedUntil)>(key, entry));
         return null;
     }
 
