@@ -219,8 +219,8 @@ public sealed class PasswordRecoveryService
     /// Resets the password of an account reached through an email link.
     /// </summary>
     /// <remarks>
-    /// Neither a recovery code nor the administrator permission is checked here, and the
-    /// recovery code is left in place.
+    /// No recovery code is checked here, only that the session holds the user-management
+    /// permission for the organization, and the recovery code is left in place.
     /// </remarks>
     public async Task<RecoveryOutcome> ResetWithEmailLinkAsync(
         Guid organizationId,
@@ -230,6 +230,9 @@ public sealed class PasswordRecoveryService
         string confirmation,
         CancellationToken ct = default)
     {
+        if (!flk.IsAuthenticated || flk.OrganizationId != organizationId || !flk.Can("users.manage"))
+            return RecoveryOutcome.Invalid;
+
         if (Check(newPassword, confirmation) is { } problem)
             return new RecoveryOutcome(problem, null, null);
 
