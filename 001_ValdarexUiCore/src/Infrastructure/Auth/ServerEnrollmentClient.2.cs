@@ -115,6 +115,7 @@ public class ServerEnrollmentClient
             return ServerResult.Fail<T>(ServerError.Unreachable);          // request timeout
         }
 
+        using var ownedResponse = response;
         if (response.IsSuccessStatusCode)
         {
             try
