@@ -131,6 +131,11 @@ public class ServerEnrollmentClient
         {
             return ServerResult.Fail<T>(ServerError.Unreachable, null);
         }
+        catch (System.Text.Json.JsonException)
+        {
+            // A success status whose body is not valid JSON is reported as Unexpected.
+            return ServerResult.Fail<T>(ServerError.Unexpected, null);
+        }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
             // A cancellation the caller did not request is the client timeout and is also reported
