@@ -56,7 +56,7 @@ public class LotMovementRepository : ILotMovementRepository
         IReadOnlyCollection<Guid> lotIds, CancellationToken ct = default)
         => await _db.Set<LotMovement>()
             .Join(_db.Set<Lot>(), m => m.LotId, l => l.Id, (m, l) => new { m, l })
-            .Where(x => x.l.OrganizationId == organizationId)
+            .Where(x => x.l.OrganizationId == organizationId && lotIds.Contains(x.m.LotId))
             .Select(x => x.m)
             .ToListAsync(ct);
 
