@@ -242,7 +242,7 @@ public partial class SaleRepository(ValdarexDbContext db) : ISaleRepository
                             && e.OccurredAt <= filter.ToDate
                             && (filter.BranchId == null || e.BranchId == filter.BranchId)
                             && e.ReversedEntryId == null
-                            && e.Id != e.ReversalOfEntryId
+                            && e.ReversalOfEntryId == null
                             && !db.Set<InventoryEntry>().Any(r =>
                                 r.ReversalOfEntryId == e.Id
                                 && r.OrganizationId == filter.OrganizationId
@@ -267,7 +267,7 @@ public partial class SaleRepository(ValdarexDbContext db) : ISaleRepository
                 .Select(g => new
                 {
                     g.Key.ProductId,
-                    FinalUnitCost = g.Sum(x => x.FinalUnitCost),
+                    FinalUnitCost = g.Sum(x => x.FinalUnitCost * x.Quantity) / g.Sum(x => x.Quantity),
                     AppliedRate = g.Key.Rate,
                     Quantity = g.Sum(x => x.Quantity)
                 })
