@@ -16,7 +16,7 @@ public static class UniqueViolation
         if (inner is null)
             return false;
 
-        if (inner is SqliteException { SqliteErrorCode: 19 })
+        if (IsSqliteUnique(inner))
             return inner.Message.Contains($"{table}.{column}", StringComparison.Ordinal);
 
         if (IsPostgres(inner))
@@ -35,7 +35,11 @@ public static class UniqueViolation
     /// is deliberately not checked, it belongs to the caller's table.
     /// </summary>
     private static bool IsUniqueInner(Exception? inner) =>
-        inner is SqliteException { SqliteErrorCode: 19 } || inner is not null && IsPostgres(inner);
+        IsSqliteUnique(inner) || inner is not null && IsPostgres(inner);
+
+    // SQLITE_CONSTRAINT_UNIQUE (2067) and SQLITE_CONSTRAINT_PRIMARYKEY (1555).
+    private static bool IsSqliteUnique(Exception? inner) =>
+        inner is SqliteException { SqliteExtendedErrorCode: 2067 or 1555 };
 
     private static bool IsPostgres(Exception inner) =>
         PostgresProperty(inner, "SqlState") == "23505";
