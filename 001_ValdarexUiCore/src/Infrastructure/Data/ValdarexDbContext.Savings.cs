@@ -914,7 +914,7 @@ public class ValdarexDbContext : DbContext
             }
 
             // Settings of this scope stay local and are not synced.
-            if (entry.Entity is Setting setting && setting.Scope == SettingScope.Organization)
+            if (entry.Entity is Setting setting && setting.Scope == SettingScope.Device)
             {
                 continue;
             }
