@@ -66,7 +66,6 @@ public static class InstanceLocation
             if (_frozen)
                 throw new InvalidOperationException("InstanceLocation was already used; it can only be relocated before the first read.");
             _root = Path.GetFullPath(root);
-            _frozen = true;
         }
     }
 
