@@ -138,7 +138,7 @@ public class SyncCycle
         var rejections = new List<string>();
 
         // Each repetition pushes one page; the loop ends when nothing is left to send, when the
-        // server cannot be reached, or when a page gets no acceptance at all.
+        // server cannot be reached, or when a page gets no acceptance and no refusal of its events.
         while (true)
         {
             var pending = await NextPageAsync(rejectedThisCycle, ct);
@@ -189,9 +189,9 @@ public class SyncCycle
                 logger.LogWarning("Server rejected event {EventId}: {Reason}", rejected.EventId, rejected.Reason);
             }
 
-            // A page with no acceptance stops the loop: events that were neither accepted nor
-            // refused are not skipped, so the next page would only repeat them.
-            if (acceptedIds.Count == 0)
+            // A page with neither an acceptance nor a refusal of its own events stops the loop: events
+            // that were neither accepted nor refused are not skipped, so the next page would only repeat them.
+            if (acceptedIds.Count == 0 && !pending.Any(e => rejectedThisCycle.Contains(e.Id)))
             {
                 break;
             }
