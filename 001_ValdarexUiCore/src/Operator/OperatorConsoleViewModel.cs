@@ -201,6 +201,7 @@ public sealed partial class OperatorConsoleViewModel : ObservableObject
             return;
         Businesses.Page--;
         await Businesses.LoadAsync();
+        CheckSession(Businesses);
     }
 
     [RelayCommand]
@@ -210,6 +211,7 @@ public sealed partial class OperatorConsoleViewModel : ObservableObject
             return;
         Businesses.Page++;
         await Businesses.LoadAsync();
+        CheckSession(Businesses);
     }
 
     [RelayCommand]
