@@ -59,7 +59,7 @@ public class BackupService : IBackupService
         // A tiny standalone target, then one online copy from the live
         // database into it. The page content is moved exactly as stored, so
         // the file never needs the WAL sidecar to make sense.
-        var destination = new SqliteConnection($"Data Source={path}");
+        var destination = new SqliteConnection($"Data Source={path};Pooling=False");
         await using var target = destination;
         await destination.OpenAsync(ct);
 
