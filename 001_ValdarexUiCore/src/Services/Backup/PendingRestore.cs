@@ -23,7 +23,13 @@ public static class PendingRestore
         // Keep the displaced database: a restore is the one operation that can
         // cost the operator a day's work, so it must be recoverable by hand.
         if (File.Exists(InstanceLocation.DatabasePath))
+        {
             File.Copy(InstanceLocation.DatabasePath, InstanceLocation.ReplacedByRestorePath, overwrite: true);
+            if (File.Exists(InstanceLocation.DatabasePath + "-wal"))
+                File.Copy(InstanceLocation.DatabasePath + "-wal", InstanceLocation.ReplacedByRestorePath + "-wal", overwrite: true);
+            else
+                DeleteIfExists(InstanceLocation.ReplacedByRestorePath + "-wal");
+        }
 
         // Orphaned sidecars from the old database would be replayed onto the new
         // one and corrupt it.
