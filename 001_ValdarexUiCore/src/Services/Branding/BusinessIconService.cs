@@ -268,7 +268,16 @@ public sealed class BusinessIconService
             // codec its own output again is a second lossy PNG generation, invisible
             // at 16px, but these frames are the EXE and shortcut icon where Explorer
             // shows 256px.
-            var png = size == StoredSize ? png256 : this._renderer.RenderSquarePng(new MemoryStream(png256), size);
+            byte[]? png;
+            try
+            {
+                png = size == StoredSize ? png256 : this._renderer.RenderSquarePng(new MemoryStream(png256), size);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                this._log?.LogWarning(ex, "The stored business icon could not be decoded");
+                return null;
+            }
             if (png is null || png.Length == 0)
             {
                 return null;
