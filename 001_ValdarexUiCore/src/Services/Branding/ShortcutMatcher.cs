@@ -26,11 +26,11 @@ public static class ShortcutMatcher
             return null; // a drive root — nothing could be safely its own family
         }
 
-        // Both sides end in a separator, so a sibling folder whose name merely
-        // starts with the same characters does not match.
+        // The prefix ends in a separator, so a sibling folder whose name merely
+        // starts with the same characters does not match, nor does the folder itself.
         var normalLocal = TrimSeparators(Path.GetFullPath(localAppData)) + Path.DirectorySeparatorChar;
 
-        return (parent + Path.DirectorySeparatorChar).StartsWith(normalLocal, StringComparison.OrdinalIgnoreCase) &&
+        return parent.StartsWith(normalLocal, StringComparison.OrdinalIgnoreCase) &&
                !full.Contains(@"\bin\", StringComparison.OrdinalIgnoreCase)
             ? parent
             : null;
