@@ -132,7 +132,7 @@ public sealed class FileLogWriter
 
         try
         {
-            var cutoff = today.AddDays(-this._retentionDays); // never deleted: files strictly below it
+            var cutoff = today.AddDays(-this._retentionDays); // deleted: files on or below it
 
             foreach (var file in Directory.EnumerateFiles(DirectoryPath, FilePrefix + "*" + FileExtension))
             {
@@ -147,7 +147,7 @@ public sealed class FileLogWriter
                 // A file that is not ours is left alone —
                 // deleting a stray file is worse than letting it sit.
                 if (DateOnly.TryParseExact(stem, DayFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var day) &&
-                    day < cutoff)
+                    day <= cutoff)
                 {
                     File.Delete(file);
                 }
