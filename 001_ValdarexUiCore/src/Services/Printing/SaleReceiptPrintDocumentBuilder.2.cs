@@ -8,7 +8,7 @@ namespace Valdarex.Ui.Core.Services.Printing;
 /// the builder applies them in a fixed order so every output of the receipt carries the same
 /// order.
 /// </summary>
-public static class SaleReceiptPrintDocumentBuilder
+public static partial class SaleReceiptPrintDocumentBuilder
 {
     public static PrintDocumentModel Build(
         string businessName,
