@@ -22,7 +22,7 @@ namespace Valdarex.Ui.Core.Services;
 /// back to the same payload is the one returned.
 /// </para>
 /// <para>
-/// If the writer throws at any level, no matrix is returned.
+/// If the writer throws at a level, that level is skipped and the next one is tried.
 /// </para>
 /// </remarks>
 public static class QrMatrixEncoder
@@ -58,7 +58,7 @@ public static class QrMatrixEncoder
             }
             catch (Exception)
             {
-                return null;
+                continue;
             }
 
             // The reader must get THIS payload back off THIS matrix, or the slip would
