@@ -286,6 +286,7 @@ public partial class ShellViewModel : ObservableObject
         _pendingPayments.CountChanged -= OnPendingPaymentsChanged;
         _notifications.Changed -= OnNotificationsChanged;
         if (_transfers is not null) _transfers.Changed -= OnTransfersAvailabilityChanged;
+        if (_ordersSwitch is not null) _ordersSwitch.Changed -= OnOrdersSwitchChanged;
     }
 
     private void OnTransfersAvailabilityChanged() =>
