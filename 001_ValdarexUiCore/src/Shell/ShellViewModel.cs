@@ -677,6 +677,7 @@ public partial class ShellViewModel : ObservableObject
 		_pendingPayments.CountChanged -= OnPendingPaymentsChanged;
 		_notifications.Changed -= OnNotificationsChanged;
 		if (_transfers != null) _transfers.Changed -= OnTransfersAvailabilityChanged;
+		if (_ordersSwitch != null) _ordersSwitch.Changed -= OnOrdersSwitchChanged;
 	}
 
 	/// <summary>
