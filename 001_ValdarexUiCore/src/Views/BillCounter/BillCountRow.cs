@@ -23,7 +23,7 @@ public partial class BillCountRow : ObservableObject
     /// A value of zero or below reads as null, so even a typed "0" denomination flags HasError.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(Subtotal), nameof(SubtotalText), nameof(HasError))]
+    [NotifyPropertyChangedFor(nameof(Subtotal), nameof(SubtotalText), nameof(Notes), nameof(HasError))]
     private string _denomination;
 
     [ObservableProperty]
