@@ -153,6 +153,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 	partial void OnSelectedProductChanged(CostSheetProductOption? value)
 	{
 		_productId = value?.Id;
+		var previousProductName = ProductName;
 		ProductName = value?.Name ?? _loc.Get("Str_CostSheets_Unassigned");
 		OnPropertyChanged(nameof(HasProduct));
 
@@ -160,7 +161,8 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 		// en vivo. Solo si el operador no lo ha escrito ya a mano para no
 		// pisarlo. Durante la carga no se toca: el nombre viene de la ficha
 		// guardada.
-		if (!IsLoading && value?.Id is not null && string.IsNullOrWhiteSpace(Name))
+		if (!IsLoading && value?.Id is not null
+			&& (string.IsNullOrWhiteSpace(Name) || Name == previousProductName))
 		{
 			Name = value.Name;
 		}
