@@ -383,7 +383,10 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
             lock (_autoSaveLock)
             {
                 if (!_autoSaveRequested)
+                {
+                    _autoSaveTask = null;
                     break;
+                }
                 _autoSaveRequested = false;
             }
 
