@@ -663,7 +663,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
             sheet.UpdatedAt = now;
         }
 
-        await _costSheets.SaveAsync(head);
+        foreach (var sheet in chain) await _costSheets.SaveAsync(sheet);
 
         // Assigning null is audited as an unlink, and any other product as an assignment with its
         // name.
