@@ -388,7 +388,11 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
             {
                 // The flag is cleared under the lock in the same step as the check, so a request
                 // landing after this point is never lost.
-                if (!_autoSaveRequested) break;
+                if (!_autoSaveRequested)
+                {
+                    _autoSaveTask = null;
+                    break;
+                }
                 _autoSaveRequested = false;
             }
 
