@@ -43,6 +43,7 @@ public sealed partial class CostSheetTagPickerViewModel : ObservableObject
 
     private List<CostSheetTag> _all = [];
     private readonly HashSet<Guid> _selectedIds = [];
+    private readonly HashSet<Guid> _persistedIds = [];
 
     public CostSheetTagPickerViewModel(
         ICostSheetTagRepository? tags,
@@ -99,6 +100,8 @@ public sealed partial class CostSheetTagPickerViewModel : ObservableObject
             foreach (var link in links) _selectedIds.Add(link.TagId);
         }
         _selectedIds.IntersectWith(_all.Select(t => t.Id));
+        _persistedIds.Clear();
+        _persistedIds.UnionWith(_selectedIds);
         Refresh();
     }
 
@@ -174,12 +177,21 @@ public sealed partial class CostSheetTagPickerViewModel : ObservableObject
         Changed?.Invoke();
     }
 
-    /// <summary>Persists the selection onto every sheet and tells listeners.</summary>
+    /// <summary>Applies the added and removed tags onto every sheet and tells listeners.</summary>
     private async Task PersistAsync()
     {
         if (_tags is null) return;
+        var added = _selectedIds.Except(_persistedIds).ToList();
+        var removed = _persistedIds.Except(_selectedIds).ToList();
         foreach (var id in SheetIds)
-            await _tags.SetLinksAsync(_session.OrganizationId, id, _selectedIds);
+        {
+            var current = (await _tags.GetLinksAsync([id])).Select(l => l.TagId).ToHashSet();
+            current.ExceptWith(removed);
+            current.UnionWith(added);
+            await _tags.SetLinksAsync(_session.OrganizationId, id, current);
+        }
+        _persistedIds.Clear();
+        _persistedIds.UnionWith(_selectedIds);
         Changed?.Invoke();
     }
 
