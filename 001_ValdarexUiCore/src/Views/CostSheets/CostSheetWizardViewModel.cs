@@ -205,7 +205,7 @@ public sealed partial class CostSheetWizardViewModel : ObservableObject, IDispos
         await Task.CompletedTask;
     }
 
-    private void OnBasicsClosed(bool accepted)
+    private async void OnBasicsClosed(bool accepted)
     {
         if (!accepted)
         {
@@ -215,7 +215,15 @@ public sealed partial class CostSheetWizardViewModel : ObservableObject, IDispos
         }
         if (Basics?.Result is { } setup && Editor == null)
         {
-            _ = OpenAsync(setup);
+            // A failed open stays on the basics step and shows its error there.
+            try
+            {
+                await OpenAsync(setup);
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                Basics.ErrorMessage = ex.Message;
+            }
         }
     }
 
