@@ -245,8 +245,8 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
         if (_locations is not null)
         {
             await _locations.LoadAsync();
-            _placeHandler = OnPlaceChanged;
-            _locations.Subscribe(_placeHandler);
+            if (_placeHandler is null)
+                _locations.Subscribe(_placeHandler = OnPlaceChanged);
         }
 
         Variant = RoleResolver.Variant(_session);
