@@ -215,7 +215,7 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
             e.CreatedAt.ToString("dd/MM HH:mm"),
             e.Description ?? string.Empty,
             e.Category?.Name ?? "—",
-            e.Amount.ToString("N2"),
+            (e.Amount * e.AppliedRate).ToString("N2"),
             _loc.Get("Str_Common_NA"),
             _loc.Get("Str_Expenses_DefaultCashier"),
         }).ToList();
