@@ -101,6 +101,8 @@ public partial class ExchangeRatesDrawerViewModel : ObservableObject, IDialogVie
         var parsed = new List<(ExchangeRateRowViewModel Row, decimal Rate)>();
         foreach (var row in Rows)
         {
+            if (string.IsNullOrWhiteSpace(row.RateInput))
+                continue;
             if (!DecimalInput.TryParse(row.RateInput, out var rate) || rate <= 0)
             {
                 ErrorMessage = _loc.Get("Str_Rates_InvalidRate");
@@ -117,6 +119,9 @@ public partial class ExchangeRatesDrawerViewModel : ObservableObject, IDialogVie
 
         foreach (var (row, rate) in parsed)
         {
+            var current = await _exchangeRateRepo.GetCurrentAsync(orgId, row.Currency.Id, baseCurrency.Id);
+            if (current is not null && current.Rate == rate)
+                continue;
             // New row each time: preserves the rate history.
             var rateRow = new ExchangeRate
             {
@@ -159,7 +164,7 @@ public partial class ExchangeRateRowViewModel : ObservableObject
         string baseCurrencyCode, ILocalizationService loc)
     {
         Currency = currency;
-        _rateInput = (currentRate ?? 1m).ToString(CultureInfo.CurrentCulture);
+        _rateInput = currentRate?.ToString(CultureInfo.CurrentCulture) ?? string.Empty;
         CurrentRateText = currentRate is null
             ? loc.Get("Str_Rates_NoRate")
             : $"{loc.Get("Str_Rates_CurrentPrefix")}{currentRate.Value:0.####} {baseCurrencyCode} · {LocalDay.ToLocal(since!.Value):dd/MM/yy}";
