@@ -142,7 +142,10 @@ namespace Valdarex.Ui.Core.Views.Nomenclators
                 return;
 
             await _locationService.RenameAsync(location.Id, name);
-            await LogAsync("location.edited", "Str_Audit_NomenclatorEdited", location);
+            await _auditLogger.LogAsync("location.edited", AuditCategory.Data,
+                string.Format(CultureInfo.CurrentCulture,
+                    _loc.Get("Str_Audit_NomenclatorEdited"), _loc.Get("Str_Locations_Singular"), name),
+                "Location", location.Id);
             await ReloadAsync();
         }
 
