@@ -137,6 +137,7 @@ public partial class CheckoutDialogViewModel : ObservableObject, IDialogViewMode
                            bool isOrder = false)
     {
         IsOrder = isOrder;
+        KeepOpen = false;
         ShowCustomer = showCustomer;
         // Clears any customer chosen in an earlier checkout before the list is reloaded, so a
         // reused dialog starts with no customer.
