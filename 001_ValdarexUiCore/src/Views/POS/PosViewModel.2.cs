@@ -758,7 +758,7 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware
             _loc.Get("Str_POS_GiveAway"),
             _loc.Get("Str_POS_GiveAwayAsk"),
             _loc.Get("Str_POS_GiveAwayDo"),
-            destructive: false);
+            destructive: true);
 
         if (!confirmed) return;
 
@@ -887,7 +887,8 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware
         var rates    = await BuildRatesToBaseAsync();
         var accounts = await _paymentAccounts.GetAllAsync(_session.OrganizationId);
 
-        var checkout = await _dialogs.ShowCheckoutDialogAsync(CartTotal, _currencies, rates, accounts, _useCustomers);
+        var payable  = _currencies.Where(c => rates.ContainsKey(c.Id)).ToList();
+        var checkout = await _dialogs.ShowCheckoutDialogAsync(CartTotal, payable, rates, accounts, _useCustomers);
         if (checkout is null) return;
 
         IsProcessing   = true;
@@ -983,7 +984,8 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware
 
             var rate = await _rates.GetCurrentAsync(
                 _session.OrganizationId, currency.Id, _cupCurrencyId.Value);
-            rates[currency.Id] = rate?.Rate ?? 1m;
+            if (rate is not null)
+                rates[currency.Id] = rate.Rate;
         }
 
         return rates;
