@@ -441,6 +441,10 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware, IDisp
         {
             logger.LogWarning(ex, "The counter was left while the orders drawer was open");
         }
+        catch (Exception ex)
+        {
+            logger.LogWarning(ex, "The counter could not be refreshed after the orders drawer closed");
+        }
     }
 
     /// <summary>
