@@ -465,7 +465,7 @@ public partial class PackageItemsEditorViewModel : ObservableObject
             CultureInfo.CurrentCulture,
             _loc.Get("Str_Purchases_AppliedRateLine"),
             currency.Code,
-            appliedRate.ToString("N2", CultureInfo.CurrentCulture),
+            appliedRate.ToString("0.####", CultureInfo.CurrentCulture),
             _baseCurrencyCode);
     }
 
@@ -713,7 +713,10 @@ public partial class PackageItemsEditorViewModel : ObservableObject
             return;
         }
 
-        var newRow = Items.FirstOrDefault(i => i.ProductId == result.ProductId) ?? row;
+        // A product another line holds turns the form to that line, so that line is replaced.
+        var newRow = row.ProductId == result.ProductId
+            ? row
+            : Items.FirstOrDefault(i => i.ProductId == result.ProductId) ?? row;
         await ApplyItemResultAsync(result, newRow);
     }
 
