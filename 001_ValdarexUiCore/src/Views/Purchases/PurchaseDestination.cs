@@ -66,8 +66,9 @@ public static class PurchaseDestination
         if (fixedId is { } fx && active.Any(l => l.Id == fx))
             return (false, fx);
 
-        var last = await settings!.GetAsync(session.OrganizationId, SettingGroup,
-            SettingName, SettingScope.Organization, null);
+        var last = settings == null ? null
+            : await settings.GetAsync(session.OrganizationId, SettingGroup,
+                SettingName, SettingScope.Organization, null);
         var initial = current ?? (System.Guid.TryParse(last?.Payload, out var lid)
             ? lid : (System.Guid?)null);
         var vm = new ChoiceDialogViewModel(
@@ -80,7 +81,7 @@ public static class PurchaseDestination
             || vm.Result is not { } chosen)
             return (true, null);
 
-        await settings.SaveAsync(new Setting
+        if (settings != null) await settings.SaveAsync(new Setting
         {
             OrganizationId = session.OrganizationId,
             Group = SettingGroup,
