@@ -309,13 +309,18 @@ public partial class AvailableProductsViewModel : ObservableObject, IDisposable
             _loc.Get("Str_Reports_Available_Recalculate"));
         if (!confirmed) return;
 
-        var result = await _priceService.RecalculateAsync(_session.OrganizationId, _baseCurrency, ids);
-        await ReloadAsync();
+        ClearError();
+        try
+        {
+            var result = await _priceService.RecalculateAsync(_session.OrganizationId, _baseCurrency, ids);
+            await ReloadAsync();
 
-        await _dialogs.AlertAsync(title,
-            string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                _loc.Get("Str_Reports_Available_RecalcResult"), result.Updated, result.Skipped),
-            _loc.Get("Str_Common_Close"));
+            await _dialogs.AlertAsync(title,
+                string.Format(System.Globalization.CultureInfo.CurrentCulture,
+                    _loc.Get("Str_Reports_Available_RecalcResult"), result.Updated, result.Skipped),
+                _loc.Get("Str_Common_Close"));
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException) { ShowError(ex); }
     }
 
     [RelayCommand]
@@ -340,7 +345,8 @@ public partial class AvailableProductsViewModel : ObservableObject, IDisposable
     {
         // Cambiar el orden no necesita volver a consultar: las filas y sus
         // divergencias ya están en memoria.
-        if (_built.Count == 0 || IsLoading) return;
+        if (IsLoading) { _loads.RunLatest(ReloadCoreAsync, ShowError); return; }
+        if (_built.Count == 0) return;
 
         var sorted = AvailableProductsReport.Sort(_built,
             value?.Value ?? "name", value?.Descending ?? false,
