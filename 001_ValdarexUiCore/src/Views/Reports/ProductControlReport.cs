@@ -194,10 +194,9 @@ public class ProductControlReport
                 && (daysUntilExpiry is not { } within || within > days))
                 continue;
 
-            // The row quantity is the sum of Entry-type movements over every location, not the
-            // amount on hand. The scoped on-hand sum travels separately as the candidate's Net.
-            var quantity = lotMovements.Where(m => m.Type == LotMovementType.Entry)
-                .Sum(m => m.Quantity);
+            // The row quantity is the scoped on-hand sum, the same figure that travels as the
+            // candidate's Net.
+            var quantity = atLocation.Sum(m => m.Quantity);
             var rolled = atLocation.Sum(m => m.Quantity);
             // Every row starts as a single lot. LotCount and the product fields let Group and the
             // screen relate rows back to their product.
@@ -265,7 +264,7 @@ public class ProductControlReport
             if (lots.Count == 1)
             {
                 // With one lot, only the quantity is replaced when it differs. For example,
-                // entries of 10 and a withdrawal of 4 show 6 instead of 10.
+                // entries of 10 and a withdrawal of 4 show 6.
                 result.Add(total == top.Quantity
                     ? top
                     : top with { Quantity = total, QuantityText = CatalogTextFormat.Quantity(total, culture) });
