@@ -189,6 +189,10 @@ public partial class ProductControlViewModel : ObservableObject, IDisposable
         if (_locations is not null)
         {
             await _locations.LoadAsync();
+            if (_closed)
+            {
+                return;
+            }
             _placeHandler = OnPlaceChanged;
             _locations.Subscribe(_placeHandler);
         }
