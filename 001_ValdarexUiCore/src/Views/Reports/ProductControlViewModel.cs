@@ -216,8 +216,7 @@ public partial class ProductControlViewModel : ObservableObject, IDisposable
             // The storehouse list has to be loaded before the first report, because LoadAsync
             // reads _locations.LocationId.
             await _locations.LoadAsync().ConfigureAwait(true);
-            _placeHandler = OnPlaceChanged;
-            _locations.Subscribe(_placeHandler);
+            if (_placeHandler is null) _locations.Subscribe(_placeHandler = OnPlaceChanged);
         }
 
         var organizationId = _session.OrganizationId;
