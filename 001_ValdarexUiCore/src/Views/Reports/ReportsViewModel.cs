@@ -895,6 +895,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
             // Set in finally, so even a failed first load counts as done and the empty message can
             // appear.
             IsFirstLoadDone = true;
+            OnPropertyChanged(nameof(IsFirstLoadDone));
         }
     }
 
