@@ -201,7 +201,8 @@ public partial class SalesTallySheetViewModel : ObservableObject, IDisposable
         var businessName = (await settings.GetAsync(session.OrganizationId, "app", "business_name"))?.Payload;
         // Example: "Shop" with subtitle "Main · Drinks" gives "Shop · Main · Drinks"; a blank or
         // missing name leaves the subtitle unchanged.
-        var subtitle = string.IsNullOrWhiteSpace(businessName) ? Subtitle : $"{businessName} · {Subtitle}";
+        var subtitle = string.IsNullOrWhiteSpace(businessName) ? Subtitle
+            : string.IsNullOrEmpty(Subtitle) ? businessName : $"{businessName} · {Subtitle}";
 
         var title = Title;
         var subtitle0 = subtitle;
