@@ -228,6 +228,7 @@ public abstract partial class TabularReportViewModel : ObservableObject, IDispos
         if (UsesPlace && locations is not null && _placeHandler is null)
         {
             await locations.LoadAsync();
+            if (_closed) return;
             // The handler reloads through RunLatest like a date change, so a location switch and a
             // date edit share the same reload path.
             _placeHandler = () => { if (!_closed) _loads.RunLatest(RunLoadAsync, ShowError); };
