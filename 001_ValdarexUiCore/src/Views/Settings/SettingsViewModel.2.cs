@@ -510,6 +510,11 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanConnectNow))]
     private async Task ConnectToServer()
     {
+        if (connection is null)
+        {
+            return;
+        }
+
         ConnectionResult = string.Empty;
         var url = ConnectUrl.Trim();
         if (string.IsNullOrWhiteSpace(url))
