@@ -334,14 +334,18 @@ public partial class SettingsViewModel : ObservableObject
                 change_types = new[] { "business" },
                 business_account_name = string.IsNullOrEmpty(BusinessName) ? null : BusinessName,
             });
-            // Unlike the change command, an audit failure here falls into the outer catch and
-            // shows the error toast even though the reset already happened.
-            await Audit.AuditLogHelper.LogWithChangesAsync(
-                "business_logo.reset",
-                nameof(AppSettings),
-                null,
-                $"type=business;removed={removed.Count}",
-                notificationJson: notif);
+            // As in the change command, an audit failure is caught here so it does not turn a
+            // reset that already happened into an error toast.
+            try
+            {
+                await Audit.AuditLogHelper.LogWithChangesAsync(
+                    "business_logo.reset",
+                    nameof(AppSettings),
+                    null,
+                    $"type=business;removed={removed.Count}",
+                    notificationJson: notif);
+            }
+            catch { }
             SaveConfirmation = "✅ Logo negocio restablecido a logo por defecto";
         }
         catch (Exception ex)
@@ -701,23 +705,31 @@ public partial class SettingsViewModel : ObservableObject
             return;
         }
 
-        var hasPendingOps = await _syncService.HasPendingOperationsAsync();
-        // The confirmation dialog appears only when changes are still waiting to sync, and its
-        // title includes the count of those changes.
-        if (hasPendingOps)
+        try
         {
-            var cuentaCambios = await _syncService.CountPendingChangesAsync();
-            var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+            var hasPendingOps = await _syncService.HasPendingOperationsAsync();
+            // The confirmation dialog appears only when changes are still waiting to sync, and its
+            // title includes the count of those changes.
+            if (hasPendingOps)
             {
-                Title = dqz.GetFormat("Str_Settings_Disconnect_Pending_Title", cuentaCambios),
-                Content = dqz.Get("Str_Settings_Disconnect_Pending_Msg"),
-                PrimaryButtonText = dqz.Get("Str_Settings_Disconnect_Confirm"),
-                CloseButtonText = dqz.Get("Common_Cancel"),
-                XamlRoot = App.MainWindow.Content.XamlRoot
-            };
-            var r = await dialog.ShowAsync();
-            // Any result other than the primary button cancels, so nothing below runs.
-            if (r != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) return;
+                var cuentaCambios = await _syncService.CountPendingChangesAsync();
+                var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+                {
+                    Title = dqz.GetFormat("Str_Settings_Disconnect_Pending_Title", cuentaCambios),
+                    Content = dqz.Get("Str_Settings_Disconnect_Pending_Msg"),
+                    PrimaryButtonText = dqz.Get("Str_Settings_Disconnect_Confirm"),
+                    CloseButtonText = dqz.Get("Common_Cancel"),
+                    XamlRoot = App.MainWindow.Content.XamlRoot
+                };
+                var r = await dialog.ShowAsync();
+                // Any result other than the primary button cancels, so nothing below runs.
+                if (r != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) return;
+            }
+        }
+        catch (Exception ex)
+        {
+            StatusMessage.Instance.Error(ErrorFormatter.Friendly(ex));
+            return;
         }
 
         // Si hay sesión activa, cerrarla al desconectar
@@ -726,10 +738,11 @@ public partial class SettingsViewModel : ObservableObject
         {
             // The username is remembered before Logout so the login screen can offer it again.
             authCtx.RememberUsernameForNextLogin();
+            var keyId = authCtx.CurrentUser?.ClientAuthenticationKeyId;
             authCtx.Logout();
-            // The key id is read from CurrentUser after Logout; the store clears only the key that
+            // The key id is read from CurrentUser before Logout; the store clears only the key that
             // matches that id.
-            Valdarex.Ui.Core.Security.ClientAuthenticationKeyStore.ClearActiveMatchingKey(authCtx.CurrentUser?.ClientAuthenticationKeyId);
+            Valdarex.Ui.Core.Security.ClientAuthenticationKeyStore.ClearActiveMatchingKey(keyId);
             Navigation.Navigator.Instance.Navigate("login");
         }
 
