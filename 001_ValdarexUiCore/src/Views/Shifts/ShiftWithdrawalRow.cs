@@ -34,6 +34,7 @@ public partial class ShiftWithdrawalRow : ObservableObject
   /// </summary>
   [ObservableProperty]
   [NotifyPropertyChangedFor(nameof(CanCancel))]
+  [NotifyCanExecuteChangedFor(nameof(CancelWithdrawalCommand))]
   private bool _isCancelled;
 
   /// <summary>
