@@ -82,6 +82,7 @@ public partial class StockLookupViewModel(IProductRepository productRepo, ILocat
         var found = products.Where(p => p.TracksStock).Take(30).ToList();
         if (!string.Equals(query, SearchText.Trim(), StringComparison.Ordinal)) return; // llegó una nueva búsqueda
         var totals = await _movementRepo.SumQuantityByProductsAsync(orgId, [.. found.Select(p => p.Id)]);
+        if (!string.Equals(query, SearchText.Trim(), StringComparison.Ordinal)) return;
         Results.Clear();
         foreach (var p in found)
             Results.Add(new StockLookupRow(p, totals.GetValueOrDefault(p.Id)));
