@@ -294,9 +294,11 @@ public partial class TransfersViewModel : ObservableObject
             origin = _places.FirstOrDefault(l => l.Id != To!.Id);
         }
 
-        if (origin is not null)
+        if (origin is not null && origin.Id != From?.Id)
         {
             From = new ChoiceOption(origin.Id, origin.Name);
+
+            await PlacesChangedAsync();
         }
 
         // Raised even when From is unchanged, so the origin label and both commands reflect the
