@@ -165,7 +165,8 @@ public partial class UsersViewModel : ObservableObject
             {
                 await csq.SetPermissionsAsync(roleId, permissionIds);
                 // The sessions of users holding this role drop so the change takes effect.
-                RevokeSessionsOf(this.Users.Where(u => u.UserRoles.Any(ur => ur.RoleId == roleId)));
+                var allUsers = await csp.GetAllAsync(orgId, true, SelectedSort?.Value, SelectedSort?.Descending ?? false);
+                RevokeSessionsOf(allUsers.Where(u => u.UserRoles.Any(ur => ur.RoleId == roleId)));
             });
     }
 
