@@ -160,11 +160,8 @@ public partial class StockWriteOffViewModel : ObservableObject
             ReasonRows.Add(new ReasonRow(r.Id, ReasonLabel(r), r.IsSystem, r.Active));
 
         var active = _reasons.Where(r => r.Active).ToList();
-        if (Reason is null || active.All(r => r.Id != Reason.Id))
-        {
-            var pick = active.FirstOrDefault();
-            Reason = pick is null ? null : new ChoiceOption(pick.Id, ReasonLabel(pick));
-        }
+        var pick = active.FirstOrDefault(r => r.Id == Reason?.Id) ?? active.FirstOrDefault();
+        Reason = pick is null ? null : new ChoiceOption(pick.Id, ReasonLabel(pick));
         OnPropertyChanged(nameof(Reason));
         OnPropertyChanged(nameof(ReasonName));
         ConfirmCommand.NotifyCanExecuteChanged();
