@@ -139,6 +139,8 @@ public partial class StockWriteOffViewModel : StockVoucherViewModel
             var first = active.FirstOrDefault();
             Reason = first is null ? null : new ChoiceOption(first.Id, ReasonLabel(first));
         }
+        else
+            Reason = new ChoiceOption(Reason.Id, ReasonLabel(active.First(r => r.Id == Reason.Id)));
         // Reason has a plain private setter, so the notifications are raised here by hand, and
         // ConfirmCommand is re-evaluated because CanConfirmMore depends on Reason.
         OnPropertyChanged(nameof(Reason));
