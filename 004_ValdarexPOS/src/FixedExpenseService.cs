@@ -201,6 +201,7 @@ public class FixedExpenseService : IFixedExpenseService
             {
                 head.IsFixed = false;
                 head.UpdatedAt = DateTime.UtcNow;
+                await expenses.SaveAsync(head, ct);
             }
         }
 
