@@ -97,6 +97,8 @@ public sealed partial class CashRegisterTable : UserControl
     {
         InitializeComponent();
         SizeChanged += OnControlSizeChanged;
+        Loaded += (_, _) => Observe(ItemsSource);
+        Unloaded += (_, _) => Observe(null);
     }
 
     private void ApplyLayout()
