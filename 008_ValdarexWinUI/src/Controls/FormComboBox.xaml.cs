@@ -27,7 +27,14 @@ namespace Valdarex.WinUI.Controls;
 
         public static readonly DependencyProperty SelectedItemProperty =
             DependencyProperty.Register(nameof(SelectedItem), typeof(object), typeof(FormComboBox), new PropertyMetadata(null,
-                (d, _) => ((FormComboBox)d).OnSelectedItemChanged()));
+                (d, e) =>
+                {
+                    var box = (FormComboBox)d;
+                    if (e.NewValue == null && e.OldValue is { } old && !box._resolvingSelection &&
+                        box.EnumerateItems().Any(i => ReferenceEquals(i, old)))
+                        box._wantedKey = null;
+                    box.OnSelectedItemChanged();
+                }));
 
         public static readonly DependencyProperty SelectedValueProperty =
             DependencyProperty.Register(nameof(SelectedValue), typeof(object), typeof(FormComboBox), new PropertyMetadata(null,
@@ -387,7 +394,7 @@ namespace Valdarex.WinUI.Controls;
             // follow the collection these name, not the one taken at
             // attach.
             UnwatchItemsSource();
-            WatchItemsSource();
+            if (!_offScreen) WatchItemsSource();
             RefreshFilteredItems();
             ResolveSelectionSoon();
         }
