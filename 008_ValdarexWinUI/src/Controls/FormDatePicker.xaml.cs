@@ -43,7 +43,7 @@ namespace Valdarex.WinUI.Controls;
             };
         }
 
-        private void OnLanguageChanged() => DispatcherQueue.TryEnqueue(ApplyAppLanguage);
+        private void OnLanguageChanged() => DispatcherQueue.TryEnqueue(() => { ApplyAppLanguage(); UpdatePlaceholder(); });
 
         /// <summary>
         /// Pins the picker's language and date order to the app language:
