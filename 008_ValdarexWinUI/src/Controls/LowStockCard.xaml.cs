@@ -14,7 +14,12 @@ namespace Valdarex.WinUI.Controls;
 /// </summary>
 public sealed partial class LowStockCard : UserControl
 {
-    public LowStockCard() => InitializeComponent();
+    public LowStockCard()
+    {
+        InitializeComponent();
+        Loaded += (_, _) => Observe(ItemsSource);
+        Unloaded += (_, _) => Observe(null);
+    }
 
     /// <summary>All of the group's low-stock lines (each its own profile's collection).</summary>
     public static readonly DependencyProperty ItemsSourceProperty =
