@@ -129,6 +129,7 @@ public static class PointerReorderBehavior
     internal static void BeginPress(ItemsRepeater repeater, DependencyObject pressedSource, Point pointRelativeToRepeater, uint pointerId)
     {
         var state = States.GetOrCreateValue(repeater);
+        if (state.Dragging) return;
         if (!GetIsEnabled(repeater) || GetReorderCommand(repeater) is null) return;
         if (!IsOnDragHandle(pressedSource)) return;
 
