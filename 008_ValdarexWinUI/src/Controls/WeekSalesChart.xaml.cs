@@ -8,9 +8,12 @@ namespace Valdarex.WinUI.Controls
 {
     public sealed partial class WeekSalesChart : global::Microsoft.UI.Xaml.Controls.UserControl
     {
+        private readonly Microsoft.UI.Xaml.Controls.Layout _fillLayout;
+
         public WeekSalesChart()
         {
             this.InitializeComponent();
+            _fillLayout = Bars.Layout;
         }
 
         public global::System.Collections.IEnumerable ItemsSource
@@ -44,6 +47,10 @@ namespace Valdarex.WinUI.Controls
                     Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal,
                     Spacing = 4,
                 };
+            }
+            else
+            {
+                Bars.Layout = _fillLayout;
             }
         }
 
