@@ -17,6 +17,8 @@ public static class Program
     {
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         {
+            if (ReferenceEquals(e.ExceptionObject, _reportedStartupError))
+                return;
             if (StartupCheck.IsRequested(Environment.GetCommandLineArgs()))
                 StartupCheck.Fail(e.ExceptionObject);
             ReportFatal(e.ExceptionObject);
@@ -49,9 +51,13 @@ public static class Program
             // exception (with the underlying inner exception, if any) to a file whose
             // location is shown.
             ReportFatal(ex);
+            _reportedStartupError = ex;
             throw;
         }
     }
+
+    // The startup exception already reported by Main's catch, so the handler skips it.
+    private static Exception? _reportedStartupError;
 
     // The shared --startup-check log (StartupCheck.LogPath): one file, one place to look.
     private static void ReportFatal(object? error)
