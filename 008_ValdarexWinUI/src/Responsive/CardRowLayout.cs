@@ -96,13 +96,15 @@ public static class CardRowLayout
         {
             var size = 1;
             var rest = n - start2;
-            if (rest > 1 && Fits(available, spacing, stars, minWidths, start2, rest, SlackFor(start2, rest)))
+            if (rest > 1 && (start2 == 0 || !Enumerable.Range(start2, rest).Any(i => aloneWhenSplit?[i] == true))
+                && Fits(available, spacing, stars, minWidths, start2, rest, SlackFor(start2, rest)))
                 size = rest;
             else if (aloneWhenSplit is not null && aloneWhenSplit[start2])
                 size = 1;
             else
                 for (var c = rest - 1; c > 1; c--)
-                    if (Fits(available, spacing, stars, minWidths, start2, c, SlackFor(start2, c)))
+                    if (!Enumerable.Range(start2 + 1, c - 1).Any(i => aloneWhenSplit?[i] == true)
+                        && Fits(available, spacing, stars, minWidths, start2, c, SlackFor(start2, c)))
                     {
                         size = c;
                         break;
