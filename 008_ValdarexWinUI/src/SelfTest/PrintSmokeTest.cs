@@ -128,7 +128,7 @@ public static class PrintSmokeTest
         {
             File.WriteAllLines(Path.Combine(AppContext.BaseDirectory, ReportFileName), lines);
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // The log on screen is the fallback; a second failure proves nothing.
         }
