@@ -357,6 +357,7 @@ public static partial class ShellSelfTest
         finally
         {
             window.Close();
+            vm.Dispose();
         }
     }
 
