@@ -151,7 +151,7 @@ public static partial class ShellSelfTest
         await repo.SaveAsync(tagged);
         await repo.SaveAsync(other);
 
-        var editor = ActivatorUtilities.CreateInstance<CostSheetEditorViewModel>(sp);
+        using var editor = ActivatorUtilities.CreateInstance<CostSheetEditorViewModel>(sp);
         await editor.InitializeForSheetAsync(tagged.Id);
         var tagName = $"Etiqueta {Guid.NewGuid():N}"[..20];
         editor.Tags.Query = tagName;
