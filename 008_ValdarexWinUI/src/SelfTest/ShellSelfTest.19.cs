@@ -59,14 +59,15 @@ public static partial class ShellSelfTest
                 sampled++;
                 // The same hit test a pointer tap takes, minus the pointer plumbing
                 // a headless tree cannot stage.
+                var beforeTap = recorder.Received.Count;
                 var invoked = table.TryRunRowCommand(element);
                 var owner = view.GetAt(i);
                 if (!invoked)
                     failures.Add($"[1] row {i}: the tap ran nothing");
-                else if (recorder.Received.Count != sampled
+                else if (recorder.Received.Count != beforeTap + 1
                          || !ReferenceEquals(recorder.Received[^1], owner))
-                    failures.Add($"[1] row {i}: the command did not receive that row's item (got {recorder.Received[^1]?.GetType().Name})");
-                if (invoked && ReferenceEquals(recorder.Received[^1], pageViewModel))
+                    failures.Add($"[1] row {i}: the command did not receive that row's item (got {recorder.Received.LastOrDefault()?.GetType().Name})");
+                if (invoked && ReferenceEquals(recorder.Received.LastOrDefault(), pageViewModel))
                     failures.Add($"[1] row {i}: the command received the page ViewModel");
             }
             if (sampled == 0) failures.Add("[1] no element could be tapped");
