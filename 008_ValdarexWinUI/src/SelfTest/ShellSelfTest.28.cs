@@ -316,7 +316,7 @@ public static partial class ShellSelfTest
                 if (card == null) return $"[{width}] no card realized";
 
                 var cardWidth = card.ActualWidth;
-                var columns = Math.Max(1, Math.Round(repeater.ActualWidth / cardWidth));
+                var columns = Math.Max(1, Math.Floor(repeater.ActualWidth / cardWidth));
                 var leftEmpty = repeater.ActualWidth - columns * cardWidth;
 
                 if (leftEmpty >= 10)
