@@ -138,8 +138,14 @@ public static partial class ShellSelfTest
         foreach (var box in FindAllDescendants<ComboBox>(root))
         {
             ordinal++;
-            if (box.ActualHeight <= 0 || box.ActualWidth <= 0 || !IsLabelless(box, out var owner))
+            if (!IsLabelless(box, out var owner))
             {
+                continue;
+            }
+
+            if (box.ActualHeight <= 0 || box.ActualWidth <= 0)
+            {
+                report.NotShown.Add($"{where} / {FieldName(box, owner, ordinal)}");
                 continue;
             }
 
@@ -161,8 +167,14 @@ public static partial class ShellSelfTest
         foreach (var picker in FindAllDescendants<CalendarDatePicker>(root))
         {
             ordinal++;
-            if (picker.ActualHeight <= 0 || picker.ActualWidth <= 0 || !IsLabelless(picker, out var owner))
+            if (!IsLabelless(picker, out var owner))
             {
+                continue;
+            }
+
+            if (picker.ActualHeight <= 0 || picker.ActualWidth <= 0)
+            {
+                report.NotShown.Add($"{where} / {FieldName(picker, owner, ordinal)}");
                 continue;
             }
 
