@@ -46,6 +46,7 @@ public static partial class ShellSelfTest
         Task? command = null;
         Guid? touchedLot = null;
         decimal delta = 0;
+        decimal before = 0;
 
         try
         {
@@ -105,7 +106,7 @@ public static partial class ShellSelfTest
             }
 
             var lotId = vm.SelectedLot.LotId;
-            var before = await movementRepo.SumQuantityAsync(lotId);
+            before = await movementRepo.SumQuantityAsync(lotId);
             var movementsBefore = (await movementRepo.GetByLotAsync(lotId)).Count;
 
             vm.Quantity = 3m;
@@ -154,15 +155,18 @@ public static partial class ShellSelfTest
                 using var scope = services.CreateScope();
                 var movementRepo = scope.ServiceProvider.GetRequiredService<ILotMovementRepository>();
                 var stockAfter = await movementRepo.SumQuantityAsync(lotId);
-                await movementRepo.AddAsync(new LotMovement
+                if (stockAfter == before + delta)
                 {
-                    LotId = lotId,
-                    Type = LotMovementType.Correction,
-                    Quantity = -delta,
-                    ResultingStock = stockAfter - delta,
-                    UserId = services.GetRequiredService<ISessionService>().UserId,
-                    Note = "E38 self-test cleanup",
-                });
+                    await movementRepo.AddAsync(new LotMovement
+                    {
+                        LotId = lotId,
+                        Type = LotMovementType.Correction,
+                        Quantity = -delta,
+                        ResultingStock = stockAfter - delta,
+                        UserId = services.GetRequiredService<ISessionService>().UserId,
+                        Note = "E38 self-test cleanup",
+                    });
+                }
             }
             navigation.ClearFrame();
             window.Close();
