@@ -140,8 +140,11 @@ public static partial class ShellSelfTest
                     if (PointerReorderBehavior.CurrentGhost(repeater) is Microsoft.UI.Xaml.Shapes.Rectangle ghost)
                     {
                         if (ghost.RadiusX != 12 || ghost.RadiusY != 12)
+                        {
+                            PointerReorderBehavior.CancelPress(repeater);
                             return $"the POS grid's ghost radius is {ghost.RadiusX}x{ghost.RadiusY}, "
                                  + "expected 12x12 (ReorderGhostShape.Tiles)";
+                        }
                     }
                 }
             }
@@ -306,7 +309,7 @@ public static partial class ShellSelfTest
                 return;
             viewing.Selected = option;
         };
-        viewing.PropertyChanged += (_, e) =>
+        System.ComponentModel.PropertyChangedEventHandler onViewingChanged = (_, e) =>
         {
             if (e.PropertyName != nameof(ViewingLocation.Selected) ||
                 ReferenceEquals(picker.SelectedItem, viewing.Selected))
@@ -315,12 +318,14 @@ public static partial class ShellSelfTest
             picker.SelectedItem = viewing.Selected;
             syncing = false;
         };
-        viewing.Options.CollectionChanged += (_, _) =>
+        viewing.PropertyChanged += onViewingChanged;
+        System.Collections.Specialized.NotifyCollectionChangedEventHandler onOptionsChanged = (_, _) =>
         {
             syncing = true;
             picker.SelectedItem = viewing.Selected;
             syncing = false;
         };
+        viewing.Options.CollectionChanged += onOptionsChanged;
         var layout = new Grid();
         layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         layout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
@@ -393,6 +398,8 @@ public static partial class ShellSelfTest
         }
         finally
         {
+            viewing.PropertyChanged -= onViewingChanged;
+            viewing.Options.CollectionChanged -= onOptionsChanged;
             navigation.ClearFrame();
             window.Close();
         }
