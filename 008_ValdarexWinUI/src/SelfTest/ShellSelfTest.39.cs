@@ -376,7 +376,7 @@ public static partial class ShellSelfTest
     private static void ResizeClient(Window window, FrameworkElement anchor, double width, double height)
     {
         var scale = anchor.XamlRoot.RasterizationScale;
-        window.AppWindow.Resize(
+        window.AppWindow.ResizeClient(
             new Windows.Graphics.SizeInt32((int)(width * scale), (int)(height * scale)));
     }
 
