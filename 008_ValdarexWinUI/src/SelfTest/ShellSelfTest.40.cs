@@ -359,6 +359,7 @@ public static partial class ShellSelfTest
         var originalSeparator = vm.SelectedDecimalSeparator;
         var uiQueue = services.GetRequiredService<DispatcherQueue>();
         var foundCulture = await ReadOnUiThreadAsync(uiQueue, () => CultureInfo.CurrentCulture);
+        var foundUiCulture = await ReadOnUiThreadAsync(uiQueue, () => CultureInfo.CurrentUICulture);
         var foundDefaultCulture = CultureInfo.DefaultThreadCurrentCulture;
         var foundDefaultUiCulture = CultureInfo.DefaultThreadCurrentUICulture;
         loc.SetDecimalSeparator(DecimalSeparatorChoice.Auto);
@@ -394,7 +395,7 @@ public static partial class ShellSelfTest
             await ReadOnUiThreadAsync(uiQueue, () =>
             {
                 CultureInfo.CurrentCulture = foundCulture;
-                CultureInfo.CurrentUICulture = foundCulture;
+                CultureInfo.CurrentUICulture = foundUiCulture;
                 return 0;
             });
         }
