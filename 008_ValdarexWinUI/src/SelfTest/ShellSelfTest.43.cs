@@ -291,6 +291,7 @@ public static partial class ShellSelfTest
 			if (!await WaitUntilAsync(() => users.Users.Count == before + 1
 				&& users.Users.Any(u => u.Email == dialog.Email), seconds: 2))
 			{
+				createdId = (await userRepo.GetByEmailAsync(orgId, dialog.Email))?.Id ?? Guid.Empty;
 				return "after confirming a new user it never appeared in the list";
 			}
 			createdId = users.Users.First(u => u.Email == dialog.Email).Id;
