@@ -30,6 +30,8 @@ public static partial class ShellSelfTest
         using var scope = services.CreateScope();
 
         var viewModel = ActivatorUtilities.CreateInstance<CostSheetEditorViewModel>(scope.ServiceProvider);
+        try
+        {
         await viewModel.InitializeForNewStandaloneAsync();
 
         foreach (var section in new[] { CostSheetSection.Recipe, CostSheetSection.Labor, CostSheetSection.Expense })
@@ -120,8 +122,12 @@ public static partial class ShellSelfTest
             }
         }
 
-        viewModel.Dispose();
         return null;
+        }
+        finally
+        {
+            viewModel.Dispose();
+        }
     }
 
     /// <summary>
