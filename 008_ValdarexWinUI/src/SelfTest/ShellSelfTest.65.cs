@@ -66,7 +66,7 @@ public static partial class ShellSelfTest
             var productRow = page.ViewModel.Products[0];
             var editTask = page.ViewModel.EditProductCommand.ExecuteAsync(productRow);
 
-            if (!await WaitUntilAsync(() => editTask.IsFaulted || shell.DrawerStack.Count > 0, 2))
+            if (!await WaitUntilAsync(() => editTask.IsCompleted || shell.DrawerStack.Count > 0, 2))
             {
                 return "EditProductCommand neither opened a drawer nor completed within the wait budget";
             }
