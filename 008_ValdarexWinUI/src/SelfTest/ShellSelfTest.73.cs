@@ -67,8 +67,19 @@ public static partial class ShellSelfTest
         user.PasswordHash = hasher.Hash("guard-pass-1");
         await db.SaveChangesAsync();
 
-        var (window, page, navigation, opened) =
-            await MountRealUsersTabAsync(services);
+        var mounting = MountRealUsersTabAsync(services);
+        try
+        {
+            await mounting;
+        }
+        catch
+        {
+            // The page never mounted, so only the password has to be put back.
+            user.PasswordHash = passwordHash;
+            await db.SaveChangesAsync();
+            throw;
+        }
+        var (window, page, navigation, opened) = await mounting;
 
         try
         {
