@@ -41,9 +41,9 @@ public static partial class ShellSelfTest
         {
             control.ApplyTypedText("Ciego");
             var suggestions = control.FilteredItems?.Cast<object>().ToList() ?? [];
-            if (suggestions.Count != 1 || suggestions[0].ToString() != "Ciego Montero")
+            if (suggestions is not [var first, CreateSuggestion { Text: "Ciego" }] || first.ToString() != "Ciego Montero")
             {
-                return $"\"Ciego\" suggests [{string.Join(", ", control.FilteredItems?.Cast<object>() ?? [])}], not one \"Ciego Montero\" row";
+                return $"\"Ciego\" suggests [{string.Join(", ", control.FilteredItems?.Cast<object>() ?? [])}], not one \"Ciego Montero\" row and the row to create \"Ciego\"";
             }
 
             if (!control.TrySelectSearchSuggestionForTest("Ciego Montero"))
