@@ -76,7 +76,12 @@ public sealed class WinUiBarcodeScannerService : IBarcodeScannerService, IAsyncD
             _frameReader = await _capture.CreateFrameReaderAsync(source, MediaEncodingSubtypes.Bgra8);
             _frameReader.FrameArrived += OnFrameArrived;
             MediaFrameReaderStartStatus status = await _frameReader.StartAsync();
-            return status == MediaFrameReaderStartStatus.Success;
+            if (status != MediaFrameReaderStartStatus.Success)
+            {
+                await StopAsync();
+                return false;
+            }
+            return true;
         }
         catch
         {
