@@ -19,7 +19,11 @@ internal static class UiThread
 {
     public static T? Run<T>(DispatcherQueue queue, Func<T?> create) where T : class
     {
-        if (queue.HasThreadAccess) return create();
+        if (queue.HasThreadAccess)
+        {
+            try { return create(); }
+            catch (Exception) { return null; }
+        }
 
         T? result = null;
         Exception? failure = null;
