@@ -60,7 +60,9 @@ public static class XamlPageRenderer
                 if (used > 0 && used + titleHeight + height > contentHeight) Flush();
 
                 current.Children.Add(title);
-                used += titleHeight;
+                current.Children.Add(element);
+                used += titleHeight + height;
+                return;
             }
 
             if (used > 0 && used + height > contentHeight) Flush();
@@ -74,10 +76,14 @@ public static class XamlPageRenderer
             // directly under a document title when nothing was flushed between
             // them), treating the new one as following it would overwrite the
             // pending leader with nothing ever placed. Only one heading may be
-            // held back at a time; further ones are placed in order with it.
+            // held back at a time; further ones join it and are held together.
             if (pendingTitle != null)
             {
-                Place(title);
+                pendingTitle = new StackPanel
+                {
+                    Orientation = Orientation.Vertical,
+                    Children = { pendingTitle, title },
+                };
                 return;
             }
 
@@ -114,6 +120,8 @@ public static class XamlPageRenderer
                     if (pendingTitle != null)
                     {
                         FrameworkElement title = pendingTitle;
+                        double titleHeight = MeasuredHeight(title, contentWidth);
+                        if (used > 0 && used + titleHeight > contentHeight) Flush();
                         current.Children.Add(title);
                         pendingTitle = null;
                     }
@@ -127,7 +135,11 @@ public static class XamlPageRenderer
 
         // A document title at the very end has nothing to carry it forward; it
         // is emitted with the final page rather than dropped.
-        if (pendingTitle != null) current.Children.Add(pendingTitle);
+        if (pendingTitle != null)
+        {
+            if (used > 0 && used + MeasuredHeight(pendingTitle, contentWidth) > contentHeight) Flush();
+            current.Children.Add(pendingTitle);
+        }
 
         Flush();
         if (pages.Count == 0) pages.Add(Sheet(NewBody(), page, margin));
