@@ -70,6 +70,9 @@ public static class XamlPageRenderer
                 }
                 current.Children.Add(title);
                 used += titleHeight;
+                current.Children.Add(element);
+                used += height;
+                return;
             }
 
             // Nothing is pushed off an empty sheet: when used is zero, an element taller than the
