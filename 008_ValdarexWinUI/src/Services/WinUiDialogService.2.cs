@@ -793,7 +793,10 @@ public sealed class WinUiDialogService(
             }
 
             var rate = await rateRepo.GetCurrentAsync(_session.OrganizationId, currency.Id, baseCurrency.Id);
-            rates[currency.Id] = rate?.Rate ?? 1m;
+            if (rate != null)
+            {
+                rates[currency.Id] = rate.Rate;
+            }
         }
 
         return rates;
