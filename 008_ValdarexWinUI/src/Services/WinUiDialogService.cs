@@ -478,12 +478,16 @@ public sealed class WinUiDialogService : IDialogService
         // markers update, then the caller's onChanged runs while the drawer is still open.
         vm.ConfirmPaymentHandler = async paymentId =>
         {
-            await PaymentConfirmation.RunAsync(_session, _localizationService, ConfirmInDrawerAsync,
-                provider.GetRequiredService<ISaleService>(),
-                provider.GetRequiredService<IPendingPaymentsMonitor>(),
-                saleId, paymentId);
-            // Set after RunAsync completes normally. If RunAsync throws, the flag and the reload
-            // are both skipped.
+            // Set only when RunAsync reports the payment confirmed. If RunAsync throws or the
+            // prompt is declined, the flag and the reload are both skipped.
+            if (!await PaymentConfirmation.RunAsync(_session, _localizationService, ConfirmInDrawerAsync,
+                    provider.GetRequiredService<ISaleService>(),
+                    provider.GetRequiredService<IPendingPaymentsMonitor>(),
+                    saleId, paymentId))
+            {
+                return;
+            }
+
             confirmedAny = true;
             await LoadAsync();
             if (onChanged is not null)
