@@ -17,14 +17,14 @@ public sealed partial class PeriodResultPage : ViewModelPage
 
     public PeriodResultViewModel? ViewModel => DataContext as PeriodResultViewModel;
 
-    protected override void OnNavigatedTo(NavigationEventArgs e)
+    protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
 
         Table.ViewModel = ViewModel;
         // ViewModel raises no change notice, so x:Bind picks it up only through Bindings.Update.
         Bindings.Update();
-        LoadAsync();
+        await LoadAsync();
     }
 
     private async Task LoadAsync()
