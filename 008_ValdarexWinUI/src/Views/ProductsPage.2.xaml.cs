@@ -63,6 +63,7 @@ public sealed partial class ProductsPage : ViewModelPage
                     PresentationText.Text = FormatPresentation(row.Presentation, product.Content, product.UnitOfMeasure.Abbreviation);
                 MinStockRun.Text = FormatMinStock(product.MinStock);
                 CategoryText.Text = CategoryName(product.Category);
+                BarcodeText.Text = product.Barcode ?? string.Empty;
                 BarcodeText.Visibility = VisibilityHelpers.StringToVisibility(product.Barcode);
                 PinnedBadge.Visibility = VisibilityHelpers.BoolToVisibility(product.IsPinned);
                 SupplyBadge.Visibility = VisibilityHelpers.BoolToVisibility(product.IsSupply);
