@@ -50,7 +50,7 @@ public sealed partial class ProductsPage : ViewModelPage
     public static object? StockNumberBrush(decimal? stock, bool isLow)
     {
         // Se busca en cada evaluación, porque el recurso hereda el tema de la ventana.
-        if (isLow)
+        if (isLow && stock <= 0)
         {
             return Application.Current.Resources["ValdarexDangerTextBrush"];
         }
