@@ -187,13 +187,13 @@ public sealed partial class ProductsPage : ViewModelPage
             if (MovementsViewModel != null)
                 await MovementsViewModel.InitializeAsync();
         }
-        else if (ViewModel != null)
+        else if (ViewModel is { } products)
         {
             // The money columns read the browser's headline currency.
-            await ViewModel.InitializeAsync();
+            await products.InitializeAsync();
             // The field is static, so it is shared by every instance of the page, and the most
             // recent products load decides the currency FormatMoney uses.
-            _baseCurrencyCode = ViewModel.BaseCurrencyCode;
+            _baseCurrencyCode = products.BaseCurrencyCode;
         }
 
         // Recomputing after the load lets the Cost column follow ViewModel.CanSeeCost as it stands
