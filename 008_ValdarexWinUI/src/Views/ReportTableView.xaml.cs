@@ -59,14 +59,13 @@ public sealed partial class ReportTableView : UserControl
     public void Refresh()
     {
         var model = _viewModel;
-        if (model is null) return;
-        KpiRepeater.ItemsSource = model.Kpis;
-        BlockRepeater.ItemsSource = model.BlockKpis;
+        KpiRepeater.ItemsSource = model?.Kpis;
+        BlockRepeater.ItemsSource = model?.BlockKpis;
         ApplyBlock();
-        HeaderRepeater.ItemsSource = model.Columns;
-        RowsRepeater.ItemsSource = model.Rows;
+        HeaderRepeater.ItemsSource = model?.Columns;
+        RowsRepeater.ItemsSource = model?.Rows;
         ApplyNote();
-        Empty.ItemCount = model.Rows.Count;
+        Empty.ItemCount = model?.Rows.Count ?? 0;
     }
 
     private void OnViewModelChanged(object? sender, PropertyChangedEventArgs e)
