@@ -47,20 +47,26 @@ public sealed partial class ReportsPage : ViewModelPage
     /// Refreshes the bindings and the scoped layout, then loads the report on
     /// each visit.
     /// </summary>
-    protected override void OnNavigatedTo(NavigationEventArgs e)
+    protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
         Bindings.Update();
         ApplyScope();
-        LoadAsync();
+        await LoadAsync();
     }
 
     private async Task LoadAsync()
     {
         if (ViewModel is null) return;
-        await ViewModel.InitializeAsync();
-        Bindings.Update();
-        ApplyScope();
+        try
+        {
+            await ViewModel.InitializeAsync();
+        }
+        finally
+        {
+            Bindings.Update();
+            ApplyScope();
+        }
     }
 
     private void PendingToggleLabel_Tapped(object sender, TappedRoutedEventArgs e)
