@@ -21,12 +21,13 @@ public static class CostSheetLoader
     /// <see cref="CostSheet.PreviousVersionId"/>, para que el resolver alcance de inmediato un
     /// relevo de identidad al cambiar un padre a una nueva versión de su base. La propia
     /// <paramref name="sheet"/> no se incluye (la añade <see cref="ResolverOf"/>). Anti-ciclo
-    /// estructural: lo ya cargado nunca vuelve a encolarse.
+    /// estructural: lo ya recorrido nunca vuelve a encolarse para aportar componentes.
     /// </summary>
     public static async Task<IReadOnlyDictionary<Guid, CostSheet>> LoadComponentsAsync(
         ICostSheetRepository repository, CostSheet sheet, CancellationToken ct = default)
     {
         var loaded = new Dictionary<Guid, CostSheet>();
+        var expanded = new HashSet<Guid>();
         // Id -> ¿se itera para aportar componentes? (false: solo se necesita su previa).
         var pending = new Dictionary<Guid, bool>();
         foreach (var id in CostSheetComposition.ComponentIdsOf(sheet)) pending[id] = true;
@@ -45,9 +46,9 @@ public static class CostSheetLoader
                 if (component.PreviousVersionId is { } previousId && !loaded.ContainsKey(previousId))
                     next.TryAdd(previousId, false); // la previa solo necesita su propia previa
 
-                if (pending[component.Id]) // los próximos niveles salen de sus componentes
+                if (pending[component.Id] && expanded.Add(component.Id)) // los próximos niveles salen de sus componentes
                     foreach (var id in CostSheetComposition.ComponentIdsOf(component)
-                                                           .Where(id => !loaded.ContainsKey(id)))
+                                                           .Where(id => !expanded.Contains(id)))
                         next[id] = true;
             }
             pending = next;
