@@ -124,6 +124,19 @@ public sealed class JoinServerTests : IAsyncLifetime
         Assert.True(LicenseRequestCode.TryDecode(wizard.RequestCode, out var asked, out _) && asked == norte);
     }
 
+    [Fact]
+    public async Task An_address_that_answers_with_a_web_page_fails_the_connection_test()
+    {
+        var wizard = _device.GetRequiredService<InstallWizardViewModel>();
+        wizard.SelectConnectedCommand.Execute(null);
+
+        wizard.ServerUrl = "http://" + WebPageAt.Host;
+        await wizard.TestConnectionCommand.ExecuteAsync(null);
+
+        Assert.True(wizard.ConnectionTested);
+        Assert.False(wizard.ConnectionOk);
+    }
+
     private TestServer Server => (TestServer)_server.Services.GetRequiredService<IServer>();
 
     /// <summary>A business made and pushed to the server by its first device; its organization.</summary>
@@ -152,11 +165,25 @@ public sealed class JoinServerTests : IAsyncLifetime
     {
         Directory.CreateDirectory(_dir);
         var svc = ScratchInstance.Compose(_dir, new HeadlessTerminal(TextReader.Null, new StringWriter()));
-        svc.AddHttpClient("api").ConfigurePrimaryHttpMessageHandler(server.CreateHandler);
+        svc.AddHttpClient("api").ConfigurePrimaryHttpMessageHandler(() => new WebPageAt(server.CreateHandler()));
         svc.AddSingleton(new LocalLicenseStore(Path.Combine(_dir, "license.json")));
         var registry = new InstanceRegistry(Path.Combine(_dir, "root"));
         registry.Seed([new InstanceInfo(InstanceLocation.CurrentId, string.Empty, "instance", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow)]);
         svc.AddSingleton<IInstanceService>(new InstanceService(() => registry));
         return svc.BuildServiceProvider();
+    }
+
+    /// <summary>Another address, a plain web site answering every path with a page; the test server elsewhere.</summary>
+    private sealed class WebPageAt(HttpMessageHandler server) : DelegatingHandler(server)
+    {
+        public const string Host = "portal.tiendasur.test";
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            request.RequestUri?.Host == Host
+                ? Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK)
+                {
+                    Content = new StringContent("<html><body>Tienda Sur</body></html>", System.Text.Encoding.UTF8, "text/html"),
+                })
+                : base.SendAsync(request, ct);
     }
 }
