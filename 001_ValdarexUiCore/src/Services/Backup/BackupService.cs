@@ -94,6 +94,7 @@ public class BackupService : IBackupService
             {
                 DataSource = path,
                 Mode = SqliteOpenMode.ReadOnly,
+                Pooling = false,
             }.ToString());
             await using var _ = connection;
             await connection.OpenAsync(ct);
