@@ -111,8 +111,8 @@ public class SyncCycle
                     rejected.EventId, rejected.Reason);
             }
 
-            // Nothing of this page was accepted: the push stops for this cycle.
-            if (acceptedIds.Count == 0)
+            // Nothing of this page was accepted or refused: the push stops for this cycle.
+            if (acceptedIds.Count == 0 && !pending.Any(e => rejectedThisCycle.Contains(e.Id)))
             {
                 break;
             }
