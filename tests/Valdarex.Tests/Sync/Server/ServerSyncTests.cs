@@ -10,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Valdarex.Auth.Entities;
 using Valdarex.Catalog.Entities;
 using Valdarex.POS.Entities;
+using Valdarex.Sync;
 using Valdarex.Sync.Protocol;
 using Valdarex.Ui.Core.Infrastructure.Auth;
 using Valdarex.Ui.Core.Infrastructure.Data;
@@ -166,6 +167,31 @@ public sealed class ServerSyncTests : IAsyncLifetime
         Assert.Equal(ProtocolGap.AppTooOld, ProtocolCompatibility.Compare("4.8", a.Auth.ProtocolMismatch!.Required));
         Assert.Equal(SyncStatus.ProtocolMismatch, SyncBackgroundService.StatusFor(result.Completed, null, protocolMismatch: true));
         Assert.True(await a.InScopeAsync(db => db.ChangeLogs.AnyAsync(c => c.EntityType == nameof(Product) && c.SyncedAt == null)));
+    }
+
+    [Fact]
+    public async Task Events_behind_a_page_the_server_refuses_entirely_are_still_pushed()
+    {
+        var (a, owner, _) = await FirstDeviceAsync();
+
+        // A damaged event that ranks first and fills a page alone; the server refuses it on every push.
+        var refused = new ChangeLog
+        {
+            OrganizationId = owner.OrganizationId, DeviceId = owner.DeviceId, EntityType = "Role",
+            EntityId = Guid.Empty, Operation = SyncOperation.Update, Payload = new string('x', 4_000_001),
+        };
+        var product = new Product { OrganizationId = owner.OrganizationId, Name = "Aceite 1 l" };
+        await a.InScopeAsync(db =>
+        {
+            db.ChangeLogs.Add(refused);
+            db.Set<Product>().Add(product);
+            return db.SaveChangesAsync();
+        });
+
+        var result = await a.SyncAsync();
+
+        Assert.Equal(["Role: invalid_event"], result.Rejections!);
+        Assert.False(await a.InScopeAsync(db => db.ChangeLogs.AnyAsync(c => c.EntityId == product.Id && c.SyncedAt == null)));
     }
 
     [Fact]
