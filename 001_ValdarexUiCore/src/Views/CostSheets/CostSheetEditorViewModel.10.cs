@@ -29,13 +29,14 @@ public partial class CostSheetEditorViewModel
     // Keeps the product id in step with the picker; a null selection clears the id and shows the
     // localized unassigned label instead of a name.
     _productId = value?.Id;
+    var previousProductName = ProductName;
     ProductName = value?.Name ?? _loc.Get("Str_CostSheets_Unassigned");
     OnPropertyChanged(nameof(HasProduct));
 
-    // The sheet name is filled from the product only on a user pick while the name is still blank,
-    // so an existing name is never overwritten: a blank name plus a pick of "Bread" gives "Bread",
-    // but a name of "Rolls" stays.
-    if (!IsLoading && value?.Id is not null && string.IsNullOrWhiteSpace(Name))
+    // On a user pick the sheet name follows the product while it is blank or still the previous
+    // product's name: "Bread" then "Cake" gives "Cake", but a typed name of "Rolls" stays.
+    if (!IsLoading && value?.Id is not null
+        && (string.IsNullOrWhiteSpace(Name) || Name == previousProductName))
     {
       Name = value.Name;
     }
