@@ -122,4 +122,24 @@ public class CostSheetCalculatorTests
         Assert.Equal((3, "Masa", 2), (component.ComponentVersionNumber, component.ComponentName, component.Parts.Count));
         Assert.Equal((9m, 2m, 11m), (result.Rows.Inputs, result.Rows.DirectSalary, result.TotalUnitCost));
     }
+
+    [Fact]
+    public async Task A_sheet_first_met_as_an_older_version_still_brings_its_own_components_where_a_deeper_sheet_uses_it()
+    {
+        var sheets = new InMemoryCostSheets();
+        CostSheetLine Use(CostSheet sheet) =>
+            new() { Type = CostSheetLineType.Component, ComponentSheetId = sheet.Id, Quantity = 1m, CurrencyId = Cup };
+        var flour = Sheet(Line(CostSheetLineType.Ingredient, 5m));
+        var doughV1 = Sheet(Use(flour));
+        var doughV2 = Sheet(Line(CostSheetLineType.Ingredient, 3m));
+        doughV2.PreviousVersionId = doughV1.Id;
+        var filling = Sheet(Use(doughV1));
+        var cream = Sheet(Use(filling));
+        var bread = Sheet(Use(doughV2), Use(cream));
+        sheets.Sheets.AddRange([flour, doughV1, doughV2, filling, cream, bread]);
+
+        var result = await new CostSheetCalculator(new FixedRatesConverter(), sheets).CalculateAsync(bread, CostMarginFormula.MarkupOnCost);
+
+        Assert.Equal((8m, 8m), (result.Rows.Inputs, result.TotalUnitCost));
+    }
 }
