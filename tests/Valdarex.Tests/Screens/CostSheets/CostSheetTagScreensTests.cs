@@ -48,4 +48,28 @@ public sealed class CostSheetTagScreensTests
         await reread.LoadAsync();
         Assert.Equal(["Dulces", "Panes dulces"], reread.Rows.Select(r => r.Name).Order());
     }
+
+    [Fact]
+    public async Task A_tag_added_to_several_sheets_keeps_the_tags_each_sheet_already_had()
+    {
+        using var host = new StockScreensHost();
+        var org = await host.InstallAsync();
+        var sp = host.Scope.ServiceProvider;
+        ICostSheetTagRepository tags = ActivatorUtilities.CreateInstance<CostSheetTagRepository>(sp);
+        var picker = ActivatorUtilities.CreateInstance<CostSheetTagPickerViewModel>(sp, tags);
+        Guid current = Guid.NewGuid(), draft = Guid.NewGuid();
+        await picker.LoadAsync([draft]);
+        picker.Query = "Dulces";
+        await picker.CreateCommand.ExecuteAsync(null);
+
+        await picker.LoadAsync([current, draft]);
+        picker.Query = "Salados";
+        await picker.CreateCommand.ExecuteAsync(null);
+
+        var names = (await tags.GetAllAsync(org)).ToDictionary(t => t.Id, t => t.Name);
+        var links = await tags.GetLinksAsync([current, draft]);
+        string[] TagsOf(Guid sheet) => [.. links.Where(l => l.CostSheetId == sheet).Select(l => names[l.TagId]).Order()];
+        Assert.Equal(["Salados"], TagsOf(current));
+        Assert.Equal(["Dulces", "Salados"], TagsOf(draft));
+    }
 }
