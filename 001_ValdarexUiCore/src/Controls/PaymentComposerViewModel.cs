@@ -313,9 +313,10 @@ public partial class PaymentComposerViewModel(
         CurrencyOptionList.Clear();
 
         // Each currency's rate, and every choice the composer offers. A currency with no rate of
-        // its own is taken at 1.
+        // its own is not offered.
         foreach (var currency in currencies.OrderBy(c => c.Order))
         {
+            if (currency.Id != baseCurrency?.Id && !ratesToBase.ContainsKey(currency.Id)) continue;
             _currencyCodes[currency.Id] = currency.Code;
             _currencyLabels[currency.Id] = currency.Code + " (" + currency.Symbol + ")";
             _rates[currency.Id] = ratesToBase.GetValueOrDefault(currency.Id, 1);

@@ -1737,8 +1737,8 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware, IDisp
     /// </summary>
     private async Task<Dictionary<Guid, decimal>> BuildRatesToBaseAsync()
     {
-        // One query per currency that is not the base; the base maps to 1. Without a base currency
-        // the table is empty.
+        // One query per currency that is not the base; the base maps to 1 and a currency with no
+        // rate is left out. Without a base currency the table is empty.
         var rates = new Dictionary<Guid, decimal>();
         if (_cupCurrencyId is null) return rates;
 
@@ -1751,7 +1751,7 @@ public partial class PosViewModel : ObservableObject, IRemoteChangesAware, IDisp
             }
 
             var rate = await exchangeRateRepo.GetCurrentAsync(session.OrganizationId, currency.Id, _cupCurrencyId.Value);
-            rates[currency.Id] = rate?.Rate ?? 1m;     // no rate loaded: treated as parity
+            if (rate is not null) rates[currency.Id] = rate.Rate;
         }
 
         return rates;
