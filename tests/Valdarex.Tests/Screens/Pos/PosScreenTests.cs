@@ -1,3 +1,5 @@
+using Valdarex.Catalog.Abstractions;
+using Valdarex.Catalog.Entities;
 using Valdarex.Inventory.Abstractions;
 using Valdarex.POS.Abstractions;
 using Valdarex.Tests.Screens.Reports;
@@ -43,6 +45,22 @@ public sealed class PosScreenTests : IDisposable
         Assert.Equal(4m, await _host.Get<ILotMovementRepository>().SumQuantityByProductAsync(shop.Org, shop.Rice.Id));
         var sales = await _host.Get<ISaleRepository>().GetByDateRangeAsync(shop.Org, DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddHours(1));
         Assert.Contains(sales, s => s.Total == 200m && s.Items.Single().Quantity == 2m);
+    }
+
+    [Fact]
+    public async Task A_currency_with_no_rate_to_the_base_one_is_not_offered_at_checkout()
+    {
+        var shop = await ReportShop.OpenAsync(_host);
+        await _host.Get<ICurrencyRepository>().SaveAsync(new Currency { OrganizationId = shop.Org, Code = "EUR", Name = "Euro", Symbol = "€" });
+        var pos = _host.Screen<PosViewModel>();
+        await pos.InitializeAsync();
+        await pos.AddToCartCommand.ExecuteAsync(pos.Products.Single(p => p.Product.Id == shop.Rice.Id));
+        var offered = new List<string>();
+
+        _host.Fills<CheckoutDialogViewModel>(form => offered.AddRange(form.Composer.CurrencyOptionList.Select(o => o.Code)));
+        await pos.CheckoutCommand.ExecuteAsync(null);
+
+        Assert.Equal(["CUP", "USD"], offered.Order());
     }
 
     [Fact]

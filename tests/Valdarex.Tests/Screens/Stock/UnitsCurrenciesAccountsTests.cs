@@ -1,4 +1,5 @@
 using Valdarex.Catalog.Abstractions;
+using Valdarex.Catalog.Entities;
 using Valdarex.POS.Abstractions;
 using Valdarex.POS.Enums;
 using Valdarex.Ui.Core.Localization;
@@ -111,6 +112,24 @@ public sealed class UnitsCurrenciesAccountsTests : IDisposable
 
         Assert.Contains(_host.Get<ILocalizationService>().Get("Str_Nomenclators_CannotDeactivateBaseMessage"), _host.Shown.ToString());
         Assert.True((await _host.Get<ICurrencyRepository>().GetBaseAsync(org))!.Active);
+    }
+
+    [Fact]
+    public async Task Confirming_the_rates_drawer_untouched_stores_no_rate_for_a_currency_without_one_and_no_new_rate_for_the_others()
+    {
+        var org = await _host.InstallAsync();
+        var cup = (await _host.Get<ICurrencyRepository>().GetBaseAsync(org))!;
+        var euro = new Currency { OrganizationId = org, Code = "EUR", Name = "Euro", Symbol = "€" };
+        await _host.Get<ICurrencyRepository>().SaveAsync(euro);
+        var rates = _host.Get<IExchangeRateRepository>();
+        var before = (await rates.GetAllAsync(org)).Count;
+        var drawer = _host.Screen<ExchangeRatesDrawerViewModel>();
+        await drawer.InitializeAsync();
+
+        await drawer.ConfirmCommand.ExecuteAsync(null);
+
+        Assert.Null(await rates.GetCurrentAsync(org, euro.Id, cup.Id));
+        Assert.Equal(before, (await rates.GetAllAsync(org)).Count);
     }
 
     [Fact]
