@@ -324,6 +324,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
             if (_viewing is not null)
             {
                 await _viewing.LoadAsync();
+                if (_closed) return;
                 // A change of viewing location reloads from the first page, because stock figures
                 // depend on the location; the reload is not awaited.
                 _placeHandler = () => { if (!_closed) _ = ResetAndLoadAsync(); };

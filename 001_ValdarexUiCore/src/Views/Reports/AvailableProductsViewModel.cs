@@ -191,8 +191,8 @@ public partial class AvailableProductsViewModel : ObservableObject, IDisposable
         if (_locations is not null)
         {
             await _locations.LoadAsync();
-            _placeHandler = OnPlaceChanged;
-            _locations.Subscribe(_placeHandler);
+            if (_closed) return;
+            if (_placeHandler is null) _locations.Subscribe(_placeHandler = OnPlaceChanged);
         }
 
         await ReloadAsync();

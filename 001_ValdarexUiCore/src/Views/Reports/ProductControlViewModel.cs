@@ -216,6 +216,7 @@ public partial class ProductControlViewModel : ObservableObject, IDisposable
             // The storehouse list has to be loaded before the first report, because LoadAsync
             // reads _locations.LocationId.
             await _locations.LoadAsync().ConfigureAwait(true);
+            if (_closed) return;
             if (_placeHandler is null) _locations.Subscribe(_placeHandler = OnPlaceChanged);
         }
 

@@ -869,6 +869,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
                 // The places load before the shifts, because Place decides which shifts and sales
                 // are kept.
                 await _locations.LoadAsync();
+                if (_closed) return;
                 _placeHandler = OnPlaceChanged;
                 _locations.Subscribe(_placeHandler);
             }

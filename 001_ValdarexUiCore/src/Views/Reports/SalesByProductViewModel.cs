@@ -261,8 +261,14 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
         {
             // The place is loaded before the rows build or the chip fills.
             await _locations.LoadAsync();
-            _placeHandler = OnPlaceChanged;
-            _locations.Subscribe(_placeHandler);
+            if (_closed)
+            {
+                return;
+            }
+            if (_placeHandler is null)
+            {
+                _locations.Subscribe(_placeHandler = OnPlaceChanged);
+            }
         }
 
         var all = new ChoiceOption(Guid.Empty, _loc.Get("Str_Common_All"));

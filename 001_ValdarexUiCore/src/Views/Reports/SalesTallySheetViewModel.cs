@@ -144,6 +144,11 @@ public partial class SalesTallySheetViewModel : ObservableObject, IDisposable
         if (locations is not null)
         {
             await locations.LoadAsync();
+            if (_closed)
+            {
+                return;
+            }
+
             _placeHandler = OnPlaceChanged;
             locations.Subscribe(_placeHandler);
         }
