@@ -94,6 +94,14 @@ public sealed class ReportScreensTests(ReportShopFixture world) : IClassFixture<
     }
 
     [Fact]
+    public async Task Product_control_shows_a_lot_at_what_is_left_after_the_sale_and_the_write_off()
+    {
+        var report = await OpenAsync<ProductControlViewModel>();
+
+        Assert.Equal(6m, report.Rows.Single(r => r.ProductId == Shop.Rice.Id).Quantity);
+    }
+
+    [Fact]
     public async Task The_tally_sheet_shows_the_stock_left_after_the_sale_and_the_write_off()
     {
         var report = await OpenAsync<SalesTallySheetViewModel>();
