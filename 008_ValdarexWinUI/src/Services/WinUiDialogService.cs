@@ -1312,8 +1312,8 @@ public sealed class WinUiDialogService : IDialogService
     }
 
     /// <summary>
-    ///     Every active currency's rate into the base one (the base itself and any currency
-    ///     without a rate keep 1), as one map — the same shape the checkout is opened with.
+    ///     Every active currency's rate into the base one (the base itself keeps 1; a currency
+    ///     without a current rate is left out), as one map.
     /// </summary>
     private async Task<Dictionary<Guid, decimal>> LoadRatesToBaseAsync(IServiceProvider provider)
     {
@@ -1332,7 +1332,7 @@ public sealed class WinUiDialogService : IDialogService
 
         var rateRepo = provider.GetRequiredService<IExchangeRateRepository>();
         // Example: base B, currency U with a current rate of 36.6 into B, and currency E with no
-        // rate, give {B: 1, U: 36.6, E: 1}.
+        // rate, give {B: 1, U: 36.6}.
         foreach (var currency in currencies)
         {
             if (currency.Id == baseCurrency.Id)
@@ -1342,9 +1342,12 @@ public sealed class WinUiDialogService : IDialogService
             }
 
             var current = await rateRepo.GetCurrentAsync(_session.OrganizationId, currency.Id, baseCurrency.Id);
-            // A missing rate falls back to 1, which keeps every currency in the map, unlike the
-            // order payment map that drops it.
-            rates[currency.Id] = current?.Rate ?? 1m;
+            // A missing rate is left out, like the order payment map, so the checkout keeps the
+            // rate its lines already hold instead of taking parity.
+            if (current is not null)
+            {
+                rates[currency.Id] = current.Rate;
+            }
         }
 
         return rates;
