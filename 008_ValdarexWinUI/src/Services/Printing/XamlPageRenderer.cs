@@ -90,12 +90,15 @@ public static class XamlPageRenderer
         // it still fits on the current sheet or leads a fresh one.
         void HoldTitle(FrameworkElement title)
         {
-            // If a title is already held, the new title is placed at once together with the held
-            // one, so two stacked headings stay together but the second one does not wait for
-            // content.
+            // If a title is already held, the new title joins it and the two are held together,
+            // so stacked headings wait for the content that follows them.
             if (pendingTitle is not null)
             {
-                Place(title);
+                pendingTitle = new StackPanel
+                {
+                    Orientation = Orientation.Vertical,
+                    Children = { pendingTitle, title },
+                };
                 return;
             }
             pendingTitle = title;
