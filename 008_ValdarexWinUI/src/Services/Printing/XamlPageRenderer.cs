@@ -147,8 +147,12 @@ public static class XamlPageRenderer
                     // the flush would otherwise open.
                     if (pendingTitle is { } endingTitle)
                     {
-                        // The title is added without a height check because the sheet closes right
-                        // after it.
+                        // A title that no longer fits on the sheet moves to a sheet of its own
+                        // rather than being cut off at the bottom.
+                        if (used > 0 && used + MeasuredHeight(endingTitle, contentWidth) > contentHeight)
+                        {
+                            Flush();
+                        }
                         current.Children.Add(endingTitle);
                         pendingTitle = null;
                     }
@@ -161,9 +165,14 @@ public static class XamlPageRenderer
             }
         }
 
-        // A title with nothing after it ends the last sheet and is not measured.
+        // A title with nothing after it ends the last sheet, or a sheet of its own when it no
+        // longer fits.
         if (pendingTitle is { } trailing)
         {
+            if (used > 0 && used + MeasuredHeight(trailing, contentWidth) > contentHeight)
+            {
+                Flush();
+            }
             current.Children.Add(trailing);
         }
 
