@@ -118,7 +118,7 @@ public static partial class ShellSelfTest
             var shell = fixture.Shell;
 
             var itemTask = editor.OpenAddItemDialogCommand.ExecuteAsync(null);
-            if (!await WaitUntilAsync(() => itemTask.IsFaulted || shell.DrawerStack.Count > 0, 2))
+            if (!await WaitUntilAsync(() => itemTask.IsCompleted || shell.DrawerStack.Count > 0, 2))
             {
                 return "OpenAddItemDialogCommand neither opened a drawer nor completed within the wait budget";
             }
@@ -149,7 +149,7 @@ public static partial class ShellSelfTest
 
             itemForm.SelectedProductItem = selectedItem;
             var formatTask = itemForm.AddFormatCommand.ExecuteAsync(null);
-            if (!await WaitUntilAsync(() => formatTask.IsFaulted || shell.DrawerStack.Count > 1, 2))
+            if (!await WaitUntilAsync(() => formatTask.IsCompleted || shell.DrawerStack.Count > 1, 2))
             {
                 return "AddFormatCommand neither stacked a drawer nor completed within the wait budget";
             }
@@ -201,7 +201,7 @@ public static partial class ShellSelfTest
             }
 
             var expenseTask = editor.OpenAddExpenseDialogCommand.ExecuteAsync(null);
-            if (!await WaitUntilAsync(() => expenseTask.IsFaulted || shell.DrawerStack.Count > 0, 2))
+            if (!await WaitUntilAsync(() => expenseTask.IsCompleted || shell.DrawerStack.Count > 0, 2))
             {
                 return "OpenAddExpenseDialogCommand neither opened a drawer nor completed within the wait budget";
             }
