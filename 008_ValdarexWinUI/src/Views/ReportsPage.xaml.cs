@@ -2,7 +2,7 @@
  * Code-behind for a page that shows a sales table and a shift history table, with values bound
  * through x:Bind to the ReportsViewModel held in DataContext. On navigation it refreshes the
  * bindings and hides the profit columns when profit may not be seen. It then loads the view model
- * without awaiting and repeats both steps once loading finishes. Cells that the row templates
+ * and repeats both steps once loading finishes. Cells that the row templates
  * leave empty (ticket number, profit, action commands) are filled in the ItemsRepeater prepared
  * handlers, which rely on the templates' column indexes and child order. Static helpers format
  * values and choose status brushes and labels for x:Bind function bindings.
@@ -61,19 +61,19 @@ public sealed partial class ReportsPage : ViewModelPage
 
     /// <summary>Refreshes the bindings and column scope, then starts loading the report.</summary>
     /// <param name="e">The navigation event.</param>
-    protected override void OnNavigatedTo(NavigationEventArgs e)
+    protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
         // Updating the bindings re-evaluates OneTime bindings too, such as the range bar's dates,
         // so they reflect the current DataContext.
         Bindings.Update();
         ApplyScope();
-        // This call is not awaited, so navigation returns before the data arrives; LoadAsync
-        // refreshes the bindings and scope again afterwards.
-        LoadAsync();
+        // Navigation returns at the first await, before the data arrives; LoadAsync refreshes the
+        // bindings and scope again afterwards, and a failed load is reported, not lost.
+        await LoadAsync();
     }
 
-    /// <summary>Loads the read model, fire and forget from the navigation hook.</summary>
+    /// <summary>Loads the read model, awaited from the navigation hook.</summary>
     private async Task LoadAsync()
     {
         if (ViewModel is null) return;
