@@ -869,6 +869,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
                 // The places load before the shifts, because Place decides which shifts and sales
                 // are kept.
                 await _locations.LoadAsync();
+                if (_closed) return;
                 _placeHandler = OnPlaceChanged;
                 _locations.Subscribe(_placeHandler);
             }
@@ -895,6 +896,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
             // Set in finally, so even a failed first load counts as done and the empty message can
             // appear.
             IsFirstLoadDone = true;
+            OnPropertyChanged(nameof(IsFirstLoadDone));
         }
     }
 

@@ -70,6 +70,9 @@ public static class XamlPageRenderer
                 }
                 current.Children.Add(title);
                 used += titleHeight;
+                current.Children.Add(element);
+                used += height;
+                return;
             }
 
             // Nothing is pushed off an empty sheet: when used is zero, an element taller than the
@@ -87,12 +90,15 @@ public static class XamlPageRenderer
         // it still fits on the current sheet or leads a fresh one.
         void HoldTitle(FrameworkElement title)
         {
-            // If a title is already held, the new title is placed at once together with the held
-            // one, so two stacked headings stay together but the second one does not wait for
-            // content.
+            // If a title is already held, the new title joins it and the two are held together,
+            // so stacked headings wait for the content that follows them.
             if (pendingTitle is not null)
             {
-                Place(title);
+                pendingTitle = new StackPanel
+                {
+                    Orientation = Orientation.Vertical,
+                    Children = { pendingTitle, title },
+                };
                 return;
             }
             pendingTitle = title;
@@ -141,8 +147,12 @@ public static class XamlPageRenderer
                     // the flush would otherwise open.
                     if (pendingTitle is { } endingTitle)
                     {
-                        // The title is added without a height check because the sheet closes right
-                        // after it.
+                        // A title that no longer fits on the sheet moves to a sheet of its own
+                        // rather than being cut off at the bottom.
+                        if (used > 0 && used + MeasuredHeight(endingTitle, contentWidth) > contentHeight)
+                        {
+                            Flush();
+                        }
                         current.Children.Add(endingTitle);
                         pendingTitle = null;
                     }
@@ -155,9 +165,14 @@ public static class XamlPageRenderer
             }
         }
 
-        // A title with nothing after it ends the last sheet and is not measured.
+        // A title with nothing after it ends the last sheet, or a sheet of its own when it no
+        // longer fits.
         if (pendingTitle is { } trailing)
         {
+            if (used > 0 && used + MeasuredHeight(trailing, contentWidth) > contentHeight)
+            {
+                Flush();
+            }
             current.Children.Add(trailing);
         }
 
