@@ -22,8 +22,8 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace Valdarex.WinUI.SelfTest;
 
-// A repeat, out of the build: the rest of it moved into ShellSelfTest.33, which builds; ShellSelfTest.73
-// holds ToggleCheckBox and ShellSelfTest.cs RecoveryProbeName.
+// A repeat, out of the build: the rest of it moved into ShellSelfTest.PurchasesEditorAndQuantities, which
+// builds; ShellSelfTest.RecoveryCodeCard holds ToggleCheckBox and ShellSelfTest.cs RecoveryProbeName.
 public static partial class ShellSelfTest
 {
     /// <summary>Toggles a CheckBox through its automation peer - the same path a cashier takes.</summary>

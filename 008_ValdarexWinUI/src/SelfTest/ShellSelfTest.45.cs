@@ -65,11 +65,11 @@ public static partial class ShellSelfTest
         List<object> OpenCalls,
         List<object> CloseCalls);
 
-    // Older forms of two checks, moved here out of the build: ReportsProfitAsync (from .37) reads a
+    // Older forms of two checks, moved here out of the build: ReportsProfitAsync (from .SalesByProductAndReports) reads a
     // profit scope badge and cost counts that today's ReportsViewModel does not have, and the runner
-    // calls RunReportsProfitAsync (.69) for the same two checks; RegisterTableOnTheDashboardAsync
-    // (from .38) reads a RegisterTable and a RightColumn that today's DashboardPage does not have,
-    // and the runner calls CheckAdminRegisterRowsAt1092Async (.51) for the same check.
+    // calls RunReportsProfitAsync (.ReportsProfit) for the same two checks; RegisterTableOnTheDashboardAsync
+    // (from .ReportsAndResponsiveActions) reads a RegisterTable and a RightColumn that today's DashboardPage does not have,
+    // and the runner calls CheckAdminRegisterRowsAt1092Async (.ReportsAndRegisterProbes) for the same check.
 
     /// <summary>
     /// The "Ganancia" card on both sides of the costs.view split: the card and its hint

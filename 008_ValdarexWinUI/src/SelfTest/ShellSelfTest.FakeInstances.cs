@@ -5,7 +5,7 @@ namespace Valdarex.WinUI.SelfTest;
 public static partial class ShellSelfTest
 {
     /// <summary>
-    /// The rest of the temp-folder instance service (its folders are in ShellSelfTest.44): the
+    /// The rest of the temp-folder instance service (its folders are in ShellSelfTest.FakesAndRigs): the
     /// instances live in memory, starting with the one named in the constructor as the current one,
     /// and follow the registry's rules (a name is needed and unique, ignoring case).
     /// </summary>

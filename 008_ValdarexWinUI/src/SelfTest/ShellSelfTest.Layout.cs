@@ -5,7 +5,7 @@ namespace Valdarex.WinUI.SelfTest;
 
 public static partial class ShellSelfTest
 {
-    // Layout measures several pieces share (they came with ShellSelfTest.38, which stays out of the build).
+    // Layout measures several pieces share (they came with ShellSelfTest.ReportsAndResponsiveActions).
 
     private static double ColumnLeft(Grid grid, int index)
     {

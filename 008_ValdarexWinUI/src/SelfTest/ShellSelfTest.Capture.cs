@@ -16,7 +16,7 @@ using Windows.Storage.Streams;
 
 namespace Valdarex.WinUI.SelfTest;
 
-// Its check (save keeps a draft, publish makes the version) moved to ShellSelfTest.10.cs as
+// Its check (save keeps a draft, publish makes the version) moved to ShellSelfTest.CostSheetsPage.cs as
 // SaveKeepsADraftAndPublishMakesTheVersionAsync, which the cost-sheet draft checks call.
 public static partial class ShellSelfTest
 {

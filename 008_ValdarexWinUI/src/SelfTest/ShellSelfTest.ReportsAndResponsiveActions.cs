@@ -492,7 +492,7 @@ public static partial class ShellSelfTest
     }
 
     // The rig MountRegisterTableAsync builds; ShellSelfTest.45 holds it too, beside repeats of
-    // LoginRig (.44) and ReportsFixture (.37), and stays out of the build.
+    // LoginRig (.FakesAndRigs) and ReportsFixture (.SalesByProductAndReports), and stays out of the build.
     private sealed record RegisterTableRig(
         Microsoft.UI.Xaml.Window Window,
         Valdarex.WinUI.Controls.CashRegisterTable Table,
