@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using SQLitePCL;
 
 namespace Valdarex.Ui.Core.Infrastructure.Data;
 
@@ -37,9 +38,8 @@ public static class UniqueViolation
     private static bool IsUniqueInner(Exception? inner) =>
         IsSqliteUnique(inner) || inner is not null && IsPostgres(inner);
 
-    // SQLITE_CONSTRAINT_UNIQUE (2067) and SQLITE_CONSTRAINT_PRIMARYKEY (1555).
     private static bool IsSqliteUnique(Exception? inner) =>
-        inner is SqliteException { SqliteExtendedErrorCode: 2067 or 1555 };
+        inner is SqliteException { SqliteExtendedErrorCode: raw.SQLITE_CONSTRAINT_UNIQUE or raw.SQLITE_CONSTRAINT_PRIMARYKEY };
 
     private static bool IsPostgres(Exception inner) =>
         PostgresProperty(inner, "SqlState") == "23505";
