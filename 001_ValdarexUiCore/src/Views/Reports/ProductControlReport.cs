@@ -197,7 +197,6 @@ public class ProductControlReport
             // The row quantity is the scoped on-hand sum, the same figure that travels as the
             // candidate's Net.
             var quantity = atLocation.Sum(m => m.Quantity);
-            var rolled = atLocation.Sum(m => m.Quantity);
             // Every row starts as a single lot. LotCount and the product fields let Group and the
             // screen relate rows back to their product.
             candidates.Add((new ProductControlRow(
@@ -216,7 +215,7 @@ public class ProductControlReport
                 Show(lot.ExpiresOn, culture),
                 LotCount: 1,
                 ProductId: product.Id,
-                ProductName: product.Name), product.Id, lot.CreatedAt, rolled));
+                ProductName: product.Name), product.Id, lot.CreatedAt, quantity));
         }
 
         // Sorting runs after grouping, so a grouped row sorts by the dates of the lot it shows.

@@ -120,8 +120,7 @@ public static class XamlPageRenderer
                     if (pendingTitle != null)
                     {
                         FrameworkElement title = pendingTitle;
-                        double titleHeight = MeasuredHeight(title, contentWidth);
-                        if (used > 0 && used + titleHeight > contentHeight) Flush();
+                        if (used > 0 && used + MeasuredHeight(title, contentWidth) > contentHeight) Flush();
                         current.Children.Add(title);
                         pendingTitle = null;
                     }
