@@ -31,7 +31,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Extensions.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
-using Documents = Valdarex.Ui.Core.Views.Products;
 
 namespace Valdarex.WinUI.SelfTest;
 

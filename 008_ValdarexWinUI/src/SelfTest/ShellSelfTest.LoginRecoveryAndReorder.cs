@@ -29,7 +29,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.Foundation;
-using WUX = Windows.UI.Xaml;
 using ZXing;
 using ZXing.Common;
 
