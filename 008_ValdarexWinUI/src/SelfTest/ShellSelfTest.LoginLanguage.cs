@@ -33,12 +33,12 @@ public static partial class ShellSelfTest
         Directory.CreateDirectory(folder);
 
         using var scope = services.CreateScope();
-        var dbx = scope.ServiceProvider.GetRequiredService<ValdarexDbContext>();
-        var auth = scope.ServiceProvider.GetRequiredService<IPasswordHasher>();
+        var db = scope.ServiceProvider.GetRequiredService<ValdarexDbContext>();
+        var hasher = scope.ServiceProvider.GetRequiredService<IPasswordHasher>();
         var localization = services.GetRequiredService<Ui.Core.Localization.ILocalizationService>();
         var originalLanguage = localization.CurrentLanguage;
 
-        var orgId = await dbx.Users
+        var orgId = await db.Users
             .IgnoreQueryFilters(["SoftDelete"])
             .Select(u => u.OrganizationId)
             .FirstOrDefaultAsync();
@@ -50,10 +50,10 @@ public static partial class ShellSelfTest
             OrganizationId = orgId,
             Name = "Selftest Lang",
             Email = "selftest-lang@x.test",
-            PasswordHash = auth.Hash("secret1"),
+            PasswordHash = hasher.Hash("secret1"),
         };
-        dbx.Users.Add(probe);
-        await dbx.SaveChangesAsync();
+        db.Users.Add(probe);
+        await db.SaveChangesAsync();
 
         try
         {
@@ -112,11 +112,11 @@ public static partial class ShellSelfTest
         finally
         {
             localization.SetLanguage(originalLanguage);
-            dbx.Settings.RemoveRange(dbx.Settings
+            db.Settings.RemoveRange(db.Settings
                 .IgnoreQueryFilters(["SoftDelete"])
                 .Where(s => s.Scope == Valdarex.Catalog.Enums.SettingScope.User && s.ScopeId == probe.Id));
-            dbx.Users.Remove(probe);
-            await dbx.SaveChangesAsync();
+            db.Users.Remove(probe);
+            await db.SaveChangesAsync();
             try { Directory.Delete(folder, recursive: true); }
             catch (IOException) { /* a scratch folder left behind is harmless */ }
         }

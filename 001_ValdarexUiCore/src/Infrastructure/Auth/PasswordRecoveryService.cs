@@ -37,17 +37,17 @@ public sealed class PasswordRecoveryService
     public const string SettingGroup = "auth";
     public const string SettingName = "recovery_code";
 
-    private readonly ValdarexDbContext flc;
-    private readonly IUserRepository fld;
-    private readonly LocalAuthService fle;
-    private readonly ISettingsRepository flf;
-    private readonly IPasswordHasher flg;
-    private readonly RecoveryAttemptLimiter flh;
-    private readonly IAuditLogger fli;
-    private readonly ILocalizationService flj;
-    private readonly ISessionService flk;
-    private readonly PasswordResetRequestStore fll;
-    private readonly Valdarex.Licensing.PasswordResetTokenVerifier flm;
+    private readonly ValdarexDbContext _db;
+    private readonly IUserRepository _users;
+    private readonly LocalAuthService _localAuth;
+    private readonly ISettingsRepository _settings;
+    private readonly IPasswordHasher _hasher;
+    private readonly RecoveryAttemptLimiter _limiter;
+    private readonly IAuditLogger _audit;
+    private readonly ILocalizationService _loc;
+    private readonly ISessionService _session;
+    private readonly PasswordResetRequestStore _requests;
+    private readonly Valdarex.Licensing.PasswordResetTokenVerifier _tokens;
 
     public PasswordRecoveryService(
         ValdarexDbContext db,
@@ -62,17 +62,17 @@ public sealed class PasswordRecoveryService
         PasswordResetRequestStore? requests = null,
         Valdarex.Licensing.PasswordResetTokenVerifier? tokens = null)
     {
-        flc = db;
-        fld = users;
-        fle = localAuth;
-        flf = settings;
-        flg = hasher;
-        flh = limiter;
-        fli = audit;
-        flj = loc;
-        flk = session;
-        fll = requests!;
-        flm = tokens!;
+        _db = db;
+        _users = users;
+        _localAuth = localAuth;
+        _settings = settings;
+        _hasher = hasher;
+        _limiter = limiter;
+        _audit = audit;
+        _loc = loc;
+        _session = session;
+        _requests = requests!;
+        _tokens = tokens!;
     }
 
     /// <summary>When the current code was last stored, or <c>null</c> when none exists.</summary>
@@ -81,7 +81,7 @@ public sealed class PasswordRecoveryService
     /// </remarks>
     public async Task<DateTime?> CodeIssuedAtAsync(Guid organizationId, CancellationToken ct = default)
     {
-        Setting? setting = await flf.GetAsync(organizationId, SettingGroup, SettingName, ct: ct);
+        Setting? setting = await _settings.GetAsync(organizationId, SettingGroup, SettingName, ct: ct);
 
         return string.IsNullOrEmpty(setting?.Payload) ? null : setting.UpdatedAt;
     }
@@ -94,15 +94,15 @@ public sealed class PasswordRecoveryService
     {
         // Gated at the service rather than only on the page that calls it, so nothing else can
         // mint or overwrite a recovery code.
-        if (!flk.IsAuthenticated || flk.OrganizationId != organizationId || !flk.Can("users.manage"))
+        if (!_session.IsAuthenticated || _session.OrganizationId != organizationId || !_session.Can("users.manage"))
             return null;
 
         string code = await StoreNewCodeAsync(organizationId, ct);
 
-        await fli.LogAsync(
+        await _audit.LogAsync(
             "auth.recovery_code_issued",
             AuditCategory.Security,
-            flj.Get("Str_Audit_RecoveryCodeIssued"),
+            _loc.Get("Str_Audit_RecoveryCodeIssued"),
             ct: ct);
 
         return code;
@@ -114,15 +114,15 @@ public sealed class PasswordRecoveryService
     /// </summary>
     public async Task<string?> RegenerateAsync(string currentPassword, CancellationToken ct = default)
     {
-        if (!flk.IsAuthenticated)
+        if (!_session.IsAuthenticated)
             return null;
 
-        User? me = await fld.GetByIdAsync(flk.UserId, ct);
+        User? me = await _users.GetByIdAsync(_session.UserId, ct);
 
-        if (me is null || !flg.Verify(currentPassword, me.PasswordHash))
+        if (me is null || !_hasher.Verify(currentPassword, me.PasswordHash))
             return null;
 
-        return await IssueCodeAsync(flk.OrganizationId, ct);
+        return await IssueCodeAsync(_session.OrganizationId, ct);
     }
 
     public async Task<RecoveryOutcome> RecoverWithCodeAsync(
@@ -135,7 +135,7 @@ public sealed class PasswordRecoveryService
         string confirmation,
         CancellationToken ct = default)
     {
-        if (flh.LockedFor(organizationId) is { } wait)
+        if (_limiter.LockedFor(organizationId) is { } wait)
             return RecoveryOutcome.Locked(wait);
 
         // Validated before the code is spent, so a mistyped password does not cost the code.
@@ -144,11 +144,11 @@ public sealed class PasswordRecoveryService
 
         string compact = RecoveryCode.Normalize(code);
 
-        Setting? stored = await flf.GetAsync(organizationId, SettingGroup, SettingName, ct: ct);
+        Setting? stored = await _settings.GetAsync(organizationId, SettingGroup, SettingName, ct: ct);
 
         User? user = compact is not null
             && !string.IsNullOrEmpty(stored?.Payload)
-            && flg.Verify(compact, stored.Payload)
+            && _hasher.Verify(compact, stored.Payload)
                 ? await FindUserAsync(organizationId, userId, email, ct)
                 : null;
 
@@ -161,7 +161,7 @@ public sealed class PasswordRecoveryService
         if (!await IsAdministratorAsync(user, deviceId, ct))
             return RecoveryOutcome.NotAdministrator;
 
-        flh.RecordSuccess(organizationId);
+        _limiter.RecordSuccess(organizationId);
 
         return await FinishAsync(user, deviceId, newPassword, "auth.password_recovered", "Str_Audit_PasswordRecovered", ct);
     }
@@ -183,16 +183,16 @@ public sealed class PasswordRecoveryService
         string confirmation,
         CancellationToken ct = default)
     {
-        if (fll is null || flm is null)
+        if (_requests is null || _tokens is null)
             return RecoveryOutcome.Invalid;
 
-        if (flh.LockedFor(organizationId) is { } wait)
+        if (_limiter.LockedFor(organizationId) is { } wait)
             return RecoveryOutcome.Locked(wait);
 
         if (Check(newPassword, confirmation) is { } problem)
             return new RecoveryOutcome(problem, null, null);
 
-        Valdarex.Licensing.PasswordResetToken? parsed = flm.Verify(token);
+        Valdarex.Licensing.PasswordResetToken? parsed = _tokens.Verify(token);
 
         User? user = parsed is not null && parsed.OrganizationId == organizationId
             ? await FindUserAsync(organizationId, userId, email, ct)
@@ -205,10 +205,10 @@ public sealed class PasswordRecoveryService
             return RecoveryOutcome.NotAdministrator;
 
         // One request, one use, checked last so a wrong guess never strands a valid request.
-        if (!await fll.TryConsumeAsync(organizationId, deviceId, parsed!.Nonce, ct))
+        if (!await _requests.TryConsumeAsync(organizationId, deviceId, parsed!.Nonce, ct))
             return Failed(organizationId);
 
-        flh.RecordSuccess(organizationId);
+        _limiter.RecordSuccess(organizationId);
 
         return await FinishAsync(
             user, deviceId, newPassword,
@@ -230,7 +230,7 @@ public sealed class PasswordRecoveryService
         string confirmation,
         CancellationToken ct = default)
     {
-        if (!flk.IsAuthenticated || flk.OrganizationId != organizationId || !flk.Can("users.manage"))
+        if (!_session.IsAuthenticated || _session.OrganizationId != organizationId || !_session.Can("users.manage"))
             return RecoveryOutcome.Invalid;
 
         if (Check(newPassword, confirmation) is { } problem)
@@ -260,7 +260,7 @@ public sealed class PasswordRecoveryService
 
     private async Task<bool> IsAdministratorAsync(User user, Guid deviceId, CancellationToken ct)
     {
-        LocalAuthResult? result = await fle.LoadResultAsync(user.OrganizationId, deviceId, user.Id, ct);
+        LocalAuthResult? result = await _localAuth.LoadResultAsync(user.OrganizationId, deviceId, user.Id, ct);
 
         return result is not null && result.PermissionKeys.Contains("users.manage");
     }
@@ -271,9 +271,9 @@ public sealed class PasswordRecoveryService
     /// </summary>
     private RecoveryOutcome Failed(Guid organizationId)
     {
-        flh.RecordFailure(organizationId);
+        _limiter.RecordFailure(organizationId);
 
-        return flh.LockedFor(organizationId) is { } wait
+        return _limiter.LockedFor(organizationId) is { } wait
             ? RecoveryOutcome.Locked(wait)
             : RecoveryOutcome.Invalid;
     }
@@ -300,10 +300,10 @@ public sealed class PasswordRecoveryService
         Guid organizationId, Guid? userId, string? email, CancellationToken ct)
     {
         User? user = userId is { } id
-            ? await fld.GetByIdAsync(id, ct)
+            ? await _users.GetByIdAsync(id, ct)
             : string.IsNullOrWhiteSpace(email)
                 ? null
-                : await fld.GetByEmailAsync(organizationId, email!.Trim(), ct);
+                : await _users.GetByEmailAsync(organizationId, email!.Trim(), ct);
 
         return user is not null && user.OrganizationId == organizationId ? user : null;
     }
@@ -312,13 +312,13 @@ public sealed class PasswordRecoveryService
         User user, Guid deviceId, string newPassword, string action, string summaryKey, CancellationToken ct,
         bool spendCode = true)
     {
-        using (flc.ActingAs(user.OrganizationId, deviceId, user.Id))
+        using (_db.ActingAs(user.OrganizationId, deviceId, user.Id))
         {
-            user.PasswordHash = flg.Hash(newPassword);
+            user.PasswordHash = _hasher.Hash(newPassword);
             user.MustChangePassword = false;
             user.UpdatedAt = DateTime.UtcNow;
 
-            await fld.SaveAsync(user, ct);
+            await _users.SaveAsync(user, ct);
 
             // The email route passes false and leaves the code in place.
             if (spendCode)
@@ -326,7 +326,7 @@ public sealed class PasswordRecoveryService
         }
 
         // Audited after the scope is left, with the account the reset was for.
-        await fli.LogSystemAsync(
+        await _audit.LogSystemAsync(
             user.OrganizationId,
             deviceId,
             user.Id,
@@ -334,7 +334,7 @@ public sealed class PasswordRecoveryService
             AuditCategory.Security,
             string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
-                flj.Get(summaryKey),
+                _loc.Get(summaryKey),
                 user.Email),
             ct: ct);
 
@@ -346,13 +346,13 @@ public sealed class PasswordRecoveryService
     {
         string code = RecoveryCode.Generate();
 
-        await flf.SaveAsync(new Setting
+        await _settings.SaveAsync(new Setting
         {
             OrganizationId = organizationId,
             Group = SettingGroup,
             Name = SettingName,
             Scope = SettingScope.Organization,
-            Payload = flg.Hash(RecoveryCode.Normalize(code)),
+            Payload = _hasher.Hash(RecoveryCode.Normalize(code)),
         }, ct);
 
         return code;
@@ -363,7 +363,7 @@ public sealed class PasswordRecoveryService
     /// </summary>
     private async Task SpendCodeAsync(Guid organizationId, CancellationToken ct)
     {
-        await flf.SaveAsync(new Setting
+        await _settings.SaveAsync(new Setting
         {
             OrganizationId = organizationId,
             Group = SettingGroup,

@@ -29,11 +29,11 @@ public sealed class PasswordResetRequestStore
     /// </remarks>
     public static readonly TimeSpan Lifetime = TimeSpan.FromHours(72);
 
-    private readonly ISettingsRepository fln;
+    private readonly ISettingsRepository _settings;
 
     public PasswordResetRequestStore(ISettingsRepository settings)
     {
-        fln = settings;
+        _settings = settings;
     }
 
     /// <summary>Returns the pending nonce, creating one on the first request.</summary>
@@ -84,7 +84,7 @@ public sealed class PasswordResetRequestStore
 
     private async Task<Pending?> LoadAsync(Guid organizationId, Guid deviceId, CancellationToken ct)
     {
-        Setting? setting = await fln.GetAsync(
+        Setting? setting = await _settings.GetAsync(
             organizationId, Group, Name, SettingScope.Device, deviceId, ct);
 
         if (setting is null || string.IsNullOrEmpty(setting.Payload))
@@ -96,7 +96,7 @@ public sealed class PasswordResetRequestStore
     }
 
     private Task SaveAsync(Guid organizationId, Guid deviceId, Pending? pending, CancellationToken ct)
-        => fln.SaveAsync(new Setting
+        => _settings.SaveAsync(new Setting
         {
             OrganizationId = organizationId,
             Group = Group,

@@ -30,16 +30,16 @@ namespace Valdarex.Ui.Core.Views.Expenses;
 /// </summary>
 public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
 {
-    private readonly IExpenseService exp;
+    private readonly IExpenseService _expenseService;
     private readonly IExpenseRepository repo;
-    private readonly IExpenseCategoryRepository cat;
-    private readonly ICurrencyRepository cur;
-    private readonly IExchangeRateRepository ra;
-    private readonly IDialogService ui;
-    private readonly ISessionService ses;
-    private readonly IPrintService prn;
+    private readonly IExpenseCategoryRepository _categoryRepo;
+    private readonly ICurrencyRepository _currencyRepo;
+    private readonly IExchangeRateRepository _exchangeRateRepo;
+    private readonly IDialogService _dialogService;
+    private readonly ISessionService _session;
+    private readonly IPrintService _printService;
     private readonly ILocalizationService loc;
-    private readonly IFixedExpenseService fix;
+    private readonly IFixedExpenseService _fixedService;
     private Guid? _baseCurrencyId;
     /// <summary>
     /// Maps each currency id to its code. LoadAsync replaces it on every load, and BaseCode reads
@@ -69,16 +69,16 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
         ILocalizationService loc,
         IFixedExpenseService fixedService)
     {
-        exp = expenseService;
+        _expenseService = expenseService;
         repo = expenseRepo;
-        cat = categoryRepo;
-        cur = currencyRepo;
-        ra = exchangeRateRepo;
-        ui = dialogService;
-        ses = session;
-        prn = printService;
+        _categoryRepo = categoryRepo;
+        _currencyRepo = currencyRepo;
+        _exchangeRateRepo = exchangeRateRepo;
+        _dialogService = dialogService;
+        _session = session;
+        _printService = printService;
         this.loc = loc;
-        fix = fixedService;
+        _fixedService = fixedService;
     }
 
     [ObservableProperty]
@@ -215,11 +215,11 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
             IsLoading = true;
             try
             {
-                var organizationId = ses.OrganizationId;
+                var organizationId = _session.OrganizationId;
                 // An empty date picker counts as today.
                 var from = DateOnly.FromDateTime((DateFrom ?? LocalDay.Today).Date);
                 var to = DateOnly.FromDateTime((DateTo ?? LocalDay.Today).Date);
-                var currencies = await cur.GetAllAsync(organizationId, true);
+                var currencies = await _currencyRepo.GetAllAsync(organizationId, true);
                 // ToDictionary throws if two currencies share an Id. The map includes whatever
                 // currencies the 'true' argument asks the repository for.
                 _codes = currencies.ToDictionary(c => c.Id, c => c.Code);
@@ -265,8 +265,8 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
                 Total = list.Sum(r => r.InPeriod);
 
                 // Pending months are counted from today, not from the chosen range.
-                var pending = await fix.GetPendingAsync(organizationId, DateOnly.FromDateTime(LocalDay.Today));
-                PendingNotice = await FixedExpensesNotice.TextAsync(fix, ses, loc) ?? string.Empty;
+                var pending = await _fixedService.GetPendingAsync(organizationId, DateOnly.FromDateTime(LocalDay.Today));
+                PendingNotice = await FixedExpensesNotice.TextAsync(_fixedService, _session, loc) ?? string.Empty;
                 // The button text is set only when a month is pending and the user may create
                 // expenses. It names the first pending month, the one RegisterFixed will register.
                 RegisterFixedText = pending.Count > 0 && HasExpensesCreate
@@ -292,11 +292,11 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
     private IEnumerable<ExpenseRow> Order<TKey>(IEnumerable<ExpenseRow> rows, Func<ExpenseRow, TKey> key) =>
         (SelectedSort?.Descending ?? true) ? rows.OrderByDescending(key) : rows.OrderBy(key);
 
-    public bool HasExpensesManage => ses.Can("expenses.manage");
+    public bool HasExpensesManage => _session.Can("expenses.manage");
 
-    public bool HasExpensesCreate => ses.Can("expenses.create");
+    public bool HasExpensesCreate => _session.Can("expenses.create");
 
-    public bool HasReportsExport => ses.Can("reports.export");
+    public bool HasReportsExport => _session.Can("reports.export");
 
     /// <summary>
     /// Alta de un gasto por diálogo, a la cotización vigente si la moneda no es la base;
@@ -306,10 +306,10 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
     private async Task AddExpense()
     {
         ErrorMessage = string.Empty;
-        var organizationId = ses.OrganizationId;
-        var currenciesCatalog = await cur.GetAllAsync(organizationId, false);
-        var categories = await cat.GetAllAsync(organizationId, false);
-        var draft = await ui.ShowExpenseDialogAsync(currenciesCatalog, categories, null);
+        var organizationId = _session.OrganizationId;
+        var currenciesCatalog = await _currencyRepo.GetAllAsync(organizationId, false);
+        var categories = await _categoryRepo.GetAllAsync(organizationId, false);
+        var draft = await _dialogService.ShowExpenseDialogAsync(currenciesCatalog, categories, null);
         if (draft == null) return;
 
         var date = draft.Date ?? DateOnly.FromDateTime(LocalDay.Today);
@@ -326,7 +326,7 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
             else
             {
                 // The null base case took the branch above, so _baseCurrencyId has a value here.
-                var current = await ra.GetCurrentAsync(organizationId, draft.CurrencyId, _baseCurrencyId!.Value);
+                var current = await _exchangeRateRepo.GetCurrentAsync(organizationId, draft.CurrencyId, _baseCurrencyId!.Value);
                 rate = current?.Rate ?? 1m;
             }
 
@@ -334,7 +334,7 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
             // making it the head of its series.
             var id = Guid.NewGuid();
             var fixedExpense = draft.Repeats;
-            await exp.CreateAsync(new Expense
+            await _expenseService.CreateAsync(new Expense
             {
                 Id = id,
                 OrganizationId = organizationId,
@@ -377,17 +377,17 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
         // Repeats the permission check for calls that bypass the command's CanExecute.
         if (!HasExpensesManage) return;
         ErrorMessage = string.Empty;
-        var organizationId = ses.OrganizationId;
-        var currenciesCatalog = await cur.GetAllAsync(organizationId, true);
-        var categories = await cat.GetAllAsync(organizationId, false);
-        var draft = await ui.ShowExpenseDialogAsync(currenciesCatalog, categories, row.Source);
+        var organizationId = _session.OrganizationId;
+        var currenciesCatalog = await _currencyRepo.GetAllAsync(organizationId, true);
+        var categories = await _categoryRepo.GetAllAsync(organizationId, false);
+        var draft = await _dialogService.ShowExpenseDialogAsync(currenciesCatalog, categories, row.Source);
         if (draft == null) return;
 
         try
         {
             // Only description, category and amount are passed to the update. Date, currency, rate
             // and recurrence settings from the dialog are ignored.
-            await exp.UpdateAsync(row.Source.Id,
+            await _expenseService.UpdateAsync(row.Source.Id,
                 draft.Description, draft.CategoryId, draft.Amount);
         }
         catch (ExpenseRuleException)
@@ -410,13 +410,13 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
         // service instead of the fixed-expense service.
         if (!row.IsFixed)
         {
-            if (!await ui.ConfirmAsync(loc.Get("Str_Expenses_ConfirmDeleteTitle"),
+            if (!await _dialogService.ConfirmAsync(loc.Get("Str_Expenses_ConfirmDeleteTitle"),
                     loc.Get("Str_Expenses_ConfirmDeleteMessage"),
                     loc.Get("Str_Common_Delete"), destructive: true))
             {
                 return;
             }
-            await exp.DeleteAsync(row.Source.Id);
+            await _expenseService.DeleteAsync(row.Source.Id);
             await LoadAsync();
             return;
         }
@@ -424,9 +424,9 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
         var stopSeries = false;
         // The fixed-expense service decides whether the user must choose between deleting just
         // this month and also stopping the series.
-        if (await fix.NeedsStopChoiceAsync(row.Source.Id))
+        if (await _fixedService.NeedsStopChoiceAsync(row.Source.Id))
         {
-            var choice = await ui.ChooseAsync(loc.Get("Str_Expenses_ConfirmDeleteTitle"),
+            var choice = await _dialogService.ChooseAsync(loc.Get("Str_Expenses_ConfirmDeleteTitle"),
                 loc.Get("Str_Expenses_ConfirmDeleteHeadMessage"),
                 loc.Get("Str_Expenses_DeleteOnlyMonth"),
                 loc.Get("Str_Expenses_DeleteAndStop"));
@@ -437,7 +437,7 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
         }
         else
         {
-            if (!await ui.ConfirmAsync(loc.Get("Str_Expenses_ConfirmDeleteTitle"),
+            if (!await _dialogService.ConfirmAsync(loc.Get("Str_Expenses_ConfirmDeleteTitle"),
                     loc.Get("Str_Expenses_ConfirmDeleteMessage"),
                     loc.Get("Str_Common_Delete"), destructive: true))
             {
@@ -446,7 +446,7 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
         }
         // Both paths for recurring expenses end here. stopSeries stays false when the plain
         // confirmation was used.
-        await fix.DeleteAsync(row.Source.Id, stopSeries);
+        await _fixedService.DeleteAsync(row.Source.Id, stopSeries);
         await LoadAsync();
     }
 
@@ -462,19 +462,19 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
         // CanExecute depends only on the button text, so the create permission is checked again
         // here.
         if (!HasExpensesCreate) return;
-        var organizationId = ses.OrganizationId;
+        var organizationId = _session.OrganizationId;
         var today = DateOnly.FromDateTime(LocalDay.Today);
         // The pending months are fetched again at click time, because the list computed by the
         // last load may be out of date. If nothing is pending now, the command does nothing.
-        var pending = await fix.GetPendingAsync(organizationId, today);
+        var pending = await _fixedService.GetPendingAsync(organizationId, today);
         if (pending.Count == 0) return;
 
-        var currenciesCatalog = await cur.GetAllAsync(organizationId, true);
-        var lines = await ui.ShowRegisterFixedExpensesDialogAsync(pending[0], currenciesCatalog);
+        var currenciesCatalog = await _currencyRepo.GetAllAsync(organizationId, true);
+        var lines = await _dialogService.ShowRegisterFixedExpensesDialogAsync(pending[0], currenciesCatalog);
         // Null lines mean the dialog was cancelled.
         if (lines == null) return;
 
-        await fix.RegisterMonthAsync(organizationId, pending[0].Month, lines, today);
+        await _fixedService.RegisterMonthAsync(organizationId, pending[0].Month, lines, today);
         await LoadAsync();
     }
 
@@ -484,13 +484,13 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
     {
         // Rows whose CanStop is false are ignored even if the command gets called.
         if (!HasExpensesManage || !row.CanStop) return;
-        if (!await ui.ConfirmAsync(loc.Get("Str_Expenses_StopRepeatTitle"),
+        if (!await _dialogService.ConfirmAsync(loc.Get("Str_Expenses_StopRepeatTitle"),
                 loc.Get("Str_Expenses_StopRepeatMessage"),
                 loc.Get("Str_Expenses_StopRepeat"), destructive: false))
         {
             return;
         }
-        await fix.StopRepeatingAsync(row.Source.Id);
+        await _fixedService.StopRepeatingAsync(row.Source.Id);
         await LoadAsync();
     }
 
@@ -536,6 +536,6 @@ public partial class ExpensesViewModel : ObservableObject, IRemoteChangesAware
             .TrimEnd();
         var title = loc.Get("Str_Expenses_Title");
         // The listing's title is also passed to the print service as the second argument.
-        prn.Print(ListingPrintDocumentBuilder.Build(title, subtitle, header, rows, false), title);
+        _printService.Print(ListingPrintDocumentBuilder.Build(title, subtitle, header, rows, false), title);
     }
 }

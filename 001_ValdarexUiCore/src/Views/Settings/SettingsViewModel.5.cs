@@ -190,14 +190,14 @@ public partial class SettingsViewModel : ObservableObject
     partial void OnSelectedTicketPrinterChanged(string value)
     {
         // The load flag blocks saving while the stored value is being applied on load, and the
-        // save is also skipped when drr is null.
-        if (_loadingTicketPrinter || drr == null)
+        // save is also skipped when ticketPrinterSetting is null.
+        if (_loadingTicketPrinter || ticketPrinterSetting == null)
             return;
 
         // Clears any earlier status so a stale message is not shown next to the new choice.
         TicketPrinterStatus = string.Empty;
         // The pending save task is kept in TicketPrinterSaved instead of being awaited here.
-        TicketPrinterSaved = drr.SaveAsync(value);
+        TicketPrinterSaved = ticketPrinterSetting.SaveAsync(value);
     }
 
     /// <summary>
@@ -211,7 +211,7 @@ public partial class SettingsViewModel : ObservableObject
         // Both bounds are inclusive; with max 100, "100" passes while "-1", "150" and "abc" all
         // produce the range message.
         if (!Formatting.DecimalInput.TryParse(text, out var v) || v < 0m || v > max)
-            return string.Format(culture, dqz.Get("Str_Settings_CostSheet_ErrorRange"), dqz.Get(label), max.ToString("0.##", culture));
+            return string.Format(culture, loc.Get("Str_Settings_CostSheet_ErrorRange"), loc.Get(label), max.ToString("0.##", culture));
         return null;
     }
 
@@ -397,7 +397,7 @@ public partial class SettingsViewModel : ObservableObject
             auth.RequestUiRefresh();
 
             // 2. Volver al estado sin server (modo local).
-            SyncStatusText = dqz.Get("Str_Settings_Sync_Configuring");
+            SyncStatusText = loc.Get("Str_Settings_Sync_Configuring");
             // Marking the screen disconnected and blanking the inputs and verify results puts it
             // back in the state used before a server is entered.
             IsConnected = false;
@@ -408,14 +408,14 @@ public partial class SettingsViewModel : ObservableObject
             VerifyDetails = Array.Empty<string>();
 
             // 3. Listar el evento al panel de conexión.
-            _sessionAlerts.Warning(dqz.Get("Str_Settings_Session_Change_Title"), dqz.Get("Str_Settings_Session_Change_Msg"));
+            _sessionAlerts.Warning(loc.Get("Str_Settings_Session_Change_Title"), loc.Get("Str_Settings_Session_Change_Msg"));
 
-            StatusMessage.Instance.Success(dqz.Get("Str_Settings_Server_Change_Success"));
+            StatusMessage.Instance.Success(loc.Get("Str_Settings_Server_Change_Success"));
         }
         catch (Exception ex)
         {
             // Any failure in the steps above ends up only in the sync status text.
-            SyncStatusText = dqz.GetFormat("Str_Settings_Server_Change_Prepare_Fail", ErrorFormatter.Friendly(ex));
+            SyncStatusText = loc.GetFormat("Str_Settings_Server_Change_Prepare_Fail", ErrorFormatter.Friendly(ex));
         }
         finally
         {
@@ -437,7 +437,7 @@ public partial class SettingsViewModel : ObservableObject
 
         IsConnecting = true;
         ApiKeyError = string.Empty;
-        SaveConfirmation = dqz.Get("Str_Settings_Sync_Testing");
+        SaveConfirmation = loc.Get("Str_Settings_Sync_Testing");
 
         var testUrl = ServerConfigInput.Trim();
         var testKey = SyncApiKeyInput.Trim();
@@ -479,14 +479,14 @@ public partial class SettingsViewModel : ObservableObject
                     if (isValid)
                     {
                         // IP VERDE: el servidor autenticó esta organización.
-                        SaveConfirmation = dqz.Get("Str_Settings_Sync_ConnOk");
-                        StatusMessage.Instance.Success(dqz.Get("Str_Settings_Sync_Connected"));
+                        SaveConfirmation = loc.Get("Str_Settings_Sync_ConnOk");
+                        StatusMessage.Instance.Success(loc.Get("Str_Settings_Sync_Connected"));
                     }
                     else
                     {
                         // These early returns come before the try/finally below, so IsConnecting
                         // has to be reset by hand here and in each other probe exit.
-                        ApiKeyError = dqz.Get("Str_Settings_Sync_InvalidKey");
+                        ApiKeyError = loc.Get("Str_Settings_Sync_InvalidKey");
                         SaveConfirmation = string.Empty;
                         IsConnecting = false;
                         return;
@@ -496,7 +496,7 @@ public partial class SettingsViewModel : ObservableObject
                 {
                     // A non-success status is shown as an invalid key, whatever the status code
                     // was.
-                    ApiKeyError = dqz.Get("Str_Settings_Sync_InvalidKey");
+                    ApiKeyError = loc.Get("Str_Settings_Sync_InvalidKey");
                     SaveConfirmation = string.Empty;
                     IsConnecting = false;
                     return;
@@ -506,7 +506,7 @@ public partial class SettingsViewModel : ObservableObject
             {
                 // Network errors and exceptions thrown while reading the body stop the connect
                 // before any config is written.
-                ApiKeyError = dqz.GetFormat("Str_Settings_Sync_ConnFail", ErrorFormatter.Friendly(ex));
+                ApiKeyError = loc.GetFormat("Str_Settings_Sync_ConnFail", ErrorFormatter.Friendly(ex));
                 SaveConfirmation = string.Empty;
                 IsConnecting = false;
                 return;
@@ -541,9 +541,9 @@ public partial class SettingsViewModel : ObservableObject
                 // With no logged-in user the saved config waits for the next login; the return
                 // still runs the finally below, which shows the local status because IsConnected
                 // was not set.
-                _sessionAlerts.Info(dqz.Get("Str_Settings_Connect_Pending_Login_Title"), dqz.Get("Str_Settings_Connect_Pending_Login_Msg"));
-                SaveConfirmation = dqz.Get("Str_Settings_Connect_Pending_Login_Toast");
-                StatusMessage.Instance.Info(dqz.Get("Str_Settings_Connect_Pending_Login_Toast"));
+                _sessionAlerts.Info(loc.Get("Str_Settings_Connect_Pending_Login_Title"), loc.Get("Str_Settings_Connect_Pending_Login_Msg"));
+                SaveConfirmation = loc.Get("Str_Settings_Connect_Pending_Login_Toast");
+                StatusMessage.Instance.Info(loc.Get("Str_Settings_Connect_Pending_Login_Toast"));
                 return;
             }
 
@@ -557,7 +557,7 @@ public partial class SettingsViewModel : ObservableObject
 
             // IsConnected becomes true only after the server login succeeded.
             IsConnected = true;
-            _sessionAlerts.Info(dqz.Get("Str_Settings_Session_Sync_Title"), dqz.Get("Str_Settings_Session_Sync_Msg"));
+            _sessionAlerts.Info(loc.Get("Str_Settings_Session_Sync_Title"), loc.Get("Str_Settings_Session_Sync_Msg"));
             try
             {
                 // An audit failure is logged as a warning and does not undo the connection.
@@ -567,7 +567,7 @@ public partial class SettingsViewModel : ObservableObject
                         $"serverUrl={url}, userID={_userIdActual ?? "unknown"}");
             }
             catch (Exception ex) { try { Valdarex.Ui.Core.Services.Log.LogService.Instance.Warning("SettingsViewModel", $"AUDIT FAIL ConnectedServer: {ex}"); } catch { } }
-            StatusMessage.Instance.Success(dqz.Get("Str_Settings_Sync_Connected"));
+            StatusMessage.Instance.Success(loc.Get("Str_Settings_Sync_Connected"));
             // Commands that depend on connection state are re-evaluated before backups and server
             // status reload.
             RaiseCommandStates();
@@ -599,31 +599,31 @@ public partial class SettingsViewModel : ObservableObject
             // generic HTTP branch with the code "500".
             if (isHttpAuth)
             {
-                ApiKeyError = dqz.Get("Str_Settings_Login_CredError");
-                StatusMessage.Instance.Error(dqz.Get("Str_Settings_Login_CredError"));
+                ApiKeyError = loc.Get("Str_Settings_Login_CredError");
+                StatusMessage.Instance.Error(loc.Get("Str_Settings_Login_CredError"));
             }
             else if (isHttpForbidden)
             {
-                ApiKeyError = dqz.Get("Str_Settings_Login_NoAccess");
-                StatusMessage.Instance.Error(dqz.Get("Str_Settings_Login_NoAccess"));
+                ApiKeyError = loc.Get("Str_Settings_Login_NoAccess");
+                StatusMessage.Instance.Error(loc.Get("Str_Settings_Login_NoAccess"));
             }
             else if (isNetworkError || isTimeout)
             {
                 // Network errors and timeouts share a single "cannot reach" message.
-                ApiKeyError = dqz.Get("Str_Settings_Sync_NoReach");
-                StatusMessage.Instance.Error(dqz.Get("Str_Settings_Sync_NoReach"));
+                ApiKeyError = loc.Get("Str_Settings_Sync_NoReach");
+                StatusMessage.Instance.Error(loc.Get("Str_Settings_Sync_NoReach"));
             }
             else if (isInvalidResponse)
             {
-                ApiKeyError = dqz.Get("Str_Settings_Sync_RespErr");
-                StatusMessage.Instance.Error(dqz.Get("Str_Settings_Sync_RespErr"));
+                ApiKeyError = loc.Get("Str_Settings_Sync_RespErr");
+                StatusMessage.Instance.Error(loc.Get("Str_Settings_Sync_RespErr"));
             }
             else if (isOtherHttp)
             {
                 // Everything after the "HTTP:" prefix is passed into the localized server-error
                 // text as the code.
                 var code = raw.Substring("HTTP:".Length);
-                var msg = dqz.GetFormat("Str_Settings_Login_ServerErr", code);
+                var msg = loc.GetFormat("Str_Settings_Login_ServerErr", code);
                 ApiKeyError = msg;
                 StatusMessage.Instance.Error(msg);
             }
@@ -633,7 +633,7 @@ public partial class SettingsViewModel : ObservableObject
                 ApiKeyError = raw.Length > 120 ? ErrorFormatter.Friendly(ex) : raw;
                 // Messages longer than 120 characters are replaced by the friendly formatter's
                 // text; shorter ones are shown as they are.
-                StatusMessage.Instance.Error(ApiKeyError ?? dqz.Get("Str_Settings_Connect_GenericErr"));
+                StatusMessage.Instance.Error(ApiKeyError ?? loc.Get("Str_Settings_Connect_GenericErr"));
             }
             try
             {
@@ -650,7 +650,7 @@ public partial class SettingsViewModel : ObservableObject
             IsConnecting = false;
             // Runs after every path through the try, so the status always matches IsConnected,
             // including the pending-login return.
-            SyncStatusText = IsConnected ? dqz.Get("Str_Settings_Sync_Connected") : dqz.Get("Str_Settings_Local");
+            SyncStatusText = IsConnected ? loc.Get("Str_Settings_Sync_Connected") : loc.Get("Str_Settings_Local");
             RaiseCommandStates();
         }
     }
@@ -681,7 +681,7 @@ public partial class SettingsViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            ApiKeyError = dqz.GetFormat("Str_Settings_Sync_RegFail", ErrorFormatter.Friendly(ex));
+            ApiKeyError = loc.GetFormat("Str_Settings_Sync_RegFail", ErrorFormatter.Friendly(ex));
         }
         finally
         {
@@ -701,7 +701,7 @@ public partial class SettingsViewModel : ObservableObject
             : auth.HasPermission(Valdarex.Ui.Core.Security.Permissions.SyncConfigManage);
         if (!canDisconnect)
         {
-            StatusMessage.Instance.Error(dqz.Get("Str_Settings_Disconnect_NoPerm"));
+            StatusMessage.Instance.Error(loc.Get("Str_Settings_Disconnect_NoPerm"));
             return;
         }
 
@@ -715,10 +715,10 @@ public partial class SettingsViewModel : ObservableObject
                 var cuentaCambios = await _syncService.CountPendingChangesAsync();
                 var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
                 {
-                    Title = dqz.GetFormat("Str_Settings_Disconnect_Pending_Title", cuentaCambios),
-                    Content = dqz.Get("Str_Settings_Disconnect_Pending_Msg"),
-                    PrimaryButtonText = dqz.Get("Str_Settings_Disconnect_Confirm"),
-                    CloseButtonText = dqz.Get("Common_Cancel"),
+                    Title = loc.GetFormat("Str_Settings_Disconnect_Pending_Title", cuentaCambios),
+                    Content = loc.Get("Str_Settings_Disconnect_Pending_Msg"),
+                    PrimaryButtonText = loc.Get("Str_Settings_Disconnect_Confirm"),
+                    CloseButtonText = loc.Get("Common_Cancel"),
                     XamlRoot = App.MainWindow.Content.XamlRoot
                 };
                 var r = await dialog.ShowAsync();
@@ -748,7 +748,7 @@ public partial class SettingsViewModel : ObservableObject
 
         // Resetting this flag lets the change-password action run again after a disconnect.
         _changePasswordExecuting = false;
-        _sessionAlerts.Warning(dqz.Get("Str_Settings_Disconnect_Title"), dqz.Get("Str_Settings_Disconnect_Msg"));
+        _sessionAlerts.Warning(loc.Get("Str_Settings_Disconnect_Title"), loc.Get("Str_Settings_Disconnect_Msg"));
 
         // A failure while clearing the config is ignored, and the screen still switches to local
         // mode.
@@ -756,9 +756,9 @@ public partial class SettingsViewModel : ObservableObject
         IsConnected = false;
         ServerConfigInput = string.Empty;
         SyncApiKeyInput = string.Empty;
-        SaveConfirmation = dqz.Get("Str_Settings_Disconnect_Toast");
-        StatusMessage.Instance.Info(dqz.Get("Str_Settings_Disconnect_Toast"));
-        SyncStatusText = dqz.Get("Str_Settings_Local");
+        SaveConfirmation = loc.Get("Str_Settings_Disconnect_Toast");
+        StatusMessage.Instance.Info(loc.Get("Str_Settings_Disconnect_Toast"));
+        SyncStatusText = loc.Get("Str_Settings_Local");
         // Commands gated on connection state are re-evaluated before the server status reloads.
         RaiseCommandStates();
 
@@ -772,7 +772,7 @@ public partial class SettingsViewModel : ObservableObject
         // Blank or whitespace-only codes show a warning and leave the clipboard unchanged.
         if (string.IsNullOrWhiteSpace(OrganizationCode))
         {
-            StatusMessage.Instance.Warning(dqz.Get("Str_Settings_CopyOrg_Empty"));
+            StatusMessage.Instance.Warning(loc.Get("Str_Settings_CopyOrg_Empty"));
             return;
         }
 
@@ -780,7 +780,7 @@ public partial class SettingsViewModel : ObservableObject
         var dataPackage = new Windows.ApplicationModel.DataTransfer.DataPackage();
         dataPackage.SetText(OrganizationCode);
         Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(dataPackage);
-        StatusMessage.Instance.Success(dqz.Get("Str_Settings_OrgCode_Copied"));
+        StatusMessage.Instance.Success(loc.Get("Str_Settings_OrgCode_Copied"));
     }
 
     /// <summary>Copia el ID del dispositivo al portapapeles.</summary>
@@ -790,14 +790,14 @@ public partial class SettingsViewModel : ObservableObject
         // Same blank check as the organization code, with its own warning text.
         if (string.IsNullOrWhiteSpace(DeviceId))
         {
-            StatusMessage.Instance.Warning(dqz.Get("Str_Settings_CopyDevice_Empty"));
+            StatusMessage.Instance.Warning(loc.Get("Str_Settings_CopyDevice_Empty"));
             return;
         }
 
         var dataPackage = new Windows.ApplicationModel.DataTransfer.DataPackage();
         dataPackage.SetText(DeviceId);
         Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(dataPackage);
-        StatusMessage.Instance.Success(dqz.Get("Str_Settings_DeviceCode_Copied"));
+        StatusMessage.Instance.Success(loc.Get("Str_Settings_DeviceCode_Copied"));
     }
 
 }

@@ -19,30 +19,30 @@ namespace Valdarex.Ui.Core.Views.Users;
 
 public partial class UsersViewModel : ObservableObject
 {
-    private readonly IUserRepository csp;
-    private readonly IRoleRepository csq;
-    private readonly IPasswordHasher csr;
-    private readonly IDialogService css;
-    private readonly ISessionService cst;
-    private readonly IAuditLogger csu;
-    private readonly ILocalizationService csv;
-    private readonly PasswordRecoveryService csw;
-    private readonly IApplicationHost csx;
+    private readonly IUserRepository _userRepo;
+    private readonly IRoleRepository _roleRepo;
+    private readonly IPasswordHasher _passwordHasher;
+    private readonly IDialogService _dialogService;
+    private readonly ISessionService _session;
+    private readonly IAuditLogger _auditLogger;
+    private readonly ILocalizationService _loc;
+    private readonly PasswordRecoveryService _recovery;
+    private readonly IApplicationHost _applicationHost;
 
     // Optional kick of the open sessions of changed or deactivated users; may be null.
-    private readonly IUserSessionRevoker? csy;
+    private readonly IUserSessionRevoker? _sessionRevoker;
     public UsersViewModel(IUserRepository userRepo, IRoleRepository roleRepo, IPasswordHasher passwordHasher, IDialogService dialogService, ISessionService session, IAuditLogger auditLogger, ILocalizationService loc, PasswordRecoveryService recovery, IApplicationHost applicationHost, IUserSessionRevoker? sessionRevoker = null)
     {
-        this.csp = userRepo;
-        this.csq = roleRepo;
-        this.csr = passwordHasher;
-        this.css = dialogService;
-        this.cst = session;
-        this.csu = auditLogger;
-        this.csv = loc;
-        this.csw = recovery;
-        this.csx = applicationHost;
-        this.csy = sessionRevoker;
+        this._userRepo = userRepo;
+        this._roleRepo = roleRepo;
+        this._passwordHasher = passwordHasher;
+        this._dialogService = dialogService;
+        this._session = session;
+        this._auditLogger = auditLogger;
+        this._loc = loc;
+        this._recovery = recovery;
+        this._applicationHost = applicationHost;
+        this._sessionRevoker = sessionRevoker;
 
         this._searchText = string.Empty;
         Users = [];
@@ -56,9 +56,9 @@ public partial class UsersViewModel : ObservableObject
     public async Task InitializeAsync()
     {
         SortOptions.Clear();
-        SortChoices.AddBoth(SortOptions, this.csv, "name", "Str_Common_SortFieldName", SortKind.Text);
-        SortChoices.AddBoth(SortOptions, this.csv, "updatedAt", "Str_Common_SortFieldLastAccess", SortKind.Date);
-        SortChoices.AddBoth(SortOptions, this.csv, "email", "Str_Common_SortFieldEmail", SortKind.Text);
+        SortChoices.AddBoth(SortOptions, this._loc, "name", "Str_Common_SortFieldName", SortKind.Text);
+        SortChoices.AddBoth(SortOptions, this._loc, "updatedAt", "Str_Common_SortFieldLastAccess", SortKind.Date);
+        SortChoices.AddBoth(SortOptions, this._loc, "email", "Str_Common_SortFieldEmail", SortKind.Text);
 
         SelectedSort = SortOptions[0];
 
@@ -71,13 +71,13 @@ public partial class UsersViewModel : ObservableObject
 
     private async Task LoadRecoveryStatusAsync()
     {
-        DateTime? issuedAt = await this.csw.CodeIssuedAtAsync(this.cst.OrganizationId);
+        DateTime? issuedAt = await this._recovery.CodeIssuedAtAsync(this._session.OrganizationId);
         RecoveryMissing = issuedAt is null;
 
         // Format in the device's own time zone.
         RecoveryStatus = issuedAt is null
-            ? this.csv.Get("Str_Settings_RecoveryCodeStatusOff")
-            : string.Format(CultureInfo.CurrentCulture, this.csv.Get("Str_Settings_RecoveryCodeStatusOn"),
+            ? this._loc.Get("Str_Settings_RecoveryCodeStatusOff")
+            : string.Format(CultureInfo.CurrentCulture, this._loc.Get("Str_Settings_RecoveryCodeStatusOn"),
                 issuedAt.Value.ToLocal().ToString("d", CultureInfo.CurrentCulture));
     }
 
@@ -85,8 +85,8 @@ public partial class UsersViewModel : ObservableObject
     private async Task GenerateRecoveryCode()
     {
         if (!HasUsersManage) return;
-        var vm = new RecoveryCodeDialogViewModel(this.csw, this.csx, this.csv);
-        await this.css.ShowCustomDrawerAsync(this.csv.Get("Str_Settings_RecoveryCodeDrawerTitle"),
+        var vm = new RecoveryCodeDialogViewModel(this._recovery, this._applicationHost, this._loc);
+        await this._dialogService.ShowCustomDrawerAsync(this._loc.Get("Str_Settings_RecoveryCodeDrawerTitle"),
             vm, DrawerWidth.Standard);
         await LoadRecoveryStatusAsync();
     }
@@ -123,7 +123,7 @@ public partial class UsersViewModel : ObservableObject
         IsLoading = true;
         try
         {
-            var users = await csp.GetAllAsync(cst.OrganizationId, true, SelectedSort?.Value,
+            var users = await _userRepo.GetAllAsync(_session.OrganizationId, true, SelectedSort?.Value,
                 SelectedSort?.Descending ?? false);
             IReadOnlyList<User> filtered = string.IsNullOrWhiteSpace(SearchText)
                 ? users
@@ -140,32 +140,32 @@ public partial class UsersViewModel : ObservableObject
         }
     }
 
-    public bool HasUsersManage => cst.Can("users.manage");
+    public bool HasUsersManage => _session.Can("users.manage");
 
     [RelayCommand(CanExecute = nameof(HasUsersManage))]
     private async Task ManageRoles()
     {
         if (!HasUsersManage) return;
-        var orgId = cst.OrganizationId;
+        var orgId = _session.OrganizationId;
 
-        var roles = await csq.GetAllAsync(orgId);
-        var permissions = await csq.GetAllPermissionsAsync();
+        var roles = await _roleRepo.GetAllAsync(orgId);
+        var permissions = await _roleRepo.GetAllPermissionsAsync();
 
-        await css.ShowRolesDialogAsync(roles, permissions,
+        await _dialogService.ShowRolesDialogAsync(roles, permissions,
             createRoleAsync: async name =>
             {
                 var role = new Role { OrganizationId = orgId, Name = name, IsSystem = false };
-                await csq.SaveAsync(role);
-                await csu.LogAsync("role.created", AuditCategory.Data,
-                string.Format(CultureInfo.CurrentCulture, csv.Get("Str_Audit_RoleCreated"), role.Name),
+                await _roleRepo.SaveAsync(role);
+                await _auditLogger.LogAsync("role.created", AuditCategory.Data,
+                string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_RoleCreated"), role.Name),
                 "Role", role.Id);
                 return role;
             },
             savePermissionsAsync: async (roleId, permissionIds) =>
             {
-                await csq.SetPermissionsAsync(roleId, permissionIds);
+                await _roleRepo.SetPermissionsAsync(roleId, permissionIds);
                 // The sessions of users holding this role drop so the change takes effect.
-                var allUsers = await csp.GetAllAsync(orgId, true, SelectedSort?.Value, SelectedSort?.Descending ?? false);
+                var allUsers = await _userRepo.GetAllAsync(orgId, true, SelectedSort?.Value, SelectedSort?.Descending ?? false);
                 RevokeSessionsOf(allUsers.Where(u => u.UserRoles.Any(ur => ur.RoleId == roleId)));
             });
     }
@@ -174,17 +174,17 @@ public partial class UsersViewModel : ObservableObject
     private async Task AddUser()
     {
         if (!HasUsersManage) return;
-        var orgId = cst.OrganizationId;
-        var roles = await csq.GetAllAsync(orgId);
+        var orgId = _session.OrganizationId;
+        var roles = await _roleRepo.GetAllAsync(orgId);
 
-        var (user, password) = await css.ShowUserDialogAsync(orgId, null, roles, email => IsEmailUniqueAsync(email));
+        var (user, password) = await _dialogService.ShowUserDialogAsync(orgId, null, roles, email => IsEmailUniqueAsync(email));
         if (user is null) return;
 
-        user.PasswordHash = csr.Hash(password!);
-        user.MustChangePassword = user.Id != cst.UserId; // The creator keeps their own password; new users must change theirs
-        await csp.SaveAsync(user);
-        await csu.LogAsync("user.created", AuditCategory.Data,
-            string.Format(CultureInfo.CurrentCulture, csv.Get("Str_Audit_UserCreated"), user.Name), "User", user.Id);
+        user.PasswordHash = _passwordHasher.Hash(password!);
+        user.MustChangePassword = user.Id != _session.UserId; // The creator keeps their own password; new users must change theirs
+        await _userRepo.SaveAsync(user);
+        await _auditLogger.LogAsync("user.created", AuditCategory.Data,
+            string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_UserCreated"), user.Name), "User", user.Id);
         await LoadAsync();
     }
 
@@ -193,22 +193,22 @@ public partial class UsersViewModel : ObservableObject
     {
         if (!HasUsersManage) return;
 
-        var orgId = cst.OrganizationId;
-        var roles = await csq.GetAllAsync(orgId);
+        var orgId = _session.OrganizationId;
+        var roles = await _roleRepo.GetAllAsync(orgId);
 
-        var (result, password) = await css.ShowUserDialogAsync(orgId, user, roles, email => IsEmailUniqueAsync(email, user.Id));
+        var (result, password) = await _dialogService.ShowUserDialogAsync(orgId, user, roles, email => IsEmailUniqueAsync(email, user.Id));
         if (result is null) return;
 
         if (password is not null)
         {
-            result.PasswordHash = csr.Hash(password);
-            result.MustChangePassword = result.Id != cst.UserId; // The creator keeps their own password; anyone else, even on an edit, must pick their own on next login
+            result.PasswordHash = _passwordHasher.Hash(password);
+            result.MustChangePassword = result.Id != _session.UserId; // The creator keeps their own password; anyone else, even on an edit, must pick their own on next login
         }
         result.UpdatedAt = DateTime.UtcNow; // Mark for sync push even when only the role/active flag changes
 
         try
         {
-            await csp.SaveAsync(result);
+            await _userRepo.SaveAsync(result);
         }
         catch (LastAdministratorException)
         {
@@ -217,15 +217,15 @@ public partial class UsersViewModel : ObservableObject
             return;
         }
 
-        await csu.LogAsync("user.edited", AuditCategory.Data,
-            string.Format(CultureInfo.CurrentCulture, csv.Get("Str_Audit_UserEdited"), result.Name), "User", result.Id);
+        await _auditLogger.LogAsync("user.edited", AuditCategory.Data,
+            string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_UserEdited"), result.Name), "User", result.Id);
         RevokeSessionsOf([result]);
         await LoadAsync();
     }
 
     private async Task<bool> IsEmailUniqueAsync(string email, Guid? excludeUserId = null)
     {
-        var existing = await csp.GetByEmailAsync(cst.OrganizationId, email);
+        var existing = await _userRepo.GetByEmailAsync(_session.OrganizationId, email);
         return existing is null || existing.Id == excludeUserId;
     }
 
@@ -234,34 +234,34 @@ public partial class UsersViewModel : ObservableObject
     {
         if (!HasUsersManage) return;
 
-        if (user.Id == cst.UserId)
+        if (user.Id == _session.UserId)
         {
-            await css.ConfirmAsync(csv.Get("Str_Users_CannotDeactivateSelfTitle"), csv.Get("Str_Users_CannotDeactivateSelfMessage"), csv.Get("Str_Common_Close"), false);
+            await _dialogService.ConfirmAsync(_loc.Get("Str_Users_CannotDeactivateSelfTitle"), _loc.Get("Str_Users_CannotDeactivateSelfMessage"), _loc.Get("Str_Common_Close"), false);
             return;
         }
 
-        var confirm = await css.ConfirmAsync(csv.Get("Str_Users_ConfirmDeactivateTitle"), csv.Get("Str_Users_ConfirmDeactivateMessage"), csv.Get("Str_Common_Confirm"), true);
+        var confirm = await _dialogService.ConfirmAsync(_loc.Get("Str_Users_ConfirmDeactivateTitle"), _loc.Get("Str_Users_ConfirmDeactivateMessage"), _loc.Get("Str_Common_Confirm"), true);
         if (!confirm) return;
 
         try
         {
-            await csp.DeleteAsync(user.Id);
+            await _userRepo.DeleteAsync(user.Id);
         }
         catch (LastAdministratorException)
         {
             await ShowLastAdministratorAsync();
             return;
         }
-        await csu.LogAsync("user.deactivated", AuditCategory.Data,
-            string.Format(CultureInfo.CurrentCulture, csv.Get("Str_Audit_UserDeactivated"), user.Name), "User", user.Id);
+        await _auditLogger.LogAsync("user.deactivated", AuditCategory.Data,
+            string.Format(CultureInfo.CurrentCulture, _loc.Get("Str_Audit_UserDeactivated"), user.Name), "User", user.Id);
         RevokeSessionsOf([user]);
         await LoadAsync();
     }
 
     private Task ShowLastAdministratorAsync() =>
-        css.ConfirmAsync(csv.Get("Str_Users_CannotDeactivateSelfTitle"), csv.Get("Str_Users_LastAdministrator"),
-            csv.Get("Str_Common_Close"), false);
+        _dialogService.ConfirmAsync(_loc.Get("Str_Users_CannotDeactivateSelfTitle"), _loc.Get("Str_Users_LastAdministrator"),
+            _loc.Get("Str_Common_Close"), false);
 
     private void RevokeSessionsOf(IEnumerable<User> users) =>
-        csy?.Revoke(users.Select(u => u.Id).Where(id => id != cst.UserId).ToList());
+        _sessionRevoker?.Revoke(users.Select(u => u.Id).Where(id => id != _session.UserId).ToList());
 }
