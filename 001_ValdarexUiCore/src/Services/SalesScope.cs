@@ -4,8 +4,7 @@
  */
 namespace Valdarex.Ui.Core.Services;
 
-/// <summary>How much of sales history a user may see — the measured split from
-/// Correção 01, Bug #2 (S-9).
+/// <summary>How much of sales history a user may see.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -45,14 +45,14 @@ public sealed class DeviceSyncAuth : IDeviceAccessTokenProvider
 
     /// <summary>
     /// Whether the organization license the server copied onto the device is a true
-    /// record of what the organization is licensed for (#1754). Read alongside
+    /// record of what the organization is licensed for. Read alongside
     /// <see cref="OrganizationLicenseExpiresAt"/>. Set from each answered refresh;
     /// false before that, on an organization that was never asked.
     /// </summary>
     public bool OrganizationLicenseKnown { get; private set; }
 
     /// <summary>
-    /// When the organization's license ends, as the server last reported it (#1754).
+    /// When the organization's license ends, as the server last reported it.
     /// Null when the server was never asked, and when the license has no end date at
     /// all. Only meaningful while <see cref="OrganizationLicenseKnown"/> is true.
     /// </summary>

@@ -171,7 +171,7 @@ public sealed class ServerConnection
     }
 
     /// <summary>
-    /// The connection survived but its credential store did not (#1802): sign in once
+    /// The connection survived but its credential store did not: sign in once
     /// to obtain a new credential. A success keeps the mode connected, where
     /// <see cref="Disconnect"/> would have undone it.
     /// </summary>

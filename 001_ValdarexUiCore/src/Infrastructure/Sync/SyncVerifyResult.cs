@@ -19,8 +19,8 @@ public sealed record SyncVerifyDifference(
         LocalCount == ServerCount;
 
     /// <summary>
-    /// Bounded per-row drift sample for this entity type (CodeQL
-    /// #118). Empty until the server ships the Rows block or on
+    /// Bounded per-row drift sample for this entity type.
+    /// Empty until the server ships the Rows block or on
     /// a pure-count gap.
     /// </summary>
     public System.Collections.Generic.IReadOnlyList<SyncRowDifference> Rows { get; init; } =
@@ -30,7 +30,7 @@ public sealed record SyncVerifyDifference(
 /// <summary>
 /// One concrete row that exists on this device but not the
 /// server, the server but not this device, or on both with a
-/// different value (CodeQL #118 graft). Raw <see cref="Key"/>
+/// different value. Raw <see cref="Key"/>
 /// joined with <c>' | '</c> (the same sample-key grammar as the
 /// tax-history mismatch sample); <see cref="Columns"/> holds the
 /// per-column Local/Server for a <see cref="SyncRowDifferenceKind.Diverged"/>
@@ -42,7 +42,7 @@ public sealed record SyncRowDifference(
 
 /// <summary>
 /// One column whose value differs between this device and the
-/// server (CodeQL #118 graft; empty when a side is null).
+/// server (empty when a side is null).
 /// </summary>
 public sealed record SyncColumnDifference(
     string Column, string Local, string Server);

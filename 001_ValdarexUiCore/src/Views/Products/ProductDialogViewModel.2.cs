@@ -12,7 +12,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace Valdarex.Ui.Core.Views.Products;
 
 /// <summary>
-/// ViewModel of the add/edit product dialog (#279). This is a <see cref="IDialogViewModel"/>
+/// ViewModel of the add/edit product dialog. This is a <see cref="IDialogViewModel"/>
 /// hosted by <see cref="AppShellViewModel"/>, not a standalone <c>Window</c>: it renders inside
 /// the app window on every platform. Persisting stays in the host ViewModel; this one only
 /// collects input and exposes it as a <see cref="Product"/>.
@@ -49,7 +49,7 @@ public partial class ProductDialogViewModel : ObservableObject, IDialogViewModel
     /// loader visible and disables the action buttons so a second click can't race the first.</summary>
     [ObservableProperty] private bool _isSaving;
 
-    /// <summary>Per-product notification mutes (#279 part 2), set by the host. Only meaningful
+    /// <summary>Per-product notification mutes, set by the host. Only meaningful
     /// while <see cref="IsEdit"/>, and persisted by the host separately from the Product itself.</summary>
     [ObservableProperty] private IReadOnlyList<MuteToggle> _muteToggles = [];
 
@@ -190,7 +190,7 @@ public partial class ProductDialogViewModel : ObservableObject, IDialogViewModel
             UnitsOfMeasure.Add(unitOfMeasure);
         }
 
-        // Prefill (#445) seeds name and barcode where the product doesn't already have them;
+        // Prefill seeds name and barcode where the product doesn't already have them;
         // saving behaves the same either way from here on.
         Name = existing?.Name ?? prefill?.Name?.Trim() ?? string.Empty;
         Barcode = existing?.Barcode ?? prefill?.Barcode?.Trim() ?? string.Empty;
@@ -250,7 +250,7 @@ public partial class ProductDialogViewModel : ObservableObject, IDialogViewModel
 
     /// <summary>
     /// Applies a picked photo. When preparing it failed — an unreadable, truncated or
-    /// undecodable file makes <see cref="IProductImageEncoder.Prepare"/> return null (#693) —
+    /// undecodable file makes <see cref="IProductImageEncoder.Prepare"/> return null —
     /// this reports <see cref="ShowError"/> instead of leaving a blank swatch with no explanation.
     /// </summary>
     public void AcceptPhoto(PreparedImage? prepared)
