@@ -47,7 +47,7 @@ public class LoginTests
         Assert.Contains("sales.create", world.Session.PermissionKeys);
         Assert.DoesNotContain("users.manage", world.Session.PermissionKeys);
 
-        // Mi cuenta (J13) changes the password, then the shell signs out (J8).
+        // Mi cuenta changes the password, then the shell signs out.
         var account = world.Get<AccountViewModel>();
         account.CurrentPassword = AccountWorld.Password;
         account.NewPassword = account.ConfirmPassword = "otraClave7";

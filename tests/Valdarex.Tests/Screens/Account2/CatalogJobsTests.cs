@@ -19,7 +19,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Account2;
 
-/// <summary>The product catalog's jobs (J46-J51) and the audit log that records them (J78), the owner signed in.</summary>
+/// <summary>The product catalog's jobs and the audit log that records them, the owner signed in.</summary>
 [Collection(AccountCollection.Name)]
 public class CatalogJobsTests
 {

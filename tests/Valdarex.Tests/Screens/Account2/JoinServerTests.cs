@@ -22,7 +22,7 @@ using SyncServerProgram = Valdarex.Stubs.SyncServer.Program;
 namespace Valdarex.Tests.Screens.Account2;
 
 /// <summary>
-/// J2: the install wizard finds a business that another device keeps on the server (the in-process
+/// The install wizard finds a business that another device keeps on the server (the in-process
 /// sync server replacement); the device brings no licence, so the join stops at activation.
 /// </summary>
 public sealed class JoinServerTests : IAsyncLifetime

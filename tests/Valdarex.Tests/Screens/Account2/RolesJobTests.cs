@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Account2;
 
-/// <summary>J77: roles and their permissions from the users tab, the owner signed in.</summary>
+/// <summary>Roles and their permissions from the users tab, the owner signed in.</summary>
 [Collection(AccountCollection.Name)]
 public class RolesJobTests
 {

@@ -23,7 +23,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Account2;
 
-/// <summary>The shell's own jobs (J8, J10, J11, J12, J13 from the user chip, J14 and J15 up to the licence, J81) over the program's container, the owner signed in.</summary>
+/// <summary>The shell's own jobs (signing out, the account drawer from the user chip, the low-stock bell, the rates drawer, the bill counter, places and sync up to the licence, the updates tab) over the program's container, the owner signed in.</summary>
 [Collection(AccountCollection.Name)]
 public class ShellJobsTests
 {

@@ -15,7 +15,7 @@ using Xunit;
 namespace Valdarex.Tests.Screens.CostSheets;
 
 /// <summary>
-/// The lines of a cost sheet (job 61): the sheet editor opens its line editor in the drawer, the
+/// The lines of a cost sheet: the sheet editor opens its line editor in the drawer, the
 /// user fills the working copy as the drawer's bindings do, and only an accepted copy reaches the
 /// sheet's line.
 /// </summary>

@@ -15,7 +15,7 @@ using Xunit;
 namespace Valdarex.Tests.Screens.CostSheets;
 
 /// <summary>
-/// The cost-sheet screens (jobs 60-62) as the page joins them: the list opens the guided wizard,
+/// The cost-sheet screens as the page joins them: the list opens the guided wizard,
 /// the wizard's basics open the editor, and the editor saves and publishes through the repository,
 /// over a business made as the install wizard makes it.
 /// </summary>

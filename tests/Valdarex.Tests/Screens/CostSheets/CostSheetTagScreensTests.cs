@@ -8,7 +8,7 @@ using Xunit;
 namespace Valdarex.Tests.Screens.CostSheets;
 
 /// <summary>
-/// The cost-sheet tags (job 60, manage tags): tags typed into the sheet's tag picker are stored for
+/// The cost-sheet tags: tags typed into the sheet's tag picker are stored for
 /// the business, and the tag manager renames one, refusing a name another tag holds.
 /// </summary>
 public sealed class CostSheetTagScreensTests

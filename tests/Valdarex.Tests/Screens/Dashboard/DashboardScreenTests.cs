@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Dashboard;
 
-/// <summary>The dashboard (J16) and the shifts it opens and closes per register (J17), over a day of trade.</summary>
+/// <summary>The dashboard and the shifts it opens and closes per register, over a day of trade.</summary>
 public sealed class DashboardScreenTests : IDisposable
 {
     private readonly StockScreensHost _host = new();

@@ -14,8 +14,8 @@ using Xunit;
 namespace Valdarex.Tests.Screens.Orders;
 
 /// <summary>
-/// A cart saved as a customer's order at the POS with a deposit (J19), then settled and delivered
-/// from the orders board (J58). Orders are a licensed feature and no licence is valid here: each
+/// A cart saved as a customer's order at the POS with a deposit, then settled and delivered
+/// from the orders board. Orders are a licensed feature and no licence is valid here: each
 /// test asserts the gate shut, then does the job through the services its screen calls.
 /// </summary>
 public sealed class OrderScreensTests : IDisposable

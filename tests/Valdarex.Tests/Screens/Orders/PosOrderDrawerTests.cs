@@ -15,7 +15,7 @@ using Xunit;
 namespace Valdarex.Tests.Screens.Orders;
 
 /// <summary>
-/// An open order worked from the POS's orders drawer (J20): edited, discarded, saved, settled and
+/// An open order worked from the POS's orders drawer: edited, discarded, saved, settled and
 /// delivered, or cancelled. Orders are a licensed feature and no licence is valid here, so the
 /// counter's orders button stays shut (asserted); the drawer's edit and cancel are done through
 /// the order actions its commands call, and the rest runs at the counter.

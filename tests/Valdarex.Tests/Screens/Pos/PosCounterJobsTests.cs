@@ -18,9 +18,9 @@ using Xunit;
 namespace Valdarex.Tests.Screens.Pos;
 
 /// <summary>
-/// What the counter does besides selling, over a day of trade: its shift (J23), the cash moved in
-/// and out of the drawer (J24), the grid's order (J25), a price set from a tile (J26) and stock
-/// brought to the counter from another place (J27).
+/// What the counter does besides selling, over a day of trade: its shift, the cash moved in
+/// and out of the drawer, the grid's order, a price set from a tile and stock
+/// brought to the counter from another place.
 /// </summary>
 public sealed class PosCounterJobsTests : IDisposable
 {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Pos;
 
-/// <summary>The point of sale (J18-J27) over a day of trade: its grid, its cart and what it does with the cart.</summary>
+/// <summary>The point of sale over a day of trade: its grid, its cart and what it does with the cart.</summary>
 public sealed class PosScreenTests : IDisposable
 {
     private readonly StockScreensHost _host = new();

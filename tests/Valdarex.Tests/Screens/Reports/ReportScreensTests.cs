@@ -26,7 +26,7 @@ public sealed class ReportShopFixture : IAsyncLifetime
 }
 
 /// <summary>
-/// The reports hub (J33) and the reports it opens (J34-J45): each opened from its card, as the
+/// The reports hub and the reports it opens: each opened from its card, as the
 /// navigation builds it from the container, loaded as its page loads it, over the same day of trade.
 /// </summary>
 public sealed class ReportScreensTests(ReportShopFixture world) : IClassFixture<ReportShopFixture>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Reports;
 
-/// <summary>The sales history (J28) over the day of trade: today's sale, its takings and what was collected.</summary>
+/// <summary>The sales history over the day of trade: today's sale, its takings and what was collected.</summary>
 public sealed class SalesHistoryScreenTests : IDisposable
 {
     private readonly StockScreensHost _host = new();

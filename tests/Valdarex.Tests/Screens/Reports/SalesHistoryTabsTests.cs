@@ -15,8 +15,8 @@ using Xunit;
 namespace Valdarex.Tests.Screens.Reports;
 
 /// <summary>
-/// The sales history's other tabs over a day of trade: the shifts and a shift's details (J30), the
-/// transfer payments ledger (J31) and the expenses (J32).
+/// The sales history's other tabs over a day of trade: the shifts and a shift's details, the
+/// transfer payments ledger and the expenses.
 /// </summary>
 public sealed class SalesHistoryTabsTests : IDisposable
 {

@@ -15,7 +15,7 @@ using Xunit;
 namespace Valdarex.Tests.Screens.Search;
 
 /// <summary>
-/// J9: the title bar's search over the program's container, attached to the shell as the shell
+/// The title bar's search over the program's container, attached to the shell as the shell
 /// window attaches it, with the business's owner signed in.
 /// </summary>
 [Collection(AccountCollection.Name)]

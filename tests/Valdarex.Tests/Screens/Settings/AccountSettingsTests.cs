@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Settings;
 
-/// <summary>J83: changing one's own password on the settings screen; J75: the business icon picked from a file.</summary>
+/// <summary>Changing one's own password on the settings screen; the business icon picked from a file.</summary>
 public sealed class AccountSettingsTests : IAsyncLifetime
 {
     private readonly SettingsScreensHost _host = new();

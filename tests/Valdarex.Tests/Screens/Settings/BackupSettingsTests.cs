@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Settings;
 
-/// <summary>J80: backups on the settings screen's respaldo tab.</summary>
+/// <summary>Backups on the settings screen's respaldo tab.</summary>
 public sealed class BackupSettingsTests : IAsyncLifetime
 {
     private readonly SettingsScreensHost _host = new();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Settings;
 
-/// <summary>J74: the business settings the settings screen loads and saves.</summary>
+/// <summary>The business settings the settings screen loads and saves.</summary>
 public sealed class BusinessSettingsTests : IAsyncLifetime
 {
     private readonly SettingsScreensHost _host = new();

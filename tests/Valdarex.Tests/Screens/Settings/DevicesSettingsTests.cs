@@ -6,7 +6,7 @@ using Xunit;
 namespace Valdarex.Tests.Screens.Settings;
 
 /// <summary>
-/// J79: the organization's devices on the settings screen's equipos tab, and the connection they
+/// The organization's devices on the settings screen's equipos tab, and the connection they
 /// rest on. Joining a server needs the multi-device licence and no licence is valid here, so the
 /// screen's connect stays shut (asserted); the device is registered through the server connection
 /// that command calls, with the same values.

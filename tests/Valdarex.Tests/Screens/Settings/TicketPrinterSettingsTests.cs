@@ -5,7 +5,7 @@ using Xunit;
 namespace Valdarex.Tests.Screens.Settings;
 
 /// <summary>
-/// J82: choosing and testing the ticket printer on the settings screen's dispositivos tab, with the
+/// Choosing and testing the ticket printer on the settings screen's dispositivos tab, with the
 /// printers the stand-in shell's composition lists (its one printer, the console).
 /// </summary>
 public sealed class TicketPrinterSettingsTests

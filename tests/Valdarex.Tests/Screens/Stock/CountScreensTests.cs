@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Stock;
 
-/// <summary>Stock count (J56): the counted figure becomes the stock of the place.</summary>
+/// <summary>Stock count: the counted figure becomes the stock of the place.</summary>
 public sealed class CountScreensTests : IDisposable
 {
     private readonly StockScreensHost _host = new();

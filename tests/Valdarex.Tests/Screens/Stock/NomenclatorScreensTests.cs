@@ -12,8 +12,8 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Stock;
 
-/// <summary>Nomenclators: brands (J63), categories (J64), expense categories (J66), purchase expense concepts (J67),
-/// suppliers (J68), cash registers (J71), e-mail domains (J72) and locations with the plan's limit (J73).</summary>
+/// <summary>Nomenclators: brands, categories, expense categories, purchase expense concepts,
+/// suppliers, cash registers, e-mail domains and locations with the plan's limit.</summary>
 public sealed class NomenclatorScreensTests : IDisposable
 {
     private readonly StockScreensHost _host = new();

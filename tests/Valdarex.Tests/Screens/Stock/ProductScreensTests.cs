@@ -8,7 +8,7 @@ using Xunit;
 namespace Valdarex.Tests.Screens.Stock;
 
 /// <summary>
-/// The product form (J46) as the shell's dialog service opens it for NewProductFlow: the flow's own
+/// The product form as the shell's dialog service opens it for NewProductFlow: the flow's own
 /// barcode check and creators behind the form.
 /// </summary>
 public sealed class ProductScreensTests : IDisposable

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Stock;
 
-/// <summary>Production vouchers (J53): what is made enters the place's stock at the cost typed for it.</summary>
+/// <summary>Production vouchers: what is made enters the place's stock at the cost typed for it.</summary>
 public sealed class ProductionScreensTests : IDisposable
 {
     private readonly StockScreensHost _host = new();

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Stock;
 
-/// <summary>Purchase packages (J52): confirming puts the goods in stock, once.</summary>
+/// <summary>Purchase packages: confirming puts the goods in stock, once.</summary>
 public sealed class PurchaseScreensTests : IDisposable
 {
     private readonly StockScreensHost _host = new();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Stock;
 
-/// <summary>Transfers (J54): stock bought into the store moves to the warehouse from the transfers screen; the ledger (J57) shows it.</summary>
+/// <summary>Transfers: stock bought into the store moves to the warehouse from the transfers screen; the ledger shows it.</summary>
 public sealed class TransferScreensTests : IDisposable
 {
     private readonly StockScreensHost _host = new();
@@ -36,7 +36,7 @@ public sealed class TransferScreensTests : IDisposable
         Assert.Equal(1m, await movements.SumQuantityByProductInLocationAsync(org, product.Id, warehouse.Id));
         Assert.Empty(screen.Lines);
 
-        // The movements ledger (J57) shows both ends of the transfer, each with its place.
+        // The movements ledger shows both ends of the transfer, each with its place.
         var ledger = _host.Screen<MovementsViewModel>();
         await ledger.InitializeAsync();
         var moved = ledger.Rows.Where(r => r.TransferId is not null && r.ProductName == "Aceite").ToList();

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Stock;
 
-/// <summary>Nomenclators: units of measure (J65), currencies (J69) and payment accounts (J70), each form filled as its user would.</summary>
+/// <summary>Nomenclators: units of measure, currencies and payment accounts, each form filled as its user would.</summary>
 public sealed class UnitsCurrenciesAccountsTests : IDisposable
 {
     private readonly StockScreensHost _host = new();

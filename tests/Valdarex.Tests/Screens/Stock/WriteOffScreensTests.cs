@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Valdarex.Tests.Screens.Stock;
 
-/// <summary>Write-offs (J55): a reason added from the screen, and a unit written off with it.</summary>
+/// <summary>Write-offs: a reason added from the screen, and a unit written off with it.</summary>
 public sealed class WriteOffScreensTests : IDisposable
 {
     private readonly StockScreensHost _host = new();
