@@ -11,7 +11,7 @@ using Valdarex.Inventory.Entities;
 namespace Valdarex.Inventory;
 
 /// <summary>
-/// Application service for capturing the missing dates on-demand (lot-journey.md §2a).
+/// Application service for capturing the missing dates on-demand.
 /// Persists any change through <see cref="ILotRepository"/>. Null (unknown) is a
 /// real, legal state; every captured pair must satisfy <see cref="LotDateRules.Check"/>.
 /// </summary>
@@ -31,7 +31,6 @@ public class LotDateService(ILotRepository lots) : ILotDateService
     /// callers must not spin the ledger on a no-op. Throws when the lot is unknown
     /// or the dates are invalid, including an <paramref name="enteredOn"/> in the
     /// future or before manufacture.
-    /// lot-journey.md §2a, inventory-policy.md §14.
     /// </summary>
     public async Task<bool> SetDatesAsync(
         Guid lotId, DateOnly? manufacturedOn, DateOnly? expiresOn, DateOnly today,

@@ -24,7 +24,6 @@ public static class ProductStock
     /// the product they pack, in whole packs. When <paramref name="locationId"/> is
     /// set, every quantity is SCOPED to that location; otherwise it covers the whole
     /// chain. Products without movements are left out.
-    /// source-of-truth-policy.md §7.
     /// </summary>
     public static async Task<IReadOnlyDictionary<Guid, decimal>> SumForAsync(
         this ILotMovementRepository movements, Guid organizationId,

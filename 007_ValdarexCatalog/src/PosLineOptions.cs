@@ -3,7 +3,7 @@ namespace Valdarex.Catalog;
 /// <summary>
 /// Whether the POS cart lines may be edited (quantity, price) or discounted ("Hacer gratis").
 /// Pure parse/serialize of the two toggles living next to the grid settings — the ViewModel
-/// feeds the string, this decides the flag. Both default OFF (Fase 21).
+/// feeds the string, this decides the flag. Both default OFF.
 /// </summary>
 public static class PosLineOptions
 {
@@ -20,7 +20,7 @@ public static class PosLineOptions
 
     /// <summary>
     /// Whether the POS pedir datos de cliente en cada venta. A default-ON toggle:
-    /// absent or invalid means ON — any explicit off answer turns it off (Fase 24).
+    /// absent or invalid means ON — any explicit off answer turns it off.
     /// </summary>
     public static bool ParseUseCustomers(string? payload) => ParseUseOrders(payload);
 

@@ -2,7 +2,7 @@ namespace Valdarex.Catalog;
 
 /// <summary>
 /// What the product grid does with products whose stock is 0 or below — pure rules and
-/// Setting (de)serialization; no DbContext, no framework. Fase 9.
+/// Setting (de)serialization; no DbContext, no framework.
 /// </summary>
 public static class PosStockPolicy
 {

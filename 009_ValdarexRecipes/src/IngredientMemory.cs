@@ -5,7 +5,7 @@ using Valdarex.Recipes.Entities;
 namespace Valdarex.Recipes;
 
 /// <summary>
-/// The cost-line autocomplete memory (US-36): when a description is typed again, the last unit
+/// The cost-line autocomplete memory: when a description is typed again, the last unit
 /// price behind it is offered back instead of being re-keyed (ADR 0040).
 /// </summary>
 /// <remarks>

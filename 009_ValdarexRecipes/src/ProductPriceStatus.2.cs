@@ -7,7 +7,7 @@ namespace Valdarex.Recipes;
 
 /// <summary>
 /// Where a product's price stands against what it costs
-/// (analysis, 03 §4: want to save and was not able to).
+/// (want to save and was not able to).
 /// </summary>
 /// <param name="Stored">The receipt price — what the register rings up and the quotation reads.</param>
 /// <param name="Calculated">

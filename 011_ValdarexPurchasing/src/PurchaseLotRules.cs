@@ -8,23 +8,22 @@ namespace Valdarex.Purchasing;
 
 /// <summary>
 /// Reglas de las lotes creadas por <see cref="PackageService.ConfirmAsync"/>, compartidas entre el
-/// servicio que las ejecuta y el punto de venta que decide qué ofrece (revisión 025b).
+/// servicio que las ejecuta y el punto de venta que decide qué ofrece.
 /// </summary>
 /// <remarks>
 /// No entran en <see cref="PackageService"/> porque no escriben nada: son proyecciones puras del
 /// historial de movimientos. Dos criterios —la frontera "no tocada" para permitir revertir y el
 /// stock por bodega de una lote— que tenían que coincidir hasta en decimal, y que ahora se leen de
-/// un único lugar (revisión 023).
+/// un único lugar.
 /// </remarks>
 public static class PurchaseLotRules
 {
     /// <summary>
     /// El movimiento <c>Transfer</c> con que la confirmación corrige la bodega inicial de una
-    /// lote (revisión 020 punto 3). Se identifica por el par <see cref="LotMovementType.Transfer"/> +
+    /// lote. Se identifica por el par <see cref="LotMovementType.Transfer"/> +
     /// <c>ReferenceType</c> <c>Package</c> + el <c>ReferenceId</c> del descargo, en vez de
     /// por un tipo propio: no añade nada que el contrato de la tabla no ofrezca, y los rastros
-    /// antiguos sin este marcador se tratan como tocados, lo que por sí solo prohíbe modificarlos
-    /// (revisión 023).
+    /// antiguos sin este marcador se tratan como tocados, lo que por sí solo prohíbe modificarlos.
     /// </summary>
     public static bool IsDestinationMove(LotMovement movement, System.Guid packageId)
         => movement is not null
@@ -34,8 +33,8 @@ public static class PurchaseLotRules
 
     /// <summary>
     /// Decide la frontera sobre los movimientos <b>de una sola lote</b>: el único <c>Entry</c> y ningún
-    /// otro movimiento adelante, salvo el traslado con el que la propia confirmación fijó la bodega
-    /// (revisión 020 punto 3). Si alguno más existe la lote se tocó y revertir queda prohibido.
+    /// otro movimiento adelante, salvo el traslado con el que la propia confirmación fijó la bodega.
+    /// Si alguno más existe la lote se tocó y revertir queda prohibido.
     /// </summary>
     public static bool IsUntouched(IReadOnlyList<LotMovement> lotMovements, System.Guid packageId)
     {
@@ -55,7 +54,7 @@ public static class PurchaseLotRules
     /// vacío cae en la bodega física de su organización, un <c>LocationId</c> poblado selecciona una
     /// fila existente. Si esos dos criterios divergen el descargo deja de casar con la proyección (lo
     /// reporta <see cref="InventoryAuditService.FindDeductionMismatchesAsync"/>), así que no deben
-    /// definirse dos veces (revisión 023). Las vacías se omiten.
+    /// definirse dos veces. Las vacías se omiten.
     /// </summary>
     public static IReadOnlyDictionary<System.Guid, decimal> StockByLocation(
         IReadOnlyList<LotMovement> lotMovements, System.Guid organizationId)
@@ -70,7 +69,7 @@ public static class PurchaseLotRules
 }
 
 /// <summary>
-/// Motivo por el que la bodega de destino de una compra dejó de poder cambiarse (revisión 025b).
+/// Motivo por el que la bodega de destino de una compra dejó de poder cambiarse.
 /// </summary>
 public enum DestinationChangeBlock
 {
@@ -85,8 +84,8 @@ public enum DestinationChangeBlock
 
     /// <summary>
     /// El descargo ya se ha movido después de confirmar. Mover la bodega sólo tendría sentido
-    /// cruzando el campo <c>LocationId</c> de <c>LotMovement</c>, que es historia inmutable
-    /// (contrato, §5); así que se rechaza aquí en vez de degradarse en una vista.
+    /// cruzando el campo <c>LocationId</c> de <c>LotMovement</c>, que es historia inmutable;
+    /// así que se rechaza aquí en vez de degradarse en una vista.
     /// </summary>
     LotsTouched,
 }

@@ -18,20 +18,20 @@ using Valdarex.Ui.Core.Services;
 namespace Valdarex.Ui.Core.Controls;
 
 /// <summary>
-/// One line of the composed payment (<c>web.doc.pos.composable-payment.txt</c> §4.1): a method, an amount, and — when cash — the currency.
+/// One line of the composed payment: a method, an amount, and — when cash — the currency.
 ///
 /// <para>Every line carries the two things the server needs to convert it (<c>pos.sale.validate</c>): the <b>currency</b> the customer
 /// pays in and the <b>rate</b> applied there — the cash currency's <c>RateOverride ?? Rate</c> for cash, the account currency's for a
 /// transfer. The rate is snapshotted at composition time, the same way the payment's own <c>amount</c> is, so a rate change afterwards
 /// does not re-state the sale (OwNER D54); the same line, the same rate, on this screen and on <c>pos.sale.preview</c> (which derives the
-/// line's rate the same way). The only currency a customer can pay in is the one the catalogue says may be paid (§3.4) — never raw reality.</para>
+/// line's rate the same way). The only currency a customer can pay in is the one the catalogue says may be paid — never raw reality.</para>
 ///
 /// <para><c>Method</c>, <c>CurrencyId</c> and <c>Amount</c> are observable because a line is composed over the cash face and confirmed in
-/// one shot with the database (§8.1/§8.2) — and because each of them drives another part of the same screen: the method swaps the inputs
-/// between a currency and an account, the currency re-prices the line and re-titles its face (§5), the amount recomputes the remainder.
+/// one shot with the database — and because each of them drives another part of the same screen: the method swaps the inputs
+/// between a currency and an account, the currency re-prices the line and re-titles its face, the amount recomputes the remainder.
 /// The account is observable for the same first reason: the line behind the Transfer face *is* the one the amount lives in, and it has to
-/// be able to re-point itself at another account — a transfer's headline picks the whole sale (F-098), so the only way to send it nowhere
-/// is for the customer to choose — without the payment composer being rebuilt around a changed line (§2.2). <c>Title</c>, <c>Error</c>,
+/// be able to re-point itself at another account — a transfer's headline picks the whole sale, so the only way to send it nowhere
+/// is for the customer to choose — without the payment composer being rebuilt around a changed line. <c>Title</c>, <c>Error</c>,
 /// <c>Qr</c> and <c>CanRemove</c> are plain because one line composes exactly one payment.</para>
 /// </summary>
 public partial class PaymentLine : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
@@ -114,7 +114,7 @@ public partial class PaymentLine : CommunityToolkit.Mvvm.ComponentModel.Observab
         _appliedRate = appliedRate;
     }
 
-    /// <summary>The label the line's face takes from its method: cash names the money, transfer names no account (the QR names it) — <c>web §4.2</c>.</summary>
+    /// <summary>The label the line's face takes from its method: cash names the money, transfer names no account (the QR names it).</summary>
     public static string LabelKey(PaymentLineMethod method) => method == PaymentLineMethod.Transfer ? "Str_POS_Payment_TransferOrQr" : SalePresentation.PaymentMethodKey(PaymentMethod.Cash);
 
     /// <summary>
@@ -124,30 +124,30 @@ public partial class PaymentLine : CommunityToolkit.Mvvm.ComponentModel.Observab
     public bool IsCash => Method == PaymentLineMethod.Cash;
     public bool IsTransfer => Method == PaymentLineMethod.Transfer;
 
-    /// <summary>The methods this tenant genuinely runs, for the method choice (§3.4) — the composer's list, every line reads the same one.</summary>
+    /// <summary>The methods this tenant genuinely runs, for the method choice — the composer's list, every line reads the same one.</summary>
     public IReadOnlyList<PaymentLineMethod> Methods => _owner.AvailableMethods;
 
-    /// <summary>The ISO 4217 code of what this line is paid in — a transfer is always the base currency (§3.5 #1).</summary>
+    /// <summary>The ISO 4217 code of what this line is paid in — a transfer is always the base currency.</summary>
     public string CurrencyCode => _owner.CodeOf(CurrencyId);
 
-    /// <summary>Code plus §4.6 locale symbol — the way money is named anywhere on screen.</summary>
+    /// <summary>Code plus locale symbol — the way money is named anywhere on screen.</summary>
     public string CurrencyLabel => _owner.LabelOf(CurrencyId);
 
-    /// <summary>A base-currency line has nothing to convert: §4.6 hides its equivalent and says why (§5.1 #6).</summary>
+    /// <summary>A base-currency line has nothing to convert: the line hides its equivalent and says why.</summary>
     public bool IsBaseCurrency => CurrencyId == _owner.BaseCurrencyId;
 
     /// <summary>The cash currencies this customer may pay in, each already carrying the rate the server would apply — the same list drives the chooser and the equivalent, so they cannot disagree.</summary>
     public IReadOnlyList<PaymentCurrencyOption> CurrencyOptions => _owner.CurrencyOptions;
 
-    /// <summary>Whether there is anywhere else to pay in (§5.1: "solo si el cliente realmente tiene opciones").</summary>
+    /// <summary>Whether there is anywhere else to pay in ("solo si el cliente realmente tiene opciones").</summary>
     public bool HasCurrencyChoices => _owner.HasCurrencyChoices;
 
-    /// <summary>Only a cash line has a currency at all: a transfer is a destination, not a currency (§3.5 #1, §4.1) — so it is paid in the base currency and nothing else (<c>pos.sale.validate</c>).</summary>
+    /// <summary>Only a cash line has a currency at all: a transfer is a destination, not a currency — so it is paid in the base currency and nothing else (<c>pos.sale.validate</c>).</summary>
     public bool CanChooseCurrency => IsCash;
 
     /// <summary>
-    /// The currency this line is paid in. Writing it is what the composer's footer dropdown does (§5.4): it re-prices *this* line to the
-    /// new currency and lets the rest of the sale be composed in whatever suits the customer — §5.2, the line is the customer's to own,
+    /// The currency this line is paid in. Writing it is what the composer's footer dropdown does: it re-prices *this* line to the
+    /// new currency and lets the rest of the sale be composed in whatever suits the customer — the line is the customer's to own,
     /// which is exactly why the totals read in the sale's currency a line away while each face reads the line's own.
     /// </summary>
     public PaymentCurrencyOption? SelectedCurrency
@@ -172,28 +172,28 @@ public partial class PaymentLine : CommunityToolkit.Mvvm.ComponentModel.Observab
     /// <summary>Whether the customer has put anything in this line — the remainder, <c>r4.pos.maxTender</c> and the scanner's "+1" all ask exactly this.</summary>
     public bool HasAmount => Amount > 0;
 
-    /// <summary>The equivalent is a *conversion* (§4.2 "igual a Bs 425.00"): a base-currency line has nothing to convert, so it cannot show one — and should not show a "1.00" next to itself.</summary>
+    /// <summary>The equivalent is a *conversion* ("igual a Bs 425.00"): a base-currency line has nothing to convert, so it cannot show one — and should not show a "1.00" next to itself.</summary>
     public bool ShowEquivalent => !IsBaseCurrency;
 
     /// <summary>
     /// "Igual a" this line in the sale's own currency, read back from the rate the server will apply — or the *reason* there is none.
     ///
-    /// <para>An estimate, by design (§6.4, D10): the server computes the same product and tests it against the total, which is all it
+    /// <para>An estimate, by design: the server computes the same product and tests it against the total, which is all it
     /// ever believes, so this number and that test cannot disagree. Formatted as the server envelopes it — exact WHEN the product is
     /// representable, fractional WHEN it is not — so the figure a customer reads here is the figure the survey will not dispute, and
-    /// the estimate never becomes the proof (§6.2; <c>Localization.LocalizedValueEnvelope</c>).</para>
+    /// the estimate never becomes the proof (<c>Localization.LocalizedValueEnvelope</c>).</para>
     ///
     /// <para>Empty for a base-currency line, which has nothing to convert.</para>
     /// </summary>
     public string EquivalentText => IsBaseCurrency ? string.Empty : _owner.EquivalentTextOf(this);
 
-    /// <summary>This line's own transfer account, resolved the way the server resolves it (§3.5 #3): the one on the line, else the one attached to the collection process, else none for the sale to carry.</summary>
+    /// <summary>This line's own transfer account, resolved the way the server resolves it: the one on the line, else the one attached to the collection process, else none for the sale to carry.</summary>
     public string TransferLabel => Account?.Alias ?? _owner.AccountTransferWouldPick(this)?.Alias ?? string.Empty;
 
-    /// <summary>The label over the account chooser: worry the customer only when there is a choice to make (§5.3 #7 — "show only when the sale carries more than one transfer account"; the server picks silently between them, so saying so would mean describing a silent decision).</summary>
+    /// <summary>The label over the account chooser: worry the customer only when there is a choice to make ("show only when the sale carries more than one transfer account"; the server picks silently between them, so saying so would mean describing a silent decision).</summary>
     public bool ShowAccountPicker => IsTransfer && AccountOptions.Count > 1;
 
-    /// <summary>Which account this transfer arrives in (§5.3) — or nothing: silence where the sale has no choice, because the server's collection process already names the account and §3.5 never sends one the server did not list here.</summary>
+    /// <summary>Which account this transfer arrives in — or nothing: silence where the sale has no choice, because the server's collection process already names the account and never sends one the server did not list here.</summary>
     public ObservableCollection<PaymentAccountOption> AccountOptions { get; } = new();
 
     /// <summary>The selected account. Resolved by *identity* (ids are the database's rule for equality), so a choice survives the list being rebuilt — and reads as "none chosen" once that account has left the live rows or no account is set.</summary>

@@ -4,9 +4,9 @@ using Valdarex.Ui.Core.Localization;
 namespace Valdarex.Ui.Core.Operator;
 
 /// <summary>
-/// The operator console's view-models (ADR-025) — no wiring: the Maui/Web projects bind pages to
+/// The operator console's view-models — no wiring: the Maui/Web projects bind pages to
 /// these, which only ever see structured outcomes from <see cref="IOperatorApi"/>, never a vendor
-/// error string or an entitlement verb (ADR-026). Every failure surfaces a LANG_KEYS-resolved message.
+/// error string or an entitlement verb. Every failure surfaces a LANG_KEYS-resolved message.
 /// </summary>
 public abstract partial class OperatorViewModelBase : ObservableObject
 {
@@ -43,7 +43,7 @@ public abstract partial class OperatorViewModelBase : ObservableObject
     }
 }
 
-/// <summary>Password → (conditional TOTP enrolment) → TOTP (ADR-024), with a post-login recovery-code reveal.</summary>
+/// <summary>Password → (conditional TOTP enrolment) → TOTP, with a post-login recovery-code reveal.</summary>
 public sealed partial class OperatorSignInViewModel : OperatorViewModelBase
 {
     [ObservableProperty] private OperatorSignInStep _step = OperatorSignInStep.Password;
@@ -62,7 +62,7 @@ public sealed partial class OperatorSignInViewModel : OperatorViewModelBase
 
     [ObservableProperty] private string _challenge = string.Empty;
 
-    /// <summary>Shown once at <c>RecoveryCodes</c> — never again, and never logged anywhere (ADR-024).</summary>
+    /// <summary>Shown once at <c>RecoveryCodes</c> — never again, and never logged anywhere.</summary>
     [ObservableProperty] private IReadOnlyList<string> _recoveryCodes = Array.Empty<string>();
 
     public OperatorSignInViewModel(IOperatorApi api, ILocalizationService loc) : base(api, loc)

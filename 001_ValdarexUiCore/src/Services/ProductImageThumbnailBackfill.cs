@@ -17,7 +17,7 @@ namespace Valdarex.Ui.Core.Services;
 /// <para>
 /// <c>SyncSeedService.UpsertProductImage</c> only encodes a photo when its
 /// bytes arrive, so a photo seeded earlier never gets its thumbnail materialised —
-/// it keeps re-decoding the full image at cell size (Correção 04(05) §5.2). This
+/// it keeps re-decoding the full image at cell size. This
 /// converges: a photo whose thumbnail is already right is left untouched, and a
 /// failure on one photo never stops the rest from being converted.
 /// </para>

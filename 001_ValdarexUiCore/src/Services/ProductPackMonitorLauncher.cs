@@ -1,7 +1,7 @@
 namespace Valdarex.Ui.Core.Services;
 
-/// <summary>The inputs the multi-pack monitor opens with — shared by P-2's
-/// pack timeline (the one current product) and P-9's category board (the whole
+/// <summary>The inputs the multi-pack monitor opens with — shared by the
+/// pack timeline (the one current product) and the category board (the whole
 /// board at once), so both reach it through one launcher.</summary>
 /// <remarks>
 /// Opaque GUIDs rather than the catalogue's UI models, so <c>Ui.Core</c> keeps

@@ -15,8 +15,8 @@ using Valdarex.POS.Enums;
 namespace Valdarex.Ui.Core.Services;
 
 /// <summary>
-/// What a SALE-LEVEL profit figure MEANS to the people shown it (Pendiente-9
-/// §2.17, B4-R20). <see cref="Valdarex.POS.SaleProfit"/> answers HOW MUCH a sale or
+/// What a SALE-LEVEL profit figure MEANS to the people shown it.
+/// <see cref="Valdarex.POS.SaleProfit"/> answers HOW MUCH a sale or
 /// a shift made; this class answers everything around that answer — whether THIS
 /// user may see it, how to spell it, and how to gather what it needs.
 /// </summary>
@@ -29,17 +29,17 @@ namespace Valdarex.Ui.Core.Services;
 /// place that decides what to do with it.
 /// </para>
 /// <para>
-/// <b>Permission gate (§2.17 R20).</b> A user without <c>costs.view</c> gets no
+/// <b>Permission gate.</b> A user without <c>costs.view</c> gets no
 /// figure. A figure nobody may be shown is computed for nobody.
 /// </para>
 /// </remarks>
 public static class ProfitPresentation
 {
     /// <summary>What a sale that costs nothing here prints as — absence of the
-    /// figure, never the figure itself (R20-B1).</summary>
+    /// figure, never the figure itself.</summary>
     public const string Unknown = "—";
 
-    /// <summary>The whole gate (§2.17 R20). Kept separate from
+    /// <summary>The whole gate. Kept separate from
     /// <see cref="ForSaleAsync"/> so a screen can decide what to REQUEST before
     /// it asks — nobody who may not see the result should cost for it.</summary>
     public static bool CanSee(ISessionService session) => session.Can("costs.view");
@@ -82,7 +82,7 @@ public static class ProfitPresentation
     }
 
     /// <summary>
-    /// What ONE shift's delivered sales made (Pendiente-9 §2.16). The sale lines'
+    /// What ONE shift's delivered sales made. The sale lines'
     /// movements are only read when this user may see cost.
     /// </summary>
     public static async Task<ShiftSalesFigures> ForShiftAsync(

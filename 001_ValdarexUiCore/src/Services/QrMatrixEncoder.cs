@@ -12,8 +12,7 @@ using ZXing.QrCode.Internal;
 namespace Valdarex.Ui.Core.Services;
 
 /// <summary>
-/// Text → QR matrix, for every terminal label surface the POS has
-/// (WELMEZO-MAQUETAS Pendiente-11 §4.2, §2.18).
+/// Text → QR matrix, for every terminal label surface the POS has.
 /// </summary>
 /// <remarks>
 /// <para>

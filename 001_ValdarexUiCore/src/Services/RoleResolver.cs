@@ -5,11 +5,11 @@
 namespace Valdarex.Ui.Core.Services;
 
 /// <summary>Resolves which role's home to show — the cashier's sale desk, the
-/// administrator's supervision desk, or the manager's control desk (Pendiente-8
-/// R14, §2.13).</summary>
+/// administrator's supervision desk, or the manager's control desk.
+/// </summary>
 /// <remarks>
 /// <para>
-/// Pendiente-8 §2.13 made this THE boundary that decides which screen a user
+/// This is THE boundary that decides which screen a user
 /// lands in. The catalogue feature still picks its own home by COMPOSITION
 /// (<c>Catalog.Ui/CatalogModuleView</c>), not by this presentation-only variant.
 /// Which VARIANT a user gets is decided here.

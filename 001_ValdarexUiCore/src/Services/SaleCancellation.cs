@@ -11,7 +11,7 @@ using Valdarex.Ui.Core.Views.Common;
 namespace Valdarex.Ui.Core.Services;
 
 /// <summary>
-/// Whether one cashier may annul ONE sale, and how (Pendiente-9 §2.15, B3-R14).
+/// Whether one cashier may annul ONE sale, and how.
 /// Shared by every screen that offers it, so a sale one desk would refuse is not
 /// one another desk lets you cancel.
 /// </summary>
@@ -38,7 +38,7 @@ public static class SaleCancellation
     {
         if (!Can(session, sale)) return false;
 
-        // §2.15 — no reason, no cancellation.
+        // No reason, no cancellation.
         SimpleNameResult? reason = await askReason(
             loc.Get("Str_Reports_CancelSaleTitle"), loc.Get("Str_Reports_CancelReason"));
         // A null or blank answer ends here with false and nothing sent. Otherwise the reason text

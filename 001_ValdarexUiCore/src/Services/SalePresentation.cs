@@ -18,7 +18,7 @@ namespace Valdarex.Ui.Core.Services;
 /// These two had one copy per listing: the sales report and the order history each
 /// carried their own short-key rule and their own method-label switch, which meant
 /// the shift browser's dialog disagreed with the sale it showed by the paper number
-/// the tills print (Pendiente-7 §2.11, §2.13: numbering has ONE authority, and this
+/// the tills print (numbering has ONE authority, and this
 /// is its reading side).
 /// </remarks>
 public static class SalePresentation
@@ -42,7 +42,7 @@ public static class SalePresentation
         !sale.AtCost ? Number(sale) : Number(sale) + " · " + loc.Get("Str_Sales_AtCost");
 
     /// <summary>The device code the paper numbers carry — six hex digits of the device
-    /// GUID (WELMEZO-MAQUETAS Pendiente-7 §2.11). Uppercase because it is printed.</summary>
+    /// GUID. Uppercase because it is printed.</summary>
     public static string DeviceCode(Guid deviceId) => deviceId.ToString("N")[..6].ToUpperInvariant();
 
     /// <summary>A sale's own 8-character key — its <c>IdempotencyKey</c> prefix for

@@ -13,7 +13,7 @@ namespace Valdarex.Ui.Core.Services;
 /// permissions it is reading.
 /// </para>
 /// <para>
-/// <b>No new permission keys</b> (S-9). <c>sales.create</c> is the right you need
+/// <b>No new permission keys</b>. <c>sales.create</c> is the right you need
 /// to ring a sale, so seeing the till you are at is a reading of that same right;
 /// <c>sales.view_all</c> is what lets you read what anyone sold.
 /// </para>
@@ -37,7 +37,7 @@ public static class SalesScope
     /// of them.
     /// </summary>
     /// <remarks>
-    /// A session holding <c>sales.view_all</c> sees everything (K-3).
+    /// A session holding <c>sales.view_all</c> sees everything.
     /// </remarks>
     public static bool SeesOnlyRegisterShift(this ISessionService session) =>
         !session.Can(SeeAllSales) && session.Can(RingUpSales);

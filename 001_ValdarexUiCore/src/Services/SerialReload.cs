@@ -14,9 +14,9 @@ namespace Valdarex.Ui.Core.Services;
 /// <remarks>
 /// <para>
 /// Un solo filtro que cambia dispara hoy dos recargas (los lanza el setter y el
-/// combo, Pendiente-11 §2.5), y sin defensa el resultado visible es <b>el de la más
-/// lenta</b> (WELMEZO-PatronDesignDashboards Error #5, §9). Esta clase centraliza la
-/// defensa que ya existe pantalla por pantalla (<c>_reloadGate</c>, R30-B1) y le
+/// combo), y sin defensa el resultado visible es <b>el de la más
+/// lenta</b>. Esta clase centraliza la
+/// defensa que ya existe pantalla por pantalla (<c>_reloadGate</c>) y le
 /// añade el descarte.
 /// </para>
 /// <para>

@@ -22,7 +22,7 @@ namespace Valdarex.Ui.Core.Services;
 public class SessionService : ISessionService, ISessionStartedSource
 {
     /// <summary>Se ha abierto sesión. Lo levanta <see cref="SetSession"/> — el ÚNICO
-    /// camino hacia autenticado (Pendiente-10 §2.10).</summary>
+    /// camino hacia autenticado.</summary>
     public event Action? SessionStarted;
 
     /// <summary>Se ha cerrado sesión — lo levanta <see cref="ClearSession"/> después de

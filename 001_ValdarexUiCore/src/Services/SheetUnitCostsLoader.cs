@@ -14,7 +14,7 @@ namespace Valdarex.Ui.Core.Services;
 
 /// <summary>
 /// What a product's cost was according to its PUBLISHED sheets: every version it
-/// ever had, each dated by when it was published (B5-R23-H). One calculator
+/// ever had, each dated by when it was published. One calculator
 /// run per published <b>version</b> — editing a sheet re-calculates old sales
 /// against the copy they were sold under, not against today's copy.
 /// </summary>
@@ -26,7 +26,7 @@ namespace Valdarex.Ui.Core.Services;
 /// dispose the other's context.
 /// </para>
 /// <para>
-/// DRAFT sheets are costed too (R-12-F3), but only for products with no published
+/// DRAFT sheets are costed too, but only for products with no published
 /// version: the newest draft per product gives that product's cost, kept apart
 /// from the published timeline.
 /// </para>
@@ -38,7 +38,7 @@ public sealed class SheetUnitCostsLoader(
     public async Task<ISheetUnitCosts> LoadAsync(Guid organizationId, CancellationToken ct = default)
     {
         // Of all published sheets only the VERSIONS of per-product ones, and of the
-        // unpublished edits only the per-product DRAFTS as well (R-12-F3).
+        // unpublished edits only the per-product DRAFTS as well.
         IReadOnlyList<CostSheet> publishedSheets = await sheets.GetAllPublishedAsync(organizationId, ct);
         // Only sheets bound to a product, of product kind and not deleted are kept; the same
         // filter is applied to drafts below.

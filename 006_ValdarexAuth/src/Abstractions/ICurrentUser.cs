@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Valdarex.Auth.Abstractions
 {
-    // Usuario autenticado en la sesión actual (plan 05 §8.1).
+    // Usuario autenticado en la sesión actual.
     public interface ICurrentUser
     {
         Guid Id { get; }
@@ -14,7 +14,7 @@ namespace Valdarex.Auth.Abstractions
         string Email { get; }
         bool IsAuthenticated { get; }
 
-        // Comprueba una clave de permiso (plan 05 §7.4) contra las de la sesión. Síncrona.
+        // Comprueba una clave de permiso contra las de la sesión. Síncrona.
         bool Can(string permissionKey);
         IReadOnlyList<string> GetPermissionKeys();
     }

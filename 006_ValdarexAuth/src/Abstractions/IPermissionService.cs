@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace Valdarex.Auth.Abstractions
 {
-    // Permisos efectivos de un usuario (plan 05 §7.4, §8.2). Los permisos de sus roles y los
+    // Permisos efectivos de un usuario. Los permisos de sus roles y los
     // permisos directos se aplanan en un único conjunto de claves.
     public interface IPermissionService
     {

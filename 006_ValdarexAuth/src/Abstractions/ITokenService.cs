@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Valdarex.Auth.Abstractions
 {
-    // Contrato sobre el token de sesión (plan 05 §8.3). Genérico a propósito: el formato concreto es
+    // Contrato sobre el token de sesión. Genérico a propósito: el formato concreto es
     // un detalle de la implementación; el servicio emite el token con el usuario, el deviceId y los
     // permisos de la sesión, lo valida y genera tokens de refresco.
     public interface ITokenService

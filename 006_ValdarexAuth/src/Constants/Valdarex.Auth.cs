@@ -8,29 +8,29 @@ using System.Security.Cryptography;
 namespace Valdarex.Auth.Constants
 {
     // Los permission keys son el vocabulario cerrado compartido entre backend y desktop: el
-    // catálogo inicial de la planificación §6.9 (plan 05 §7.4), agrupado por módulo (el prefijo
+    // catálogo inicial, agrupado por módulo (el prefijo
     // hasta el primer '.'). Se escriben en minúsculas con puntos; no se usa lowerCamelCase aquí
     // porque son identificadores estables en BD, no nombres de código.
     public static class PermissionKeys
     {
-        // ── Sales (§8) ──────────────────────────────────────────────────────
+        // ── Sales ──────────────────────────────────────────────────────
         public const string SalesCreate = "sales.create";                 // crear venta
         public const string SalesViewAll = "sales.view_all";              // ver ventas de otros usuarios, no solo las propias
         public const string SalesCancel = "sales.cancel";                 // anular una venta ya confirmada
-        public const string SalesAddFreeLine = "sales.add_free_line";     // línea libre no anclada a catálogo (backflog)
-        public const string SalesEditLine = "sales.edit_line";            // editar línea sin cantidad/precio (backflog)
+        public const string SalesAddFreeLine = "sales.add_free_line";     // línea libre no anclada a catálogo
+        public const string SalesEditLine = "sales.edit_line";            // editar línea sin cantidad/precio
 
         // ── Payments ────────────────────────────────────────────────────────
         public const string PaymentsConfirm = "payments.confirm";         // confirmar un pago (sin esto solo queda CashPending)
 
-        // ── Orders (ventas en mesa, plan 21) ─────────────────────────────────
+        // ── Orders (ventas en mesa) ─────────────────────────────────
         public const string OrdersView = "orders.view";                   // ver mesas, comandas y cuentas en marcha
-        public const string OrdersManage = "orders.manage";               // enviar pedidos a cocina, contar, cerrar, cancelar (plan 21 §10.2)
+        public const string OrdersManage = "orders.manage";               // enviar pedidos a cocina, contar, cerrar, cancelar
 
         // ── Customers ───────────────────────────────────────────────────────
         public const string CustomersView = "customers.view";
         public const string CustomersManage = "customers.manage";
-        public const string CustomersDirectory = "customers.directory";   // directorio con saldos de crédito/bolsa fiado filtrable por morosidad (backflog §10.5)
+        public const string CustomersDirectory = "customers.directory";   // directorio con saldos de crédito/bolsa fiado filtrable por morosidad
 
         // ── Cash shifts (caja) ──────────────────────────────────────────────
         public const string ShiftsOpen = "shifts.open";
@@ -64,7 +64,7 @@ namespace Valdarex.Auth.Constants
         public const string PurchasingCreate = "purchasing.create";
         public const string PurchasingConfirm = "purchasing.confirm";
 
-        // ── Finance (cierre mensual, tope de cierre, periodos — plan 11) ────
+        // ── Finance (cierre mensual, tope de cierre, periodos) ────
         public const string FinanceManage = "finance.manage";
 
         // ── Reports ─────────────────────────────────────────────────────────
@@ -92,8 +92,8 @@ namespace Valdarex.Auth.Constants
             UsersView, UsersManage, SettingsManage, BackupManage, DevicesManage, LicensingView, LicensingManage, AuditView
         ];
 
-        // Módulo de un permission key: el prefijo hasta el primer '.' (plan 05 §10.1). Es solo lectura
-        // semántica (la UI para mostrar «muchos permisos de un módulo», plan 05 §10.2), no afecta a la
+        // Módulo de un permission key: el prefijo hasta el primer '.'. Es solo lectura
+        // semántica (la UI para mostrar «muchos permisos de un módulo»), no afecta a la
         // comprobación de permisos ni nada responde a ello.
         public static string ModuleOf(string key)
         {
@@ -102,8 +102,8 @@ namespace Valdarex.Auth.Constants
         }
     }
 
-    // Nombres de los roles predefinidos del sistema y la derivación de su Id determinista (plan 05
-    // §7.4). Su Id se puede calcular sin tocar la base de datos: es un Guid derivado del MD5 del
+    // Nombres de los roles predefinidos del sistema y la derivación de su Id determinista.
+    // Su Id se puede calcular sin tocar la base de datos: es un Guid derivado del MD5 del
     // nombre combinado con el organizationId, así que el cliente puede asignar el rol predefinido a
     // un usuario recién creado sin esperar al pull de los roles predefinidos.
     public static class SystemRoles
@@ -145,8 +145,8 @@ namespace Valdarex.Auth.Constants
         }
 
         // Permisos que corresponden a cada rol predefinido: Administrator todos, Manager todos
-        // menos los excluidos arriba, Cashier y WarehouseKeeper los subconjuntos listados en el
-        // plan 05 §7.4. Para un nombre que no sea de los cuatro roles predefinidos, la lista vacía.
+        // menos los excluidos arriba, Cashier y WarehouseKeeper los subconjuntos listados
+        // aquí. Para un nombre que no sea de los cuatro roles predefinidos, la lista vacía.
         public static IReadOnlyList<string> PermissionsOf(string roleName) => roleName switch
         {
             Administrator => PermissionKeys.All,

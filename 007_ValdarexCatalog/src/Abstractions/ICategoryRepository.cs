@@ -6,7 +6,7 @@ public interface ICategoryRepository
 {
     Task<Category?> GetByIdAsync(Guid id, CancellationToken ct = default);
     Task<IReadOnlyList<Category>> GetAllAsync(Guid organizationId, bool includeInactive = false, CancellationToken ct = default);
-    // Single-entity: SaveChanges commits atomically — no explicit transaction needed (spec Fase 4 note).
+    // Single-entity: SaveChanges commits atomically — no explicit transaction needed.
     Task SaveAsync(Category category, CancellationToken ct = default);
     Task DeleteAsync(Guid id, CancellationToken ct = default);
 }

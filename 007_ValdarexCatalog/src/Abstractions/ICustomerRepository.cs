@@ -26,7 +26,7 @@ public interface ICustomerRepository
         IReadOnlyList<Guid> ids, CancellationToken ct = default);
 
     /// <summary>
-    /// One page for the customers grid (Fase 23) — skip/take go to SQL. The search is the
+    /// One page for the customers grid — skip/take go to SQL. The search is the
     /// same case-insensitive contains match SearchAsync uses, without its page-size cap;
     /// the sort applies before the page is cut.
     /// </summary>

@@ -3,7 +3,7 @@ using Valdarex.Catalog.Entities;
 namespace Valdarex.Catalog.Abstractions;
 
 /// <summary>
-/// Product photos — Fase 16, kept apart from the product rows.
+/// Product photos, kept apart from the product rows.
 /// </summary>
 public interface IProductImageRepository
 {

@@ -24,7 +24,7 @@ public interface IProductRepository
     Task SaveAsync(Product product, CancellationToken ct = default);
     Task DeleteAsync(Guid id, CancellationToken ct = default);
 
-    /// <summary>Pinned products in the org — the pin menu's limit check (Fase 6).</summary>
+    /// <summary>Pinned products in the org — the pin menu's limit check.</summary>
     Task<int> CountPinnedAsync(Guid organizationId, CancellationToken ct = default);
 
     /// <summary>
@@ -38,11 +38,11 @@ public interface IProductRepository
     Task SaveDisplayOrderAsync(IReadOnlyCollection<Product> products, CancellationToken ct = default);
 
     Task<IReadOnlyList<ProductPrice>> GetPricesAsync(Guid productId, CancellationToken ct = default);
-    // Replaces the product's whole price set in one commit (no explicit transaction needed — spec Fase 4).
+    // Replaces the product's whole price set in one commit (no explicit transaction needed).
     Task SavePricesAsync(Guid productId, IReadOnlyList<ProductPrice> prices, CancellationToken ct = default);
 
     /// <summary>
-    /// Replaces the full price set of many products in one commit (Fase 12, import):
+    /// Replaces the full price set of many products in one commit:
     /// one SaveChanges for all products keeps the import flow free of SQLite
     /// "database is locked" races. Empty outer dictionary is a no-op; a product with an
     /// empty list ends up without prices.

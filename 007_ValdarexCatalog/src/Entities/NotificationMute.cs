@@ -3,7 +3,7 @@ using Valdarex.Sync;
 namespace Valdarex.Catalog.Entities;
 
 /// <summary>
-/// A user muting one notification for one entity — per alert key (Fase 5 slice 3),
+/// A user muting one notification for one entity — per alert key,
 /// not a global mute. EntityId points at whatever the alert talks about (the product,
 /// for LowStock). UserId null means the mute applies device-wide.
 /// MutedUntil null = indefinite; set = a timer.

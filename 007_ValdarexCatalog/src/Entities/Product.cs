@@ -29,16 +29,16 @@ public class Product : SyncableEntity
 
     /// <summary>
     /// Whether the POS grid tracks this product's stock at all. Off means the
-    /// product never counts as out of stock or gets capped by VALIDAR STOCK
-    /// (Fase 13). Default on, so existing products keep the behavior that
+    /// product never counts as out of stock or gets capped by VALIDAR STOCK.
+    /// Default on, so existing products keep the behavior that
     /// existed before the toggle.
     /// </summary>
     public bool TracksStock { get; set; } = true;
 
-    /// <summary>Marks the product as a supply (Fase 11); product pages can filter on it.</summary>
+    /// <summary>Marks the product as a supply; product pages can filter on it.</summary>
     public bool IsSupply { get; set; }
 
-    /// <summary>Pinned products lead the POS grid (Fase 6) — ordered with the other pinned.</summary>
+    /// <summary>Pinned products lead the POS grid — ordered with the other pinned.</summary>
     public bool IsPinned { get; set; }
 
     /// <summary>Manual position in the POS grid. Empty orders by name; dragging sets these.</summary>

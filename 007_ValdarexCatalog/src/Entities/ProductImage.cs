@@ -1,7 +1,7 @@
 namespace Valdarex.Catalog.Entities;
 
 /// <summary>
-/// A product's photo — Fase 16. Stored apart from the Product row so product rows
+/// A product's photo. Stored apart from the Product row so product rows
 /// don't carry the image bytes. One image per product, with a thumbnail for the grid.
 /// </summary>
 public class ProductImage

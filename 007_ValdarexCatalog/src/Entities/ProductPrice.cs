@@ -15,7 +15,7 @@ public class ProductPrice
 
     public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
 
-    /// <summary>What the user actually typed and in which currency (Fase 20):
+    /// <summary>What the user actually typed and in which currency:
     /// the other rows are conversions of it, each rounded under its own rules.</summary>
     public Guid? EnteredCurrencyId { get; set; }
 

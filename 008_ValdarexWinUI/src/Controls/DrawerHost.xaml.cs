@@ -24,8 +24,7 @@ public sealed partial class DrawerHost : UserControl
     {
         InitializeComponent();
         KeyDown += OnKeyDown;
-        // Thin edge (§10.13): drag handler + adjacent keyboard fallback on the separator
-        // (UIA-11).
+        // Thin edge: drag handler + adjacent keyboard fallback on the separator.
         ResizeGrip.DragStarted += BeginResize;
         ResizeGrip.Dragged += ResizeBy;
         ResizeGrip.DragCompleted += EndResize;
@@ -38,7 +37,7 @@ public sealed partial class DrawerHost : UserControl
             new PropertyMetadata(string.Empty, OnActiveKeyChanged));
 
     /// <summary>
-    /// The detail route's identity (§10.13) — the element whose preference is adjusted.
+    /// The detail route's identity — the element whose preference is adjusted.
     /// Changing it is how one shared drawer host switches which entry is in view.
     /// </summary>
     public string ActiveKey { get => (string)GetValue(ActiveKeyProperty); set => SetValue(ActiveKeyProperty, value); }
@@ -55,12 +54,12 @@ public sealed partial class DrawerHost : UserControl
     }
 
     /// <summary>
-    /// §25.8 — raised when this element's preference changes (resize, reset), so the caller
+    /// Raised when this element's preference changes (resize, reset), so the caller
     /// persists it per element rather than under one shared size.
     /// </summary>
     public event Action<string, double?>? WidthPreferenceChanged;
 
-    /// <summary>§25.8 — the saved widths, keyed by element identity; (re)applies the active one.</summary>
+    /// <summary>The saved widths, keyed by element identity; (re)applies the active one.</summary>
     public void SetRemembered(IReadOnlyDictionary<string, double> widths)
     {
         _remembered.Clear();
@@ -84,7 +83,7 @@ public sealed partial class DrawerHost : UserControl
         SetPreferred(Responsive.DrawerLayout.Dragged(_dragStartWidth, pointerDeltaX, DefaultWidth, cap));
     }
 
-    // UIA-11 parity (§23.3): keyboard nudges step the width.
+    // Keyboard nudges step the width.
     private void NudgeWidth(int direction)
     {
         double cap = AvailableWidth > 0 ? AvailableWidth : double.MaxValue;
@@ -165,7 +164,7 @@ public sealed partial class DrawerHost : UserControl
 
         if (IsOpen && AvailableWidth > 0)
         {
-            // §21.8.13: the drawer keeps the workspace's structural minimum — if the window
+            // The drawer keeps the workspace's structural minimum — if the window
             // can't afford it beside the docked pane, the pane floats instead.
             var (isOverlay, paneWidth) = Responsive.DrawerLayout.For(AvailableWidth, width, IsOverlay);
             overlay = isOverlay;

@@ -31,7 +31,7 @@ public static partial class ShellSelfTest
     }
 
     /// <summary>
-    /// §1a's suggestion: an option the full collection holds must turn into the field's own
+    /// The combo's suggestion: an option the full collection holds must turn into the field's own
     /// committed value once the user picks it.
     /// </summary>
     private static Task<string?> FormComboBoxChoosingASuggestionSelectsItAsync()
@@ -119,7 +119,7 @@ public static partial class ShellSelfTest
         ?? [];
 
     /// <summary>
-    /// §1a's own silhouette: the search box is the one native text box that fills the
+    /// The combo's own silhouette: the search box is the one native text box that fills the
     /// whole control — not a sub-part of a second box stacked on top of the field's own.
     /// </summary>
     private static Task<string?> FormComboBoxSearchIsOneBoxThatFillsTheControlAsync()
@@ -169,7 +169,7 @@ public static partial class ShellSelfTest
         });
     }
 
-    /// <summary>§1a's own live filter against the real committed options.</summary>
+    /// <summary>The combo's own live filter against the real committed options.</summary>
     private static Task<string?> FormComboBoxTypingFiltersTheSuggestionsAsync()
     {
         return WithSearchableComboAsync(async (control, box) =>
@@ -351,7 +351,7 @@ public static partial class ShellSelfTest
     }
 
     /// <summary>
-    /// §1a, focused: with an option committed and the focused visual states applied, nothing
+    /// Focused: with an option committed and the focused visual states applied, nothing
     /// inside the control paints outside its own bounds. Arranged in an actual window so the
     /// template is applied and its visual tree can be walked.
     /// </summary>
@@ -418,7 +418,7 @@ public static partial class ShellSelfTest
     }
 
     /// <summary>
-    /// §1a, focused: the combo's "Background" border takes the same focus border and background
+    /// Focused: the combo's "Background" border takes the same focus border and background
     /// brushes a focused FormTextBox gets.
     /// </summary>
     private static async Task<string?> FormComboBoxFocusedTakesTheFocusColoursAsync()

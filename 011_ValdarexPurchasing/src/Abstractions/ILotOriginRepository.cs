@@ -5,7 +5,7 @@ using Valdarex.Purchasing.Entities;
 
 namespace Valdarex.Purchasing.Abstractions;
 
-/// <summary>Acceso al origen (línea de compra y compra) de cada lote de inventario (revisión 023).</summary>
+/// <summary>Acceso al origen (línea de compra y compra) de cada lote de inventario.</summary>
 public interface ILotOriginRepository
 {
     Task<LotOrigin?> GetByLotIdAsync(System.Guid lotId, CancellationToken ct = default);

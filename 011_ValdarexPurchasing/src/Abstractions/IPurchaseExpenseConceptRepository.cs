@@ -7,7 +7,7 @@ namespace Valdarex.Purchasing.Abstractions;
 
 /// <summary>
 /// Acceso a <see cref="PurchaseExpenseConcept"/>, catálogo de conceptos de gasto de compra
-/// (revisión 016 paso 4, sobre la disciplina de <c>ISupplierRepository</c>).
+/// (sobre la disciplina de <c>ISupplierRepository</c>).
 /// </summary>
 public interface IPurchaseExpenseConceptRepository
 {
@@ -18,7 +18,7 @@ public interface IPurchaseExpenseConceptRepository
     /// <summary>
     /// Elimina el concepto sólo si ningún <see cref="PackageExpense"/> lo referencia todavía;
     /// si alguno existe lanza <see cref="System.InvalidOperationException"/> — prohibición dura,
-    /// la desactivación es el camino legítimo (revisión 016 paso 4).
+    /// la desactivación es el camino legítimo.
     /// </summary>
     Task DeleteAsync(System.Guid id, CancellationToken ct = default);
 

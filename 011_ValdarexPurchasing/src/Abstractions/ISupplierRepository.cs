@@ -6,7 +6,7 @@ using Valdarex.Purchasing.Entities;
 namespace Valdarex.Purchasing.Abstractions;
 
 /// <summary>
-/// Acceso a <see cref="Supplier"/>, catálogo del flujo de compra (contrato §12.29), estrictamente
+/// Acceso a <see cref="Supplier"/>, catálogo del flujo de compra, estrictamente
 /// distinto del cliente de ventas.
 /// </summary>
 public interface ISupplierRepository

@@ -1,7 +1,7 @@
 namespace Valdarex.Purchasing.Entities;
 
 /// <summary>
-/// Trazabilidad de una lote hasta su origen (revisión 023): la línea de compra y la
+/// Trazabilidad de una lote hasta su origen: la línea de compra y la
 /// compra-paquete de la que salió. Es lo que alimenta, más adelante, los informes de valuación
 /// del inventario a precio de compra. Cada lote guarda su propio renglón; varias lotes de un mismo
 /// descargo parcial apuntan a la misma línea de paquete.

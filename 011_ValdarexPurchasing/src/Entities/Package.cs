@@ -8,9 +8,9 @@ namespace Valdarex.Purchasing.Entities;
 /// Compra-paquete: encabezado de una compra ligera a un proveedor. Contiene líneas de producto
 /// (<see cref="PackageItem"/>), gastos a decidir (<see cref="PackageExpense"/>) y totales agrupados
 /// por moneda de capital (<see cref="PackageTotal"/>).
-/// En fase borrador se reemplazan líneas opcionalmente desde una <c>PurchaseTemplate</c>
-/// (revisión 012); al confirmar existe sólo como historial y los <c>PackageItem</c> pasan a ser
-/// precursores inmutables de las lotes (revisión 013). Ver contrato §4 / §12.13.
+/// En fase borrador se reemplazan líneas opcionalmente desde una <c>PurchaseTemplate</c>;
+/// al confirmar existe sólo como historial y los <c>PackageItem</c> pasan a ser
+/// precursores inmutables de las lotes.
 /// </summary>
 public class Package : SyncableEntity
 {

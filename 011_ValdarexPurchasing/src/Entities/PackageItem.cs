@@ -4,12 +4,11 @@ namespace Valdarex.Purchasing.Entities;
 
 /// <summary>
 /// Línea de un <see cref="Package"/>. En borrador <c>Quantity</c> es el valor editable; al confirmar el
-/// paquete deja de editarse y se liquida a lotes (revisión 013), y los campos de costeo
+/// paquete deja de editarse y se liquida a lotes, y los campos de costeo
 /// (<c>PurchaseCost</c>, <c>QuantityObtained</c>, <c>LocationId</c>...) pasan a ser historial
-/// inmutable — mismo criterio que revisión 011 punto 4 para conversiones de producto y operaciones
+/// inmutable — mismo criterio que para conversiones de producto y operaciones
 /// de lote. Las fechas <c>ManufacturedOn</c>/<c>ExpiresOn</c> son la única excepción: se actualizan
-/// en cada descargo (parcial o no) y, al confirmar, pasan además a la lote creada (revisión 011
-/// punto 3; reafirmado en revisión 013 punto 4). Ver contrato §4.
+/// en cada descargo (parcial o no) y, al confirmar, pasan además a la lote creada.
 /// </summary>
 public class PackageItem
 {
@@ -19,7 +18,7 @@ public class PackageItem
     public decimal Quantity { get; set; }
     public decimal PurchaseCost { get; set; }
     /// <summary>
-    /// Satélite de <see cref="Valdarex.Catalog.Entities.ProductFormat"/> (revisión 025): cuál envase es
+    /// Satélite de <see cref="Valdarex.Catalog.Entities.ProductFormat"/>: cuál envase es
     /// este renglón. <c>null</c> cuando el producto tiene un solo formato. No reemplaza a
     /// <see cref="ProductId"/>: la marca y el tipo siguen siendo del producto (decisión 025a-1).
     /// </summary>

@@ -5,7 +5,7 @@ namespace Valdarex.Purchasing.Entities;
 /// <summary>
 /// Total del <see cref="Package"/> agrupado por moneda de capital (<c>ValuationCurrency</c>):
 /// costo de mercancía + gastos en esa moneda de costeo, o paquetes liquidados separados si mezclas
-/// monedas. Ver contrato §4 / §12.13 / §12.14.
+/// monedas.
 /// </summary>
 public class PackageTotal
 {

@@ -3,7 +3,7 @@ using Valdarex.Sync;
 namespace Valdarex.Purchasing.Entities;
 
 /// <summary>
-/// Concepto de gasto de compra (revisión 016 paso 4): etiqueta del catálogo por organización
+/// Concepto de gasto de compra: etiqueta del catálogo por organización
 /// para categorizar los gastos editables de un paquete (flete, aduana, seguro, etc.). No
 /// contiene monto, moneda ni tasa — el gasto al que se liga sigue siendo <see cref="PackageExpense"/>.
 /// Editar el nombre o desactivarlo cambia también el gasto ligado, porque el gasto sólo guarda un

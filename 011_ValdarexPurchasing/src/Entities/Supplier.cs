@@ -3,7 +3,7 @@ using Valdarex.Sync;
 namespace Valdarex.Purchasing.Entities;
 
 /// <summary>
-/// Proveedor de compra-paquete (contrato §12.29): lugar de origen de la mercancía. Estrictamente
+/// Proveedor de compra-paquete: lugar de origen de la mercancía. Estrictamente
 /// distinta del cliente de ventas — desacoplado por decisión del usuario.
 /// </summary>
 public class Supplier : SyncableEntity

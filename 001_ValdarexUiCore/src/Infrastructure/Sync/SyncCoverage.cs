@@ -66,7 +66,7 @@ public static class SyncCoverage
 
     /// Sold documents whose line items travel inside their aggregate root (the sale, the
     /// cost sheet), so they carry neither events of their own nor alarm: these are the
-    /// types that must NEVER appear in ChangeLog either — the D-001 invariant.
+    /// types that must NEVER appear in ChangeLog either.
     public static readonly IReadOnlyList<Type> InsideAggregate = new List<Type>
     {
         typeof(SaleItem), typeof(SalePayment),

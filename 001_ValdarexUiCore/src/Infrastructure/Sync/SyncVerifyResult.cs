@@ -4,7 +4,7 @@ using Valdarex.Ui.Core.Infrastructure.Auth;
 
 /// <summary>
 /// One entity-type row of a verify report – how many rows this device
-/// holds versus the server (SYNC.md §4.2). Files are excluded; the
+/// holds versus the server. Files are excluded; the
 /// payload delta inspector covers those, with more precision.
 /// </summary>
 public sealed record SyncVerifyDifference(

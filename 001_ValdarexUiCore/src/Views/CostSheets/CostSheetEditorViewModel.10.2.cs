@@ -15,13 +15,13 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 	[ObservableProperty]
 	private string _productSalePriceText = "0";
 
-	// UI-FIX-16: volúmenes de origen para mostrar vs confirmados.
+	// Volúmenes de origen para mostrar vs confirmados.
 	[ObservableProperty] private string _volumeOriginText = "0.00 / 0.00";
 	[ObservableProperty] private bool _isVolumeAdjusted;
 	[ObservableProperty] private bool _volumeNeedsEstimate;
 	[ObservableProperty] private bool _volumeNeedsReview;
 
-	// UI-FIX-06: detección de cambios del sistema.
+	// Detección de cambios del sistema.
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(SystemUpdatesText))]
 	private bool _hasSystemUpdates;
@@ -36,13 +36,13 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 	[NotifyPropertyChangedFor(nameof(IsGeneralDataExpanded))]
 	private bool _isGeneralDataFolded = true;
 
-	// UI-FIX-08: el panel "Faltan por definir" es colapsable y arranca
+	// El panel "Faltan por definir" es colapsable y arranca
 	// plegado; persistimos por usuario, igual que el desplegable de datos
 	// generales, para que se recuerde entre sesiones.
 	[ObservableProperty]
 	private bool _missingExpanded;
 
-	// UI-FIX-08: totales de mano de obra / vacaciones mostrados en el resumen.
+	// Totales de mano de obra / vacaciones mostrados en el resumen.
 	[ObservableProperty]
 	private string _laborSubtotalText = "0.00";
 
@@ -52,7 +52,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 	[ObservableProperty]
 	private string _laborTotalText = "0.00";
 
-	// UI-FIX-11: personal que prepara y aprueba la ficha de costos.
+	// Personal que prepara y aprueba la ficha de costos.
 	[ObservableProperty]
 	private SigningUser? _selectedPreparedBy;
 
@@ -124,7 +124,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 		Track(RecalculateAsync());
 	}
 
-	// APP-UI-FIX-02: los controles de la ficha dependen de IsEditable; notificar
+	// Los controles de la ficha dependen de IsEditable; notificar
 	// el cambio fuerza la re-evaluación de todos esos bindings y comandos.
 	partial void OnIsReadOnlyChanged(bool value)
 	{
@@ -134,7 +134,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 		SaveCommand.NotifyCanExecuteChanged();
 		PublishCommand.NotifyCanExecuteChanged();
 		DiscardDraftCommand.NotifyCanExecuteChanged();
-		// UI-FIX-16: los textos de firma también se refrescan al cambiar
+		// Los textos de firma también se refrescan al cambiar
 		// el modo de edición.
 		OnPropertyChanged(nameof(PreparedByText));
 		OnPropertyChanged(nameof(ApprovedByText));
@@ -237,7 +237,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 		UpdateFromSystemCommand.NotifyCanExecuteChanged();
 	}
 
-	// Pestañas (UI-FIX-08): se muestra una sola categoría a la vez y se
+	// Pestañas: se muestra una sola categoría a la vez y se
 	// recuerda la última pestaña por usuario.
 	partial void OnCurrentTabChanged(CostSheetTab value)
 	{
@@ -268,14 +268,14 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 		}
 	}
 
-	// UI-FIX-19/20: cambiar el personal en la sección de firma de la ficha debe
+	// Cambiar el personal en la sección de firma de la ficha debe
 	// marcarla como editada.
 	partial void OnSelectedPreparedByChanged(SigningUser? value)
 	{
 		SignerEdited();
 	}
 
-	// UI-FIX-19/20: idéntico al de arriba para quien aprueba la ficha.
+	// Idéntico al de arriba para quien aprueba la ficha.
 	partial void OnSelectedApprovedByChanged(SigningUser? value)
 	{
 		SignerEdited();

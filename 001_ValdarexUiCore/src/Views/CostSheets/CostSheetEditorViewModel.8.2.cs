@@ -23,7 +23,7 @@ using Valdarex.Ui.Core.Services;
 
 namespace Valdarex.Ui.Core.Views.CostSheets;
 
-/// <summary>Editor de hoja de costos (ADR-0017): materiales, personas y configuración de precio.</summary>
+/// <summary>Editor de hoja de costos: materiales, personas y configuración de precio.</summary>
 public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowHost, IDisposable,
     ICostSheetLineEditorSource
 {
@@ -146,7 +146,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         else PositionForm.OpenCommand.Execute(prefill);
     }
 
-    // ----- signers (ADR-0021) --------------------------------------------------------------
+    // ----- signers --------------------------------------------------------------
 
     /// <summary>Everyone who may sign: the organization's active users, in alphabetical order.</summary>
     public ObservableCollection<SigningUser> Signers { get; } = [];
@@ -248,7 +248,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         IsLoading = true;
         try
         {
-            // Remember classification and volume so the next sheet opens with them already in place (ADR-0023, ADR-0024).
+            // Remember classification and volume so the next sheet opens with them already in place.
             var current = await CostSheetDefaults.LoadAsync(_settings, _session.OrganizationId);
             if (current.Activity != setup.Activity)
             {

@@ -13,7 +13,7 @@ namespace Valdarex.Ui.Core.Views.CostSheets;
 
 /// <summary>
 /// Editor de línea emergente: la fila trabaja sobre una COPIA; <see cref="CostSheetLineRow.CopyFrom"/> la vuelca
-/// al pulsar Aceptar y <see cref="Working"/> se autodescarta al cerrar (consigna §19.4).
+/// al pulsar Aceptar y <see cref="Working"/> se autodescarta al cerrar.
 /// </summary>
 public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDialogViewModel, ICostSheetRowHost
 {
@@ -108,7 +108,7 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
                 Working.ComponentVersionText.Length > 0 ? Working.ComponentVersionText : "?")
         : string.Empty;
 
-    // ---- Etiquetas por sección (consigna §19.6) ----
+    // ---- Etiquetas por sección ----
     public bool IsLabor => Section == CostSheetSection.Labor;
     public bool IsExpense => Section == CostSheetSection.Expense;
 

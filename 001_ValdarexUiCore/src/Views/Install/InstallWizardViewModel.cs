@@ -16,7 +16,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace Valdarex.Ui.Core.Views.Install;
 
 /// <summary>
-/// The first-run wizard (design §9): local install or join a server, the
+/// The first-run wizard: local install or join a server, the
 /// brand-new organization, the first administrator, and the Owner's recovery
 /// code. Each step is validated in the UI; validation failures never leave an
 /// organization half-created.
@@ -117,7 +117,7 @@ public partial class InstallWizardViewModel : ObservableObject
     /// actually been tested and the server did not answer.</summary>
     public bool ShowLocalFallback => ConnectionTested && !ConnectionOk;
 
-    /// <summary>The server's organizations when a code is needed, 0021 §4.7.</summary>
+    /// <summary>The server's organizations when a code is needed.</summary>
     public ObservableCollection<OrganizationChoice> Organizations { get; }
 
     [RelayCommand]
@@ -237,7 +237,7 @@ public partial class InstallWizardViewModel : ObservableObject
 
     /// <summary>
     /// The organization whose request code is on the activation screen — the one
-    /// a license involved in <em>this</em> step belongs to (design §7).
+    /// a license involved in <em>this</em> step belongs to.
     /// </summary>
     private Guid _activationOrganizationId;
 
@@ -299,7 +299,7 @@ public partial class InstallWizardViewModel : ObservableObject
 
     /// <summary>
     /// Runs <paramref name="next"/> once <paramref name="organizationId"/> holds a
-    /// license that covers it, asking for one first if it does not (design §7).
+    /// license that covers it, asking for one first if it does not.
     /// </summary>
     private async Task WithLicenseAsync(
         Guid organizationId,
@@ -512,7 +512,7 @@ public partial class InstallWizardViewModel : ObservableObject
         try
         {
             // No server, no dataset: the organization still needs a signed token
-            // before the local install is allowed to exist (design §7.3).
+            // before the local install is allowed to exist.
             await WithLicenseAsync(MintedOrganizationId(), organizationName: null, needsMultiDevice: false, next: InstallLocalAsync);
         }
         finally
@@ -533,7 +533,7 @@ public partial class InstallWizardViewModel : ObservableObject
             if (code is not null)
             {
                 // NO other navigation until the Owner confirms having saved the
-                // code — it is shown exactly once (design §0.3).
+                // code — it is shown exactly once.
                 ShowRecoveryCode(code);
                 return;
             }
@@ -549,7 +549,7 @@ public partial class InstallWizardViewModel : ObservableObject
 
     /// <summary>
     /// The Owner's recovery code for the organization just provisioned, or null
-    /// when there is no such code to issue (design §7).
+    /// when there is no such code to issue.
     /// </summary>
     private async Task<string?> IssueRecoveryCodeAsync(Guid organizationId) =>
         _recovery is null
@@ -558,7 +558,7 @@ public partial class InstallWizardViewModel : ObservableObject
 
     /// <summary>
     /// Parks the wizard on the code until the Owner confirms having kept it: the
-    /// code exists only inside this process until then (design §7.3).
+    /// code exists only inside this process until then.
     /// </summary>
     public void ShowRecoveryCode(string code)
     {
@@ -630,7 +630,7 @@ public partial class InstallWizardViewModel : ObservableObject
         await JoinOrganizationAsync(url);
     }
 
-    /// <summary>One of possibly several organizations being chosen, 0021 §4.7.</summary>
+    /// <summary>One of possibly several organizations being chosen.</summary>
     [RelayCommand]
     private async Task ChooseOrganization(OrganizationChoice? choice)
     {
@@ -646,7 +646,7 @@ public partial class InstallWizardViewModel : ObservableObject
 
     private async Task JoinOrganizationAsync(string url)
     {
-        // An unfinished join is not asked for credentials again (design §4.7).
+        // An unfinished join is not asked for credentials again.
         var resume = _connection.HasUnfinishedJoin;
         if (!resume)
         {
@@ -674,7 +674,7 @@ public partial class InstallWizardViewModel : ObservableObject
 
                 // Asked for a machine licence: find out which organization would get
                 // it, put that organization's request code on the screen, and come
-                // back when a key has been entered (design §7.1). The same step
+                // back when a key has been entered. The same step
                 // resumes the join, which the server then answers.
                 if (outcome.Error == ServerError.LicenseRequired
                     && outcome.Detail?.OrganizationId is { } licensedOrganization)
@@ -685,7 +685,7 @@ public partial class InstallWizardViewModel : ObservableObject
                 }
 
                 // More than one organization serves this account: put the roster
-                // on screen and come back once one is chosen (0021 §4.7).
+                // on screen and come back once one is chosen.
                 if (outcome.Error == ServerError.OrganizationRequired
                     && outcome.Detail?.Organizations is { Count: > 0 } choices)
                 {
@@ -727,7 +727,7 @@ public partial class InstallWizardViewModel : ObservableObject
                 }
 
                 // A successful join consumes the password: the Owner must never
-                // be re-asked for it (design §4.7).
+                // be re-asked for it.
                 ClearPassword();
 
                 // Name this installation after the organization it holds. Only
@@ -782,7 +782,7 @@ public partial class InstallWizardViewModel : ObservableObject
 
     /// <summary>
     /// Gives this installation its organization's name when the operator has
-    /// not chosen one, falling back to the product name (0014 §0) — and dodging
+    /// not chosen one, falling back to the product name — and dodging
     /// a name another instance already owns, since the join should never fail
     /// because two organizations share a label.
     /// </summary>

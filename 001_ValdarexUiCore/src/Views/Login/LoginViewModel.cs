@@ -151,10 +151,10 @@ public partial class LoginViewModel : ObservableObject
     // The roster account the recovery acts on; null when recovering by sign-in name.
     private Guid? _recoveryUserId;
 
-    // Where Cancel leads back to (SS-7).
+    // Where Cancel leads back to.
     private bool _recoveryReturnsToPicker;
 
-    // The session to enter once the required password change resolves (NU-2).
+    // The session to enter once the required password change resolves.
     private LocalAuthResult? _mustChangeResult;
 
     private string _password = string.Empty;
@@ -220,7 +220,7 @@ public partial class LoginViewModel : ObservableObject
     public bool ShowRecoveryPanel => RecoveryStep != LoginRecoveryStep.None;
 
     /// <summary>The side heading sits next to the picker and the form; over a recovery panel it would
-    /// only repeat a smaller title above bigger boxes, so it steps aside (SS-7).</summary>
+    /// only repeat a smaller title above bigger boxes, so it steps aside.</summary>
     public bool ShowCardHeading => RecoveryStep == LoginRecoveryStep.None;
 
     public bool ShowRecoveryCodeForm => RecoveryStep == LoginRecoveryStep.Code;
@@ -311,7 +311,7 @@ public partial class LoginViewModel : ObservableObject
         ClearRecoverySecrets();
         if (RecoveryStep == LoginRecoveryStep.Support)
         {
-            // From support the owner can still type an actual code they have (SS-5).
+            // From support the owner can still type an actual code they have.
             RecoveryStep = LoginRecoveryStep.Code;
             return;
         }
@@ -439,7 +439,7 @@ public partial class LoginViewModel : ObservableObject
         }
     }
 
-    /// <summary>Drops the session and steps back to where sign-in started (NU-2).</summary>
+    /// <summary>Drops the session and steps back to where sign-in started.</summary>
     [RelayCommand]
     private void CancelRequiredPassword()
     {
@@ -535,7 +535,7 @@ public partial class LoginViewModel : ObservableObject
     /// Puts the session together and enters the shell: the one part of sign-in that is the same
     /// whether the person typed a password, keyed a PIN, recovered their password or had it reset
     /// remotely. When the reset marked the account for a change, the shell waits behind the
-    /// required-change panel instead (NU-2).
+    /// required-change panel instead.
     /// </summary>
     private async Task CompleteSignInAsync(LocalAuthResult result)
     {
@@ -635,7 +635,7 @@ public partial class LoginViewModel : ObservableObject
     /// <summary>Whether the password entry should show at all: an account picked and the PIN not in play.</summary>
     public bool ShowPasswordEntry => SelectedAccount is not null && !ShowPinPad;
 
-    // What the tile offers, kept apart from which field is on screen (LAU-3): with a PIN set,
+    // What the tile offers, kept apart from which field is on screen: with a PIN set,
     // PIN is the way in and the password is a link beside it.
     public bool ShowPinButton
     {
@@ -736,7 +736,7 @@ public partial class LoginViewModel : ObservableObject
         RaiseSelectionChanged();
     }
 
-    // ------------------------------------------------------------------ PIN pad (LAU-2)
+    // ------------------------------------------------------------------ PIN pad
 
     /// <summary>How many digits the selected account's PIN has; the pad asks for exactly that many.</summary>
     public int PinLength => SelectedAccount?.PinLength ?? 0;

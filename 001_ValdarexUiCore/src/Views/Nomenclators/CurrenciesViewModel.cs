@@ -69,7 +69,7 @@ public partial class CurrenciesViewModel : ObservableObject
     {
         if (!HasFinanceManage)
         {
-            // MonedaTasaDeCambio RF-28: sin finance.manage no hay alta de monedas.
+            // Sin finance.manage no hay alta de monedas.
             return;
         }
 
@@ -95,7 +95,7 @@ public partial class CurrenciesViewModel : ObservableObject
     {
         if (!HasFinanceManage)
         {
-            // MonedaTasaDeCambio RF-28: sin finance.manage no hay edición de monedas.
+            // Sin finance.manage no hay edición de monedas.
             return;
         }
 
@@ -120,11 +120,11 @@ public partial class CurrenciesViewModel : ObservableObject
     {
         if (!HasFinanceManage)
         {
-            // MonedaTasaDeCambio RF-28: sin finance.manage no hay baja/alta de monedas.
+            // Sin finance.manage no hay baja/alta de monedas.
             return;
         }
 
-        // La moneda base (organización) no se puede desactivar (MD.B8.1 §4.4 RN).
+        // La moneda base (organización) no se puede desactivar.
         if (currency.Active && currency.IsBase)
         {
             await _dialogService.AlertAsync(

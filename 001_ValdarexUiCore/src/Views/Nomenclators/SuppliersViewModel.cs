@@ -12,7 +12,7 @@ using Valdarex.Ui.Core.Views.Common;
 
 namespace Valdarex.Ui.Core.Views.Nomenclators;
 
-/// <summary>Nomenclador de proveedores (spec-012, RF-13; spec-017): por
+/// <summary>Nomenclador de proveedores: por
 /// organización, búsqueda + ordenamiento, alta/edición (diálogo AddQuickItem),
 /// activar/desactivar y eliminar. Permiso <c>purchasing.create</c>.</summary>
 public partial class SuppliersViewModel : ObservableObject
@@ -44,7 +44,7 @@ public partial class SuppliersViewModel : ObservableObject
     /// <summary>Proveedores ya buscados y ordenados para mostrar.</summary>
     public ObservableCollection<Supplier> Suppliers { get; }
 
-    /// <summary>Ordenadores disponibles por nombre (spec-017).</summary>
+    /// <summary>Ordenadores disponibles por nombre.</summary>
     public ObservableCollection<SortOption> SortOptions { get; }
 
     /// <summary>Carga las opciones de orden y la lista de la organización actual.</summary>

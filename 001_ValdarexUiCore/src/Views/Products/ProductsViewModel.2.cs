@@ -123,7 +123,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// Sum the stock for many products. Read from the viewing location (§17.8);
+    /// Sum the stock for many products. Read from the viewing location;
     /// every location when none is being viewed.
     /// </summary>
     private Task<IReadOnlyDictionary<Guid, decimal>> StocksAsync(IReadOnlyList<Guid> productIds) =>
@@ -171,7 +171,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
             BaseCurrencyCode = baseCurrency?.Code ?? string.Empty;
 
             SortOptions.Clear();
-            // Quien define la posición no la ordena (§10.4).
+            // Quien define la posición no la ordena.
             SortOptions.Add(new SortOption("display", Loc.Get("Str_Products_SortPosOrder"), false));
             SortChoices.AddBoth(SortOptions, Loc, "name", "Str_Common_SortFieldName", SortKind.Text);
             SortChoices.AddBoth(SortOptions, Loc, "createdAt", "Str_Common_SortFieldCreated", SortKind.Date);
@@ -200,7 +200,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
     private void SelectCategory(Category? category)
     {
         _selectedCategoryId = category?.Id;
-        // Ordenar supone ver toda la familia: con un filtro aplicado no hay orden que asentar (§10.4).
+        // Ordenar supone ver toda la familia: con un filtro aplicado no hay orden que asentar.
         RefreshReorderAvailability();
         ResetAndLoadAsync();
     }
@@ -476,7 +476,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
 
         Guid defaultStore = DefaultLocation.IdFor(organizationId);
         // Max(0, onHand) is a client floor hiding server state: it clipped the editor's
-        // own adjust limit while the check below read unclipped. One sum for both (§17.3).
+        // own adjust limit while the check below read unclipped. One sum for both.
         async Task<decimal> OnHandAsync(Guid lotId)
         {
             if (locationId is { } place)
@@ -570,9 +570,9 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
         ReplaceRow(row, row with { Sheet = sheet is null ? null : new CostSheetInfo(sheet.Id) });
     }
 
-    // ── Ordering (§10.4) ──
+    // ── Ordering ──
 
-    /// <summary>Quien define la posición no la ordena (§10.4): con otra referencia no hay una posición que cambiar.</summary>
+    /// <summary>Quien define la posición no la ordena: con otra referencia no hay una posición que cambiar.</summary>
     public bool CanReorder => SelectedSort?.Value == "display" && string.IsNullOrWhiteSpace(SearchText)
         && _selectedCategoryId == null && !OnlyLowStock && !OnlySupplies && CanManageProducts;
 
@@ -600,7 +600,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
         if (!CanManageProducts) return;
         var outcome = await _arranger.TogglePinAsync(row!.Product);
         if (outcome.Error.Length > 0) { ErrorMessage = outcome.Error; return; }
-        // En la posición que el producto tiene (§10.5): fijar no relocaliza.
+        // En la posición que el producto tiene: fijar no relocaliza.
         ReplaceRow(row, row with { Product = row.Product });
     }
 
@@ -617,7 +617,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
         var block = PosGridOrder.FirstOfBlock(VisibleIds(), row!.Product.Id);
         if (block is not { } id) return;
         // El objetivo es una fila que existe, nunca el extremo: si no no se puede
-        // decir si entra al bloque fijado o al resto (§10.4, una sola decisión).
+        // decir si entra al bloque fijado o al resto (una sola decisión).
         var target = Products.FirstOrDefault(r => r.Product.Id == id);
         if (target is null) return;
         await ApplyMoveAsync(row!, target);
@@ -658,7 +658,7 @@ public partial class ProductsViewModel : PagedListViewModelBase, IDisposable
         foreach (ProductRow r in rows) Products.Add(r);
     }
 
-    /// <summary>The full filtered set as plain strings. Cost shows only for costs.view (§17.3).</summary>
+    /// <summary>The full filtered set as plain strings. Cost shows only for costs.view.</summary>
     public (IReadOnlyList<string> Headers, IReadOnlyList<IReadOnlyList<string>> Rows) GetPrintableListing()
     {
         // Precio, stock y activo cierran la lista.

@@ -15,7 +15,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Valdarex.Ui.Core.Views.Purchases;
 
-/// <summary>ViewModel del diálogo de agregar un producto a una <see cref="Valdarex.Purchasing.Entities.ProductPackage"/>: selección de producto, cantidad, formato, costo y moneda; con lookup por código de barras y registro de formatos nuevos (RF-PUR-02/03/04).</summary>
+/// <summary>ViewModel del diálogo de agregar un producto a una <see cref="Valdarex.Purchasing.Entities.ProductPackage"/>: selección de producto, cantidad, formato, costo y moneda; con lookup por código de barras y registro de formatos nuevos.</summary>
 public partial class PackageItemFormDialogViewModel : ObservableObject, IDialogViewModel
 {
     private readonly IDialogService dialogService;

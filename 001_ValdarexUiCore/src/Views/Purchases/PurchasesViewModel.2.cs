@@ -24,7 +24,7 @@ using Valdarex.Ui.Core.Views.Common;
 
 namespace Valdarex.Ui.Core.Views.Purchases;
 
-/// <summary>ViewModel de la lista de paquetes comprados (CORE LANVEMEX §5.2).
+/// <summary>ViewModel de la lista de paquetes comprados.
 /// Listado paginado por status (todos los estatus, incluidos los revertidos)
 /// y rango opcional sobre PurchaseDate. Crear un paquete pide nombre +
 /// descripción + fecha vía dialog modal.
@@ -113,8 +113,8 @@ public partial class PurchasesViewModel : PagedListViewModelBase
     /// nombre y fecha de confirmacion.</summary>
     public ObservableCollection<SortOption> SortOptions { get; } = [];
 
-    /// <summary>Editor por vistas del paquete en edición (CORE LANVEMEX
-    /// §5.2) —null mientras no se edita ninguno.</summary>
+    /// <summary>Editor por vistas del paquete en edición
+    /// —null mientras no se edita ninguno.</summary>
     public PackageItemsEditorViewModel? ItemsEditor { get; private set; }
 
     public bool IsEditingItems => ItemsEditor is not null;
@@ -122,7 +122,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
     public override bool CanReloadAfterRemoteChanges =>
         base.CanReloadAfterRemoteChanges && !IsEditingItems;
 
-    /// <summary>Init junto con el resto de la module home (CORE LANVEMEX §5.2).
+    /// <summary>Init junto con el resto de la module home.
     /// El status inicial es Todos.</summary>
     public async Task InitializeAsync()
     {
@@ -218,7 +218,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
         TotalCount++;
         Skip++;
 
-        // El editor de items se abre de inmediato (CORE LANVEMEX §5.2).
+        // El editor de items se abre de inmediato.
         await EditPackage(package);
     }
 
@@ -281,7 +281,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
             entityType: "Package", entityId: package.Id);
     }
 
-    /// <summary>Abre el editor de items del paquete (CORE LANVEMEX §5.2).</summary>
+    /// <summary>Abre el editor de items del paquete.</summary>
     [RelayCommand(CanExecute = nameof(HasPurchasingCreate))]
     private async Task EditPackage(Package package)
     {
@@ -296,7 +296,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
     }
 
     /// <summary>Guarda la preferencia del checkbox "Show currency breakdown"
-    /// como Setting por-usuario (CORE LANVEMEX §5.2).</summary>
+    /// como Setting por-usuario.</summary>
     private Task SaveCurrencyBreakdownPreferenceAsync(bool show)
     {
         var setting = new Setting
@@ -333,7 +333,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
         }
 
         // El checkbox "Show currency breakdown" se recuerda por usuario
-        // entre sesiones (CORE LANVEMEX §5.2) vía el repo de Settings.
+        // entre sesiones vía el repo de Settings.
         var breakdownSetting = await _settingsRepo.GetAsync(
             orgId, BreakdownSettingGroup, BreakdownSettingName, SettingScope.User, _session.UserId);
         var showBreakdown = string.Equals(breakdownSetting?.Payload, "true", StringComparison.OrdinalIgnoreCase);
@@ -351,7 +351,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
             ? CreateSupplierAsync
             : null;
 
-        // Lugares de compra/transferencia (regla 28: no inventar fuera de
+        // Lugares de compra/transferencia (no inventar fuera de
         // la lista).
         var places = _locationRepo is null
             ? []
@@ -378,7 +378,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
             revert: () => RevertPackageAsync(package),
             allCurrencies: allCurrencies,
             // Preferencia recordada entre sesiones: al togglear, persiste el
-            // valor como Setting per-user (CORE LANVEMEX §5.2).
+            // valor como Setting per-user.
             breakdownDefault: showBreakdown,
             onBreakdownChanged: show => SaveCurrencyBreakdownPreferenceAsync(show),
             createProduct: createProduct,
@@ -424,7 +424,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
             entityType: "Package", entityId: package.Id);
     }
 
-    /// <summary>Crea un nuevo concepto de gasto (CORE LANVEMEX §5.2).</summary>
+    /// <summary>Crea un nuevo concepto de gasto.</summary>
     private async Task<PurchaseExpenseConcept> CreatePurchaseExpenseConceptAsync(string name)
     {
         var concept = new PurchaseExpenseConcept
@@ -453,7 +453,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
         return supplier;
     }
 
-    /// <summary>La feature "Presentaciones de compra" (CORE LANVEMEX §3.6):
+    /// <summary>La feature "Presentaciones de compra":
     /// lista las unidades ligadas a la unidad base del producto.</summary>
     private async Task<IReadOnlyList<Valdarex.Catalog.Entities.UnitOfMeasure>> LoadPurchaseUnitsAsync(Product product)
     {
@@ -693,8 +693,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
                     lotCodesByItemId[item.Id] = lot.Code;
                 }
 
-                // Revertir solo si no hubo movimientos posteriores
-                // (CORE LANVEMEX §5.2 regla 4).
+                // Revertir solo si no hubo movimientos posteriores.
                 if (package.Status == PackageStatus.Confirmed)
                 {
                     var movements = await _lotMovementRepo.GetByLotAsync(origin.LotId);

@@ -11,7 +11,7 @@ using Valdarex.Ui.Core.Services.Printing;
 namespace Valdarex.Ui.Core.Views.Reports;
 
 /// <summary>
-/// CTRL-01 - the control report as a view: stock or entry movements with an expiry side, over a
+/// The control report as a view: stock or entry movements with an expiry side, over a
 /// set date range, at the working place. Localizable and printable.
 /// </summary>
 public partial class ProductControlViewModel : ObservableObject, IDisposable

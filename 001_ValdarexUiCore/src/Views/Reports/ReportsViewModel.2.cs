@@ -112,9 +112,9 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// 🔒 P&L is admin-only (bible décret-012). Managers and cashiers
+    /// 🔒 P&L is admin-only. Managers and cashiers
     /// never load the P&L section nor the truck-vs-sales profit — this
-    /// is a data MASK, not a secured view (bible §2.8) : a hidden
+    /// is a data MASK, not a secured view : a hidden
     /// control is not a protection, so the figure is never built.
     /// </summary>
     [ObservableProperty]
@@ -150,9 +150,9 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
             : string.Empty;
 
     /// <summary>
-    /// The period's truck-vs-sales figure and each sale's profit
-    /// (décret-028). Reads the movements of the period's delivered
-    /// sales under the one P&amp;L scope (décret-012) ; returns/refunds
+    /// The period's truck-vs-sales figure and each sale's profit.
+    /// Reads the movements of the period's delivered
+    /// sales under the one P&amp;L scope ; returns/refunds
     /// carry the base document's captured cost and never count as left
     /// over.
     /// <para>
@@ -203,7 +203,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
 
     /// <summary>
     /// Circuit a complete management chain reads ACROSS THE SHOP : the
-    /// admin and the manager (the real role name — decree-028's SUPERVISOR
+    /// admin and the manager (the real role name — the SUPERVISOR
     /// snippet matched nothing real; reviewer 2026-08-02). Every other
     /// circuit — and every OWNER — sees only their OWN sales, through the
     /// shift cut dialog and the history badge : the one causality gate
@@ -217,7 +217,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
     /// 🔒 Shop-wide grand totals (currency breakdown, expenses) — admin
     /// and manager only ; circuited users see their OWN cut alone.
     ///
-    /// Bible §23 layer 1 : the division of labour between the shelves
+    /// The division of labour between the shelves
     /// is the design intent (founder 2026-08-03), not a residual risk.
     /// </summary>
     public bool ShowShopTotals => !ScopedToOwnSales;
@@ -401,7 +401,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
         if (ScopedToOwnSales)
         {
             // Circuits: their own cut, bound to no place — nothing to
-            // subscribe or place-filter (one model, policy §32).
+            // subscribe or place-filter (one model).
             await Generate();
             return;
         }
@@ -522,7 +522,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
             ApplyPendingFilter();
 
             // 🔒 Récapitulatif only: delivered sales (a cancelled sale's
-            // amounts never contribute — bible regla 32 enmienda).
+            // amounts never contribute).
             var delivered = SaleReporting.Delivered(_allSales).ToList();
 
             SaleCount = delivered.Count;
@@ -531,10 +531,10 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
             PendingPaymentCount = _allSales.Count(s => s.PaymentState == PaymentState.Pending);
 
             // Kept payments only — a payment re-attributed to another shift
-            // (regla 33) is reported once, under the shift where it stands.
+            // is reported once, under the shift where it stands.
             // 🔒 Confirmed money only: pending upload proofs aren't in hand
-            // yet and must not inflate Collected (bible 21.2 "Confirmados")
-            // — and, decree-024, not in the RESTE's base either.
+            // yet and must not inflate Collected ("Confirmados")
+            // — and not in the RESTE's base either.
             var shownPayments = SaleReporting.Confirmed(payments)
                 .Where(p => !ScopedToOwnSales || p.Sale?.CreatedByUserId == _session.UserId)
                 .ToList();
@@ -676,7 +676,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
         }
     }
 
-    /// <summary>🔒 Documento only (core → walk.md · policy §36).</summary>
+    /// <summary>🔒 Documento only.</summary>
     public bool CanPrint => !ScopedToOwnSales && _session.Can("reports.export");
 
     [RelayCommand(CanExecute = nameof(CanPrint))]
@@ -709,7 +709,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
 
     /// <summary>
     /// 🔒 The shift-history's per-shift figures, answering to the ONE
-    /// P&amp;L scope (decree-012; reviewer 2026-08-02 — the history message
+    /// P&amp;L scope (reviewer 2026-08-02 — the history message
     /// survived the scope fix unsolved). Cost of the shift = what its
     /// delivered sales cost : line sold less what that sale brought back
     /// since, using each sale's captured cost (exactly the shift-cut's
@@ -751,7 +751,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
 
             var user = await _userRepo.GetByIdAsync(s.UserId);
 
-            // decree-025 — the cash cut. Difference is negative when the
+            // The cash cut. Difference is negative when the
             // count was thin and positive when it ran long.
             var cashDifference = s.CashCounts.Sum(c => c.Difference ?? 0m);
 
@@ -778,7 +778,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
         => await _dialogService.ShowSaleDetailAsync(sale.Id, Generate);
 
     // 🔒 Row actions re-validate the CURRENT permission ladder before
-    // proceeding (budget §52 G12) — the shop-wide bible roles grants
+    // proceeding — the shop-wide bible roles grants
     // both confirm and cancel, but a user demoted on another device must be
     // refused here, not trusted from the register that was valid
     // at load.
@@ -795,8 +795,8 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
 
         // 2026-08-29 live bug → owner: "I clicked on a box and came back
         // to the beginning without opening ANYTHING". A SALE HAS any
-        // number of payment methods (architecture §2 — the DEL-BOLIVAR
-        // test, the detail dialog lists them all) ; this used to confirm
+        // number of payment methods (the detail
+        // dialog lists them all) ; this used to confirm
         // the FIRST pending one, so past one pending method it fired
         // silently while the shop believed it had acted on the clicked
         // line. Ambiguity is never auto-resolved : opening the document

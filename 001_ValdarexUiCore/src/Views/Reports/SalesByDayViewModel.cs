@@ -29,7 +29,7 @@ using Valdarex.Ui.Core.Views;
 namespace Valdarex.Ui.Core.Views.Reports;
 
 /// <summary>
-/// VW-018 and VW-026: what a range sold, one row per day or one per weekday, with a chart, and print and Excel export.
+/// What a range sold, one row per day or one per weekday, with a chart, and print and Excel export.
 /// </summary>
 public partial class SalesByDayViewModel : ObservableObject, IDisposable
 {
@@ -666,7 +666,7 @@ public partial class SalesByDayViewModel : ObservableObject, IDisposable
     public string[] Headers => Columns.Select(c => c.Header).ToArray();
 
     /// <summary>
-    /// The table's rows with their own types, the Excel export's cells (VW-027): the day a true date, the counts
+    /// The table's rows with their own types, the Excel export's cells: the day a true date, the counts
     /// true numbers, the money and the averages decimals, the profit column blank when the period holds none
     /// rather than bare zeros. The same rows in the same order Present shows, rebuilt from the result so the cells
     /// carry what Money's formatted text cannot.

@@ -282,7 +282,7 @@ public partial class TransferPaymentsViewModel : ObservableObject
         {
             var org = session.OrganizationId;
             // Por el día que ve quien está allí, no por el desfasado de la hora
-            // del servidor (SPEC-16).
+            // del servidor.
             var (utcFrom, utcTo) = LocalDay.RangeUtc(from, to);
             // LocalDay.RangeUtc has turned the local day span into UTC bounds for this query.
             var payments = await saleRepo.GetPaymentsByDateRangeAsync(org, utcFrom, utcTo);

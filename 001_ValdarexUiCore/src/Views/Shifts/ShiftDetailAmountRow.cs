@@ -2,7 +2,7 @@ using Valdarex.POS.Entities;
 
 namespace Valdarex.Ui.Core.Views.Shifts;
 
-/// <summary>Fila de la tabla por moneda (T-UX-1 §5.5): una moneda con contenido en caja — al menos un movimiento de efectivo cobrado en ella o un conteo (T-UX-16 FIN-27).</summary>
+/// <summary>Fila de la tabla por moneda: una moneda con contenido en caja — al menos un movimiento de efectivo cobrado en ella o un conteo.</summary>
 /// <param name="CurrencyLabel">Etiqueta de la moneda, ya formateada por el llamador (<c>CurrencyLocalization.Format</c> del código ISO) — o la clave literal de <c>CashBalance.Unknown</c>.</param>
 /// <param name="InitialAmountFormatted">Fondo inicial contado en esa moneda.</param>
 /// <param name="CashCollectedFormatted">Efectivo cobrado en la jornada en esa moneda.</param>

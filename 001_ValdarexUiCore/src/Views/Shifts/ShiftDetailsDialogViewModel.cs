@@ -33,7 +33,7 @@ public partial class ShiftDetailsDialogViewModel : ObservableObject, IDialogView
     [ObservableProperty] private string _closedAtText = string.Empty;
     [ObservableProperty] private string _transactionsText = string.Empty;
 
-    // --- Sales figures for the whole day (REDESIGN §9.6): shown right under the header, visible only when
+    // --- Sales figures for the whole day: shown right under the header, visible only when
     // the report baseline is today (HasSalesFigures). Profit shows only with read-cost access AND a priced sale.
     [ObservableProperty] private string _revenueText = string.Empty;
     [ObservableProperty] private string _salesCountText = string.Empty;

@@ -13,7 +13,7 @@ using Valdarex.POS.Entities;
 namespace Valdarex.Ui.Core.Views.Shifts;
 
 /// <summary>
-/// Fila del listado de entregas/retiros de una jornada — T-UX-2 §5.
+/// Fila del listado de entregas/retiros de una jornada.
 /// Expone la marca <see cref="IsCancelled"/> para que la vista pinte la
 /// anulación en línea (tachado + leyenda "anulado") en vez de quitar la
 /// entrega del listado.
@@ -48,7 +48,7 @@ public partial class ShiftWithdrawalRow : ObservableObject
   /// <summary>Fila completa de la base de datos — para que el diálogo de anulación tenga el <see cref="CashWithdrawal"/> sin volver a mapear.</summary>
   public CashWithdrawal Withdrawal { get; }
 
-  /// <summary>Comando de anulación. El conductor lo abre SOLO para entregas/retiros LEGÍTIMOS de una jornada abierta — una venta auto-registrada (cierre administrativo o fijado automático) o una jornada ya cerrada no se puede anular — la prueba de fuego T-UX-2.</summary>
+  /// <summary>Comando de anulación. El conductor lo abre SOLO para entregas/retiros LEGÍTIMOS de una jornada abierta — una venta auto-registrada (cierre administrativo o fijado automático) o una jornada ya cerrada no se puede anular.</summary>
   public bool CanCancel => mayCancel && !IsCancelled;
 
   /// <param name="mayCancel">true salvo que la fila sea una venta auto-registrada o perteneza a una jornada ya cerrada.</param>

@@ -30,7 +30,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace Valdarex.Ui.Core.Views.Stock;
 
 /// <summary>
-/// The stock lookup (audit AU-16) as of a chosen day (AU-24): how
+/// The stock lookup as of a chosen day: how
 /// much of each product sits where, filterable by place, category,
 /// state and searched code, with one product's places, lots and
 /// latest movements.
@@ -59,7 +59,7 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
     private readonly IFilePicker? _filePicker;
     private readonly Catalog.Abstractions.ISettingsRepository? _settings;
 
-    /// <summary>AU-16: the latest entries shown with a product's stock.</summary>
+    /// <summary>The latest entries shown with a product's stock.</summary>
     private const int LastMovements = 10;
 
     // The listing's column widths.
@@ -103,7 +103,7 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
     /// <summary>The lots behind that product, each with its code and stock.</summary>
     public ObservableCollection<StockLotRow> Lots { get; } = [];
 
-    /// <summary>AU-16: the product's last entries.</summary>
+    /// <summary>The product's last entries.</summary>
     public ObservableCollection<StockMovementRow> Movements { get; } = [];
 
     /// <summary>
@@ -156,7 +156,7 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
     public bool HasRows => Results.Count > 0;
 
     // The open product's facts as the detail presents them. Bound on
-    // their own so re-opening the same product still re-renders (HU-11).
+    // their own so re-opening the same product still re-renders.
     public string SelectedName => Selected?.Name ?? string.Empty;
     /// <summary>
     /// These read Selected's own values, so NotifyDetail must raise them whenever Selected is
@@ -357,7 +357,7 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
     /// requests one, and certainty about the final result is what
     /// counts — without the token a superseded count finishing last
     /// would paint stale pages, which is exactly what this guard
-    /// forbids (AU-16).</summary>
+    /// forbids.</summary>
     public async Task ReloadAsync()
     {
         // Calls made before initialization are ignored; InitializeAsync runs the first load
@@ -716,7 +716,7 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
 
     /// <summary>The listing's numbers as typed cells, quantities as
     /// numbers so the spreadsheet sums them. Per place when the places
-    /// filter is open, like the columns (AU-16).</summary>
+    /// filter is open, like the columns.</summary>
     public IReadOnlyList<IReadOnlyList<XlsxCell>> ExportCells()
     {
         // The base layout is four text columns plus one quantity column, which makes five.
@@ -771,7 +771,7 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
         }
     }
 
-    /// <summary>AU-16's label for what an entry did.</summary>
+    /// <summary>The label for what an entry did.</summary>
     private string TypeLabel(LotMovementType type) => _loc.Get(type switch
     {
         LotMovementType.Entry => "Str_Inventory_TypeEntry",
@@ -792,7 +792,7 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
     }
 
     // Filters recount the page in place — no store query. While the
-    // selectors are being filled, nothing recounts (HU-11).
+    // selectors are being filled, nothing recounts.
     partial void OnSelectedCategoryChanged(ChoiceOption? value)
     {
         if (_initialized && !_filling) Apply();
@@ -862,7 +862,7 @@ public partial class StockLookupViewModel : ObservableObject, IRemoteChangesAwar
     [ObservableProperty]
     private SortOption? _selectedSort;
 
-    /// <summary>The counting day — today on open (AU-24).</summary>
+    /// <summary>The counting day — today on open.</summary>
     [ObservableProperty]
     private DateTime? _asOf = LocalDay.Today;
 
