@@ -56,7 +56,7 @@ public sealed class CostSheetLinkIndex
     }
 
     /// <summary>
-    /// B2: ¿la hoja referencia alguna versión de base que ya no es la vigente de su linaje
+    /// ¿La hoja referencia alguna versión de base que ya no es la vigente de su linaje
     /// (la <see cref="CostSheet.IsCurrent"/> tiene número de versión mayor)? El linaje se
     /// resuelve por <c>PreviousVersionId</c> — nunca por fecha ni por folio.
     /// </summary>
@@ -74,7 +74,7 @@ public sealed class CostSheetLinkIndex
     }
 
     /// <summary>
-    /// B3: reporte "completo sin imprimir" = publicada vigente Y (LastPrintedAt null o
+    /// Reporte "completo sin imprimir" = publicada vigente Y (LastPrintedAt null o
     /// LastPrintedAt &lt; PublishedAt).
     /// </summary>
     public static bool IsPendingPrint(CostSheet sheet) =>

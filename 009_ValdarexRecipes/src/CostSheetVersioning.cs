@@ -204,7 +204,7 @@ public static class CostSheetVersioning
         return new DraftComparison(
             ContentDiffers: ContentSignature(draft) != ContentSignature(published),
             FiguresDiffer: RowSignature(from) != RowSignature(to),
-            // R1-20: total cost + expenses is the actual bottom line, and this figure is read off
+            // Total cost + expenses is the actual bottom line, and this figure is read off
             // the headline; the adjusted price is "the price the client gets" — the published
             // value — so it is the one to compare when the sheet carries one.
             CostFrom: Math.Round(from.TotalCostAndExpenses, 2),

@@ -23,7 +23,7 @@ namespace Valdarex.Ui.Core.Controls;
 /// <para>Every line carries the two things the server needs to convert it (<c>pos.sale.validate</c>): the <b>currency</b> the customer
 /// pays in and the <b>rate</b> applied there — the cash currency's <c>RateOverride ?? Rate</c> for cash, the account currency's for a
 /// transfer. The rate is snapshotted at composition time, the same way the payment's own <c>amount</c> is, so a rate change afterwards
-/// does not re-state the sale (OwNER D54); the same line, the same rate, on this screen and on <c>pos.sale.preview</c> (which derives the
+/// does not re-state the sale; the same line, the same rate, on this screen and on <c>pos.sale.preview</c> (which derives the
 /// line's rate the same way). The only currency a customer can pay in is the one the catalogue says may be paid — never raw reality.</para>
 ///
 /// <para><c>Method</c>, <c>CurrencyId</c> and <c>Amount</c> are observable because a line is composed over the cash face and confirmed in

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Valdarex.Ui.Core.Services;
 
-/// <summary>R11 — builds the downsized thumbnail for every catalogue photo
+/// <summary>Builds the downsized thumbnail for every catalogue photo
 /// saved BEFORE <see cref="IProductImageEncoder.ThumbnailSize"/> existed.</summary>
 /// <remarks>
 /// <para>

@@ -15,7 +15,7 @@ public sealed record ProductPackRequest(
     Guid? ProductId = null);
 
 /// <summary>
-/// One-way seam that lets a screen open the product-pack dashboard (R8-M3).
+/// One-way seam that lets a screen open the product-pack dashboard.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -22,7 +22,7 @@ namespace Valdarex.Ui.Core.Services;
 /// <para>
 /// Lives in the shell and takes the sheets as a seam rather than reaching them
 /// through <c>App</c>, so the totals screen and the sale basket run the SAME
-/// gather-and-run over THEIR own scope (W9): an action from one scope can never
+/// gather-and-run over THEIR own scope: an action from one scope can never
 /// dispose the other's context.
 /// </para>
 /// <para>

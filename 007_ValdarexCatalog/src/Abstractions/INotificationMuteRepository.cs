@@ -11,7 +11,7 @@ public interface INotificationMuteRepository
     Task<HashSet<Guid>> GetMutedEntityIdsAsync(Guid organizationId, string alertKey,
         string entityType, CancellationToken ct = default);
 
-    // The alert keys one entity is muted for (type-filtered, expired ignored) — the P4
+    // The alert keys one entity is muted for (type-filtered, expired ignored) — the
     // menu marks the matching "Silenciar X" entries from this.
     Task<HashSet<string>> GetMutedAlertKeysAsync(Guid organizationId, string entityType,
         Guid entityId, CancellationToken ct = default);

@@ -16,7 +16,7 @@ public class Setting
     public string Name { get; init; } = string.Empty;
     public string Payload { get; set; } = string.Empty;
     /// <summary>
-    /// Organization-pushed setting (Fase B / B2.1): device/user edits are reverted on
+    /// Organization-pushed setting: device/user edits are reverted on
     /// the next pull and revert attempts are refused. Syncs with the row (PK Id kept).
     /// </summary>
     public bool Locked { get; set; }

@@ -351,7 +351,7 @@ public static partial class ShellSelfTest
         var orgId = sp.GetRequiredService<ISessionService>().OrganizationId;
 
         // ------------------------------------------------------------------
-        // E5.1 self-test: Save persists a draft against a real database, Publish versions it.
+        // Self-test: Save persists a draft against a real database, Publish versions it.
         //
         // It drives CostSheetEditorViewModel on a temporary sheet named with a unique stamp,
         // and afterwards sweeps every sheet carrying that stamp.

@@ -328,7 +328,7 @@ public static partial class ShellSelfTest
         }
     }
 
-    // --- E41: Costo de venta y lotes (FIFO) -----------------------------------------------------
+    // --- Costo de venta y lotes (FIFO) -----------------------------------------------------
 
     private static async Task AddFifoStockChecksAsync(
         Func<string, Func<Task<string?>>, Task> checkAsync, IServiceProvider services)

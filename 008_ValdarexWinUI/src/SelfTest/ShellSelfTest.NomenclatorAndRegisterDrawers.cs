@@ -11,7 +11,7 @@ namespace Valdarex.WinUI.SelfTest;
 public static partial class ShellSelfTest
 {
     /// <summary>
-    /// E38 regression. This walks the whole chain on the real Nomencladores page:
+    /// Regression check. This walks the whole chain on the real Nomencladores page:
     /// clicking <b>Nuevo</b> on the brands tab opens a drawer, confirming it saves the
     /// entity into the tab's collection, and that collection is the one the list
     /// content follows.

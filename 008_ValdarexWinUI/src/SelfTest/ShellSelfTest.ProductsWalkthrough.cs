@@ -27,7 +27,7 @@ namespace Valdarex.WinUI.SelfTest;
 
 public static partial class ShellSelfTest
 {
-    /// Step 2 walkthrough (E38): Productos' Ajustar command runs against the real
+    /// Walkthrough: Productos' Ajustar command runs against the real
     /// database. Not every product on the first page has a lot, and CanAdjustStock
     /// depends on the signed-in user's permissions, so the guard scans that page
     /// for a row whose product really has a lot (ILotRepository.GetByProductAsync),
@@ -226,7 +226,7 @@ public static partial class ShellSelfTest
             : (window, shell, navigation, command, null, null, realCount, "the command finished without leaving a LotMovementHistoryDialogViewModel on the DrawerStack");
     }
 
-    /// Step 2 walkthrough: "Ver movimientos" opens a drawer that lists the
+    /// Walkthrough: "Ver movimientos" opens a drawer that lists the
     /// product's real movements from the same database ProductsPage uses.
     private static async Task<string?> HistoryOpensWithTheRealMovementsAsync(IServiceProvider services)
     {
@@ -261,7 +261,7 @@ public static partial class ShellSelfTest
         }
     }
 
-    /// Step 2 walkthrough (E38): "Asignar estructura de costos" runs against the
+    /// Walkthrough: "Asignar estructura de costos" runs against the
     /// real database. The guard takes the first row on the first page of Productos
     /// whose HasSheet is false and reports a failure when there is none. It saves a
     /// fresh cost sheet of its own, executes AssignCostSheetCommand for that row,

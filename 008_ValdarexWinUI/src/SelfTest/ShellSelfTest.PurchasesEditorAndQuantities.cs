@@ -120,7 +120,7 @@ public static partial class ShellSelfTest
     }
 
     /// <summary>
-    /// Purchase-editor capability E40: the editor's items table shows the Subtotal column (only while
+    /// Purchase-editor capability: the editor's items table shows the Subtotal column (only while
     /// the package really carries a foreign-currency line) and a "Ver por moneda" switch, off by
     /// default, that reveals a second, per-currency totals table already converted to the company's
     /// base currency.

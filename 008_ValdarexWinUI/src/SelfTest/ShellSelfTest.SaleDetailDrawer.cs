@@ -16,7 +16,7 @@ namespace Valdarex.WinUI.SelfTest;
 public static partial class ShellSelfTest
 {
     /// <summary>
-    /// E38 — the shared sale detail: rings a sale with one settled and one pending
+    /// The shared sale detail: rings a sale with one settled and one pending
     /// payment, opens its detail drawer, checks that a second request replaces the
     /// open drawer, and proves that only the pending line offers a Confirmar button
     /// bound to the real ConfirmPaymentCommand with its own payment line.

@@ -21,7 +21,7 @@ namespace Valdarex.WinUI.SelfTest;
 public static partial class ShellSelfTest
 {
     /// <summary>
-    /// POS grid arrange mode (E33): with Organize on, the card's whole face
+    /// POS grid arrange mode: with Organize on, the card's whole face
     /// is a drag handle again — but the pin toggle and the "⋯" overflow button
     /// keep their own meaning. If either of those buttons starts a drag, this
     /// check fails even if the root border still resolves as a handle.
@@ -161,7 +161,7 @@ public static partial class ShellSelfTest
     }
 
     /// <summary>
-    /// Auto-scroll is throttled (ETAPA 6.6.1, E33): hold the pointer past the
+    /// Auto-scroll is throttled: hold the pointer past the
     /// viewport edge and stay idle for seconds — the container must keep moving.
     /// A call too soon after the last one is refused; one far enough away is allowed.
     /// </summary>
@@ -241,7 +241,7 @@ public static partial class ShellSelfTest
         RestoreSessionIfNeeded(services);
         var session = services.GetRequiredService<ISessionService>();
 
-        // Fotos de la verificación visual de E45: son de una copia aislada
+        // Fotos de la verificación visual: son de una copia aislada
         // y no se tocan.
         var photoDir = System.IO.Path.Combine(AppContext.BaseDirectory, "report-locations-shots");
         Directory.CreateDirectory(photoDir);

@@ -15,8 +15,8 @@ public sealed record MonthlyExpenseAmount(
 /// The two monthly series a cost sheet is computed from. This is the seam that
 /// keeps the figure source swappable: Phase 1 fills it from Finance +
 /// Inventory, and Phase 2 fills it from uploaded sale transactions, without the
-/// calculation changing (decision 2.5) — this type already carries the
-/// expense-category dimension (decision 2.7).
+/// calculation changing — this type already carries the
+/// expense-category dimension.
 ///
 /// Both series may already be restricted to an individual costed product's
 /// ingredient categories and direct sales; that narrowing is a provider

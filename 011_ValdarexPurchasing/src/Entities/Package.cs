@@ -21,7 +21,7 @@ public class Package : SyncableEntity
     /// <summary>Cuándo se confirmó el paquete (transición Draft → Confirmed); <c>null</c> mientras sea borrador.</summary>
     public System.DateTime? ConfirmedAt { get; set; }
     /// <summary>
-    /// Bodega en la que se descarga el inventario de las líneas al confirmar una compra (018 parte 2).
+    /// Bodega en la que se descarga el inventario de las líneas al confirmar una compra.
     /// <c>null</c> = bodega física por defecto de la organización.
     /// </summary>
     public System.Guid? LocationId { get; set; }

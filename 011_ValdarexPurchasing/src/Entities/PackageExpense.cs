@@ -11,7 +11,7 @@ public class PackageExpense
 {
     public System.Guid Id { get; init; } = System.Guid.NewGuid();
     public System.Guid PackageId { get; init; }
-    /// <summary>Concepto del gasto (uno del catálogo o el manual); nombre lo guarda el concepto. Revisión 016 paso 4.</summary>
+    /// <summary>Concepto del gasto (uno del catálogo o el manual); nombre lo guarda el concepto.</summary>
     public System.Guid ConceptId { get; init; }
     public decimal Amount { get; set; }
     public System.Guid CurrencyId { get; init; }

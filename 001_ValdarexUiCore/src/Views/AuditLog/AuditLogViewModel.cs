@@ -24,7 +24,7 @@ using Valdarex.Ui.Core.Localization;
 namespace Valdarex.Ui.Core.Views.AuditLog;
 
 /// <summary>
-/// Bitácora de auditoría (P25.2): el historial de actividad de la organización. Filtros (usuario, categoría,
+/// Bitácora de auditoría: el historial de actividad de la organización. Filtros (usuario, categoría,
 /// rango de fechas) y paginación sobre <c>AuditLogEntry</c> vía <see cref="IAuditLogRepository"/>.
 /// </summary>
 public partial class AuditLogViewModel : PagedListViewModelBase

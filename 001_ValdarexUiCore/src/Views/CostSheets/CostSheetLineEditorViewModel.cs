@@ -58,7 +58,7 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
                 : Section == CostSheetSection.Labor ? "Str_CostSheet_LineTitleSalary" : "Str_CostSheet_LineTitleExpense");
         MaterialForm = new InlineFormViewModel(async form =>
         {
-            // F2: el material nuevo se crea sin cantidad ni precio; el usuario los rellena.
+            // El material nuevo se crea sin cantidad ni precio; el usuario los rellena.
             var created = await source.CreateMaterialAsync(form.Name.Trim());
             SelectedMaterial = created;
         });
@@ -76,7 +76,7 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
     /// <summary>Campo al que dar el foco tras la carga ("quantity"/"price"/"minutes"/"position"/"rowchoice").</summary>
     public string? InitialFocus { get; init; }
 
-    /// <summary>Id wpfui del control al que hay que dar el foco al abrir (F9/F10).</summary>
+    /// <summary>Id wpfui del control al que hay que dar el foco al abrir.</summary>
     public string? InitialFocusId => InitialFocus switch
     {
         "quantity" => "line:quantity",
@@ -98,7 +98,7 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
     /// <summary>En materiales de componente solo se edita el uso; los datos de adquisición no aplican.</summary>
     public bool ShowIngredientFields => IsRecipe && !IsComponent;
 
-    /// <summary>F14: la línea lleva un producto del catálogo cuyo precio de compra puede tomar.</summary>
+    /// <summary>La línea lleva un producto del catálogo cuyo precio de compra puede tomar.</summary>
     public bool CanUsePurchasePrice => IsRecipe && Working.ProductId is { } productId
         && _source.Materials.Any(m => !m.IsSheetOnly && m.Id == productId);
 
@@ -123,10 +123,10 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
 
     public bool CanAddCommonExpenses => _source.CanAddCommonExpenses;
 
-    /// <summary>Formulario inline para crear un material nuevo desde el editor (F2).</summary>
+    /// <summary>Formulario inline para crear un material nuevo desde el editor.</summary>
     public InlineFormViewModel MaterialForm { get; }
 
-    /// <summary>Formulario para crear/editar la categoría de puesto (F8).</summary>
+    /// <summary>Formulario para crear/editar la categoría de puesto.</summary>
     public JobPositionFormViewModel PositionForm => _source.PositionForm;
 
     /// <summary><c>true</c> si el usuario eligió eliminar la línea.</summary>
@@ -144,7 +144,7 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
 
     [ObservableProperty] private string _errorMessage = string.Empty;
 
-    // ---- F11/F12: última compra e histórico (con reconocimiento de nombre) ----
+    // ---- Última compra e histórico (con reconocimiento de nombre) ----
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasSuggestion))]
     private IngredientSuggestion? _suggestion;
@@ -288,7 +288,7 @@ public sealed partial class CostSheetLineEditorViewModel : ObservableObject, IDi
     [RelayCommand]
     private void Cancel() => RequestClose?.Invoke(false);
 
-    /// <summary>F14: el costo unitario pasa a ser el precio de compra de ese producto.</summary>
+    /// <summary>El costo unitario pasa a ser el precio de compra de ese producto.</summary>
     [RelayCommand]
     private async Task UsePurchasePriceAsync()
     {

@@ -21,7 +21,7 @@ namespace Valdarex.Ui.Core.Views.Movements;
 /// first. Paged (50 / press) and filterable by date range and type. Shows the
 /// product (via its lot) and the user who made the move.
 ///
-/// Paged from day one (R13): the ledger keeps growing forever — one row per
+/// Paged from day one: the ledger keeps growing forever — one row per
 /// sale plus every recorded entry and adjustment — so this list pages and
 /// filters in the database rather than sizing itself with a single
 /// "load every movement" query. Lookup tables stay fully loaded (small).
@@ -83,10 +83,10 @@ public partial class MovementsViewModel : PagedListViewModelBase
     public ObservableCollection<SortOption> SortOptions { get; } = new();
 
     /// <summary>
-    /// Whether the operator may register a transfer on demand (R10): the
+    /// Whether the operator may register a transfer on demand: the
     /// multi-location feature is on AND the caller's role holds
     /// <c>inventory.transfer</c>. False hides the "New transfer" action
-    /// entirely (R12).
+    /// entirely.
     /// </summary>
     public bool CanTransfer => ShowLocations && _session.Can("inventory.transfer");
 
@@ -99,7 +99,7 @@ public partial class MovementsViewModel : PagedListViewModelBase
         TypeOptions.Add(new MovementTypeOption(LotMovementType.Cancellation, Loc.Get("Str_Inventory_TypeCancellation")));
         TypeOptions.Add(new MovementTypeOption(LotMovementType.Adjustment, Loc.Get("Str_Inventory_TypeCorrection")));
 
-        // Active only (R16): a inactive location never appears in this
+        // Active only: a inactive location never appears in this
         // picker — ShowLocations stays driven by the ACTIVE count.
         IReadOnlyList<Location> locations = await _locationRepo.GetAllAsync(_session.OrganizationId);
         _activeLocations = locations.Where(l => l.Active).ToList();
@@ -155,7 +155,7 @@ public partial class MovementsViewModel : PagedListViewModelBase
         // Batch-load the users that actually appear on this page (UserId is
         // NOT NULL on the entity now — no nullable lookup needed; the
         // unknown-user label only covers a row whose UserId somehow doesn't
-        // resolve, preserving pre-R13 display behaviour).
+        // resolve, preserving the earlier display behaviour).
         foreach (Guid userId in movements.Select(m => m.UserId).Distinct())
         {
             if (!_userNames.ContainsKey(userId))
@@ -214,7 +214,7 @@ public partial class MovementsViewModel : PagedListViewModelBase
     [RelayCommand]
     private async Task ReprintTransfer(MovementRow? row)
     {
-        // Defensive (R12): the row's transfer-movement id IS the transfer
+        // Defensive: the row's transfer-movement id IS the transfer
         // header id only for `Transfer` movements with the transfer
         // reference stamp; the shared batch-trace sibling is skipped so the
         // delivery note is printed once.

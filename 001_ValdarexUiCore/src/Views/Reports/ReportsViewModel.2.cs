@@ -335,7 +335,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
 
         foreach (var s in _shifts.OrderByDescending(s => s.OpenedAt))
         {
-            // User name lives in User.Name since Step 72, fetched on-demand.
+            // User name lives in User.Name, fetched on-demand.
             var user = await _userRepo.GetByIdAsync(s.UserId);
             var userName = user?.Name ?? _loc.Get("Str_Common_NA");
             ShiftOptions.Add(new ShiftFilterOption(s.Id,
@@ -449,7 +449,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
     /// </summary>
     private readonly SerialReload _loads = new();
 
-    /// <summary>🔒 Documento header refresh (core → walk.md rule · H9).</summary>
+    /// <summary>🔒 Documento header refresh.</summary>
     [RelayCommand]
     private Task Generate() => _loads.RunAsync(GenerateCoreAsync);
 
