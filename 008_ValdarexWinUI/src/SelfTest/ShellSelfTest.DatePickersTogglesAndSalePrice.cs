@@ -24,11 +24,11 @@ namespace Valdarex.WinUI.SelfTest;
 public static partial class ShellSelfTest
 {
     /// <summary>
-    /// The checks for review_bug_fixes_p3: the two findings that only show when the
+    /// The checks for the two findings that only show when the
     /// app is drawn for real, because each one is a piece of WinUI the headless view
     /// factory answers badly or not at all.
     /// </summary>
-    private static async Task AddReviewP3ChecksAsync(
+    private static async Task AddDatePickerAndToggleChecksAsync(
         Func<string, Func<Task<string?>>, Task> checkAsync, IServiceProvider services)
     {
         _ = services;
@@ -217,7 +217,7 @@ public static partial class ShellSelfTest
     /// <summary>
     /// Two checks that have to draw the real window, because both bugs live in it.
     /// </summary>
-    private static async Task AddReviewP3BChecksAsync(
+    private static async Task AddSidebarChecksAsync(
         Func<string, Func<Task<string?>>, Task> checkAsync, IServiceProvider services)
     {
         await checkAsync("review-p3b.highlighted-menu-entry-follows-the-page-on-screen",
@@ -352,8 +352,8 @@ public static partial class ShellSelfTest
     }
 
     /// <summary>
-    /// The price drawer explains both ways from the cost at the current rate
-    /// (review_bug_fixes_p1b): the cost line holds a richer sentence naming the
+    /// The price drawer explains both ways from the cost at the current rate:
+    /// the cost line holds a richer sentence naming the
     /// foreign code, and the reference line holds what was paid.
     /// </summary>
     private static async Task<string?> PriceEditorShowsCostTodayAndPaidAsync(IServiceProvider services)
@@ -382,7 +382,7 @@ public static partial class ShellSelfTest
 
         // A foreign unit cost turns into sale currency through the rate TODAY, so
         // the section is only filled when that rate is above zero. Give it one
-        // when the copy has none — review_bug_fixes_p2 strengthened the guard to
+        // when the copy has none — the guard takes only
         // rates > 0, and a fixture row at 0 must not read as a real rate.
         Valdarex.Catalog.Abstractions.IExchangeRateRepository rates = sp
             .GetRequiredService<Valdarex.Catalog.Abstractions.IExchangeRateRepository>();

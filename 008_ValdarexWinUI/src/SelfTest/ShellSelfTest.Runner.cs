@@ -154,8 +154,8 @@ public static partial class ShellSelfTest
         await AddPosTapChecksAsync(CheckAsync, services);
         await AddPosNoShiftChecksAsync(CheckAsync, services);
         await AddPosLayoutChecksAsync(CheckAsync, services);
-        await AddReviewP3ChecksAsync(CheckAsync, services);
-        await AddReviewP3BChecksAsync(CheckAsync, services);
+        await AddDatePickerAndToggleChecksAsync(CheckAsync, services);
+        await AddSidebarChecksAsync(CheckAsync, services);
         await AddAuditLogChecksAsync(CheckAsync, services);
         await AddUsersChecksAsync(CheckAsync, services);
         await AddSettingsChecksAsync(CheckAsync, services);
