@@ -124,7 +124,7 @@ public static partial class ShellSelfTest
         System.Guid RegisterId, System.Guid UserId, System.Collections.Generic.List<(System.Guid CurrencyId, decimal Amount)> Counts);
 
     /// <summary>
-    /// PASO 4b's Dashboard: a cashier group (the user has no <c>pos.manage_shifts</c>) mounts the real
+    /// The Dashboard: a cashier group (the user has no <c>pos.manage_shifts</c>) mounts the real
     /// <see cref="DashboardPage"/> and the figures it shows match the repositories. Fails if the page is
     /// missing, on the rejected summary-only layout, its figures do not follow its ViewModel, the new-sale
     /// tile does not offer F2, or its plus is not painted with the design's on-primary token.
@@ -253,7 +253,7 @@ public static partial class ShellSelfTest
     }
 
     /// <summary>
-    /// PASO 4b's shifts section, end to end: with no shift open the dashboard's button opens the drawer,
+    /// The dashboard's shifts section, end to end: with no shift open the dashboard's button opens the drawer,
     /// confirming the count asks the POS process to open the shift, and the dashboard reports the shift on
     /// the way back. Frontier of the equivalence matrix: UI -> RelayCommand -> drawer ViewModel -> IShiftService ->
     /// SQLite -> the dashboard observing it -> the buttons swapping.
