@@ -18,12 +18,12 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Valdarex.Ui.Core.Views.CostSheets;
 
-/// <summary>The editor for a cost sheet — the web app's <c>CostSheetComponent</c> (plan. 9.4 and
-/// 16.7). It works on plain, editable values: the parameters, the row labels and
+/// <summary>The editor for a cost sheet — the web app's <c>CostSheetComponent</c>.
+/// It works on plain, editable values: the parameters, the row labels and
 /// amounts of each cost basis, and the manual lines. The durable
 /// <see cref="CostSheet"/> is built on save; the total, the calculated price and the
 /// sale price are recalculated through <see cref="ICostSheetCalculator"/>, exactly as
-/// after every edit in the web app (plan. 9.4.5).</summary>
+/// after every edit in the web app.</summary>
 public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowHost, IDisposable, ICostSheetLineEditorSource
 {
     /// <summary>Serialises asynchronous auto-saving and holds the task that already owns it.</summary>
@@ -84,7 +84,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     private CostSheetDefaults _defaults;
     private decimal _totalUnitCost;
     /// <summary>True while a money field is being synced programmatically, so the
-    /// change does not echo back (plan. 7.14.2).</summary>
+    /// change does not echo back.</summary>
     private bool _syncingMoney;
     /// <summary>True while parameters are loaded or the formula is changed automatically: the
     /// margin calculation is not an edit, so the sheet is not drafted over it.</summary>
@@ -106,13 +106,13 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     /// <summary>A revision of the sheet is being loaded: the view is busy.</summary>
     [ObservableProperty] private bool _isLoading;
     /// <summary>The sheet was opened for consulting: every control is dead and the
-    /// amounts are shown frozen, as a printout would (plan. 9.4.11).</summary>
+    /// amounts are shown frozen, as a printout would.</summary>
     [ObservableProperty] private bool _isReadOnly;
     /// <summary>Set for a revision loaded amid others; null on a new or single sheet.</summary>
     [ObservableProperty] private CostSheetVersionOption? _selectedVersion;
     /// <summary>The product the editor is linked to; null when the sheet is unrelated.</summary>
     [ObservableProperty] private CostSheetProductOption? _selectedProduct;
-    /// <summary>The month the user works on (plan. 9.4.9): each apply recalculates the
+    /// <summary>The month the user works on: each apply recalculates the
     /// products with totals of that month and its same month one year back, and
     /// starting in the second year the sales volume is one plus the yearly growth ×
     /// the previous year's sales, not the last established by hand.</summary>
@@ -136,11 +136,11 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     /// which matters here, where the same product fills several rows.</summary>
     [ObservableProperty] private string _referencePrices = string.Empty;
     /// <summary>Whether the linked product has a lot: then the sheet proposes
-    /// finalising it on save (plan. 7.11.10).</summary>
+    /// finalising it on save.</summary>
     private bool _productHasLot;
     /// <summary>True while the version picker is set programmatically.</summary>
     private bool _settingVersion;
-    /// <summary>Serialises loading, applying and saving (plan. 9.4): each new revision
+    /// <summary>Serialises loading, applying and saving: each new revision
     /// waits for the previous one before reading the editor's state.</summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
     /// <summary>Only for <see cref="WhenIdleAsync"/>: no disposal path must depend on
@@ -151,7 +151,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     private bool _recalculationDeferred;
 
     // ------------------------------------------------------------------
-    // Apply to formula (plan. 9.4.26): the sheet's totals under the working
+    // Apply to formula: the sheet's totals under the working
     // per-product month, and the three ways of presenting the result.
     // ------------------------------------------------------------------
 
@@ -169,17 +169,17 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     /// <summary>The organisation's currency conversions in force, matched by
     /// (from, to): what an inheritance mark must say about rows kept as the parent
     /// left them — when the money core's snapshot cannot say, because the ratio
-    /// stored on a sheet is not re-measured on copy (plan. 9.4.38).</summary>
+    /// stored on a sheet is not re-measured on copy.</summary>
     private readonly Dictionary<Guid, decimal> _systemRates = new();
 
     /// <summary>A non-blocking summary shown amid the tabs while local edits make
-    /// saved values differ (plan. 9.4.12).</summary>
+    /// saved values differ.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUnpublishedChanges))]
     private string? _unpublishedSummary;
 
     // SECTION NOT APPLICABLE: marking the whole section saves a sentinel; the
     // individual flags are derived from the saved rows and mark what was
-    // discounted, without empty rows (plan. 9.4.12).
+    // discounted, without empty rows.
     [ObservableProperty] private bool _laborNotApplicable;
     [ObservableProperty] private bool _expensesNotApplicable;
     [ObservableProperty] private bool _fuelNotApplicable;
@@ -192,11 +192,11 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         | CostSheetSections.Energy | CostSheetSections.Water;
 
     // SUGGESTED SALE PRICE: the revenue that covers cost plus the real depreciation
-    // plus the margin — plan. 9.4.36.
+    // plus the margin.
     private decimal? _suggestedAdjustedPrice;
 
     /// <summary>The owner's alternative price resulting from this sheet's costs, kept
-    /// separate so the user decides whether to adopt it (plan. 9.4.35).</summary>
+    /// separate so the user decides whether to adopt it.</summary>
     [ObservableProperty] private string _adjustedSuggestionText = string.Empty;
 
     [ObservableProperty] private string _adjustedRealMarginText = string.Empty;
@@ -205,17 +205,17 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     private bool _hasAdjustedSuggestion;
 
     /// <summary>The sheet's kind, set in the basics tab: a standalone product or a convenience
-    /// cost that nothing sells apart (plan. 9.4.36).</summary>
+    /// cost that nothing sells apart.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsComplement), nameof(IsProductSheet), nameof(ShowSheetTab),
                                                   nameof(ShowExpensesTab), nameof(CanShowPublish), nameof(ComplementCostText))]
     private CostSheetKind _kind;
 
-    /// <summary>How many other cost sheets embed this published version as a component
-    /// (plan. 16.7.8): a change here republishes them all.</summary>
+    /// <summary>How many other cost sheets embed this published version as a component:
+    /// a change here republishes them all.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasComplementUsers), nameof(ComplementInUseText))]
     private int _complementUsers;
 
-    /// <summary>The sheet to copy its cost structure from — the sheet area's button (plan. 9.4.36):
+    /// <summary>The sheet to copy its cost structure from — the sheet area's button:
     /// the same labels, preparations by product, and a minute's ingredients as a fraction
     /// of the batch (the per-minute rates carry over unchanged).</summary>
     private CostSheet? _copySource;
@@ -232,31 +232,31 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     /// figures the store already holds.</summary>
     private bool _reuseLoaded;
 
-    /// <summary>The page the editor shows: guided steps or the full tab bar
-    /// (plan. 9.4.40). Local presentation, never saved; a Guide row, a missing-
+    /// <summary>The page the editor shows: guided steps or the full tab bar.
+    /// Local presentation, never saved; a Guide row, a missing-
     /// price link, or "Go to" leaves guided mode.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsNotGuided))]
     private bool _isGuided;
 
     /// <summary>The walk's first step, page one: the basics tab with only its own
     /// fields — it opens the sheet, so the official-data fetch is not needed
-    /// here (plan. 9.4.40).</summary>
+    /// here.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowTabBody))]
     private bool _isGuidedBasics;
 
     /// <summary>True once a user edit reaches the sheet's rows, or a fresh
     /// copy-structure finishes: drives whether the home page offers "Copy sheet
-    /// structure" (plan. 9.4.41). Opening an existing sheet leaves it off.</summary>
+    /// structure". Opening an existing sheet leaves it off.</summary>
     [ObservableProperty] private bool _canCopyExpenses;
 
     /// <summary>The source of the last successful copy, or null when none: drives
-    /// the button's label, so it changes only after the copy succeeds (plan.
-    /// 9.4.43) — pressing it never changes this label.</summary>
+    /// the button's label, so it changes only after the copy succeeds
+    /// — pressing it never changes this label.</summary>
     [ObservableProperty] private string? _copyExpensesText;
 
 
     /// <summary>The editor's own Vacations row, co-located with the official
-    /// labor — the same two labels the skeleton uses (plan. 9.4.30): appended (or
+    /// labor — the same two labels the skeleton uses: appended (or
     /// found) after row load, its value waiting for the official figure the first
     /// post-load fetch brings. Null while the tab has not loaded.</summary>
     private CostSheetLineRow? _vacationsRow;
@@ -267,7 +267,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 
     /// <summary>The rows the user has deleted for good: a system update re-adds the
     /// official lines of a basis that declared none, and a row the user still wants
-    /// must not come back (plan. 9.4.31).</summary>
+    /// must not come back.</summary>
     private readonly List<CostSheetLineRow> _excluded = [];
 
     /// <summary>Set while <see cref="Lines"/> is rebuilt wholesale: the per-item
@@ -279,43 +279,43 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     /// <summary>The manual-input material the user is adding; sticks between rows.</summary>
     [ObservableProperty] private CostSheetMaterialOption? _newMaterial;
 
-    /// <summary>Inline job position creation when the picker filter does not match
-    /// (plan. 9.4.7): "create position: <typed>" opens here with the typed name (or no
+    /// <summary>Inline job position creation when the picker filter does not match:
+    /// "create position: <typed>" opens here with the typed name (or no
     /// group); after save the new position is selected and its salary is the line's
     /// only job component.</summary>
     private JobPositionFormViewModel? _positionForm;
     /// <summary>Row the new position would be attached to: selected rows fill header
-    /// less rows; header rows create their own position (plan. 9.4.7).</summary>
+    /// less rows; header rows create their own position.</summary>
     private CostSheetLineRow? _positionTarget;
 
-    /// <summary>Inline form to record a new material (plan. 7.6.60): a missing material
+    /// <summary>Inline form to record a new material: a missing material
     /// opens a compact panel instead of navigating away; rows with products lock instead.</summary>
     private InlineFormViewModel? _materialForm;
 
     /// <summary>The cost structure's period: fixed on first load and only changed by
-    /// the dates button (plan. 9.4.15).</summary>
+    /// the dates button.</summary>
     private CostSheetPeriod? _period;
 
-    /// <summary>Cost structure gathered for the active period (plan. 9.4.15).</summary>
+    /// <summary>Cost structure gathered for the active period.</summary>
     private CostSheetSourceData? _data;
 
     /// <summary>Monthly sales averages cached per period, re-measured until the
-    /// retention has completed a month of daily history (plan. 9.4.22).</summary>
+    /// retention has completed a month of daily history.</summary>
     private IReadOnlyList<ExpenseAverage>? _averages;
 
     /// <summary>The organisation's sales in the month while the work recorded below
     /// was being done: the output volume the machine depreciation is spread over. Null when no
-    /// measurement can be claimed for the period (plan. 16.9.6).</summary>
+    /// measurement can be claimed for the period.</summary>
     private decimal? _systemVolume;
 
     // ------------------------------------------------------------------
-    // Official structure, four tabs (plan. 9.4.27). Each comes from one read
+    // Official structure, four tabs. Each comes from one read
     // folder over the same cached detail; the row marked by the engine carries
     // its value, and the rest of the folder is informative.
     // ------------------------------------------------------------------
 
     /// <summary>Row ↔ status map rebuilt by every apply, so editing a column sets
-    /// the source status of the row it feeds (plan. 9.4.15).</summary>
+    /// the source status of the row it feeds.</summary>
     private Dictionary<Guid, OfficialRow?>? _rowMap;
 
     /// <summary>Period whose volume the estimate was completed for; the average needs
@@ -346,14 +346,14 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
 
     [ObservableProperty] private bool _missingExpanded;
 
-    // ---- EXPENSES tab (plan. 9.4.11) ----
+    // ---- EXPENSES tab ----
 
     [ObservableProperty] private string _laborSubtotalText = string.Empty;
     [ObservableProperty] private string _vacationsText = string.Empty;
     [ObservableProperty] private string _laborTotalText = string.Empty;
 
-    /// <summary>Who prepared the published sheet, chosen from the show-hidden users
-    /// (plan. 9.4.14): never the session currency authority.</summary>
+    /// <summary>Who prepared the published sheet, chosen from the show-hidden users:
+    /// never the session currency authority.</summary>
     [ObservableProperty] private SigningUser? _selectedPreparedBy;
 
     /// <summary>Who signed the published sheet off; independent of the preparer.</summary>
@@ -457,7 +457,7 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         Dictionary<Guid, CostSheet> pool = all.ToDictionary(s => s.Id);
         // Unpublished complements join as resolution and circularity context: the
         // COMPLEMENT extension revises a sheet's semantic rows from every owner's
-        // COMPLEMENT, draft or published alike (plan. 9.4.36). Published sheets
+        // COMPLEMENT, draft or published alike. Published sheets
         // keep determining the valid set.
         foreach (CostSheet draft in await _costSheets.GetUnpublishedComplementsAsync(_session.OrganizationId))
             pool[draft.Id] = draft;
@@ -466,15 +466,15 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
     }
 
     /// <summary>The newest published revision of the same lineage beyond `used`, or null:
-    /// the warning's question is about what the user measured against (plan. 16.7.8).</summary>
+    /// the warning's question is about what the user measured against.</summary>
     private CostSheet? NewerVersionOf(CostSheet used) =>
         _publishedSheets.Values
             .Where(s => s.IsCurrent && CostSheetComposition.IsNewerVersionOf(s, used, Resolver))
             .OrderByDescending(s => s.VersionNumber)
             .FirstOrDefault();
 
-    /// <summary>Appends a COMPLEMENT product's sheet to the materials pick list (plan.
-    /// 16.7.8): the published ones and this editor's own unpublished COMPLEMENT draft,
+    /// <summary>Appends a COMPLEMENT product's sheet to the materials pick list:
+    /// the published ones and this editor's own unpublished COMPLEMENT draft,
     /// so a comrade edit is usable before publishing.</summary>
     private void AddSheetsToMaterials()
     {
@@ -523,12 +523,12 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
         };
 
     /// <summary>True when a material option is a usable component; a blocked or disabled
-    /// sheet option is not (plan. 16.7.8).</summary>
+    /// sheet option is not.</summary>
     private static bool AsComponent(CostSheetMaterialOption option) =>
         option.ComponentSheetId is not null && option.DisabledReason is null;
 
     /// <summary>Makes the sheet print copy read "v1, draft" in rows its amounts
-    /// come from a versioned source (plan. 9.4.22).</summary>
+    /// come from a versioned source.</summary>
     private string VersionTextOf(CostSheetLineRow row)
     {
         if (row.ComponentSheetId is { } id && _publishedSheets.GetValueOrDefault(id) is { IsDraft: true })
