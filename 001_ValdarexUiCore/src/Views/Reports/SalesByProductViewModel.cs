@@ -22,7 +22,7 @@ namespace Valdarex.Ui.Core.Views.Reports;
 
 /// <summary>What sold — of the sales in the range, optionally narrowed to a shift/cashier,
 /// each product or category with its quantity, the tickets containing it, the revenue, and
-/// (of a permitted user) the cost and margin (spec 09). Compare with the preceding
+/// (of a permitted user) the cost and margin. Compare with the preceding
 /// period; show only what was not sold. The rows hold nothing but what <see cref="SalesByProductReport"/>
 /// computed. The ticket list appears only on demand, for one row, and is capped.</summary>
 public partial class SalesByProductViewModel : ObservableObject, IDisposable
@@ -102,7 +102,7 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
     public string Title => _loc.Get("Str_SalesByProduct_Title");
     public bool CanPrint => _session.Can("reports.export");
 
-    /// <summary>A user without the profit permission has no cost column and no cost totals (spec 09).</summary>
+    /// <summary>A user without the profit permission has no cost column and no cost totals.</summary>
     public bool CanSeeCost => ProfitPresentation.CanSee(_session);
 
     /// <summary>A listing has no line to narrow its tickets to — the drill-down is for rows.</summary>
@@ -220,7 +220,7 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
 
     private void Remember()
     {
-        // Someone else is at this shared screen (spec 22) — their working set does not
+        // Someone else is at this shared screen — their working set does not
         // rewrite the day book's.
         if (!_remembering || _memory is null || _session.UserId == Guid.Empty
             || DateFrom is not { } from || DateTo is not { } to)
@@ -438,7 +438,7 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
         // The screen sorts the rows by the chosen order; the chart reads profit only when
         // asked for and permitted.
         var byProfit = ChartByProfit && CanSeeCost;
-        // The print carries the listing as it reads right here (spec 17).
+        // The print carries the listing as it reads right here.
         var rows = SalesByProductReport.Sort(
             _built, SelectedSort?.Value ?? "net", SelectedSort?.Descending ?? true,
             CultureInfo.CurrentCulture);
