@@ -20,7 +20,7 @@ public class PackageItem
     /// <summary>
     /// Satélite de <see cref="Valdarex.Catalog.Entities.ProductFormat"/>: cuál envase es
     /// este renglón. <c>null</c> cuando el producto tiene un solo formato. No reemplaza a
-    /// <see cref="ProductId"/>: la marca y el tipo siguen siendo del producto (decisión 025a-1).
+    /// <see cref="ProductId"/>: la marca y el tipo siguen siendo del producto.
     /// </summary>
     public System.Guid? FormatId { get; init; }
     /// <summary>
