@@ -350,9 +350,9 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
     }
 
     // ----------------------------------------------------------------
-    // Filter memory (core → walk.md rule: same convention as every
+    // Filter memory (same convention as every
     // shipped section, memorised per user). Expenses stay DAY-ONLY by
-    // design (regression 2 run, 2026-06-04) — only this report follows
+    // design — only this report follows
     // the shared rule.
     // ----------------------------------------------------------------
     private bool _remembering;
@@ -442,7 +442,7 @@ public partial class ReportsViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// 🔒 In-flight generation guard (core → walk.md rule): every trigger
+    /// 🔒 In-flight generation guard: every trigger
     /// (opening, date/shift filter, pending toggle, returns/invoices) now
     /// queues through here — a finished call never reacts, so spamming the
     /// buttons can no longer race two result sets into the tables.
