@@ -3,8 +3,7 @@ using Valdarex.Recipes.Enums;
 namespace Valdarex.Recipes;
 
 /// <summary>
-/// Where each official row falls — the formula printed on the sheet
-/// (docs/plans/2026-05-09-ficha-de-costeo.md, op. 15).
+/// Where each official row falls — the formula printed on the sheet.
 ///
 /// <para>
 /// The mapping does not follow the line's <em>source</em> but its <em>type</em>: a purchase is a

@@ -6,8 +6,7 @@ using Valdarex.Recipes.Enums;
 namespace Valdarex.Recipes;
 
 /// <summary>
-/// Settles what a product costs, drawing on the recipe or on the lots
-/// (docs/plans/2026-05-09-ficha-de-costeo.md, op. 8 and 10).
+/// Settles what a product costs, drawing on the recipe or on the lots.
 /// </summary>
 /// <remarks>
 /// Two sources with unlike weight, in this order:

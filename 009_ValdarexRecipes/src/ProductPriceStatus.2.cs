@@ -34,6 +34,6 @@ public sealed record ProductPriceStatus(
 }
 
 /// <summary>
-/// Result of the background re-price (docs/needs/cost-sheet.md, section d).
+/// Result of the background re-price.
 /// </summary>
 public sealed record RecalculateResult(int Updated, int Skipped);
