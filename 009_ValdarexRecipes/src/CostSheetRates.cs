@@ -3,7 +3,7 @@ using Valdarex.Recipes.Entities;
 namespace Valdarex.Recipes;
 
 /// <summary>
-/// The rates of a cost sheet (ADR 0032) — the figure that values every foreign-money component.
+/// The rates of a cost sheet — the figure that values every foreign-money component.
 /// </summary>
 /// <remarks>
 /// Three rates can sit against one currency:

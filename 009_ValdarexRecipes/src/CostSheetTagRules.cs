@@ -5,7 +5,7 @@ using Valdarex.Recipes.Entities;
 namespace Valdarex.Recipes;
 
 /// <summary>
-/// The pure rules of the cost-sheet tag catalogue (ADR 0043) — duplicate detection and colour
+/// The pure rules of the cost-sheet tag catalogue — duplicate detection and colour
 /// normalisation, with no service or database behind them.
 /// </summary>
 /// <remarks>

@@ -20,7 +20,7 @@ public sealed record DraftComparison(
 }
 
 /// <summary>
-/// The versioning rules of cost sheets (ADR 0029) as pure functions — database-free, so the state
+/// The versioning rules of cost sheets as pure functions — database-free, so the state
 /// machine is testable without an EF context and reusable by the persistence layer.
 /// </summary>
 public static class CostSheetVersioning

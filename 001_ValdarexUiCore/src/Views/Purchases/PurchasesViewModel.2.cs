@@ -367,7 +367,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
             concepts, currencyId => Task.FromResult(rateToBaseByCurrency.GetValueOrDefault(currencyId, 1m)),
             createConcept: CreatePurchaseExpenseConceptAsync,
             // La feature "Presentaciones de compra": unidades ligadas a la
-            // base del producto (ADR 006) — en el editor de items como en
+            // base del producto — en el editor de items como en
             // la ficha de producto.
             loadUnits: LoadPurchaseUnitsAsync,
             createUnit: CreatePurchaseUnitAsync,
@@ -482,7 +482,7 @@ public partial class PurchasesViewModel : PagedListViewModelBase
         return unit;
     }
 
-    /// <summary>Revierte el paquete confirmado (ADR 007): movimientos de
+    /// <summary>Revierte el paquete confirmado: movimientos de
     /// reversión + estado Reverted + detalle del resultado de negocio
     /// (Req 2.0 h) que el editor muestra por pantalla.</summary>
     private async Task<string> RevertPackageAsync(Package package)
