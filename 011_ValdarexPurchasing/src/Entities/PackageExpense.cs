@@ -5,7 +5,7 @@ namespace Valdarex.Purchasing.Entities;
 /// sobre cualquier concepto (ya no hay casilla predefinida). El motor lo convierte con
 /// la tasa congelada al capital y lo trata siempre como monto puro (a prorrata por valor / por
 /// cantidad, o como costo directo de una línea concreta si se le pone embarque propio). Los gastos
-/// sólo operan sobre los costos del paquete: no tocan transferencias al confirmar (sección 7).
+/// sólo operan sobre los costos del paquete: no tocan transferencias al confirmar.
 /// </summary>
 public class PackageExpense
 {
