@@ -145,8 +145,8 @@ public static partial class ShellSelfTest
             // The foreign line's subtotal stays in its own currency and its base equivalent sits
             // in a second line under it.
             var culture = System.Globalization.CultureInfo.CurrentCulture;
-            string foreignCode = ForeignCurrencyCodeForE40;
-            string baseCode = BaseCurrencyCodeForE40;
+            string foreignCode = ForeignCurrencyCodeForSubtotalCheck;
+            string baseCode = BaseCurrencyCodeForSubtotalCheck;
             string subtotalText = $"{10.ToString("N2", culture)} {foreignCode}";
             string equivalentText = string.Format(culture, loc.Get("Str_Purchases_LineTotalBase"),
                 5000.ToString("N2", culture), baseCode);

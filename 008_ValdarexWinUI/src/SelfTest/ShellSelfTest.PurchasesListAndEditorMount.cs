@@ -265,8 +265,8 @@ public static partial class ShellSelfTest
                 PurchaseCurrencyId = foreignCurrency.Id,
                 AppliedRate = 500m,
             });
-            ForeignCurrencyCodeForE40 = foreignCurrency.Code;
-            BaseCurrencyCodeForE40 = baseCurrency.Code;
+            ForeignCurrencyCodeForSubtotalCheck = foreignCurrency.Code;
+            BaseCurrencyCodeForSubtotalCheck = baseCurrency.Code;
         }
         await packageRepo.SaveAsync(package);
 

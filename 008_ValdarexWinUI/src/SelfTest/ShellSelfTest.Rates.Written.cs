@@ -14,8 +14,8 @@ public static partial class ShellSelfTest
 {
     // The codes of the two currencies of the package MountRealPurchasesEditorAsync writes with a
     // foreign-currency line; PurchasesEditorShowsSubtotalAndTotalsByCurrencyAsync reads them.
-    private static string ForeignCurrencyCodeForE40 = string.Empty;
-    private static string BaseCurrencyCodeForE40 = string.Empty;
+    private static string ForeignCurrencyCodeForSubtotalCheck = string.Empty;
+    private static string BaseCurrencyCodeForSubtotalCheck = string.Empty;
 
     // A CalendarDatePicker's Date for a local day: its midnight at the local offset, as FormDatePicker
     // hands the day to its picker.
