@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's WinUiApplicationHost (IApplicationHost): there is no clipboard here, so the
+ * Stands in for Valdarex.WinUI's WinUiApplicationHost (IApplicationHost): there is no clipboard here, so the
  * text to copy is written out for the user to copy; Shutdown ends the shell's input loop.
  */
 using Valdarex.Ui.Core.Services;

@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's WinUiDialogService (IDialogService): a question, a message, a name prompt and a
+ * Stands in for Valdarex.WinUI's WinUiDialogService (IDialogService): a question, a message, a name prompt and a
  * choice are answered on the console as the user types; the licence dialog, a custom drawer and the
  * unit, currency and payment-account forms open their view model as a console screen until it
  * closes. Every other dialog is a form this console does not lay out: it says so and answers as its

@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's WinUiFilePicker (IFilePicker): the user types the path instead of choosing it
+ * Stands in for Valdarex.WinUI's WinUiFilePicker (IFilePicker): the user types the path instead of choosing it
  * in a file dialog. An empty line is a cancelled dialog (null), as the dialog's Cancel is.
  */
 using Valdarex.Ui.Core.Services;

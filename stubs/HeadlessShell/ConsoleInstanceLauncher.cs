@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's WinUiInstanceLauncher (IInstanceLauncher), which starts a second window of the
+ * Stands in for Valdarex.WinUI's WinUiInstanceLauncher (IInstanceLauncher), which starts a second window of the
  * program for another instance: a second console program cannot share this one's terminal, so it
  * only says how to start that instance and leaves this one open.
  */

@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's WinUiNavigationService (INavigationService): each screen view model is
+ * Stands in for Valdarex.WinUI's WinUiNavigationService (INavigationService): each screen view model is
  * resolved from its own dependency-injection scope, as there, and shown on the console instead of
  * in a frame. The shell, login and operator console go through the presenter, as WinUI's do. The shell
  * on show (handed in by the presenter, as ShellWindow hands in its own) follows the current screen.

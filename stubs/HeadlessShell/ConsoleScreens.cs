@@ -1,5 +1,5 @@
 /*
- * Stands in for the windows of 008's WinUI shell: it records which screen is open, prints the
+ * Stands in for the windows of Valdarex.WinUI's WinUI shell: it records which screen is open, prints the
  * screen's view model as its state, and reads the user's lines to fill that screen's fields and run
  * its commands (by reflection over the view model, as a page's bindings reach it). Verbs: show,
  * set <Property> <value>, run <Command> [argument], close (a dialog), quit.

@@ -1,6 +1,6 @@
 /*
- * Stands in for 008's WinUiStartupScreens (IStartupScreens) and WinUiShellPresenter (IShellPresenter),
- * neither of which 008 holds: the install wizard, licence activation, login, shell and operator
+ * Stands in for Valdarex.WinUI's WinUiStartupScreens (IStartupScreens) and WinUiShellPresenter (IShellPresenter),
+ * neither of which Valdarex.WinUI holds: the install wizard, licence activation, login, shell and operator
  * console open as console screens over the same view models their windows bind. Activation goes on
  * only once the licence view model reports a valid licence, as LicenseActivationWindow does.
  */

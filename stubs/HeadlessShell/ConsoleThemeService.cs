@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's WinUiThemeService (IThemeService): there are no brushes to repaint here, so
+ * Stands in for Valdarex.WinUI's WinUiThemeService (IThemeService): there are no brushes to repaint here, so
  * applying a theme only keeps its key and says so.
  */
 using Valdarex.Ui.Core.Services;

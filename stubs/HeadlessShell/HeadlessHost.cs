@@ -1,9 +1,9 @@
 /*
- * Stands in for 008's App (App.xaml.cs) and WinUiHostServices.AddWinUiHost: builds the host as
+ * Stands in for Valdarex.WinUI's App (App.xaml.cs) and WinUiHostServices.AddWinUiHost: builds the host as
  * App.BuildHost does - the shared composition of every host, CoreServices.AddValdarexCore on the
  * Desktop profile - with the console stand-ins where the WinUI shell registers its own services,
  * and runs the start-up steps of App.OnLaunched that need no WinUI, in the same order. The licence
- * gate is 008's own StartupFlow; nothing here decides it.
+ * gate is Valdarex.WinUI's own StartupFlow; nothing here decides it.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;

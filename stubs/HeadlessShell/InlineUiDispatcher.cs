@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's WinUiUiDispatcher (IUiDispatcher): this shell has no UI thread to hop to, so
+ * Stands in for Valdarex.WinUI's WinUiUiDispatcher (IUiDispatcher): this shell has no UI thread to hop to, so
  * the action runs at once on the caller's thread.
  */
 using Valdarex.Ui.Core.Services;

@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's WinUiLocalizationService (ILocalizationService). It reads 008's string tables,
+ * Stands in for Valdarex.WinUI's WinUiLocalizationService (ILocalizationService). It reads Valdarex.WinUI's string tables,
  * Strings/<culture>/Resources.resw, from beside the executable (HeadlessShell.csproj copies them
  * there): es-ES by default, en-US after SetLanguage("en"). A key the table lacks, or a table that is
  * not there (the tests' output folder has none), answers the key itself, as the WinUI service does.

@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's VelopackUpdateService (IUpdateService): a program run from its sources is not
+ * Stands in for Valdarex.WinUI's VelopackUpdateService (IUpdateService): a program run from its sources is not
  * an installed release, so there is nothing to check, download or apply, and it says so.
  */
 using Valdarex.Ui.Core.Services.Updates;

@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's Program.Main and App.OnLaunched: the start of the program on this machine, in
+ * Stands in for Valdarex.WinUI's Program.Main and App.OnLaunched: the start of the program on this machine, in
  * App's order - the instance for this process, a staged restore, the host, its start, migrations,
  * the daily backup, then StartupFlow - with the windows shown as console screens.
  */

@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's WinRtIconRenderer (IBusinessIconRenderer), which uses the WinRT codecs: the
+ * Stands in for Valdarex.WinUI's WinRtIconRenderer (IBusinessIconRenderer), which uses the WinRT codecs: the
  * same work on SkiaSharp, as SkiaProductImageEncoder does for product photos. The picture is decoded
  * and turned upright by its EXIF orientation, scaled so its shorter side is the square's side (the
  * aspect kept) and cut to the square at its centre, then encoded as PNG; a transparent picture stays

@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's WinUiProductImageEncoder (IProductImageEncoder), which uses the WinRT codecs:
+ * Stands in for Valdarex.WinUI's WinUiProductImageEncoder (IProductImageEncoder), which uses the WinRT codecs:
  * the same work on SkiaSharp. A picture is decoded once and encoded twice as JPEG (quality 80): the
  * full rendition at most 512 px and the thumbnail at most 256 px on its longest side, never scaled
  * up. Decode gives an SKBitmap, the image object this host hands around and takes back. Undecodable

@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's WinUiPrintService (IPrintService), which lays the document out on XAML pages
+ * Stands in for Valdarex.WinUI's WinUiPrintService (IPrintService), which lays the document out on XAML pages
  * for a printer: here the document is written out as text, block by block.
  */
 using Valdarex.Ui.Core.Services.Printing;

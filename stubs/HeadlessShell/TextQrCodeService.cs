@@ -1,5 +1,5 @@
 /*
- * Stands in for 008's WinUiQrCodeService (IQrCodeService), which paints the QR matrix into a WinUI
+ * Stands in for Valdarex.WinUI's WinUiQrCodeService (IQrCodeService), which paints the QR matrix into a WinUI
  * bitmap: here the same matrix (core's QrMatrixEncoder, on ZXing) is drawn as text, two characters
  * a module and two module rows a line, so a phone can read it off the terminal. Null when the
  * payload cannot be encoded, as there. A terminal has no pixels, so pixelSize is not used.

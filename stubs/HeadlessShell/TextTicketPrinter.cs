@@ -1,5 +1,5 @@
 /*
- * A plain stand-in for 008's WinUiTicketPrinter (ITicketPrinter), a device: this computer has one
+ * A plain stand-in for Valdarex.WinUI's WinUiTicketPrinter (ITicketPrinter), a device: this computer has one
  * ticket printer, the console, and a ticket sent to it is written out as text the way
  * TextPrintService writes a document. A printer name it does not have is refused, as there.
  */

@@ -1,5 +1,5 @@
 // Stand-in for the WinUI markup compiler's first pass (MarkupCompilePass1), which runs only on
-// Windows. For the Linux type-check of 008_ValdarexWinUI it writes, for each XAML file with an
+// Windows. For the Linux type-check of Valdarex.WinUI it writes, for each XAML file with an
 // x:Class, what that pass would add to the class: the base class taken from the root element,
 // a field for each x:Name (typed by its element, with its x:FieldModifier), InitializeComponent(),
 // the IComponentConnector members and, where the file uses x:Bind, the Bindings member.

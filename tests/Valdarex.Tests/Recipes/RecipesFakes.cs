@@ -14,7 +14,7 @@ using Valdarex.Sync;
 namespace Valdarex.Tests.Recipes;
 
 // In-memory stand-ins for the repositories the recipe services read: the real ones are the EF Core
-// repositories of 001, which are not in the build yet. Only what the services call is answered.
+// repositories of Valdarex.Ui.Core, which are not in the build yet. Only what the services call is answered.
 
 /// <summary>Cost sheets kept as the same objects the services change, like a tracked context.</summary>
 internal sealed class InMemoryCostSheets : ICostSheetRepository

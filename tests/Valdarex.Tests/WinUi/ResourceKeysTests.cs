@@ -5,12 +5,12 @@ namespace Valdarex.Tests.WinUi;
 
 /// <summary>
 /// The WinUI shell resolves its brushes, styles, converters and sizes by key at run time, where a missing key
-/// stops the page or dialog from opening. 008 does not run here, so these read its files: every key its XAML or
+/// stops the page or dialog from opening. Valdarex.WinUI does not run here, so these read its files: every key its XAML or
 /// code-behind looks up is defined in App.xaml, the theme palettes, the file itself or WinUI's own resources.
 /// </summary>
 public sealed class ResourceKeysTests
 {
-    private static readonly string Src = Path.Combine(RepoRoot(), "008_ValdarexWinUI", "src");
+    private static readonly string Src = Path.Combine(RepoRoot(), "Valdarex.WinUI", "src");
 
     [Fact]
     public void Every_resource_key_the_xaml_and_code_behind_look_up_is_defined()
@@ -59,12 +59,12 @@ public sealed class ResourceKeysTests
     private static string RepoRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir is not null && !Directory.Exists(Path.Combine(dir.FullName, "008_ValdarexWinUI")))
+        while (dir is not null && !Directory.Exists(Path.Combine(dir.FullName, "Valdarex.WinUI")))
             dir = dir.Parent;
-        return dir?.FullName ?? throw new DirectoryNotFoundException("008_ValdarexWinUI is not above " + AppContext.BaseDirectory);
+        return dir?.FullName ?? throw new DirectoryNotFoundException("Valdarex.WinUI is not above " + AppContext.BaseDirectory);
     }
 
-    /// <summary>WinUI's own resources, from the package the 008 type-check restores.</summary>
+    /// <summary>WinUI's own resources, from the package the Valdarex.WinUI type-check restores.</summary>
     private static string WinUiGenericXaml()
     {
         var packages = Environment.GetEnvironmentVariable("NUGET_PACKAGES")
