@@ -1,7 +1,0 @@
-namespace Valdarex.POS.Enums;
-
-public enum PaymentAccountKind
-{
-    Transfer,
-    Online,
-}

@@ -1,7 +1,0 @@
-namespace Valdarex.POS.Enums;
-
-public enum ShiftStatus
-{
-    Open,
-    Closed
-}

@@ -1,8 +1,0 @@
-using Microsoft.UI.Xaml.Controls;
-
-namespace Valdarex.WinUI.Views;
-
-public sealed partial class ProductDialogView : UserControl
-{
-    public ProductDialogView() => InitializeComponent();
-}
