@@ -183,9 +183,10 @@ public sealed partial class CostSheetTagPickerViewModel : ObservableObject
         if (_tags is null) return;
         var added = _selectedIds.Except(_persistedIds).ToList();
         var removed = _persistedIds.Except(_selectedIds).ToList();
+        var links = await _tags.GetLinksAsync(SheetIds);
         foreach (var id in SheetIds)
         {
-            var current = (await _tags.GetLinksAsync([id])).Select(l => l.TagId).ToHashSet();
+            var current = links.Where(l => l.CostSheetId == id).Select(l => l.TagId).ToHashSet();
             current.ExceptWith(removed);
             current.UnionWith(added);
             await _tags.SetLinksAsync(_session.OrganizationId, id, current);
