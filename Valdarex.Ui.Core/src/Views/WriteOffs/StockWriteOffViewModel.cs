@@ -134,13 +134,8 @@ public partial class StockWriteOffViewModel : StockVoucherViewModel
         foreach (var r in _reasons)
             ReasonRows.Add(new ReasonRow(r.Id, ReasonLabel(r), r.IsSystem, r.Active));
         var active = _reasons.Where(r => r.Active).ToList();
-        if (Reason is null || active.All(r => r.Id != Reason.Id))
-        {
-            var first = active.FirstOrDefault();
-            Reason = first is null ? null : new ChoiceOption(first.Id, ReasonLabel(first));
-        }
-        else
-            Reason = new ChoiceOption(Reason.Id, ReasonLabel(active.First(r => r.Id == Reason.Id)));
+        var pick = active.FirstOrDefault(r => r.Id == Reason?.Id) ?? active.FirstOrDefault();
+        Reason = pick is null ? null : new ChoiceOption(pick.Id, ReasonLabel(pick));
         // Reason has a plain private setter, so the notifications are raised here by hand, and
         // ConfirmCommand is re-evaluated because CanConfirmMore depends on Reason.
         OnPropertyChanged(nameof(Reason));
