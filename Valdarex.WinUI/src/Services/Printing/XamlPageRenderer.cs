@@ -147,14 +147,10 @@ public static class XamlPageRenderer
                     // the flush would otherwise open.
                     if (pendingTitle is { } endingTitle)
                     {
-                        // A title that no longer fits on the sheet moves to a sheet of its own
-                        // rather than being cut off at the bottom.
-                        if (used > 0 && used + MeasuredHeight(endingTitle, contentWidth) > contentHeight)
-                        {
-                            Flush();
-                        }
-                        current.Children.Add(endingTitle);
+                        // Placed like any element, a title that no longer fits on the sheet moves
+                        // to a sheet of its own rather than being cut off at the bottom.
                         pendingTitle = null;
+                        Place(endingTitle);
                     }
                     Flush();
                     break;
@@ -169,11 +165,8 @@ public static class XamlPageRenderer
         // longer fits.
         if (pendingTitle is { } trailing)
         {
-            if (used > 0 && used + MeasuredHeight(trailing, contentWidth) > contentHeight)
-            {
-                Flush();
-            }
-            current.Children.Add(trailing);
+            pendingTitle = null;
+            Place(trailing);
         }
 
         Flush();
