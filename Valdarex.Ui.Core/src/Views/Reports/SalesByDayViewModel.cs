@@ -377,10 +377,10 @@ public partial class SalesByDayViewModel : ObservableObject, IDisposable
             // The same windowing every other report uses, so a chosen place shows only its own sales
             if (_locations?.LocationId is { } place && _registers is not null)
             {
-                // Shifts and active registers are reloaded on every load, so the place windows
-                // reflect the current register list.
+                // Shifts and registers, inactive ones included, are reloaded on every load, so the
+                // place windows reflect the current register list.
                 SaleLocations windows = SaleLocations.Build(orgId, await _shifts.GetAllAsync(orgId),
-                    await _registers.GetAllAsync(orgId, includeInactive: false));
+                    await _registers.GetAllAsync(orgId, includeInactive: true));
                 sales = windows.Filter(sales, place);
             }
 

@@ -157,7 +157,7 @@ public partial class SalesByHourViewModel(
         {
             var locs = Valdarex.POS.SaleLocations.Build(orgId,
                 await shifts.GetAllAsync(orgId),
-                await registers.GetAllAsync(orgId, includeInactive: false));
+                await registers.GetAllAsync(orgId, includeInactive: true));
             rows = locs.Filter(rows, place);
         }
         _result = HourlySalesReport.Build(rows, from, to, ActiveZone, SelectedWeekday?.Day);

@@ -1,6 +1,10 @@
 using Microsoft.Extensions.DependencyInjection;
 using Valdarex.HeadlessShell;
+using Valdarex.Inventory;
 using Valdarex.Inventory.Abstractions;
+using Valdarex.Inventory.Enums;
+using Valdarex.Ui.Core.Services;
+using Valdarex.Ui.Core.Views.Nomenclators;
 using Valdarex.Tests.Screens.Stock;
 using Valdarex.Ui.Core.Formatting;
 using Valdarex.Ui.Core.Views.Reports;
@@ -136,6 +140,29 @@ public sealed class ReportScreensTests(ReportShopFixture world) : IClassFixture<
 
         Assert.Equal(300m.ToString("N2"), Kpi(report, "Str_SalesByHour_KpiTotal"));
         Assert.Equal(300m, report.Bars.Single(b => b.Sales > 0).Sales);
+    }
+
+    [Fact]
+    public async Task Sales_rung_on_a_register_since_deactivated_still_count_for_its_store_by_day_and_by_hour()
+    {
+        using var host = new StockScreensHost();
+        var shop = await ReportShop.OpenAsync(host);
+        await host.Get<LocationService>().CreateAsync(shop.Org, "Almacén", LocationKind.Warehouse);
+        var registers = host.Screen<CashRegistersViewModel>();
+        await registers.InitializeAsync();
+        host.Types("y");
+        await registers.ToggleActiveCommand.ExecuteAsync(registers.Registers.Single());
+        var viewing = host.Get<ViewingLocation>();
+        await viewing.LoadAsync();
+        viewing.Selected = viewing.Options.Single(o => o.LocationId == shop.Store.Id);
+
+        var byDay = host.Screen<SalesByDayViewModel>();
+        await byDay.InitializeAsync();
+        var byHour = host.Screen<SalesByHourViewModel>();
+        await byHour.InitializeAsync();
+
+        Assert.Equal(300m.ToString("N2"), byDay.TotalText);
+        Assert.Equal(300m.ToString("N2"), Kpi(byHour, "Str_SalesByHour_KpiTotal"));
     }
 
     [Fact]
