@@ -38,7 +38,7 @@ public sealed class UserProvisioner
         Action<User>? beforeSave = null,
         CancellationToken ct = default)
     {
-        var error = UserRules.Check(name, email, password, passwordRequired: false, roleCount: roleIds.Count);
+        var error = UserRules.Check(name, email, password, passwordRequired: true, roleCount: roleIds.Count);
         if (error != UserRuleError.None)
         {
             return new ProvisionResult(error, null);

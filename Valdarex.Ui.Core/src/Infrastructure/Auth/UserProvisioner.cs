@@ -31,7 +31,7 @@ public sealed class UserProvisioner
         Action<User>? beforeSave = null,
         CancellationToken ct = default)
     {
-        var error = UserRules.Check(name, email, password, isEdit: true, roleIds.Count);
+        var error = UserRules.Check(name, email, password, isEdit: false, roleIds.Count);
         if (error != UserRuleError.None)
         {
             return new ProvisionResult(error, null);

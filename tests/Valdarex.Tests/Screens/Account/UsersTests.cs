@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Valdarex.Auth;
 using Valdarex.Auth.Abstractions;
+using Valdarex.Ui.Core.Infrastructure.Auth;
 using Valdarex.Ui.Core.Localization;
 using Valdarex.Ui.Core.Views.Users;
 using Xunit;
@@ -44,6 +45,21 @@ public class UsersTests
         Assert.Null(dialog.Result);
 
         Assert.Equal("Str_Role_Manager", dialog.Roles.Single(r => r.Role.Name == "Manager").DisplayName);
+    }
+
+    [Fact]
+    public async Task A_new_account_is_not_created_without_a_password()
+    {
+        using var world = await AccountWorld.StartAsync();
+        using var scope = world.Services.CreateScope();
+        var sp = scope.ServiceProvider;
+        var cashier = (await sp.GetRequiredService<IRoleRepository>().GetAllAsync(world.OrganizationId)).Single(r => r.Name == "Cashier");
+
+        var result = await sp.GetRequiredService<UserProvisioner>()
+            .CreateAsync(world.OrganizationId, "Luis", "luis@shop.example", [cashier.Id], "");
+
+        Assert.Equal(UserRuleError.PasswordTooShort, result.Error);
+        Assert.Null(await sp.GetRequiredService<IUserRepository>().GetByEmailAsync(world.OrganizationId, "luis@shop.example"));
     }
 
     [Fact]
