@@ -53,7 +53,7 @@ public partial class ExpenseCategoriesViewModel : ObservableObject
         SortChoices.AddBoth(SortOptions, _loc, "name", "Str_Common_SortFieldName", SortKind.Text);
         SelectedSort = SortOptions[0];
 
-        var items = await _expenseCategoryRepo.GetAllAsync(_session.OrganizationId, includeInactive: false);
+        var items = await _expenseCategoryRepo.GetAllAsync(_session.OrganizationId, includeInactive: true);
         _all = items.ToList();
         Filter();
     }

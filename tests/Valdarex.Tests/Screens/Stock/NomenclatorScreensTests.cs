@@ -100,6 +100,27 @@ public sealed class NomenclatorScreensTests : IDisposable
     }
 
     [Fact]
+    public async Task A_deactivated_expense_category_stays_on_the_screen_and_is_activated_again()
+    {
+        var org = await _host.InstallAsync();
+        var categories = _host.Screen<ExpenseCategoriesViewModel>();
+        await categories.InitializeAsync();
+        _host.Types("Alquiler");
+        await categories.AddCommand.ExecuteAsync(null);
+        _host.Types("y");
+        await categories.ToggleActiveCommand.ExecuteAsync(categories.ExpenseCategories.Single(c => c.Name == "Alquiler"));
+
+        var reopened = _host.Screen<ExpenseCategoriesViewModel>();
+        await reopened.InitializeAsync();
+        var alquiler = Assert.Single(reopened.ExpenseCategories, c => c.Name == "Alquiler");
+        Assert.False(alquiler.Active);
+        _host.Types("y");
+        await reopened.ToggleActiveCommand.ExecuteAsync(alquiler);
+
+        Assert.Contains(await _host.Get<IExpenseCategoryRepository>().GetAllAsync(org), c => c.Name == "Alquiler");
+    }
+
+    [Fact]
     public async Task A_second_register_is_placed_in_the_only_store()
     {
         var org = await _host.InstallAsync();
