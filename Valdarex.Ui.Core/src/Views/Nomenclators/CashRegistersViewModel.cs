@@ -125,11 +125,11 @@ public partial class CashRegistersViewModel : ObservableObject
             _loc.Get("Str_CashRegisters_Edit"), _loc.Get("Str_Products_Name"),
             register.Name);
         if (result is null) return;
-        register.Name = result.Name;
 
         var chosen = await PickStoreAsync(current: register.LocationId);
         if (chosen == Guid.Empty) return;
         await RegisterBinding.EnsureSellsAsync(_locationRepo, chosen);
+        register.Name = result.Name;
         register.LocationId = chosen;
 
         await _registerRepo.SaveAsync(register);
