@@ -26,7 +26,7 @@ public sealed class DrawerHostCoordinator : IDrawerHost
     {
         if (_shell is null) return false;
 
-        if (mode == DrawerStackMode.Push && _shell.DrawerStack.Count > 0)
+        if (mode == DrawerStackMode.Replace && _shell.DrawerStack.Count > 0)
         {
             var top = _shell.DrawerStack[^1];
             var viewKind = view as Type ?? view.GetType();
