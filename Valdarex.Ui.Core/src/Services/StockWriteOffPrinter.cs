@@ -40,7 +40,7 @@ public class StockWriteOffPrinter(
         var culture = System.Globalization.CultureInfo.CurrentCulture;
         var lots = (await lotRepo.GetAllAsync(session.OrganizationId))
             .ToDictionary(l => l.Id);
-        var products = (await productRepo.GetAllAsync(session.OrganizationId))
+        var products = (await productRepo.GetAllAsync(session.OrganizationId, includeInactive: true))
             .ToDictionary(p => p.Id, p => p.Name);
         var user = await userRepo.GetByIdAsync(doc.UserId);
         // Deleted reasons are included so older write-offs still print theirs.
