@@ -57,7 +57,7 @@ public sealed class CostSheetSourceDataReader : ICostSheetSourceData
                 g.Key,
                 g.SelectMany(x => x.Sale.Items)
                     .Where(i => i.ProductId is { } id && costedProductIds.Contains(id))
-                    .Sum(i => i.Quantity)))
+                    .Sum(i => i.StockQuantity)))
             .ToList();
 
         return new CostSheetSourceData(monthlyExpenses, monthlySales);
