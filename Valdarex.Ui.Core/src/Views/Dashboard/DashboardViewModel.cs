@@ -245,8 +245,8 @@ public partial class DashboardViewModel : ObservableObject, IDisposable, IRemote
         if (_locations is not null)
         {
             await _locations.LoadAsync();
-            if (_placeHandler is null)
-                _locations.Subscribe(_placeHandler = OnPlaceChanged);
+            _placeHandler = OnPlaceChanged;
+            _locations.Subscribe(_placeHandler);
         }
 
         Variant = RoleResolver.Variant(_session);

@@ -192,7 +192,8 @@ public partial class AvailableProductsViewModel : ObservableObject, IDisposable
         {
             await _locations.LoadAsync();
             if (_closed) return;
-            if (_placeHandler is null) _locations.Subscribe(_placeHandler = OnPlaceChanged);
+            _placeHandler = OnPlaceChanged;
+            _locations.Subscribe(_placeHandler);
         }
 
         await ReloadAsync();

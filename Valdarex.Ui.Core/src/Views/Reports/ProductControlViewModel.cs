@@ -217,7 +217,8 @@ public partial class ProductControlViewModel : ObservableObject, IDisposable
             // reads _locations.LocationId.
             await _locations.LoadAsync().ConfigureAwait(true);
             if (_closed) return;
-            if (_placeHandler is null) _locations.Subscribe(_placeHandler = OnPlaceChanged);
+            _placeHandler = OnPlaceChanged;
+            _locations.Subscribe(_placeHandler);
         }
 
         var organizationId = _session.OrganizationId;

@@ -265,10 +265,8 @@ public partial class SalesByProductViewModel : ObservableObject, IDisposable
             {
                 return;
             }
-            if (_placeHandler is null)
-            {
-                _locations.Subscribe(_placeHandler = OnPlaceChanged);
-            }
+            _placeHandler = OnPlaceChanged;
+            _locations.Subscribe(_placeHandler);
         }
 
         var all = new ChoiceOption(Guid.Empty, _loc.Get("Str_Common_All"));
