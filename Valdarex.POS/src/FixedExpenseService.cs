@@ -201,7 +201,6 @@ public class FixedExpenseService : IFixedExpenseService
             {
                 head.IsFixed = false;
                 head.UpdatedAt = DateTime.UtcNow;
-                await expenses.SaveAsync(head, ct);
             }
         }
 
