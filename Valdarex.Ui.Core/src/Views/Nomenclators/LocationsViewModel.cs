@@ -142,10 +142,7 @@ namespace Valdarex.Ui.Core.Views.Nomenclators
                 return;
 
             await _locationService.RenameAsync(location.Id, name);
-            await _auditLogger.LogAsync("location.edited", AuditCategory.Data,
-                string.Format(CultureInfo.CurrentCulture,
-                    _loc.Get("Str_Audit_NomenclatorEdited"), _loc.Get("Str_Locations_Singular"), name),
-                "Location", location.Id);
+            await LogAsync("location.edited", "Str_Audit_NomenclatorEdited", location, name);
             await ReloadAsync();
         }
 
@@ -194,10 +191,10 @@ namespace Valdarex.Ui.Core.Views.Nomenclators
                 _loc.Get("Str_Locations_CannotDelete"), _loc.Get("Str_Common_Understood"));
         }
 
-        private Task LogAsync(string action, string summaryKey, Location location) =>
+        private Task LogAsync(string action, string summaryKey, Location location, string? name = null) =>
             _auditLogger.LogAsync(action, AuditCategory.Data,
                 string.Format(CultureInfo.CurrentCulture,
-                    _loc.Get(summaryKey), _loc.Get("Str_Locations_Singular"), location.Name),
+                    _loc.Get(summaryKey), _loc.Get("Str_Locations_Singular"), name ?? location.Name),
                 "Location", location.Id);
     }
 }
