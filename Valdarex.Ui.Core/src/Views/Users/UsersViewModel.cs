@@ -165,7 +165,7 @@ public partial class UsersViewModel : ObservableObject
             {
                 await _roleRepo.SetPermissionsAsync(roleId, permissionIds);
                 // The sessions of users holding this role drop so the change takes effect.
-                var allUsers = await _userRepo.GetAllAsync(orgId, true, SelectedSort?.Value, SelectedSort?.Descending ?? false);
+                var allUsers = await _userRepo.GetAllAsync(orgId, true);
                 RevokeSessionsOf(allUsers.Where(u => u.UserRoles.Any(ur => ur.RoleId == roleId)));
             });
     }
