@@ -375,14 +375,11 @@ public partial class SalesByDayViewModel : ObservableObject, IDisposable
             IReadOnlyList<Sale> sales = await _sales.GetDeliveredInRangeAsync(orgId, fromUtc, toUtc);
 
             // The same windowing every other report uses, so a chosen place shows only its own sales
-            if (_locations?.LocationId is { } place && _registers is not null)
-            {
-                // Shifts and registers, inactive ones included, are reloaded on every load, so the
-                // place windows reflect the current register list.
-                SaleLocations windows = SaleLocations.Build(orgId, await _shifts.GetAllAsync(orgId),
-                    await _registers.GetAllAsync(orgId, includeInactive: true));
+            // Shifts and registers, inactive ones included, are reloaded on every load, so the
+            // place windows reflect the current register list.
+            Guid? place = _locations?.LocationId;
+            if (await PeriodSales.PlacesAsync(orgId, place, _shifts, _registers) is { } windows)
                 sales = windows.Filter(sales, place);
-            }
 
             // Profit comes from what the sales really cost, one load for the whole range, and never when the profit
             // is kept from the viewer.

@@ -153,13 +153,8 @@ public partial class SalesByHourViewModel(
         var place = Locations?.LocationId;
         // Location filtering runs only when a location is picked and a register repository was
         // supplied. Otherwise every delivered sale is kept.
-        if (place is not null && registers is not null)
-        {
-            var locs = Valdarex.POS.SaleLocations.Build(orgId,
-                await shifts.GetAllAsync(orgId),
-                await registers.GetAllAsync(orgId, includeInactive: true));
+        if (await PeriodSales.PlacesAsync(orgId, place, shifts, registers) is { } locs)
             rows = locs.Filter(rows, place);
-        }
         _result = HourlySalesReport.Build(rows, from, to, ActiveZone, SelectedWeekday?.Day);
         Present();
     }
