@@ -29,9 +29,7 @@ public static partial class ShellSelfTest
         RestoreSessionIfNeeded(services);
         using var scope = services.CreateScope();
 
-        var viewModel = ActivatorUtilities.CreateInstance<CostSheetEditorViewModel>(scope.ServiceProvider);
-        try
-        {
+        using var viewModel = ActivatorUtilities.CreateInstance<CostSheetEditorViewModel>(scope.ServiceProvider);
         await viewModel.InitializeForNewStandaloneAsync();
 
         foreach (var section in new[] { CostSheetSection.Recipe, CostSheetSection.Labor, CostSheetSection.Expense })
@@ -123,11 +121,6 @@ public static partial class ShellSelfTest
         }
 
         return null;
-        }
-        finally
-        {
-            viewModel.Dispose();
-        }
     }
 
     /// <summary>
