@@ -120,9 +120,8 @@ public static class XamlPageRenderer
                     if (pendingTitle != null)
                     {
                         FrameworkElement title = pendingTitle;
-                        if (used > 0 && used + MeasuredHeight(title, contentWidth) > contentHeight) Flush();
-                        current.Children.Add(title);
                         pendingTitle = null;
+                        Place(title);
                     }
                     Flush();
                     break;
@@ -136,8 +135,9 @@ public static class XamlPageRenderer
         // is emitted with the final page rather than dropped.
         if (pendingTitle != null)
         {
-            if (used > 0 && used + MeasuredHeight(pendingTitle, contentWidth) > contentHeight) Flush();
-            current.Children.Add(pendingTitle);
+            FrameworkElement title = pendingTitle;
+            pendingTitle = null;
+            Place(title);
         }
 
         Flush();
