@@ -125,10 +125,9 @@ public class AvailableProductsReport
         var ids = products.Select(p => p.Id).ToList();
 
         // Per location when one is chosen, organization-wide otherwise — the asset's
-        // admin had the same two modes.
-        IReadOnlyDictionary<Guid, decimal> stocks = locationId.HasValue
-            ? await _movementRepo.SumQuantityByProductsInLocationAsync(organizationId, ids, locationId.Value, ct)
-            : await _movementRepo.SumQuantityByProductsAsync(organizationId, ids, ct);
+        // admin had the same two modes. A pack reads its contents product's stock in whole packs.
+        IReadOnlyDictionary<Guid, decimal> stocks =
+            await ProductStock.SumForAsync(_movementRepo, organizationId, products, locationId, ct);
         IReadOnlyDictionary<Guid, decimal> prices =
             await _priceResolver.ResolveManyAsync(organizationId, ids, baseCurrency, ct);
 
