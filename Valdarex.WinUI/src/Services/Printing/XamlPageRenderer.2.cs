@@ -60,12 +60,9 @@ public static class XamlPageRenderer
                 if (used > 0 && used + titleHeight + height > contentHeight) Flush();
 
                 current.Children.Add(title);
-                current.Children.Add(element);
-                used += titleHeight + height;
-                return;
+                used += titleHeight;
             }
-
-            if (used > 0 && used + height > contentHeight) Flush();
+            else if (used > 0 && used + height > contentHeight) Flush();
             current.Children.Add(element);
             used += height;
         }

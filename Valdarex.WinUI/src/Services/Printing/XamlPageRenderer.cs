@@ -70,14 +70,10 @@ public static class XamlPageRenderer
                 }
                 current.Children.Add(title);
                 used += titleHeight;
-                current.Children.Add(element);
-                used += height;
-                return;
             }
-
             // Nothing is pushed off an empty sheet: when used is zero, an element taller than the
             // body is placed anyway, because a new sheet could not hold it either.
-            if (used > 0 && used + height > contentHeight)
+            else if (used > 0 && used + height > contentHeight)
             {
                 Flush();
             }
