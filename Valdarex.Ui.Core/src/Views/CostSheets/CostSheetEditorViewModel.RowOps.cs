@@ -663,7 +663,8 @@ public partial class CostSheetEditorViewModel : ObservableObject, ICostSheetRowH
             sheet.UpdatedAt = now;
         }
 
-        foreach (var sheet in chain) await _costSheets.SaveAsync(sheet);
+        // The chain was read through the same context, so saving the head writes every sheet in it.
+        await _costSheets.SaveAsync(head);
 
         // Assigning null is audited as an unlink, and any other product as an assignment with its
         // name.
